@@ -1,0 +1,12 @@
+using VelviLin.CitireActe.Contracte;
+
+namespace VelviLin.CitireActe.ModA.Extragere;
+
+/// <summary>
+/// O linie dintr-un câmp: textul, încrederea, <see cref="Poligoane"/>, <see cref="Fanta"/>
+/// și, opțional, <see cref="Bucati"/> — pentru fiecare bucată, indicele <c>Raza</c> de
+/// proveniență și intervalul <c>[Start, Sfarsit)</c>.
+/// </summary>
+public sealed record LinieCamp(string Text, double Incredere,
+                               IReadOnlyList<IReadOnlyList<Punct>> Poligoane, int Fanta,
+                               IReadOnlyList<(int Raza, int Start, int Sfarsit)>? Bucati = null);

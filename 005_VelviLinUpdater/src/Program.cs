@@ -184,7 +184,7 @@ internal class Program
                 return 1;
             }
 
-            string updateUrl = "https://update.example/VelviLin.zip";
+            string updateUrl = Environment.GetEnvironmentVariable("VELVILIN_UPDATE_URL") ?? "https://update.example/VelviLin.zip";
             string zipPath = args[0];
             string extractPath = args[1];
             string versionFile = args[2];

@@ -48,7 +48,7 @@ internal static class Compunere
 
             // The running setup executable is the base, and the Velopack installer is appended
             // after it.
-            var setupActual = Assembly.GetEntryAssembly()!.Location;
+            var setupActual = Environment.ProcessPath!;
             PachetIncorporat.Compune(setupActual, setup, manifest, iesire);
 
             // Recitesc ce tocmai am scris și verific că pachetul din rezultat se potrivește.

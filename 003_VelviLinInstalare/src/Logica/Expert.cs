@@ -71,9 +71,9 @@ internal sealed class Expert
 
     public static Expert Pregateste(LinieComanda linie)
     {
-        // Empty when there is no entry assembly, so PachetIncorporat.Citeste receives an empty
-        // path.
-        var exe = Assembly.GetEntryAssembly()?.Location ?? "";
+        // The running installer .exe carries the package; empty when its path is unknown, so
+        // PachetIncorporat.Citeste receives an empty path.
+        var exe = Environment.ProcessPath ?? "";
 
         PachetIncorporat? pachet = null;
         string? eroare = null;

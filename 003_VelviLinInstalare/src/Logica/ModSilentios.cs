@@ -84,7 +84,7 @@ namespace VelviLin.Instalare.Logica
       Progress<Progres> progres = new Progress<Progres>(p => { });
       RezultatOperatie rezultat = operatie == Operatie.Modificare
         ? await expert.Instalator.ModificaAsync(expert.Existenta, optiuni, progres)
-        : await expert.Instalator.InstaleazaAsync(operatie, optiuni, progres);
+        : await expert.Instalator.InstaleazaAsync(operatie, optiuni, progres, default);
 
       Jurnal.Scrie(rezultat.Reusit
         ? "Instalarea fără ferestre s-a încheiat: VelviLin " + expert.Versiune + " în " +

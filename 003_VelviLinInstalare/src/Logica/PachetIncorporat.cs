@@ -13,7 +13,7 @@ namespace VelviLin.Instalare.Logica
   /// </summary>
   internal sealed class PachetIncorporat
   {
-    private const string MarcajText = "VelviLin.Instalare1";
+    private const string MarcajText = "VelviLin.Instal1";
     /// <summary>
     /// Tail layout: 16 ASCII marker bytes, then the manifest length and the setup length as two
     /// little-endian Int64 values.

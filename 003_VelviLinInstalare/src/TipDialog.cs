@@ -1,0 +1,9 @@
+namespace VelviLin.Instalare;
+
+/// <summary>Felul dialogului suprapus: iconița, culoarea și butonul de confirmare.</summary>
+internal enum TipDialog
+{
+    Intrebare,
+    Avertisment,
+    Pericol,
+}

@@ -15,9 +15,9 @@ internal sealed class Progres
 
     public Etapa    Etapa   { get; }
     /// <summary>
-    /// A fraction, so 0.5 means halfway.
+    /// A percentage, so 50 means halfway.
     /// </summary>
-    public double   Procent { get; }   // 0..1
+    public double   Procent { get; }   // 0..100
     public string   Text    { get; }
     public string?  Detaliu { get; }
 }

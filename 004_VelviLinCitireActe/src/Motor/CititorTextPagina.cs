@@ -70,7 +70,7 @@ public sealed class CititorTextPagina : IDisposable
         try
         {
             return await CititorAct.CitesteTextAsync(_detector, _recunoastere,
-                imagine, pxPeMmImagine, scaraPxPeMm, false, ajunge, ct);
+                imagine, pxPeMmImagine, [scaraPxPeMm], false, ajunge, ct);
         }
         finally
         {

@@ -143,13 +143,13 @@ public sealed class ConstructorDocument
         // The zone is exposed only when the variant declares one, but the mrz.cifra_control
         // validation below is emitted for any MRZ that parses.
         if (zonaBruta != null && tip.Variante[act.Varianta].Mrz != null)
-            document.Mrz = ZonaMrz(zonaBruta);
+            document = document with { Mrz = ZonaMrz(zonaBruta) };
 
         var mrz = act.Mrz is { } zona ? VelviLin.CitireActe.ModA.Validare.Mrz.Parseaza(zona) : null;
-        document.Validari = mrz == null
+        document = document with { Validari = mrz == null
             ? []
             : [new Contracte.ModA.Validare("mrz.cifra_control",
-                mrz.EsteValid ? RezultatValidare.Trecut : RezultatValidare.Picat)];
+                mrz.EsteValid ? RezultatValidare.Trecut : RezultatValidare.Picat)] };
         return document;
     }
 

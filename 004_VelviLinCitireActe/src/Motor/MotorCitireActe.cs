@@ -100,7 +100,7 @@ public sealed class MotorCitireActe : IAsyncDisposable
 
         // Calibrator priority: the caller's, then isotonic calibration from the package directory,
         // then no calibration.
-        calibrator ??= CalibratorIzoton.DinDirector(director) ?? new FaraCalibrare();
+        calibrator ??= (ICalibratorIncredere?)CalibratorIzoton.DinDirector(director) ?? new FaraCalibrare();
 
         // The missing optional locator is filtered out. Each package is identified by the hash of
         // the first file in its manifest.
@@ -129,8 +129,8 @@ public sealed class MotorCitireActe : IAsyncDisposable
 
         var nomenclatorEf = nomenclator;
         var cititor = new CititorAct(clasificator, detector, recunoastere,
-            IncarcatorTipuriActe.IncarcaDirector(), nomenclatorEf);
-        var catalog = IncarcatorTipuriActe.IncarcaDirector();
+            IncarcatorTipuriActe.IncarcaDirector(configurare.Config.TipuriActe.Director), nomenclatorEf);
+        var catalog = IncarcatorTipuriActe.IncarcaDirector(configurare.Config.TipuriActe.Director);
 
         return new MotorCitireActe(cititor, catalog, localizator, calibrator,
             configurare.Config.Politici, info, $"{pRecunoastere.Manifest.Id}@{pRecunoastere.Manifest.Versiune}",
@@ -409,7 +409,7 @@ public sealed class MotorCitireActe : IAsyncDisposable
                     Etapa("rectificare", cronometru.Elapsed.TotalMilliseconds - t0);
 
                     var actCitit = await _cititor.CitesteAsync(actDrept, optiuni.Azi, ct,
-                        detaliiImagini: detalii, precizie: precizieCitire);
+                        detalii: detalii, precizie: precizieCitire);
                     foreach (var (nume, ms) in actCitit.TimpiMs) Etapa(nume, ms);
 
                     // Act ids are 1-based for both page and act, for example "p1-a1". They are

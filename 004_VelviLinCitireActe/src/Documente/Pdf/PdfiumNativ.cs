@@ -119,6 +119,11 @@ internal static class PdfiumNativ
     public const int FPDFBitmap_BGR = 2;
     public const int FPDFBitmap_BGRx = 3;
     public const int FPDFBitmap_BGRA = 4;
+
+    // Numele folosite de DocumentPdf (FPDF_ERR_*, FPDF_PAGEOBJ_IMAGE, FPDF_ANNOT, FPDFBitmap_*).
+    public const uint ErrFormat = 3, ErrPassword = 4, ErrSecurity = 5;
+    public const int ObjImage = FPDF_PAGEOBJ_IMAGE, RenderAnnotate = FPDF_ANNOT;
+    public const int BitmapGray = FPDFBitmap_Gray, BitmapBgr = FPDFBitmap_BGR, BitmapBgrx = FPDFBitmap_BGRx, BitmapBgrAlfa = FPDFBitmap_BGRA;
 }
 
 /// <summary>Expune public poarta și inițializarea PDFium (PdfiumNativ e internal).</summary>

@@ -57,6 +57,21 @@ public static class Letterbox
         return panza;
     }
 
+    /// <summary>Panza RGB → tensorul NCHW [1, 3, H, W], fiecare intensitate normalizată ca în
+    /// recunoaștere: i × Scala + Deplasare.</summary>
+    public static DenseTensor<float> CaTensor(Raster panza, NormalizareIntrare n)
+    {
+        int h = panza.Inaltime, w = panza.Latime, c = panza.Canale;
+        var tensor = new DenseTensor<float>([1, 3, h, w]);
+        var t = tensor.Buffer.Span;
+        var px = panza.Pixeli;
+        for (int k = 0; k < 3; k++)
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                    t[(k * h + y) * w + x] = (float)(px[(y * w + x) * c + (c == 3 ? k : 0)] * n.Scala + n.Deplasare);
+        return tensor;
+    }
+
     /// <summary>Transformarea letterbox: scala uniformă + deplasarea centrală. Inversa sa
     /// aliniază harta de probabilități înapoi la spațiul documentului.</summary>
     public sealed record Asezare(double Scala, int DeplasareX, int DeplasareY);

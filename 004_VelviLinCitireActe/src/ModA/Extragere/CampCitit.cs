@@ -18,7 +18,7 @@ public sealed record CampCitit(
     double Incredere,
     string TextBrut,
     IReadOnlyList<string> Motive,
-    IReadOnlyList<Validare>? Validari = null,
+    IReadOnlyList<Contracte.ModA.Validare>? Validari = null,
     AdresaCitita? Adresa = null,
     // SUPER-OCR (pasul 9): read-time — voturile PeMax/Mean a toate pasele de citire,
     // variabilele de proveniența preluate din votul câștigător

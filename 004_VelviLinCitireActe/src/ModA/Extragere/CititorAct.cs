@@ -201,10 +201,10 @@ public sealed class CititorAct
         // Scoring works only for a field that sits alone on a single line with measured pieces and
         // a decoder for every piece. Any other case yields null.
         if (ancora is not { Linii.Count: 1 } linie || linie.Linii[0]?.Bucati is not { Count: > 0 } bucati
-            || bucati.Any(b => citite[b.A].Decodor is null))
+            || bucati.Any(b => citite[b.Raza].Decodor is null))
             return null;
-        var decodor = citite[bucati[0].A].Decodor!;
-        var felii = bucati.Select(b => citite[b.A].Decodor!.Felie(b.I, b.J)).ToList();
+        var decodor = citite[bucati[0].Raza].Decodor!;
+        var felii = bucati.Select(b => citite[b.Raza].Decodor!.Felie(b.Start, b.Sfarsit)).ToList();
         var iesiri = DecodorRand.Uneste(felii, decodor.Blank);
         // A space or a hyphen becomes one position that accepts either character. Each letter
         // accepts its diacritic forms, both the cedilla and the comma variants, so "Ș" and "Ş"
@@ -216,7 +216,7 @@ public sealed class CititorAct
         // a score.
         if (tipar.Pozitii.Count == 0)
             return null;
-        return DecodareTipar.Viterbi(iesiri, tipar, decodor.Alfabet, decodor.Blank)?.Incredere;
+        return DecodareTipar.Viterbi(iesiri, tipar, decodor.Alfabet, decodor.Blank)?.Scor;
     }
 
     private static string VarianteLitera(char c) => char.ToUpperInvariant(c) switch
@@ -253,7 +253,7 @@ public sealed class CititorAct
             // A decoded line is padded with '<' to the format's line length. For example, a
             // 28-character decode on a 30-character format gains two '<'. Rows that could not be
             // decoded keep the detector's text.
-            linii.Add(mai is null ? detector[i] : mai.Value.Text.PadRight(lungime, '<'));
+            linii.Add(mai is null ? detector[i] : mai.Value.Secventa.PadRight(lungime, '<'));
         }
         return linii;
     }
@@ -292,10 +292,10 @@ public sealed class CititorAct
                 continue;
             // If any piece lacks a decoder, the joined outputs would be incomplete, so the field
             // is left as is.
-            if (masurate.Any(b => citite[b.A].Decodor is null))
+            if (masurate.Any(b => citite[b.Raza].Decodor is null))
                 continue;
-            var decodor = citite[masurate[0].A].Decodor!;
-            var felii = masurate.Select(b => citite[b.A].Decodor!.Felie(b.I, b.J)).ToList();
+            var decodor = citite[masurate[0].Raza].Decodor!;
+            var felii = masurate.Select(b => citite[b.Raza].Decodor!.Felie(b.Start, b.Sfarsit)).ToList();
             var iesiri = DecodorRand.Uneste(felii, decodor.Blank);
             var mai = alt is not null ? DecodareTipar.CelMaiBun(iesiri, alt, decodor.Alfabet, decodor.Blank)
                 : decodor.DecodeazaAlfabet(iesiri, alfabet!);
@@ -303,7 +303,7 @@ public sealed class CititorAct
                 continue; // nicio alternativă nu se potrivește: rămâne textul inițial
             nou[idx] = atribuit with
             {
-                Linii = [atribuit.Linii[0] with { Text = mai.Value.Text.Trim(), Incredere = mai.Value.Incredere }],
+                Linii = [atribuit.Linii[0] with { Text = mai.Value.Secventa.Trim(), Incredere = mai.Value.Scor }],
             };
         }
         return rez with { Campuri = nou };
@@ -353,7 +353,7 @@ public sealed class CititorAct
             // Results come back in the order of `decupaje`, so index k links each hypothesis to
             // its element, setting and line.
             var ipoteze = (await _recunoastere.RecunoasteAsync(decupaje.Select(d => d.Img).ToList(),
-                new OptiuniRecunoastere(MaxIpoteze: 5), ct)).ToArray();
+                new OptiuniRecunoastere(Alternative: 5), ct)).ToArray();
             for (var k = 0; k < decupaje.Count; k++)
             {
                 var element = critice[decupaje[k].Elem].Atribuit!.Element;
@@ -369,7 +369,7 @@ public sealed class CititorAct
                     var mai = DecodareTipar.CelMaiBun(iesiri, alt, decodor.Alfabet, decodor.Blank);
                     if (mai is not null)
                     {
-                        ipoteze[k] = ipoteze[k] with { Text = mai.Value.Text, Incredere = mai.Value.Incredere };
+                        ipoteze[k] = ipoteze[k] with { Text = mai.Value.Secventa, Incredere = mai.Value.Scor };
                         continue;
                     }
                 }
@@ -427,7 +427,7 @@ public sealed class CititorAct
         using (rand)
         {
             var ipoteza = (await _recunoastere.RecunoasteAsync([rand],
-                new OptiuniRecunoastere(MaxIpoteze: 5), ct))[0];
+                new OptiuniRecunoastere(Alternative: 5), ct))[0];
             return (ipoteza.Text, ipoteza.Incredere);
         }
     }
@@ -439,7 +439,7 @@ public sealed class CititorAct
         try
         {
             var ipoteze = await _recunoastere.RecunoasteAsync(decupaje.Select(d => d.Item1).ToList(),
-                new OptiuniRecunoastere(MaxIpoteze: 5), ct);
+                new OptiuniRecunoastere(Alternative: 5), ct);
             var iesire = new List<RandDetectat>(randuri.Count);
             for (var i = 0; i < randuri.Count; i++)
             {
@@ -521,7 +521,7 @@ public sealed class CititorAct
                     foreach (var lista in toateOrientarile ? new[] { decupaje, intoarse } : new[] { decupaje })
                     {
                         var ipoteze = await recunoastere.RecunoasteAsync(lista,
-                            new OptiuniRecunoastere(MaxIpoteze: 5), ct);
+                            new OptiuniRecunoastere(Alternative: 5), ct);
                         texte.AddRange(ipoteze.Select(t => t.Text));
                     }
                 }

@@ -13,6 +13,8 @@ public static partial class DecodareTipar
 {
     private const string Cifre = "0123456789";
     private const string Litere = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
+    /// <summary>Orice caracter al unui rand MRZ (pozitiile libere ale tiparului).</summary>
+    private const string CaractereMrz = Cifre + Litere + "<";
 
     /// <summary>
     /// Plafonul de alternative ale unui element; peste el se foloseste tiparul unic, permisiv.
@@ -178,37 +180,37 @@ public static partial class DecodareTipar
     {
         var cod = Fix(def.CodDocument.PadRight(2, '<')[..2]);
         var tara = Fix("ROU");
-        var nationalitate = Repeta("", 3);
-        var numar = def.NumarDocument == FormatIdentitate.NouaCartePf
-            ? Repeta("", 9)
+        var nationalitate = Repeta(CaractereMrz, 3);
+        var numar = def.NumarDocument == NumarDocumentMrz.NouaCartePf
+            ? Repeta(CaractereMrz, 9)
             : T(Repeta(Litere, 2), Repeta(Cifre, 6), Fix("<")).Pozitii;
-        var date = T(Repeta(Cifre, 6), Repeta(Cifre, 1), Repeta("", 1), Repeta(Cifre, 6), Repeta(Cifre, 1)).Pozitii;
+        var date = T(Repeta(Cifre, 6), Repeta(Cifre, 1), Repeta(CaractereMrz, 1), Repeta(Cifre, 6), Repeta(Cifre, 1)).Pozitii;
 
         return def.Format switch
         {
             FormatZonaMrz.Td1 =>
-                [T(cod, tara, numar, Repeta("", 1), def.DateOptionale switch
+                [T(cod, tara, numar, Repeta(CaractereMrz, 1), def.DateOptionale switch
                      { DateOptionaleMrz.CnpIncadrat =>
                          T(Fix("<"), Repeta(Cifre, 13), Fix("<")).Pozitii,
                        DateOptionaleMrz.CnpLaInceput =>
                          T(Repeta(Cifre, 13), Fix("<<")).Pozitii,
                        DateOptionaleMrz.Gol => Fix(new string('<', 15)),
-                       _ => Repeta("", 15) }),
+                       _ => Repeta(CaractereMrz, 15) }),
                  T(date, nationalitate,
                      def.DateOptionale is DateOptionaleMrz.CnpIncadrat or DateOptionaleMrz.CnpLaInceput or DateOptionaleMrz.Gol
-                        ? Fix(new string('<', 11)) : Repeta("", 11), Repeta(Cifre, 1)),
-                 T(Repeta("", 30, true))],
+                        ? Fix(new string('<', 11)) : Repeta(CaractereMrz, 11), Repeta(Cifre, 1)),
+                 T(Repeta(CaractereMrz, 30, true))],
             FormatZonaMrz.Td2 =>
-                [T(cod, tara, Repeta("", 31, true)),
-                 T(numar, Repeta("", 1), nationalitate, date,
+                [T(cod, tara, Repeta(CaractereMrz, 31, true)),
+                 T(numar, Repeta(CaractereMrz, 1), nationalitate, date,
                      def.DateOptionale == DateOptionaleMrz.SSiUltimele6
-                        ? Repeta(Cifre, 7) : Repeta("", 7), Repeta(Cifre, 1))],
+                        ? Repeta(Cifre, 7) : Repeta(CaractereMrz, 7), Repeta(Cifre, 1))],
             _ =>
-                [T(cod, tara, Repeta("", 39, true)),
-                 T(numar, Repeta("", 1), nationalitate, date,
+                [T(cod, tara, Repeta(CaractereMrz, 39, true)),
+                 T(numar, Repeta(CaractereMrz, 1), nationalitate, date,
                    def.DateOptionale == DateOptionaleMrz.Cnp
-                      ? T(Repeta(Cifre, 13), Fix("<")).Pozitii : Repeta("", 14),
-                   Repeta("", 1), Repeta(Cifre, 1))]
+                      ? T(Repeta(Cifre, 13), Fix("<")).Pozitii : Repeta(CaractereMrz, 14),
+                   Repeta(CaractereMrz, 1), Repeta(Cifre, 1))]
         };
     }
 

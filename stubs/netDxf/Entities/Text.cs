@@ -102,7 +102,12 @@ namespace netDxf.Entities
             _readAlignment = Alignment;
         }
 
-        internal override Record Template() => NewRecord("TEXT", M, (10, "0"), (20, "0"), (30, "0"), (40, "1"), (1, ""), (100, M));
+        internal override Record Template()
+        {
+            // Nothing of a new record was read: both alignment points are set.
+            _readAlignment = (TextAlignment)(-1);
+            return NewRecord("TEXT", M, (10, "0"), (20, "0"), (30, "0"), (40, "1"), (1, ""), (100, M));
+        }
 
         internal override void Write(List<Record> group, WriteContext ctx)
         {
@@ -203,7 +208,11 @@ namespace netDxf.Entities
             _readRotation = Rotation;
         }
 
-        internal override Record Template() => NewRecord("MTEXT", M, (10, "0"), (20, "0"), (30, "0"), (40, "1"), (71, "1"), (1, ""));
+        internal override Record Template()
+        {
+            _readRotation = double.NaN;
+            return NewRecord("MTEXT", M, (10, "0"), (20, "0"), (30, "0"), (40, "1"), (71, "1"), (1, ""));
+        }
 
         internal override void Write(List<Record> group, WriteContext ctx)
         {

@@ -15,12 +15,11 @@ namespace netDxf
 
         public AciColor(System.Drawing.Color color) : this(color.R, color.G, color.B) { }
 
-        public short Index { get; }
-        public byte R { get; }
-        public byte G { get; }
-        public byte B { get; }
-        public bool UseTrueColor { get; }
-        public bool IsByLayer => !UseTrueColor && Index == 256;
+        internal short Index { get; }
+        internal byte R { get; }
+        internal byte G { get; }
+        internal byte B { get; }
+        internal bool UseTrueColor { get; }
 
         public static AciColor ByLayer => new AciColor(256);
         public static AciColor Yellow => new AciColor(2);
@@ -41,7 +40,6 @@ namespace netDxf
     public enum Lineweight : short
     {
         Default = -3,
-        ByBlock = -2,
         ByLayer = -1,
         W13 = 13,
         W20 = 20,

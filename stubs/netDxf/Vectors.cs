@@ -13,7 +13,6 @@ namespace netDxf
         public bool Equals(Vector2 other) => X == other.X && Y == other.Y;
         public override bool Equals(object obj) => obj is Vector2 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(X, Y);
-        public override string ToString() => $"{X}; {Y}";
     }
 
     public struct Vector3 : IEquatable<Vector3>
@@ -26,11 +25,9 @@ namespace netDxf
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3 operator *(Vector3 a, double s) => new Vector3(a.X * s, a.Y * s, a.Z * s);
-        public static Vector3 operator *(double s, Vector3 a) => a * s;
 
         public bool Equals(Vector3 other) => X == other.X && Y == other.Y && Z == other.Z;
         public override bool Equals(object obj) => obj is Vector3 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
-        public override string ToString() => $"{X}; {Y}; {Z}";
     }
 }

@@ -11,7 +11,7 @@ namespace netDxf.Entities
     {
         public Polyline2DVertex(double x, double y) { Position = new Vector2(x, y); }
 
-        public Polyline2DVertex(Vector2 position, double bulge = 0) { Position = position; Bulge = bulge; }
+        internal Polyline2DVertex(Vector2 position, double bulge = 0) { Position = position; Bulge = bulge; }
 
         public Vector2 Position { get; set; }
         public double Bulge { get; set; }
@@ -26,7 +26,7 @@ namespace netDxf.Entities
     {
         private const string M = "AcDbPolyline";
 
-        public Polyline2D() { }
+        internal Polyline2D() { }
 
         public Polyline2D(IEnumerable<Polyline2DVertex> vertexes, bool isClosed = false)
         {
@@ -35,7 +35,7 @@ namespace netDxf.Entities
         }
 
         public List<Polyline2DVertex> Vertexes { get; } = new List<Polyline2DVertex>();
-        public bool IsClosed { get; set; }
+        public bool IsClosed { get; internal set; }
 
         public override object Clone()
             => CopyTo(new Polyline2D(Vertexes.Select(v => new Polyline2DVertex(v.Position, v.Bulge)), IsClosed));
@@ -151,7 +151,7 @@ namespace netDxf.Entities
         internal Polyline3D() { }
 
         public List<Vector3> Vertexes { get; } = new List<Vector3>();
-        public bool IsClosed { get; set; }
+        public bool IsClosed { get; internal set; }
 
         public override object Clone()
         {

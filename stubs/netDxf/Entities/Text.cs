@@ -12,7 +12,7 @@ namespace netDxf.Entities
     {
         private const string M = "AcDbLine";
 
-        public Line() { }
+        internal Line() { }
 
         public Line(Vector2 startPoint, Vector2 endPoint)
         {
@@ -67,7 +67,7 @@ namespace netDxf.Entities
         private Vector3 _readPosition;
         private TextAlignment _readAlignment;
 
-        public Text() : this("", new Vector3(), 1) { }
+        internal Text() : this("", new Vector3(), 1) { }
 
         public Text(string text, Vector3 position, double height)
         {
@@ -149,13 +149,13 @@ namespace netDxf.Entities
         private const string M = "AcDbMText";
         private double _readRotation;
 
-        public MText() { }
+        internal MText() { }
 
         public Vector3 Position { get; set; }
         public string Value { get; set; } = "";
         public double Height { get; set; } = 1;
         public double Rotation { get; set; }
-        public MTextAttachmentPoint AttachmentPoint { get; set; } = MTextAttachmentPoint.TopLeft;
+        internal MTextAttachmentPoint AttachmentPoint { get; set; } = MTextAttachmentPoint.TopLeft;
 
         public override object Clone()
             => CopyTo(new MText { Position = Position, Value = Value, Height = Height, Rotation = Rotation, AttachmentPoint = AttachmentPoint, _readRotation = _readRotation });

@@ -63,7 +63,7 @@ namespace netDxf.Entities
         }
 
         /// <summary>Copies what every entity has; the copy's records get new handles when written.</summary>
-        protected T CopyTo<T>(T copy) where T : EntityObject
+        private protected T CopyTo<T>(T copy) where T : EntityObject
         {
             copy.Layer = Layer;
             copy.Color = Color;

@@ -46,7 +46,7 @@ internal static class PacheteMici
         forma.Int64Data.Add([0, 0, 1]);
         g.Initializer.Add(forma);
         g.Initializer.Add(Valori("wr", [1, 2], [10f, -10f]));
-        g.Initializer.Add(Valori("br", [2], [0f, 5f]));
+        g.Initializer.Add(Valori("br", [2], [0f, 10f]));
         g.Node.Add(Nod("AveragePool", ["intrare"], ["p"], Ints("kernel_shape", 32, 4), Ints("strides", 32, 4)));
         g.Node.Add(Nod("Transpose", ["p"], ["t"], Ints("perm", 0, 3, 1, 2)));
         g.Node.Add(Nod("Reshape", ["t", "forma"], ["r"]));
@@ -92,7 +92,7 @@ internal static class PacheteMici
             $"{{ nume: intrare, forma: [1, 3, 64, 64], {norm} }}", "{ nume: clase, tip: clasificare }",
             "[altceva, ci/ci_2009/fata]");
         Scrie(dir, "det-randuri", new Dictionary<string, byte[]> { ["model.onnx"] = Detector() },
-            $"{{ nume: intrare, forma: [1, 3, 544, 864], {norm} }}", "{ nume: harta, tip: harta_randuri, pas_orizontal: 4 }");
+            $"{{ nume: intrare, forma: [1, 3, 544, 864], {norm} }}", "{ nume: harta, tip: harta_randuri, pas_orizontal: 4, micsorare: 1 }");
         Scrie(dir, "rec-randuri", new Dictionary<string, byte[]> { ["model.onnx"] = Recunoastere(), ["alfabet.txt"] = "A"u8.ToArray() },
             $"{{ nume: intrare, forma: [1, 1, 32, 256], {norm} }}", "{ nume: logp, tip: ctc, pas_orizontal: 4, blank: 0 }");
         return dir;

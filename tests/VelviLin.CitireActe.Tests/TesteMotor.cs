@@ -4,6 +4,7 @@ using VelviLin.CitireActe.Configurare.Hardware;
 using VelviLin.CitireActe.Contracte.ModA;
 using VelviLin.CitireActe.Documente;
 using VelviLin.CitireActe.ModA.Extragere;
+using VelviLin.CitireActe.ModA.Recunoastere;
 using VelviLin.CitireActe.ModA.Tipuri;
 using VelviLin.CitireActe.Motor;
 
@@ -73,6 +74,19 @@ public class TesteMotor
         Assert.Contains("FORMAT_INVALID", v["data_expirarii"].Motive);
         Assert.Equal("M", v["sex"].Valoare);
         Assert.Equal("cnp", v["sex"].Derivat);
+    }
+
+    [Fact]
+    public void TiparulMrzDecodeazaUnRand()
+    {
+        var def = IncarcatorTipuriActe.IncarcaDirector("CitireActe/tipuri-acte").Tip("ci").Variante["cei_2021"].Mrz!;
+        const string alfabet = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ<", rand = "IDROUXB12345670<1800101221144<";
+        // Câte un pas per caracter, urmat de un pas blank.
+        var logp = new float[rand.Length * 2, alfabet.Length + 1];
+        for (var t = 0; t < logp.GetLength(0); t++)
+            for (var c = 0; c <= alfabet.Length; c++)
+                logp[t, c] = (t % 2 == 1 ? c == 0 : c > 0 && alfabet[c - 1] == rand[t / 2]) ? 0 : -20;
+        Assert.Equal(rand, DecodareTipar.Viterbi(logp, DecodareTipar.TipareMrz(def)![0], alfabet, 0)?.Secventa);
     }
 
     [Fact]

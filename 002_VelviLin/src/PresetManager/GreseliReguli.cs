@@ -94,7 +94,7 @@ public sealed class GreseliReguli
         var valide = seturi.Where(static s => s.Doc?.Root is not null).ToList();
         // With no usable set, no copy is made and the result stays empty.
         if (valide.Count is 0) return rezultat;
-        var oDoc = PresetReader.F(doc);
+        var oDoc = PresetReader.CloneazaDocument(doc);
         // The map must be built from this exact copy, since the rules report contexts as instances
         // of oDoc.
         var oHarta = GreseliReguli.A(oDoc, doc);

@@ -6,7 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 
-namespace VelviLin.DocumentManager
+namespace VelviLin.Contrasemnare
 {
     /// <summary>
     /// Nr. + data actului constitutiv.
@@ -72,7 +72,7 @@ namespace VelviLin.DocumentManager
         /// Condiția: o înscriere cu actul constitutiv (nr. + data pe Deed) care privește cel puțin
         /// o clădire din document.
         /// </summary>
-        public static bool EsteContrasemnabila(VelviLin.Core.FunctionLibrary.DocumentManager.CGXmlDoc doc, ActConstitutiv act)
+        public static bool EsteContrasemnabila(global::DocumentManager.CGXmlDoc doc, ActConstitutiv act)
         {
             // A document with no registrations or no buildings is never countersignable.
             if (doc.registrations == null || doc.buildings == null || doc.buildings.Count == 0)
@@ -123,7 +123,7 @@ namespace VelviLin.DocumentManager
         }
 
         /// <summary>PDF-urile împărțite în rezultatele contrasemnării. Pur — testabil.</summary>
-        public static RezultatContrasemnare Clasifica(IEnumerable<string> pdfuri, IReadOnlyDictionary<int, VelviLin.Core.FunctionLibrary.DocumentManager.CGXmlDoc> documente, ActConstitutiv act)
+        public static RezultatContrasemnare Clasifica(IEnumerable<string> pdfuri, IReadOnlyDictionary<int, global::DocumentManager.CGXmlDoc> documente, ActConstitutiv act)
         {
             var rezultat = new RezultatContrasemnare();
             // Primul PDF cu un ID ține slotul (ordinea e a listei, deterministă); duplicatele merg în Necorelate.

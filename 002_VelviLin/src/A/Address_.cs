@@ -2,8 +2,6 @@ namespace A
 {
     using System.Collections.Generic;
     using DxfClasses;
-    using PresetManager.Helpers;
-    using PresetManager.Helpers.Config;
 
     internal static class Address_
     {

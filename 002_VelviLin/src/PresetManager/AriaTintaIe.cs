@@ -8,8 +8,6 @@ namespace PresetManager
     using System.Linq;
     using System.Threading.Tasks;
     using DxfClasses;
-    using PresetManager.Helpers;
-    using PresetManager.Helpers.Config;
 
     public static class AriaTintaIe
     {

@@ -1,3 +1,4 @@
+using System.IO;
 using netDxf;
 
 namespace VelviLin.Core.DxfEditor

@@ -118,8 +118,8 @@ public static class DescriereRegula
     private static string Operand(Expresie d, ContextRegula e) => d switch
     {
         ExpresieAdevarat { Valoare: ExpresieCamp } a => Adevarat(a.Valoare, e, negat: true),
-        ExpresieComparatie { Operator: "==" } c      => Comparatie(c with { Operator = "!=" }, e),
-        ExpresieComparatie { Operator: "!=" } c      => Comparatie(c with { Operator = "==" }, e),
+        ExpresieComparatie { Operator: "===" } c      => Comparatie(c with { Operator = "<>" }, e),
+        ExpresieComparatie { Operator: "<>" } c      => Comparatie(c with { Operator = "===" }, e),
         _                                            => "nu " + Descrie(d, e, parinte: new ExpresieNu(d)),
     };
 
@@ -143,9 +143,9 @@ public static class DescriereRegula
     private static string Comparatie(ExpresieComparatie d, ContextRegula e)
     {
         string stanga = Valoare(d.Stanga, e);
-        if (d.Dreapta is ExpresieLiteral literal && d.Operator is "==" or "!=")
+        if (d.Dreapta is ExpresieLiteral literal && d.Operator is "===" or "<>")
         {
-            bool egal = d.Operator == "==";
+            bool egal = d.Operator == "===";
             // Comparison with null or a blank string is read as a completeness test rather than as
             // equality with an empty value.
             if (literal.Valoare is null || literal.Valoare is string text && string.IsNullOrWhiteSpace(text))
@@ -157,8 +157,8 @@ public static class DescriereRegula
         string dreapta = Valoare(d.Dreapta, e);
         return d.Operator switch
         {
-            "==" => stanga + " este " + dreapta,
-            "!=" => stanga + " nu este " + dreapta,
+            "===" => stanga + " este " + dreapta,
+            "<>" => stanga + " nu este " + dreapta,
             ">"  => stanga + " este mai mare decît " + dreapta,
             ">=" => stanga + " este cel puțin " + dreapta,
             "<"  => stanga + " este mai mic decît " + dreapta,

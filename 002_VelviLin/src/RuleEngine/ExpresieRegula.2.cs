@@ -122,10 +122,10 @@ public static class ExpresieRegula
 	/// </summary>
 	public static string Scrie(Expresie expresie) => expresie switch
 	{
-		ExpresieSi si => Operand(si.Stanga, false) + " si " + Operand(si.Dreapta, false),
-		ExpresieSau sau => Operand(sau.Stanga, true) + " sau " + Operand(sau.Dreapta, true),
+		ExpresieSi si => Operand(si.Stanga, false) + " && " + Operand(si.Dreapta, false),
+		ExpresieSau sau => Operand(sau.Stanga, true) + " || " + Operand(sau.Dreapta, true),
 		ExpresieNu nu => (nu.Operand is ExpresieApel or ExpresieCamp or ExpresieAdevarat { Valoare: ExpresieApel or ExpresieCamp })
-			? "sens vechi " + Scrie(nu.Operand) : "!(" + Scrie(nu.Operand) + ")",
+			? "!" + Scrie(nu.Operand) : "!(" + Scrie(nu.Operand) + ")",
 		ExpresieComparatie comp => Scrie(comp.Stanga) + " " + comp.Operator + " " + Scrie(comp.Dreapta),
 		ExpresieAdevarat adev => Scrie(adev.Valoare),
 		ExpresieLiteral lit => lit.Sursa.Length > 0 ? lit.Sursa : Literal(lit.Valoare),
@@ -141,8 +141,8 @@ public static class ExpresieRegula
 	/// </summary>
 	private static string Operand(Expresie operand, bool inSau)
 	{
-		// Only a mix of and/or gets brackets; "a si b si c" is written without them, while an or
-		// inside an and is written as "(x sau y)".
+		// Only a mix of and/or gets brackets; "a && b && c" is written without them, while an or
+		// inside an and is written as "(x || y)".
 		if (operand is ExpresieSi && inSau || operand is ExpresieSau && !inSau)
 			return "(" + Scrie(operand) + ")";
 		return Scrie(operand);

@@ -11,6 +11,10 @@ public enum CategorieFunctie
     Calcul = 1,
     /// <summary>Returnează probleme și/sau rezultat</summary>
     Actiune = 2,
+    /// <summary>Acțiuni care se folosesc doar din macheta de reguli</summary>
+    Main = 3,
+    /// <summary>Returnează da/nu: aceleași funcții ca Verificare</summary>
+    DaNu = Verificare,
 }
 
 // ── Model ─────────────────────────────────────────────────────────────────────
@@ -71,6 +75,8 @@ public enum TipValoareCamp
     Numar,
     DaNu,
     Obiect,
+    /// <summary>Ultima grupă de valori simple: câmpurile până la ea inclusiv se compară ca valori.</summary>
+    Bool = DaNu,
     Lista,
     Altul,
 }

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Xml.Linq;
-using CitireActe.Validare.Geodezic;
-using CitireActe.Geodezic.Validation;
 
 namespace RuleEngine;
 

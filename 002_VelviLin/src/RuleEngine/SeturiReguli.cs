@@ -205,9 +205,9 @@ namespace RuleEngine;
 
             // ce se potrivește cu implicitul nu se scrie în fișier
             if (activ == set.ActivImplicit)
-                preferinte.Remove(set.Cheie);
+                preferinte.Remove(set.Cheie());
             else
-                preferinte[set.Cheie] = activ;
+                preferinte[set.Cheie()] = activ;
 
             ScrieAtomic(folderSector, preferinte);
         }
@@ -392,7 +392,7 @@ namespace RuleEngine;
             // The stored preference moves to the new file name so an explicitly disabled set stays
             // disabled after rename.
             var preferinte = CitestePreferinte(folderSector);
-            if (preferinte.Remove(set.Cheie, out var valoare))
+            if (preferinte.Remove(set.Cheie(), out var valoare))
             {
                 preferinte[SetReguli.Cheie(SursaSetReguli.Sector, Path.GetFileName(cale))] = valoare;
                 ScrieAtomic(folderSector, preferinte);
@@ -412,7 +412,7 @@ namespace RuleEngine;
             RecycleBin.TrimiteLaCos(set.Cale);
 
             var preferinte = CitestePreferinte(folderSector);
-            if (preferinte.Remove(set.Cheie))
+            if (preferinte.Remove(set.Cheie()))
                 ScrieAtomic(folderSector, preferinte);
 
             RuleEngineRunner.ClearCache();

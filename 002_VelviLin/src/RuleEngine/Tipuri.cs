@@ -75,6 +75,12 @@ public sealed class VariantaFunctie
     /// <summary>True dacă funcția întoarce o valoare (poate sta și în membru dreapta al unei condiții).</summary>
     public bool IntoarceValoare => TipReturnat != typeof(void);
 
+    /// <summary>True dacă funcția se poate apela singură, ca instrucțiune (apeleaza).</summary>
+    public bool EsteActiune => Categorie is CategorieFunctie.Actiune or CategorieFunctie.Main;
+
+    /// <summary>Ordinea în care e declarată funcția.</summary>
+    public int Ordine => Metoda.MetadataToken;
+
     /// <summary>Semnătura scurtă, pentru afișare: <c>Nume(p1, p2, …)</c>.</summary>
     public string Semnatura =>
         $"{Nume}({string.Join(", ", Parametri.Select(p => p.Eticheta))})";

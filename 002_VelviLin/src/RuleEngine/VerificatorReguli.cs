@@ -201,7 +201,7 @@ public static class VerificatorReguli
             sus(GravitateProblema.Eroare, "Nodul seteaza nu are atributul \"tinta\".");
             return;
         }
-        var rezolvareTinta = CatalogReguli.RezolvaCale(nod.Tinta, context, pentruAtribuire: true);
+        var rezolvareTinta = CatalogReguli.RezolvaCale(nod.Tinta, context, pentruScriere: true);
         if (!rezolvareTinta.Gasita)
         {
             string selector = nod.Tinta.Trim();
@@ -210,7 +210,7 @@ public static class VerificatorReguli
             // It retries the path against the current element to add a hint, and the hint is added
             // only when that second resolution succeeds.
             if (context.InPentruFiecare && !selector.StartsWith('$')
-                && CatalogReguli.RezolvaCale("$" + selector, context, pentruAtribuire: true).Gasita)
+                && CatalogReguli.RezolvaCale("$" + selector, context, pentruScriere: true).Gasita)
                 avertisment = $" (există pe elementul curent pentruFiecare — la rulare ținta se rezolvă relativ la acesta, cu \"$ondestare/{selector}\")";
             sus(GravitateProblema.Eroare, $"Ținta \"{selector}\" nu există: {rezolvareTinta.Problema}{avertisment}");
         }

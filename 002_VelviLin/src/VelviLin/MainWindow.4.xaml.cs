@@ -312,7 +312,7 @@ public partial class MainWindow
         // The summary reports how many rules, presets and administrative units (counties, communes
         // and localities combined) were loaded.
         MessageManager.SendStatus(cal.azb()
-                                  + global::A.b.Instance.ruleDocs.Count +
+                                  + RuleEngine.RuleDocsStore.Instance.ruleDocs.Count +
                                   cal.azC() + global::A.B.Instance.presets.Count
                                   + cal.azc()
                                   + (DataLoader.Instance.Judete.Count +

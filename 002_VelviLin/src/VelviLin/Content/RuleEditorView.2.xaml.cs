@@ -194,7 +194,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         pnlDaca.Visibility = Visibility.Visible;
         // The condition text is parsed into rows, with attribute types taken from the rule's
         // context, so each row can offer an editor that fits its type.
-        _conditie = ConditieSimpla.Din(vm.Nod.Conditie, tipAtribut: eticheta => vm.Context.TipAtribut(eticheta));
+        _conditie = ConditieSimpla.Din(vm.Nod.Conditie, tipCamp: eticheta => CatalogReguli.TipCale(eticheta, vm.Context));
         rbToate.IsChecked = _conditie.Toate;
         rbOricare.IsChecked = !_conditie.Toate;
         txtConditie.Text = vm.Nod.Conditie;
@@ -313,7 +313,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
             {
                 // Trecerea de la text la randuri: condiția textuală e convertită.
                 _conditie = ConditieSimpla.Din(_selectat.Nod.Conditie,
-                                               tipAtribut: eticheta => _selectat.Context.TipAtribut(eticheta));
+                                               tipCamp: eticheta => CatalogReguli.TipCale(eticheta, _selectat.Context));
                 _fara = true;
                 rbToate.IsChecked = _conditie.Toate;
                 rbOricare.IsChecked = !_conditie.Toate;
@@ -708,7 +708,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
     }
 
     /// <summary>Regula poate fi recuperată doar când fișierul e corupt la disc.</summary>
-    private bool PoateReparaXml => _eroareFisier != null && _fisierVM?.Loc != Pozitie.Embedded && _fisierVM?.Cale != null;
+    private bool PoateReparaXml => _eroareFisier != null && _fisierVM?.Loc != LocFisierReguli.Server && _fisierVM?.Cale != null;
 
     #endregion
 }

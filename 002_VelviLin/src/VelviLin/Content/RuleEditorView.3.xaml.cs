@@ -186,7 +186,7 @@ namespace VelviLin.Content
             // same file is found again after the list is rebuilt even though every view model is
             // new.
             string cheie = cheieAleasa ?? CheieFisier(this._fisierVM);
-            System.Collections.Generic.List<RuleEngine.SetReguli> materCu = RuleEngine.SeturiReguli.Listeaza(_folderSector, global::A.b.Instance.ruleDocs, true);
+            System.Collections.Generic.List<RuleEngine.SetReguli> materCu = RuleEngine.SeturiReguli.Listeaza(_folderSector, RuleEngine.RuleDocsStore.Instance.ruleDocs, true);
             System.Collections.Generic.List<RuleEngine.SetReguli> plan = RuleEngine.SeturiReguli.Plan(materCu);
             // While _fara is true, selection and text change handlers skip their work, so clearing
             // and refilling the list does not count as the user picking a file or editing it.
@@ -358,7 +358,7 @@ namespace VelviLin.Content
                 bool inclus = false;
                 // In whole-plan mode every set runs in plan order, and the set open in the editor
                 // is replaced by its current in-memory content so unsaved edits are tested.
-                System.Collections.Generic.List<SetReguli> forReguli = RuleEngine.SeturiReguli.Plan(RuleEngine.SeturiReguli.Listeaza(this._folderSector, global::A.b.Instance.ruleDocs, false));
+                System.Collections.Generic.List<SetReguli> forReguli = RuleEngine.SeturiReguli.Plan(RuleEngine.SeturiReguli.Listeaza(this._folderSector, RuleEngine.RuleDocsStore.Instance.ruleDocs, false));
                 foreach (SetReguli current in forReguli)
                 {
                     if (this.A(current))

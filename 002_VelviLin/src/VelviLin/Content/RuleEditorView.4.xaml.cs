@@ -23,7 +23,7 @@ namespace VelviLin.Content
             var insigne = new List<InsignaReguli>();
             // Local sets, whether copies or externals, get badges for read errors, copy origin and
             // state. Server sets instead get badges for their active or default state.
-            if (set.Sursa != SursaReguli.Server)
+            if (set.Sursa != SursaSetReguli.Server)
             {
                 if (set.EroareCitire != null)
                     insigne.Add(new InsignaReguli(Strings.asH(), CuloareInsigna.Eroare, set.EroareCitire));
@@ -50,7 +50,7 @@ namespace VelviLin.Content
             // An active server set whose name is the CopieDupa of a local copy gets a warning
             // badge. The name match ignores case.
             if (set.Activ && toateSeturile.Exists(s =>
-                    s.Sursa == SursaReguli.Copie && s.EsteCopie &&
+                    s.Sursa == SursaSetReguli.Sector && s.EsteCopie &&
                     string.Equals(s.CopieDupa, set.Nume, StringComparison.OrdinalIgnoreCase)))
                 insigne.Add(new InsignaReguli(Strings.asG(), CuloareInsigna.Avertisment, Strings.asg()));
 
@@ -60,7 +60,7 @@ namespace VelviLin.Content
         /// <summary>Nume din listă: non-clone → numele curat; clonă → nume @ copie dupa.</summary>
         private static string NumeListei(RuleEngine.SetReguli set)
         {
-            if (set.Sursa == SursaReguli.Server)
+            if (set.Sursa == SursaSetReguli.Server)
                 return set.Nume + Strings.asL();
             if (set.EsteCopie)
                 return set.Nume + Strings.asl() + set.CopieDupa + Strings.aq();
@@ -312,7 +312,7 @@ namespace VelviLin.Content
         }
 
         private RuleEngine.SetReguli? Original(string nume) =>
-            _fisiere.Select(f => f.Set).FirstOrDefault(s => s is {Sursa: SursaReguli.Copie, EsteCopie: false} &&
+            _fisiere.Select(f => f.Set).FirstOrDefault(s => s is {Sursa: SursaSetReguli.Sector, EsteCopie: false} &&
                                                       string.Equals(s.Nume, nume, StringComparison.OrdinalIgnoreCase));
 
         private void SeteazaActivInDenumiri(RuleEngine.SetReguli set, bool activ)

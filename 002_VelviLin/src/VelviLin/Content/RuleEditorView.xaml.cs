@@ -190,7 +190,7 @@ namespace VelviLin.Content
                 if (dlg.Sursa == null)
                     cale = SeturiReguli.Creeaza(_folderSector, dlg.Nume,
                         new RuleEngine.FisierReguli { Descriere = dlg.Descriere });
-                else if (dlg.Sursa.Sursa == FisierReguliSursa.ExternServer)
+                else if (dlg.Sursa.Sursa == SursaSetReguli.Server)
                     cale = SeturiReguli.CopiazaDinServer(_folderSector, dlg.Sursa, dlg.Nume,
                         dlg.Descriere, dlg.OpresteOriginalul);
                 else

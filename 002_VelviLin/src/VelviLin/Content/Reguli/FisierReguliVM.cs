@@ -39,7 +39,7 @@ namespace VelviLin.Content.Reguli
 				// Sector by its origin, so an origin other than Server counts as Sector.
 				if (Set == null)
 					return LocFisierReguli.Extern;
-				return Set.Sursa == OrigineReguli.Server ? LocFisierReguli.Server : LocFisierReguli.Sector;
+				return Set.Sursa == SursaSetReguli.Server ? LocFisierReguli.Server : LocFisierReguli.Sector;
 			}
 		}
 

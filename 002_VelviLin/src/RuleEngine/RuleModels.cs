@@ -75,8 +75,8 @@ public enum TipValoareCamp
     Numar,
     DaNu,
     Obiect,
-    /// <summary>Ultima grupă de valori simple: câmpurile până la ea inclusiv se compară ca valori.</summary>
-    Bool = DaNu,
     Lista,
     Altul,
+    /// <summary>Ultima grupă de valori simple: câmpurile până la ea inclusiv se compară ca valori.</summary>
+    Bool = DaNu,
 }

@@ -44,6 +44,7 @@ using UtilsComenzi;
 using static VelviLin.Core.DocReferencing.VerificatorReferintaSistem;
 using static VelviLin.Core.ToolkitServer.ApiClient;
 using DiagnosticProcess = System.Diagnostics.Process;
+using PaletaMesaje = baa.cal;
 
 namespace VelviLin
 {

@@ -35,6 +35,9 @@ public static class InstantaUnica
 
     private static string NumeSemn(string numeCanal) => baa.cal.aDb() + numeCanal + baa.cal.aDC();
 
+    /// <summary>Creează semnul instanței deschise: o pornire ulterioară îl găsește și îi trimite fișierul.</summary>
+    public static void OcupaSemnul(string numeCanal) => _semne.Add(new Mutex(false, NumeSemn(numeCanal)));
+
     /// <summary>
     /// Trimite fișierul la instanța deja deschisă (dacă există).
     /// Calea completă se rezolvă aici, în procesul apelant.

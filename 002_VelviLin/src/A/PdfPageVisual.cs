@@ -27,7 +27,7 @@ namespace A
             if (ActualWidth <= 0 || ActualHeight <= 0)
                 return;
 
-            _vizualizator.A(dc, _pagina, new Size(ActualWidth, ActualHeight));
+            _vizualizator.DeseneazaAdnotari(dc, _pagina, new Size(ActualWidth, ActualHeight));
         }
     }
 }

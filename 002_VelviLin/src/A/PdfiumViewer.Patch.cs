@@ -2,6 +2,14 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using n = A.FS_MATRIX;
+using o = A.FS_RECTF;
+using O = A.FS_SIZEF;
+using P = A.FS_POINTF;
+using p = A.FS_QUADPOINTSF;
+using Q = A.FPDF_IMAGEOBJ_METADATA;
+using q = A.FPDF_FILEACCESS;
+using r = A.FPDF_FILEWRITE;
 
 namespace A;
 
@@ -136,6 +144,9 @@ internal static class PdfiumNative
     /// </summary>
     [DllImport(Lib)]
     public static extern int FPDF_DeviceToPage(nint p0, int p1, int p2, int p3, int p4, int p5, int p6, int p7, out double p8, out double p9);
+
+    [DllImport(Lib)]
+    public static extern int FPDF_PageToDevice(nint p0, int p1, int p2, int p3, int p4, int p5, double p6, double p7, out int p8, out int p9);
 
     [DllImport(Lib)]
     public static extern nint FPDFBitmap_Create(int p0, int p1, int p2);
@@ -571,9 +582,8 @@ internal static class PdfiumNative
     /// </summary>
     private static nint ResolveNativeLibrary(string libraryName, Assembly assembly, DllImportSearchPath? searchPath)
     {
-        // The names come from helper members. The first is the name compared against the DllImport
-        // name, and the second is the file name to probe.
-        if (libraryName != baa.cal.afO())
+        // The import name, and the file shipped beside the application, as the CitireActe resolver does.
+        if (libraryName != Lib)
         {
             return IntPtr.Zero;
         }
@@ -582,8 +592,8 @@ internal static class PdfiumNative
         // harmless.
         string[] candidates = new string[2]
         {
-            Path.Combine(AppContext.BaseDirectory, baa.cal.afo()),
-            Path.Combine(Path.GetDirectoryName(assembly.Location) ?? baa.cal.v(), baa.cal.afo())
+            Path.Combine(AppContext.BaseDirectory, Lib + ".dll"),
+            Path.Combine(Path.GetDirectoryName(assembly.Location) ?? baa.cal.v(), Lib + ".dll")
         };
         // TryLoad returning false for an existing file, such as a wrong-architecture binary, falls
         // through to the next candidate rather than throwing.

@@ -52,7 +52,7 @@ namespace VelviLin.Content
                 // Names are indexed by part, so this assumes there are at least as many names as
                 // written parts.
                 for (var i = 0; i < fisiere.Count; i++)
-                    VelviLin.Core.PdfEditor.Motor.ScriitorPdf.ScrieFisier(nume[i], fisiere[i]);
+                    VelviLin.Core.PdfEditor.Motor.ScriitorPdf.ScrieFisier(Path.Combine(dlg.Folder, nume[i]), fisiere[i]);
                 return nume;
             });
             txtHint.Text = baa.cal.BkD().Replace("{n}", scrise.Count.ToString());

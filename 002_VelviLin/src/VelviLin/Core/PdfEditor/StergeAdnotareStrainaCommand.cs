@@ -32,7 +32,7 @@ public class StergeAdnotareStrainaCommand : PdfCommand
     {
         // The third argument picks the direction: true removes and false restores, which keeps
         // Execute and Undo symmetric.
-        _document.ScoateAdnotareStraina(_indexPagina, _indexAdnotare, true);
+        AdnotariStraine.SeteazaAscunsa(_document, _indexPagina, _indexAdnotare, true);
         // The annotation index is added to every affected page, not only to the page at
         // _indexPagina, so each one skips it when redrawn.
         foreach (var pagina in _pagini)
@@ -41,7 +41,7 @@ public class StergeAdnotareStrainaCommand : PdfCommand
 
     public override void Undo()
     {
-        _document.ScoateAdnotareStraina(_indexPagina, _indexAdnotare, false);
+        AdnotariStraine.SeteazaAscunsa(_document, _indexPagina, _indexAdnotare, false);
         // Undo removes the index only once per page; if the same index was added twice, one copy
         // stays.
         foreach (var pagina in _pagini)

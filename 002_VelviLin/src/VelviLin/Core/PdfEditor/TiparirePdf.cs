@@ -80,7 +80,7 @@ public static class TiparirePdf
         double lDes = lPag * factor, hDes = hPag * factor;
         // The paper-centred branch subtracts the printable-area offset because drawing coordinates
         // start at the printable corner, not the paper edge.
-        return mod == MarimeTiparire.IncadrareAutomata || factor < 1.0
+        return mod == MarimeTiparire.Potrivire || factor < 1.0
             ? new Rect((zonaImprimabila.Width - lDes) / 2, (zonaImprimabila.Height - hDes) / 2, lDes, hDes)
             : new Rect((hartie.Width - lDes) / 2 - decalajZona.X, (hartie.Height - hDes) / 2 - decalajZona.Y, lDes, hDes);
     }

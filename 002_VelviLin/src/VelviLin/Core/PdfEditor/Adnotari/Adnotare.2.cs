@@ -20,6 +20,14 @@ public enum TipAdnotare
     Stampila,
     Imagine,
     Semnatura,
+    Marcaj,
+    Semn,
+    Figura,
+    BaraSemnStilou,
+    Stilou,
+    ANAF_Proces,
+    ANAF_Antet,
+    Continuare,
 }
 
 public enum AliniereText { Stanga, Centru, Dreapta }

@@ -5,7 +5,8 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
-using VelviLin.Core.PdfEditor.Nativ;
+using A;
+using Pdfium = A.PdfiumNative;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
@@ -450,7 +451,7 @@ namespace VelviLin.Core.PdfEditor.Adnotari
                         // If PDFium cannot report a box, the annotation's own rectangle is stored
                         // instead, so the JSON is still written.
                         Rect at = Pdfium.FPDFAnnot_GetRect(as_, out FS_RECTF au) != 0
-                            ? ConversiePdfium.Dreptunghi(au) : ap.Dreptunghi;
+                            ? Motor.AdnotariStraine.Dreptunghi(au) : ap.Dreptunghi;
                         Pdfium.FPDFAnnot_SetStringValue(as_, CheieAscii("VelviLinAnotatorPdf"), ap.CaJson(at));
                     }
                     finally { Pdfium.FPDFPage_CloseAnnot(as_); }

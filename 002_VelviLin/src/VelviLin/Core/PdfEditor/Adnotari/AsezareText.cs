@@ -24,6 +24,9 @@ public static class AsezareText
     /// <summary>Interliniere (multiplu din marimea fontului).</summary>
     public const double Interlinie = 1.2;
 
+    /// <summary>Familia de font a textului din aspectul semnăturii.</summary>
+    public const string Familie = "Arial";
+
     /// <summary>Tipografia pentru un font + stil (aldin / cursiv).</summary>
     public static Typeface Typeface(string font, bool aldin, bool cursiv) =>
         new(new FontFamily(font),

@@ -5,8 +5,8 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using VelviLin.CitireActe.Documente.Pdf;
-using PdfiumNativ;
-using static PdfiumNativ.Fpdf;
+using A;
+using static A.PdfiumNative;
 
 namespace VelviLin.Core.PdfEditor.Motor
 {
@@ -305,9 +305,9 @@ namespace VelviLin.Core.PdfEditor.Motor
 					// (10000,0) and (0,10000). The differences from the origin give the X and Y
 					// axis vectors, which carry any page rotation or flip. The large size keeps
 					// precision.
-					FPDF_PageToDevice(pagina, 0, 0, 10000, 10000, 0, 0, 0, out double x0, out double y0);
-					FPDF_PageToDevice(pagina, 0, 0, 10000, 10000, 0, 10000, 0, out double x1, out double y1);
-					FPDF_PageToDevice(pagina, 0, 0, 10000, 10000, 0, 0, 10000, out double wx, out double wy);
+					FPDF_PageToDevice(pagina, 0, 0, 10000, 10000, 0, 0, 0, out int x0, out int y0);
+					FPDF_PageToDevice(pagina, 0, 0, 10000, 10000, 0, 10000, 0, out int x1, out int y1);
+					FPDF_PageToDevice(pagina, 0, 0, 10000, 10000, 0, 0, 10000, out int wx, out int wy);
 					return new GeometriePagina(new System.Windows.Point(x0, y0),
 						new System.Windows.Vector(x1 - x0, y1 - y0),
 						new System.Windows.Vector(wx - x0, wy - y0));

@@ -2,9 +2,12 @@ using A;
 using System.Windows.Media.Imaging;
 using System.Windows;
 using System.Windows.Media;
+using System.IO;
 using System.Text;
 using VelviLin.Core.PdfEditor.Adnotari;
 using VelviLin.CitireActe.Documente.Pdf;
+using FS_RECTF_ = A.FS_RECTF;
+using FPDF_MATRIX_ = A.FS_MATRIX;
 
 namespace VelviLin.Core.PdfEditor.Motor;
 
@@ -62,16 +65,16 @@ internal static class AdnotariStraine
 
     private static string ValoareDevreme(nint adnotare, string cheie)
     {
-        byte[] latin = T.A(cheie);
+        byte[] latin = AnotatorPdf.CheieAscii(cheie);
         // Două apeluri: dimensiunea cuprinde terminatorul pe doi octeţi.
-        uint n = s.a(adnotare, latin, null, 0);
+        uint n = PdfiumNative.FPDFAnnot_GetStringValue(adnotare, latin, null, 0);
         // A length of 2 or less is only the terminator or nothing, so the value is treated as
         // missing and no second read is made.
         if (n <= 2)
             return baa.cal.v();
 
         byte[] buffer = new byte[(int)n];
-        s.a(adnotare, latin, buffer, n);
+        PdfiumNative.FPDFAnnot_GetStringValue(adnotare, latin, buffer, n);
         // Drops the two-byte UTF-16 terminator that the reported length counts, so an "n" of 6
         // gives two characters.
         return Encoding.Unicode.GetString(buffer, 0, (int)n - 2);
@@ -89,16 +92,16 @@ internal static class AdnotariStraine
         lock (PdfiumPartajat.Poarta)
         {
             nint manerDocument = document.Maner;
-            nint pagina = s.A(manerDocument, indexPagina);
+            nint pagina = PdfiumNative.FPDF_LoadPage(manerDocument, indexPagina);
             if (pagina == IntPtr.Zero)
                 return rezultat;
 
             try
             {
-                int n = s.I(pagina);
+                int n = PdfiumNative.FPDFPage_GetAnnotCount(pagina);
                 for (int i = 0; i < n; i++)
                 {
-                    nint adnotare = s.C(pagina, i);
+                    nint adnotare = PdfiumNative.FPDFPage_GetAnnot(pagina, i);
                     if (adnotare == IntPtr.Zero)
                         continue;
 
@@ -106,7 +109,7 @@ internal static class AdnotariStraine
                     {
                         // Only annotations carrying this key are the editor's own; all others are
                         // skipped here and listed through Straine instead.
-                        if (s.A(adnotare, T.A(baa.cal.aFY())) == 0) // nu-i a noastră
+                        if (PdfiumNative.FPDFAnnot_HasKey(adnotare, AnotatorPdf.CheieAscii(baa.cal.aFY())) == 0) // nu-i a noastră
                             continue;
 
                         if (CitesteAdnotare(manerDocument, pagina, adnotare) is not { } citita)
@@ -118,20 +121,20 @@ internal static class AdnotariStraine
                         rezultat.Indici.Add(i);
 
                         if (scoateDinTipar)
-                            s.d(adnotare, s.j(adnotare) | FlagAscunsa);
+                            PdfiumNative.FPDFAnnot_SetFlags(adnotare, PdfiumNative.FPDFAnnot_GetFlags(adnotare) | FlagAscunsa);
                     }
                     finally
                     {
                         // Every handle is closed in finally, also when reading throws or the loop
                         // moves on, so none is left open on the page.
-                        s.i(adnotare);
+                        PdfiumNative.FPDFPage_CloseAnnot(adnotare);
                     }
                 }
             }
             finally
             {
                 // The page is closed only after all its annotation handles are closed.
-                s.C(pagina);
+                PdfiumNative.FPDF_ClosePage(pagina);
             }
         }
 
@@ -143,7 +146,7 @@ internal static class AdnotariStraine
         string json = ValoareDevreme(adnotare, baa.cal.aFY());
 
         Adnotare? citita = VelviLin.Core.PdfEditor.Adnotari.Adnotare.DinJson(json, ValoareDevreme(adnotare, baa.cal.aFy()),
-                                      s.A(adnotare, out FS_RECTF_ r) != 0 ? Dreptunghi(r) : Rect.Empty);
+                                      PdfiumNative.FPDFAnnot_GetRect(adnotare, out FS_RECTF_ r) != 0 ? Dreptunghi(r) : Rect.Empty);
         if (citita is null)
             return null;
 
@@ -179,11 +182,11 @@ internal static class AdnotariStraine
     private static byte[]? ImaginePagina(nint document, nint pagina, nint adnotare)
     {
         nint imagine = IntPtr.Zero;
-        int n = s.L(adnotare);
+        int n = PdfiumNative.FPDFAnnot_GetObjectCount(adnotare);
         // Stops at the first image found across the annotation's objects, and the order of the
         // objects decides which one that is.
         for (int k = 0; k < n && imagine == IntPtr.Zero; k++)
-            imagine = CautaImagine(s.E(adnotare, k), 0);
+            imagine = CautaImagine(PdfiumNative.FPDFAnnot_GetObject(adnotare, k), 0);
 
         if (imagine == IntPtr.Zero)
             return null;
@@ -191,35 +194,35 @@ internal static class AdnotariStraine
         {
             // Raw file bytes are copied directly only for an image with a single filter equal to
             // this name, when that condition also holds, so they can be kept as they are.
-            if (s.o(imagine) == 1 &&
+            if (PdfiumNative.FPDFImageObj_GetImageFilterCount(imagine) == 1 &&
                  FiltruImagine(imagine) == baa.cal.aFZ() &&
-                 s.O(imagine) == 0)
+                 PdfiumNative.FPDFPageObj_HasTransparency(imagine) == 0)
             {
-                uint octeti = s.A(imagine, null, 0);
+                uint octeti = PdfiumNative.FPDFImageObj_GetImageDataRaw(imagine, null, 0);
                 if (octeti > 0)
                 {
                     byte[] copie = new byte[(int)octeti];
-                    s.A(imagine, copie, octeti);
+                    PdfiumNative.FPDFImageObj_GetImageDataRaw(imagine, copie, octeti);
                     return copie;
                 }
             }
         }
 
         // A zero width or height cannot be rendered, so the image counts as unrecoverable.
-        if (s.A(imagine, out uint w, out uint h) == 0 || w == 0 || h == 0)
+        if (PdfiumNative.FPDFImageObj_GetImagePixelSize(imagine, out uint w, out uint h) == 0 || w == 0 || h == 0)
             return null;
 
         // Randarea la mărimea în pixeli a imaginii, apoi matricea de dinainte se pune la loc.
-        s.a(imagine, out FPDF_MATRIX_ vechi);
+        PdfiumNative.FPDFPageObj_GetMatrix(imagine, out FPDF_MATRIX_ vechi);
         // A matrix with only A=w and D=h scales the unit image square to w×h, so a 300×200 image
         // renders at 300×200 pixels.
         FPDF_MATRIX_ limpede = new FPDF_MATRIX_ { A = w, D = h };
-        s.A(imagine, ref limpede);
+        PdfiumNative.FPDFPageObj_SetMatrix(imagine, ref limpede);
 
-        nint cadru = s.A(document, pagina, imagine);
+        nint cadru = PdfiumNative.FPDFImageObj_GetRenderedBitmap(document, pagina, imagine);
         // The old matrix is put back before the null check, so the document keeps its original
         // placement even when rendering fails.
-        s.A(imagine, ref vechi);
+        PdfiumNative.FPDFPageObj_SetMatrix(imagine, ref vechi);
         if (cadru == IntPtr.Zero)
             return null;
         try
@@ -228,7 +231,7 @@ internal static class AdnotariStraine
         }
         finally
         {
-            s.F(cadru);
+            PdfiumNative.FPDFBitmap_Destroy(cadru);
         }
     }
 
@@ -242,17 +245,17 @@ internal static class AdnotariStraine
         if (obiect == IntPtr.Zero || adanc > 4)
             return IntPtr.Zero;
 
-        int tip = s.n(obiect);
+        int tip = PdfiumNative.FPDFPageObj_GetType(obiect);
         if (tip == ObiectImagine)
             return obiect;
 
         if (tip != ObiectForma)
             return IntPtr.Zero;
 
-        int n = s.l(obiect);
+        int n = PdfiumNative.FPDFFormObj_CountObjects(obiect);
         for (int i = 0; i < n; i++)
         {
-            nint rezultat = CautaImagine(s.A(obiect, (uint)i), adanc + 1);
+            nint rezultat = CautaImagine(PdfiumNative.FPDFFormObj_GetObject(obiect, (uint)i), adanc + 1);
             if (rezultat != IntPtr.Zero)
                 return rezultat;
         }
@@ -261,12 +264,12 @@ internal static class AdnotariStraine
 
     private static string FiltruImagine(nint imagine)
     {
-        uint n = s.a(imagine, 0, null, 0);
+        uint n = PdfiumNative.FPDFImageObj_GetImageFilter(imagine, 0, null, 0);
         if (n <= 1)
             return baa.cal.v();
 
         byte[] buffer = new byte[(int)n];
-        s.a(imagine, 0, buffer, n);
+        PdfiumNative.FPDFImageObj_GetImageFilter(imagine, 0, buffer, n);
         // Here the terminator is a single byte, so one byte is dropped, unlike the two-byte case
         // above.
         return Encoding.ASCII.GetString(buffer, 0, (int)n - 1);
@@ -274,15 +277,15 @@ internal static class AdnotariStraine
 
     private static byte[]? Png(nint cadru)
     {
-        int w = s.p(cadru), h = s.Q(cadru), pas = s.E(cadru);
-        int bpp = s.q(cadru);
+        int w = PdfiumNative.FPDFBitmap_GetWidth(cadru), h = PdfiumNative.FPDFBitmap_GetHeight(cadru), pas = PdfiumNative.FPDFBitmap_GetStride(cadru);
+        int bpp = PdfiumNative.FPDFBitmap_GetFormat(cadru);
         if (w <= 0 || h <= 0)
             return null;
 
         // The buffer uses the row stride and not w×bpp, because rows can be padded; the same
         // stride is passed to BitmapSource.Create.
         byte[] pixeli = new byte[pas * h];
-        System.Runtime.InteropServices.Marshal.Copy(s.e(cadru), pixeli, 0, pixeli.Length);
+        System.Runtime.InteropServices.Marshal.Copy(PdfiumNative.FPDFBitmap_GetBuffer(cadru), pixeli, 0, pixeli.Length);
 
         // Any unknown byte count falls back to Bgra32.
         PixelFormat format = bpp switch
@@ -334,22 +337,22 @@ internal static class AdnotariStraine
 
         lock (PdfiumPartajat.Poarta)
         {
-            nint pagina = s.A(document.Maner, indexPagina);
+            nint pagina = PdfiumNative.FPDF_LoadPage(document.Maner, indexPagina);
             if (pagina == IntPtr.Zero)
                 return rezultat;
 
             try
             {
-                int n = s.I(pagina);
+                int n = PdfiumNative.FPDFPage_GetAnnotCount(pagina);
                 for (int i = 0; i < n; i++)
                 {
-                    nint adnotare = s.C(pagina, i);
+                    nint adnotare = PdfiumNative.FPDFPage_GetAnnot(pagina, i);
                     if (adnotare == IntPtr.Zero)
                         continue;
 
                     try
                     {
-                        int subtip = s.J(adnotare);
+                        int subtip = PdfiumNative.FPDFAnnot_GetSubtype(adnotare);
                         // Links, popups and form fields are left out of the display list, and so
                         // are unknown subtypes.
                         if (subtip is SubtipNecunoscut or SubtipLink or SubtipPopup or SubtipWidget)
@@ -357,10 +360,10 @@ internal static class AdnotariStraine
 
                         // Hidden annotations, including the editor's own ones hidden by
                         // PreiaAdnotari, are not listed.
-                        if ((s.j(adnotare) & FlagAscunsa) != 0)
+                        if ((PdfiumNative.FPDFAnnot_GetFlags(adnotare) & FlagAscunsa) != 0)
                             continue;
 
-                        Rect dreptunghi = s.A(adnotare, out FS_RECTF_ r) != 0 ? Dreptunghi(r) : Rect.Empty;
+                        Rect dreptunghi = PdfiumNative.FPDFAnnot_GetRect(adnotare, out FS_RECTF_ r) != 0 ? Dreptunghi(r) : Rect.Empty;
                         string data = ValoareDevreme(adnotare, baa.cal.aFn());
 
                         rezultat.Add(new AdnotareStraina(
@@ -373,13 +376,13 @@ internal static class AdnotariStraine
                     }
                     finally
                     {
-                        s.i(adnotare);
+                        PdfiumNative.FPDFPage_CloseAnnot(adnotare);
                     }
                 }
             }
             finally
             {
-                s.C(pagina);
+                PdfiumNative.FPDF_ClosePage(pagina);
             }
         }
 
@@ -391,7 +394,7 @@ internal static class AdnotariStraine
     {
         lock (PdfiumPartajat.Poarta)
         {
-            nint pagina = s.A(document.Maner, indexPagina);
+            nint pagina = PdfiumNative.FPDF_LoadPage(document.Maner, indexPagina);
             if (pagina == IntPtr.Zero)
                 return;
 
@@ -399,18 +402,18 @@ internal static class AdnotariStraine
             {
                 // indexAdnotare is expected to be the page index reported by PreiaAdnotari or
                 // Straine; an index with no annotation does nothing.
-                nint adnotare = s.C(pagina, indexAdnotare);
+                nint adnotare = PdfiumNative.FPDFPage_GetAnnot(pagina, indexAdnotare);
                 if (adnotare == IntPtr.Zero)
                     return;
 
-                int flaguri = s.j(adnotare);
+                int flaguri = PdfiumNative.FPDFAnnot_GetFlags(adnotare);
                 // Only the hidden bit changes; all other flags are written back as read.
-                s.d(adnotare, ascunsa ? flaguri | FlagAscunsa : flaguri & ~FlagAscunsa);
-                s.i(adnotare);
+                PdfiumNative.FPDFAnnot_SetFlags(adnotare, ascunsa ? flaguri | FlagAscunsa : flaguri & ~FlagAscunsa);
+                PdfiumNative.FPDFPage_CloseAnnot(adnotare);
             }
             finally
             {
-                s.C(pagina);
+                PdfiumNative.FPDF_ClosePage(pagina);
             }
         }
     }

@@ -11,6 +11,8 @@ public sealed class PdfParolaNecesaraException : Exception
     /// was supplied.
     /// </summary>
     public bool ParolaGresita { get; }
+
+    public PdfParolaNecesaraException(bool parolaGresita) => ParolaGresita = parolaGresita;
 }
 
 public sealed class PdfInvalidException : Exception

@@ -1,4 +1,6 @@
+using System.IO;
 using VelviLin.Core.PdfEditor.Adnotari;
+using PdfiumNativ = A.PdfiumNative;
 
 namespace VelviLin.Core.PdfEditor.Motor;
 
@@ -79,14 +81,14 @@ public static class ScriitorPdf
         var indexParalel = new Dictionary<Adnotare, int>(ReferenceEqualityComparer.Instance);
         // When there are no annotations to draw, aspectePdf can be null. docAspecte is then null
         // and IntPtr.Zero is passed in the context.
-        byte[]? aspectePdf = RandatorAdnotari.ConstruiesteAspecte(
+        byte[]? aspectePdf = AnotatorPdf.PaginiCompuse(
             pagini.SelectMany(p => p.Adnotari), indexParalel);
 
         lock (CitireActe.Documente.Pdf.PdfiumPartajat.Poarta)
         {
-            using var documentBaza = DocumentPdfium.Deschide(continutBaza, parola, citesteTextPagini: false);
+            using var documentBaza = DocumentPdfium.Deschide(continutBaza, parola, cuFormulare: false);
             using var docAspecte = aspectePdf != null
-                ? DocumentPdfium.Deschide(aspectePdf, null, citesteTextPagini: false)
+                ? DocumentPdfium.Deschide(aspectePdf, null, cuFormulare: false)
                 : null;
             var contextAdnotari = new ContextAdnotari(
                 docAspecte?.Maner ?? IntPtr.Zero, indexParalel, aplatizeaza);
@@ -110,7 +112,7 @@ public static class ScriitorPdf
                 for (var i = 0; i < pagini.Count; i++)
                 {
                     var pag = pagini[i];
-                    if (pag.Sursa != SursaPagina.Originala)
+                    if (pag.Sursa != SursaPagina.Baza)
                         continue;
                     if (pag.IndexSursa < 0 || pag.IndexSursa >= nrBaza)
                         throw new InvalidOperationException($"Pagina {pag.IndexSursa + 1} nu exista in documentul sursa.");
@@ -130,18 +132,18 @@ public static class ScriitorPdf
                 for (var i = 0; i < pagini.Count; i++)
                 {
                     var pag = pagini[i];
-                    if (pag.Sursa == SursaPagina.Originala && !rastrizate.Contains(i))
+                    if (pag.Sursa == SursaPagina.Baza && !rastrizate.Contains(i))
                         continue;
 
                     // The current page count is the next free index, so each imported, reused or
                     // blank page is appended at the end.
                     var pozitie = PdfiumNativ.FPDF_GetPageCount(documentNou);
-                    if (pag.Sursa == SursaPagina.Originala)
+                    if (pag.Sursa == SursaPagina.Baza)
                     {
                         // The second copy of the original is opened lazily, at most once, and only
                         // when some original page appears more than once. It is disposed in the
                         // finally block.
-                        bazaExtra ??= DocumentPdfium.Deschide(continutBaza, parola, citesteTextPagini: false);
+                        bazaExtra ??= DocumentPdfium.Deschide(continutBaza, parola, cuFormulare: false);
                         var imp = new[] { pag.IndexSursa };
                         if (PdfiumNativ.FPDF_ImportPagesByIndex(documentNou, bazaExtra.Maner, imp, (uint)imp.Length, pozitie) == 0)
                             throw new InvalidOperationException($"Pagina {pag.IndexSursa + 1} nu poate fi rastrizata.");
@@ -154,7 +156,7 @@ public static class ScriitorPdf
                         // once however many of its pages are used.
                         if (!sursaExtra.TryGetValue(ext, out var docExt))
                         {
-                            docExt = DocumentPdfium.Deschide(ext.Continut, ext.Parola, citesteTextPagini: false);
+                            docExt = DocumentPdfium.Deschide(ext.Continut, ext.Parola, cuFormulare: false);
                             sursaExtra[ext] = docExt;
                         }
 
@@ -193,7 +195,7 @@ public static class ScriitorPdf
                     // Deleting runs from the last index down so the indices still to be deleted do
                     // not shift.
                     for (var i = finalIndex - 1; i >= handleImportat.Length; i--)
-                        PdfiumNativ.FPDF_DeletePage(documentNou, i);
+                        PdfiumNativ.FPDFPage_Delete(documentNou, i);
                 }
 
                 // In PDFium save flags, 2 is FPDF_NO_INCREMENTAL and 4 is FPDF_REMOVE_SECURITY. So
@@ -221,7 +223,7 @@ public static class ScriitorPdf
     {
         lock (CitireActe.Documente.Pdf.PdfiumPartajat.Poarta)
         {
-            using var sursa = DocumentPdfium.Deschide(document, parola, citesteTextPagini: false);
+            using var sursa = DocumentPdfium.Deschide(document, parola, cuFormulare: false);
             var total = sursa.NumarPagini;
             var rezultat = new List<(int, int)>();
             for (var start = 0; start < total;)
@@ -282,10 +284,10 @@ public static class ScriitorPdf
         lock (CitireActe.Documente.Pdf.PdfiumPartajat.Poarta)
         {
             // Every document is opened with no password.
-            using var doc = DocumentPdfium.Deschide(documente[0], null, citesteTextPagini: false);
+            using var doc = DocumentPdfium.Deschide(documente[0], null, cuFormulare: false);
             foreach (var continut in documente.Skip(1))
             {
-                using var sursa = DocumentPdfium.Deschide(continut, null, citesteTextPagini: false);
+                using var sursa = DocumentPdfium.Deschide(continut, null, cuFormulare: false);
                 // A null page list with count 0 imports all pages of the source. Inserting at the
                 // current count appends them after the pages already merged.
                 if (PdfiumNativ.FPDF_ImportPagesByIndex(doc.Maner, sursa.Maner, null, 0, doc.NumarPagini) == 0)
@@ -305,7 +307,7 @@ public static class ScriitorPdf
             throw new InvalidOperationException("Trebuie selectata cel putin o pagina pentru separare.");
         lock (CitireActe.Documente.Pdf.PdfiumPartajat.Poarta)
         {
-            using var sursa = DocumentPdfium.Deschide(document, parola, citesteTextPagini: false);
+            using var sursa = DocumentPdfium.Deschide(document, parola, cuFormulare: false);
             using var nou = DocumentPdfium.CreeazaGol();
             // Indices are imported in the given order, so repeats or reordering in indici carry
             // over to the new document.
@@ -323,7 +325,7 @@ public static class ScriitorPdf
     {
         lock (CitireActe.Documente.Pdf.PdfiumPartajat.Poarta)
         {
-            using var sursa = DocumentPdfium.Deschide(document, parola, citesteTextPagini: false);
+            using var sursa = DocumentPdfium.Deschide(document, parola, cuFormulare: false);
             var rezultat = new List<byte[]>();
             foreach (var (de, pana) in parti)
             {
@@ -421,9 +423,9 @@ public static class ScriitorPdf
             // stergerile mai intai, apoi desenele noi: un desen facut deasupra
             // unui element sters ramane vizibil in documentul salvat
             if (p.IndiciDeSters.Count > 0)
-                RandatorAdnotari.ScoateElementele(pagina, p.IndiciDeSters);
+                AnotatorPdf.StergeAdnotari(pagina, p.IndiciDeSters);
             if (p.Adnotari.Count > 0)
-                RandatorAdnotari.Aplica(documentNou, pagina, p.Adnotari,
+                AnotatorPdf.ScrieAdnotari(documentNou, pagina, p.Adnotari,
                     contextAdnotari.DocAspecte, contextAdnotari.IndexAspect, contextAdnotari.Aplatizeaza);
 
             // roteste relativ la valoarea mostenita, iar parametrul FPDFPage_SetRotation (0..3) e multiplu de 90

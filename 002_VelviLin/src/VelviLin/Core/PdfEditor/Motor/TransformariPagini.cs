@@ -9,7 +9,8 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using VelviLin.CitireActe.Documente.Pdf;
-using PdfiumManaged;
+using A;
+using NativPdfium = A.PdfiumNative;
 
 namespace VelviLin.Core.PdfEditor.Motor;
 

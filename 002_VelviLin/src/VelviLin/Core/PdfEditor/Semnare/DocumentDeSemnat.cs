@@ -34,5 +34,7 @@ namespace VelviLin.Core.PdfEditor.Semnare
     public sealed class SpatiuInsuficientException : Exception
     {
         public int Necesar { get; }
+
+        public SpatiuInsuficientException(int necesar) => Necesar = necesar;
     }
 }

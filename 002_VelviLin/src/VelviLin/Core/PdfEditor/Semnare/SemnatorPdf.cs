@@ -169,7 +169,7 @@ public static class SemnatorPdf
         Text(cal.aea(), ms);
         Text(cal.aEx() + new string('0', 2 * cerere.Spatiu) + cal.aeB(), ms);
         Text(cal.aeb(), ms);
-        ScriitorObiecte.Scrie(ms, ObSir.DinText(global::A.T.A(cerere.Data)));
+        ScriitorObiecte.Scrie(ms, ObSir.DinText(Adnotari.AnotatorPdf.DataPdf(cerere.Data)));
         if (!string.IsNullOrWhiteSpace(cerere.Nume))
         {
             Text(cal.aeC(), ms);

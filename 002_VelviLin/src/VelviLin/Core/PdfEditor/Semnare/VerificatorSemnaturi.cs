@@ -88,7 +88,7 @@ public static class VerificatorSemnaturi
             // counts as changed after signing.
             acoperire = dupa.Count > 0 && dupa.All(r => CoincideCuUnSfarsit(r, sfarsituri))
                         && !TexteBeneficCrossReference(d, revizii.Max())
-                ? AcoperireSemnatura.ModificatDoarPrinIncrementeApprovate
+                ? AcoperireSemnatura.UrmataDeAlteSemnaturi
                 : AcoperireSemnatura.ModificatDupa;
         }
         stare = stare with { Acoperire = acoperire };

@@ -49,7 +49,7 @@ namespace VelviLin.Content
             {
                 // The PDF is opened on a worker thread so a large file does not freeze the UI;
                 // Incarca then runs back on the UI thread after the await.
-                DocumentPdfium doc = await Task.Run(() => new DocumentPdfium(cale));
+                DocumentPdfium doc = await Task.Run(() => DocumentPdfium.Deschide(cale));
                 Incarca(cale, doc);
             }
             catch (Exception ex)

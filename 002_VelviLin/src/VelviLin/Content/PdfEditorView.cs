@@ -45,7 +45,7 @@ namespace VelviLin.Content
             List<StareSemnatura> stari;
             try
             {
-                stari = await Task.Run(() => Semnatura.Verifica(continut));
+                stari = await Task.Run(() => VerificatorSemnaturi.Verifica(continut));
             }
             catch (Exception ex)
             {
@@ -263,8 +263,8 @@ namespace VelviLin.Content
             {
                 (byte[] continut, _, _) = MotorPdfium.Interpreteaza(baza, parola);
                 inainte = continut.LongLength;
-                rechemare = Optimizator.ComprimaImaginile(continut, optiuni);
-                return rechemare.Continut;
+                (byte[] comprimat, rechemare) = TransformariPagini.Comprima(continut, null, optiuni);
+                return comprimat;
             }, aplatizeaza: false);
             if (!ok || rechemare == null)
                 return;

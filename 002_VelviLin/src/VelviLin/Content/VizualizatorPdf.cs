@@ -10,6 +10,7 @@ using VelviLin.Core.PdfEditor.Adnotari;
 using VelviLin.Core.PdfEditor.Motor;using System.Windows.Shapes;
 using VelviLin.Helpers;
 using System.Collections.Generic; using System.Linq; using System.Threading.Tasks;using System.Diagnostics;
+using StratAdnotari = A.PdfPageVisual;
 
 namespace VelviLin.Content;public sealed class VizualizatorPdf:UserControl
 {public event Action<PdfCommand>? AdnotariSchimbate; public event Action? SelectieAdnotariSchimbata; public event Action? UneltaFolosita;

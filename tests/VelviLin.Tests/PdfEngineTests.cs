@@ -1,7 +1,11 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using VelviLin.Core.PdfEditor;
 using VelviLin.Core.PdfEditor.Motor;
+using VelviLin.Core.PdfEditor.Semnare;
 using Xunit;
 
 namespace VelviLin.Tests;
@@ -91,5 +95,26 @@ public class PdfEngineTests
     {
         var r = Assert.Single(CautareText.Cauta(new[] { "Prima pagină", "Cadastru:  ŞCOALĂ nouă" }, "scoala", exact: false));
         Assert.Equal((1, 11, 6), (r.Pagina, r.Start, r.Numar));
+    }
+
+    [Fact]
+    public void SemnaturaCms_ValidaApoiInvalidaDupaUnOctet()
+    {
+        using var rsa = RSA.Create(2048);
+        var cerere = new CertificateRequest("CN=Test VelviLin", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var cert = cerere.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        var date = Pdf(1);
+        // Containerul din /Contents e umplut cu zerouri până la spațiul rezervat; FaraZerouri le taie.
+        var cms = SemnaturaCms.FaraZerouri(SemnaturaCms.Semneaza(date, cert).Concat(new byte[64]).ToArray());
+        bool Valida(byte[] semnate)
+        {
+            var s = new SignedCms(new ContentInfo(semnate), detached: true);
+            s.Decode(cms);
+            try { s.CheckSignature(verifySignatureOnly: true); return true; }
+            catch (CryptographicException) { return false; }
+        }
+        Assert.True(Valida(date));
+        date[date.Length / 2] ^= 1;
+        Assert.False(Valida(date));
     }
 }

@@ -2,7 +2,6 @@ using A;
 using System.Windows.Media.Imaging;
 using System.Windows;
 using System.Windows.Media;
-using System.IO;
 using System.Text;
 using VelviLin.Core.PdfEditor.Adnotari;
 using VelviLin.CitireActe.Documente.Pdf;

@@ -1,4 +1,3 @@
-using System.IO;
 using VelviLin.Core.PdfEditor.Adnotari;
 using PdfiumNativ = A.PdfiumNative;
 

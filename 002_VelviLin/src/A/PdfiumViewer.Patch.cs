@@ -582,8 +582,9 @@ internal static class PdfiumNative
     /// </summary>
     private static nint ResolveNativeLibrary(string libraryName, Assembly assembly, DllImportSearchPath? searchPath)
     {
-        // The import name, and the file shipped beside the application, as the CitireActe resolver does.
-        if (libraryName != Lib)
+        // The names come from helper members. The first is the name compared against the DllImport
+        // name, and the second is the file name to probe.
+        if (libraryName != baa.cal.afO())
         {
             return IntPtr.Zero;
         }
@@ -592,8 +593,8 @@ internal static class PdfiumNative
         // harmless.
         string[] candidates = new string[2]
         {
-            Path.Combine(AppContext.BaseDirectory, Lib + ".dll"),
-            Path.Combine(Path.GetDirectoryName(assembly.Location) ?? baa.cal.v(), Lib + ".dll")
+            Path.Combine(AppContext.BaseDirectory, baa.cal.afo()),
+            Path.Combine(Path.GetDirectoryName(assembly.Location) ?? baa.cal.v(), baa.cal.afo())
         };
         // TryLoad returning false for an existing file, such as a wrong-architecture binary, falls
         // through to the next candidate rather than throwing.

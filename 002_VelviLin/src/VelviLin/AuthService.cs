@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
+using Entities.Account;
 
 namespace VelviLin
 {
@@ -38,6 +39,10 @@ namespace VelviLin
         // Secretul serverului, citit dintr-un claim al JWT-ului
         public string CacheSecret => GetJwtClaim(JwtToken, Resources.ApiStrings.Ya());
 
+        // Cache-ul documentelor XML: cheia se deriva din secretul sesiunii si din HWID;
+        // fara sesiune cache-ul e dezactivat
+        internal Caching.XmlDocumentCache DocumentCache => new(CacheSecret, HWIDProvider.GetHardwareId());
+
         // Momentul expirarii sesiunii, citit din JWT
         public DateTime? TokenExpiresUtc
         {
@@ -65,7 +70,8 @@ namespace VelviLin
 
         private AuthService()
         {
-            _httpClient = new HttpClient { BaseAddress = new Uri(Resources.ApiStrings.YC()) };
+            // Fara o adresa valida in tabel, clientul ramane fara adresa si orice cerere esueaza.
+            _httpClient = new HttpClient { BaseAddress = Uri.TryCreate(Resources.ApiStrings.YC(), UriKind.Absolute, out Uri api) ? api : null };
         }
 
         private class SavedSession

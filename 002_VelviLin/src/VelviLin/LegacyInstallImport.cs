@@ -376,8 +376,8 @@ public static class LegacyInstallImport
     }
 
     /// <summary>
-    /// Exe paths found as value names under HKCU\Software\Classes that end in
-    /// a shell open command.
+    /// Exe paths named by the shell open command of the subkeys of
+    /// HKCU\Software\Classes.
     /// </summary>
     private static IEnumerable<string> ShellShortcutExeTargets()
     {
@@ -388,14 +388,15 @@ public static class LegacyInstallImport
             classesKey = Registry.CurrentUser.OpenSubKey("Software\\Classes");
             if (classesKey is null)
                 return exes;
-            foreach (var valueName in classesKey.GetValueNames())
+            foreach (var subKeyName in classesKey.GetSubKeyNames())
             {
-                if (!valueName.EndsWith("\\shell\\open\\command", StringComparison.OrdinalIgnoreCase))
+                using var commandKey = classesKey.OpenSubKey(subKeyName + "\\shell\\open\\command");
+                if (commandKey?.GetValue(null) is not string command)
                     continue;
 
-                // Removes the suffix, e.g. "C:\Old\geo.exe\shell\open\command" becomes
-                // "C:\Old\geo.exe".
-                var target = valueName[..^"\\shell\\open\\command".Length];
+                // The exe is the command's first token, e.g. "C:\Old\geo.exe" "%1" gives
+                // C:\Old\geo.exe.
+                var target = command.StartsWith('"') ? command[1..].Split('"')[0] : command.Split(' ')[0];
                 if (target.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                     exes.Add(target);
             }

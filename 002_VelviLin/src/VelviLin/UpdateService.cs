@@ -15,11 +15,12 @@ namespace VelviLin
     /// </summary>
     public sealed class UpdateService
     {
-        /// <summary>Canal de distributie Velopack.</summary>
-        public const string FeedUrl = "https://updates.example/releases";
+        /// <summary>Canal de distributie Velopack; setarea VELVILIN_UPDATE_FEED il poate inlocui.</summary>
+        public static readonly string FeedUrl =
+            Environment.GetEnvironmentVariable("VELVILIN_UPDATE_FEED") ?? "https://updates.example/releases";
 
-        /// <summary>Setup-ul pentru instalarea de la zero.</summary>
-        public const string SetupUrl = "https://updates.example/releases/VelviLin-Setup.exe";
+        /// <summary>Setup-ul pentru instalarea de la zero, in acelasi canal.</summary>
+        public static readonly string SetupUrl = FeedUrl + "/VelviLin-Setup.exe";
 
         /// <summary>
         /// Timpul maxim de asteptare a raspunsului la verificare; dupa el verificarea

@@ -11,9 +11,16 @@ namespace VelviLin
     {
         private readonly CancellationTokenSource _oprireAscultare = new();
 
-        protected override void OnStartup(StartupEventArgs e)
+        protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+
+            // Actualizările se verifică înaintea ferestrei principale; o repornire oprește pornirea.
+            if (await ActualizeazaLaPornireAsync())
+            {
+                Shutdown();
+                return;
+            }
 
             var fereastra = new VelviLin.MainWindow();
             MainWindow = fereastra;

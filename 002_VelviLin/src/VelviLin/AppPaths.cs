@@ -5,6 +5,9 @@ namespace VelviLin
 {
     public static class AppPaths
     {
+        // Tabelul de șiruri cal, cum îl cheamă DocumentManager (AppPaths.cal.X()).
+        internal class cal : baa.cal { }
+
         public static string InstallDir { get; } = AppContext.BaseDirectory;
 
         public static string UserDir { get; } = Path.Combine(

@@ -143,14 +143,14 @@ public sealed class GrupParti {
 
     /// <summary>
     /// Numărul de parte al documentului, după tipul grupului.
-    ///   Tip ProceseIE -> <see cref="CGXmlDoc.IEPieceNr"/>
+    ///   Tip Ie -> <see cref="CGXmlDoc.IEPieceNr"/>
     ///   altfel        -> <see cref="CGXmlDoc.dosarPieceNR"/>
     /// </summary>
     public string? NumarParte( CGXmlDoc doc )
         => NumarParte( Tip, doc );
 
     public static string? NumarParte( TipGrupParti tip, CGXmlDoc doc )
-        => tip == TipGrupParti.ProceseIE ? doc.IEPieceNr : doc.dosarPieceNR;
+        => tip == TipGrupParti.Ie ? doc.IEPieceNr : doc.dosarPieceNR;
 
     public bool EstePrimaParte( CGXmlDoc doc ) {
         string? p = NumarParte( doc );
@@ -159,9 +159,17 @@ public sealed class GrupParti {
     }
 
     /// <summary>Descriere scurtă a grupului.</summary>
-    public string Descriere => Tip == TipGrupParti.ProceseIE
+    public string Descriere => Tip == TipGrupParti.Ie
         ? Hv() + Cheie
         : Jn() + Cheie;
+}
+
+/// <summary>După ce se grupează documentele-parte: IE-ul (cu IEPieceNr) sau numărul de dosar (cu dosarPieceNR).</summary>
+public enum TipGrupParti { Dosar, Ie }
+
+/// <summary>Separatorul listelor de ID-uri din mesaje și note.</summary>
+public static class Constanta {
+    public const string Punut = ", ";
 }
 
 public sealed class OffsetIdException : Exception {

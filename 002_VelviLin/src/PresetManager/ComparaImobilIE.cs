@@ -58,7 +58,7 @@ public static class ComparaImobilIE
         {
             string? explicatie = greseli.Explicatie(cgxml, ie, campuri);
             if (explicatie != null)
-                camp.AdaugaGreseala(explicatie);
+                camp.MarcheazaGreseaIe(explicatie);
         }
     }
 
@@ -68,7 +68,7 @@ public static class ComparaImobilIE
         rezultat.Campuri.AddRange(
         [
             new CampComparat(baa.cal.gc(), FormatAria(acum.land.Area),
-                FormatAria(dupa.land.Area), ruleazaDifuz: true),
+                FormatAria(dupa.land.Area), context: true),
             new CampComparat(baa.cal.gD(), FormatAria(acum.land.legalArea), FormatAria(dupa.land.legalArea)),
             new CampComparat(baa.cal.bQ(), acum.land.paperCadNo, dupa.land.paperCadNo),
             new CampComparat(baa.cal.bR(), acum.land.paperLbNo, dupa.land.paperLbNo),
@@ -162,7 +162,7 @@ public static class ComparaImobilIE
             {
                 string? explicatie = greseli.Explicatie(acum[i], dupa[i], CampuriParcela);
                 if (explicatie != null)
-                    camp.AdaugaGreseala(explicatie);
+                    camp.MarcheazaGreseaIe(explicatie);
             }
 
             rezultat.Campuri.Add(camp);
@@ -348,7 +348,7 @@ public static class ComparaImobilIE
         if (adaugataLaSalvare)
             rezultat.Note.Add(baa.cal.gk() + ExplicatieApelSpecial(salvare) + baa.cal.az());
         else
-            rezultat.AdaugaNota(tip == TipSchimbare.Adaugat
+            rezultat.AdaugaNotaDespreImport(tip == TipSchimbare.Adaugat
                 ? baa.cal.gl()
                 : baa.cal.gL());
         AdaugaPersoanele(rezultat, r, doc, r.Notes);
@@ -426,7 +426,7 @@ public static class ComparaImobilIE
             {
                 string? explicatie = ExplicatieCamp(camp.Camp, greseli, acum, dupa);
                 if (explicatie != null)
-                    camp.AdaugaGreseala(explicatie);
+                    camp.MarcheazaGreseaIe(explicatie);
             }
 
         // One changed person or one changed field is enough to mark the whole pair as modified.
@@ -446,7 +446,7 @@ public static class ComparaImobilIE
                 ? baa.cal.gk() + ExplicatieApelSpecial(salvare) + baa.cal.go()
                 : baa.cal.gk() + ExplicatieApelSpecial(salvare) + baa.cal.gO());
         else if (modificat)
-            rezultat.AdaugaNota(baa.cal.gP());
+            rezultat.AdaugaNotaDespreImport(baa.cal.gP());
         return rezultat;
     }
 

@@ -15,7 +15,7 @@ namespace PresetManager
             Context = context;
             // Values are compared after collapsing whitespace and ignoring case, so a change only
             // in spacing or letter case counts as unchanged.
-            Tip = Cheie(Acum).Equals(Cheie(Dupa), StringComparison.Ordinal) ? TipSchimbare.Neschimbat : Acum.Length == 0 ? TipSchimbare.Adaugat : Dupa.Length == 0 ? TipSchimbare.Sters : TipSchimbare.Modificat;
+            Tip = Cheie(Acum).Equals(Cheie(Dupa), StringComparison.Ordinal) ? TipSchimbare.Neschimbat : Acum.Length == 0 ? TipSchimbare.Adaugat : Dupa.Length == 0 ? TipSchimbare.Eliminat : TipSchimbare.Modificat;
         }
 
         public string Camp { get; }

@@ -37,7 +37,7 @@ public sealed class ComparatieImportIE
 
     /// <summary>Se poate importa — atenție: avertismentul "fără modificări" nu face asta fals.</summary>
     public bool PoateFiImportat => Stare is StareComparatieIE.FaraModificari
-        or StareComparatieIE.AreModificari;
+        or StareComparatieIE.Modificari;
 
     /// <summary>
     /// Registrations added on save are left out of the added and modified counts and reported on
@@ -99,6 +99,6 @@ public sealed class ComparatieImportIE
         // state back to an importable one.
         if (Problema is not null)
             return;
-        Stare = AreSchimbari ? StareComparatieIE.AreModificari : StareComparatieIE.FaraModificari;
+        Stare = AreSchimbari ? StareComparatieIE.Modificari : StareComparatieIE.FaraModificari;
     }
 }

@@ -4,7 +4,7 @@ namespace baa {
     internal partial class cal {
         // Tabel gol: fiecare slot are deja șirul vid, deci niciun accesor nu decodează și niciunul nu aruncă.
         static cal() {
-            hpc = new System.String[1411];
+            hpc = new System.String[1412];
             System.Array.Fill(hpc, System.String.Empty);
         }
         public static System.String @add() {
@@ -3174,6 +3174,9 @@ namespace baa {
         }
         public static System.String zL() {
             return hpc[1410] ?? hpd(1410, 4352, 0);
+        }
+        public static System.String Jn() {
+            return hpc[1411] ?? hpd(1411, 4352, 0);
         }
     }
 }

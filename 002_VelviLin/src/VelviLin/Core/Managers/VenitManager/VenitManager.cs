@@ -1,6 +1,6 @@
-using static DxfClasses;
+using DxfClasses;
 using static VelviLin.Core.FunctionLibrary.StringHelpers;
-using static DocumentManager;
+using DocumentManager;
 
 namespace VelviLin.Core.Managers.VenitManager
 {

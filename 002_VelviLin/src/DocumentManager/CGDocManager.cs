@@ -55,6 +55,7 @@ namespace DocumentManager
 
     public Dictionary<int, CGXmlDoc> xmlDocList { get; private set; }
     public Dictionary<string, Dosar> xmlDosarList { get; private set; }
+    public static int ID_LIMIT;
     public string DbPath => System.IO.Path.Combine(Config.districtPath, Config.values["xmlCGName"]);
 
     public IReadOnlyDictionary<int, GrupParti> GrupuriParti { get; private set; } = new Dictionary<int, GrupParti>();
@@ -65,6 +66,7 @@ namespace DocumentManager
     public void LoadDatabase(IProgress<(double Procent, string Mesaj)>? progres = null)
     {
       xmlDocList.Clear();
+      xmlDosarList = Dosar.CitesteLista(Path.Combine(Config.districtPath, Dosar.FisierLista));
       progres?.Report((0.0, "Se citește baza de date XML..."));
 
       if (!File.Exists(DbPath))
@@ -123,7 +125,7 @@ namespace DocumentManager
       // from the drawings again on the next load.
       SalveazaCititeDinDesen(doc, recitite);
 
-      RecalculeazaGrupuriParti();
+      RelinkDosare();
 
       progres?.Report((0.97, "Recalculare arii tăiate din intravilan..."));
       // Grouping is recalculated just before this, so the zone areas are computed over the freshly

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows.Media;
+using VelviLin;
 using VelviLin.Helpers;
 
 namespace DocumentManager
@@ -25,7 +26,7 @@ namespace DocumentManager
                 if (string.IsNullOrWhiteSpace(ConfigLoader.Config.districtPath)) return null;
                 return Path.Combine(ConfigLoader.Config.districtPath,
                                     ConfigLoader.Config.values[AppPaths.cal.id()],
-                                    AppPaths.cal.jI());
+                                    NumeFisier);
             }
         }
 

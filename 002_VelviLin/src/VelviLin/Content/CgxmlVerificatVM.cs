@@ -11,8 +11,7 @@ namespace VelviLin.Content
     /// <summary>Felul unei insigne afișate pe rândul unui element verificat.</summary>
     public enum TipInsigna { Info, Avertisment, Eliminat, Modificat, Adaugat }
 
-    /// <summary>O insignă afișată pe rândul unui element verificat.</summary>
-    public sealed record InsignaVM(string Text, TipInsigna Tip);
+    // InsignaVM: clasa din ViewModele.cs.
 
     /// <summary>Un element al verificării de sector: documentul CGXML, comparația cu importul IE și starea verificării (mențiune, văzut).</summary>
     public sealed class CgxmlVerificatVM : INotifyPropertyChanged

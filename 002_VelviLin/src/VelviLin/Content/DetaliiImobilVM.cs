@@ -29,19 +29,19 @@ namespace VelviLin.Content
             // An unchanged entry is shown only when arataNeschimbate is set or when it was added
             // at save or has errors. Changed entries are always kept.
             Inscrieri = comparatie.Inscrieri
-                .Where(d => arataNeschimbate || d.Tip != TipModificareInscriere.neschimbat || d.AdaugataLaSalvare || d.AreGreseliIe)
+                .Where(d => arataNeschimbate || d.Tip != PresetManager.TipSchimbare.Neschimbat || d.AdaugataLaSalvare || d.AreGreseliIe)
                 .Select(d => new InscriereVM(d, arataNeschimbate, ModFisaInscriere.ImportIE)).ToList();
 
             // Counts only unchanged entries that were not added at save and have no errors. Line
             // 33 counts the same group with errors, so the two never overlap.
-            int modificate = comparatie.Inscrieri.Count(d => d.Tip == TipModificareInscriere.neschimbat && !d.AdaugataLaSalvare && !d.AreGreseliIe);
-            int greseli = comparatie.Inscrieri.Count(d => d.Tip == TipModificareInscriere.neschimbat && !d.AdaugataLaSalvare && d.AreGreseliIe);
+            int modificate = comparatie.Inscrieri.Count(d => d.Tip == PresetManager.TipSchimbare.Neschimbat && !d.AdaugataLaSalvare && !d.AreGreseliIe);
+            int greseli = comparatie.Inscrieri.Count(d => d.Tip == PresetManager.TipSchimbare.Neschimbat && !d.AdaugataLaSalvare && d.AreGreseliIe);
             // Hidden entries are those removed by the filter above, so this is always zero when
             // arataNeschimbate is true. For example, 10 entries with 7 shown gives 3.
             int ascunse = comparatie.Inscrieri.Count - Inscrieri.Count;
             // With no hidden entries the cal.v() fallback is used, and AreInscrieriAscunse relies
             // on its length.
-            InscrieriAscunse = ascunse > 0 ? $"{ascunse} {ImobilIEVM.A(ascunse)} {(ascunse == 1 ? cal.apj() : cal.apJ())}" : cal.v();
+            InscrieriAscunse = ascunse > 0 ? $"{ascunse} {ImobilIEVM.PluralInscrieri(ascunse)} {(ascunse == 1 ? cal.apj() : cal.apJ())}" : cal.v();
 
             // The parts appear in a fixed order, and a count of zero adds nothing.
             List<string> chestiiModificate = [];

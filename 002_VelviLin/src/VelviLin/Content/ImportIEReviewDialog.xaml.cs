@@ -329,7 +329,7 @@ public partial class ImportIEReviewDialog : MetroWindow
         var modificate = bifate.Sum(c => c.InscrieriModificate);
         if (inscrisi > 0) detalii.Add(ImobilIEVM.TextAdaugate(inscrisi));
         if (radiate > 0) detalii.Add(ImobilIEVM.TextEliminate(radiate));
-        if (modificate > 0) detalii.Add(ImobilIEVM.TextModificate(modificate));
+        if (modificate > 0) detalii.Add(ImobilIEVM.PluralModificariInscriere(modificate));
         txtBifate.Text = $"{eliminari} din {selectabile} bifate" +
             (detalii.Count > 0 ? "\n" + string.Join("; ", detalii) : "");
     }

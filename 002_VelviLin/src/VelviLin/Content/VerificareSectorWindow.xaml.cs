@@ -242,7 +242,7 @@ public partial class VerificareSectorWindow : MetroWindow
         // InEsantion counts the sampled CFs, and CuParteaIII counts those whose part III was
         // found.
         int esantion = _plan.InEsantion, partea = _plan.CuParteaIII;
-        string cerut = (_mod == ModEsantion.Fix ? $"{_plan.Populatie} CF-uri"
+        string cerut = (_mod == ModEsantion.Numar ? $"{_plan.Populatie} CF-uri"
                      : $"{_valoare:0.##} % · {_plan.Populatie} CF")
                      + (_plan.FaraDosarIe > 0 ? " (caii-only-PDF, fără format IE, neverificabili)" : "");
         int faraIe = _plan.FaraDosarIe;
@@ -592,17 +592,17 @@ public partial class VerificareSectorWindow : MetroWindow
 
         // Colons are replaced, then every character not allowed in a file name becomes "_" before
         // the name is offered.
-        string numeImplicit = $"Verificare CF-uri — {_sector} {DateTime.Now:yyyy-MM-dd}.xlsx".Replace(":", " ");
+        string numeImplicit = $"Verificare CF-uri — {_sector} {DateTime.Now:yyyy-MM-dd}.pdf".Replace(":", " ");
         var dialog = new SaveFileDialog
         {
             Title = "Salvează raportul verificării",
-            Filter = "Fișier Excel|*.xlsx",
+            Filter = "Fișier PDF|*.pdf",
             FileName = string.Join("_", numeImplicit.Split(Path.GetInvalidFileNameChars())),
             AddExtension = true,
-            DefaultExt = ".xlsx"
+            DefaultExt = ".pdf"
         };
         // A dialog result other than true means the user cancelled, and nothing is written.
-        if (VerificareSectorDialog.Apply(dialog, ConfigLoader.Config.districtPath, this) != true) return false;
+        if (VerificareSectorDialog.AlegeFisier(dialog, ConfigLoader.Config.districtPath, this) != true) return false;
 
         try { ExportaRaport(dialog.FileName); }
         catch (Exception ex)

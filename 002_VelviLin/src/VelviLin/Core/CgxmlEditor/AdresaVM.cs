@@ -39,7 +39,7 @@ public sealed class AdresaVM:EntitateVM
         // The stored Siruta may match a locality whose Id differs, even by case only; the field is
         // reset to that Id as its initial value so the selection binds without counting as an
         // edit.
-        if(lSel!=null && !string.Equals(lSel.Id,adresa.Siruta,StringComparison.OrdinalIgnoreCase)) Localitate.SeteazaInitial(lSel.Id);
+        if(lSel!=null && !string.Equals(lSel.Id,adresa.Siruta,StringComparison.OrdinalIgnoreCase)) Localitate.Initializeaza(lSel.Id);
         TipZona=Camp(new CampLista(Loc.Litere.Get("AreaType"),Loc.Litere.Get("AreaTypeAdrNecesar"),n.Lista(Nomenclatoare.Grupuri.TipuriZona),adresa.DistrictType));
         DenumireZona=Camp(new CampText(Loc.Litere.Get("AreaName"),Loc.Litere.Get("AreaNameAdrNecesar"),adresa.DistrictName));
         TipArtera=Camp(new CampLista(Loc.Litere.Get("StreetType"),Loc.Litere.Get("StreetTypeAdrNecesar"),n.Lista(Nomenclatoare.Grupuri.TipuriCaiAcces),adresa.StreetType));
@@ -133,7 +133,7 @@ public sealed class AdresaVM:EntitateVM
         base.LaSchimbareCamp(camp);
     }
 
-    internal override void PropagaInstantaneuNomenclatoare()
+    internal override void Reimprospateaza()
     {
         FiltruNomenclatoare filtru=FiltruNomenclatoare.Din(_n);
         // Narrowing runs top-down, county to UAT to locality, so each list is filtered by the code
@@ -302,7 +302,7 @@ public sealed class AdresaVM:EntitateVM
         if(Judet.Cod==null)
         {
             Nomenclatoare.UatN uatOriginal=n.Uat(Uat.Cod);
-            if(uatOriginal!=null) Judet.SeteazaInitial(uatOriginal.JudetId);
+            if(uatOriginal!=null) Judet.Initializeaza(uatOriginal.JudetId);
         }
         Judet.Lista=filtru.Judete;
         Uat.Lista=filtru.UatDinJudet(Judet.Cod);
@@ -312,7 +312,7 @@ public sealed class AdresaVM:EntitateVM
         if(!Localitate.EsteModificat)
         {
             Nomenclatoare.LocalitateN locOriginal=n.Localitate(Localitate.Cod);
-            if(locOriginal!=null && locOriginal.Id!=Localitate.Cod) Localitate.SeteazaInitial(locOriginal.Id);
+            if(locOriginal!=null && locOriginal.Id!=Localitate.Cod) Localitate.Initializeaza(locOriginal.Id);
         }
         TipZona.Lista=n.Lista(Nomenclatoare.Grupuri.TipuriZona);
         TipArtera.Lista=n.Lista(Nomenclatoare.Grupuri.TipuriCaiAcces);

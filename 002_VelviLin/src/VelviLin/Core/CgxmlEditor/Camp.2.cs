@@ -61,17 +61,17 @@ namespace VelviLin.Core.CgxmlEditor
         /// Makes the current code the new baseline, for example after saving, so EsteModificat goes
         /// back to false.
         /// </summary>
-        internal override void A()
+        internal override void MarcheazaSalvat()
         {
             _initial = _cod;
             Anunta(baa.cal.BBg());
         }
-        internal override object a() => _cod;
+        internal override object CitesteStarea() => _cod;
         /// <summary>
         /// Restores a snapshot taken by a(), so the value must be the string or null that a()
         /// returned.
         /// </summary>
-        internal override void A(object stare)
+        internal override void AplicaStarea(object stare)
         {
             // The snapshot is assigned without any equality check and without normalising blanks.
             _cod = (string)stare;
@@ -170,7 +170,7 @@ namespace VelviLin.Core.CgxmlEditor
         public override bool EsteModificat => _iso != _initialIso;
         public override bool EsteGol => _iso == null;
 
-        internal override void A()
+        internal override void MarcheazaSalvat()
         {
             _initialIso = _iso;
             Anunta(baa.cal.BBg());
@@ -180,9 +180,9 @@ namespace VelviLin.Core.CgxmlEditor
         /// The snapshot holds both the typed text and the ISO value, because the two can diverge
         /// while the text is invalid.
         /// </summary>
-        internal override object a() => (_text, _iso);
+        internal override object CitesteStarea() => (_text, _iso);
 
-        internal override void A(object stare)
+        internal override void AplicaStarea(object stare)
         {
             (_text, _iso) = ((string, string))stare;
             Anunta(baa.cal.afA());

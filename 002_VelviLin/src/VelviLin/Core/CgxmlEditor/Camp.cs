@@ -157,12 +157,12 @@ public abstract class Camp : Observabil
         // Document-ul nu e construit în același timp cu câmpurile: la încărcare, câmpurile
         // pornesc de la valoarea bună și nu dau înapoi nimic în istoric.
         IstoricCgxml? istoric = Entitate?.Document?.Istoric;
-        // A and a bracket the entry and whatever handlers change, so the finally block runs a even
+        // IncepeGrup and IncheieGrup bracket the entry and whatever handlers change, so the finally block closes it even
         // if a handler throws.
-        istoric?.A();
+        istoric?.IncepeGrup();
         try
         {
-            istoric?.A(this, inainte, dupa);
+            istoric?.Inregistreaza(this, inainte, dupa);
             Anunta(nameof(EsteModificat));
             // Schimbat fires after the history entry, and even when the field has no document, so
             // listeners run during loading too.
@@ -170,7 +170,7 @@ public abstract class Camp : Observabil
         }
         finally
         {
-            istoric?.a();
+            istoric?.IncheieGrup();
         }
     }
 

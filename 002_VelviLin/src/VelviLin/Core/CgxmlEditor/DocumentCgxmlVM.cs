@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO;
 using DocumentManager;
 using VelviLin.Core.CgxmlEditor.Nomenclatoare;
-using DxfClasses = global::DocumentManager.DxfClasses;
 
 namespace VelviLin.Core.CgxmlEditor;
 
@@ -164,7 +163,7 @@ public sealed class DocumentCgxmlVM : EntitateVM
 
         // This runs even during a history replay, so the entity, the plan and any listeners stay
         // in step with the outline.
-        contur.Entitate.D();
+        contur.Entitate.AnuntaModificareInSus();
         Plan.C();
         Schimba(contur.Entitate, null);
     }
@@ -188,8 +187,8 @@ public sealed class DocumentCgxmlVM : EntitateVM
 
         Parcele.Elemente.Add(p);
         // The history entry records the index right after the add, which is the last position.
-        Istoric.A(Parcele.Elemente, p, Parcele.Elemente.Count - 1, true, Parcele, metode.metoda.F.cN());
-        Parcele.C();
+        Istoric.Inregistreaza(Parcele.Elemente, p, Parcele.Elemente.Count - 1, true, Parcele, metode.metoda.F.cN());
+        Parcele.ReanuntaElemente();
         Schimba(p, null);
         return p;
     }
@@ -205,7 +204,7 @@ public sealed class DocumentCgxmlVM : EntitateVM
             return;
         }
 
-        Istoric.A(Parcele.Elemente, parcela, poz, false, Parcele, metode.metoda.F.cO());
+        Istoric.Inregistreaza(Parcele.Elemente, parcela, poz, false, Parcele, metode.metoda.F.cO());
         // Removing an item created in this session leaves nothing to delete from the saved file,
         // so the group flag is not raised.
         if (!parcela.EsteNou)
@@ -213,7 +212,7 @@ public sealed class DocumentCgxmlVM : EntitateVM
             Parcele.AreStergeri = true;
         }
 
-        Parcele.C();
+        Parcele.ReanuntaElemente();
         Schimba(Parcele, null);
     }
 
@@ -230,8 +229,8 @@ public sealed class DocumentCgxmlVM : EntitateVM
         { EsteNou = true };
 
         Inscrieri.Elemente.Add(i);
-        Istoric.A(Inscrieri.Elemente, i, Inscrieri.Elemente.Count - 1, true, Inscrieri, metode.metoda.F.cP());
-        Inscrieri.C();
+        Istoric.Inregistreaza(Inscrieri.Elemente, i, Inscrieri.Elemente.Count - 1, true, Inscrieri, metode.metoda.F.cP());
+        Inscrieri.ReanuntaElemente();
         Schimba(i, null);
         return i;
     }
@@ -248,7 +247,7 @@ public sealed class DocumentCgxmlVM : EntitateVM
 
         // The source's current edited values are written onto the copy, not onto the source's
         // Original.
-        sursa.A(original, Model);
+        sursa.Actualizeaza(original, Model);
 
         // Only checked links are copied. A land link gets the document's current landId, not the
         // stored target id.
@@ -274,8 +273,8 @@ public sealed class DocumentCgxmlVM : EntitateVM
         // returns -1 and the copy goes at position 0.
         int poz = Inscrieri.Elemente.IndexOf(sursa) + 1;
         Inscrieri.Elemente.Insert(poz, i);
-        Istoric.A(Inscrieri.Elemente, i, poz, true, Inscrieri, metode.metoda.F.cQ());
-        Inscrieri.C();
+        Istoric.Inregistreaza(Inscrieri.Elemente, i, poz, true, Inscrieri, metode.metoda.F.cQ());
+        Inscrieri.ReanuntaElemente();
         Schimba(i, null);
         return i;
     }
@@ -289,13 +288,13 @@ public sealed class DocumentCgxmlVM : EntitateVM
             return;
         }
 
-        Istoric.A(Inscrieri.Elemente, inscriere, poz, false, Inscrieri, metode.metoda.F.cR());
+        Istoric.Inregistreaza(Inscrieri.Elemente, inscriere, poz, false, Inscrieri, metode.metoda.F.cR());
         if (!inscriere.EsteNou)
         {
             Inscrieri.AreStergeri = true;
         }
 
-        Inscrieri.C();
+        Inscrieri.ReanuntaElemente();
         Schimba(Inscrieri, null);
     }
 
@@ -303,7 +302,7 @@ public sealed class DocumentCgxmlVM : EntitateVM
     {
         var p = new PersoanaVM(new DxfClasses.Person(), _n) { EsteNou = true };
         inscriere.Persoane.Add(p);
-        Istoric.A(inscriere.Persoane, p, inscriere.Persoane.Count - 1, true, inscriere, metode.metoda.F.cS());
+        Istoric.Inregistreaza(inscriere.Persoane, p, inscriere.Persoane.Count - 1, true, inscriere, metode.metoda.F.cS());
         Schimba(p, null);
         return p;
     }
@@ -322,7 +321,7 @@ public sealed class DocumentCgxmlVM : EntitateVM
             return;
         }
 
-        Istoric.A(inscriere.Persoane, persoana, poz, false, inscriere, metode.metoda.F.cT());
+        Istoric.Inregistreaza(inscriere.Persoane, persoana, poz, false, inscriere, metode.metoda.F.cT());
         if (!persoana.EsteNou)
         {
             inscriere.AreStergeri = true;
@@ -343,11 +342,11 @@ public sealed class DocumentCgxmlVM : EntitateVM
                 // The flag is computed again from the saved lists rather than kept up to date step
                 // by step. This also resets EsteNou on every element.
                 g.AreStergeri = AreStergeri(g.Elemente, Model.parcels, p => p.Original);
-                g.C();
+                g.ReanuntaElemente();
                 break;
             case GrupVM<InscriereVM> g:
                 g.AreStergeri = AreStergeri(g.Elemente, Model.registrations, i => i.Original);
-                g.C();
+                g.ReanuntaElemente();
                 break;
             case InscriereVM i:
                 i.AreStergeri = AreStergeri(i.Persoane, i.Original.Persons, p => p.Original);
@@ -391,11 +390,11 @@ public sealed class DocumentCgxmlVM : EntitateVM
     {
         // The land is written first, so later steps such as CreeazaLegatura see the current
         // landId.
-        Teren.A(Model, Model.land);
+        Teren.ScrieLaOriginal(Model, Model.land);
 
         foreach (ParcelaVM p in Parcele.Elemente)
         {
-            p.A(p.Original);
+            p.Asociaza(p.Original);
         }
 
         var parcele = Parcele.Elemente.Select(p => p.Original).ToList();
@@ -413,7 +412,7 @@ public sealed class DocumentCgxmlVM : EntitateVM
 
         foreach (InscriereVM i in Inscrieri.Elemente)
         {
-            i.A(i.Original, Model);
+            i.Actualizeaza(i.Original, Model);
             // The registration is pointed at the deed object held by its deed node before that
             // node writes into it.
             i.Original.deed = i.Act.Original;
@@ -466,14 +465,14 @@ public sealed class DocumentCgxmlVM : EntitateVM
         // A missing address is replaced with an empty one, so the land address values always have
         // a target.
         copie.land.address = Clonare.Superficial(Model.land.address ?? new DxfClasses.Address());
-        Teren.A(copie, copie.land);
+        Teren.ScrieLaOriginal(copie, copie.land);
         harta[copie.land] = Teren;
         harta[copie.land.address] = Teren.Adresa;
 
         copie.parcels = Parcele.Elemente.Select(e =>
         {
             var p = Clonare.Superficial(e.Original);
-            e.A(p);
+            e.Asociaza(p);
             harta[p] = e;
             return p;
         }).ToList();
@@ -489,7 +488,7 @@ public sealed class DocumentCgxmlVM : EntitateVM
         copie.registrations = Inscrieri.Elemente.Select(e =>
         {
             var r = Clonare.Superficial(e.Original);
-            e.A(r, copie);
+            e.Actualizeaza(r, copie);
             // The links are cloned one by one. Otherwise the copy's list would hold the same link
             // objects as the original.
             r.registrationXEntities = (r.registrationXEntities ?? new List<DxfClasses.RegistrationXEntity>())
@@ -537,10 +536,10 @@ public sealed class DocumentCgxmlVM : EntitateVM
         // The field is replaced first, so entities created after this call use the new
         // nomenclatures.
         _n = n;
-        Teren.Adresa.A(n);
+        Teren.Adresa.ActualizeazaInstantaneuNomenclatoare(n);
         foreach (ParcelaVM p in Parcele.Elemente)
         {
-            p.A(n);
+            p.ActualizeazaInstantaneuNomenclatoare(n);
         }
 
         foreach (CladireVM c in Cladiri.Elemente)
@@ -550,15 +549,24 @@ public sealed class DocumentCgxmlVM : EntitateVM
 
         foreach (InscriereVM i in Inscrieri.Elemente)
         {
-            i.A(n);
+            i.Reancuseaza(n);
         }
 
         // The refresh runs over every node only after all nodes have the new nomenclatures.
         foreach (EntitateVM e in CuDescendentii())
         {
-            e.d();
+            e.AnuntaReafisare();
         }
     }
+
+    /// <summary>După scrierea în model, valorile scrise devin cele salvate: câmpuri, entități noi, ștergeri, contururi.</summary>
+    private void Reinnoieste() => MarcheazaSalvat();
+
+    /// <summary>Calea sau numărul documentului s-au schimbat: titlul și rezumatul se reafișează.</summary>
+    internal void Reconstruieste() => AnuntaReafisare();
+
+    /// <summary>Problemele s-au împărțit: se refac nivelurile și insignele pe tot arborele.</summary>
+    internal void NotificaProbleme() => RecalculeazaAgregate();
 
     /// <summary>Legătura de teren primește numărul terenului din document.</summary>
     private DxfClasses.RegistrationXEntity CreeazaLegatura(LegaturaVM e) =>

@@ -84,7 +84,7 @@ namespace VelviLin.Core.CgxmlEditor
             // With no document the action still runs, only without history brackets, so changes
             // made before attachment are not grouped.
             var doc = Document?.Istoric;
-            doc?.A();
+            doc?.IncepeGrup();
             try
             {
                 schimbari();
@@ -93,7 +93,7 @@ namespace VelviLin.Core.CgxmlEditor
             {
                 // In finally so the step is closed even when the changes throw; otherwise the
                 // history would stay open and absorb later edits.
-                doc?.a();
+                doc?.IncheieGrup();
             }
         }
 
@@ -198,7 +198,7 @@ namespace VelviLin.Core.CgxmlEditor
             // depends on this child.
             for (var p = Parinte; p != null; p = p.Parinte)
                 p.Anunta(nameof(EsteModificat));
-            Document?.A(this, camp);
+            Document?.Schimba(this, camp);
         }
 
         protected bool SeRestaureaza => Document?.Istoric.SeAplica == true;
@@ -228,7 +228,7 @@ namespace VelviLin.Core.CgxmlEditor
         {
             // Fields are cleared before EsteNou, and children after, so the final EsteModificat
             // notice reads the fully cleared state.
-            foreach (var camp in _campuri) camp.A();
+            foreach (var camp in _campuri) camp.MarcheazaSalvat();
             EsteNou = false;
             foreach (var copil in Copii) copil.MarcheazaSalvat();
             Anunta(nameof(EsteModificat));

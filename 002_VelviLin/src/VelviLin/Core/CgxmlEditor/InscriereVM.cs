@@ -21,20 +21,20 @@ public sealed class InscriereVM : EntitateVM
     {
         Original = inscriere;
         _n = n;
-        TipInscriere = Camp(new CampLista(cE, ce, n.Lista(eu), inscriere.RegistrationType) { Obligatoriu = true });
+        TipInscriere = Camp(new CampLista(cE, ce, n.Lista(Liste.TipInscriere), inscriere.RegistrationType) { Obligatoriu = true });
         ParteaCf = Camp(new CampOptiuni(cO, Bjq,
             [new(Nz, BjR), new(aca, Bjr)], inscriere.LBPartNo) { Obligatoriu = true, Ajutor = BjS });
         Pozitie = Camp(new CampText(cP, cp, inscriere.Position) { Format = FormatText.Intreg, Obligatoriu = true });
-        TipDrept = Camp(new CampLista(cF, cf, n.Lista(eT), inscriere.RightType));
+        TipDrept = Camp(new CampLista(cF, cf, n.Lista(Liste.TipDrept), inscriere.RightType));
         DetaliiDrept = Camp(new CampText(cG, cg, inscriere.RightComment) { Ajutor = Bjs });
         TextNotare = Camp(new CampText(cR, gN, inscriere.Notes) { Multilinie = true, Ajutor = BjT });
-        ModDobandire = Camp(new CampLista(cH, ch, n.Lista(et), inscriere.Title));
-        TipCota = Camp(new CampLista(cI, ci, n.Lista(eW), inscriere.QuotaType)
+        ModDobandire = Camp(new CampLista(cH, ch, n.Lista(Liste.ModDobandire), inscriere.Title));
+        TipCota = Camp(new CampLista(cI, ci, n.Lista(Liste.TipCota), inscriere.QuotaType)
         { FiltruDependent = e => string.Equals(e.Cod, Fs, StringComparison.OrdinalIgnoreCase), Ajutor = Bjt });
         Cota = Camp(new CampText(cK, ck, inscriere.ActualQuota) { Ajutor = BjU });
         CotaInitiala = Camp(new CampText(cJ, cj, inscriere.InitialQuota));
         Valoare = Camp(new CampText(cM, cm, inscriere.ValueAmount) { Format = FormatText.Zecimal });
-        Moneda = Camp(new CampLista(cL, cl, n.Lista(ey), inscriere.ValueCurrency));
+        Moneda = Camp(new CampLista(cL, cl, n.Lista(Liste.Moneda), inscriere.ValueCurrency));
         DataCererii = Camp(new CampData(cQ, cq, inscriere.AppDate));
         Comentarii = Camp(new CampText(cN, cn, inscriere.Comments) { Multilinie = true });
         Act = new ActVM(inscriere.deed ?? new DxfClasses.Deed(), n, this);
@@ -137,7 +137,7 @@ public sealed class InscriereVM : EntitateVM
         base.LaSchimbareCamp(camp);
     }
 
-    internal override void IndataDupaEditareaCampului() => ActualizeazaVizibilitatea(null);
+    internal override void Reimprospateaza() => ActualizeazaVizibilitatea(null);
 
     /// <summary>
     /// Reevalueaza campurile care depind de tipul inscrierii, partea CF si tipul dreptului: filtrul tipurilor de drept,
@@ -257,11 +257,11 @@ public sealed class InscriereVM : EntitateVM
     internal void Reancuseaza(Nomenclatoare.InstantaneuNomenclatoare n)
     {
         _n = n;
-        TipInscriere.Lista = n.Lista(eu);
-        TipDrept.Lista = n.Lista(eT);
-        ModDobandire.Lista = n.Lista(et);
-        TipCota.Lista = n.Lista(eW);
-        Moneda.Lista = n.Lista(ey);
+        TipInscriere.Lista = n.Lista(Liste.TipInscriere);
+        TipDrept.Lista = n.Lista(Liste.TipDrept);
+        ModDobandire.Lista = n.Lista(Liste.ModDobandire);
+        TipCota.Lista = n.Lista(Liste.TipCota);
+        Moneda.Lista = n.Lista(Liste.Moneda);
         Act.Reancuseaza(n);
         foreach (PersoanaVM persoana in Persoane) persoana.Reancuseaza(n);
         ActualizeazaVizibilitatea(null);
@@ -269,10 +269,10 @@ public sealed class InscriereVM : EntitateVM
     }
 
     /// <summary>Pe langa marcarea de baza, sterge indicatorul stergerilor in asteptare.</summary>
-    internal override void MarcheazaPrezentatPentruForma()
+    internal override void MarcheazaSalvat()
     {
         AreStergeri = false;
-        base.MarcheazaPrezentatPentruForma();
+        base.MarcheazaSalvat();
     }
 
     private void LaSchimbareaListeiPersoane(object? sender, NotifyCollectionChangedEventArgs e)

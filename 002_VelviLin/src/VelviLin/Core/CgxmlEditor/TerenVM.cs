@@ -84,11 +84,11 @@ public sealed class TerenVM:EntitateVM
     /// </summary>
     public override bool EsteModificat=>base.EsteModificat || Contur.EsteModificat;
 
-    internal override void ValideazaTopologie()
+    internal override void MarcheazaSalvat()
     {
-        Contur.ValideazaTopologie();
-        // The outline is checked before the base checks.
-        base.ValideazaTopologie();
+        Contur.MarcheazaSalvat();
+        // The outline is marked saved before the fields.
+        base.MarcheazaSalvat();
     }
 
     public override TipEntitate Tip=>TipEntitate.Teren;
@@ -123,7 +123,7 @@ public sealed class TerenVM:EntitateVM
         if(NrTopo.EsteModificat) teren.TopoNo=NrTopo.ValoareModel;
         // The outline and the address are written every time; each decides for itself what
         // changed.
-        Contur.ScrieLaPolyline(teren);
+        Contur.ScrieIn(teren);
         Adresa.Asociaza(teren.address);
     }
 }

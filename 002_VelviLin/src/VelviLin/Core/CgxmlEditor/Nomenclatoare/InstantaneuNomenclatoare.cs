@@ -35,8 +35,8 @@ namespace VelviLin.Core.CgxmlEditor.Nomenclatoare
             IReadOnlyDictionary<string, string> coduriPostale,
             IReadOnlyDictionary<string, ConfigLoader.DataLoader.InfoTipDrept> tipuriDrept)
         {
-            // List names are looked up without regard to case, so Lista("utilizat") finds the
-            // "Utilizat" list; duplicate names differing only by case would make ToDictionary
+            // List names are looked up without regard to case, so Lista("usecat") finds the
+            // "USECAT" list; duplicate names differing only by case would make ToDictionary
             // throw.
             _liste = liste.ToDictionary(kv => kv.Key, kv => new ListaCoduri(kv.Key, kv.Value), StringComparer.OrdinalIgnoreCase);
 
@@ -175,18 +175,18 @@ namespace VelviLin.Core.CgxmlEditor.Nomenclatoare
         public static InstantaneuNomenclatoare DinDataLoader(ConfigLoader.DataLoader dl) => new(
             liste: new Dictionary<string, IEnumerable<KeyValuePair<string, string>>>
             {
-                ["Utilizat"] = dl.UseCat.ToList(),
-                ["Destinatie"] = dl.BuildDest.ToList(),
-                ["TipDocument"] = dl.DocType.ToList(),
-                ["TipDocIdentitate"] = dl.IdCardType.ToList(),
-                ["TipInscriere"] = dl.RegistrationType.ToList(),
-                ["TipStrada"] = dl.StreetType.ToList(),
-                ["TipTitlu"] = dl.TitleType.ToList(),
-                ["TipDrept"] = dl.RightName.ToList(),
-                ["Tara"] = dl.Country.ToList(),
-                ["Moneda"] = dl.Currency.ToList(),
-                ["TipCota"] = dl.QuotaType.ToList(),
-                ["Sector"] = dl.District.ToList(),
+                [Liste.Folosinta] = dl.UseCat.ToList(),
+                [Liste.DestinatieConstructie] = dl.BuildDest.ToList(),
+                [Liste.TipAct] = dl.DocType.ToList(),
+                [Liste.TipActIdentitate] = dl.IdCardType.ToList(),
+                [Liste.TipInscriere] = dl.RegistrationType.ToList(),
+                [Liste.TipArtera] = dl.StreetType.ToList(),
+                [Liste.ModDobandire] = dl.TitleType.ToList(),
+                [Liste.TipDrept] = dl.RightName.ToList(),
+                [Liste.Tara] = dl.Country.ToList(),
+                [Liste.Moneda] = dl.Currency.ToList(),
+                [Liste.TipCota] = dl.QuotaType.ToList(),
+                [Liste.TipZona] = dl.District.ToList(),
             },
             judete: dl.Judete.Values.Select(j => new JudetN(j.Id, j.Nume)).ToList(),
             uaturi: dl.Comune.Values.Select(u => new UatN(u.UAT, u.Nume, u.Siruta, u.JudetId)).ToList(),

@@ -4,7 +4,7 @@ namespace baa {
     internal partial class cal {
         // Tabel gol: fiecare slot are deja șirul vid, deci niciun accesor nu decodează și niciunul nu aruncă.
         static cal() {
-            hpc = new System.String[1412];
+            hpc = new System.String[1435];
             System.Array.Fill(hpc, System.String.Empty);
         }
         public static System.String @add() {
@@ -3177,6 +3177,75 @@ namespace baa {
         }
         public static System.String Jn() {
             return hpc[1411] ?? hpd(1411, 4352, 0);
+        }
+        public static System.String aVj() {
+            return hpc[1412] ?? hpd(1412, 4352, 0);
+        }
+        public static System.String aVJ() {
+            return hpc[1413] ?? hpd(1413, 4352, 0);
+        }
+        public static System.String aVK() {
+            return hpc[1414] ?? hpd(1414, 4352, 0);
+        }
+        public static System.String aVk() {
+            return hpc[1415] ?? hpd(1415, 4352, 0);
+        }
+        public static System.String aVL() {
+            return hpc[1416] ?? hpd(1416, 4352, 0);
+        }
+        public static System.String aVl() {
+            return hpc[1417] ?? hpd(1417, 4352, 0);
+        }
+        public static System.String aVM() {
+            return hpc[1418] ?? hpd(1418, 4352, 0);
+        }
+        public static System.String aVm() {
+            return hpc[1419] ?? hpd(1419, 4352, 0);
+        }
+        public static System.String EC() {
+            return hpc[1420] ?? hpd(1420, 4352, 0);
+        }
+        public static System.String aVE() {
+            return hpc[1421] ?? hpd(1421, 4352, 0);
+        }
+        public static System.String aVe() {
+            return hpc[1422] ?? hpd(1422, 4352, 0);
+        }
+        public static System.String aVF() {
+            return hpc[1423] ?? hpd(1423, 4352, 0);
+        }
+        public static System.String aVf() {
+            return hpc[1424] ?? hpd(1424, 4352, 0);
+        }
+        public static System.String aVG() {
+            return hpc[1425] ?? hpd(1425, 4352, 0);
+        }
+        public static System.String aVg() {
+            return hpc[1426] ?? hpd(1426, 4352, 0);
+        }
+        public static System.String aVH() {
+            return hpc[1427] ?? hpd(1427, 4352, 0);
+        }
+        public static System.String aVh() {
+            return hpc[1428] ?? hpd(1428, 4352, 0);
+        }
+        public static System.String aVI() {
+            return hpc[1429] ?? hpd(1429, 4352, 0);
+        }
+        public static System.String aVi() {
+            return hpc[1430] ?? hpd(1430, 4352, 0);
+        }
+        public static System.String lr() {
+            return hpc[1431] ?? hpd(1431, 4352, 0);
+        }
+        public static System.String BBk() {
+            return hpc[1432] ?? hpd(1432, 4352, 0);
+        }
+        public static System.String BlM() {
+            return hpc[1433] ?? hpd(1433, 4352, 0);
+        }
+        public static System.String aSn() {
+            return hpc[1434] ?? hpd(1434, 4352, 0);
         }
     }
 }

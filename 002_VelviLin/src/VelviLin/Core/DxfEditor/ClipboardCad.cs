@@ -294,7 +294,7 @@ namespace VelviLin.Core.DxfEditor
                 if (DxfCititorUniversal.EsteSemnaturaDwg(date.AsSpan(offset, 6)))
                 {
                     using MemoryStream ms = new(date, offset, date.Length - offset, writable: false);
-                    DxfDocument doc = DxfCititorUniversal.DinFluxCad(ms, solicitaDwg: true);
+                    DxfDocument doc = DxfCititorUniversal.DinFluxCad(ms, dwg: true);
                     sursa = $"binar DWG {System.Text.Encoding.ASCII.GetString(date, offset, 6)}, {date.Length} octeti";
                     return ClipboardDxfHelper.ExtractSupportedEntities(doc);
                 }
@@ -316,7 +316,7 @@ namespace VelviLin.Core.DxfEditor
         private static List<EntityObject>? CitesteAsciiDxf(byte[] date, out string sursa)
         {
             using MemoryStream ms = new(date, writable: false);
-            DxfDocument doc = DxfCititorUniversal.DinFluxCad(ms, solicitaDwg: false);
+            DxfDocument doc = DxfCititorUniversal.DinFluxCad(ms, dwg: false);
             sursa = $"DXF ASCII binar, {date.Length} octeti";
             return ClipboardDxfHelper.ExtractSupportedEntities(doc);
         }

@@ -1,0 +1,123 @@
+using netDxf;
+using netDxf.Entities;
+using netDxf.Tables;
+using VelviLin.Core.DxfEditor;
+using VelviLin.Core.DxfEditor.Commands;
+using VelviLin.Core.Sectoare;
+using Xunit;
+
+namespace VelviLin.Tests;
+
+public class DxfEditorTests
+{
+    private static Polyline2D Patrat(double x, double y, double l, string layer) =>
+        new([new(x, y), new(x + l, y), new(x + l, y + l), new(x, y + l)], true) { Layer = new Layer(layer) };
+
+    [Fact]
+    public void ComenzileSchimbaDesenulIarUndoIlReface()
+    {
+        var doc = new DxfDocument();
+        var text = new Text("12", new Vector3(5, 5, 0), 2.5) { Layer = new Layer("PARCELE") };
+        var parcela = Patrat(0, 0, 10, "PARCELE");
+        doc.Entities.Add(text);
+        doc.Entities.Add(parcela);
+        var vm = new DxfEditorViewModel();
+        vm.LoadDocument(doc, null);
+        var linie = new Line(new Vector2(0, 0), new Vector2(3, 4));
+
+        vm.CommandManager.Execute(new PasteEntitiesCommand(vm, [linie], null));
+        vm.CommandManager.Execute(new DeleteEntitiesCommand(vm, [parcela]));
+        vm.CommandManager.Execute(new MoveTextCommand(vm, text, 5, 5, 7, 8));
+        vm.CommandManager.Execute(new ChangeMultipleEntitiesLayerCommand(vm, [text, linie], "NOU"));
+
+        Assert.True(vm.IsModified);
+        Assert.Single(doc.Entities.Lines);
+        Assert.Empty(doc.Entities.Polylines2D);
+        Assert.Equal((7.0, 8.0), (text.Position.X, text.Position.Y));
+        Assert.Equal("NOU", text.Layer.Name);
+        Assert.True(doc.Layers.Contains("NOU"));
+
+        while (vm.CommandManager.CanUndo) vm.CommandManager.Undo();
+
+        Assert.Empty(doc.Entities.Lines);
+        Assert.Same(parcela, Assert.Single(doc.Entities.Polylines2D));
+        Assert.Equal((5.0, 5.0), (text.Position.X, text.Position.Y));
+        Assert.Equal("PARCELE", text.Layer.Name);
+    }
+
+    [Fact]
+    public void DesenulFaraEofNuSeDeschide()
+    {
+        var cale = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dxf");
+        File.WriteAllText(cale, "0\nSECTION\n2\nENTITIES\n0\nENDSEC\n");
+        try
+        {
+            var ex = Assert.Throws<DxfFisierException>(() => DxfFisier.Incarca(cale));
+            Assert.Contains("trunchiat", ex.Message);
+        }
+        finally { File.Delete(cale); }
+    }
+
+    [Fact]
+    public void FiltrulAscundeCeEInAfaraImobilelorSiLayereleFaraRol()
+    {
+        var doc = new DxfDocument();
+        doc.Entities.Add(Patrat(0, 0, 10, "IMOBILE"));
+        var inauntru = new Text("1", new Vector3(5, 5, 0), 1) { Layer = new Layer("NR") };
+        var pePerete = new Text("2", new Vector3(10.005, 3, 0), 1) { Layer = new Layer("NR") };
+        var afara = new Text("3", new Vector3(20, 5, 0), 1) { Layer = new Layer("NR") };
+        var faraRol = new Text("4", new Vector3(5, 5, 0), 1) { Layer = new Layer("ALTCEVA") };
+        foreach (var t in new[] { inauntru, pePerete, afara, faraRol }) doc.Entities.Add(t);
+        var roluri = new Dictionary<string, string> { [FiltruSectorInrudit.RolImobile] = "imobile", ["Numere"] = "nr" };
+
+        var ascunse = FiltruSectorInrudit.Ascunse(doc, roluri);
+
+        Assert.Equal(new EntityObject[] { afara, faraRol }.ToHashSet(), ascunse);
+    }
+
+    [Fact]
+    public void TraducereaDuceLayerulPeRolulLui()
+    {
+        var t = new TraducereLayere(
+            new Dictionary<string, string> { ["Parcele"] = "PARCELE", ["Cladiri"] = "" },
+            new Dictionary<string, string> { ["Parcele"] = "parc_s2", ["Cladiri"] = "CLAD_S2" });
+
+        Assert.Equal(("Parcele", "PARCELE"), t.InPlansa("PARC_S2"));
+        Assert.Equal((null, "CLAD_S2"), t.InPlansa("CLAD_S2"));
+        Assert.Equal("parc_s2", t.InReferinta("parcele"));
+        Assert.Null(t.LayerulRolului("Drumuri"));
+    }
+
+    [Fact]
+    public void SectorulAdusPastreazaStareaSiPrefixulNuSeCiocneste()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(dir, "s2")).FullName;
+            File.WriteAllText(Path.Combine(folder, "config.xml"),
+                "<config><sector><sectorId>2</sectorId><numeComuna>Vad</numeComuna></sector>" +
+                "<roluri><MainParcelPolylineLayerName>IMOBILE</MainParcelPolylineLayerName></roluri></config>");
+            var info = InfoSector.Citeste(folder)!;
+            StareSectoareInrudite.CaleInlocuita = Path.Combine(dir, "sectoare.json");
+            var primul = new SectorReferit(info, new DxfDocument(), info.CalePlansa, default) { Vizibil = false, Blocat = false };
+            primul.LayereAscunse.Add("NR");
+            StareSectoareInrudite.Retine(primul);
+
+            var vm = new DxfEditorViewModel();
+            vm.AdaugaReferinta(new SectorReferit(info, new DxfDocument(), info.CalePlansa, default));
+            vm.AdaugaReferinta(new SectorReferit(info, new DxfDocument(), info.CalePlansa, default));
+
+            Assert.Equal(["sec2", "sec2_2"], vm.Referinte.Select(r => r.Prefix));
+            Assert.Equal("sec2_2/sec2 — Vad", vm.Referinte[1].Titlu);
+            Assert.All(vm.Referinte, r => Assert.False(r.Vizibil || r.Blocat));
+            Assert.All(vm.Referinte, r => Assert.Contains("nr", r.LayereAscunse));
+            Assert.Same(vm.Referinte[0], vm.Referinta(folder + Path.DirectorySeparatorChar));
+        }
+        finally
+        {
+            StareSectoareInrudite.CaleInlocuita = null;
+            Directory.Delete(dir, true);
+        }
+    }
+}

@@ -129,7 +129,7 @@ public partial class DxfEditorView
         // All polylines go in one paste command, so a single undo removes the whole vectorized
         // batch.
         _vm.CommandManager.Execute(new PasteEntitiesCommand(_vm, entitati, null));
-        INCEPUTUndo();
+        UpdateUndoRedo();
         DesenCVM();
         // The layer count is taken from all contours given, including any skipped for having fewer
         // than 3 points.
@@ -254,7 +254,7 @@ public partial class DxfEditorView
                 _renderer.Render(dc, w, h,
                     _cursorScreen,
                     _currentSnap,
-                    (_vm.CurrentTool == EditorToolType.Line || _vm.CurrentTool == EditorToolType.Polyline) && _drawingPoints.Count > 0 ? _drawingPoints : null,
+                    (_vm.CurrentTool == EditorToolType.DrawLine || _vm.CurrentTool == EditorToolType.DrawPolyline) && _drawingPoints.Count > 0 ? _drawingPoints : null,
                     _currentSnap?.Point,
                     _measurePoints.Count > 0 ? _measurePoints : null,
                     _measurePreview,
@@ -359,7 +359,7 @@ public partial class DxfEditorView
 
     private void DupaIncarcareDocument()
     {
-        INCEPUTUndo();
+        UpdateUndoRedo();
         ReimprospateazaPanouri();
         // The flag is reset here for the next load, while finishing the load is deferred until
         // layout at Loaded priority.
@@ -372,7 +372,7 @@ public partial class DxfEditorView
     /// <summary>Manerele de rotire sunt disponibile doar în modul Editor, fără tool activ
     /// și fără altă operație (lipire, drag confirmat, selecție) în curs.</summary>
     private bool ManereRotireDisponibile =>
-        _vm.Mode == EditorMode.Editor && _vm.CurrentTool == EditorToolType.None
+        _vm.Mode == EditorMode.Editor && _vm.CurrentTool is EditorToolType.None or EditorToolType.Select
         && !_isStickyText && !_isStickyVertex && !_isStickyPaste
         && !(_isDraggingEntity && _dragConfirmed)
         && !_isLassoSelect && !_isRectSelectWaitingSecondClick && !_isSelectionRect;

@@ -83,7 +83,7 @@ namespace VelviLin.Content
 			// longer has drawings from here, with no related drawings and no unsaved changes.
 			if (Sectoare.InfoSector.AcelasiFolder(grup.SectorCurent, _folderSector))
 			{
-				grup.ActualizeazaDesene(false, false);
+				grup.ActualizeazaDesene(false, false, []);
 			}
 			_folderSector = null;
 		}
@@ -124,11 +124,11 @@ namespace VelviLin.Content
 			{
 				return;
 			}
-			// Drawings still loading and drawings that failed to load are reported as hidden and
-			// untitled, so the group keeps knowing them until they resolve.
-			var refs = _vm.Referinte.Select(r => (r.Folder, r.Vizibil, r.Titlu))
+			// Each drawing goes as (folder, modified, error): loaded ones with their modified flag,
+			// those still loading unmodified, and failed ones with their error text.
+			var refs = _vm.Referinte.Select(r => (r.Folder, r.IsModified, (string)null))
 				.Concat(_seIncarca.Select(f => (f, false, (string)null)))
-				.Concat(_eroriInrudite.Select(e => (e.Key, false, (string)null)))
+				.Concat(_eroriInrudite.Select(e => (e.Key, false, e.Value)))
 				.ToList();
 			Sectoare.SectoareInrudite.Instance.ActualizeazaDesene(true, _vm.IsModified, refs);
 		}
@@ -149,7 +149,7 @@ namespace VelviLin.Content
 			}
 			// Unsaved changes are thrown away only when the user answers Yes; any other answer
 			// keeps the drawing as it is.
-			if (referinta.IsModified && A(string.Format(LocalizedStrings.Sectoare_InruditeneRefresh, referinta.Titlu), LocalizedStrings.Sectoare_Inrudite,
+			if (referinta.IsModified && StwMessageBox(string.Format(LocalizedStrings.Sectoare_InruditeneRefresh, referinta.Titlu), LocalizedStrings.Sectoare_Inrudite,
 					MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
 			{
 				return;
@@ -166,7 +166,7 @@ namespace VelviLin.Content
 				// later as a change on disk and is not missed.
 				var data = DxfEditorViewModel.StampDisc(referinta.CaleDxf);
 				_vm.InlocuiesteDesenul(referinta, DxfFisier.Incarca(referinta.CaleDxf), data);
-				l();
+				DesenCVM();
 				MessageManager.SendStatus(string.Format(LocalizedStrings.SectoareInrudite_Refreshed, referinta.Titlu), System.Windows.Media.Brushes.Yellow);
 				return true;
 			}
@@ -180,12 +180,12 @@ namespace VelviLin.Content
 		/// <summary>
 		///  Întrebăm ce facem cu un desen schimbat pe disc: îl suprascriem, îl reîncărcăm sau renunțăm.
 		/// </summary>
-		private PlansaDeDisc IntreabaPlansaDeDisc(string nume)
+		private OptiuneConflict IntreabaPlansaDeDisc(string nume)
 		{
-			var raspuns = A($"{nume}{LocalizedStrings.Sectoare_ModificatPeDisc}", LocalizedStrings.Sectoare_Inrudite,
+			var raspuns = StwMessageBox($"{nume}{LocalizedStrings.Sectoare_ModificatPeDisc}", LocalizedStrings.Sectoare_Inrudite,
 				MessageBoxButton.YesNoCancel, MessageBoxImage.Warning);
 			// Yes overwrites, No reloads, and Cancel or closing the dialog abandons.
-			return raspuns == MessageBoxResult.Yes ? PlansaDeDisc.Suprascrie : raspuns == MessageBoxResult.No ? PlansaDeDisc.Reincarca : PlansaDeDisc.Anuleaza;
+			return raspuns == MessageBoxResult.Yes ? OptiuneConflict.Suprascrie : raspuns == MessageBoxResult.No ? OptiuneConflict.Reincarca : OptiuneConflict.Anuleaza;
 		}
 
 		/// <summary>Salvează un desen rudă. Întoarce <c>false</c> dacă nu s-a salvat.</summary>
@@ -197,23 +197,23 @@ namespace VelviLin.Content
 				{
 					// Reloading replaces the edits with the disk copy, so the save is still
 					// reported as not done.
-					case PlansaDeDisc.Reincarca:
+					case OptiuneConflict.Reincarca:
 						ReincarcaReferinta(referinta);
 						return false;
-					case PlansaDeDisc.Anuleaza:
+					case OptiuneConflict.Anuleaza:
 						return false;
 				}
 			}
 			try
 			{
 				var rezultat = _vm.SalveazaReferinta(referinta);
-				MessageManager.SendStatus($"{string.Format(LocalizedStrings.Sectoare_Inrudite, referinta.Titlu)} - {referinta.CaleDxf}{LocalizedStrings.Sectoare_GabaritSalvat}" + A(rezultat), System.Windows.Media.Brushes.Green);
+				MessageManager.SendStatus($"{string.Format(LocalizedStrings.Sectoare_Inrudite, referinta.Titlu)} - {referinta.CaleDxf}{LocalizedStrings.Sectoare_GabaritSalvat}" + AvertizareSnap(rezultat), System.Windows.Media.Brushes.Green);
 				DesenInruditSalvat?.Invoke(referinta.CaleDxf);
 				return true;
 			}
 			catch (Exception ex)
 			{
-				A(ex);
+				AnuntaEroareEditor(ex);
 				return false;
 			}
 		}
@@ -228,7 +228,7 @@ namespace VelviLin.Content
 			// IsModified flag during the loop.
 			foreach (var referinta in _vm.Referinte.Where(r => r.IsModified).ToList())
 			{
-				var raspuns = A($"{referinta.Titlu}{LocalizedStrings.Sectoare_GabaritModificatNesalvat}{referinta.CaleDxf}", LocalizedStrings.Sectoare_Inrudite,
+				var raspuns = StwMessageBox($"{referinta.Titlu}{LocalizedStrings.Sectoare_GabaritModificatNesalvat}{referinta.CaleDxf}", LocalizedStrings.Sectoare_Inrudite,
 					MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
 				if (raspuns == MessageBoxResult.Cancel)
 				{
@@ -256,7 +256,7 @@ namespace VelviLin.Content
 			}
 			// Yes returns the save result, so a failed or abandoned save keeps the drawing in
 			// place.
-			switch (A($"{referinta.Titlu}{LocalizedStrings.Sectoare_GabaristModificatIeie}", LocalizedStrings.Sectoare_Ca7,
+			switch (StwMessageBox($"{referinta.Titlu}{LocalizedStrings.Sectoare_GabaristModificatIeie}", LocalizedStrings.Sectoare_Ca7,
 					MessageBoxButton.YesNoCancel, MessageBoxImage.Question))
 			{
 				case MessageBoxResult.Yes:
@@ -326,14 +326,14 @@ namespace VelviLin.Content
 			{
 				// Hiding clears only measurements and anchored texts of that sector, because those
 				// stay selectable through the scene; other entities keep their selection.
-				foreach (var entitate in _vm.Entities.Where(en => OMoastepath.PathEqual(en.Layer.Referinta?.Folder, sector.Folder) && (en.Kind == EditorEntityKind.Measurement || en.Kind == EditorEntityKind.Text && en.TextAnchor != null)))
+				foreach (var entitate in _vm.Entities.Where(en => Sectoare.InfoSector.AcelasiFolder(en.Layer.Referinta?.Folder, sector.Folder) && (en.Kind == EditorEntityKind.Measurement || en.Kind == EditorEntityKind.Text && en.TextAnchor != null)))
 				{
 					entitate.IsSelected = false;
 				}
 			}
 			_vm.NotifySelectionChanged();
 			_vm.AnuntaReferinteSchimbate();
-			l();
+			DesenCVM();
 		}
 
 		/// <summary>
@@ -351,14 +351,14 @@ namespace VelviLin.Content
 			if (sector.Blocat)
 			{
 				// Locking clears every selected entity of that sector, so none stays editable.
-				foreach (var entitate in _vm.Entities.Where(en => OMoastepath.PathEqual(en.Layer.Referinta?.Folder, sector.Folder)))
+				foreach (var entitate in _vm.Entities.Where(en => Sectoare.InfoSector.AcelasiFolder(en.Layer.Referinta?.Folder, sector.Folder)))
 				{
 					entitate.IsSelected = false;
 				}
 			}
 			_vm.NotifySelectionChanged();
 			_vm.AnuntaReferinteSchimbate();
-			l();
+			DesenCVM();
 			MessageManager.SendStatus(sector.Blocat ? $"{sector.Titlu}{LocalizedStrings.Sectoare_gloriile}" : $"{sector.Titlu}{LocalizedStrings.Sectoare_Inrudite_Rem}", System.Windows.Media.Brushes.Yellow);
 		}
 
@@ -451,7 +451,7 @@ namespace VelviLin.Content
 			_renderer.EstompareReferinte = e.NewValue;
 			// The fade is a fraction shown as a percentage: 0.35 becomes "35%".
 			txtEstompareInrudite.Text = $"{Math.Round(e.NewValue * 100)}%";
-			l();
+			DesenCVM();
 			if (!_aplicAspectul)
 			{
 				RetineAspectulInrudite();
@@ -462,7 +462,7 @@ namespace VelviLin.Content
 		private void K(object sender, RoutedEventArgs e)
 		{
 			_renderer.ArataConturSector = chkConturSector.IsChecked == true;
-			l();
+			DesenCVM();
 			RetineAspectulInrudite();
 		}
 
@@ -630,7 +630,7 @@ namespace VelviLin.Content
 		/// <summary>
 		///  Event handler-ul pentru salvare ca.
 		/// </summary>
-		private void q(object sender, RoutedEventArgs e) => y();
+		private void q(object sender, RoutedEventArgs e) => SalveazaDxfCa();
 
 		/// <summary>
 		///  Salvare.
@@ -655,16 +655,16 @@ namespace VelviLin.Content
 			// A drawing opened from DWG always goes through the save-as path.
 			if (_caleDwg != null)
 			{
-				return y();
+				return SalveazaDxfCa();
 			}
 			if (_vm.Mode == EditorMode.Editor && _vm.PlansaSchimbataPeDisc)
 			{
 				switch (IntreabaPlansaDeDisc(NumeDocument))
 				{
-					case PlansaDeDisc.Reincarca:
+					case OptiuneConflict.Reincarca:
 						a(false);
 						return false;
-					case PlansaDeDisc.Anuleaza:
+					case OptiuneConflict.Anuleaza:
 						return false;
 				}
 			}
@@ -677,12 +677,12 @@ namespace VelviLin.Content
 				{
 					return false;
 				}
-				MessageManager.SendStatus(string.Format(LocalizedStrings.Sectoare_Inrudite_SalvgabaritText, NumeDocument) + A(rezultat), System.Windows.Media.Brushes.Green);
+				MessageManager.SendStatus(string.Format(LocalizedStrings.Sectoare_Inrudite_SalvgabaritText, NumeDocument) + AvertizareSnap(rezultat), System.Windows.Media.Brushes.Green);
 				return true;
 			}
 			catch (Exception ex)
 			{
-				A(ex);
+				AnuntaEroareEditor(ex);
 				return false;
 			}
 		}

@@ -139,13 +139,13 @@ namespace VelviLin.Content
         {
             _vm.CommandManager.Undo();
             // Undo and redo change the entity list, so the canvas is redrawn after each one.
-            RedrawEntities();
+            DesenCVM();
         }
 
         private void BtnRedo_Click(object? sender, RoutedEventArgs e)
         {
             _vm.CommandManager.Redo();
-            RedrawEntities();
+            DesenCVM();
         }
 
         private void BtnZoomFit_Click(object? sender, RoutedEventArgs e)
@@ -154,7 +154,7 @@ namespace VelviLin.Content
             // skipped.
             if (canvasBorder.ActualWidth <= 0) return;
             FitTextDup();
-            RedrawEntities();
+            DesenCVM();
             if (_satelliteActive) ActualizeazaTextSatelit();
         }
 
@@ -201,7 +201,7 @@ namespace VelviLin.Content
             if (_vm.AreaColoringEnabled) ColoreazaArieDeLaAnexa();
             else DezColoreazaArieDeLaAnexa();
             SetNetCad();
-            RedrawEntities();
+            DesenCVM();
         }
         private void DezColoreazaArieDeLaAnexa()
         {
@@ -428,7 +428,7 @@ namespace VelviLin.Content
             // screen Y points down.
             _vm.PanY = viewH / 2.0 + centY * _vm.ZoomLevel;
 
-            RedrawEntities();
+            DesenCVM();
             if (_satelliteActive) ActualizeazaTextSatelit();
         }
 
@@ -459,7 +459,7 @@ namespace VelviLin.Content
             // The selection flags are set directly on the entities, so the view model is told once
             // at the end.
             _vm.NotifySelectionChanged();
-            RedrawEntities();
+            DesenCVM();
         }
 
         private void BtnCopy_Click(object? sender, RoutedEventArgs e)
@@ -562,7 +562,7 @@ namespace VelviLin.Content
             // clipboard.
             string sursa = DescriereClipboard();
             _vm.PasteFromClipboard(true, null, sectorDest);
-            RedrawEntities();
+            DesenCVM();
             MessageManager.SendStatus(
                 "Paste: " + sursa + " lipite" + (sectorDest != null ? " → sectorul " + sectorDest.Titlu + "." : "."),
                 Brushes.Green);
@@ -622,7 +622,7 @@ namespace VelviLin.Content
             var entities = selected.Select(e => e.DxfEntity).ToList();
             var command = new DeleteEntitiesCommand(_vm, entities);
             _vm.CommandManager.Execute(command);
-            RedrawEntities();
+            DesenCVM();
         }
 
         private void BtnImport_Click(object? sender, RoutedEventArgs e)

@@ -35,7 +35,7 @@ namespace VelviLin.Content
                     // the panel are not lost when it rebuilds.
                     dosarVm.SaveChanges();
                     gkj.A(poly, dosarVm.NrDosar);
-                    gkj.l();
+                    gkj.DesenCVM();
                     // The drawing is flagged as modified by hand, because the removal does not go
                     // through the command manager here.
                     gkj._vm.IsModified = true;
@@ -305,7 +305,7 @@ namespace VelviLin.Content
                 var cmd = new ChangeMultipleEntitiesLayerCommand(view._vm, entities, newLayer);
 
                 view._vm.CommandManager.Execute(cmd);
-                view.l();
+                view.DesenCVM();
                 view.G();
             }
 
@@ -347,7 +347,7 @@ namespace VelviLin.Content
                 // ByLayer makes the entities take their layer's colour instead of an explicit one.
                 var cmd = new ChangeMultipleEntitiesColorCommand(view._vm, entities, AciColor.ByLayer);
                 view._vm.CommandManager.Execute(cmd);
-                view.l();
+                view.DesenCVM();
                 view.G();
             }
 
@@ -366,7 +366,7 @@ namespace VelviLin.Content
                     var entities = selected.Select(x => x.DxfEntity).ToList();
                     var cmd = new ChangeMultipleEntitiesColorCommand(view._vm, entities, newColor);
                     view._vm.CommandManager.Execute(cmd);
-                    view.l();
+                    view.DesenCVM();
                     view.G();
                 }
             }
@@ -386,7 +386,7 @@ namespace VelviLin.Content
                 {
                     var cmd = new EditMTextValueCommand(view._vm, mtext, val);
                     view._vm.CommandManager.Execute(cmd);
-                    view.l();
+                    view.DesenCVM();
                 }
             }
 
@@ -462,7 +462,7 @@ namespace VelviLin.Content
                 {
                     var cmd = new EditTextValueCommand(view._vm, text, val);
                     view._vm.CommandManager.Execute(cmd);
-                    view.l();
+                    view.DesenCVM();
                 }
             }
 

@@ -82,7 +82,7 @@ namespace VelviLin.Content
                     _vm.CommandManager.Execute(new ReplaceEntitiesCommand(_vm, entitati.Inlocuite, entitati.Noi, Siruri.Instanta.DescriereComandaGeometriiIe()));
                     ActualizeazaDupaModificare();
                     ActualizeazaPanouri();
-                    Redeseneaza();
+                    DesenCVM();
                 }
                 // The report is shown even when nothing changed, so the user sees why no entities
                 // were produced.

@@ -67,7 +67,7 @@ namespace VelviLin.Content
                     return;
 
                 _renderer.SatelliteTiles = tiles;
-                l();
+                DesenCVM();
             }
             catch (OperationCanceledException) { }
             catch (Exception ex)
@@ -106,8 +106,8 @@ namespace VelviLin.Content
                 // A modified reference is offered for saving before removal; on "No" its changes
                 // are discarded.
                 if (sector.IsModified &&
-                    A(sector.Titlu + baa.cal.Bkb(), baa.cal.BkC(), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
-                    a(sector);
+                    StwMessageBox(sector.Titlu + baa.cal.Bkb(), baa.cal.BkC(), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                    SalveazaReferinta(sector);
 
                 _vm.ScoateReferinta(sector);
             }
@@ -136,7 +136,7 @@ namespace VelviLin.Content
             }
 
             t();
-            l();
+            DesenCVM();
         }
 
         private async Task<bool> TreciPePlansaInrudita(string folderNou)
@@ -165,7 +165,7 @@ namespace VelviLin.Content
                 {
                     var stampDisc = DxfEditorViewModel.StampDisc(infoNou.CalePlansa);
                     var continutNou = await Task.Run(() =>
-                        DxfEditorViewModel.ConvertDxfTo2010(infoNou.CalePlansa));
+                        DxfFisier.Incarca(infoNou.CalePlansa));
 
                     sector = new SectorReferit(infoNou, continutNou, infoNou.CalePlansa, stampDisc);
                 }
@@ -190,7 +190,7 @@ namespace VelviLin.Content
             V();
             F();
             z();
-            l();
+            DesenCVM();
             StareSchimbata?.Invoke();
             // Reîncarcă de pe disc desenele referințelor nemodificate.
             await ReincarcaDeLaDiscAsync();
@@ -214,14 +214,14 @@ namespace VelviLin.Content
                     {
                         var stampDisc = DxfEditorViewModel.StampDisc(sector.CaleDxf);
                         var dxf = await Task.Run(() =>
-                            DxfSerializer.FromBytes(File.ReadAllBytes(sector.CaleDxf), sector.CaleDxf));
+                            DxfFisier.Incarca(sector.CaleDxf));
                         // Checked after the await: during the read the reference may have been
                         // removed or edited, and user edits must not be overwritten by the disk
                         // copy.
                         if (!_vm.Referinte.Contains(sector) || sector.IsModified)
                             continue;
                         _vm.InlocuiesteDesenul(sector, dxf, stampDisc);
-                        l();
+                        DesenCVM();
                         MessageManager.SendStatus(baa.cal.Bch() + sector.Titlu + baa.cal.BkE(), Brushes.Yellow);
                     }
                     catch (Exception ex)

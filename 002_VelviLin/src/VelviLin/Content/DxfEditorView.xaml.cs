@@ -510,7 +510,7 @@ public partial class DxfEditorView
         _hoveredSegmentIndex = -1;
         _hoveredSegmentPoly = null;
         _hoveredSegmentProjection = null;
-        if (_vm.Mode != EditorMode.Editor || _vm.CurrentTool != EditorToolType.Edit) return;
+        if (_vm.Mode != EditorMode.Editor || _vm.CurrentTool is not (EditorToolType.Edit or EditorToolType.Select)) return;
         if (_isStickyVertex || _isStickyText) return;
 
         foreach (var e in _vm.Entities.Where(en => en.IsSelected))

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using netDxf;
 using netDxf.Entities;
+using netDxf.Tables;
 using VelviLin.Core.Sectoare;
 
 namespace VelviLin.Core.DxfEditor
@@ -386,6 +387,7 @@ namespace VelviLin.Core.DxfEditor
         {
             var prefix = r == null ? "" : r.Prefix + "_";
             var entitati = FiltruSectorInrudit.Afisabile(doc).ToList();
+            var dupaNume = new Dictionary<Layer, EditorLayer>();
             foreach (var layer in doc.Layers)
             {
                 var el = new EditorLayer
@@ -398,6 +400,7 @@ namespace VelviLin.Core.DxfEditor
                 if (vizibilitate != null && vizibilitate.TryGetValue((el.Name, r), out var v))
                     (el.IsVisible, el.IsLocked) = v;
                 _layere!.Add(el);
+                dupaNume[layer] = el;
             }
             foreach (var e in entitati)
             {
@@ -408,6 +411,8 @@ namespace VelviLin.Core.DxfEditor
                     Referinta = r,
                     IsSelected = selectate.Contains(e),
                     Bounds = Limite(e),
+                    Layer = e.Layer != null && dupaNume.TryGetValue(e.Layer, out var el) ? el : null,
+                    Kind = e is Text or MText ? EditorEntityKind.Text : EditorEntityKind.Entity,
                 });
             }
         }

@@ -30,5 +30,13 @@ namespace VelviLin.Core.DxfEditor
 
         /// <summary>Bounding box-ul entității.</summary>
         public Rect Bounds { get; set; }
+
+        /// <summary>Layer-ul editorului pe care stă entitatea.</summary>
+        public EditorLayer Layer { get; set; }
+
+        public EditorEntityKind Kind { get; set; }
+
+        /// <summary>Entitatea de care e ancorat un text; <c>null</c> pentru un text liber.</summary>
+        public EntityObject? TextAnchor { get; set; }
     }
 }

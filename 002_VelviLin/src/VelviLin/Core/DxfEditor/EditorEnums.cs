@@ -11,7 +11,4 @@ namespace VelviLin.Core.DxfEditor
 
     /// <summary>Felul unei entități de pe canvas.</summary>
     public enum EditorEntityKind { Entity, Measurement, Text }
-
-    /// <summary>Ce se face cu un desen schimbat pe disc de la încărcare.</summary>
-    public enum PlansaDeDisc { Suprascrie, Reincarca, Anuleaza }
 }

@@ -1,13 +1,6 @@
 using VelviLin.Core.DxfEditor;
-using VelviLin.Core.Sectoare;
 
 namespace VelviLin.Content;
-
-/// <summary>Un rând din panoul sectoarelor: membrul grupului și, dacă e adus în plansă, referința lui.</summary>
-public sealed record RandSectorGrup(MembruGrup Membru, SectorReferit? Referinta)
-{
-    public bool EsteAdus => Referinta != null;
-}
 
 /// <summary>O opțiune a selectorului de sector în care se desenează; <c>null</c> = plansa deschisă.</summary>
 public sealed record OptiuneSelector(SectorReferit? Sector, string Eticheta)

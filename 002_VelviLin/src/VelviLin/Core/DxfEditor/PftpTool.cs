@@ -52,7 +52,7 @@ namespace VelviLin.Core.DxfEditor
         public static RezultatPftp Calculeaza(DxfDocument document, OptiuniPftp optiuni)
         {
             Stopwatch sw = Stopwatch.StartNew();
-            RezultatPftp r = new RezultatPftp { NumeLayer = NumeLayer(optiuni.Componenta) };
+            RezultatPftp r = new RezultatPftp { NumeLayer = NumeLayer(optiuni.Componenta.GetValueOrDefault()) };
 
             // 1. imobilele = poligoane închise, în ordinea din desen
             List<ImobilPftp> imobile = CitesteImobile(document, optiuni, r);
@@ -528,7 +528,7 @@ namespace VelviLin.Core.DxfEditor
 
         private static void PlaseazaTexte(DxfDocument document, OptiuniPftp optiuni, List<ImobilPftp> imobile, List<SursaPftp> surse, Rezultat rezultat, RezultatPftp raport)
         {
-            Layer layer = ObtineLayer(document, raport, optiuni.Componenta);
+            Layer layer = ObtineLayer(document, raport, optiuni.Componenta.GetValueOrDefault());
             double acoperit = 0, total = 0;
             foreach (RezultatTinta tinta in rezultat.Tinte)
             {
@@ -567,7 +567,7 @@ namespace VelviLin.Core.DxfEditor
             if (punct == null) return null;
             // With text height 2, a Tarla label moves down by 3.2 and the other component by 6.4,
             // so the three components stack without overlapping.
-            return new Coordinate(punct.X, punct.Y + DecalajRand(optiuni.Componenta) * optiuni.InaltimeText);
+            return new Coordinate(punct.X, punct.Y + DecalajRand(optiuni.Componenta.GetValueOrDefault()) * optiuni.InaltimeText);
         }
 
         /// <summary>Textele vechi de pe layer-ul componentei aflate în interiorul unui imobil se marchează pentru înlocuire.</summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using VelviLin.CitireActe.Contracte.ModA;
 using VelviLin.CitireActe.ModA.Adrese;
-using ConfigLoader.DataLoader;
+using static ConfigLoader.DataLoader;
 
 namespace VelviLin;
 

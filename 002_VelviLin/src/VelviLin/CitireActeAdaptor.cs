@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Text;
-using ConfigLoader.DataLoader;
+using static ConfigLoader.DataLoader;
 using DxfClasses;
 using VelviLin.CitireActe.ModA.Adrese;
 using VelviLin.CitireActe.ModA.Tipuri;
@@ -81,7 +81,7 @@ public sealed class CitireActeAdaptor
         // its root, so later lookups on the same group stay short.
         string Gaseste(string x) => parinte[x] == x ? x : parinte[x] = Gaseste(parinte[x]);
         // documentele din același grup sunt fețe ale aceluiași act
-        foreach (var grup in rezultat.Grupuri.Where(g => g.Motiv == MotivGrup.Document))
+        foreach (var grup in rezultat.Grupuri)
         {
             // Group members that were rejected, or that are absent from the document list, are
             // dropped so the dictionary lookup never throws; a group left with zero or one member
@@ -133,7 +133,7 @@ public sealed class CitireActeAdaptor
         // win on its state.
         var propuneri = fete.Select(d => (Camp: selector(d.Campuri), Doc: d)).Where(x => x.Camp is not null).ToList();
         if (propuneri.Count == 0) return new() { Cheie = cheie, Stare = StareCamp.Lipsa, Sursa = SursaValoareOcr.Implicit };
-        // Sides are ranked by state first (Reconciliat before Neconcordanta, Incert and Necitit)
+        // Sides are ranked by state first (Ok and Reconciliat before Neconcordanta, Incert, Necitit)
         // and by confidence second, so a confirmed reading beats an uncertain one that has higher
         // confidence.
         var castigator = propuneri.OrderBy(x => StareOrdine(x.Camp!.Stare)).ThenByDescending(x => x.Camp!.Incredere).First();
@@ -146,7 +146,7 @@ public sealed class CitireActeAdaptor
         if (conflict) motive.Add("conflict între documentele persoanei");
         return new()
         {
-            Cheie = cheie, Valoare = c.Valoare, Stare = conflict && c.Stare == StareCamp.Reconciliat ? StareCamp.Neconcordanta : c.Stare,
+            Cheie = cheie, Valoare = c.Valoare, Stare = conflict && DinMotor(c.Stare) is StareCamp.Ok or StareCamp.Reconciliat ? StareCamp.Neconcordanta : DinMotor(c.Stare),
             Sursa = SursaValoareOcr.Citire, Incredere = c.Incredere, Motive = motive,
             Document = castigator.Doc.Id, Regiuni = c.Regiuni, Decupaj = c.Decupaj,
         };
@@ -155,7 +155,10 @@ public sealed class CitireActeAdaptor
     /// <summary>
     /// A lower number ranks higher; any state not listed, such as Lipsa, sorts last with 4.
     /// </summary>
-    private static int StareOrdine(StareCamp s) => s switch { StareCamp.Reconciliat => 0, StareCamp.Neconcordanta => 1, StareCamp.Incert => 2, StareCamp.Necitit => 3, _ => 4 };
+    private static int StareOrdine(StareCamp s) => DinMotor(s) switch { StareCamp.Ok or StareCamp.Reconciliat => 0, StareCamp.Neconcordanta => 1, StareCamp.Incert => 2, StareCamp.Necitit => 3, _ => 4 };
+
+    /// <summary>Starea dată de motor (Acceptat/DeVerificat/Nerezolvat) în vocabularul verificării.</summary>
+    private static StareCamp DinMotor(StareCamp s) => s switch { StareCamp.Acceptat => StareCamp.Ok, StareCamp.DeVerificat => StareCamp.Incert, StareCamp.Nerezolvat => StareCamp.Necitit, _ => s };
 
     private CampVerificare Converteste(Clasificare tip)
     {
@@ -166,8 +169,8 @@ public sealed class CitireActeAdaptor
         var rezultat = new CampVerificare { Cheie = Chei.TipAct, Valoare = tipBd, Stare = tipBd is null ? StareCamp.Neconcordanta : StareCamp.Reconciliat, Sursa = SursaValoareOcr.Citire, Incredere = tip.Incredere };
         // The raw reading is kept only on failure: the mapped form if there is one, otherwise the
         // classifier value.
-        rezultat.ValoareCitita = tipBd is null ? tipUg ?? tip.Valoare : null;
-        rezultat.Motive = tipBd is not null ? [] : tipUg is not null ? ["tip de document care nu poate alimenta câmpul „Act Autentic”"] : ["tipul actului nu s-a stabilit"];
+        rezultat = rezultat with { ValoareCitita = tipBd is null ? tipUg ?? tip.Valoare : null };
+        rezultat = rezultat with { Motive = tipBd is not null ? [] : tipUg is not null ? ["tip de document care nu poate alimenta câmpul „Act Autentic”"] : ["tipul actului nu s-a stabilit"] };
         return rezultat;
     }
 
@@ -210,7 +213,7 @@ public sealed class CitireActeAdaptor
             ? new() { Cheie = cheie, Stare = StareCamp.Necitit, Sursa = SursaValoareOcr.Citire, Document = doc.Id, Regiuni = regiuniAdresa }
             : new()
             {
-                Cheie = cheie, Valoare = c.Valoare, Stare = c.Stare, Sursa = SursaValoareOcr.Citire, Incredere = c.Incredere,
+                Cheie = cheie, Valoare = c.Valoare, Stare = DinMotor(c.Stare), Sursa = SursaValoareOcr.Citire, Incredere = c.Incredere,
                 Motive = [.. c.Motive.Select(m => m.Mesaj)], Document = doc.Id, Regiuni = c.Regiuni.Count > 0 ? c.Regiuni : regiuniAdresa, Decupaj = c.Decupaj,
             };
         var dzd = new Address { Sirsup = null, Siruta = null, Intravilan = false, Zipcode = null };
@@ -346,7 +349,7 @@ public sealed class CitireActeAdaptor
         // value is used; otherwise the code is looked up by locality id.
         var cp = dzd.Siruta is null ? null : dzd.Sirsup == dzd.Siruta ? CodPostalAcelasiCod : _n.CoduriPostale.GetValueOrDefault(dzd.Siruta);
         var rezultat = new CampVerificare { Cheie = Chei.CodPostal, Valoare = cp, Stare = cp is null ? StareCamp.Neconcordanta : stareUat, Sursa = SursaValoareOcr.Derivat };
-        rezultat.Motive = cp is not null ? [] : ["codul poștal nu a fost găsit"];
+        rezultat = rezultat with { Motive = cp is not null ? [] : ["codul poștal nu a fost găsit"] };
         return rezultat;
     }
 
@@ -529,7 +532,7 @@ public sealed class CitireActeAdaptor
                 return;
             }
             // A confirmed reading is not overwritten by the list; the mismatch is only flagged.
-            if (c.Stare == StareCamp.Reconciliat)
+            if (c.Stare is StareCamp.Ok or StareCamp.Reconciliat)
             {
                 campuri[cheie] = c with { ValoareLista = dinLista, Stare = StareCamp.Neconcordanta,
                     Motive = [.. c.Motive, "valoarea citită diferă de lista de persoane"] };

@@ -16,6 +16,9 @@ public sealed record NomenclatoareOcr(
     IReadOnlyDictionary<string, string> CoduriPostale
 )
 {
+    /// <summary>Codul SIRUTA pus localităților care nu au unul în registru.</summary>
+    public const string SirutaInexistent = "0";
+
     /// <summary>
     /// Passes the loader's dictionaries as they are, so later changes to them show through this
     /// bundle.

@@ -52,7 +52,7 @@ namespace VelviLin
 
         private void OpenOcrProcessor(object sender, RoutedEventArgs e)
         {
-            mainContent.Content = new OcrProcessorControl();
+            mainContent.Content = new OcrUserControl();
         }
 
         private void BrandsSplitter_DragDelta(object sender, DragDeltaEventArgs e)

@@ -144,7 +144,7 @@ namespace VelviLin
                 var nomenclatoare = NomenclatoareOcr.DinDataLoader(ConfigLoader.DataLoader.Instance);
                 var (motor, configurare) = await Motor(new CatalogUatVelviLin(nomenclatoare));
                 var adaptor = new CitireActeAdaptor(nomenclatoare, configurare.Config.MapareTipAct,
-                    CGDocManager.Instance?.PresetReader?.persoaneLista);
+                    CGDocManager.IsInitialized ? CGDocManager.Instance.PresetReader?.persoaneLista : null);
                 Acte.Clear();
                 Elibereaza();
                 foreach (var (sursa, eticheta) in surse)
@@ -184,7 +184,7 @@ namespace VelviLin
         /// <summary>Persoanele actelor selectate intră în lista de persoane a sectorului.</summary>
         private void BtnAccepta_Click(object sender, RoutedEventArgs e)
         {
-            var lista = CGDocManager.Instance?.PresetReader;
+            var lista = CGDocManager.IsInitialized ? CGDocManager.Instance.PresetReader : null;
             if (lista == null)
             {
                 txtStare.Text = "Lista de persoane a sectorului nu este încărcată.";

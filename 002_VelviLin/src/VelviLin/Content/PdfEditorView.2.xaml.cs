@@ -1,3 +1,4 @@
+using ModEditor = VelviLin.Content.ModLucru;
 using VelviLin.Core.PdfEditor;
 using System;
 using System.Collections.Generic;
@@ -46,7 +47,7 @@ namespace VelviLin.Content
                 // Toggles the split after this page and redraws everything, so the separator shows
                 // the new state.
                 pagina.SplitDupa = !pagina.SplitDupa;
-                ReafiseazaMiniaturi();
+                ConstruiesteOrganizarea();
                 e.Handled = true;
             }
         }
@@ -186,7 +187,7 @@ namespace VelviLin.Content
             Focus();
             if (e.ClickCount == 2)
             {
-                DeschideImaginePagina(pagina);
+                DeschidePaginaInAdnotare(pagina);
                 e.Handled = true;
                 return;
             }
@@ -272,8 +273,8 @@ namespace VelviLin.Content
             base.OnInitialized(e);
             overviewScroll.AllowDrop = true;
             overviewScroll.DragOver += OverviewScroll_DragOver;
-            overviewScroll.Drop += OverviewScroll_Drop;
-            overviewScroll.DragLeave += OverviewScroll_DragLeave;
+            overviewScroll.Drop += ThumbnailPanel_Drop;
+            overviewScroll.DragLeave += ThumbnailPanel_DragLeave;
             overviewScroll.PreviewMouseLeftButtonDown += OverviewScroll_PreviewMouseLeftButtonDown;
         }
         private static List<string> FisierePdfTrase(DragEventArgs e)
@@ -336,7 +337,7 @@ namespace VelviLin.Content
             // left alone, so repeated DragOver events don't remove and re-add it on every mouse
             // move.
             if ((from b in thumbnailPanel.Children.OfType<Border>()
-                 select IndexInPanou(b)).DefaultIfEmpty(-1).First() == pozitie)
+                 select IndexMiniatura(b)).DefaultIfEmpty(-1).First() == pozitie)
             {
                 return;
             }
@@ -526,9 +527,7 @@ namespace VelviLin.Content
                 {
                     return File.ReadAllBytes(_vm.FilePath);
                 }
-                using MemoryStream memoryStream = new MemoryStream();
-                _vm.ConstruiesteDocumentDinInstantaneu(instantaneu).Save(memoryStream, false);
-                return memoryStream.ToArray();
+                return _vm.ConstruiesteDocument(instantaneu, false, false);
             });
         }
         private string NumeBaza => Path.GetFileNameWithoutExtension(_vm.FileName);

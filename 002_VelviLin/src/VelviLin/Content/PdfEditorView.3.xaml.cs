@@ -1,5 +1,6 @@
 using VelviLin.Core.PdfEditor;
 using VelviLin.Core.PdfEditor.Motor;
+using VelviLin.Core.PdfEditor.Adnotari;
 using VelviLin.Helpers;
 using System;
 using System.Collections.Generic;
@@ -43,21 +44,6 @@ namespace VelviLin.Content
 
         #region Încărcare
 
-        private async Task IncarcaAsync(string cale)
-        {
-            try
-            {
-                // The PDF is opened on a worker thread so a large file does not freeze the UI;
-                // Incarca then runs back on the UI thread after the await.
-                DocumentPdfium doc = await Task.Run(() => DocumentPdfium.Deschide(cale));
-                Incarca(cale, doc);
-            }
-            catch (Exception ex)
-            {
-                AfiseazaEroareCentrala($"{AppConstant.cLRo.MesajEroare}\n{DescriereEroare(ex)}");
-                MessageManager.SendStatus($"{AppConstant.cLRo.MesajEroare}{ex.Message}", Brushes.Red);
-            }
-        }
         #endregion
 
         #region Tratare erori
@@ -194,7 +180,7 @@ namespace VelviLin.Content
         {
             // Any open in-place editor is closed before the switch so its content is not left
             // attached to a view that is about to hide.
-            vizualizator.InchideEditorul(revinoLaZonaCitirii: true);
+            vizualizator.InchideEditorul(true);
             // While FilePath is null the current mode is reapplied, not the requested one. The
             // toggle buttons are still reset to match _mod.
             AplicaMod(_vm.FilePath == null ? _mod : mod);
@@ -242,11 +228,11 @@ namespace VelviLin.Content
             try
             {
                 MutaUneltele(peDouaRanduri: false);
-                ArataEtichetele(_etichete, true);
-                ArataEtichetele(_optionale, true);
-                if (!BaraAPuca()) ArataEtichetele(_etichete, false);
-                if (!BaraAPuca()) ArataEtichetele(_optionale, false);
-                if (!BaraAPuca()) MutaUneltele(peDouaRanduri: true);
+                SeteazaVizibilitate(_etichete, true);
+                SeteazaVizibilitate(_optionale, true);
+                if (!BaraIncape()) SeteazaVizibilitate(_etichete, false);
+                if (!BaraIncape()) SeteazaVizibilitate(_optionale, false);
+                if (!BaraIncape()) MutaUneltele(peDouaRanduri: true);
             }
             finally { _aseazaBara = false; }
         }
@@ -458,7 +444,7 @@ namespace VelviLin.Content
 
             if (fila == FilaLaterala.Comentarii)
             {
-                ConstruiesteComentarii();
+                PreluaEIAfiseazaComentarii();
                 return;
             }
             listaComentarii.Visibility = Visibility.Collapsed;
@@ -583,7 +569,7 @@ namespace VelviLin.Content
             // Search results are shown only in the viewer, which Organizare hides, so opening
             // search switches to reading mode first.
             if (_mod == ModLucru.Organizare) AplicaMod(ModLucru.Citire);
-            vizualizator.InchideEditorul(revinoLaZonaCitirii: true);
+            vizualizator.InchideEditorul(true);
 
             _cautareDeschisa = true;
             barCautare.Visibility = Visibility.Visible;
@@ -650,44 +636,6 @@ namespace VelviLin.Content
 
         private void BtnRezultatUrmator_Click(object sender, System.Windows.RoutedEventArgs e) => Navigheaza(1);
 
-        private async Task CautaAsync(bool pastreazaPozitia)
-        {
-            // Each search takes a new version number before any await. Closing the bar or starting
-            // another search bumps _versiuneCautare, so an older search that finishes later is
-            // dropped at the check after Task.Run.
-            int versiune = ++_versiuneCautare;
-            DocumentPdfium doc = _vm.DocumentBaza;
-            string text = txtCautare.Text;
-            if (doc is null) return;
-
-            // The page text is searched off the UI thread. The search walks _vm.Pages in the
-            // current order and calls CauteInPagina with OriginalIndex, while storing the position
-            // in the view as the second tuple item.
-            List<(PdfPageItem, int, int)> rezultate = await Task.Run(() =>
-            {
-                var gasite = new List<(PdfPageItem, int, int)>();
-                int pagina = 0;
-                foreach (PdfPageItem p in _vm.Pages)
-                {
-                    foreach (int lovitura in doc.CauteInPagina(p.OriginalIndex, text))
-                        gasite.Add((p, pagina, lovitura));
-                    pagina++;
-                }
-                return gasite;
-            });
-
-            // A search finished after a newer one started or after the bar was closed; applying it
-            // would overwrite newer results or bring back hits that were cleared.
-            if (versiune != _versiuneCautare) return; // rezultat depășit
-
-            _rezultateCautare = rezultate;
-            // A re-search after a page change (pastreazaPozitia true) lands on the first hit. A
-            // fresh search starts at -1, so the first Enter or "next" moves to index 0.
-            _rezultatCurent = pastreazaPozitia ? 0 : -1;
-            vizualizator.SeteazaRezultate(_rezultateCautare, _rezultatCurent);
-            ReinfatiseazaRezultatCurent();
-        }
-
         private void Navigheaza(int directie)
         {
             if (_rezultateCautare.Count == 0) return;
@@ -726,7 +674,7 @@ namespace VelviLin.Content
             {
                 // Text extraction runs off the UI thread; the document reference is captured first
                 // so a later reload does not change which document is read.
-                text = await Task.Run(() => doc.TextPaginaCitire(nr - 1));
+                text = await Task.Run(() => doc.CitesteText(nr - 1).Text);
             }
             catch (Exception ex)
             {
@@ -747,7 +695,7 @@ namespace VelviLin.Content
                     // The analysis window gives 1-based page numbers. They are clamped into the
                     // document range so a number past the end opens the last page.
                     int index = Math.Clamp(pagina - 1, 0, _vm.PageCount - 1);
-                    UrmarestePagina(index);
+                    vizualizator.MergiLaPagina(index);
                 });
         }
         #endregion

@@ -1,3 +1,4 @@
+using Mod = VelviLin.Content.ModLucru;
 using VelviLin.Core.PdfEditor;
 using VelviLin.Core.PdfEditor.Adnotari;
 using VelviLin.Core.PdfEditor.Motor;
@@ -51,26 +52,26 @@ namespace VelviLin.Content
             }
             if (e.Key == Key.F && taste == ModifierKeys.Control)
             {
-                DeschideCautarea_Click(sender, e);
+                BtnDeschideCautare_Click(sender, e);
                 e.Handled = true;
                 return;
             }
             if (e.Key == Key.F3)
             {
                 // Shift+F3 steps to the previous search result, F3 alone to the next one.
-                MergiLaRezultat(taste == ModifierKeys.Shift ? -1 : 1);
+                Navigheaza(taste == ModifierKeys.Shift ? -1 : 1);
                 e.Handled = true;
                 return;
             }
             if (e.Key == Key.P && taste == ModifierKeys.Control)
             {
-                Imprima_Click(sender, e);
+                BtnTipareste_Click(sender, e);
                 e.Handled = true;
                 return;
             }
             if (e.Key == Key.D && taste == ModifierKeys.Control)
             {
-                ProprietatiDocument_Click(sender, e);
+                BtnProprietati_Click(sender, e);
                 e.Handled = true;
                 return;
             }
@@ -135,14 +136,14 @@ namespace VelviLin.Content
             if (_mod == Mod.Organizare && !inCasuta &&
                 e.Key == Key.A && taste == ModifierKeys.Control)
             {
-                SelecteazaToatePaginile();
+                SelecteazaTot();
                 e.Handled = true;
                 return;
             }
             if (_mod == Mod.Organizare && !inCasuta &&
                 e.Key == Key.Delete && taste == ModifierKeys.None)
             {
-                EliminaPaginileSelectate();
+                StergeSelectia();
                 e.Handled = true;
                 return;
             }
@@ -151,12 +152,12 @@ namespace VelviLin.Content
             if (e.Key == Key.Escape)
             {
                 if (_cautareDeschisa)
-                    InchideCautarea_Click(sender, e);
+                    BtnInchideCautare_Click(sender, e);
                 else if (modAdnotareSauCitire)
                     vizualizator.StergeSelectia();
                 else if (_mod == Mod.Organizare &&
                          _selectie.Count > 0)
-                    DeselecteazaPaginile();
+                    DeselecteazaTot();
                 else if (_mod == Mod.Organizare)
                     SchimbaMod(Mod.Citire);
                 e.Handled = true;
@@ -171,13 +172,13 @@ namespace VelviLin.Content
             // plain save never fires for the Shift combination.
             if (e.Key == Key.S && Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Shift))
             {
-                SalveazaCa_Click(sender, e);
+                BtnSalveazaCa_Click(sender, e);
                 e.Handled = true;
                 return;
             }
             if (e.Key == Key.S && Keyboard.Modifiers == ModifierKeys.Control)
             {
-                Salveaza_Click(sender, e);
+                BtnSalveaza_Click(sender, e);
                 e.Handled = true;
                 return;
             }
@@ -216,7 +217,7 @@ namespace VelviLin.Content
             }
             catch (Exception ex)
             {
-                MessageBox.Show(Limbi.Şterge(503) + _vm.FileName + Limbi.Şterge(504) + Mesaj(ex),
+                MessageBox.Show(Limbi.Şterge(503) + _vm.FileName + Limbi.Şterge(504) + DescriereEroare(ex),
                     Limbi.Şterge(178), MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
@@ -302,10 +303,10 @@ namespace VelviLin.Content
             // Only the pages the view model reports back get fresh thumbnails; the others keep the
             // images they already have.
             List<PdfPageItem> doarScrise = _vm.DupaSalvare(tinta, continut, documentNou, adnotariNoi);
-            ArmeazaMiniaturi();
+            ActualizeazaDupaModificare();
             GenereazaMiniaturi(doarScrise);
             ActualizeazaTitlul();
-            ActualizeazaInformatiile();
+            ActualizeazaInterfata();
             ActualizeazaInterfata();
             MessageManager.SendStatus(Limbi.Şterge(510) + tinta,
                 Brushes.Green);
@@ -319,7 +320,7 @@ namespace VelviLin.Content
             if (!_vm.IsModified)
                 return true;
             string text = Limbi.Şterge(511) + _vm.FileName + Limbi.Şterge(512);
-            Window? proprietar = FereastraProprietar();
+            Window? proprietar = FereastraParinte();
             MessageBoxResult r = proprietar != null
                 ? MessageBox.Show(proprietar, text,
                     Limbi.Şterge(136), MessageBoxButton.YesNoCancel, MessageBoxImage.Warning)
@@ -465,12 +466,12 @@ namespace VelviLin.Content
             if (comanda.DoarAdnotari)
             {
                 vizualizator.ReimprospateazaAdnotarile();
-                ActualizeazaPanoulAdnotari();
+                ActualizeazaPanouri();
                 GenereazaMiniaturi();
             }
             else
             {
-                ArmeazaMiniaturi();
+                ActualizeazaDupaModificare();
                 ActualizeazaTitlul();
             }
             ActualizeazaInterfata();
@@ -483,7 +484,7 @@ namespace VelviLin.Content
         private void ReimprospateazaDupaComanda(PdfCommand comanda)
         {
             GenereazaMiniaturi(comanda.PaginiDesenate.ToList());
-            ActualizeazaPanoulAdnotari();
+            ActualizeazaPanouri();
             GenereazaMiniaturi();
             ActualizeazaInterfata();
         }

@@ -1,3 +1,4 @@
+using ModEditor = VelviLin.Content.ModLucru;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -5,11 +6,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using VelviLin.Core.BulkProcess;
 using VelviLin.Core.PdfEditor;
 using VelviLin.Core.PdfEditor.Adnotari;
-using VelviLin.Core.PdfEditor.Continut;
-using VelviLin.Core.PdfEditor.Semnaturi;
+using VelviLin.Core.PdfEditor.Semnare;
 using VelviLin.Core.Services;
 using Microsoft.Win32;
 using Ookii.Dialogs.Wpf;
@@ -114,35 +113,35 @@ namespace VelviLin.Content
             // on the page either way.
             if (dialog.Pastreaza)
             {
-                MemoreazaSemnatura(dialog.Png);
+                SalveazaSemnatura(dialog.Png);
             }
             // A drawn signature is loaded with false, whereas an image taken from a file is loaded
             // with true.
-            ImagineSemnatura imagine = IncarcaImagine(dialog.Png, false);
+            ImaginePagina imagine = DecodeazaImagine(dialog.Png, false);
             if (imagine is not null)
             {
-                AdaugaAdnotare(CreeazaAdnotareImagine(imagine, TipAdnotare.Semnatura, 40));
+                vizualizator.PuneInMijloculPaginii(ConstruiesteAdnotare(imagine, TipAdnotare.Semnatura, 40));
             }
         }
 
         private void SemnaturaDinFisier_Click(object sender, RoutedEventArgs e)
         {
-            byte[] octeti = CitesteImagineDinFisier(TextAcces.Defines(TextType.pdfSignatureImageTitle));
+            byte[] octeti = AlegeImagine(TextAcces.Defines(TextType.pdfSignatureImageTitle));
             if (octeti == null)
             {
                 return;
             }
             // If the chosen file cannot be loaded as an image, the method stops before storing
             // anything.
-            ImagineSemnatura imagine = IncarcaImagine(octeti, true);
+            ImaginePagina imagine = DecodeazaImagine(octeti, true);
             if (imagine is null)
             {
                 return;
             }
             // A signature chosen from a file is always stored. It stores the loaded image's bytes,
             // not the raw bytes read from the file.
-            MemoreazaSemnatura(imagine.Octeti);
-            AdaugaAdnotare(CreeazaAdnotareImagine(imagine, TipAdnotare.Semnatura, 40));
+            SalveazaSemnatura(imagine.Octeti);
+            vizualizator.PuneInMijloculPaginii(ConstruiesteAdnotare(imagine, TipAdnotare.Semnatura, 40));
         }
 
         #endregion
@@ -164,9 +163,9 @@ namespace VelviLin.Content
             // Thumbnails are rebuilt only in organise mode. The refresh below runs in every mode.
             if (_mod == ModEditor.Organizare)
             {
-                ReconstruiesteMiniaturile();
+                RecreazaPanouPaginilor();
             }
-            ReimprospateazaMiniaturile(null);
+            GenereazaMiniaturi();
         }
 
         private void ThumbnailPanel_DragLeave(object sender, DragEventArgs e)
@@ -203,32 +202,32 @@ namespace VelviLin.Content
 
         private void ScurtaturaPaginaAnterioara()
         {
-            PaginaAnterioara();
+            vizualizator.PaginaAnterioara();
         }
 
         private void ScurtaturaPaginaUrmatoare()
         {
-            PaginaUrmatoare();
+            vizualizator.PaginaUrmatoare();
         }
 
         private void ScurtaturaPrimaPagina()
         {
-            PrimaPagina();
+            vizualizator.MergiLaPagina(0);
         }
 
         private void ScurtaturaUltimaPagina()
         {
-            UltimaPagina();
+            vizualizator.MergiLaPagina(_vm.PageCount - 1);
         }
 
         private void ScurtaturaMaresteZoom()
         {
-            MaresteZoom();
+            vizualizator.ZoomInainte();
         }
 
         private void ScurtaturaMicsoreazaZoom()
         {
-            MicsoreazaZoom();
+            vizualizator.ZoomInapoi();
         }
 
         #endregion
@@ -247,7 +246,7 @@ namespace VelviLin.Content
 
         private void Cauta_Click(object sender, RoutedEventArgs e)
         {
-            AfiseazaCautarea();
+            BtnDeschideCautare_Click(sender, e);
         }
 
         #endregion

@@ -42,7 +42,7 @@ namespace VelviLin.Content
             // Stopping first makes the delay fire once per pause in typing instead of repeating.
             _temporizatorCautare.Stop();
 
-            c(false);
+            _ = CautaAsync(false);
         }
 
         private sealed record ImaginePagina(byte[] Octeti, int Latime, int Inaltime);

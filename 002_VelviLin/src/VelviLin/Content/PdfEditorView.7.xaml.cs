@@ -52,7 +52,7 @@ public partial class PdfEditorView
     /// <summary>Scrie paginile selectate într-un PDF nou; cu <paramref name="stergeDupa" /> le și scoate din document.</summary>
     private async Task Extrage(bool stergeDupa)
     {
-        var pagini = Selectate();
+        var pagini = PaginiSelectate();
         if (pagini.Count == 0 || _ocupat) return;
         // Removing every page would leave an empty document, so extracting all pages with removal
         // is refused and only a warning is shown.
@@ -86,7 +86,7 @@ public partial class PdfEditorView
             // The removed pages no longer exist in the list, so the selection is cleared before
             // redrawing.
             _selectie.Clear();
-            Rescriere();
+            ActualizeazaDupaModificare();
         }
 
         MessageManager.SendStatus(
@@ -129,8 +129,8 @@ public partial class PdfEditorView
     {
         var nume = Path.GetFileName(cale);
         txtFileName.Text = nume;
-        ArataMesajIncarcare(string.Concat(DocumentResources.PdfIncarcareInceput, nume, DocumentResources.PdfIncarcareSfarsit));
-        SeteazaIncarcare(true);
+        AfiseazaEroareCentrala(string.Concat(DocumentResources.PdfIncarcareInceput, nume, DocumentResources.PdfIncarcareSfarsit));
+        SeteazaOcupat(true);
         try
         {
             var continut = await Task.Run(() => CitesteContinut(cale));
@@ -148,7 +148,7 @@ public partial class PdfEditorView
 
             if (!deschis.HasValue)
             {
-                ArataEroare(string.Concat(DocumentResources.PdfDeschidereEsuataInceput, nume, DocumentResources.PdfDeschidereEsuataSfarsit));
+                AfiseazaEroare(string.Concat(DocumentResources.PdfDeschidereEsuataInceput, nume, DocumentResources.PdfDeschidereEsuataSfarsit));
                 DeschidereEsuata?.Invoke(null);
                 return;
             }
@@ -166,20 +166,20 @@ public partial class PdfEditorView
             // The requested path, when set, takes precedence over the path actually read, so the
             // editor reports the name the caller asked for.
             _vm.Incarca(_caleCeruta ?? cale, continut, deschis.Value.Item2, document, adnotari);
-            ArataMesajIncarcare(null);
+            AfiseazaEroareCentrala(null);
             txtPageCount.Text = $"{_vm.PageCount}{DocumentResources.PdfSufixNumarPagini}";
             vizualizator.Ataseaza(_vm);
-            ActualizeazaBara();
-            SeteazaMod(ModLucru.Citire);
-            Selecteaza(null);
-            ActualizeazaStare();
+            ActualizeazaDupaModificare();
+            AplicaMod(ModLucru.Citire);
+            DeselecteazaTot();
+            ActualizeazaInterfata();
             var semnaturi = _vm.NumarSemnaturi <= 0
                 ? DocumentResources.PdfTextImplicit
                 : $"{DocumentResources.PdfSemnaturiInceput}{_vm.NumarSemnaturi}{DocumentResources.PdfSemnaturiDupaNumar}{(_vm.NumarSemnaturi == 1 ? DocumentResources.PdfFormaSingular : DocumentResources.PdfSemnaturiPlural)}{DocumentResources.PdfSemnaturiMijloc}{(_vm.NumarSemnaturi == 1 ? DocumentResources.PdfFormaSingular : DocumentResources.PdfSemnaturiPluralAcord)}{DocumentResources.PdfStatusSfarsit}";
             MessageManager.SendStatus(
                 $"{DocumentResources.PdfDeschisInceput}{_vm.FileName}{DocumentResources.PdfDeschisSeparator}{_vm.PageCount}{DocumentResources.PdfDeschisDupaPagini}{semnaturi}",
                 Brushes.Green);
-            ActualizeazaInfo();
+            VerificaSemnaturiAsync();
         }
         catch (Exception ex)
         {
@@ -187,13 +187,13 @@ public partial class PdfEditorView
             // in.
             if (_eliberat) return;
             var mesaj = string.Concat(DocumentResources.PdfDeschidereEsuataInceput, nume,
-                DocumentResources.PdfDeschidereEsuataSeparator, MesajEroare(ex));
-            ArataEroare(mesaj);
+                DocumentResources.PdfDeschidereEsuataSeparator, DescriereEroare(ex));
+            AfiseazaEroare(mesaj);
             DeschidereEsuata?.Invoke(mesaj);
         }
         finally
         {
-            SeteazaIncarcare(false);
+            SeteazaOcupat(false);
         }
     }
 
@@ -202,7 +202,7 @@ public partial class PdfEditorView
     /// </summary>
     private async Task ImportContinut()
     {
-        var pagini = Selectate();
+        var pagini = PaginiSelectate();
         if (pagini.Count == 0 || _ocupat) return;
         var dlg = new OpenFileDialog
         {
@@ -210,7 +210,7 @@ public partial class PdfEditorView
             Filter = DocumentResources.PdfFilterCereredeadeschis
         };
         if (dlg.ShowDialog() != true) return;
-        var sursa = await IncarcaSursaAsync(dlg.FileName);
+        var sursa = await DeschideSursaExterna(dlg.FileName);
         // A null source means the file could not be opened; nothing has changed yet.
         if (sursa is null) return;
         var numarSursa = sursa.Document.NumarPagini;
@@ -234,11 +234,11 @@ public partial class PdfEditorView
         _vm.CommandManager.Execute(new ComandaCompusa(
             new RemovePagesCommand(_vm.Pages, pagini),
             new InsertPagesCommand(_vm.Pages, pozitie, continut)));
-        Rescriere();
-        Selecteaza(continut);
+        ActualizeazaDupaModificare();
+        SelecteazaPagini(continut);
         // The new pages are selected and awaited for rendering so they are visible right after the
         // replacement.
-        AsteaptaRandare(continut);
+        GenereazaMiniaturi(continut);
         MessageManager.SendStatus(
             $"{DocumentResources.PdfStatusInceput}{pagini.Count}{DocumentResources.PdfStatusDupaNumar}{(pagini.Count == 1 ? DocumentResources.PdfPaginiNext0 : DocumentResources.PdfAuFrostNslNext0)}{DocumentResources.PdfInlocuiteCu}{continut.Count}{DocumentResources.PdfPaginiDin}{Path.GetFileName(dlg.FileName)}{DocumentResources.PdfStatusSfarsit}",
             Brushes.Green);

@@ -1,3 +1,4 @@
+using ModAfisare = VelviLin.Content.ModLucru;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,7 +33,7 @@ public partial class PdfEditorView : UserControl, IDocumentInFila
         byte[] pdf = null;
         // The PNG is encoded on the UI thread, since clipboard bitmaps belong to it; only the PDF
         // build runs in the background. pdf stays null if the conversion produced nothing.
-        await RuleazaOcupat(baa.cal.BLl(), () => Task.Run(() => { pdf = PaginiDinImagini.PdfDinPng(png); }));
+        await RuleazaOcupatAsync(baa.cal.BLl(), () => Task.Run(() => { pdf = PaginiDinImagini.Construieste(new[] { png }); }));
 
         if (pdf != null)
             InsereazaPdf(pdf, baa.cal.BLM(), pozitie);
@@ -61,7 +62,7 @@ public partial class PdfEditorView : UserControl, IDocumentInFila
     private async Task InsereazaImagini(IReadOnlyList<string> fisiere, int pozitie)
     {
         byte[] pdf = null;
-        await RuleazaOcupat(baa.cal.BLm(), () => Task.Run(() => { pdf = PaginiDinImagini.PdfDinFisiere(fisiere); }));
+        await RuleazaOcupatAsync(baa.cal.BLm(), () => Task.Run(() => { pdf = PaginiDinImagini.Construieste(fisiere.Select(File.ReadAllBytes)); }));
 
         if (pdf != null)
         {
@@ -123,7 +124,7 @@ public partial class PdfEditorView : UserControl, IDocumentInFila
         if (MessageBox.Show(intrebare + baa.cal.BLQ(), baa.cal.BLq(), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
 
-        if (await AplicaTransformare(baa.cal.BLR(), AdnotariPdf.Aplatizeaza, true))
+        if (await RuleazaSalvareAsync(baa.cal.BLR(), AdnotariPdf.Aplatizeaza, true))
             MessageManager.SendStatus(baa.cal.BfT() + numar + baa.cal.BLr(), Brushes.Green);
     }
 
@@ -161,7 +162,7 @@ public partial class PdfEditorView : UserControl, IDocumentInFila
             try
             {
                 document = await Task.Run(() => instantaneu != null
-                    ? DocumentPdfium.DinOcteti(instantaneu, parola)
+                    ? DocumentPdfium.Deschide(_vm.ConstruiesteDocument(instantaneu, false, false), parola)
                     : DocumentPdfium.Deschide(_vm.FilePath, parola));
 
                 TiparirePdf.Tipareste(document, dialog.Pagini, dialog.Setari, dialog.Marime, dialog.OrientareAutomata, _vm.FileName);
@@ -216,14 +217,14 @@ public partial class PdfEditorView : UserControl, IDocumentInFila
 
     private async void ThumbnailPanel_Drop(object sender, DragEventArgs e)
     {
-        AscundeIndicatorDrop();
+        AscundeIndicatorInserare();
         // Compute the insert index before anything else, since it depends on the drop position of
         // this event.
-        int pozitie = IndexInsertie(e.GetPosition(thumbnailPanel));
+        int pozitie = IndexInserarePentruPunct(e.GetPosition(thumbnailPanel));
         e.Handled = true;
 
         // Internal page drags carry a page list; anything else is treated as a file drop.
-        var pagini = e.Data.GetData(baa.cal.BGv()) as List<PdfPageItem>;
+        var pagini = e.Data.GetData("VelviLin.PdfPaginiInterne") as List<PdfPageItem>;
         if (pagini != null)
         {
             // Drop items no longer in the document, such as pages removed while dragging, before
@@ -231,16 +232,16 @@ public partial class PdfEditorView : UserControl, IDocumentInFila
             pagini = pagini.Where(_vm.Pages.Contains).ToList();
             // Skip moves that would leave the order unchanged, so no empty command lands in the
             // undo history.
-            if (pagini.Count == 0 || EsteMutareNula(pagini, pozitie))
+            if (pagini.Count == 0 || MutareFaraEfect(pagini, pozitie))
                 return;
 
             _vm.CommandManager.Execute(new MovePagesCommand(_vm.Pages, pagini, pozitie));
-            ReimprospateazaMiniaturi();
+            ActualizeazaDupaModificare();
             SelecteazaPagini(pagini);
             return;
         }
 
-        List<string> fisiere = FisiereDinDrop(e);
+        List<string> fisiere = FisierePdfTrase(e);
         if (fisiere.Count > 0)
             await ImportaFisiere(fisiere, pozitie);
     }

@@ -1,3 +1,4 @@
+using FilaPanou = VelviLin.Content.FilaLaterala;
 using VelviLin.Core.PdfEditor;
 using VelviLin.Core.PdfEditor.Adnotari;
 using VelviLin.Core.PdfEditor.Motor;
@@ -29,7 +30,7 @@ namespace VelviLin.Content
             // The menu is rebuilt on every click, so signatures added or removed since the last
             // click are picked up.
             var meniu = new ContextMenu { PlacementTarget = btnSemnaturaOlografa, Placement = PlacementMode.Bottom };
-            var cai = ListaSemnaturi();
+            var cai = SemnaturiSalvate();
             foreach (var cale in cai)
             {
                 var miniatura = CreazaMiniatura(cale);
@@ -43,7 +44,7 @@ namespace VelviLin.Content
                     },
                     ToolTip = Strings.PdfEditorView_SemnaturaOlografaPuneTip,
                 };
-                element.Click += (_, _) => PuneSemnatura(cale, Strings.PdfEditorView_SemnaturaOlografaStergeTip, 200.0);
+                element.Click += (_, _) => PuneSemnatura(cale, 200.0);
                 meniu.Items.Add(element);
             }
 
@@ -78,7 +79,7 @@ namespace VelviLin.Content
                     };
                     // This deletes the saved signature only. Annotations already placed from it
                     // are not touched.
-                    element.Click += (_, _) => BaseSemnaturi.Elimina(cale);
+                    element.Click += (_, _) => File.Delete(cale);
                     stergeMeniu.Items.Add(element);
                 }
 
@@ -132,7 +133,7 @@ namespace VelviLin.Content
                 var p = DecodeazaImagine(octetiPng, false);
                 if (p != null)
                 {
-                    PuneInMijloculPaginii(ConstruiesteAdnotare(p, TipAdnotare.Imagine));
+                    vizualizator.PuneInMijloculPaginii(ConstruiesteAdnotare(p, TipAdnotare.Imagine));
                 }
             }
         }
@@ -194,7 +195,7 @@ namespace VelviLin.Content
         /// Decodează imaginea (micșorată la cel mult 2400px) și returnează png-ul final;
         /// la cerere fundalul alb devine transparent. Un JPEG nemicșorat rămâne neschimbat.
         /// </summary>
-        private static NormalizataImagine DecodeazaImagine(byte[] octeti, bool inlaturaFundalAlb)
+        private static ImaginePagina DecodeazaImagine(byte[] octeti, bool inlaturaFundalAlb)
         {
             try
             {
@@ -296,7 +297,7 @@ namespace VelviLin.Content
             return new CroppedBitmap(adnotare, zona);
         }
 
-        private static Adnotare ConstruiesteAdnotare(NormalizataImagine p, TipAdnotare tip, double? latimeAsteptata = null)
+        private static Adnotare ConstruiesteAdnotare(ImaginePagina p, TipAdnotare tip, double? latimeAsteptata = null)
         {
             // A zero height falls back to a ratio of 1, which avoids a division by zero.
             double raportLatime = p.Inaltime > 0 ? (double)p.Latime / p.Inaltime : 1;
@@ -356,7 +357,7 @@ namespace VelviLin.Content
             var straine = default(Dictionary<PdfPageItem, List<AdnotareStraina>>);
             try
             {
-                straine = await _vm.ComentariiStraineAsync(CancellationToken.None);
+                straine = await Task.Run(() => AdnotariStraina.PreiaDin(_vm.DocumentBaza, _vm.Pages.Select(p => (p, p.SursaMotor)).ToList(), includeComentarii: true));
             }
             catch (OperationCanceledException)
             {
@@ -391,15 +392,15 @@ namespace VelviLin.Content
                 return;
             }
 
-            var items = new List<PropertiesMap>();
+            var items = new List<AdnotareSelectata>();
             foreach (var pagina in _vm.Pages)
             {
-                items.AddRange(pagina.Adnotari.Select(a => new PropertiesMap(pagina, a, null)));
+                items.AddRange(pagina.Adnotari.Select(a => new AdnotareSelectata(pagina, a, null)));
                 if (_straine.TryGetValue(pagina, out var straine))
                 {
                     // Only existing annotations with a non-negative Index are listed. Deletion
                     // addresses them by that Index.
-                    items.AddRange(straine.Where(s => s.Index >= 0).Select(s => new PropertiesMap(pagina, null, s)));
+                    items.AddRange(straine.Where(s => s.Index >= 0).Select(s => new AdnotareSelectata(pagina, null, s)));
                 }
             }
 
@@ -425,7 +426,7 @@ namespace VelviLin.Content
         /// Element compact: bulina culorii adnotării + nr. pagina, autor, tip, text,
         /// meniu contextual (Șterge). Click → focalizează adnotarea.
         /// </summary>
-        private FrameworkElement CreazaItemComentariu(PropertiesMap cheie)
+        private FrameworkElement CreazaItemComentariu(AdnotareSelectata cheie)
         {
             // Page numbers shown to the user start at 1.
             int nrPagina = _vm.Pages.IndexOf(cheie.Pagina) + 1;
@@ -504,9 +505,9 @@ namespace VelviLin.Content
         /// </summary>
         private void OnSelectieComentariu(object sender, SelectionChangedEventArgs e)
         {
-            // Only items carrying a PropertiesMap in Tag are focused. Changes made during a
+            // Only items carrying a AdnotareSelectata in Tag are focused. Changes made during a
             // rebuild are ignored.
-            if (_sincronizare || listaComentarii.SelectedItem is not FrameworkElement { Tag: PropertiesMap cheie })
+            if (_sincronizare || listaComentarii.SelectedItem is not FrameworkElement { Tag: AdnotareSelectata cheie })
             {
                 return;
             }
@@ -516,14 +517,14 @@ namespace VelviLin.Content
 
         private void OnKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key is Key.Delete && listaComentarii.SelectedItem is FrameworkElement { Tag: PropertiesMap cheie })
+            if (e.Key is Key.Delete && listaComentarii.SelectedItem is FrameworkElement { Tag: AdnotareSelectata cheie })
             {
                 this.StergeDinPanou(cheie);
                 e.Handled = true;
             }
         }
 
-        private void StergeDinPanou(PropertiesMap cheie)
+        private void StergeDinPanou(AdnotareSelectata cheie)
         {
             // Deletion is refused while another operation is in progress.
             if (_ocupat)
@@ -556,19 +557,19 @@ namespace VelviLin.Content
             if (comanda.DoarAdnotari)
             {
                 vizualizator.ReimprospateazaAdnotarile();
-                NotificaAdnotari([.. comanda.PaginiDesenate]);
+                GenereazaMiniaturi(comanda.PaginiDesenate.ToList());
                 PopuleazaIncremental();
-                ActualizeazaStatus();
+                ActualizeazaInterfata();
             }
             else
             {
                 vizualizator.Reincarca();
-                NotificaAdnotari([.. comanda.PaginiDesenate]);
+                GenereazaMiniaturi(comanda.PaginiDesenate.ToList());
                 PopuleazaIncremental();
             }
 
             // The page panel is rebuilt in both cases, so thumbnails reflect the deletion.
-            ReconstruiestePanou();
+            ActualizeazaDupaModificare();
         }
 
         /// <summary>
@@ -590,14 +591,14 @@ namespace VelviLin.Content
                 // An insertion slot goes only between two pages, never after the last one.
                 if (i < _vm.Pages.Count - 1)
                 {
-                    rand.Children.Add(this.InsertionAsReadOnly(pagina, i));
+                    rand.Children.Add(CreeazaSeparatorSplit(pagina, i));
                 }
 
                 thumbnailPanel.Children.Add(rand);
             }
 
             txtPageCount.Text = $"{_vm.PageCount}{Strings.PdfEditorView_Paginile}";
-            ActualizeazaFocaleDeVizibilitate();
+            ActualizeazaSelectiaVizuala();
         }
 
         /// <summary>
@@ -648,12 +649,12 @@ namespace VelviLin.Content
             };
             grid.Children.Add(eticheta);
             cadru.Child = grid;
-            cadru.MouseLeftButtonDown += OnMiniaturaStart;
-            cadru.MouseMove += OnMiniaturaDrag;
-            cadru.MouseLeftButtonUp += OnMiniaturaDrop;
-            cadru.MouseRightButtonDown += (_, e) => this.InjectAfterPointerDown(pagina);
+            cadru.MouseLeftButtonDown += Miniatura_MouseLeftButtonDown;
+            cadru.MouseMove += Miniatura_MouseMove;
+            cadru.MouseLeftButtonUp += Miniatura_MouseLeftButtonUp;
+            cadru.MouseRightButtonDown += (_, e) => { if (!_selectie.Contains(pagina)) SelecteazaDoar(pagina); };
             cadru.ContextMenu = new ContextMenu();
-            cadru.ContextMenuOpening += (_, _) => ConstruiesteMeniuPagina(pagina);
+            cadru.ContextMenuOpening += (_, _) => cadru.ContextMenu = CreeazaMeniuContextPagina(pagina);
             // Each page maps to its current frame, which replaces any frame from a previous build.
             _cadreMiniaturi[pagina] = cadru;
             return cadru;

@@ -101,7 +101,7 @@ namespace VelviLin.Content
             // enumerate the live page collection.
             var surse = _vm.Pages.Select(p => ((PdfPageItem, (DocumentPdfium, int)?))(p, p.SursaMotor)).ToList();
             Dictionary<PdfPageItem, List<AdnotareStraina>> straine;
-            straine = await Task.Run(() => AdnotariStraina.PreiaDin(_doc, surse, includeComentarii: true));
+            straine = await Task.Run(() => AdnotariStraina.PreiaDin(_vm.DocumentBaza, surse, includeComentarii: true));
             // A null result means nothing was read, and the existing comments are left as they
             // are.
             if (straine == null || versiune != _versiuneComentarii)
@@ -109,7 +109,7 @@ namespace VelviLin.Content
 
             _straine = straine;
             _strainePreluate = true;
-            RecreeazaComentarii();
+            PopuleazaIncremental();
         }
         #endregion
 
@@ -154,7 +154,7 @@ namespace VelviLin.Content
             // Result page numbers index the snapshot taken at the start, not the live page list,
             // so they match the layers that were searched.
             _rezultateCautare = gasite
-                .Select(r => (pagina: pagini[r.pagina], inceput: r.inceput, lungime: r.lungime)).ToList();
+                .Select(r => (pagina: pagini[r.Pagina], inceput: r.Start, lungime: r.Numar)).ToList();
 
             if (_rezultateCautare.Count == 0)
             {
@@ -171,9 +171,9 @@ namespace VelviLin.Content
             // current hit survives a refresh only if it is exactly unchanged.
             int cautat = pastreazaPozitia ? _rezultateCautare.IndexOf(cauta) : -1;
             if (cautat < 0)
-                cautat = Math.Max(0, gasite.FindIndex(r => r.pagina >= curenta));
+                cautat = Math.Max(0, gasite.FindIndex(r => r.Pagina >= curenta));
             _rezultatCurent = cautat;
-            AfiseazaRezultatCurent();
+            ReinfatiseazaRezultatCurent();
         }
         #endregion
 
@@ -208,9 +208,9 @@ namespace VelviLin.Content
             _selectie.Clear();
             foreach (int index in selectate.Where(i => i >= 0 && i < _vm.Pages.Count))
                 _selectie.Add(_vm.Pages[index]);
-            ReimprospateazaSelectia();
-            ReincarcaPaginile(null);
-            ActualizeazaComenzile();
+            ActualizeazaSelectiaVizuala();
+            ActualizeazaDupaModificare();
+            ActualizeazaInterfata();
             return true;
         }
 

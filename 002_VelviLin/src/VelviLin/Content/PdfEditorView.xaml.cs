@@ -9,11 +9,8 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using VelviLin.Core;
-using VelviLin.Core.Documents;
 using VelviLin.Core.PdfEditor;
 using VelviLin.Core.PdfEditor.Adnotari;
-using VelviLin.Core.PdfEditor.Filtru;
-using VelviLin.Helper;
 
 namespace VelviLin.Content
 {

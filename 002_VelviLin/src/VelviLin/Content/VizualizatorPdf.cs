@@ -973,7 +973,7 @@ Canvas.SetTop(vedere,r.Y);
 var marime=vedere.Pagina.MarimePuncte.Width>0?vedere.Pagina.MarimePuncte:new Size(595,842);
 double scara=AsezarePagini.Scara(_zoom);
 vedere.SeteazaMarimea(new Size(marime.Width*scara,marime.Height*scara),vedere.Pagina.Rotation);
-if(vedere.Imagine.Source==null)vedere.Imagine.Source=vedere.Pagina.Thumbnail;
+if(vedere.Imagine.Source==null)vedere.Imagine.Source=vedere.Pagina.Miniatura;
 Refresh(vedere);}
 
 void ScoateVederea(PdfPageItem pagina)
@@ -1002,7 +1002,7 @@ if(pixeli>PixeliMaximiPagina)
 {double f=Math.Sqrt(PixeliMaximiPagina/pixeli);
 tinta=(Math.Max(1,(int)(latime*f)),Math.Max(1,(int)(inaltime*f)));}
 // Only downscaled pages get a full-resolution tile, and a blank page never does.
-vedere.NecesitaDala=pixeli>PixeliMaximiPagina&&vedere.Pagina.Source!=PdfPageSource.Blank;
+vedere.NecesitaDala=pixeli>PixeliMaximiPagina&&vedere.Pagina.Source!=SursaPagina.Alba;
 if(!vedere.NecesitaDala)vedere.AscundeDala();
 // A new render is queued only when the target size changes. Reincarca resets MarimeRandata to
 // force one. Incrementing Versiune also invalidates any render still in flight for this view.

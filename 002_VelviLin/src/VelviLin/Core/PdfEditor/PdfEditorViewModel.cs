@@ -164,6 +164,13 @@ public sealed class PdfEditorViewModel : IDisposable
     public BitmapSource Miniatura(PdfPageItem pagina, int latime) =>
         pagina.SursaMotor is { } s ? s.Item1.RandeazaLaLatime(s.Item2, latime) : null;
 
+    /// <summary>Pagina randată la mărimea dată; null la pagina albă.</summary>
+    public BitmapSource RandeazaPagina(PdfPageItem pagina, int latime, int inaltime) =>
+        pagina.SursaMotor is { } s ? s.Item1.Randeaza(s.Item2, latime, inaltime) : null;
+
+    public List<LinkPagina> Linkuri(PdfPageItem pagina) =>
+        pagina.SursaMotor is { } s ? s.Item1.Linkuri(s.Item2) : new List<LinkPagina>();
+
     public List<SemnDeCarte> SemneDeCarte() => DocumentBaza?.SemneDeCarte() ?? new List<SemnDeCarte>();
 
     /// <summary>Pagina din editor care arată pagina <paramref name="index"/> a documentului dat.</summary>

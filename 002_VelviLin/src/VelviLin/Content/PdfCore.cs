@@ -1,0 +1,73 @@
+namespace VelviLin.Content;
+
+/// <summary>Textele și cheile de resurse ale editorului PDF (panoul de proprietăți, ștampile, semnături).</summary>
+internal static class PdfCore
+{
+    public const string ProprietatiHx = " — proprietăți";
+    public const string ProprietatiInAnotariSelectionateRo = " adnotări selectate";
+    public const string EdicieFormaRo = "Trageți de mânere pentru a modifica forma.";
+    public const string DuCuToateEtichetele = "Modificările se aplică tuturor adnotărilor selectate.";
+    public const string NuSelectateRo = "Nicio adnotare selectată";
+    public const string FontAnotarisRo = "Culoarea semnului";
+    public const string TextAnotarisRo = "Culoarea textului";
+    public const string CuloareAnotarisRo = "Culoare";
+    public const string FundalAnotarisRo = "Fundal";
+    public const string UmpleteAnotarisRo = "Umplere";
+    public const string FormatMarime = "0.#";
+    public const string AnularePrintareButon = "Fără culoare";
+    public const string PesteGalatiMida = "Închide";
+    public const string CuDataMAlt = "Adaugă data";
+    public const string SemuMAlt = "Ștampilă cu text propriu...";
+    public const string SemuMSur = "Semnătură digitală...";
+    public const string Arimo = "Arial";
+    public const string DosarSemnaturiNume = "Semnaturi";
+    public const string FiltruSemnaturi = "*.png";
+    public const string PrefixSemnatura = "semnatura_";
+    public const string FormatDataSemnatura = "yyyyMMdd_HHmmss";
+    public const string ExtensieSemnatura = ".png";
+
+    // chei de resurse (definite în PdfEditorView.xaml)
+    public const string GalenStereActiv = "PdfButonPaleta";
+    public const string SUGM = "PdfFundalPaleta";
+    public const string TCPU = "PdfChenarPaleta";
+}
+
+/// <summary>Textele căutării în document.</summary>
+internal static class S
+{
+    public const string Ellipsis = "…";
+    public const string CautatCuExtragere = "Niciun rezultat: paginile nu au strat de text.";
+    public const string CautatFaraSuccess = "Niciun rezultat";
+}
+
+/// <summary>Textele mesajului de reducere a mărimii (tabel ascuns: valori goale).</summary>
+internal static class L
+{
+    public const string _0e804294a40c = "", _10e04a379201 = "", _10f5b6c730af = "", _13cb33fbfce1 = "",
+        _82c26f742b1b = "", _86c68100fb45 = "", _9a4b68422f4e = "", _b678eea3b0c8 = "";
+}
+
+internal enum TextType
+{
+    pdfStampCompliant, pdfStampApproved, pdfStampAccepted, pdfStampReceived, pdfStampInvalid,
+    pdfStampVoid, pdfStampRejected, pdfStampDraft, pdfStampConfidential, pdfSignatureImageTitle,
+}
+
+/// <summary>Textele ștampilelor predefinite și ale dialogurilor de semnătură.</summary>
+internal static class TextAcces
+{
+    public static string Defines(TextType tip) => tip switch
+    {
+        TextType.pdfStampCompliant => "CONFORM CU ORIGINALUL",
+        TextType.pdfStampApproved => "APROBAT",
+        TextType.pdfStampAccepted => "ACCEPTAT",
+        TextType.pdfStampReceived => "PRIMIT",
+        TextType.pdfStampInvalid => "NEVALID",
+        TextType.pdfStampVoid => "ANULAT",
+        TextType.pdfStampRejected => "RESPINS",
+        TextType.pdfStampDraft => "CIORNĂ",
+        TextType.pdfStampConfidential => "CONFIDENȚIAL",
+        TextType.pdfSignatureImageTitle => "Alegeți imaginea semnăturii",
+        _ => "",
+    };
+}

@@ -26,7 +26,7 @@ namespace DocumentManager
                 if (string.IsNullOrWhiteSpace(ConfigLoader.Config.districtPath)) return null;
                 return Path.Combine(ConfigLoader.Config.districtPath,
                                     ConfigLoader.Config.values[AppPaths.cal.id()],
-                                    NumeFisier);
+                                    AppPaths.cal.jI());
             }
         }
 

@@ -48,10 +48,10 @@ internal static class Texte
     public static string EtichetaInserare() => "Inserează";
     public static string EtichetaAdaugaSplit() => "Împarte după această pagină";
     public static string EtichetaEliminaSplit() => "Elimină împărțirea după această pagină";
-    public static string EtichetaActiuneDocument1() => "Salvează";
-    public static string EtichetaActiuneDocument2() => "Salvează ca...";
-    public static string EtichetaActiuneDocument5() => "Proprietățile documentului";
-    public static string EtichetaActiuneDocument6() => "Închide documentul";
+    public static string EtichetaActiuneDocument1() => "Împarte documentul...";
+    public static string EtichetaActiuneDocument2() => "Exportă paginile ca imagini...";
+    public static string EtichetaActiuneDocument5() => "Reduce dimensiunea...";
+    public static string EtichetaActiuneDocument6() => "Formatul paginilor...";
     public static string MesajNuSePotStergeToate() => "Nu se pot șterge toate paginile: documentul trebuie să păstreze cel puțin una.";
     public static string MesajStergerePrefix() => "S-a șters ";
     public static string MesajStergereOPagina() => "o pagină";

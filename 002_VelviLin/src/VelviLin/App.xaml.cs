@@ -31,6 +31,3 @@ namespace VelviLin
     }
 }
 
-// MessageManager (VelviLin.Helpers) intră în build odată cu MainWindow; până atunci spațiul
-// de nume pe care îl importă Program e declarat aici, gol.
-namespace VelviLin.Helpers { }

@@ -360,7 +360,7 @@ public partial class DxfEditorView
     private void DupaIncarcareDocument()
     {
         UpdateUndoRedo();
-        ReimprospateazaPanouri();
+        ActualizeazaPanouri();
         // The flag is reset here for the next load, while finishing the load is deferred until
         // layout at Loaded priority.
         _suppressZoomOnReload = false;
@@ -484,7 +484,7 @@ public partial class DxfEditorView
             // Runs only after the live rotation is undone, so the command applies the single final
             // angle to every selected text at once.
             _vm.CommandManager.Execute(new RotateTextsCommand(_vm, ent, _rotireCurenta));
-            NotificaModificare();
+            ActualizeazaDupaModificare();
         }
         DesenCVM();
     }
@@ -548,7 +548,7 @@ public partial class DxfEditorView
     /// fără diferență de majuscule).</summary>
     public bool AduceDesenul(string cale)
     {
-        return _vm.Referinte.Any(r => CaleEgala(r.FolderSector, cale));
+        return _vm.Referinte.Any(r => CaleEgala(r.Folder, cale));
     }
 
     /// <summary>

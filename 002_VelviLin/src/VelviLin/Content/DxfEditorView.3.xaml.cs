@@ -49,7 +49,7 @@ namespace VelviLin.Content
 			Sectoare.SectoareInrudite.Instance.ReincarcaDesenul = ReincarcaDesenInrudit;
 			ActualizeazaPanoulSectoare();
 			// The returned task is discarded on purpose, so subscribing does not wait for it.
-			_ = T();
+			_ = IncarcaReferinte();
 		}
 
 		/// <summary>
@@ -94,7 +94,7 @@ namespace VelviLin.Content
 		private void LaSchimbareaGrupului()
 		{
 			ActualizeazaPanoulSectoare();
-			_ = T();
+			_ = IncarcaReferinte();
 		}
 
 		/// <summary>
@@ -111,7 +111,7 @@ namespace VelviLin.Content
 			StareSchimbata?.Invoke();
 		}
 
-		private void LaActivareaAplicatiei(object sender, EventArgs e) => U();
+		private void LaActivareaAplicatiei(object sender, EventArgs e) => _ = ReincarcaDeLaDiscAsync();
 
 		/// <summary>
 		///  Trimite grupului desenele rude ale plansei.
@@ -144,7 +144,7 @@ namespace VelviLin.Content
 			if (referinta == null)
 			{
 				_eroriInrudite.Remove(folder);
-				_ = T();
+				_ = IncarcaReferinte();
 				return;
 			}
 			// Unsaved changes are thrown away only when the user answers Yes; any other answer

@@ -153,7 +153,7 @@ namespace VelviLin.Content
             // Before layout, ActualWidth is 0 and there is no area to fit into, so zoom-to-fit is
             // skipped.
             if (canvasBorder.ActualWidth <= 0) return;
-            FitTextDup();
+            InitializeazaVedere();
             DesenCVM();
             if (_satelliteActive) ActualizeazaTextSatelit();
         }

@@ -10,6 +10,7 @@ using VelviLin.Core.DxfEditor.Commands;
 using VelviLin.Core.Sectoare;
 using VelviLin.Helpers;
 using NetTopologySuite.Geometries;
+using Geometry = NetTopologySuite.Geometries.Geometry;
 
 namespace VelviLin.Content
 {
@@ -98,7 +99,7 @@ namespace VelviLin.Content
                 // Runs on every exit path, including the early return for a changed document, so
                 // the button never stays disabled.
                 btnGenereazaGeometriiIe.IsEnabled = true;
-                RestaureazaHint();
+                ActualizeazaHint();
             }
         }
 

@@ -207,7 +207,7 @@ namespace VelviLin.Content
             _verificaDiscul = true;
             try
             {
-                var referite = _vm.Referinte.Where(r => r.IsValid).ToList();
+                var referite = _vm.Referinte.Where(r => File.Exists(r.CaleDxf)).ToList();
                 foreach (var sector in referite)
                 {
                     try

@@ -8,6 +8,8 @@ using System.Windows.Media;
 using VelviLin.Core.DxfEditor;
 using VelviLin.Helpers;
 using netDxf.Entities;
+using Point = System.Windows.Point;
+using TextAlignment = System.Windows.TextAlignment;
 
 namespace VelviLin.Content;
 
@@ -29,7 +31,7 @@ public partial class DxfEditorView
             _snapCycleIndex = -1;
             _snapCycleCandidates.Clear();
             _currentSnap = null;
-            UpdateCursorTarget();
+            DesenCVM();
             return;
         }
 
@@ -74,7 +76,7 @@ public partial class DxfEditorView
         // The hint shows the index counting from 1, for example "[2/3]".
         txtHint.Text = $"CYCLE [{_snapCycleIndex + 1}/{_snapCycleCandidates.Count}] SNAP: {snapName}  |  Q = trecere stânga-dreapta";
 
-        UpdateCursorTarget();
+        DesenCVM();
     }
 
     /// <summary>
@@ -316,18 +318,18 @@ public partial class DxfEditorView
                 _panStart = new Point(_panStart.X + pam.X, _panStart.Y + pam.Y);
                 _cursorScreen = new Point(_cursorScreen.X + pam.X, _cursorScreen.Y + pam.Y);
             }
-            UpdateTransformMatrix();
-            UpdateCursorTarget();
+            DesenCVM();
+            DesenCVM();
             return;
         }
 
         if (_isRotatingText)
         {
-            RotateTextTo(_cursorScreen);
+            ContinuaRotireText(_cursorScreen);
             return;
         }
 
-        UpdateRotatePreviewCursor();
+        ActualizeazaHoverManer();
 
         // sticky text
         if (_isStickyText && _vm.Mode == EditorMode.Editor)
@@ -355,7 +357,7 @@ public partial class DxfEditorView
                     editorEntity.Bounds = DxfEditorViewModel.ComputeMTextBounds(_stickyMText);
                 }
             }
-            UpdateCursorTarget();
+            DesenCVM();
             return;
         }
 
@@ -370,7 +372,7 @@ public partial class DxfEditorView
                 // square root. Below the threshold the click is not treated as a drag.
                 if (pixelDx * pixelDx + pixelDy * pixelDy < VitezaAutoPan)
                 {
-                    UpdateCursorTarget();
+                    DesenCVM();
                     return;
                 }
                 _dragConfirmed = true;
@@ -387,7 +389,7 @@ public partial class DxfEditorView
                 var sdy = dy - _liveDragDy;
                 foreach (var e in _vm.Entities.Where(en => en.IsSelected))
                 {
-                    OffsetEntity(e.DxfEntity, sdx, sdy);
+                    DxfEditorViewModel.OffsetEntity(e.DxfEntity, sdx, sdy);
                     // Types other than polyline, Text and MText keep their old bounds.
                     e.Bounds = e.DxfEntity switch
                     {
@@ -400,7 +402,7 @@ public partial class DxfEditorView
                 _liveDragDx = dx;
                 _liveDragDy = dy;
             }
-            UpdateCursorTarget();
+            DesenCVM();
             return;
         }
 
@@ -416,7 +418,7 @@ public partial class DxfEditorView
                 editorEntity.Bounds = DxfEditorViewModel.ComputePolylineBounds(_stickyVertexPoly);
             }
             UpdateLiveVertexInfo();
-            UpdateCursorTarget();
+            DesenCVM();
             return;
         }
 
@@ -434,7 +436,7 @@ public partial class DxfEditorView
                 _lassoPointsDxf.Add(_selectionModeStartDxf);
                 _lassoPointsDxf.Add(dxfPoint);
                 _vm.UpdatePreviewHighlights(GetVisiblePickedEntities(), true);
-                UpdateCursorTarget();
+                DesenCVM();
                 return;
             }
         }
@@ -449,7 +451,7 @@ public partial class DxfEditorView
                 _lassoPointsDxf.Add(dxfPoint);
                 _vm.UpdatePreviewHighlights(GetVisiblePickedEntities(), true);
             }
-            UpdateCursorTarget();
+            DesenCVM();
             return;
         }
 
@@ -460,13 +462,13 @@ public partial class DxfEditorView
             // the second argument to the preview.
             bool cr = _cursorScreen.X < start.X;
             _vm.UpdatePreviewHighlights(GetEntitiesInRect(start, _cursorScreen), cr);
-            UpdateCursorTarget();
+            DesenCVM();
             return;
         }
 
         if (_isSelectionRect)
         {
-            UpdateCursorTarget();
+            DesenCVM();
             return;
         }
 
@@ -474,7 +476,7 @@ public partial class DxfEditorView
         if (_vm.CurrentTool == EditorToolType.Measure && _measurePoints.Count > 0)
         {
             _measurePreview = _currentSnap?.Point ?? dxfPoint;
-            UpdateCursorTarget();
+            DesenCVM();
             return;
         }
 
@@ -489,7 +491,7 @@ public partial class DxfEditorView
             {
                 txtHint.Text = "LIBERO  |  Click = drop paste  |  ESC = cancel";
             }
-            UpdateCursorTarget();
+            DesenCVM();
             return;
         }
 
@@ -499,7 +501,7 @@ public partial class DxfEditorView
         {
             txtHint.Text = "Alege toto din capăt (a) / mjloc (m) / înda (l) ... al elementului tau";
         }
-        UpdateCursorTarget();
+        DesenCVM();
     }
 
     // Segmentul de polilinie selectată aflat sub cursor (doar în modul Edit, când nu e un vertex sub cursor).

@@ -153,6 +153,13 @@ namespace VelviLin.Core.DxfEditor
             return rezultat;
         }
 
+        /// <summary>Fișierul deschis a fost mutat ori redenumit pe disc.</summary>
+        public void FisierMutat(string caleNoua)
+        {
+            FilePath = Path.GetFullPath(caleNoua);
+            if (File.Exists(FilePath)) StampPlansa = StampDisc(FilePath);
+        }
+
         // ==================== SECTOARE ÎN REFERINȚĂ ====================
 
         public SectorReferit? Referinta(string folder) =>
@@ -301,8 +308,35 @@ namespace VelviLin.Core.DxfEditor
             if (_clipboard.Count == 0) return;
             var copii = _clipboard.Select(e => (EntityObject)e.Clone()).ToList();
             if (!peLoc && deplasare is { } d)
-                foreach (var e in copii) Commands.PasteEntitiesCommand.Deplaseaza(e, d.X, d.Y);
+                foreach (var e in copii) OffsetEntity(e, d.X, d.Y);
             CommandManager.Execute(new Commands.PasteEntitiesCommand(this, copii, sector?.Document));
+        }
+
+        /// <summary>Mută entitatea cu (dx, dy) în coordonate DXF.</summary>
+        public static void OffsetEntity(EntityObject e, double dx, double dy)
+        {
+            switch (e)
+            {
+                case Polyline2D p:
+                    foreach (var v in p.Vertexes) v.Position = new Vector2(v.Position.X + dx, v.Position.Y + dy);
+                    break;
+                case Line l:
+                    l.StartPoint = new Vector3(l.StartPoint.X + dx, l.StartPoint.Y + dy, l.StartPoint.Z);
+                    l.EndPoint = new Vector3(l.EndPoint.X + dx, l.EndPoint.Y + dy, l.EndPoint.Z);
+                    break;
+                case Text t:
+                    t.Position = new Vector3(t.Position.X + dx, t.Position.Y + dy, t.Position.Z);
+                    break;
+                case MText m:
+                    m.Position = new Vector3(m.Position.X + dx, m.Position.Y + dy, m.Position.Z);
+                    break;
+                case Point pt:
+                    pt.Position = new Vector3(pt.Position.X + dx, pt.Position.Y + dy, pt.Position.Z);
+                    break;
+                case Insert i:
+                    i.Position = new Vector3(i.Position.X + dx, i.Position.Y + dy, i.Position.Z);
+                    break;
+            }
         }
 
         // ==================== ARII ====================

@@ -46,6 +46,34 @@ public class DxfEditorTests
     }
 
     [Fact]
+    public void SalvareaScriePlansaSiObservaSchimbareaDePeDisc()
+    {
+        var cale = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dxf");
+        var doc = new DxfDocument();
+        doc.Entities.Add(new Text("7", new Vector3(1, 1, 0), 2));
+        Assert.True(doc.Save(cale));
+        try
+        {
+            var vm = new DxfEditorViewModel();
+            vm.LoadDocument(DxfFisier.Incarca(cale), cale);
+            var text = Assert.Single(vm.Document!.Entities.Texts);
+            vm.CommandManager.Execute(new EditTextValueCommand(vm, text, "8"));
+
+            Assert.NotNull(vm.SaveDxf());
+
+            Assert.False(vm.IsModified || vm.PlansaSchimbataPeDisc);
+            Assert.Equal("8", Assert.Single(DxfFisier.Incarca(cale).Entities.Texts).Value);
+            File.SetLastWriteTimeUtc(cale, DateTime.UtcNow.AddMinutes(5));
+            Assert.True(vm.PlansaSchimbataPeDisc);
+        }
+        finally
+        {
+            File.Delete(cale);
+            File.Delete(DxfFisier.CaleCopieSiguranta(cale));
+        }
+    }
+
+    [Fact]
     public void DesenulFaraEofNuSeDeschide()
     {
         var cale = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dxf");
@@ -113,6 +141,14 @@ public class DxfEditorTests
             Assert.All(vm.Referinte, r => Assert.False(r.Vizibil || r.Blocat));
             Assert.All(vm.Referinte, r => Assert.Contains("nr", r.LayereAscunse));
             Assert.Same(vm.Referinte[0], vm.Referinta(folder + Path.DirectorySeparatorChar));
+
+            var linie = new Line(new Vector2(0, 0), new Vector2(1, 1));
+            vm.Referinte[1].Document.Entities.Add(linie);
+            vm.CommandManager.Execute(new DeleteEntitiesCommand(vm, [linie]));
+            Assert.True(vm.Referinte[1].IsModified);
+            Assert.False(vm.IsModified || vm.Referinte[0].IsModified);
+            vm.CommandManager.Undo();
+            Assert.Same(linie, Assert.Single(vm.Referinte[1].Document.Entities.Lines));
         }
         finally
         {

@@ -620,8 +620,33 @@ namespace VelviLin.Content
                 case Polyline2D p:
                     stackProprietati.Children.Add(Eticheta(FormattableString.Invariant(
                         $"{p.Vertexes.Count} vârfuri{(p.IsClosed ? $", închisă, {DxfEditorViewModel.AriaPolilinie(p):F2} mp" : "")}")));
+                    if (_vm.FindLinkedDoc(p) is { } doc)
+                        PanouDosar(p, new DosarViewModel(doc), editabil);
                     break;
             }
+        }
+
+        /// <summary>Dosarul documentului legat de parcelă: actele, cu ștergere, și desfacerea legăturii.</summary>
+        private void PanouDosar(Polyline2D poly, DosarViewModel dosar, bool editabil)
+        {
+            stackProprietati.Children.Add(Eticheta("Dosar " + dosar.NrDosar));
+            var arata = new Button { Content = "Arată parcela", Padding = new Thickness(6, 2, 6, 2), Margin = new Thickness(0, 2, 0, 2) };
+            arata.Click += new PolylineAction { view = this, poly = poly }.OnClick;
+            stackProprietati.Children.Add(arata);
+            var scope = new ActListScope { dosarVm = dosar, view = this };
+            foreach (var act in dosar.Acte)
+            {
+                var rand = new DockPanel { Margin = new Thickness(0, 1, 0, 1) };
+                var sterge = new Button { Content = "✕", Padding = new Thickness(4, 0, 4, 0), IsEnabled = editabil };
+                sterge.Click += new ActRemoval { capturedAct = act, scope = scope }.OnRemoveClick;
+                DockPanel.SetDock(sterge, Dock.Right);
+                rand.Children.Add(sterge);
+                rand.Children.Add(new TextBlock { Text = act.Text, TextWrapping = TextWrapping.Wrap, Foreground = (Brush)FindResource("TextPrimary") });
+                stackProprietati.Children.Add(rand);
+            }
+            var desface = new Button { Content = "Scoate legătura cu dosarul", Padding = new Thickness(6, 2, 6, 2), Margin = new Thickness(0, 4, 0, 0), IsEnabled = editabil };
+            desface.Click += new bsf { gkj = this, dosarVm = dosar, poly = poly }.OnRemoveRestrictionClick;
+            stackProprietati.Children.Add(desface);
         }
 
         private TextBlock Eticheta(string text) => new()

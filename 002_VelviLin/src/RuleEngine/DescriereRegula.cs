@@ -13,6 +13,9 @@ namespace RuleEngine;
 /// </summary>
 public static class DescriereRegula
 {
+    public const string Eroare = "eroare";
+    public const string Avertisment = "avertisment";
+
     public static string Gravitate(string severitate) =>
           (severitate         ?? "").Trim().ToLowerInvariant() switch
     {

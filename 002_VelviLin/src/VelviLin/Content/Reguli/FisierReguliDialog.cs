@@ -24,6 +24,41 @@ public partial class FisierReguliDialog : MetroWindow
     /// <summary>Starea opțiunii de oprire a originalului, pentru un set sursă de la server.</summary>
     public bool OpresteOriginalul { get; private set; }
 
+    /// <param name="seturi">Seturile care se pot copia (la redenumire: null).</param>
+    /// <param name="sursa">Setul propus ca sursă a copiei, sau setul redenumit.</param>
+    public FisierReguliDialog(string folderSector, ModFisierReguli mod, List<SetReguli>? seturi,
+        SetReguli? sursa, string? descriere)
+    {
+        InitializeComponent();
+        _folderSector = folderSector;
+        _mod = mod;
+        _redenumit = mod == ModFisierReguli.Redenumire ? sursa : null;
+
+        // doar seturile citite fără eroare pot fi copiate
+        foreach (var set in (seturi ?? new List<SetReguli>()).Where(s => s.Continut != null))
+            cmbSursa.Items.Add(new SursaItem(set, set.Sursa == SursaSetReguli.Server ? set.Nume + " (server)" : set.Nume));
+
+        txtIntro.Text = mod switch
+        {
+            ModFisierReguli.Redenumire => $"Numele nou al setului „{sursa?.Nume}”.",
+            ModFisierReguli.Copie => "Setul nou pornește ca o copie a setului ales.",
+            _ => "Setul nou se creează în folderul sectorului."
+        };
+        pnlSursa.Visibility = mod == ModFisierReguli.Redenumire ? Visibility.Collapsed : Visibility.Visible;
+        txtDescriere.Text = descriere ?? "";
+        if (mod == ModFisierReguli.Redenumire)
+            txtNume.Text = sursa?.Nume ?? "";
+        else
+        {
+            var propus = cmbSursa.Items.OfType<SursaItem>().FirstOrDefault(i => ReferenceEquals(i.Set, sursa));
+            cmbSursa.SelectedItem = propus;
+            txtNume.Text = SeturiReguli.NumeLiber(_folderSector,
+                propus != null ? propus.Set.Nume + FisiereReguli.Original : FisiereReguli.Prefix);
+            (propus != null ? rbCopie : rbGol).IsChecked = true;
+        }
+        ActualizeazăStare();
+    }
+
     /// <summary>Sursa aleasă la cazul „copiază”, sau <c>null</c> (gol / redenumire).</summary>
     private SetReguli? SursaAleasa =>
         rbCopie.IsChecked == true ? (cmbSursa.SelectedItem as SursaItem)?.Set : null;

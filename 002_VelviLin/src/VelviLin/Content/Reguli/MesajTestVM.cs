@@ -46,5 +46,9 @@ namespace VelviLin.Content.Reguli
 		};
 
 		public InsignaReguli Insigna => new InsignaReguli(Gravitate, Culoare);
+
+		public bool EsteEroare => Culoare == CuloareInsigna.Eroare;
+
+		public bool EsteAvertisment => Culoare == CuloareInsigna.Avertisment;
 	}
 }

@@ -35,4 +35,7 @@ namespace VelviLin.Content.Reguli
     /// </summary>
     public sealed record InsignaReguli(string Text, CuloareInsigna Culoare,
         string? Explicatie = null);
+
+    /// <summary>Culoarea unei insigne, după rostul ei.</summary>
+    public enum CuloareInsigna { Neutru, Info, Succes, Accent, Avertisment, Eroare }
 }

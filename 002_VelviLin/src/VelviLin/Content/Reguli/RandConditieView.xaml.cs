@@ -289,7 +289,7 @@ namespace VelviLin.Content.Reguli
                 if (varianta != null)
                 {
                     Rand.Functie = varianta.Nume;
-                    Rand.Argumente = EditorValoare.Argumente(varianta);
+                    Rand.Argumente = EditorValoare.ArgumenteDupaExemplu(varianta);
                 }
             }
             Reincarca();
@@ -359,7 +359,7 @@ namespace VelviLin.Content.Reguli
             Rand.Functie = varianta.Nume;
             // Choosing another function replaces the arguments with the variant's defaults instead
             // of keeping the previous ones.
-            Rand.Argumente = EditorValoare.Argumente(varianta);
+            Rand.Argumente = EditorValoare.ArgumenteDupaExemplu(varianta);
             _fara = true;
             try
             {

@@ -7,7 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
-using VelviLin.RuleEngine;
+using RuleEngine;
 
 namespace VelviLin.Content.Reguli
 {

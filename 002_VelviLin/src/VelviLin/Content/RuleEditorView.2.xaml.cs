@@ -125,7 +125,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         lstProblemeRegula.ItemsSource = _probleme
             .Where(ProblemaRegulaSelectata)
             .OrderBy(p => p.Gravitate)
-            .Select(p => new ProblemaVM(p))
+            .Select(CreeazaProblemaVM)
             .ToList();
     }
 
@@ -139,7 +139,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         // other edits only refresh the selected node and its descendants in place.
         if (reconstruiesteArborele)
         {
-            ReintegraListaReguli(null, _selectat.Nod);
+            ConstruiesteArbore(false, null, _selectat.Nod);
         }
         else
         {
@@ -155,7 +155,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
                 ActualizeazaXmlRegula();
             }
         }
-        ValideazaEditabilitatea();
+        TrateazaModificareaSursei();
     }
 
     #region Antet
@@ -178,7 +178,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         }
         // The change is recorded before the node is modified, so the recorded state is the one
         // that existed before the edit.
-        MarcheazaModificarea(MenuRegula("schimbarea descrierii regulii", _selectat.Nod));
+        MementoPentruSchimbarea(CheieNod("schimbarea descrierii regulii", _selectat.Nod));
         // A description that is blank or only whitespace is stored as null, not as an empty
         // string; other text is trimmed.
         _selectat.Nod.Descriere = string.IsNullOrWhiteSpace(txtDescriere.Text) ? null : txtDescriere.Text.Trim();
@@ -257,7 +257,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         {
             return;
         }
-        MarcheazaModificarea(MenuRegula("schimbarea condiției regulii", _selectat.Nod));
+        MementoPentruSchimbarea(CheieNod("schimbarea condiției regulii", _selectat.Nod));
         ActualizeazaConditieDinRanduri();
     }
 
@@ -269,7 +269,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         }
         // Deleting a row is recorded without a menu label, unlike the text edits that pass a
         // label.
-        MarcheazaModificarea(null);
+        MementoPentruSchimbarea(null);
         _conditie.Randuri.Remove(view.Rand);
         ReconstruiesteRandurile();
         ActualizeazaConditieDinRanduri();
@@ -297,7 +297,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         {
             return;
         }
-        MarcheazaModificarea(null);
+        MementoPentruSchimbarea(null);
         _conditie.Toate = rbToate.IsChecked == true;
         ActualizeazaConditieDinRanduri();
     }
@@ -330,7 +330,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         {
             return;
         }
-        MarcheazaModificarea(MenuRegula("schimbarea condiției regulii", _selectat.Nod));
+        MementoPentruSchimbarea(CheieNod("schimbarea condiției regulii", _selectat.Nod));
         _selectat.Nod.Conditie = txtConditie.Text;
         ReimprospateazaDupaSchimbareaNodului();
     }
@@ -373,7 +373,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         {
             return;
         }
-        MarcheazaModificarea(null);
+        MementoPentruSchimbarea(null);
         _selectat.Nod.Colectie = optiune.Cale;
         ReimprospateazaDupaSchimbareaNodului(reconstruiesteArborele: true);
     }
@@ -398,7 +398,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         {
             return;
         }
-        MarcheazaModificarea(null);
+        MementoPentruSchimbarea(null);
         _selectat.Nod.Tinta = selTinta.Cale;
         editorValoareSeteaza.TipAsteptat = CatalogReguli.TipCale(selTinta.Cale, _selectat.Context);
         ReimprospateazaDupaSchimbareaNodului();
@@ -410,7 +410,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         {
             return;
         }
-        MarcheazaModificarea(MenuRegula("schimbarea valorii", _selectat.Nod));
+        MementoPentruSchimbarea(CheieNod("schimbarea valorii", _selectat.Nod));
         _selectat.Nod.Valoare = editorValoareSeteaza.Expresie;
         ReimprospateazaDupaSchimbareaNodului();
     }
@@ -480,10 +480,10 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         {
             return;
         }
-        MarcheazaModificarea(null);
+        MementoPentruSchimbarea(null);
         // A new action replaces the old arguments with that variant's defaults, joined with '|',
         // which is the same separator used in OnArgumentActiuneChanged.
-        List<string> argumente = EditorValoare.ArgumenteImplicite(varianta);
+        List<string> argumente = EditorValoare.ArgumenteDupaExemplu(varianta);
         _selectat.Nod.Functie = varianta.Nume;
         _selectat.Nod.Argumente = string.Join("|", argumente);
         // Building the editors sets their expressions, and each editor raises ExpresieSchimbata;
@@ -506,7 +506,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         {
             return;
         }
-        MarcheazaModificarea(MenuRegula("schimbarea argumentelor", _selectat.Nod));
+        MementoPentruSchimbarea(CheieNod("schimbarea argumentelor", _selectat.Nod));
         _selectat.Nod.Argumente = string.Join("|", _argumenteActiune.Select(a => a.Expresie));
         ReimprospateazaDupaSchimbareaNodului();
     }
@@ -551,7 +551,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         {
             return;
         }
-        MarcheazaModificarea(MenuRegula("schimbarea mesajului", _selectat.Nod));
+        MementoPentruSchimbarea(CheieNod("schimbarea mesajului", _selectat.Nod));
         _selectat.Nod.Text = txtMesaj.Text;
         ActualizeazaPrevizualizarea();
         ReimprospateazaDupaSchimbareaNodului();
@@ -593,7 +593,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         {
             return;
         }
-        MarcheazaModificarea(null);
+        MementoPentruSchimbarea(null);
         _selectat.Nod.Severitate = gravitate;
         ActualizeazaPrevizualizarea();
         ReimprospateazaDupaSchimbareaNodului();
@@ -609,7 +609,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         {
             return;
         }
-        MarcheazaModificarea(MenuRegula("schimbarea titlului", _selectat.Nod));
+        MementoPentruSchimbarea(CheieNod("schimbarea titlului", _selectat.Nod));
         _selectat.Nod.Text = txtTitluSectiune.Text;
         ReimprospateazaDupaSchimbareaNodului();
     }
@@ -620,7 +620,7 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         {
             return;
         }
-        MarcheazaModificarea(MenuRegula("schimbarea comentariului", _selectat.Nod));
+        MementoPentruSchimbarea(CheieNod("schimbarea comentariului", _selectat.Nod));
         _selectat.Nod.Text = txtComentariu.Text;
         ReimprospateazaDupaSchimbareaNodului();
     }
@@ -694,17 +694,17 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         {
             return;
         }
-        MarcheazaModificarea(null);
+        MementoPentruSchimbarea(null);
         // The selected node is replaced in its parent list by every parsed node, in the same
         // position, so one fragment can expand into several sibling rules.
-        List<NodRegula> osii = RadacinaSectiunii(_selectat);
+        List<NodRegula> osii = GasesteSeturiFrate(_selectat);
         int index = osii.IndexOf(_selectat.Nod);
         osii.RemoveAt(index);
         osii.InsertRange(index, noduri);
         _xmlRegulaEditat = false;
         // The list is rebuilt and the first inserted node is selected.
-        ReintegraListaReguli(null, noduri[0]);
-        ValideazaEditabilitatea();
+        ConstruiesteArbore(false, null, noduri[0]);
+        TrateazaModificareaSursei();
     }
 
     /// <summary>Regula poate fi recuperată doar când fișierul e corupt la disc.</summary>

@@ -46,8 +46,8 @@ namespace VelviLin.Content
         /// <summary>Fișierele externe adăugate în această sesiune.</summary>
         private readonly System.Collections.Generic.List<string> _externe = new List<string>();
 
-        private readonly System.Collections.Generic.List<RuleEditorView.byb> _anulare = new List<byb>();
-        private readonly System.Collections.Generic.List<RuleEditorView.byb> _refacere = new List<byb>();
+        private readonly System.Collections.Generic.List<MementoRegula> _anulare = new List<MementoRegula>();
+        private readonly System.Collections.Generic.List<MementoRegula> _refacere = new List<MementoRegula>();
 
         private List<RuleEngine.ProblemaRegula> _probleme = new List<RuleEngine.ProblemaRegula>();
 
@@ -56,7 +56,7 @@ namespace VelviLin.Content
             InitializeComponent();
             _folderSector = CitesteFolderSector();
             _temporizator = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
-            _temporizator.Tick += D;
+            _temporizator.Tick += Temporizator_Tick;
             this.arbore.ItemsSource = _noduri;
             this.arbore.AddHandler(TreeViewItem.SelectedEvent, new RoutedEventHandler((sender, e) => (e.OriginalSource as TreeViewItem)?.BringIntoView()));
             ICollectionView vedereFisiere = CollectionViewSource.GetDefaultView(_fisiere);
@@ -80,10 +80,10 @@ namespace VelviLin.Content
                 _fara = true;
                 this.listaFisiere.SelectedItem = initial;
                 _fara = false;
-                d(initial);
+                OdleagaFisierActualDeVM(initial);
                 return;
             }
-            N();
+            PierdeFisierul();
         }
 
         private static string CitesteFolderSector()
@@ -136,7 +136,7 @@ namespace VelviLin.Content
                 cur=System.Windows.Application.Current.MainWindow;
                 if (System.Windows.MessageBox.Show(owner: cur, messageBoxText: "Modificările din „"+this._fisierVM?.Nume+"” nu au fost salvate și se vor pierde.\n\nSalvezi acum?", caption: baa.cal.aRQ(), button: MessageBoxButton.YesNo, icon: MessageBoxImage.Question)==MessageBoxResult.Yes)
                 {
-                    this.o();
+                    this.SalveazaFisierul();
                 }
             }
         }
@@ -154,7 +154,7 @@ namespace VelviLin.Content
             MessageBoxResult msrt = System.Windows.MessageBox.Show(owner: this._fereastra, messageBoxText: "Modificările din „"+this._fisierVM?.Nume+"” nu au fost salvate și se vor pierde.\n\nSalvezi acum?", caption: baa.cal.aRQ(), button: MessageBoxButton.YesNoCancel, icon: MessageBoxImage.Question);
             // Closing is cancelled both on Cancel and when the user chose Yes but the save failed,
             // so a failed save never loses the edits.
-            if (msrt==MessageBoxResult.Cancel||(msrt==MessageBoxResult.Yes && o() == false))
+            if (msrt==MessageBoxResult.Cancel||(msrt==MessageBoxResult.Yes && SalveazaFisierul() == false))
             {
                 e.Cancel = true;
                 return;
@@ -163,7 +163,7 @@ namespace VelviLin.Content
             // time.
             if (msrt == MessageBoxResult.No)
             {
-                this.c(false);
+                this.SeteazaModificat(false);
             }
         }
 
@@ -171,7 +171,7 @@ namespace VelviLin.Content
         {
             if (fisier != null)
             {
-                return $"{fisier.Loc} | {fisier.Cale??fisier.Nume}".ToUpperInvariant();
+                return $"{fisier.Loc}#{fisier.Cale??fisier.Nume}".ToUpperInvariant();
             }
             return null;
         }
@@ -258,8 +258,8 @@ namespace VelviLin.Content
             // missing from the plan (index -1) gets the same label as external files.
             detalii.Add((pozitie >= 0) ? ((pozitie != 0) ? $"rulează al {pozitie + 1}-lea" : baa.cal.asD()) : baa.cal.aSz());
             vm.Detalii = string.Join(baa.cal.gj(), detalii);
-            vm.Insigne = A(set, toate);
-            vm.ActivSchimbat += D;
+            vm.Insigne = ConstruiesteInsigne(set, toate);
+            vm.ActivSchimbat += AplicaActivSet;
             return vm;
         }
         #endregion
@@ -361,7 +361,7 @@ namespace VelviLin.Content
                 System.Collections.Generic.List<SetReguli> forReguli = RuleEngine.SeturiReguli.Plan(RuleEngine.SeturiReguli.Listeaza(this._folderSector, RuleEngine.RuleDocsStore.Instance.ruleDocs, false));
                 foreach (SetReguli current in forReguli)
                 {
-                    if (this.A(current))
+                    if (this.EsteDocument(current))
                     {
                         seturi.Add(item: (current.Nume, _fisier.CatreDocument()));
                         inclus = true;
@@ -395,14 +395,14 @@ namespace VelviLin.Content
         private void AfiseazaRezultatTest(DocumentManager.CGXmlDoc document, RuleEngine.RezultatSimulare rezultat)
         {
             System.Collections.Generic.List<MesajTestVM> mesaje =
-                rezultat.Mesaje.Select(mesaj => this.A(mesaj))
+                rezultat.Mesaje.Select(mesaj => this.CreeazaMesajTestVM(mesaj))
                     .ToList();
             int erori = mesaje.Count(mesaj => mesaj.EsteEroare);
             int avertismente = mesaje.Count(mesaj => mesaj.EsteAvertisment);
             string detaliiMesaje = (mesaje.Count <= 0)
                 ? baa.cal.v()
-                : $"{baa.cal.dS()}{A(erori, baa.cal.aLI(), baa.cal.aSS())}{baa.cal.aQ()}{A(avertismente, baa.cal.aLi(), baa.cal.aSs())}{baa.cal.aq()}";
-            this.txtRezumatTest.Text = EtichetaDocument(document) + baa.cal.df() + A(mesaje.Count, baa.cal.aSN(), baa.cal.aSr()) + detaliiMesaje + baa.cal.gj() + A(rezultat.Schimbari.Count, baa.cal.aST(), baa.cal.aSt()) + baa.cal.az();
+                : $"{baa.cal.dS()}{Plurale(erori, baa.cal.aLI(), baa.cal.aSS())}{baa.cal.aQ()}{Plurale(avertismente, baa.cal.aLi(), baa.cal.aSs())}{baa.cal.aq()}";
+            this.txtRezumatTest.Text = EtichetaDocument(document) + baa.cal.df() + Plurale(mesaje.Count, baa.cal.aSN(), baa.cal.aSr()) + detaliiMesaje + baa.cal.gj() + Plurale(rezultat.Schimbari.Count, baa.cal.aST(), baa.cal.aSt()) + baa.cal.az();
             this.lstMesajeTest.ItemsSource= mesaje;
             this.txtFaraMesajeTest.Visibility = ((mesaje.Count==0)? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
             this.lstSchimbariTest.ItemsSource= rezultat.Schimbari;
@@ -417,7 +417,7 @@ namespace VelviLin.Content
             MesajTestVM mesaj = (sender as System.Windows.Documents.Hyperlink)?.Tag as MesajTestVM;
             if ((mesaj != null) && (mesaj.Regula is NodRegulaVM nodRegulaVM))
             {
-                this.A(nodRegulaVM, false);
+                this.SelecteazaTraseul(null, nodRegulaVM.Nod);
                 this.tabInspector.SelectedItem = this.tabRegula;
             }
         }
@@ -445,7 +445,7 @@ namespace VelviLin.Content
 
             if (!(problemaVM.Nod is NodRegulaVM nod)) return;
 
-            this.A(nod, false);
+            this.SelecteazaTraseul(null, nod.Nod);
             this.tabInspector.SelectedItem = this.tabRegula;
         }
 
@@ -489,7 +489,7 @@ namespace VelviLin.Content
             this._fara = false;
             this._xmlEditat = false;
             this.txtEroareXml.Text = "";
-            this.R();
+            this.ActualizeazaButoane();
         }
 
         private static string CitesteTextBrut(string cale)
@@ -526,7 +526,7 @@ namespace VelviLin.Content
                 this.txtEroareXml.Text = $"{baa.cal.akn()}{ex.LineNumber}{baa.cal.aSV()}{ex.LinePosition}{baa.cal.df()}{ex.Message}";
                 this.txtEroareXml.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, baa.cal.wZ());
             }
-            this.R();
+            this.ActualizeazaButoane();
         }
 
         private void BtnAplicaXml_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -552,7 +552,7 @@ namespace VelviLin.Content
             // current file and tree untouched.
             if (this._fisier != null)
             {
-                this.d((string)null);
+                this.MementoPentruSchimbarea(null);
             }
             // A file that could not be read becomes editable once valid XML is applied, and its
             // disk time is recorded so later saves can detect outside changes; a missing file
@@ -571,12 +571,12 @@ namespace VelviLin.Content
                     nullable = new DateTime?(System.IO.File.GetLastWriteTimeUtc(this._fisierVM.Cale));
                 }
                 this._dataPeDisc = nullable;
-                this.O();
+                this.ConstruiesteBenzi();
             }
             this._fisier = rezultat;
             this._xmlEditat = false;
-            this.A(this.A(this._selectat), (RuleEngine.NodRegula)null);
-            this.Q();
+            this.ConstruiesteArbore(false, MementoArborelui(this._selectat));
+            this.TrateazaModificareaSursei();
             // The XML tab is re-rendered from the new tree so the text shows its normalized form
             // and the edited flag is reset.
             this.ReafiseazaXml(true);

@@ -88,7 +88,7 @@ namespace VelviLin.Content
             // The list is rebuilt later on the dispatcher and not at once, probably because the
             // call can come from an event of a list item that is being rebuilt. The rebuild also
             // runs after a failure, so the list shows what is really on disk.
-            Dispatcher.BeginInvoke(new Action(ReconstruiesteLista));
+            Dispatcher.BeginInvoke(new Action(() => ReincarcaFisiere()));
         }
 
         #region Fișierele alăturate + versiunea de pe server
@@ -277,7 +277,7 @@ namespace VelviLin.Content
             if (copie is not { Length: > 0 })
                 return;
 
-            // The original is looked up among local non-copy sets only. If it is missing or has no
+            // The original is the server set the copy was made from. If it is missing or has no
             // content, the banner says so and stops before any comparison.
             var original = Original(copie);
             if (original?.Continut is null)
@@ -298,11 +298,11 @@ namespace VelviLin.Content
             if (originalSchimbat)
                 AdaugaBanda(Strings.DY(),
                     Strings.arv() + copie + Strings.asW() + dataCopie + Strings.asw(),
-                    (Strings.asX(), ActualizeazaDinOriginal));
+                    (Strings.asX(), ComparaCuOriginalul));
             else
                 AdaugaBanda(Strings.EF(),
                     Strings.asu() + copie + Strings.asx() + dataCopie + Strings.asY(),
-                    (Strings.asX(), ActualizeazaDinOriginal));
+                    (Strings.asX(), ComparaCuOriginalul));
 
             // A copy and its original are both active at the same time; the button deactivates the
             // original.
@@ -312,7 +312,7 @@ namespace VelviLin.Content
         }
 
         private RuleEngine.SetReguli? Original(string nume) =>
-            _fisiere.Select(f => f.Set).FirstOrDefault(s => s is {Sursa: SursaSetReguli.Sector, EsteCopie: false} &&
+            _fisiere.Select(f => f.Set).FirstOrDefault(s => s is {Sursa: SursaSetReguli.Server} &&
                                                       string.Equals(s.Nume, nume, StringComparison.OrdinalIgnoreCase));
 
         private void SeteazaActivInDenumiri(RuleEngine.SetReguli set, bool activ)
@@ -398,7 +398,7 @@ namespace VelviLin.Content
                 if (raspuns == MessageBoxResult.Cancel)
                     return false;
 
-                if (raspuns == MessageBoxResult.Yes && !AplicaTextulXml())
+                if (raspuns == MessageBoxResult.Yes && !AplicaXml())
                     return false;
 
                 if (raspuns == MessageBoxResult.No)
@@ -544,7 +544,7 @@ namespace VelviLin.Content
             VerificaSiEvidentiaza();
             ConstruiesteArbore(false);
             if (_selectat != null)
-                ActualizeazaXmlUrmarit();
+                ActualizeazaXmlRegula();
         }
 
         private void ActualizeazaButoane()
@@ -608,7 +608,7 @@ namespace VelviLin.Content
                       Strings.aTh();
 
             if (_selectat != null)
-                ActualizeazaProblemeleNodului();
+                ActualizeazaProblemele();
         }
 
         #endregion

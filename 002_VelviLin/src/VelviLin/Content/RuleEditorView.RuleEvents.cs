@@ -18,23 +18,23 @@ public partial class RuleEditorView
     /// </summary>
     private IEnumerable<object> ElementeMeniuAdaugare()
     {
-        yield return A(baa.cal.BHT(), baa.cal.BHt(), new Action(S));
-        yield return A(baa.cal.BHU(), baa.cal.BHu(), new Action(s));
-        yield return A(baa.cal.aSb(), baa.cal.BHV(), new Action(T));
-        yield return A(baa.cal.BHv(), baa.cal.BHW(), new Action(t));
-        yield return A(baa.cal.BHw(), baa.cal.BHX(), new Action(U));
+        yield return Elem(baa.cal.BHT(), baa.cal.BHt(), () => AdaugaNod(TipNodRegula.Daca));
+        yield return Elem(baa.cal.BHU(), baa.cal.BHu(), () => AdaugaNod(TipNodRegula.PentruFiecare));
+        yield return Elem(baa.cal.aSb(), baa.cal.BHV(), () => AdaugaNod(TipNodRegula.Seteaza));
+        yield return Elem(baa.cal.BHv(), baa.cal.BHW(), () => AdaugaNod(TipNodRegula.Apeleaza));
+        yield return Elem(baa.cal.BHw(), baa.cal.BHX(), () => AdaugaNod(TipNodRegula.Mesaj));
         yield return new Separator();
-        yield return A(baa.cal.BHx(), baa.cal.BHY(), new Action(u));
-        yield return A(baa.cal.BHy(), baa.cal.BHZ(), new Action(V));
+        yield return Elem(baa.cal.BHx(), baa.cal.BHY(), () => AdaugaNod(TipNodRegula.Sectiune));
+        yield return Elem(baa.cal.BHy(), baa.cal.BHZ(), () => AdaugaNod(TipNodRegula.Comentariu));
         yield return new Separator();
 
-        var meniuSabloane = new MenuItem { Header = baa.cal.BHz(), Icon = a(baa.cal.BhA()) };
+        var meniuSabloane = new MenuItem { Header = baa.cal.BHz(), Icon = Imagine(baa.cal.BhA()) };
         foreach (var (nume, xml) in Sabloane)
-            meniuSabloane.Items.Add(A(nume, null, () => A(FisierReguli.DinFragment(xml).ToArray())));
+            meniuSabloane.Items.Add(Elem(nume, null, () => InsereazaNoduri(FisierReguli.DinFragment(xml).ToArray())));
         yield return meniuSabloane;
 
         yield return new Separator();
-        yield return A(baa.cal.Bha(), baa.cal.aRx(), new Action(E));
+        yield return Elem(baa.cal.Bha(), baa.cal.aRx(), new Action(Import));
     }
 
     #endregion

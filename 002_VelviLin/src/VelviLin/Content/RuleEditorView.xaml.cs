@@ -11,7 +11,6 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using VelviLin.Content.Reguli;
 using VelviLin.Helpers;
-using VelviLin.UI;
 using RuleEngine;
 
 namespace VelviLin.Content
@@ -27,7 +26,7 @@ namespace VelviLin.Content
             var obj = e.OriginalSource as DependencyObject;
             while (obj != null && obj is not TreeViewItem) obj = VisualTreeHelper.GetParent(obj);
             if (obj is TreeViewItem item && item.DataContext is NodRegulaVM vm)
-                SelecteazaDinArbore(vm, false);
+                SelecteazaTraseul(null, vm.Nod);
 
             var menu = new ContextMenu();
             // Insertion and the editing items appear only when the document can be modified.
@@ -39,7 +38,7 @@ namespace VelviLin.Content
                     Header = rm.p.Traducere("rule_editor_context_menu_creeaza_buclaToate", rm.p.EnglishProposal("Creează...")),
                     Icon = Imagine(rm.p.Traducere("rule_editor_context_menu_creeaza_buclaTODO", rm.p.EnglishProposal("rule_editor_context_menu_creeaza_buclaTODO")))
                 };
-                foreach (var m in ContinutMeniuInserare())
+                foreach (var m in ElementeMeniuAdaugare())
                     inserare.Items.Add(m);
                 menu.Items.Add(inserare);
                 menu.Items.Add(new Separator());
@@ -143,7 +142,7 @@ namespace VelviLin.Content
                     menu.Items.Add(Elem(rm.p.Traducere("rule_editor_context_menu_Redenumeste", rm.p.EnglishProposal("Redenumește")), rm.p.Traducere("rule_editor_context_menu_open_file", rm.p.EnglishProposal("Schimbă")), () => Redenumeste(vm)));
 
             if (vm != null && (_fisier != null || vm.Set?.Continut != null))
-                menu.Items.Add(Elem(rm.p.Traducere("rule_editor_context_menu_Descriere_fisier", rm.p.EnglishProposal("*Descriere fișier...")), rm.p.Traducere("rule_editor_context_menu_Descriere_fisier_Un_text", rm.p.EnglishProposal("*Descriere fișier... Un text scurt")), () => DescriereFisier(vm)));
+                menu.Items.Add(Elem(rm.p.Traducere("rule_editor_context_menu_Descriere_fisier", rm.p.EnglishProposal("*Descriere fișier...")), rm.p.Traducere("rule_editor_context_menu_Descriere_fisier_Un_text", rm.p.EnglishProposal("*Descriere fișier... Un text scurt")), () => Redenumeste(vm)));
 
             // Comparing is offered only for the loaded file, and only when it records the file it
             // was copied from.
@@ -233,8 +232,8 @@ namespace VelviLin.Content
             // Confirmation comes before the reload. If the user refuses to leave the current
             // document, the list is still rebuilt, but nothing is preselected and the open
             // document stays as it is.
-            bool poate = ConfirmaSchimbarea();
-            ReincarcaLista(poate ? cheie : null);
+            bool poate = PasePrinModificarile();
+            ReincarcaFisiere(poate ? cheie : null);
             if (!poate) return;
 
             var vm = _fisiere.FirstOrDefault(v => $"{v.Loc}#{v.Cale}".ToUpperInvariant() == cheie);
@@ -244,7 +243,7 @@ namespace VelviLin.Content
             _fara = true;
             listaFisiere.SelectedItem = vm;
             _fara = false;
-            DeschideDocument(vm);
+            OdleagaFisierActualDeVM(vm);
         }
 
         private void Redenumeste(FisierReguliVM vm)
@@ -273,9 +272,9 @@ namespace VelviLin.Content
                     // documentul deschis se modifică în memorie; celelalte direct pe disc
                     if (eDocument && _fisier != null && _modificabil)
                     {
-                        SalveazaStareAnulare(null);
+                        MementoPentruSchimbarea(null);
                         _fisier.Descriere = dlg.Descriere;
-                        MarcheazaModificat();
+                        SeteazaModificat(true);
                     }
                     else
                     {
@@ -287,8 +286,8 @@ namespace VelviLin.Content
                 }
                 // Only the open document is reselected, under its new path. Any other rename just
                 // refreshes the list.
-                ReincarcaLista(eDocument ? $"{LocFisierReguli.Sector}#{cale}".ToUpperInvariant() : null);
-                ActualizeazaAntet();
+                ReincarcaFisiere(eDocument ? $"{LocFisierReguli.Sector}#{cale}".ToUpperInvariant() : null);
+                ActualizeazaInsignele();
             }
             catch (Exception ex)
             {
@@ -320,10 +319,10 @@ namespace VelviLin.Content
             // reselect it.
             if (EsteDocument(vm.Set))
             {
-                ElibereazaDocument(false);
+                PierdeFisierul();
                 _fisierVM = null;
             }
-            ReincarcaLista(null);
+            ReincarcaFisiere(null);
 
             // This is picked from the reloaded list: the first sector file, otherwise the first
             // file of any kind. If the list is empty, the editor is cleared.
@@ -337,10 +336,10 @@ namespace VelviLin.Content
                     _fara = true;
                     listaFisiere.SelectedItem = urmator;
                     _fara = false;
-                    DeschideDocument(urmator);
+                    OdleagaFisierActualDeVM(urmator);
                     return;
                 }
-                GolesteEditorul();
+                PierdeFisierul();
             }
         }
 
@@ -351,7 +350,7 @@ namespace VelviLin.Content
             var dlg = new OpenFileDialog
             {
                 Title = rm.p.Traducere("rule_editor_import_titlu", rm.p.EnglishProposal("Importă fișier de reguli")),
-                Filter = rm.p.Traducere("rule_editor_filtru_reguli", rm.p.EnglishProposal("Fișiere de reguli (*.xml)|*.xml|Toate fișierele (*.*)|*.*"))
+                Filter = rm.p.Traducere("rule_editor_filtru_reguli", rm.p.EnglishProposal("Fișiere de reguli (*.rulexml)|*.rulexml|Toate fișierele (*.*)|*.*"))
             };
             if (dlg.ShowDialog(Window.GetWindow(this)) != true) return;
 
@@ -385,7 +384,7 @@ namespace VelviLin.Content
             // copia importată poate înlocui originalul activ
             if (!string.IsNullOrWhiteSpace(fisier.CopieDupa))
             {
-                var original = GasesteSet(fisier.CopieDupa);
+                var original = Original(fisier.CopieDupa);
                 if (original != null && original.Activ &&
                     MessageBox.Show(Window.GetWindow(this), rm.p.Traducere("rule_editor_import_dezactiveaza", rm.p.EnglishProposal("Fișierul importat este o copie a lui „")) + original.Nume + rm.p.Traducere("rule_editor_import_dezactiveaza_final", rm.p.EnglishProposal("”. Dezactivați originalul?")), rm.p.Traducere("rule_editor_get_muied", rm.p.EnglishProposal("Reguli")),
                         MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
@@ -401,8 +400,8 @@ namespace VelviLin.Content
             var dlg = new SaveFileDialog
             {
                 Title = rm.p.Traducere("rule_editor_export_titlu", rm.p.EnglishProposal("Salvează o copie a fișierului de reguli")),
-                FileName = vm.Nume + ".xml",
-                Filter = rm.p.Traducere("rule_editor_filtru_reguli_salvare", rm.p.EnglishProposal("Fișiere de reguli (*.xml)|*.xml"))
+                FileName = vm.Nume + SeturiReguli.Extensie,
+                Filter = rm.p.Traducere("rule_editor_filtru_reguli_salvare", rm.p.EnglishProposal("Fișiere de reguli (*.rulexml)|*.rulexml"))
             };
             if (dlg.ShowDialog(Window.GetWindow(this)) != true) return;
 
@@ -425,16 +424,16 @@ namespace VelviLin.Content
             var dlg = new OpenFileDialog
             {
                 Title = rm.p.Traducere("rule_editor_deschide_titlu", rm.p.EnglishProposal("Deschide fișier de reguli")),
-                Filter = rm.p.Traducere("rule_editor_filtru_reguli", rm.p.EnglishProposal("Fișiere de reguli (*.xml)|*.xml|Toate fișierele (*.*)|*.*"))
+                Filter = rm.p.Traducere("rule_editor_filtru_reguli", rm.p.EnglishProposal("Fișiere de reguli (*.rulexml)|*.rulexml|Toate fișierele (*.*)|*.*"))
             };
             if (dlg.ShowDialog(Window.GetWindow(this)) != true) return;
 
             var cale = Path.GetFullPath(dlg.FileName);
-            // A .xml file lying directly in the sector folder is opened as a sector file. Anything
+            // A rule file lying directly in the sector folder is opened as a sector file. Anything
             // else, including files in its subfolders, goes into the external list.
             if (_folderSector != null &&
                 string.Equals(Path.GetDirectoryName(cale), Path.GetFullPath(_folderSector), StringComparison.OrdinalIgnoreCase) &&
-                cale.EndsWith(".xml", StringComparison.OrdinalIgnoreCase))
+                cale.EndsWith(SeturiReguli.Extensie, StringComparison.OrdinalIgnoreCase))
             {
                 ReîncarcaSiSelecteazaReguli(LocFisierReguli.Sector, cale);
                 return;
@@ -450,14 +449,14 @@ namespace VelviLin.Content
         {
             // The save prompt appears only when the file being removed is the one open. Refusing
             // it cancels the removal.
-            if (vm == _fisierVM && !ConfirmaSchimbarea()) return;
+            if (vm == _fisierVM && !PasePrinModificarile()) return;
             _externe.RemoveAll(c => string.Equals(c, vm.Cale, StringComparison.OrdinalIgnoreCase));
             if (vm == _fisierVM)
             {
-                ElibereazaDocument(false);
+                PierdeFisierul();
                 _fisierVM = null;
             }
-            ReincarcaLista(null);
+            ReincarcaFisiere(null);
 
             if (_fisierVM == null)
             {
@@ -469,10 +468,10 @@ namespace VelviLin.Content
                     _fara = true;
                     listaFisiere.SelectedItem = primul;
                     _fara = false;
-                    DeschideDocument(primul);
+                    OdleagaFisierActualDeVM(primul);
                     return;
                 }
-                GolesteEditorul();
+                PierdeFisierul();
             }
         }
 
@@ -503,7 +502,7 @@ namespace VelviLin.Content
             // A missing or empty original name leaves nothing to compare.
             if (numeSursa == null || numeSursa.Length <= 0) return;
 
-            var continut = GasesteSet(numeSursa)?.Continut;
+            var continut = Original(numeSursa)?.Continut;
             if (continut == null)
             {
                 MessageBox.Show(Window.GetWindow(this), rm.p.Traducere("rule_editor_original_lipsa", rm.p.EnglishProposal("Fișierul original „")) + numeSursa + rm.p.Traducere("rule_editor_original_lipsa_final", rm.p.EnglishProposal("” nu a fost găsit.")), rm.p.Traducere("rule_editor_get_muied", rm.p.EnglishProposal("Reguli")),
@@ -532,14 +531,14 @@ namespace VelviLin.Content
 
             // The undo state is saved once, before all the chosen differences are applied, so a
             // single undo reverts the whole batch.
-            SalveazaStareAnulare(null);
+            MementoPentruSchimbarea(null);
             RuleEngine.ComparatieReguli.Aplica(alese);
             if (marcheaza)
                 _fisier.AmprentaSursa = amprenta;
             // The tree is rebuilt with the previously selected node passed in.
-            ReconstruiesteArborele(null, _selectat?.Nod);
-            MarcheazaModificat();
-            ActualizeazaComenzile();
+            ConstruiesteArbore(false, null, _selectat?.Nod);
+            SeteazaModificat(true);
+            ActualizeazaButoane();
 
             // With nothing applied, the only change was the up-to-date mark. Otherwise the count
             // is shown, with the singular used for exactly 1.

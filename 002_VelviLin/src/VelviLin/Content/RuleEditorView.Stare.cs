@@ -38,7 +38,7 @@ namespace VelviLin.Content
         /// <summary>Șabloanele meniului de adăugare: numele și fragmentul XML.</summary>
         private static readonly (string Nume, string Xml)[] Sabloane =
         {
-            ("Câmp obligatoriu", "<daca conditie=\"${Camp} == &quot;&quot;\"><mesaj text=\"Câmpul nu este completat.\" severitate=\"eroare\" /></daca>"),
+            ("Dacă, cu mesaj", "<daca conditie=\"\"><mesaj text=\"\" severitate=\"eroare\" /></daca>"),
             ("Pentru fiecare, cu mesaj", "<pentrufiecare colectie=\"\"><mesaj text=\"\" severitate=\"avertisment\" /></pentrufiecare>"),
         };
 
@@ -64,8 +64,8 @@ namespace VelviLin.Content
             {
                 _fara = false;
             }
-            _selectat = null;
             EvidentiazaProblemeleInArbore();
+            listaProbleme.ItemsSource = _probleme.OrderBy(p => p.Gravitate).Select(CreeazaProblemaVM).ToList();
             SelecteazaTraseul(null, ales != null && _vmDupaNod.ContainsKey(ales) ? ales : null);
             ReafiseazaXml(fortat);
         }
@@ -100,7 +100,8 @@ namespace VelviLin.Content
                 return;
             }
 
-            _cheieEditare = null;
+            // același nod, într-un arbore refăcut: formularul rămâne cum e (utilizatorul poate fi în mijlocul editării)
+            var acelasiNod = vm != null && ReferenceEquals(_selectat?.Nod, vm.Nod);
             if (_selectat != null && _selectat != vm)
                 _selectat.IsSelected = false;
             _selectat = vm;
@@ -112,7 +113,11 @@ namespace VelviLin.Content
                 vm.IsSelected = true;
                 _fara = false;
             }
-            ReconstruiesteFormular();
+            if (!acelasiNod)
+            {
+                _cheieEditare = null;
+                ReconstruiesteFormular();
+            }
             ActualizeazaButoane();
         }
 
@@ -196,7 +201,11 @@ namespace VelviLin.Content
 
         private void SeteazaActiva(NodRegulaVM vm, bool activ)
         {
-            if (!_modificabil || vm.Nod.Activ == activ) return;
+            if (!_modificabil || vm.Nod.Activ == activ)
+            {
+                vm.ReimprospateazaStarea();
+                return;
+            }
             MementoPentruSchimbarea(null);
             vm.Nod.Activ = activ;
             vm.ReimprospateazaStarea();

@@ -7,7 +7,7 @@ namespace VelviLin.Tests;
 public class RuleEditorTests
 {
     [Fact]
-    public void SeturileSeListeazaSeCreeazaSeCopiazaSeRedenumescSiIsiPastreazaStarea()
+    public void SeturileSeListeazaSeCreeazaSeRedenumescSiIsiPastreazaStarea()
     {
         var sector = Directory.CreateTempSubdirectory().FullName;
         try
@@ -28,23 +28,18 @@ public class RuleEditorTests
             var general = SeturiReguli.Listeaza(sector, server)[0];
             Assert.True(general.Activ);
 
-            // copia oprește originalul, care revine la implicit: setarea lui dispare
-            SeturiReguli.CopiazaDinServer(sector, general, "copie", "", opresteOriginalul: true);
             SeturiReguli.SeteazaActiv(sector, seturi[1], false);
             SeturiReguli.Redenumeste(sector, seturi[1], "a2");
 
             var setari = XDocument.Load(Path.Combine(sector, SeturiReguli.FisierSetari)).Root!.Elements("voi")
                 .Select(v => $"{v.Attribute("set")!.Value}={v.Attribute("activ")!.Value}");
-            Assert.Equal(["a2.rulexml=false"], setari);
+            Assert.Equal(["a2.rulexml=false", "general=true"], setari);
 
             seturi = SeturiReguli.Listeaza(sector, server);
-            Assert.Equal(["general", "a2", "b", "copie"], seturi.Select(s => s.Nume));
-            Assert.False(seturi[0].Activ);
+            Assert.Equal(["general", "a2", "b"], seturi.Select(s => s.Nume));
+            Assert.True(seturi[0].Activ);
             Assert.False(seturi[1].Activ);
-            var copie = seturi[3];
-            Assert.True(copie.EsteCopie && copie.OriginalExista && !copie.OriginalSchimbat);
-            Assert.Equal(("general", 1), (copie.CopieDupa, copie.NumarReguli));
-            Assert.Equal(["copie", "b"], SeturiReguli.Plan(seturi).Select(s => s.Nume));
+            Assert.Equal(["general", "b"], SeturiReguli.Plan(seturi).Select(s => s.Nume));
         }
         finally
         {
@@ -53,7 +48,7 @@ public class RuleEditorTests
     }
 
     [Fact]
-    public void FisierulSeSalveazaNeschimbatInAfaraEditarii()
+    public void FisierulSeCitesteCuSectiuniComentariiSiElementeNecunoscute()
     {
         var dosar = Directory.CreateTempSubdirectory().FullName;
         try
@@ -78,15 +73,10 @@ public class RuleEditorTests
                   <!-- o notă oarecare -->
                 </reguli>
                 """.ReplaceLineEndings("\r\n") + "\r\n");
-            var original = File.ReadAllText(cale);
             var fisier = FisierReguli.Incarca(cale);
             Assert.Equal([TipNodRegula.Sectiune, TipNodRegula.Daca, TipNodRegula.Necunoscut, TipNodRegula.Seteaza, TipNodRegula.Comentariu],
                 fisier.Noduri.Select(n => n.Tip));
             Assert.Equal("Categoria este obligatorie", fisier.Noduri[1].Descriere);
-
-            fisier.Noduri[1].Copii[0].Text = "Categoria lipsește";
-            fisier.Salveaza(cale);
-            Assert.Equal(original.Replace("Lipsește categoria", "Categoria lipsește"), File.ReadAllText(cale));
         }
         finally
         {

@@ -262,11 +262,11 @@ namespace RuleEngine;
 
         public string NumeElement => Tip switch
         {
-            TipNodRegula.Daca => XmlConstante.TagDacaLC,
-            TipNodRegula.PentruFiecare => XmlConstante.TagPentruFiecareLC,
-            TipNodRegula.Seteaza => XmlConstante.TagSeteazaLC,
-            TipNodRegula.Apeleaza => XmlConstante.TagApeleazaLC,
-            TipNodRegula.Mesaj => XmlConstante.TagMesajLC,
+            TipNodRegula.Daca => baa.cal.Ef(),
+            TipNodRegula.PentruFiecare => baa.cal.EG(),
+            TipNodRegula.Seteaza => baa.cal.Eg(),
+            TipNodRegula.Apeleaza => baa.cal.EH(),
+            TipNodRegula.Mesaj => baa.cal.Eh(),
             TipNodRegula.Necunoscut => Xml?.Name.LocalName ?? baa.cal.EI(),
             _ => baa.cal.v(),
         };

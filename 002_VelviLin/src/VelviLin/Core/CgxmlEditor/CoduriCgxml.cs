@@ -46,6 +46,9 @@ namespace VelviLin.Core.CgxmlEditor
             _executa = executa;
             _poate = poate;
         }
+        /// <summary>Comanda fără parametru: acțiunea și condiția ignoră parametrul primit.</summary>
+        public Comanda(Action executa, Func<bool> poate = null)
+            : this(_ => executa(), poate == null ? null : _ => poate()) { }
         /// <summary>
         /// Requery is left to CommandManager, so CanExecute is re-evaluated when WPF suggests it
         /// rather than on an explicit raise.

@@ -473,7 +473,7 @@ public sealed class EditorCgxmlVM : Observabil
         // The format error goes first so it appears ahead of the rules for the same field.
         if (formatare != null) reguli.Insert(0, new Problema(NivelProblema.Eroare, formatare, "Format", camp.Entitate, camp));
 
-        camp.AplicaProblemele(reguli);
+        camp.Actualizeaza(reguli);
     }
 
     /// <summary>

@@ -8,6 +8,7 @@ using DocumentManager;
 using DxfClasses;
 using VelviLin.Core.CgxmlEditor.Nomenclatoare;
 using RuleEngine;
+using PresetManager;
 using static DocumentManager.PresetManager;
 using static DxfClasses.Address.Grupuri;
 
@@ -354,8 +355,8 @@ public static class ValidatorCgxml
         foreach (var entitate in document.CuDescendentii())
         {
             foreach (var camp in entitate.Campuri)
-                camp.AtribuieProbleme(pe_camp.TryGetValue(camp, out var listaCamp) ? listaCamp : []);
-            entitate.AtribuieProbleme(ReferenceEquals(entitate, document) ? la_salvare
+                camp.Actualizeaza(pe_camp.TryGetValue(camp, out var listaCamp) ? listaCamp : []);
+            entitate.SeteazaProblemeProprii(ReferenceEquals(entitate, document) ? la_salvare
                 : pe_entitate.TryGetValue(entitate, out var lista) ? lista : []);
         }
         // Document-wide notification comes last, after every field and entity holds its new list.

@@ -24,7 +24,7 @@ public sealed class TerenVM:EntitateVM
         NrCadastralVechi=Camp(new CampText(Loc.Litere.Get("NrCadVechi"),Loc.Litere.Get("NrCadVechiNecesar"),teren.paperCadNo));
         NrCfVechi=Camp(new CampText(Loc.Litere.Get("NrCfVechi"),Loc.Litere.Get("NrCfVechiNecesar"),teren.paperLbNo));
         NrTopo=Camp(new CampText(Loc.Litere.Get("NrTopo"),Loc.Litere.Get("NrTopoNecesar"),teren.TopoNo));
-        Adresa=new AdresaVM(teren.address,Loc.Litere.Get("Address"),n,this,TipAdresa.Teren);
+        Adresa=new AdresaVM(teren.address ?? new Address(),Loc.Litere.Get("Address"),n,this,TipAdresa.Teren);
         Contur=new ConturVM(this,teren.Vertices);
         // Sets the checkbox labels for the loaded values, because the change hook only runs on
         // later edits.
@@ -124,6 +124,7 @@ public sealed class TerenVM:EntitateVM
         // The outline and the address are written every time; each decides for itself what
         // changed.
         Contur.ScrieIn(teren);
-        Adresa.Asociaza(teren.address);
+        // A land without an address gets one only when the address was edited.
+        if(teren.address!=null || Adresa.EsteModificat) Adresa.Asociaza(teren.address ??= new Address());
     }
 }

@@ -89,4 +89,17 @@ public class CgxmlEditorTests
         Assert.Equal("ALBA IULIA", adresa.Localitate.Ales?.Denumire);
         Assert.Equal(5, adresa.Localitate.Optiuni.Count);
     }
+
+    [Fact]
+    public void AltJudetGolesteUatulSiLocalitateaIntrUnSingurPasDeAnulare()
+    {
+        var (vm, _) = Deschide();
+        var adresa = vm.Teren.Adresa;
+        adresa.Judet.Cod = "12";
+
+        Assert.Equal((null, null, false), (adresa.Uat.Cod, adresa.Localitate.Cod, adresa.Intravilan.Valoare));
+        Assert.All(adresa.Uat.Optiuni, u => Assert.NotEqual("1017", u.Cod));
+        vm.Istoric.Anuleaza();
+        Assert.Equal(("1", "1017", "1026", true), (adresa.Judet.Cod, adresa.Uat.Cod, adresa.Localitate.Cod, adresa.Intravilan.Valoare));
+    }
 }

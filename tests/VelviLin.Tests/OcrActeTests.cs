@@ -1,4 +1,5 @@
 using ConfigLoader;
+using PDFManager;
 using VelviLin.CitireActe.Contracte.ModA;
 using Xunit;
 using Chei = VelviLin.CitireActeAdaptor.Chei;
@@ -66,5 +67,17 @@ public class OcrActeTests
         var nume = Assert.Single(new CitireActeAdaptor(N, new Dictionary<string, string>()).Converteste(rezultat)).Campuri[Chei.Nume];
 
         Assert.Equal(("POPESCU", StareCamp.Neconcordanta), (nume.Valoare, nume.Stare));
+    }
+
+    [Theory]
+    [InlineData(true, "REPUBLICA ROMÂNIA", "FIȘA DE DATE A IMOBILULUI")]
+    [InlineData(true, "FISA DE DATF A", "IMOBILULUI")]
+    [InlineData(false, "EXTRAS DE CARTE FUNCIARĂ", "PENTRU INFORMARE")]
+    public void FisaDeDateSeRecunoasteDupaRandurileCitite(bool fisa, params string[] randuri)
+    {
+        var scor = DetectorFisaDate.AsemanareSpatiala(randuri, DetectorFisaDate.Normalizeaza(DetectorFisaDate.TitluFisa));
+
+        Assert.Equal(fisa, scor >= DetectorFisaDate.PragImplicit);
+        Assert.Equal([0, 2, 3, 5], DetectorFisaDate.PaginiCandidate([3, 4]));
     }
 }

@@ -424,11 +424,10 @@ public partial class RasterManagerDialog : Window
         rejected = new List<string>();
         foreach (string file in files)
         {
-            // Only DWG and DXF pass, even though the picker also offers TIFF and JPG. Each
+            // The picker's formats pass (DWG, DXF and the TIFF/JPG images the loader decodes). Each
             // accepted file also needs a world file that loads.
             string extension = Path.GetExtension(file);
-            if (!extension.Equals(".dwg", StringComparison.OrdinalIgnoreCase)
-                && !extension.Equals(".dxf", StringComparison.OrdinalIgnoreCase))
+            if (!new[] { ".dwg", ".dxf", ".tif", ".tiff", ".jpg", ".jpeg" }.Contains(extension, StringComparer.OrdinalIgnoreCase))
             {
                 rejected.Add(Path.GetFileName(file) + " (format neacceptat în sursele de montaj)");
                 continue;

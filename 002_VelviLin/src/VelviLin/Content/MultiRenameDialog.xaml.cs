@@ -106,12 +106,13 @@ namespace VelviLin.Content
             DialogResult = false;
             Close();
         }
+    }
 
         /// <summary>
         /// Compares two strings treating runs of digits as numbers, so that
         /// "File_9" sorts before "File_10". Other characters compare case-insensitively.
         /// </summary>
-        private sealed class NumericFileNameComparer : IComparer<string>
+        internal sealed class NumericFileNameComparer : IComparer<string>
         {
             public static readonly NumericFileNameComparer Instance = new NumericFileNameComparer();
 
@@ -162,5 +163,4 @@ namespace VelviLin.Content
                 return (x.Length - i).CompareTo(y.Length - j);
             }
         }
-    }
 }

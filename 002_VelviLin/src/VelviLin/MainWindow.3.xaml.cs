@@ -365,7 +365,7 @@ namespace VelviLin
             {
                 FileAssociationService.Register(
                     Environment.ProcessPath ?? throw new InvalidOperationException("Calea executabilului nu poate fi determinată."),
-                    _standaloneTools.SelectMany(t => t.Extensii), ["CIRC"]);
+                    _standaloneTools.SelectMany(t => t.Extensii), ["cgxml"]);
                 VelviLin.Helpers.MessageManager.SendStatus(App.RM.GetString("Msg_MainWindow_ReverseAssociate"), Brushes.Green);
             }
             catch (Exception ex)
@@ -497,15 +497,16 @@ namespace VelviLin
             // The window gets its own dictionary, so documents added to or removed from the shared
             // list later do not change its set.
             var documente = tuturor.ToDictionary(k => k.Key, v => v.Value);
-            // The "caleVerificare" key is required here and throws if missing. "istoricIe" and
-            // "credentialIe" fall back to empty strings.
+            // The "caleVerificare" key is required here and throws if missing. The UAT and the
+            // sector come from the sector's config.xml; without it they are empty strings.
             string caleVerificare = Path.Combine(ConfigLoader.Config.districtPath, ConfigLoader.Config.values["caleVerificare"]);
+            var sector = VelviLin.Core.Sectoare.InfoSector.Citeste(ConfigLoader.Config.districtPath);
             _verificareSector = new VerificareSectorWindow(
                 documente, dialog.Potrivire, dialog.Mod, dialog.Valoare,
                 new VerificareSectorWindow.ComparatorIe(CGDocManager.Instance.PresetReader.PrevizualizeazaImportIE),
                 caleVerificare,
-                ConfigLoader.Config.values.GetValueOrDefault("istoricIe") ?? "",
-                ConfigLoader.Config.values.GetValueOrDefault("credentialIe") ?? "",
+                sector?.NumeComuna ?? "",
+                sector?.Scurt ?? "",
                 null);
 
             // Subscribing before Show ensures the handler runs whenever the window closes.

@@ -48,7 +48,7 @@ public partial class MainWindow
     /// Aplica zona intravilan dintr-un fisier .shp. 
     /// Cauta parcelele care intersecteaza zona intravilan si modifica campul correspondent al parcelei.
     /// </summary>
-    private async Task AplicaZonaIntravilan()
+    internal async Task AplicaZonaIntravilan()
     {
         if (_districtLoading)
         {

@@ -165,7 +165,7 @@ namespace VelviLin
             }
         }
 
-        private async Task MenuItem_OffsetIds_Click(object sender, RoutedEventArgs e)
+        internal async Task MenuItem_OffsetIds_Click(object sender, RoutedEventArgs e)
         {
             if (_districtLoading)
             {

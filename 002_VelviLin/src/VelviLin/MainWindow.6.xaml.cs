@@ -89,7 +89,7 @@ namespace VelviLin
         /// Reloading discards the in-memory state, so it runs only after an explicit Yes. Closing
         /// the dialog any other way leaves everything unchanged.
         /// </summary>
-        private async Task ConfirmaSiReincarcaDocumenteAsync()
+        internal async Task ConfirmaSiReincarcaDocumenteAsync()
         {
             if (MessageBox.Show(PaletaMesaje.azO(), PaletaMesaje.azo(), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 return;

@@ -63,7 +63,7 @@ namespace VelviLin.Content
 
             Cadru.AdaugaButon(Glifuri.Deschide, CR.eb, optiuni.TooltipDeschide, DeschideCeruta);
             AdaugaButoane(Cadru);
-            _btnRecente = Cadru.AdaugaButon(Glifuri.Recent, CR.cu, optiuni.TooltipRecente, ArataRecente, separatorInainte: true);
+            _btnRecente = Cadru.AdaugaButon(Glifuri.Recent, CR.cu, optiuni.TooltipRecente, ArataRecente, meniu: true);
             _btnInchideTot = Cadru.AdaugaButon(GlifInchideTot, CR.inchideTotTooltip, CR.un, InchideCeruta);
 
             Cadru.Bara.FilaAleasa += AlegeFila;

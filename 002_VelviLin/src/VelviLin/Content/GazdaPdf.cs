@@ -31,7 +31,7 @@ namespace VelviLin.Content
         protected override void AdaugaButoane(CadruGazda cadru)
         {
             cadru.AdaugaButon(baa.cal.aQh(), baa.cal.aQI(), baa.cal.aQi(),
-                              Uneste, separat: false);
+                              Uneste, meniu: false);
         }
 
         /// <summary>Uneste mai multe PDF-uri într-unul nou (ulterior se deschide).</summary>

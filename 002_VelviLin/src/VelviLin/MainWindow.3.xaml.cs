@@ -162,7 +162,7 @@ namespace VelviLin
         {
             // Nothing is switched when no editor has changes. Otherwise the host is shown first so
             // the user sees the documents being confirmed.
-            if (_gazdaPdf == null || !_gazdaPdf.Editoare.Any(v => v.AreModificari))
+            if (_gazdaPdf == null || !_gazdaPdf.Editoare.Any(v => v.IsModified))
                 return true;
 
             mainContent.Content = _gazdaPdf;
@@ -201,7 +201,7 @@ namespace VelviLin
         /// <summary>Verifică ce editează editorul DXF; returnează true dacă se poate continua.</summary>
         private bool ConfirmaInchidereDxf()
         {
-            if (_gazdaDxf == null || !_gazdaDxf.Editoare.Any(v => v.AreModificari))
+            if (_gazdaDxf == null || !_gazdaDxf.Editoare.Any(v => v.IsModified))
                 return true;
 
             mainContent.Content = _gazdaDxf;
@@ -243,7 +243,7 @@ namespace VelviLin
         /// <summary>Verifică ce editează editorul CGXML; returnează false dacă userul vrea să rămână.</summary>
         private bool ConfirmaInchidereCgxml()
         {
-            if (_gazdaCgxml == null || !_gazdaCgxml.Editoare.Any(v => v.AreModificari))
+            if (_gazdaCgxml == null || !_gazdaCgxml.Editoare.Any(v => v.IsModified))
                 return true;
 
             mainContent.Content = _gazdaCgxml;
@@ -299,7 +299,7 @@ namespace VelviLin
 
             // The editor in pastreaza is left out of the check. Its unsaved changes must not bring
             // the host forward, because that editor is not being closed.
-            if (_gazdaDxf.Editoare.Any(v => v != pastreaza && v.AreModificari))
+            if (_gazdaDxf.Editoare.Any(v => v != pastreaza && v.IsModified))
             {
                 mainContent.Content = _gazdaDxf;
             }
@@ -365,7 +365,7 @@ namespace VelviLin
             {
                 FileAssociationService.Register(
                     Environment.ProcessPath ?? throw new InvalidOperationException("Calea executabilului nu poate fi determinată."),
-                    _standaloneTools.SelectMany(t => t.Extensii), ["CIRC"]);
+                    _standaloneTools.SelectMany(t => t.Extensii), ["cgxml"]);
                 VelviLin.Helpers.MessageManager.SendStatus(App.RM.GetString("Msg_MainWindow_ReverseAssociate"), Brushes.Green);
             }
             catch (Exception ex)
@@ -497,15 +497,16 @@ namespace VelviLin
             // The window gets its own dictionary, so documents added to or removed from the shared
             // list later do not change its set.
             var documente = tuturor.ToDictionary(k => k.Key, v => v.Value);
-            // The "caleVerificare" key is required here and throws if missing. "istoricIe" and
-            // "credentialIe" fall back to empty strings.
+            // The "caleVerificare" key is required here and throws if missing. The UAT and the
+            // sector come from the sector's config.xml; without it they are empty strings.
             string caleVerificare = Path.Combine(ConfigLoader.Config.districtPath, ConfigLoader.Config.values["caleVerificare"]);
+            var sector = VelviLin.Core.Sectoare.InfoSector.Citeste(ConfigLoader.Config.districtPath);
             _verificareSector = new VerificareSectorWindow(
                 documente, dialog.Potrivire, dialog.Mod, dialog.Valoare,
                 new VerificareSectorWindow.ComparatorIe(CGDocManager.Instance.PresetReader.PrevizualizeazaImportIE),
                 caleVerificare,
-                ConfigLoader.Config.values.GetValueOrDefault("istoricIe") ?? "",
-                ConfigLoader.Config.values.GetValueOrDefault("credentialIe") ?? "",
+                sector?.NumeComuna ?? "",
+                sector?.Scurt ?? "",
                 null);
 
             // Subscribing before Show ensures the handler runs whenever the window closes.

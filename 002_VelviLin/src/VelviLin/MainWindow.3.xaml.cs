@@ -4,11 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using DocumentManager;
-using DocumentManager.EvidentaCG_Log;
-using DocumentManager.OffsetIdCgxml;
-using DocumentManager.Plugins;
 using Ookii.Dialogs.Wpf;
-using DocumentManager.Verificare;
 using VelviLin.Content;
 using VelviLin.Content.Cgxml;
 using VelviLin.Core;
@@ -18,7 +14,6 @@ using DropEffects = System.Windows.DragDropEffects;
 using VelviLin.Core.DxfEditor;
 using VelviLin.Core.PdfEditor;
 using VelviLin.Core.Verificare;
-using VelviLin.Core.Versioning;
 
 namespace VelviLin
 {

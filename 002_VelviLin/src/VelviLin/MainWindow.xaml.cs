@@ -1,11 +1,6 @@
 using VelviLin.Content;
 using VelviLin.Core.FileTree;
 using VelviLin.Helpers;
-using VelviLin.Helpers.PdfHelpers;
-using VelviLin.StaticData;
-using VelviLin.View;
-using VelviLin.View.FileTree;
-using VelviLin.View.Office;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using Microsoft.Win32;

@@ -77,7 +77,7 @@ namespace VelviLin
             SelectSingle(created);
             // Rename starts straight away on the single selected new folder so the default name
             // can be replaced at once.
-            BeginRename();
+            RenameItem();
         }
 
         // ── Copy directory path to clipboard ─────────────────
@@ -287,12 +287,12 @@ namespace VelviLin
             menu.Items.AddWithIcon(Strings.Copy, Strings.CopyShortcut, selected.Count > 0 && !anyProtected, Copy);
             // Paste is only enabled when something is selected, which gives it a target.
             menu.Items.AddWithIcon(Strings.Paste, Strings.PasteShortcut, selected.Count > 0, Paste);
-            menu.Items.AddWithIcon(Strings.Delete, Strings.DeleteShortcut, CanDeleteSelection(), DeleteSelected);
+            menu.Items.AddWithIcon(Strings.Delete, Strings.DeleteShortcut, CanDeleteSelection(), () => Delete());
             menu.Items.AddSeparator();
 
             // "Rename" only for a single file or folder — not with multiple selection
             menu.Items.AddWithIcon(Strings.Rename, Strings.RenameSubtitle,
-                singleTarget != null && !anyProtected, BeginRename);
+                singleTarget != null && !anyProtected, RenameItem);
 
             // Merging needs at least two files; selected folders are not counted.
             if (selectedFileCount >= 2)
@@ -540,7 +540,7 @@ namespace VelviLin
         /// <summary>Keeps selection/current coherent after moves or renames.</summary>
         private void PurgeSelectionState()
         {
-            foreach (var stale in _selectedItems.Where(IsOutsideRoot).ToList())
+            foreach (var stale in _selectedItems.Where(item => !IsItemInsideRoot(item)).ToList())
             {
                 stale.IsMultiSelected = false;
                 _selectedItems.Remove(stale);

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using FunctionLibrary;
@@ -60,7 +61,7 @@ public partial class MainWindow
         // chosen path unused and nothing is processed.
         if (!z()) return;
 
-        A(true, cal.aZk(), nume);
+        SeteazaIncarcareDistrict(true, cal.aZk(), nume);
         (ZonaIntravilan Zona, Dictionary<int, int> Statistica) procesare;
 
         try
@@ -80,7 +81,7 @@ public partial class MainWindow
         }
         finally
         {
-            A(false);
+            SeteazaIncarcareDistrict(false);
         }
 
         // Zero closed bodies means the lines read never formed a boundary; the count of free ends

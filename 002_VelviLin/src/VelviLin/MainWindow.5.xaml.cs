@@ -41,13 +41,13 @@ namespace VelviLin
         {
             // These checks short-circuit in order. Later checks, including the account dialog, run
             // only if the earlier ones pass.
-            if (!ab() || !A(plansaPastrata) || !EnsureAccountSessionWithDialog())
+            if (!ab() || !InchideDxfSector(plansaPastrata) || !EnsureAccountSessionWithDialog())
             {
                 MessageManager.SendStatus(Strings.DistrictOpenNotAllowedStatus, Brushes.Orange);
                 return false;
             }
 
-            A(true, sectorNou ? Strings.DistrictCreatingOverlay : Strings.DistrictLoadingOverlay, districtPath);
+            SeteazaIncarcareDistrict(true, sectorNou ? Strings.DistrictCreatingOverlay : Strings.DistrictLoadingOverlay, districtPath);
 
             try
             {
@@ -63,11 +63,11 @@ namespace VelviLin
                     DocumentManager.CGDocManager.ID_LIMIT = max;
                 });
 
-                await a(96);
+                await FinalizeazaIncarcareaAsync(96);
 
                 RecentDistrictsService.Instance.AddRecentDistrict(districtPath, null, null);
                 VelviLin.Core.Sectoare.SectoareInrudite.Instance.Deschide(districtPath);
-                A(MaxMessages, Strings.DistrictLoadedStatus);
+                LimiteazaIstoricul(MaxMessages, Strings.DistrictLoadedStatus);
                 return true;
             }
             catch (Exception ex)
@@ -79,7 +79,7 @@ namespace VelviLin
             {
                 // Runs on success, on failure and on the permission early exit inside the try, so
                 // the loading overlay never stays visible.
-                A(false, null, null);
+                SeteazaIncarcareDistrict(false, null, null);
             }
         }
 
@@ -212,7 +212,7 @@ namespace VelviLin
 
             // The banner shows the old and new ranges. For example, IDs 100..250 with offset 1000
             // become 1100..1250.
-            A(true, Strings.OffsetIdsBannerText, string.Format(Strings.OffsetIdsBannerDetailText, offset, initialMinId, initialMaxId, initialMinId + offset, initialMaxId + offset));
+            SeteazaIncarcareDistrict(true, Strings.OffsetIdsBannerText, string.Format(Strings.OffsetIdsBannerDetailText, offset, initialMinId, initialMaxId, initialMinId + offset, initialMaxId + offset));
             try
             {
                 // Runs off the UI thread. Exceptions are captured instead of thrown so the banner
@@ -225,13 +225,13 @@ namespace VelviLin
             }
             finally
             {
-                A(false, null, null);
+                SeteazaIncarcareDistrict(false, null, null);
             }
 
             // A data error returns before the trees are refreshed and shows its own warning.
             if (eroare is OffsetIdException excDate)
             {
-                MainWindow.G(folderCopii);
+                StergeDosarulSiParinteleGol(folderCopii);
                 MessageManager.SendStatus(string.Concat(Strings.OffsetIdsDataErrorStatus, excDate.Message), Brushes.Orange);
                 MessageBox.Show(this, excDate.Message, Strings.OffsetIdsDataErrorTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -256,7 +256,7 @@ namespace VelviLin
 
             // The null-forgiving operator holds because rezultat is only null here when eroare was
             // set, and both error paths return earlier.
-            A(rezultat!, initialMinId, initialMaxId);
+            AfiseazaRezultatOffset(rezultat!, initialMinId, initialMaxId);
         }
 
         private async void MenuItem_Account_Click(object sender, RoutedEventArgs e)
@@ -293,7 +293,7 @@ namespace VelviLin
             await DeschideDistrictAsync(createdDistrictPath, sectorNou: true, plansaPastrata: null);
             // Runs even if opening the new district failed, because the result of
             // DeschideDistrictAsync is not checked.
-            A(true);
+            ActualizeazaVederile(true);
         }
 
         private async void MenuItem_OpenDistrict_Click(object sender, RoutedEventArgs e)
@@ -309,7 +309,7 @@ namespace VelviLin
 
             if (dialog.ShowDialog() == true)
             {
-                OpenDistrictFromPath(dialog.SelectedPath);
+                IncarcaDistrict(dialog.SelectedPath);
             }
         }
 
@@ -322,7 +322,7 @@ namespace VelviLin
             // Marked handled before the await so the list does not process the click while the
             // other folder opens.
             e.Handled = true;
-            await F(membru.Folder);
+            await SchimbaSectorulAsync(membru.Folder);
         }
     }
 }

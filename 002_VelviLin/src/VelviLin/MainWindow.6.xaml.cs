@@ -48,7 +48,7 @@ namespace VelviLin
             // The status message is sent before the load starts, so it appears while the await is
             // pending.
             MessageManager.SendStatus(PaletaMesaje.azM() + districtPath, Brushes.Yellow);
-            if (await IncarcaFolderDistrictAsync(districtPath, false, null))
+            if (await DeschideDistrictAsync(districtPath, false, null))
             {
                 MessageManager.SendStatus(
                     $"{PaletaMesaje.azm()}{districtPath}{PaletaMesaje.V()}{PaletaMesaje.ap()}{DocumentManager.CGDocManager.Instance.xmlDocList.Count}{PaletaMesaje.azN()}{DocumentManager.CGDocManager.Instance.xmlDosarList.Count}{PaletaMesaje.azn()}",
@@ -150,7 +150,7 @@ namespace VelviLin
 
             MessageManager.SendStatus(PaletaMesaje.azR() + eticheta + (plansa != null ? PaletaMesaje.azr() : PaletaMesaje.amy()), Brushes.Yellow);
 
-            if (await IncarcaFolderDistrictAsync(folder, false, plansa))
+            if (await DeschideDistrictAsync(folder, false, plansa))
             {
                 if (plansa != null)
                 {

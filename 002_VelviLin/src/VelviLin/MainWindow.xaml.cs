@@ -80,7 +80,7 @@ namespace VelviLin
 
         private void Cut()
         {
-            var targets = ActionTargets();
+            var targets = GetSelectedOrCurrent();
             if (targets.Count == 0)
                 return;
 
@@ -104,7 +104,7 @@ namespace VelviLin
 
         private void Copy()
         {
-            var targets = ActionTargets();
+            var targets = GetSelectedOrCurrent();
             if (targets.Count == 0)
                 return;
 
@@ -163,7 +163,7 @@ namespace VelviLin
             // The current node wins over the selection; with zero or several selected items and no
             // current node, the paste goes to the root.
             var item = _currentItem ?? (_selectedItems.Count == 1 ? _selectedItems.First() : null);
-            if (item is null || !IsInTree(item))
+            if (item is null || !IsItemInsideRoot(item))
                 return _treeRoot;
 
             if (item.IsDirectory)
@@ -211,7 +211,7 @@ namespace VelviLin
                     resultPaths.Add(result);
                     // A result equal to the source means nothing actually moved, so the tree node
                     // stays put and no path change is reported.
-                    if (isMove && !IsSamePath(from, result))
+                    if (isMove && !SamePath(from, result))
                     {
                         var item = FindItemByPath(from);
                         // The node is moved in the tree by hand instead of reloading, which keeps
@@ -237,7 +237,7 @@ namespace VelviLin
                 foreach (string from in acceptedPaths)
                     RedirectGhostsUnder(from);
 
-            RefreshIfDirectoryInView(downloadItem);
+            FixupTreeStructure(downloadItem);
 
             if (resultPaths.Count == 0)
                 return;
@@ -248,8 +248,8 @@ namespace VelviLin
             var nodes = resultPaths.Select(p => FindItemByPath(p)).OfType<FileTreeItem>().ToList();
             if (nodes.Count > 0)
             {
-                SelectItems(nodes);
-                SelectSingleItem(nodes[0], clearRename: true);
+                ReplaceSelection(nodes);
+                SelectFileTreeItem(nodes[0], true);
             }
 
             // A single pasted entry is shown by its selection alone; only multi-entry pastes post
@@ -263,7 +263,7 @@ namespace VelviLin
         /// </summary>
         private void Delete(bool permanent = false)
         {
-            var targets = ActionTargets();
+            var targets = GetSelectedOrCurrent();
             if (targets.Count == 0)
                 return;
 
@@ -308,12 +308,12 @@ namespace VelviLin
                 ? AppStrings._v
                 : AppStrings._w, MessageBoxButton.YesNo, MessageBoxImage.Warning,
                 defaultNo ? MessageBoxResult.No : MessageBoxResult.Yes) != MessageBoxResult.Yes)
-                DeactivateKeyboardSelection();
+                FocusCurrentItem();
             else
             {
                 // Nodul care primește selecția după ștergere: primul rămas după cele șterse,
                 // altfel ultimul rămas înaintea lor.
-                var visible = VisibleItems();
+                var visible = GetVisibleItems();
                 // The next selection is worked out before deletion, while the targets are still
                 // visible. Example: visible A,B,C,D,E with B and D deleted gives indices 1 and 3,
                 // so E is chosen; if E were also deleted, the search goes back and picks A.
@@ -330,19 +330,20 @@ namespace VelviLin
                 _fileTreeService.OwnerWindow = new WindowInteropHelper(this).Handle;
                 List<string> removed = _fileTreeService.Delete(paths, permanent);
                 if (removed.Count > 0)
-                    ClearSelectionState(removed);
+                    foreach (string path in removed)
+                        RefreshParentFolder(path);
                 foreach (string path in paths)
                     RedirectGhostsUnder(path);
 
                 // The chosen node is used only if something was really removed and it survived the
                 // deletion.
-                if (removed.Count > 0 && newSelectedItem is { } sel && IsInTree(sel))
+                if (removed.Count > 0 && newSelectedItem is { } sel && IsItemInsideRoot(sel))
                 {
-                    SelectGroupTo(sel);
-                    SelectSingleItem(sel, clearRename: true);
+                    SelectSingle(sel);
+                    SelectFileTreeItem(sel, true);
                 }
                 else
-                    DeactivateKeyboardSelection();
+                    FocusCurrentItem();
             }
         }
 
@@ -485,7 +486,8 @@ namespace VelviLin
             // refocus so focus does not jump away from the new item.
             if (_renamingItem != null && _renamingItem != item)
                 CancelRename(_renamingItem, refocus: false);
-            SelectSingleItem(item, clearRename: false);
+            SelectSingle(item);
+            SelectFileTreeItem(item, false);
             _renamingItem = item;
             item.RenameText = item.FileName;
             item.IsRenaming = true;
@@ -548,7 +550,7 @@ namespace VelviLin
             if (newPath != null && !String.Equals(newPath, sourcePath, StringComparison.Ordinal))
             {
                 item.SchimbaCalea(newPath);
-                RefreshIfDirectoryInView(item.Parent ?? _treeRoot);
+                FixupTreeStructure(item.Parent ?? _treeRoot);
                 NotifyDonationPathsMoved([(sourcePath, newPath)]);
             }
 
@@ -570,7 +572,7 @@ namespace VelviLin
             _renamingItem = null;
 
             if (refocus)
-                SelectSingleItem(item, clearRename: true);
+                SelectFileTreeItem(item, true);
         }
 
         private void EditBox_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -641,12 +643,13 @@ namespace VelviLin
 
             // Focus is posted at Input priority because the box is only just loaded and may not
             // accept focus yet.
-            Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() => FocusRenameBox(item)));
+            Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() => FocusRenameTextBox((TextBox)sender)));
         }
 
         private void EditBox_GotFocus(object sender, RoutedEventArgs e)
         {
-            SelectRenameText(sender as TextBox);
+            if (sender is TextBox box)
+                FocusRenameTextBox(box);
         }
 
         #endregion
@@ -655,7 +658,7 @@ namespace VelviLin
 
         private void RenameMultipleItems()
         {
-            var items = _selectedItems.Where(CanBeRenamed).ToList();
+            var items = _selectedItems.Where(IsRenameDeleteEligible).ToList();
             // Batch rename needs at least two renameable items; single items go through inline
             // rename.
             if (items.Count < 2)
@@ -681,14 +684,14 @@ namespace VelviLin
                     foreach (var (item, np) in renamedItems)
                         item?.SchimbaCalea(np);
 
-                    var firstParent = FindFirstCommonParent(items);
-                    RefreshIfDirectoryInView(firstParent ?? _treeRoot);
+                    var firstParent = GetCommonFolder(items);
+                    FixupTreeStructure(firstParent ?? _treeRoot);
                     NotifyDonationPathsMoved(results);
-                    SelectItems(renamedItems.Select(r => r.Item).OfType<FileTreeItem>().Where(IsInTree).ToList());
+                    ReplaceSelection(renamedItems.Select(r => r.Item).OfType<FileTreeItem>().Where(IsItemInsideRoot).ToList());
                 }
             }
             // Keyboard selection is deactivated whether the dialog was confirmed or cancelled.
-            DeactivateKeyboardSelection();
+            FocusCurrentItem();
         }
 
         #endregion

@@ -1,37 +1,14 @@
 using ACadSharp.Blocks;
 using ClosedXML.Excel;
-using VelviLin.Commands;
-using VelviLin.Commands.BetaProtected;
 using VelviLin.Content;
-using VelviLin.Core;
-using VelviLin.Core.DocReferenting;
-using VelviLin.Core.DWG;
-using VelviLin.Core.Export;
 using VelviLin.Core.FileTree;
-using VelviLin.Core.Grid;
-using VelviLin.Core.Helper;
-using VelviLin.Core.Html;
-using VelviLin.Core.Json;
-using lib = VelviLin.Core.Lib;
-using VelviLin.Core.Mode;
-using VelviLin.Core.NavRecognition;
 using VelviLin.Core.Oracle;
-using VelviLin.Core.Oracle.Modele;
-using VelviLin.Core.Patching;
-using VelviLin.Core.QuickToleranceChange;
 using VelviLin.Core.Sectoare;
-using VelviLin.Core.Server;
+using VelviLin.Core;
 using VelviLin.Core.Services;
-using VelviLin.Core.Shortcuts;
-using VelviLin.Core.Validation;
-using VelviLin.Core.WindowBehaviors;
 using VelviLin.Helpers;
-using VelviLin.Utils;
-using VelviLin.Vizual;
-using VelviLin.Windows;
 using MahApps.Metro.Controls;
 using Microsoft.Win32;
-using Net;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net.Http;
@@ -40,9 +17,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using UtilsComenzi;
-using static VelviLin.Core.DocReferencing.VerificatorReferintaSistem;
-using static VelviLin.Core.ToolkitServer.ApiClient;
 using DiagnosticProcess = System.Diagnostics.Process;
 using PaletaMesaje = baa.cal;
 
@@ -74,7 +48,7 @@ namespace VelviLin
             // The status message is sent before the load starts, so it appears while the await is
             // pending.
             MessageManager.SendStatus(PaletaMesaje.azM() + districtPath, Brushes.Yellow);
-            if (await IncarcaFolderDistrictAsync(districtPath, false, null))
+            if (await DeschideDistrictAsync(districtPath, false, null))
             {
                 MessageManager.SendStatus(
                     $"{PaletaMesaje.azm()}{districtPath}{PaletaMesaje.V()}{PaletaMesaje.ap()}{DocumentManager.CGDocManager.Instance.xmlDocList.Count}{PaletaMesaje.azN()}{DocumentManager.CGDocManager.Instance.xmlDosarList.Count}{PaletaMesaje.azn()}",
@@ -176,7 +150,7 @@ namespace VelviLin
 
             MessageManager.SendStatus(PaletaMesaje.azR() + eticheta + (plansa != null ? PaletaMesaje.azr() : PaletaMesaje.amy()), Brushes.Yellow);
 
-            if (await IncarcaFolderDistrictAsync(folder, false, plansa))
+            if (await DeschideDistrictAsync(folder, false, plansa))
             {
                 if (plansa != null)
                 {

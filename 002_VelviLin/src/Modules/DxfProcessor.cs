@@ -52,7 +52,7 @@ namespace Modules
                 MessageManager.SendStatus(cal.@in());
                 // Runs before any entity is read, so the extraction below sees the repaired zone
                 // layer; a failed save is only reported and extraction still goes ahead.
-                ReparaSiSalveaza(doc, teritoryClassNoLayer, IesireDxf);
+                ReparaSiSalveaza(doc, teritoryClassLayer, IesireDxf);
 
                 var numericTexts = DxfLib.TextNumericFilter(DxfLib.TextFromDxf(parcelLayer, doc));
                 var landPlotNos = DxfLib.TextFromDxf(landPlotLayer, doc);
@@ -70,8 +70,7 @@ namespace Modules
                 var parcelGroupTexts = DxfLib.TextFromDxf(parcelGroupLayer, doc);
 
                 var parcelPolylines = DxfLib.PolylineFromDxf(polylineLayer, doc);
-                // The result is discarded; land-plot numbers come from the text list above.
-                DxfLib.PolylineFromDxf(landPlotLayer, doc);
+                var landPlotPolylines = DxfLib.PolylineFromDxf(landPlotLayer, doc);
                 var intravilanPolylines = DxfLib.PolylineFromDxf(intravilanLayer, doc);
                 var teritoryClassPolylines = DxfLib.PolylineFromDxf(teritoryClassNoLayer, doc);
                 var parcelGroupPolylines = DxfLib.PolylineFromDxf(parcelGroupLayer, doc);
@@ -120,6 +119,7 @@ namespace Modules
                         DxfLib.SaveChildren(streetClassNos, main, apcopy);
                         DxfLib.SaveChildren(streetClassTexts, main, apcopy);
                         DxfLib.SaveChildren(intravilanPolylines, main, apcopy);
+                        DxfLib.SaveChildren(landPlotPolylines, main, apcopy);
                         // The file is named after the label value, so two labels with the same
                         // number overwrite one file while cnt still counts both.
                         string writePath = Path.Combine(ConfigLoader.Config.districtPath, folderName, ap.Value + cal.io());
@@ -134,7 +134,7 @@ namespace Modules
 
                 // The flag is true when the zone labels share the parcel layer; the report then
                 // skips the list of unmatched labels.
-                RaporteazaPartiAlteSectoare(teritoryClassNos, parcelPolylines, teritoryClassLayer.Equals(parcelLayer, StringComparison.OrdinalIgnoreCase));
+                RaporteazaPartiAlteSectoare(teritoryNos, parcelPolylines, teritoryClassLayer.Equals(parcelLayer, StringComparison.OrdinalIgnoreCase));
 
                 MessageManager.SendMessage(cal.iQ() + cnt + cal.iq() + maxParcelNumber, Brushes.Green);
                 // The highest parcel number is stored in configuration, and this happens only when

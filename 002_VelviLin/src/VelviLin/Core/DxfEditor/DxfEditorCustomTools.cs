@@ -221,7 +221,7 @@ namespace VelviLin.Core.DxfEditor
 		/// </summary>
 		private static int InsereazaSuprafeteSubparcele(DxfDocument dxf)
 		{
-			var subparceleLayer = ConfigLoader.Config.values["layerName_parcele"];
+			var subparceleLayer = ConfigLoader.Config.values["layerName_subparcele"];
 			var categoriiLayer = ConfigLoader.Config.values["layerName_nrcad"];
 			var intravilanLayer = ConfigLoader.Config.values["layerName_clad_intra"];
 			var parceleLayer = ConfigLoader.Config.values["layerName_parcele"];

@@ -30,6 +30,16 @@ namespace netDxf.Collections
             return item;
         }
 
+        /// <summary>Removes the named object; false when there is none.</summary>
+        public bool Remove(string name)
+        {
+            if (name == null || !_byName.TryGetValue(name, out var t)) return false;
+            _byName.Remove(name);
+            Items.Remove(t);
+            t.Owner = null;
+            return true;
+        }
+
         internal void Load(T item)
         {
             item.Owner = this;

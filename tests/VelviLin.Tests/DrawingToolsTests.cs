@@ -4,6 +4,7 @@ using netDxf.Entities;
 using netDxf.Tables;
 using VelviLin.Core.DxfEditor;
 using VelviLin.Core.DxfEditor.Commands;
+using VelviLin.Core.DxfEditor.TarlaBalancer;
 using Xunit;
 
 namespace VelviLin.Tests;
@@ -80,6 +81,31 @@ public class DrawingToolsTests
         var bucati = NetTopology.SplitPolygonByLines(parcela, [linie, departe]);
 
         Assert.Equal([1500.0, 3500.0], bucati.Select(b => Math.Round(b.Area)).Order());
+    }
+
+    [Fact]
+    public void Tarla_retaie_trei_parcele_la_suprafetele_tinta()
+    {
+        var doc = new DxfDocument();
+        var contururi = new[] { Dreptunghi(0, 0, 30, 100, "PARCELE"), Dreptunghi(30, 0, 60, 100, "PARCELE"), Dreptunghi(60, 0, 100, 100, "PARCELE") };
+        var drum = Dreptunghi(0, 100, 100, 105, "DRUM");
+        foreach (var c in contururi) doc.Entities.Add(c);
+        doc.Entities.Add(drum);
+        double[] tinte = [2500, 3500, 4000];
+        var parcele = contururi.Select((c, i) => new TarlaParcel
+        {
+            Poly = c, Label = "P" + (i + 1), Type = ParcelType.Primary, TargetArea = tinte[i],
+            CurrentArea = ParcelClassifier.ComputeArea(c), OriginalArea = ParcelClassifier.ComputeArea(c),
+        }).ToList();
+
+        var directie = TarlaBalancerEngine.DetectBoundaryDirection(contururi)!.Value;
+        var r = TarlaBalancerEngine.RunSplit(parcele, [drum], directie, doc, new TarlaBalancerOptions());
+
+        Assert.True(r.Success, r.Report);
+        Assert.All(r.CorrectedParcels, p => Assert.InRange(p.CurrentArea - p.TargetArea, -0.5, 0.5));
+        Assert.Equal(4, doc.Entities.Polylines2D.Count());
+        TarlaBalancerEngine.RestoreOriginalState(r, doc);
+        Assert.All(contururi, c => Assert.Contains(c, doc.Entities.Polylines2D));
     }
 
     [Fact]

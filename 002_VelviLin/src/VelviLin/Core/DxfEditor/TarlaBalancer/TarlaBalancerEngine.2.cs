@@ -66,7 +66,7 @@ public static partial class TarlaBalancerEngine
         var parcelPolygons = new Dictionary<TarlaParcel, Polygon>();
         foreach (var parcel in parcels)
         {
-            Polygon polygon = PolylineConverter.ToPolygon(parcel.Poly);
+            Polygon polygon = PolylineUtils.ToPolygon(parcel.Poly);
             if (polygon == null)
                 return Fail("Parcela " + parcel.Label + ": conversia in poligon a esuat.");
             if (!polygon.IsValid)
@@ -78,7 +78,7 @@ public static partial class TarlaBalancerEngine
         var dividerPolygons = new List<Polygon>(dividers.Count);
         for (int i = 0; i < dividers.Count; i++)
         {
-            Polygon polygon = PolylineConverter.ToPolygon(dividers[i]);
+            Polygon polygon = PolylineUtils.ToPolygon(dividers[i]);
             if (polygon == null || !polygon.IsValid)
                 return Fail($"Linia de separare {i + 1} nu formeaza un poligon valid.");
             dividerPolygons.Add(polygon);
@@ -94,7 +94,7 @@ public static partial class TarlaBalancerEngine
             return Fail(coverageError);
 
         string malError = BuildMals(dividerPolygons, parcelPolygons, dirNorm, perp, report,
-            out List<MalInfo> mals, out Dictionary<TarlaParcel, int> malOf);
+            out List<MalStrip> mals, out Dictionary<TarlaParcel, int> malOf);
         if (malError != null)
             return Fail(malError);
 
@@ -108,7 +108,7 @@ public static partial class TarlaBalancerEngine
         if (mals.Count == 1)
             report.AppendLine("Un singur MAL.");
 
-        string entryError = BuildEntries(parcels, parcelPolygons, malOf, perp, out List<SplitEntry> entries);
+        string entryError = BuildEntries(parcels, parcelPolygons, malOf, perp, out List<LinkedAccount> entries);
         if (entryError != null)
             return Fail(entryError);
 
@@ -174,10 +174,10 @@ public static partial class TarlaBalancerEngine
             .Select(index => active.Where(e => e.Mals.Contains(index)).OrderBy(e => PositionOf(e.Account)).ToList())
             .ToList();
         double minGap = Math.Max(options.MinAuxiliaryArea, 1);
-        var frozen = new HashSet<(SplitEntry, int, bool)>();
+        var frozen = new HashSet<(LinkedAccount, int, bool)>();
         int auxCounter = auxiliaries.Count + 1;
 
-        MalLayout layout;
+        AlignmentState layout;
         int round = 0;
         // Each round reuses the same frozen set and auxCounter, so boundaries frozen and auxiliary
         // numbers issued in earlier rounds carry over into later layouts.
@@ -214,12 +214,12 @@ public static partial class TarlaBalancerEngine
         }
 
         // Golurile ramase devin suprafete auxiliare
-        var gapAuxiliaries = new List<SplitEntry>();
+        var gapAuxiliaries = new List<LinkedAccount>();
         // Gaps taken over by a secondary parcel are already covered; only the rest become new AUX
         // surfaces tied to the neighbouring parcel.
         foreach (var gap in layout.Gaps.Where(g => !g.BySecondary))
         {
-            var entry = new SplitEntry
+            var entry = new LinkedAccount
             {
                 Account = new TarlaParcel
                 {
@@ -243,7 +243,7 @@ public static partial class TarlaBalancerEngine
 
         // Decuparea fiecarui MAL cu benzile parcelelor
         var pieces = new List<(TarlaParcel Parcel, Polygon Shape)>();
-        var pieceOwners = new List<SplitEntry>();
+        var pieceOwners = new List<LinkedAccount>();
         for (int mal = 0; mal < mals.Count; mal++)
         {
             // Gap auxiliaries are merged into the MAL list and sorted by interval start, so strips
@@ -337,7 +337,7 @@ public static partial class TarlaBalancerEngine
             }
         }
 
-        var corrected = new List<SplitEntry>();
+        var corrected = new List<LinkedAccount>();
         foreach (var entry in active.Concat(gapAuxiliaries))
         {
             var owned = piecesOf[entry];

@@ -23,7 +23,7 @@ public static partial class TarlaBalancerEngine
         return high;
     }
 
-    private static Coordinate ToWorld(double along, double across, ref E frame)
+    private static Coordinate ToWorld(double along, double across, ref Frame frame)
         => new Coordinate(frame.dir.X * along + frame.perp.X * across, frame.dir.Y * along + frame.perp.Y * across);
 
     private sealed class MalStrip
@@ -37,6 +37,9 @@ public static partial class TarlaBalancerEngine
         public required double MaxProj { get; init; }
         public required bool StraightStart { get; init; }
 
+        /// <summary>Distance across the MAL from its start to parameter <paramref name="position"/>.</summary>
+        public double DistanceAt(netDxf.Vector2 direction, double position) => position - MinProj;
+
         /// <summary>
         /// Area of this MAL lying before parameter <paramref name="position"/> along <paramref name="direction"/>:
         /// the shell part minus the parts of any holes.
@@ -46,8 +49,8 @@ public static partial class TarlaBalancerEngine
             // Outside [MinProj, MaxProj] the answer is known, so the polygon clip is skipped.
             if (position <= MinProj) return 0d;
             if (position >= MaxProj) return Area;
-            double area = global::A.U.A(TarlaBalancerEngine.A(Shell, direction, position));
-            foreach (List<(double X, double Y)> hole in Holes) area -= global::A.U.A(TarlaBalancerEngine.A(hole, direction, position));
+            double area = GeometriePoligon.Arie(TarlaBalancerEngine.A(Shell, direction, position));
+            foreach (List<(double X, double Y)> hole in Holes) area -= GeometriePoligon.Arie(TarlaBalancerEngine.A(hole, direction, position));
             return area;
         }
     }
@@ -58,6 +61,7 @@ public static partial class TarlaBalancerEngine
         public required TarlaParcel Account { get; init; }
         public required List<int> Mals { get; init; }
         public int Sub { get; init; }
+        public double Position { get; set; }                                   // position along the split axis
         public bool IsLinked => Mals.Count > 1;                                // spans several MALs
         public Dictionary<int, TarlaParcel> Parts { get; } = new();            // MAL number → the part inside it
         public Dictionary<int, double> PositionOn { get; } = new();            // MAL number → part position
@@ -78,7 +82,7 @@ public static partial class TarlaBalancerEngine
     {
         public List<BoundaryGap> Gaps { get; } = new();
         public HashSet<LinkedAccount> Responsive { get; } = new();
-        public List<(LinkedAccount Part, int Mal, bool AtEnd, bow Reason)> Misaligned { get; } = new();
+        public List<(LinkedAccount Part, int Mal, bool AtEnd, MisalignmentKind Reason)> Misaligned { get; } = new();
     }
 
     /// <summary>
@@ -91,7 +95,7 @@ public static partial class TarlaBalancerEngine
     /// Returns an existing coordinate within 1e-6 on both axes, so shared vertices become the same
     /// instance; the 3×3 cell scan finds matches that fall across a cell edge.
     /// </summary>
-    private static Coordinate SnapCoordinate(double x, double y, ref e index)
+    private static Coordinate SnapCoordinate(double x, double y, ref GridIndex index)
     {
         var (cellX, cellY) = GridKey(x, y);
         for (long i = cellX - 1; i <= cellX + 1; i++)

@@ -5,6 +5,7 @@ using System.Text;
 using netDxf;
 using netDxf.Entities;
 using NetTopologySuite.Geometries;
+using Point = NetTopologySuite.Geometries.Point;
 
 namespace VelviLin.Core.DxfEditor.TarlaBalancer;
 

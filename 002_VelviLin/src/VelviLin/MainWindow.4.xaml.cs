@@ -1,39 +1,21 @@
 using System.Text;
+using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using FunctionLibrary;
 using VelviLin.Content;
-using VelviLin.Content.Cards;
-using VelviLin.Content.Dialogs;
-using VelviLin.Content.Dialogs.ComparareDoc;
-using VelviLin.Content.Dialogs.Input;
-using VelviLin.Content.Dialogs.Pas2;
-using VelviLin.Content.Dialogs.RegularisationMfNc;
-using VelviLin.Content.Dialogs.Reports.Departament_Promovare;
-using VelviLin.Content.Dialogs.Reports.PIPA;
-using VelviLin.Content.Dialogs.Setup.RESTERA;
 using VelviLin.Helpers;
-using VelviLin.Helpers.UIEvents;
-using VelviLin.Models;
 using A;
 using DocumentManager;
-using VelviLin.Content.SI;
 using Ookii.Dialogs.Wpf;
 using Attribute = System.Attribute;
 using File = System.IO.File;
 using Path = System.IO.Path;
-using PlanSituatie;
-using VelviLin.Content.Dialogs.Reports;
 using Velopack;
 using Velopack.Sources;
 using System.Windows.Markup;
-using VelviLin.Content.Dialogs.Station;
-using VelviLin.Content.Dialogs.StatusDocLocalitate;
-using VelviLin.Content.Dialogs.StatusDocLocalitate.Handlers;
-using VelviLin.Content.Dialogs.WLD;
 using MahApps.Metro.Controls;
 using DataLoader = ConfigLoader.DataLoader;
-using VelviLin.Services;
 using Entities.Account;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -48,7 +30,7 @@ public partial class MainWindow
     /// Aplica zona intravilan dintr-un fisier .shp. 
     /// Cauta parcelele care intersecteaza zona intravilan si modifica campul correspondent al parcelei.
     /// </summary>
-    private async Task AplicaZonaIntravilan()
+    internal async Task AplicaZonaIntravilan()
     {
         if (_districtLoading)
         {
@@ -79,7 +61,7 @@ public partial class MainWindow
         // chosen path unused and nothing is processed.
         if (!z()) return;
 
-        A(true, cal.aZk(), nume);
+        SeteazaIncarcareDistrict(true, cal.aZk(), nume);
         (ZonaIntravilan Zona, Dictionary<int, int> Statistica) procesare;
 
         try
@@ -99,7 +81,7 @@ public partial class MainWindow
         }
         finally
         {
-            A(false);
+            SeteazaIncarcareDistrict(false);
         }
 
         // Zero closed bodies means the lines read never formed a boundary; the count of free ends

@@ -69,4 +69,14 @@ public class FileTreeTests
             r.Select(p => Path.GetFileName(p.Item1) + ">" + Path.GetFileName(p.Item2)));
         Assert.Equal("f10.txt", File.ReadAllText(Path.Combine(d, "P009.txt")));
     }
+
+    [Fact]
+    public void RegistrulGasesteUneltaDupaExtensie()
+    {
+        var unelte = new[] { StandaloneTool.Pdf, StandaloneTool.Dxf, StandaloneTool.Cgxml };
+        Assert.Same(StandaloneTool.Pdf, StandaloneTool.PentruFisier(unelte, "act.pdf"));
+        Assert.Same(StandaloneTool.Dxf, StandaloneTool.PentruFisier(unelte, Path.Combine("sector", "plan.DXF")));
+        Assert.Same(StandaloneTool.Cgxml, StandaloneTool.PentruFisier(unelte, "12.cgxml"));
+        Assert.Null(StandaloneTool.PentruFisier(unelte, "nota.txt"));
+    }
 }

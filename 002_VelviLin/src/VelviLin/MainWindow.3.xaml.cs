@@ -52,14 +52,7 @@ namespace VelviLin
         }
 
         /// <summary>Instrumentul care suportă extensia fișierului dat, sau null.</summary>
-        public static StandaloneTool? FindToolForFile(string path)
-        {
-            // For "plan.DXF" this gives "DXF", matched case-insensitively. A name with no
-            // extension gives an empty string.
-            string ext = Path.GetExtension(path).TrimStart('.');
-            // When several tools list the same extension, the first registered one wins.
-            return _standaloneTools.FirstOrDefault(t => t.Extensii.Contains(ext, StringComparer.OrdinalIgnoreCase));
-        }
+        public static StandaloneTool? FindToolForFile(string path) => StandaloneTool.PentruFisier(_standaloneTools, path);
 
         /// <summary>Construiește meniul „Unelte individuale” din registrul instrumentelor.</summary>
         private void ConstruiesteMeniulUneltelor()

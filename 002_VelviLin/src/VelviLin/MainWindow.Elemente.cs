@@ -20,24 +20,9 @@ namespace VelviLin
         /// <summary>Uneltele individuale: editoarele PDF, DXF și CGXML, fiecare în gazda lui de file.</summary>
         private static readonly List<StandaloneTool> _standaloneTools =
         [
-            new()
-            {
-                Label = "Editor PDF", Icon = "\uEA90", Extensii = ["pdf"],
-                FileDialogTitle = "Deschide PDF", FileFilter = "Document PDF (*.pdf)|*.pdf", MaiMulteFisiere = true,
-                OpenFile = cale => Instance.ObtineEditorPdf(cale), GazdaDeschisa = () => Instance._gazdaPdf
-            },
-            new()
-            {
-                Label = "Editor DXF", Icon = "\uE70F", Extensii = ["dxf", "dwg"],
-                FileDialogTitle = "Deschide desen", FileFilter = "Desen (*.dxf;*.dwg)|*.dxf;*.dwg", MaiMulteFisiere = true,
-                OpenFile = cale => Instance.ObtineEditorDxf(cale), GazdaDeschisa = () => Instance._gazdaDxf
-            },
-            new()
-            {
-                Label = "Editor CGXML", Icon = "\uE943", Extensii = ["cgxml"],
-                FileDialogTitle = "Deschide CGXml", FileFilter = "Document CGXml (*.cgxml)|*.cgxml", MaiMulteFisiere = true,
-                OpenFile = cale => Instance.ObtineEditorCgxml(cale), GazdaDeschisa = () => Instance._gazdaCgxml
-            },
+            StandaloneTool.Pdf with { OpenFile = cale => Instance.ObtineEditorPdf(cale), GazdaDeschisa = () => Instance._gazdaPdf },
+            StandaloneTool.Dxf with { OpenFile = cale => Instance.ObtineEditorDxf(cale), GazdaDeschisa = () => Instance._gazdaDxf },
+            StandaloneTool.Cgxml with { OpenFile = cale => Instance.ObtineEditorCgxml(cale), GazdaDeschisa = () => Instance._gazdaCgxml },
         ];
 
         private readonly FileTreeService _fileTreeService = new();

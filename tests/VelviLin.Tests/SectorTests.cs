@@ -1,7 +1,13 @@
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using System.Runtime.CompilerServices;
 using DocumentManager;
+using Land = DxfClasses.Land;
+using Person = DxfClasses.Person;
+using Registration = DxfClasses.Registration;
+using Deed = DxfClasses.Deed;
+using PresetManager;
 using VelviLin.Core.FunctionLibrary;
 using VelviLin.Core.Verificare;
 using Xunit;
@@ -62,5 +68,73 @@ public class SectorTests
         Assert.Contains("Ana", texte[1]);
         Assert.Contains("Ion", texte[1]);
         Assert.DoesNotContain("{", string.Concat(texte));
+    }
+    // CGDocManager se încarcă din LoadDatabase, care nu rulează aici (mesajele cu pensule WPF): un manager gol.
+    private static CGDocManager Manager(params CGXmlDoc[] docs)
+    {
+        var m = (CGDocManager)RuntimeHelpers.GetUninitializedObject(typeof(CGDocManager));
+        typeof(CGDocManager).GetProperty(nameof(CGDocManager.xmlDocList))!.SetValue(m, docs.ToDictionary(d => d.ID));
+        return m;
+    }
+
+    private static CGXmlDoc Doc(int id, string dosar, string parte, int arie) =>
+        new(id) { NrDosar = dosar, dosarPieceNR = parte, land = new Land { landId = id, legalArea = "1200", Area = arie } };
+
+    [Fact]
+    public void TreiPartiAleUnuiDosarFormeazaUnGrupImpartit()
+    {
+        var docs = new[] { Doc(3, "15", "3", 200), Doc(1, "15", "1", 300), Doc(2, "15", "2", 500), Doc(4, "16", null!, 90) };
+        var grup = PartiDosar.Grupeaza(docs).Single(g => g.Cheie == "15");
+        Assert.Equal((TipGrupParti.Dosar, true, 1000, 1), (grup.Tip, grup.EsteImpartit, grup.ArieMasurataTotala, grup.PrimaParte!.ID));
+        Assert.Equal(new[] { 1, 2, 3 }, grup.Parti.Select(d => d.ID));
+        Assert.Equal(new[] { 1, 3 }, grup.CelelalteParti(docs[2]));
+        Assert.Equal("Scris la notarul public si modificat Nr. hot. 1, 3", PartiDosar.NoteCuDiferentaSuprafata(docs[2], grup, []));
+        // Cu o parte a dosarului în alt sector, totalul părților (1000) față de aria din act (1200) intră în notă.
+        Assert.EndsWith("1, 3 Diferenta de suprafata", PartiDosar.NoteCuDiferentaSuprafata(docs[2], grup, [new IdentificatorParte("15", "4")]));
+    }
+
+    [Fact]
+    public void OffsetulMutaIdurileSiCaileIarUnulPreaMicEsteRefuzat()
+    {
+        var doc = Doc(12, "15", "1", 10);
+        doc.CGDxfPath = Path.Combine("desene", "12.dxf");
+        OffsetIdCgxml.DecaleazaDocument(doc, 100);
+        Assert.Equal((112, 112, "desene"), (doc.ID, doc.land.landId, Path.GetDirectoryName(doc.CGDxfPath)));
+        Assert.Equal("112", Path.GetFileNameWithoutExtension(doc.CGDxfPath));
+
+        var m = Manager(Doc(5, "1", "1", 10), Doc(9, "2", "1", 10));
+        Assert.Throws<OffsetIdException>(() => OffsetIdCgxml.Executa(m, -5, false, Directory.CreateTempSubdirectory().FullName));
+        Assert.Equal(new[] { 5, 9 }, m.xmlDocList.Keys.Order());
+    }
+
+    [Fact]
+    public void ExportulScrieCateUnFisierCgxmlPeId()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var a = Doc(120, "15", "1", 40);
+        var b = Doc(7, "15", "2", 40);
+        b.RealignIds(121);
+        Manager().ExportDocuments([a, b], dir, cuDataDeAzi: true);
+        Assert.Equal(new[] { "120.cgxml", "121.cgxml" }, Directory.GetFiles(dir).Select(Path.GetFileName).Order());
+        var reluat = new CGXmlDoc();
+        reluat.LoadFromFile(Path.Combine(dir, "121.cgxml"));
+        Assert.Equal(121, reluat.land.landId);
+    }
+
+    [Fact]
+    public void ComparatiaCuIeGasesteProprietarulSchimbatSiInscriereaStearsa()
+    {
+        Person Pers(string nume, string cnp) => new() { LastName = nume, FirstName = "A", IdCode = cnp };
+        Registration Reg(string drept, string act, Person p) => new() { RightType = drept, deed = new Deed { DeedNumber = act }, Persons = [p] };
+        var acum = new CGXmlDoc(1) { registrations = [Reg("PROPRIETATE", "155", Pers("Pop", "1800101010011")), Reg("IPOTECA", "20", Pers("Banca", "0"))] };
+        var ie = new CGXmlDoc(1) { registrations = [Reg("PROPRIETATE", "155", Pers("Ion", "1900101010011"))] };
+
+        var rezultat = new ComparatieImportIE(acum);
+        ComparaImobilIE.Compara(acum, ie, rezultat);
+        rezultat.StabilesteStare();
+        Assert.Equal(new[] { TipSchimbare.Modificat, TipSchimbare.Eliminat }, rezultat.Inscrieri.Select(i => i.Tip));
+        Assert.Equal(new[] { (TipSchimbare.Adaugat, "1900101010011"), (TipSchimbare.Eliminat, "1800101010011") },
+            rezultat.Inscrieri[0].Persoane.Select(p => (p.Tip, p.Cod)));
+        Assert.Equal((StareComparatieIE.Modificari, 1), (rezultat.Stare, rezultat.InscrieriEliminate));
     }
 }

@@ -1,4 +1,3 @@
-using CoreLib.Resources;
 using System.Linq;
 using System.Text;
 

@@ -299,8 +299,6 @@ namespace VelviLin
                 menu.Items.AddWithIcon(Strings.MergeFiles, null, true, MergeFiles);
 
             // ── Additional destinations ──────────────────────────────────────
-            menu.Items.AddWithIcon(Strings.AdditionalDestinationsMenu, Strings.AdditionalCopyMenuSubtitle,
-                selected.Count > 0 && !anyProtected, () => { _ = CreateAdditionalDestinationAsync(); });
             menu.Items.AddSeparator();
 
             menu.Items.AddWithIcon(Strings.CopyFullPath, Strings.CopyFullPathSubtitle, true, CopyPaths);
@@ -333,7 +331,6 @@ namespace VelviLin
             _treeRoot = FileTreeService.BuildTree(folderPath);
             _treeRoot.IsExpanded = true;
             treeDistrict.ItemsSource = new ObservableCollection<FileTreeItem> { _treeRoot };
-            UpdateSelectionStatus();
         }
 
         public void RefreshFileTree()
@@ -359,7 +356,6 @@ namespace VelviLin
 
             FileTreeService.Synchronize(folderInTree);
             PurgeSelectionState();
-            UpdateSelectionStatus();
         }
 
         private void RefreshParentFolder(string path)

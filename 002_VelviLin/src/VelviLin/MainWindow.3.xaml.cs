@@ -157,7 +157,7 @@ namespace VelviLin
         {
             // Nothing is switched when no editor has changes. Otherwise the host is shown first so
             // the user sees the documents being confirmed.
-            if (_gazdaPdf == null || !_gazdaPdf.Editoare.Any(v => v.AreModificari))
+            if (_gazdaPdf == null || !_gazdaPdf.Editoare.Any(v => v.IsModified))
                 return true;
 
             mainContent.Content = _gazdaPdf;
@@ -196,7 +196,7 @@ namespace VelviLin
         /// <summary>Verifică ce editează editorul DXF; returnează true dacă se poate continua.</summary>
         private bool ConfirmaInchidereDxf()
         {
-            if (_gazdaDxf == null || !_gazdaDxf.Editoare.Any(v => v.AreModificari))
+            if (_gazdaDxf == null || !_gazdaDxf.Editoare.Any(v => v.IsModified))
                 return true;
 
             mainContent.Content = _gazdaDxf;
@@ -238,7 +238,7 @@ namespace VelviLin
         /// <summary>Verifică ce editează editorul CGXML; returnează false dacă userul vrea să rămână.</summary>
         private bool ConfirmaInchidereCgxml()
         {
-            if (_gazdaCgxml == null || !_gazdaCgxml.Editoare.Any(v => v.AreModificari))
+            if (_gazdaCgxml == null || !_gazdaCgxml.Editoare.Any(v => v.IsModified))
                 return true;
 
             mainContent.Content = _gazdaCgxml;
@@ -294,7 +294,7 @@ namespace VelviLin
 
             // The editor in pastreaza is left out of the check. Its unsaved changes must not bring
             // the host forward, because that editor is not being closed.
-            if (_gazdaDxf.Editoare.Any(v => v != pastreaza && v.AreModificari))
+            if (_gazdaDxf.Editoare.Any(v => v != pastreaza && v.IsModified))
             {
                 mainContent.Content = _gazdaDxf;
             }

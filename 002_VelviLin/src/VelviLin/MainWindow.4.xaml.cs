@@ -209,7 +209,7 @@ public partial class MainWindow
 
     private async Task ActualizareProgres(int procent)
     {
-        A(procent, cal.aZX());
+        MessageManager.SendStatus($"{cal.aZX()}{procent}%", Brushes.Yellow);
         // Yielding at Background priority lets the UI render the new percentage before the list
         // refresh runs.
         await Dispatcher.Yield(DispatcherPriority.Background);
@@ -227,7 +227,7 @@ public partial class MainWindow
             yield return zona.CapeteLibere.Count +
                          cal.aZx() +
                          cal.aZY() +
-                         A(zona.CapeteLibere
+                         FormateazaPuncte(zona.CapeteLibere
                              .Select(c => (Math.Round(c.X, 2), Math.Round(c.Y, 2))))
                          + cal.Kz();
         }
@@ -237,7 +237,7 @@ public partial class MainWindow
             // At most five texts are named; a continuation marker is appended when there are more.
             yield return zona.TexteInAfara.Count +
                          cal.aZy() + string.Join(cal.aQ(),
-                             zona.TexteInAfara.Take(5).Select(t => t.Text)) +
+                             zona.TexteInAfara.Take(5).Select(t => t.Con)) +
                          (zona.TexteInAfara.Count > 5 ? cal.gb() : cal.v()) + cal.az();
         }
 
@@ -289,13 +289,13 @@ public partial class MainWindow
         // session.
         await App.IncarcaServerDataAsync();
 
-        w();
+        ActualizeazaVederile(true);
 
         // The summary reports how many rules, presets and administrative units (counties, communes
         // and localities combined) were loaded.
         MessageManager.SendStatus(cal.azb()
                                   + RuleEngine.RuleDocsStore.Instance.ruleDocs.Count +
-                                  cal.azC() + global::A.B.Instance.presets.Count
+                                  cal.azC() + VelviLin.Services.FilterPresetService.Instance.presets.Count
                                   + cal.azc()
                                   + (DataLoader.Instance.Judete.Count +
                                   DataLoader.Instance.Comune.Count +
@@ -303,4 +303,18 @@ public partial class MainWindow
             Brushes.Green);
         return true;
     }
+
+    /// <summary>Documentul cu ID-ul din cheie și aria intravilan calculată pentru el.</summary>
+    private static (CGXmlDoc? doc, int arie) GetDocByArie(KeyValuePair<int, int> x) =>
+        (CGDocManager.Instance.xmlDocList.GetValueOrDefault(x.Key), x.Value);
+
+    /// <summary>Avertismentele de geometrie ale zonei, sub numele fișierului; gol dacă nu sunt.</summary>
+    private static string AvertizariGeometrii(ZonaIntravilan zona, string nume)
+    {
+        var avertizari = Advertizari(zona).ToList();
+        return avertizari.Count == 0 ? cal.v() : nume + ":" + Environment.NewLine + string.Join(Environment.NewLine, avertizari);
+    }
+
+    private static string FormateazaPuncte(IEnumerable<(double X, double Y)> puncte) =>
+        string.Join(cal.aQ(), puncte.Select(p => $"({p.X}; {p.Y})"));
 }

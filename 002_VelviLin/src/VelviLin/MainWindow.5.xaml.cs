@@ -41,7 +41,7 @@ namespace VelviLin
         {
             // These checks short-circuit in order. Later checks, including the account dialog, run
             // only if the earlier ones pass.
-            if (!ab() || !InchideDxfSector(plansaPastrata) || !EnsureAccountSessionWithDialog())
+            if (!PoateReincarca() || !InchideDxfSector(plansaPastrata) || !EnsureAccountSessionWithDialog())
             {
                 MessageManager.SendStatus(Strings.DistrictOpenNotAllowedStatus, Brushes.Orange);
                 return false;
@@ -52,8 +52,8 @@ namespace VelviLin
             try
             {
                 mainContent.Content = null;
-                V();
-                D(districtPath);
+                InchideVederileDistrictului();
+                CitesteDistrictul(districtPath);
 
                 await Task.Run(() =>
                 {
@@ -217,7 +217,7 @@ namespace VelviLin
             {
                 // Runs off the UI thread. Exceptions are captured instead of thrown so the banner
                 // is always closed first.
-                rezultat = await Task.Run(() => OffsetIdCgxml.SchimbaDistrict(offset, modificaDxf, true));
+                rezultat = await Task.Run(() => OffsetIdCgxml.Executa(DocumentManager.CGDocManager.Instance, offset, modificaDxf, folderCopii));
             }
             catch (Exception ex)
             {

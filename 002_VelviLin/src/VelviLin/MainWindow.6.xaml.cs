@@ -68,7 +68,7 @@ namespace VelviLin
             if (MessageBox.Show(PaletaMesaje.azO(), PaletaMesaje.azo(), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 return;
 
-            await ReincarcaDocumenteAsync();
+            await ReincarcaDistrictulAsync();
         }
 
         /// <summary>

@@ -28,16 +28,7 @@ namespace VelviLin
 
         private void SettingsButton_Click(object sender, RoutedEventArgs e)
         {
-            mainContent.Content = new PDFView();
-        }
-        private void btnOffice_Click(object sender, RoutedEventArgs e)
-        {
-            mainContent.Content = new XlsxView();
-        }
-        private void btnAbout_Click(object sender, RoutedEventArgs e)
-        {
-            mainContent.Content = new ConfigControl();
-
+            mainContent.Content = new PdfEditorView();
         }
 
         private void btn_ruleEditor(object sender, RoutedEventArgs e)
@@ -84,7 +75,7 @@ namespace VelviLin
             if (targets.Count == 0)
                 return;
 
-            if (targets.Any(CannotBeCut))
+            if (targets.Any(t => !IsRenameDeleteEligible(t)))
             {
                 MessageManager.SendStatus(AppStrings.C, Brushes.Orange);
                 return;
@@ -99,7 +90,7 @@ namespace VelviLin
                 item.IsCut = true;
             }
             CommitClipboard(_clipboardPaths);
-            MessageManager.SendStatus(PluralFiles(_clipboardPaths.Count) + AppStrings.D, Brushes.Yellow);
+            MessageManager.SendStatus(FileCountLabel(_clipboardPaths.Count) + AppStrings.D, Brushes.Yellow);
         }
 
         private void Copy()
@@ -114,7 +105,7 @@ namespace VelviLin
             foreach (var item in targets)
                 _clipboardPaths.Add(item.FullPath);
             CommitClipboard(_clipboardPaths);
-            MessageManager.SendStatus(PluralFiles(_clipboardPaths.Count) + AppStrings.e, Brushes.Yellow);
+            MessageManager.SendStatus(FileCountLabel(_clipboardPaths.Count) + AppStrings.e, Brushes.Yellow);
         }
 
         /// <summary>
@@ -194,7 +185,7 @@ namespace VelviLin
                 return;
             }
 
-            if (isMove && !ConfirmTransfer(acceptedPaths, AppStrings.o))
+            if (isMove && !ConfirmDeleteIfExists(acceptedPaths, AppStrings.o))
                 return;
 
             var resultPaths = new List<string>();
@@ -255,7 +246,7 @@ namespace VelviLin
             // A single pasted entry is shown by its selection alone; only multi-entry pastes post
             // a status line.
             if (resultPaths.Count > 1)
-                MessageManager.SendStatus($"{PluralFiles(resultPaths.Count)}{AppStrings.PasteCountSeparator}{(isMove ? AppStrings.p : AppStrings.q)}{AppStrings.PasteTargetPrefix}{downloadItem.FileName}{AppStrings.PasteTargetSuffix}", Brushes.Green);
+                MessageManager.SendStatus($"{FileCountLabel(resultPaths.Count)}{AppStrings.PasteCountSeparator}{(isMove ? AppStrings.p : AppStrings.q)}{AppStrings.PasteTargetPrefix}{downloadItem.FileName}{AppStrings.PasteTargetSuffix}", Brushes.Green);
         }
 
         /// <summary>
@@ -291,18 +282,14 @@ namespace VelviLin
             {
                 message.Append(AppStrings.BlockSeparator).Append(entries.Count == 1
                     ? AppStrings.QuoteOpen + entries[0].Item1 + AppStrings.EntryQuoteClose
-                    : AppStrings.EntriesPrefix + PluralTargets(entries.Select(x => x.Item1)) + AppStrings.EntriesSuffix);
+                    : AppStrings.EntriesPrefix + JoinNames(entries.Select(x => x.Item1)) + AppStrings.EntriesSuffix);
                 if (flagged.Count > 0)
-                    message.Append($"{AppStrings.FlaggedPrefix}{PluralTargets(flagged.Select(x => x.Item1))}{AppStrings.FlaggedSuffix}");
+                    message.Append($"{AppStrings.FlaggedPrefix}{JoinNames(flagged.Select(x => x.Item1))}{AppStrings.FlaggedSuffix}");
             }
 
-            var links = FindLinksTargeting(paths);
-            if (links.Count > 0)
-                message.Append(AppStrings.BlockSeparator).Append(FormatLinkList(links, AppStrings.LinksHeader));
-
             // The dialog defaults to No whenever the deletion is permanent or touches flagged
-            // entries or links, so pressing Enter alone cannot confirm a risky delete.
-            bool defaultNo = permanent || flagged.Count > 0 || links.Count > 0;
+            // entries, so pressing Enter alone cannot confirm a risky delete.
+            bool defaultNo = permanent || flagged.Count > 0;
 
             if (MessageBox.Show(this, message.ToString(), permanent
                 ? AppStrings._v
@@ -538,7 +525,7 @@ namespace VelviLin
             }
 
             string sourcePath = item.FullPath;
-            if (!ConfirmTransfer([sourcePath], AppStrings.r))
+            if (!ConfirmDeleteIfExists([sourcePath], AppStrings.r))
             {
                 CancelRename(item, refocus);
                 return;
@@ -669,7 +656,7 @@ namespace VelviLin
 
             var paths = items.Select(i => i.FullPath).ToList();
 
-            if (!ConfirmTransfer(paths, AppStrings.r))
+            if (!ConfirmDeleteIfExists(paths, AppStrings.r))
                 return;
 
             var dialog = new MultiRenameDialog(paths) { Owner = this };

@@ -1,28 +1,16 @@
-using System;
-using System.Collections.Generic;
 using DocumentManager;
 using netDxf;
 
-namespace FunctionLibrary
+namespace FunctionLibrary;
+
+/// <summary>Zona intravilan citită dintr-un desen și aria tăiată din ea pentru fiecare document încărcat.</summary>
+public static class IntravilanEditor
 {
-    /// <summary>Zona intravilan citită dintr-un desen și potrivită pe imobilele încărcate.</summary>
-    public static class IntravilanEditor
+    /// <summary>Zona din desenul <paramref name="cale"/> și, pe ID-ul documentului, aria lui în zonă.</summary>
+    public static (ZonaIntravilan Zona, Dictionary<int, int> Statistica) ProcesareIntravilan(string cale)
     {
-        /// <summary>
-        /// Citește zona din desen și întoarce, pentru fiecare document încărcat care are teren în zonă,
-        /// aria (m², rotunjită) din interiorul ei.
-        /// </summary>
-        public static (ZonaIntravilan Zona, Dictionary<int, int> Statistica) ProcesareIntravilan(string cale)
-        {
-            var desen = DxfDocument.Load(cale) ?? throw new InvalidOperationException("Desenul nu a putut fi citit: " + cale);
-            var zona = ZonaIntravilan.DinDesen(desen);
-            var statistica = new Dictionary<int, int>();
-            foreach (var (id, doc) in CGDocManager.Instance.xmlDocList)
-            {
-                int arie = (int)Math.Round(zona.ArieInZona(doc.land));
-                if (arie > 0) statistica[id] = arie;
-            }
-            return (zona, statistica);
-        }
+        DxfDocument desen = DxfDocument.Load(cale) ?? throw new InvalidDataException(Path.GetFileName(cale));
+        ZonaIntravilan zona = ZonaIntravilan.DinDesen(desen);
+        return (zona, CGDocManager.Instance.CalculeazaIntravilan(zona));
     }
 }

@@ -37,7 +37,7 @@ public sealed class GrupCgxmlVM : INotifyPropertyChanged
             : $"Varianta care se potrivește cu registrul — ID-ul {grup.Referinta.ID}.";
 
         InscrieriMajoritate =
-            ComparaImobilIE.a(grup.Referinta)
+            ComparaImobilIE.InscrieriFaraModif(grup.Referinta)
                 .Select(d => new InscriereVM(d, true, ModFisaInscriere.DoarDocument,
                     "de tranzacție"))
                 .ToList();

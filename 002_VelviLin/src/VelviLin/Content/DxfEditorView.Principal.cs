@@ -371,7 +371,7 @@ namespace VelviLin.Content
             }
             AnuleazaOperatia();
             _vm.CurrentTool = unealta;
-            if (unealta == EditorToolType.TarlaBalancer) _tarlaPhase = 0;
+            ReseteazaTarla();
             ActualizeazaHint();
             DesenCVM();
         }
@@ -412,7 +412,7 @@ namespace VelviLin.Content
                 EditorToolType.DrawLine => "LINIE  |  Click = punct  |  Enter = gata  |  ESC = renunță",
                 EditorToolType.DrawText => "TEXT  |  Click = locul textului",
                 EditorToolType.Measure => "MĂSURARE  |  Click = punct  |  ESC = gata",
-                EditorToolType.TarlaBalancer => "TARLA  |  selectează parcelele",
+                EditorToolType.TarlaBalancer => HintTarla(),
                 _ => "Click = selectare  |  tragere = mutare  |  Shift = lasso  |  Del = șterge  |  Ctrl+Z / Ctrl+Y",
             });
         }
@@ -806,7 +806,7 @@ namespace VelviLin.Content
                     DesenCVM();
                     return;
                 case EditorToolType.TarlaBalancer:
-                    MessageManager.SendStatus("Tarla Balancer nu este disponibil în această versiune.", Brushes.Orange);
+                    ClickTarla(punct);
                     return;
             }
 
@@ -1039,6 +1039,7 @@ namespace VelviLin.Content
             switch (e.Key)
             {
                 case Key.Escape: AnuleazaOperatia(); _vm.ClearSelection(); break;
+                case Key.Enter when _vm.CurrentTool == EditorToolType.TarlaBalancer: AvanseazaTarla(null); break;
                 case Key.Enter when _drawingPoints.Count > 0: TerminaDesenul(); break;
                 case Key.Delete when _vm.Mode == EditorMode.Editor: DeleteSelection(); break;
                 case Key.Z when ctrl: _vm.CommandManager.Undo(); DesenCVM(); break;

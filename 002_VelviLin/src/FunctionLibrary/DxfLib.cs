@@ -75,13 +75,15 @@ namespace FunctionLibrary
             double minX = poly.Vertexes.Min(v => v.Position.X), maxX = poly.Vertexes.Max(v => v.Position.X);
             double minY = poly.Vertexes.Min(v => v.Position.Y), maxY = poly.Vertexes.Max(v => v.Position.Y);
             var linii = File.ReadAllLines(path).ToList();
-            int antet = linii.FindIndex(l => l.Trim() == "HEADER");
+            // Variabilele intră după $ACADVER (prima din antet), ori imediat după începutul antetului.
+            int antet = linii.FindIndex(l => l.Trim() == "$ACADVER");
+            antet = antet >= 0 ? antet + 2 : linii.FindIndex(l => l.Trim() == "HEADER");
             if (antet < 0) return;
             string F(double v) => v.ToString("0.######", CultureInfo.InvariantCulture);
             linii.InsertRange(antet + 1, new[]
             {
-                "  9", "$VIEWCTR", " 10", F((minX + maxX) / 2), " 20", F((minY + maxY) / 2),
-                "  9", "$VIEWSIZE", " 40", F(System.Math.Max(maxY - minY, maxX - minX) * 1.1),
+                "9", "$VIEWCTR", "10", F((minX + maxX) / 2), "20", F((minY + maxY) / 2),
+                "9", "$VIEWSIZE", "40", F(System.Math.Max(maxY - minY, maxX - minX) * 1.1),
             });
             File.WriteAllLines(path, linii);
         }

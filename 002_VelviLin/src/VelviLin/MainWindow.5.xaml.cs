@@ -99,11 +99,11 @@ namespace VelviLin
             {
                 txtCgxmlErori.Visibility = Visibility.Collapsed;
                 IReadOnlyList<EroriDocument> faraErori = new List<EroriDocument>();
-                A(faraErori);
+                AfiseazaEroriCgxml(faraErori);
                 return;
             }
 
-            A($"{Strings.CgxmlValidationStartedStatus}{documente.Count}", null, null);
+            AfiseazaStareEroriCgxml($"{Strings.CgxmlValidationStartedStatus}{documente.Count}", null, null);
 
             try
             {
@@ -137,7 +137,7 @@ namespace VelviLin
                 }
 
                 int total = documente.Count;
-                var progres = new Progress<int>(p => A($"{Strings.CgxmlValidationProgressStatus}{p}/{total}", null, null));
+                var progres = new Progress<int>(p => AfiseazaStareEroriCgxml($"{Strings.CgxmlValidationProgressStatus}{p}/{total}", null, null));
                 var erori = await Task.Run(() => EroriSectorCgxml.Valideaza(instantanee, seturi, progres, anulare.Token), anulare.Token);
 
                 // Checked again after the await, because a newer run may have started while
@@ -147,8 +147,8 @@ namespace VelviLin
 
                 // Preparation failures are appended after the validation errors.
                 IReadOnlyList<EroriDocument> toate = erori.Concat(eroriPregatire).ToList();
-                A(toate, ValidatorCgxml.ReguliEditor != null);
-                A(toate);
+                AnuntaEroriCgxml(toate, ValidatorCgxml.ReguliEditor != null);
+                AfiseazaEroriCgxml(toate);
             }
             catch (OperationCanceledException)
             {
@@ -158,7 +158,7 @@ namespace VelviLin
                 // Failures from a run that a newer one has replaced are dropped so they do not
                 // overwrite the newer status.
                 if (!anulare.IsCancellationRequested)
-                    A(string.Concat(Strings.CgxmlValidationErrorStatus, ex.Message), null, null);
+                    AfiseazaStareEroriCgxml(string.Concat(Strings.CgxmlValidationErrorStatus, ex.Message), null, null);
             }
         }
 

@@ -6,6 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using DocumentManager;
 using VelviLin.Content;
+using VelviLin.Core.CgxmlEditor.Validare;
 using VelviLin.Core.DxfEditor;
 using VelviLin.Core.FileTree;
 using VelviLin.Helpers;
@@ -263,6 +264,44 @@ namespace VelviLin
 
         /// <summary>Fereastra de verificare s-a închis: poate fi deschisă din nou.</summary>
         private void OnVerificareSectorClosed(object? sender, EventArgs e) => _verificareSector = null;
+
+        #endregion
+        #region Erorile CGXML ale sectorului
+
+        private readonly EroriSectorCgxml _eroriCgxml = new();
+
+        /// <summary>Starea validării, sub arbore: textul, culoarea lui (implicit cea a erorilor) și detaliul din tooltip.</summary>
+        private void AfiseazaStareEroriCgxml(string text, Brush? culoare, string? detaliu)
+        {
+            txtCgxmlErori.Text = text;
+            txtCgxmlErori.Foreground = culoare ?? Brushes.OrangeRed;
+            txtCgxmlErori.ToolTip = detaliu;
+            txtCgxmlErori.Visibility = Visibility.Visible;
+        }
+
+        /// <summary>Fiecare rând al listei primește numărul de erori blocante; sub arbore apar documentele cu erori.</summary>
+        private void AfiseazaEroriCgxml(IReadOnlyList<EroriDocument> erori)
+        {
+            var peDocument = erori.GroupBy(e => e.Id).ToDictionary(g => g.Key, g => g.Sum(e => e.Blocante));
+            foreach (var rand in CgxmlList)
+                rand.ErorileBlocante = peDocument.GetValueOrDefault(rand.Id);
+
+            if (erori.Count == 0)
+            {
+                txtCgxmlErori.Visibility = Visibility.Collapsed;
+                return;
+            }
+            AfiseazaStareEroriCgxml($"Documente cu erori: {peDocument.Count}", null,
+                string.Join(Environment.NewLine, erori.Select(e => $"{e.Id}: {e.Mesaj}")));
+        }
+
+        /// <summary>Rezultatul validării în bara de stare; fără regulile editorului s-a verificat doar structura.</summary>
+        private void AnuntaEroriCgxml(IReadOnlyList<EroriDocument> erori, bool cuReguliEditor)
+        {
+            string text = $"Validare CGXML încheiată: {erori.Select(e => e.Id).Distinct().Count()} documente cu erori"
+                          + (cuReguliEditor ? "." : " (fără regulile editorului).");
+            MessageManager.SendStatus(text, erori.Count == 0 ? Brushes.Green : Brushes.Orange);
+        }
 
         #endregion
     }

@@ -477,7 +477,7 @@ namespace VelviLin
             string districtPath = ConfigLoader.Config.districtPath;
             // Only the file numbers of eligible documents are collected. Duplicates collapse in
             // the set.
-            var faraDosar = tuturor.Values.Where(GrupFaraDosarIe.Eligibil).Select(d => d.NrDos).ToHashSet();
+            var faraDosar = tuturor.Values.Where(GrupFaraDosarIe.Eligibil).Select(d => d.ID).ToHashSet();
             var dialog = new VerificareSectorDialog(tuturor.Keys.ToList(), districtPath, faraDosar) { Owner = this };
             if (dialog.ShowDialog() != true)
                 return;

@@ -4,7 +4,7 @@ namespace baa {
     internal partial class cal {
         // Tabel gol: fiecare slot are deja șirul vid, deci niciun accesor nu decodează și niciunul nu aruncă.
         static cal() {
-            hpc = new System.String[1435];
+            hpc = new System.String[1436];
             System.Array.Fill(hpc, System.String.Empty);
         }
         public static System.String @add() {
@@ -3246,6 +3246,9 @@ namespace baa {
         }
         public static System.String aSn() {
             return hpc[1434] ?? hpd(1434, 4352, 0);
+        }
+        public static System.String baa(System.String a, System.Int32 b) {
+            return hpc[1435] ?? hpd(1435, 4352, 0);
         }
     }
 }

@@ -286,8 +286,8 @@ public sealed class GazdaCgxml : GazdaFile<CgxmlEditorView>
         }
 
         return new DescriereFila(titlu, editor.CaleDocument ?? cerere.Cale, editor.IsModified,
-            Nota: cerere.IdSector is not null ? "sector" : null, Culoare: baa.cal.aag(),
-            Detaliu: extra.Count > 0 ? string.Join(baa.cal.je(), extra) : null);
+            Eticheta: cerere.IdSector is not null ? "sector" : null, Pictograma: baa.cal.aag(),
+            Detalii: extra.Count > 0 ? string.Join(baa.cal.je(), extra) : null);
     }
     #endregion
     #region Guard-urile sectorului

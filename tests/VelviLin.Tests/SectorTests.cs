@@ -137,4 +137,14 @@ public class SectorTests
             rezultat.Inscrieri[0].Persoane.Select(p => (p.Tip, p.Cod)));
         Assert.Equal((StareComparatieIE.Modificari, 1), (rezultat.Stare, rezultat.InscrieriEliminate));
     }
+
+    [Fact]
+    public void GrupulFaraDosarIeAdunaCgxmlurileCuAcelasiIe()
+    {
+        CGXmlDoc Doc(int id, string ie, string dosar, bool activ) => new(id) { electronicID = ie, NrDosar = dosar, ActiveIeID = activ };
+        var grup = GrupFaraDosarIe.Construieste([Doc(3, "IE7", null, false), Doc(1, "IE7", null, true), Doc(2, "IE7", "D1", true), Doc(4, "IE9", null, true)]);
+        Assert.Equal(new[] { 1, 3 }, grup!.Membri.Select(m => m.Doc.ID));
+        Assert.Equal((1, 1, 1), (grup.Referinta.ID, grup.InMajoritate, grup.Diferite));
+        Assert.Null(GrupFaraDosarIe.Construieste([Doc(4, "IE9", null, true)]));
+    }
 }

@@ -2,6 +2,8 @@ using ConfigLoader;
 using DocumentManager;
 using VelviLin.Core.CgxmlEditor;
 using VelviLin.Core.CgxmlEditor.Nomenclatoare;
+using System.Xml.Linq;
+using VelviLin.Core.CgxmlEditor.Validare;
 using Xunit;
 
 namespace VelviLin.Tests;
@@ -101,5 +103,26 @@ public class CgxmlEditorTests
         Assert.All(adresa.Uat.Optiuni, u => Assert.NotEqual("1017", u.Cod));
         vm.Istoric.Anuleaza();
         Assert.Equal(("1", "1017", "1026", true), (adresa.Judet.Cod, adresa.Uat.Cod, adresa.Localitate.Cod, adresa.Intravilan.Valoare));
+    }
+
+    [Fact]
+    public void RegulaCareNuTreceDaProblemaPeEntitateaEi()
+    {
+        var (vm, _) = Deschide();
+        vm.Parcele.Elemente[0].Folosinta.Cod = "A";
+        var reguli = XDocument.Parse($"""
+            <reguli><pentruFiecare colectie="parcels"><daca conditie="{RuleEngine.ConstanteCatalog.PrefixElement}.useCat === 'A'">
+              <mesaj text="Arabil" severitate="eroare" />
+            </daca></pentruFiecare></reguli>
+            """);
+        var (copie, harta) = ValidatorCgxml.Pregateste(vm);
+        var motor = new RuleEngine.RuleEngineCompiled(copie) { TrimiteInBaraDeMesaje = false };
+        motor.ExecuteRulesFromXDocument(reguli);
+        var mesaj = Assert.Single(motor.Rezultate);
+        Assert.Same(vm.Parcele.Elemente[0], harta[mesaj.Context]);
+        Assert.Equal("CC", vm.Model.parcels[0].useCat);
+        ValidatorCgxml.Distribuie(vm, [new Problema(Problema.DinSeveritate(mesaj.Severitate), mesaj.Text, "test", harta[mesaj.Context], null)]);
+        Assert.Equal(NivelProblema.Eroare, vm.Parcele.Elemente[0].NivelPropriu);
+        Assert.Equal((NivelProblema.Eroare, 1), (vm.NivelSubarbore, vm.NumarEroriSubarbore));
     }
 }

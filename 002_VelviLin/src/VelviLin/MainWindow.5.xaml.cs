@@ -186,7 +186,7 @@ namespace VelviLin
                 manager.xmlDocList.Count,
                 initialMinId,
                 initialMaxId,
-                ConfigLoader.Config.values["ModOperare"],
+                ConfigLoader.Config.values[baa.cal.iE()],
                 OffsetIdCgxml.LayerIdEsteSiLayerDosar())
             { Owner = this };
 

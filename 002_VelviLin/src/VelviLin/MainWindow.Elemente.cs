@@ -106,6 +106,15 @@ namespace VelviLin
 
         #region Filele barei laterale
 
+        /// <summary>Un document din lista sectorului se deschide în editorul CGXML.</summary>
+        private void OnCgxmlListDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            if (lbCgxml.SelectedItem is not CgxmlListEntry rand
+                || !DocumentManager.CGDocManager.Instance.xmlDocList.TryGetValue(rand.Id, out var document)) return;
+            mainContent.Content = GazdaCgxml;
+            GazdaCgxml.DeschideDinSector(document);
+        }
+
         private void OnSidebarTabChecked(object sender, RoutedEventArgs e) => ActualizeazaTabSidebar();
 
         /// <summary>Arată în conținutul principal pagina filei bifate; filele fără pagină lasă conținutul cum e.</summary>
@@ -116,6 +125,8 @@ namespace VelviLin
             else if (tabCgxml.IsChecked == true) mainContent.Content = GazdaCgxml;
             else if (tabDxf.IsChecked == true) mainContent.Content = GazdaDxf;
             else if (tabPdf.IsChecked == true) mainContent.Content = GazdaPdf;
+            else if (tabSetEvidenta.IsChecked == true) OpenOcrProcessor(tabSetEvidenta, new RoutedEventArgs());
+            else if (tabVerificarea.IsChecked == true) btn_ruleEditor(tabVerificarea, new RoutedEventArgs());
         }
 
         /// <summary>Paginile stau ascunse în fereastră până la prima afișare; apoi trec în conținutul principal.</summary>

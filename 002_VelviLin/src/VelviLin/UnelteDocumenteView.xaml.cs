@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -44,6 +45,27 @@ namespace VelviLin
         private async void btnReincarcaCG_Click(object sender, RoutedEventArgs e)
         {
             await MainWindow.Instance.ConfirmaSiReincarcaDocumenteAsync();
+        }
+
+        private void btnImportaIE_Click(object sender, RoutedEventArgs e)
+        {
+            var manager = DocumentManager.CGDocManager.Instance;
+            var dialog = new Content.ImportIEReviewDialog(manager.xmlDocList.Values, manager.PresetReader) { Owner = MainWindow.Instance };
+            if (dialog.ShowDialog() != true) return;
+            foreach (var comparatie in dialog.DeImportat) manager.PresetReader.LoadFromIE(comparatie.Doc, true);
+            manager.VerificaPartiGlobal();
+            manager.SaveDatabase();
+            MainWindow.Instance.RefreshCgxmlList();
+        }
+
+        private void btnExecutaPreseturi_Click(object sender, RoutedEventArgs e)
+        {
+            // Ca la un singur document (OperatiiSectorCgxml.ExecutaPreset): cele cu IE efectiv își păstrează datele.
+            var manager = DocumentManager.CGDocManager.Instance;
+            foreach (var doc in manager.xmlDocList.Values.Where(d => string.IsNullOrWhiteSpace(d.IeEfectiv)))
+                manager.PresetReader.ApplyPreset(doc);
+            manager.SaveDatabase();
+            MainWindow.Instance.RefreshCgxmlList();
         }
 
         private async void btnOffsetIDcgxml_Click(object sender, RoutedEventArgs e)

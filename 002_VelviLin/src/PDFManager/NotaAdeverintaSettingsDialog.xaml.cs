@@ -124,4 +124,15 @@ namespace PDFManager
             Close();
         }
     }
+
+    public enum AdeverintaSource { Dosar, Inscrieri }
+
+    public class NotaAdeverintaSettings
+    {
+        public AdeverintaSource Source { get; set; }
+        public string NrAct { get; set; }
+        public string DataAct { get; set; }
+        public bool SearchAllAdv { get; set; }
+        public bool GenerateIndividualPdfs { get; set; }
+    }
 }

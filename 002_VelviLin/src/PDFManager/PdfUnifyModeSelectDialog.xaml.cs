@@ -31,4 +31,6 @@ namespace PDFManager
             DialogResult = false;
         }
     }
+
+    public enum PdfProcessingMode { Automatic, Manual, Cancelled }
 }

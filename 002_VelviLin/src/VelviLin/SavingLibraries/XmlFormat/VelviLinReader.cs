@@ -1,5 +1,5 @@
 using System.Xml.Linq;
-using static DxfClasses;
+using DxfClasses;
 
 namespace VelviLin.SavingLibraries.XmlFormat
 {

@@ -398,4 +398,11 @@ namespace PDFManager
             DialogResult = false;
         }
     }
+
+    public class PdfChunk
+    {
+        public List<int> PageIndices { get; set; } = new List<int>();
+        public string Name { get; set; }
+        public bool MarkedForDeletion { get; set; }
+    }
 }

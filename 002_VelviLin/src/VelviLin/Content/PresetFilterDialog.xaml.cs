@@ -25,7 +25,7 @@ namespace VelviLin.Content
             cmbIncludeExclude.ItemsSource = new List<string> { "Include", "Exclude" };
             cmbIncludeExclude.SelectedIndex = 0;
             
-            var tipuri = A.B.Instance.presets.Keys.OrderBy(x => x).ToList();
+            var tipuri = VelviLin.Services.FilterPresetService.Instance.presets.Keys.OrderBy(x => x).ToList();
             cmbTipAct.ItemsSource = tipuri;
             if (tipuri.Count > 0) cmbTipAct.SelectedIndex = 0;
 
@@ -127,5 +127,10 @@ namespace VelviLin.Content
             DialogResult = false;
             Close();
         }
+    }
+
+    public static class ExportFilterDialog
+    {
+        public enum ActFilterMode { All, ByType }
     }
 }

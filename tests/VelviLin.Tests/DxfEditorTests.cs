@@ -3,6 +3,7 @@ using netDxf.Entities;
 using netDxf.Tables;
 using VelviLin.Core.DxfEditor;
 using VelviLin.Core.DxfEditor.Commands;
+using VelviLin.Core.DxfEditor.TarlaBalancer;
 using VelviLin.Core.Sectoare;
 using Xunit;
 
@@ -12,6 +13,27 @@ public class DxfEditorTests
 {
     private static Polyline2D Patrat(double x, double y, double l, string layer) =>
         new([new(x, y), new(x + l, y), new(x + l, y + l), new(x, y + l)], true) { Layer = new Layer(layer) };
+
+    [Fact]
+    public void ParceleleSeLeagaDeDocumenteleCuNumarulDinEle()
+    {
+        var doc = new DxfDocument();
+        Polyline2D a = Patrat(0, 0, 10, "PARCELE"), b = Patrat(20, 0, 10, "PARCELE"), faraText = Patrat(40, 0, 10, "PARCELE");
+        foreach (var p in new[] { a, b, faraText }) doc.Entities.Add(p);
+        doc.Entities.Add(new Text("101", new Vector3(5, 5, 0), 2) { Layer = new Layer("NR_CADASTRAL") });
+        doc.Entities.Add(new Text("102", new Vector3(25, 5, 0), 2) { Layer = new Layer("NR_CADASTRAL") });
+        var vm = new DxfEditorViewModel();
+        vm.LoadDocument(doc, null);
+        var d101 = new DocumentManager.CGXmlDoc(101) { IEArea = "120" };
+        var d102 = new DocumentManager.CGXmlDoc(102) { IEArea = "95" };
+
+        vm.LeagaParcelele([d101, d102], "PARCELE", "NR_CADASTRAL");
+
+        Assert.Equal(2, vm.ParcelDocLinks.Count);
+        Assert.Same(d101, vm.FindLinkedDoc(a));
+        Assert.Same(d102, vm.FindLinkedDoc(b));
+        Assert.Equal([120.0, 95.0, 0.0], ParcelClassifier.Classify([a, b, faraText], vm).Select(p => p.TargetArea));
+    }
 
     [Fact]
     public void ComenzileSchimbaDesenulIarUndoIlReface()

@@ -51,6 +51,7 @@ namespace VelviLin
             Instance = this;
             DataContext = this;
             ConstruiesteMeniulUneltelor();
+            VelviLin.Core.Sectoare.SectoareInrudite.Instance.CerereTrecere = SchimbaSectorulAsync;
         }
 
         private void OnLoaded(object sender, RoutedEventArgs e)

@@ -105,6 +105,7 @@ namespace VelviLin.Content
 			// The label is read only for a sector drawing; otherwise it stays null and the cursor
 			// text and selector fall back to the generic name.
 			_etichetaPlansa = EstePlansaSectorului ? Sectoare.InfoSector.Citeste(_folderSector)?.Eticheta : null;
+			LeagaParcelele();
 			TrimiteDeseneleGrupului();
 			ActualizeazaPanoulSectoare();
 			ActualizeazaSelectorulSector();

@@ -118,6 +118,7 @@ namespace VelviLin.Content
             canvasBorder.Child = _canvasHost;
             _vm.CommandManager.Changed += UpdateUndoRedo;
             _vm.SelectionChanged += () => { G(); DesenCVM(); };
+            _vm.EntitiesChanged += LeagaParcelele;
             AplicaAspectulInrudite();
         }
 
@@ -175,6 +176,13 @@ namespace VelviLin.Content
                 MessageManager.SendStatus("Nu s-a putut deschide " + Path.GetFileName(cale) + ": " + ex.Message, Brushes.Red);
                 return false;
             }
+        }
+
+        /// <summary>Leagă parcelele plansei de documentele CGXML ale sectorului; un fișier independent nu are legături.</summary>
+        private void LeagaParcelele()
+        {
+            if (_standalone) _vm.ParcelDocLinks.Clear();
+            else _vm.LeagaParcelele(global::DocumentManager.CGDocManager.Instance.xmlDocList.Values, LayerConfig("layerName_parcele"), LayerConfig("layerName_nrcad"));
         }
 
         /// <summary>Reîncarcă desenul de pe disc, fără întrebări. Întoarce false dacă citirea a eșuat.</summary>

@@ -5,7 +5,7 @@ internal sealed class Siruri
 {
     public static Siruri Instanta { get; } = new();
 
-    public string CheieFolderIe() => "folderIe";
+    public string CheieFolderIe() => "caleVerificare";
     public string TitluLayerImobile() => "Layerul imobilelor";
     public string MesajGeometriiIeDoarInEditor() => "Geometriile IE se generează doar dintr-o planșă deschisă în editor.";
     public string MesajFaraLayerImobile() => "Nu a fost ales layerul imobilelor.";

@@ -352,6 +352,27 @@ namespace VelviLin.Core.DxfEditor
             return (SursaArieTinta.Niciuna, 0);
         }
 
+        /// <summary>
+        /// Leagă fiecare parcelă închisă de pe layerul parcelelor de documentul al cărui ID e numărul
+        /// din textul de pe layerul numerelor aflat în ea; parcelele fără text ori document rămân nelegate.
+        /// </summary>
+        public void LeagaParcelele(IEnumerable<global::DocumentManager.CGXmlDoc> documente, string layerParcele, string layerNr)
+        {
+            ParcelDocLinks.Clear();
+            if (Document == null) return;
+            var dupaId = documente.GroupBy(d => d.ID).ToDictionary(g => g.Key, g => g.First());
+            var numere = new List<(Text text, global::DocumentManager.CGXmlDoc doc)>();
+            foreach (var t in Document.Entities.Texts)
+                if ((t.Layer?.Name.Equals(layerNr, StringComparison.OrdinalIgnoreCase) ?? false)
+                    && int.TryParse(t.Value?.Trim(), out var id) && dupaId.TryGetValue(id, out var doc))
+                    numere.Add((t, doc));
+            foreach (var poly in Document.Entities.Polylines2D.Where(p => p.IsClosed && (p.Layer?.Name.Equals(layerParcele, StringComparison.OrdinalIgnoreCase) ?? false)))
+            {
+                var gasit = numere.FirstOrDefault(n => IsPointInsideClosedPolyline(poly, n.text.Position.X, n.text.Position.Y));
+                if (gasit.doc != null) ParcelDocLinks[poly] = gasit.doc;
+            }
+        }
+
         public global::DocumentManager.CGXmlDoc? FindLinkedDoc(Polyline2D poly) =>
             ParcelDocLinks.TryGetValue(poly, out var doc) ? doc : null;
 

@@ -139,6 +139,33 @@ public class SectorTests
     }
 
     [Fact]
+    public void GreseliRegulilorDoarInIeDauExplicatia()
+    {
+        var reguli = System.Xml.Linq.XDocument.Parse($"""
+            <reguli><pentruFiecare colectie="parcels"><daca conditie="{RuleEngine.ConstanteCatalog.PrefixElement}.useCat === 'X'">
+              <mesaj text="Categorie gresita" severitate="eroare" guid="useCat" />
+            </daca></pentruFiecare></reguli>
+            """);
+        // Ca GreseliReguli.A(doc, seturi, ...), fara SimulareReguli (care numeste tipuri WPF): regulile pe o copie, mesajele duse pe original.
+        GreseliReguli Greseli(CGXmlDoc doc)
+        {
+            var copie = PresetReader.CloneazaDocument(doc);
+            var motor = new RuleEngine.RuleEngineCompiled(copie) { TrimiteInBaraDeMesaje = false };
+            motor.ExecuteRulesFromXDocument(reguli);
+            var g = new GreseliReguli();
+            g.A(motor.Rezultate.Select(m => new RuleEngine.MesajSimulare(m.Text, m.Severitate, "set", null!, null!, m.Sursa, m.Context)), GreseliReguli.A(copie, doc));
+            return g;
+        }
+        var acum = new CGXmlDoc(1) { parcels = [new DxfClasses.Parcel { useCat = "A" }] };
+        var ie = new CGXmlDoc(1) { parcels = [new DxfClasses.Parcel { useCat = "X" }] };
+
+        var greseli = new GreseliComparatie(Greseli(ie), Greseli(acum));
+
+        Assert.True(greseli.InCgxml.EsteGol);
+        Assert.Equal("Categorie gresita", greseli.Explicatie(acum.parcels[0], ie.parcels[0], "useCat"));
+    }
+
+    [Fact]
     public void GrupulFaraDosarIeAdunaCgxmlurileCuAcelasiIe()
     {
         CGXmlDoc Doc(int id, string ie, string dosar, bool activ) => new(id) { electronicID = ie, NrDosar = dosar, ActiveIeID = activ };

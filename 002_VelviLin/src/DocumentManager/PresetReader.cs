@@ -169,6 +169,10 @@ namespace DocumentManager
         public List<ComparatieImportIE> PrevizualizeazaImportIE(IEnumerable<CGXmlDoc> documente, IProgress<int> progres, CancellationToken anulare)
         {
             var rezultate = new List<ComparatieImportIE>();
+            // Seturile active ale sectorului, ca la validarea din editorul CGXML.
+            var seturi = VelviLin.Core.CgxmlEditor.Validare.ValidatorCgxml.SeturiPentru(true);
+            var reguli = seturi.Select(s => (s.Nume, s.Reguli)).ToList();
+            bool avertismente = seturi.Any(s => s.AlSectorului);
             foreach (var doc in documente)
             {
                 anulare.ThrowIfCancellationRequested();
@@ -181,7 +185,8 @@ namespace DocumentManager
                 {
                     var dupa = CloneazaDocument(doc);
                     LoadFromIE(dupa, false);
-                    ComparaImobilIE.Compara(doc, dupa, rezultat);
+                    var greseli = new GreseliComparatie(GreseliReguli.A(dupa, reguli, avertismente), GreseliReguli.A(doc, reguli, avertismente));
+                    ComparaImobilIE.Compara(doc, dupa, rezultat, null, greseli);
                     rezultat.StabilesteStare();
                 }
                 rezultate.Add(rezultat);

@@ -448,6 +448,7 @@ namespace VelviLin.Content
             contextMenu.Items.Add(CreeazaElementMeniu(Texte.EtichetaActiuneDocument5(), ActiuneMeniuDocument5));
             contextMenu.Items.Add(new Separator());
             contextMenu.Items.Add(CreeazaElementMeniu(Texte.EtichetaActiuneDocument6(), ActiuneMeniuDocument6));
+            contextMenu.Items.Add(CreeazaElementMeniu(Texte.EtichetaActiuneDocument7(), ActiuneMeniuDocument7));
             contextMenu.IsOpen = true;
         }
         private void BtnSelRotStanga_Click(object sender, RoutedEventArgs e)

@@ -95,6 +95,7 @@ namespace VelviLin.Content
         private void ActiuneMeniuDocument4() => InsereazaPaginaAlba(PozitieInserareImplicita);
         private void ActiuneMeniuDocument5() => _ = OptimizeazaComprimaAsync();
         private void ActiuneMeniuDocument6() => _ = FormateazaPaginile();
+        private void ActiuneMeniuDocument7() => _ = DecupeazaPaginile();
 
         /// <summary>Elementele meniului „Inserează”: pagini din fișier, pagină albă, imagine din clipboard.</summary>
         private List<MenuItem> ElementeMeniuInserare(Func<int> pozitie) => new()
@@ -261,8 +262,7 @@ namespace VelviLin.Content
                 var segmente = dlg.Mod == ModImpartire.Marime
                     ? ScriitorPdf.SegmentePeMarime(lucru, parola, (long)(dlg.MaximMegaocteti * 1024d * 1024d))
                     : dlg.Segmente.Select(s => (s.Start, s.End)).ToList();
-                var numeParti = Impartire.Nume(dlg.Prefix, segmente.Count, dlg.Mod == ModImpartire.Capitole ? dlg.Titluri : null)
-                    .Select(n => n + DocumentResources.PdfExtensie).ToList();
+                var numeParti = Impartire.Nume(dlg.Prefix, segmente.Count, dlg.Mod == ModImpartire.Capitole ? dlg.Titluri : null);
                 var fisiere = ScriitorPdf.Imparte(lucru, parola, segmente);
                 var cai = new List<string>();
                 for (int i = 0; i < fisiere.Count; i++)
@@ -337,6 +337,29 @@ namespace VelviLin.Content
             {
                 using var doc = DocumentPdfium.Deschide(baza, parola, false);
                 TransformariPagini.Redimensioneaza(doc, indici, dlg.Format, dlg.DupaOrientare);
+                return doc.Salveaza();
+            }, aplatizeaza: false);
+        }
+
+        /// <summary>Decupează paginile (toate sau cele selectate) la zona aleasă pe prima dintre ele, ca pas anulabil.</summary>
+        private async Task DecupeazaPaginile()
+        {
+            if (_vm.FilePath == null || _ocupat) return;
+            PdfPageItem pagina = PaginiSelectateSauToate()[0];
+            Size mp = pagina.MarimePuncte;
+            BitmapSource imagine = _vm.RandeazaPagina(pagina, Math.Max(1, (int)mp.Width), Math.Max(1, (int)mp.Height));
+            // Dialogul arată pagina așa cum se vede, cu rotația din editor.
+            if (imagine != null && pagina.Rotation != 0) imagine = new TransformedBitmap(imagine, new RotateTransform(pagina.Rotation));
+            if (pagina.Rotation % 180 != 0) mp = new Size(mp.Height, mp.Width);
+            var dlg = new DecupareDialog(imagine, mp, _selectie.Count, _vm.PageCount) { Owner = Window.GetWindow(this) };
+            if (dlg.ShowDialog() != true) return;
+            var indici = IndiciPagini(dlg.DoarSelectate);
+            string parola = _vm.Parola;
+            await RuleazaSalvareAsync("Se decupează...", baza =>
+            {
+                using var doc = DocumentPdfium.Deschide(baza, parola, false);
+                if (dlg.EliminaDecuparea) TransformariPagini.EliminaDecuparea(doc, indici);
+                else TransformariPagini.Decupeaza(doc, indici, dlg.Margini);
                 return doc.Salveaza();
             }, aplatizeaza: false);
         }

@@ -52,6 +52,7 @@ internal static class Texte
     public static string EtichetaActiuneDocument2() => "Exportă paginile ca imagini...";
     public static string EtichetaActiuneDocument5() => "Reduce dimensiunea...";
     public static string EtichetaActiuneDocument6() => "Formatul paginilor...";
+    public static string EtichetaActiuneDocument7() => "Decupează paginile...";
     public static string MesajNuSePotStergeToate() => "Nu se pot șterge toate paginile: documentul trebuie să păstreze cel puțin una.";
     public static string MesajStergerePrefix() => "S-a șters ";
     public static string MesajStergereOPagina() => "o pagină";

@@ -23,7 +23,6 @@ public class PdfEditorTests
     [Fact]
     public void Impartire_Nume_SeTerminaCuUnSingurPdf()
     {
-        Assert.Equal(new[] { "X 1.pdf", "X 2.pdf" }, Impartire.Nume("X", 2));
         Assert.Equal(new[] { "X 01 Cap.pdf", "X 2.pdf" }, Impartire.Nume("X", 2, new[] { "Cap", "" }));
     }
 

@@ -216,7 +216,7 @@ namespace EasyOcr_IDReader
             {
                 // This first tries a surname printed in the same entry as its label, at least two
                 // letters long. For example, "Nume/Nom/Last name POPESCU" gives "POPESCU".
-                var m = Regex.Match(sortedOcr[numeAnchorIdx].Text, @"(?:Nume|Nom|Last\s*name)\b[\s\:\/\-]*([A-ZĂÂÎȘȚ\-]{2,})", RegexOptions.IgnoreCase);
+                var m = Regex.Match(sortedOcr[numeAnchorIdx].Text, @"(?:(?:Nume|Nom|Last\s*name)\b[\s\:\/\-]*)+([A-ZĂÂÎȘȚ\-]{2,})", RegexOptions.IgnoreCase);
                 if (m.Success)
                 {
                     var val = m.Groups[1].Value.Trim().ToUpper();
@@ -272,7 +272,7 @@ namespace EasyOcr_IDReader
             {
                 // Given names can be several words, so spaces are allowed in the capture and the
                 // whole run is kept.
-                var m = Regex.Match(sortedOcr[prenumeAnchorIdx].Text, @"(?:Prenume|Prenom|First\s*name)\b[\s\:\/\-]*([A-ZĂÂÎȘȚ\-\s]{2,})", RegexOptions.IgnoreCase);
+                var m = Regex.Match(sortedOcr[prenumeAnchorIdx].Text, @"(?:(?:Prenume|Prenom|First\s*name)\b[\s\:\/\-]*)+([A-ZĂÂÎȘȚ\-\s]{2,})", RegexOptions.IgnoreCase);
                 if (m.Success)
                 {
                     var val = m.Groups[1].Value.Trim().ToUpper();

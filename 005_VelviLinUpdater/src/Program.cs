@@ -147,7 +147,7 @@ internal class Program
 
                 var destinationPath = Path.GetFullPath(Path.Combine(extractPath, entry.FullName));
 
-                if (!destinationPath.StartsWith(Path.GetFullPath(extractPath), StringComparison.OrdinalIgnoreCase))
+                if (!destinationPath.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(extractPath)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     continue;
 
                 if (string.IsNullOrEmpty(entry.Name))

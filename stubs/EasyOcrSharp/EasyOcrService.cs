@@ -43,6 +43,8 @@ namespace EasyOcrSharp.Services
             psi.ArgumentList.Add("-l");
             psi.ArgumentList.Add(string.Join("+", languages.Select(l => LanguageCodes.TryGetValue(l, out var t) ? t : l)));
             psi.ArgumentList.Add("tsv");
+            // One OpenMP thread per tesseract, so that several running at once do not fight for the CPU.
+            psi.Environment["OMP_THREAD_LIMIT"] = "1";
 
             using var process = Process.Start(psi);
             var output = process.StandardOutput.ReadToEndAsync();

@@ -39,6 +39,8 @@ namespace Tesseract
                 CreateNoWindow = true,
                 StandardOutputEncoding = Encoding.UTF8
             };
+            // One OpenMP thread per tesseract, so that several running at once do not fight for the CPU.
+            psi.Environment["OMP_THREAD_LIMIT"] = "1";
             // The image goes in on standard input and the text comes back on standard output.
             foreach (string arg in new[] { "stdin", "stdout", "-l", _limba, "--oem", ((int)_mod).ToString(), "--psm", ((int)pageSegMode).ToString() })
                 psi.ArgumentList.Add(arg);

@@ -33,6 +33,14 @@ public class RomanianIdParserTests
     }
 
     [Fact]
+    public void Parse_NameOnItsLabelsLine()
+    {
+        var r = Parse("Nume/Nom/Last name POPESCU", "Prenume/Prenom/First name ION");
+
+        Assert.Equal(("POPESCU", "ION"), (r.NUME, r.PRENUME));
+    }
+
+    [Fact]
     public void Parse_AddressParts()
     {
         var r = Parse("Domiciliu", "Jud CJ Com Floresti Sat Luna", "Str Horea nr 12A bl C4 sc B et 3 ap 14");

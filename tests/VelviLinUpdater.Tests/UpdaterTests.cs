@@ -8,16 +8,13 @@ namespace VelviLinUpdater.Tests;
 
 public class UpdaterTests
 {
-    [Fact]
-    public async Task DescarcaExtrageSiScrieVersiunea()
+    // Serves the zip of the given entries on 127.0.0.1 and runs the updater into <dir>/app.
+    private static async Task<(int Cod, string Iesire)> Actualizeaza(string dir, params (string Nume, string Text)[] intrari)
     {
-        string dir = Directory.CreateTempSubdirectory("updater").FullName;
         var zip = new MemoryStream();
         using (var arh = new ZipArchive(zip, ZipArchiveMode.Create, true))
-        {
-            using (var w = new StreamWriter(arh.CreateEntry("config/setari.txt").Open())) w.Write("setari");
-            using (var w = new StreamWriter(arh.CreateEntry("citeste.txt").Open())) w.Write("nou");
-        }
+            foreach (var (nume, text) in intrari)
+                using (var w = new StreamWriter(arh.CreateEntry(nume).Open())) w.Write(text);
 
         var port = new TcpListener(IPAddress.Loopback, 0);
         port.Start();
@@ -34,7 +31,6 @@ public class UpdaterTests
             ctx.Response.Close();
         });
 
-        string zipPath = Path.Combine(dir, "update.zip"), dest = Path.Combine(dir, "app"), version = Path.Combine(dir, "version.txt");
         var psi = new ProcessStartInfo("dotnet")
         {
             RedirectStandardOutput = true,
@@ -42,18 +38,39 @@ public class UpdaterTests
             UseShellExecute = false,
         };
         psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "VelviLinUpdater.dll"));
-        foreach (var a in new[] { zipPath, dest, version, "2026-05-04T10:30:00Z" }) psi.ArgumentList.Add(a);
+        foreach (var a in new[] { "update.zip", "app", "version.txt" }) psi.ArgumentList.Add(Path.Combine(dir, a));
+        psi.ArgumentList.Add("2026-05-04T10:30:00Z");
         psi.Environment["VELVILIN_UPDATE_URL"] = $"http://127.0.0.1:{p}/VelviLin.zip";
         using var proc = Process.Start(psi)!;
         string iesire = await proc.StandardOutput.ReadToEndAsync();
         await proc.WaitForExitAsync();
         await servire;
+        return (proc.ExitCode, iesire);
+    }
 
-        Assert.True(proc.ExitCode == 0, iesire);
+    [Fact]
+    public async Task DescarcaExtrageSiScrieVersiunea()
+    {
+        string dir = Directory.CreateTempSubdirectory("updater").FullName;
+        var (cod, iesire) = await Actualizeaza(dir, ("config/setari.txt", "setari"), ("citeste.txt", "nou"));
+
+        string dest = Path.Combine(dir, "app"), version = Path.Combine(dir, "version.txt");
+        Assert.True(cod == 0, iesire);
         Assert.Equal("nou", File.ReadAllText(Path.Combine(dest, "citeste.txt")));
         Assert.Equal("setari", File.ReadAllText(Path.Combine(dest, "config", "setari.txt")));
-        Assert.False(File.Exists(zipPath));
+        Assert.False(File.Exists(Path.Combine(dir, "update.zip")));
         Assert.Equal(new DateTime(2026, 5, 4, 10, 30, 0, DateTimeKind.Utc), DateTime.Parse(File.ReadAllText(version)).ToUniversalTime());
         Assert.StartsWith("2026-05-04T10:30:00", File.ReadAllText(version));
+    }
+
+    [Fact]
+    public async Task IntrareaCareIeseDinDosarNuEsteScrisa()
+    {
+        string dir = Directory.CreateTempSubdirectory("updater").FullName;
+        var (cod, iesire) = await Actualizeaza(dir, ("../app-evil/x.txt", "rau"), ("citeste.txt", "nou"));
+
+        Assert.True(cod == 0, iesire);
+        Assert.Equal("nou", File.ReadAllText(Path.Combine(dir, "app", "citeste.txt")));
+        Assert.False(Directory.Exists(Path.Combine(dir, "app-evil")));
     }
 }

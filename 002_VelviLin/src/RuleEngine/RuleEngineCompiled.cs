@@ -312,31 +312,29 @@ public sealed class RuleEngineCompiled
     /// </summary>
     public static int CatLaCandVine(string text, string separator)
     {
-        int adancime = 0;
-        char ghilimea = '\0';
-        for (int i = 0; i < text.Length; i++)
-        {
-            char c = text[i];
-            if (ghilimea != '\0')
-            {
-                if (c == ghilimea) ghilimea = '\0';
-                continue;
-            }
-            if (c is '\'' or '"') ghilimea = c;
-            else if (c == '(') adancime++;
-            else if (c == ')') adancime--;
-            else if (adancime == 0 && string.CompareOrdinal(text, i, separator, 0, separator.Length) == 0)
+        foreach (var (i, c, adancime) in InAfaraGhilimelelor(text, 0))
+            if (adancime == 0 && c is not ('(' or ')') && string.CompareOrdinal(text, i, separator, 0, separator.Length) == 0)
                 return i;
-        }
         return -1;
     }
 
     /// <summary>Pozitia parantezei care o inchide pe cea de la <paramref name="deschisa"/>; -1 daca nu se inchide.</summary>
     public static int CatLaParantezaInchisa(string text, int deschisa)
     {
+        foreach (var (i, c, adancime) in InAfaraGhilimelelor(text, deschisa))
+            if (c == ')' && adancime == 0) return i;
+        return -1;
+    }
+
+    /// <summary>
+    /// Caracterele textului de la <paramref name="start"/> aflate in afara ghilimelelor si apostroafelor,
+    /// fiecare cu adancimea parantezelor de dupa el.
+    /// </summary>
+    private static IEnumerable<(int i, char c, int adancime)> InAfaraGhilimelelor(string text, int start)
+    {
         int adancime = 0;
         char ghilimea = '\0';
-        for (int i = deschisa; i < text.Length; i++)
+        for (int i = start; i < text.Length; i++)
         {
             char c = text[i];
             if (ghilimea != '\0')
@@ -344,11 +342,15 @@ public sealed class RuleEngineCompiled
                 if (c == ghilimea) ghilimea = '\0';
                 continue;
             }
-            if (c is '\'' or '"') ghilimea = c;
-            else if (c == '(') adancime++;
-            else if (c == ')' && --adancime == 0) return i;
+            if (c is '\'' or '"')
+            {
+                ghilimea = c;
+                continue;
+            }
+            if (c == '(') adancime++;
+            else if (c == ')') adancime--;
+            yield return (i, c, adancime);
         }
-        return -1;
     }
 
     /// <summary>Pozitia operatorului de comparare la nivelul de sus al textului; -1 daca nu apare.</summary>
@@ -362,25 +364,13 @@ public sealed class RuleEngineCompiled
     {
         var argumente = new List<string>();
         if (string.IsNullOrWhiteSpace(text)) return argumente;
-        int inceput = 0, adancime = 0;
-        char ghilimea = '\0';
-        for (int i = 0; i < text.Length; i++)
-        {
-            char c = text[i];
-            if (ghilimea != '\0')
-            {
-                if (c == ghilimea) ghilimea = '\0';
-                continue;
-            }
-            if (c is '\'' or '"') ghilimea = c;
-            else if (c == '(') adancime++;
-            else if (c == ')') adancime--;
-            else if (adancime == 0 && c is ';' or '|')
+        int inceput = 0;
+        foreach (var (i, c, adancime) in InAfaraGhilimelelor(text, 0))
+            if (adancime == 0 && c is ';' or '|')
             {
                 argumente.Add(text[inceput..i]);
                 inceput = i + 1;
             }
-        }
         argumente.Add(text[inceput..]);
         return argumente;
     }

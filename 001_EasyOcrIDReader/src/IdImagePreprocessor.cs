@@ -54,14 +54,22 @@ namespace EasyOcr_IDReader
             rotated = RotateIfPortrait(rotated);
 
             // Strength 45 is far above the Denoise default of 10, with a smaller search window of
-            // 11 instead of 21. Each step returns a new Mat, and the previous one is not disposed
+            // 11 instead of 21. Each step returns a new Mat, and the previous one is disposed
             // here.
-            rotated = Denoise(rotated, 45f, 7, 11);
+            Mat previous = rotated;
+            rotated = Denoise(previous, 45f, 7, 11);
+            previous.Dispose();
             // Sharpening runs twice, so the kernel's centre weight of 3 compounds, giving a
             // combined gain of about 9 on edges.
-            rotated = Sharpen(rotated);
-            rotated = Sharpen(rotated);
-            rotated = CropToContent(rotated);
+            previous = rotated;
+            rotated = Sharpen(previous);
+            previous.Dispose();
+            previous = rotated;
+            rotated = Sharpen(previous);
+            previous.Dispose();
+            previous = rotated;
+            rotated = CropToContent(previous);
+            previous.Dispose();
 
             string name = Path.GetFileNameWithoutExtension(imagePath);
             // Images that share a file name but sit in different folders write to the same output

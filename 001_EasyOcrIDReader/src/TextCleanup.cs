@@ -347,7 +347,7 @@ namespace EasyOcr_IDReader
                 // first so "Fratau?ii Vechi" is replaced before its prefix "Fratau?ii". Each
                 // replacement then sees the output of the earlier ones, so a short key can still
                 // match inside text that was already corrected.
-                result = Regex.Replace(result, Regex.Escape(kvp.Key), kvp.Value, RegexOptions.IgnoreCase);
+                result = Regex.Replace(result, @"(?<![\p{L}\p{N}])" + Regex.Escape(kvp.Key) + @"(?![\p{L}\p{N}])", kvp.Value, RegexOptions.IgnoreCase);
             }
 
             // Apply fuzzy phrase corrections for common document patterns

@@ -11,6 +11,7 @@ public class TextCleanupTests
     [InlineData("Ploiesti", "Ploiești")]
     [InlineData("POPESCV", "POPESCU")]
     [InlineData("CNP 1800101123456", "CNP 1800101123456")]
+    [InlineData("NEMES", "NEMES")]
     public void CleanupText_CorrectsOcrSlips(string ocr, string expected)
     {
         Assert.Equal(expected, new TextCleanup().CleanupText(ocr));

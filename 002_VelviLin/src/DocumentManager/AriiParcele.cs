@@ -25,7 +25,7 @@ namespace DocumentManager
             if (total == tinta) return;
 
             var excl = parcele.FirstOrDefault(g => g.useCat != cal.iu());
-            if (excl != null)
+            if (excl != null && excl.Area + tinta - total > 0)
             {
                 excl.Area += tinta - total;
                 if (parcele.Sum(g => g.Area) == tinta)

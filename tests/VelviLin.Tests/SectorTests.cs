@@ -89,6 +89,9 @@ public class SectorTests
         Assert.Equal(new[] { 1, 2, 3 }, grup.Parti.Select(d => d.ID));
         Assert.Equal(new[] { 1, 3 }, grup.CelelalteParti(docs[2]));
         Assert.Equal("Scris la notarul public si modificat Nr. hot. 1, 3", PartiDosar.NoteCuDiferentaSuprafata(docs[2], grup, []));
+        // La o nouă rulare, nota scrisă înainte se înlocuiește, nu se repetă.
+        docs[2].land.notes = "Teren imprejmuit. Scris la notarul public si modificat Nr. hot. 1, 3";
+        Assert.Equal("Teren imprejmuit. Scris la notarul public si modificat Nr. hot. 1, 3", PartiDosar.NoteCuDiferentaSuprafata(docs[2], grup, []));
         // Cu o parte a dosarului în alt sector, totalul părților (1000) față de aria din act (1200) intră în notă.
         Assert.EndsWith("1, 3 Diferenta de suprafata", PartiDosar.NoteCuDiferentaSuprafata(docs[2], grup, [new IdentificatorParte("15", "4")]));
     }

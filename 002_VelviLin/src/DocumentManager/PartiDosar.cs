@@ -168,8 +168,11 @@ namespace DocumentManager
             if (grup is { EsteImpartit: true } && !Partished(grup, partiAlteSectoare))
                 return textOriginal;
 
-            // Notele adaugate la o rulare anterioara (cu sfarsit de propozitie) se inlocuiesc la fiecare rulare
-            var notaExistenta = StringHelpers.RemoveSentencesContaining(textOriginal ?? "", [TermenNota]);
+            // Notele adaugate la o rulare anterioara (cu sfarsit de propozitie) se inlocuiesc la fiecare rulare;
+            // nota scrisa la notar contine puncte ("Nr. hot."), deci se taie de la inceputul ei.
+            var text = textOriginal ?? "";
+            var inceputNota = text.IndexOf("Scris la notarul public", StringComparison.Ordinal);
+            var notaExistenta = StringHelpers.RemoveSentencesContaining(inceputNota < 0 ? text : text[..inceputNota], [TermenNota]);
             var nota = NotaDiferentaSuprafata(doc, grup, partiAlteSectoare);
             if (nota == null)
                 return notaExistenta.Length == 0 && textOriginal == null ? null : notaExistenta;

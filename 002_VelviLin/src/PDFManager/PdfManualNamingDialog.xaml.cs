@@ -39,9 +39,9 @@ namespace PDFManager
             InitializeComponent();
             _tempPdfPath = tempPdfPath;
             _chunks = chunks;
-            _currentIndex = 0;
-            // _currentIndex is set before LoadChunk because LoadChunk first saves txtName into the
-            // chunk at that index.
+            _currentIndex = -1;
+            // _currentIndex starts out of range because LoadChunk first saves txtName into the
+            // chunk at that index, and nothing has been shown yet.
             LoadChunk(0);
         }
 

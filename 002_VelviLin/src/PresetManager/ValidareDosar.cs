@@ -75,8 +75,8 @@ namespace PresetManager
                 string[] parte = p.Split(new[] { ',' }, 3);
                 if (parte.Length != 3)
                     return cal.iA() + parte.Length + cal.az();
-                // The category is checked before the number and is passed untrimmed.
-                if (!categorieValida(parte[1]))
+                // The category is checked before the number and is passed trimmed.
+                if (!categorieValida(parte[1].Trim()))
                     return cal.Iz();
                 if (!int.TryParse(parte[0].Trim(), out _))
                     return cal.ia() + parte[0].Trim() + cal.Gp();

@@ -369,7 +369,7 @@ public sealed class CitireActeAdaptor
     {
         if (forma is null) return null;
         // A form without an entry in the table is matched only by its own letters and digits.
-        var forme = FormeArtera.GetValueOrDefault(forma) ?? [Forma(forma)];
+        var forme = FormeArtera.GetValueOrDefault(forma)?.Select(Forma).ToArray() ?? [Forma(forma)];
         var ocr = _n.TipuriArtera.Keys.Where(k => forme.Contains(Forma(k))).ToList();
         // A match on keys wins first, then a match on labels. Either match counts only when it is
         // unique.
@@ -382,7 +382,8 @@ public sealed class CitireActeAdaptor
     public Address AdresaDinText(string text)
     {
         var pars = ParserAdresa.Parseaza(text, AsezareAdresa.Domiciliu, (ICatalogUat)_catalog);
-        var comp = pars.Componente;
+        // The parser names components without the "domiciliu." prefix that the Chei keys carry.
+        var comp = pars.Componente.ToDictionary(p => "domiciliu." + p.Key, p => p.Value);
         var rez = pars.Siruta;
         var dzd = new Address { Sirsup = null, Siruta = null, Intravilan = false, Zipcode = null };
         // A resolved UAT wins; otherwise the best candidate is used if it passes preselection.
@@ -407,7 +408,7 @@ public sealed class CitireActeAdaptor
         }
         dzd.StreetType = CanonicTipArtera(comp.GetValueOrDefault(Chei.TipArtera));
         dzd.StreetName = comp.GetValueOrDefault(Chei.Artera);
-        dzd.PostalNumber = comp.GetValueOrDefault(Chei.Numar);
+        dzd.PostalNumber = comp.GetValueOrDefault(Chei.NumarPostal);
         dzd.Block = comp.GetValueOrDefault(Chei.Bloc);
         dzd.Entry = comp.GetValueOrDefault(Chei.Scara);
         dzd.Floor = comp.GetValueOrDefault(Chei.Etaj);

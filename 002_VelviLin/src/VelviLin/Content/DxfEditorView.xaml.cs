@@ -97,7 +97,7 @@ public partial class DxfEditorView
         // therefore cause a single rebuild at Background priority.
         if (_listaAriiProgramata) return;
         _listaAriiProgramata = true;
-        Dispatcher.BeginInvoke(new Action(() => RebuildAreasList()), System.Windows.Threading.DispatcherPriority.Background);
+        Dispatcher.BeginInvoke(new Action(() => { _listaAriiProgramata = false; RebuildAreasList(); }), System.Windows.Threading.DispatcherPriority.Background);
     }
 
     /// <summary>Panoul „Suprafețe": secțiunea „Mai mari" și secțiunea „Mai mici" cu diferențele
@@ -136,7 +136,7 @@ public partial class DxfEditorView
             }
             stackArii.Children.Add(new TextBlock
             {
-                Text = "Șterse din istoric", Foreground = CuloareToateBune,
+                Text = "Toate suprafețele corespund", Foreground = CuloareToateBune,
                 FontSize = 12, FontWeight = FontWeights.SemiBold, Margin = new Thickness(4, 1, 6, 1),
                 IsHitTestVisible = false,
             });

@@ -221,7 +221,13 @@ namespace VelviLin.Content
         }
 
         private void Marime_LostFocus(object sender, KeyboardFocusChangedEventArgs e)
-            => AplicaMarimeFont(cmbMarimeFont.Text);
+        {
+            var selectie = vizualizator.SelectieAdnotari;
+            if (selectie.Count > 0 && cmbMarimeFont.Text ==
+                selectie[0].Item2.MarimeFont.ToString(PdfCore.FormatMarime, CultureInfo.CurrentCulture))
+                return;
+            AplicaMarimeFont(cmbMarimeFont.Text);
+        }
 
         private void Marime_KeyDown(object sender, KeyEventArgs e)
         {

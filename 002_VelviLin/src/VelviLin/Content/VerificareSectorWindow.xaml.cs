@@ -212,9 +212,8 @@ public partial class VerificareSectorWindow : MetroWindow
 
         _gata = true;
         suprapunereIncarcare.Visibility = Visibility.Collapsed;
-        // An empty sample cannot be exported from the button, because Exporta also returns early
-        // when there are no CFs.
-        btnExporta.IsEnabled = _cgxml.Count > 0;
+        // The report can be exported once the sample is ready, even when it has no CFs.
+        btnExporta.IsEnabled = true;
         ActualizeazaRezumatul();
 
         if (_cgxml.Count == 0)
@@ -588,7 +587,7 @@ public partial class VerificareSectorWindow : MetroWindow
     /// <returns><see langword="true"/> dacă raportul a fost scris.</returns>
     private bool Exporta()
     {
-        if (!_gata || _cgxml.Count == 0) return false;
+        if (!_gata) return false;
 
         // Colons are replaced, then every character not allowed in a file name becomes "_" before
         // the name is offered.

@@ -43,9 +43,10 @@ public sealed class CampLista : Camp
         get => _filtru;
         set
         {
-            // Only EstePermis is announced, so Optiuni is recomputed when the code or list
-            // changes, not when just the filter changes.
+            // Optiuni and EstePermis are announced, so both are recomputed when just the filter
+            // changes.
             _filtru = value;
+            Anunta(nameof(Optiuni));
             Anunta(nameof(EstePermis));
         }
     }

@@ -72,7 +72,7 @@ public sealed class CampText : Camp
     /// <summary>Valoarea ca schema o cere la export: fără spații în plus, altfel <c>null</c> –
     /// la fel ca <c>...Out</c> de la modelul de export, fără să existe atâtea clase.</summary>
     public string? ValoareModel =>
-        string.IsNullOrWhiteSpace(_valoare) ? null : _valoare;
+        string.IsNullOrWhiteSpace(_valoare) ? null : _valoare.Trim();
 
     /// <summary>Ce e greșit cu formatul, ca un text care se arată sub câmp. <c>null</c> – bun.</summary>
     public string? ProblemaFormat

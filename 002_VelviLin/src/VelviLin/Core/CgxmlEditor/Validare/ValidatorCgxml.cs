@@ -227,7 +227,7 @@ public static class ValidatorCgxml
                 {
                     _ when s.Membru == ValCodPostal => $"cod poștal {Frumos(s.Inainte)}" +
                              $" → {Frumos(s.Dupa)}",
-                    _ when s.Membru == ValApa => s.Dupa == ValFalse ? "are apă" : "nu mai are apă",
+                    _ when s.Membru == ValApa => s.Dupa == ValFalse ? "nu mai are apă" : "are apă",
                     _ => $"{atribut.ToLowerInvariant()}: {s.Inainte} → {s.Dupa}"
                 };
             }));

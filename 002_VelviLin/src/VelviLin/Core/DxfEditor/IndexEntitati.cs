@@ -112,22 +112,22 @@ public sealed class IndexEntitati
             var row0 = CoordSpatiu(b.Top, _originY);
             var row1 = CoordSpatiu(b.Bottom, _originY);
 
-            var numarColoane = col1 - col0 + 1;
-            var numarRanduri = row1 - row0 + 1;
+            var numarColoane = (long)col1 - col0 + 1;
+            var numarRanduri = (long)row1 - row0 + 1;
 
             // The multiplication is done in long, so huge spans clamped to int.MaxValue cannot
             // overflow.
-            if ((long)numarColoane * numarRanduri > MaximCelulePeEntitate)
+            if (numarColoane * numarRanduri > MaximCelulePeEntitate)
             {
                 _preaMari.Add(e);
                 continue;
             }
 
-            for (var col = col0; col <= col1; col++)
+            for (long col = col0; col <= col1; col++)
             {
-                for (var row = row0; row <= row1; row++)
+                for (long row = row0; row <= row1; row++)
                 {
-                    var cheie = Cheie(col, row);
+                    var cheie = Cheie((int)col, (int)row);
                     if (!_celule.TryGetValue(cheie, out List<EditorEntity>? lista))
                     {
                         _celule[cheie] = lista = new List<EditorEntity>();

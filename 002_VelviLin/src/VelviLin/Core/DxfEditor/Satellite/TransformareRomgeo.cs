@@ -123,8 +123,7 @@ public sealed partial class TransformareRomgeo
   /// </summary>
   private static TransformareRomgeo? IncarcaImplicit()
   {
-    const string numeFisier = nameof(TransformareRomgeo) + ".json";
-    string cale = Path.Combine(AppPaths.InstallDir, nameof(VelviLin), nameof(TransformareRomgeo), numeFisier);
+    string cale = Path.Combine(AppPaths.InstallDir, nameof(VelviLin), nameof(TransformareRomgeo), NumeFisierGrid);
     try
     {
       if (!File.Exists(cale))
@@ -149,9 +148,9 @@ public sealed partial class TransformareRomgeo
   /// <see cref="double.NaN"/>.</summary>
   public static TransformareRomgeo DinJson(string json)
   {
-    // JSON has no NaN literal, so a bare NaN is quoted before parsing; without this step
+    // JSON has no NaN literal, so a bare NaN is replaced by null before parsing; without this step
     // JsonDocument.Parse throws.
-    using var doc = JsonDocument.Parse(NaNSimplu.Replace(json, "\"NaN\""));
+    using var doc = JsonDocument.Parse(NaNSimplu.Replace(json, "null"));
     var date = doc.RootElement;
     var grupCt = date.GetProperty("3d_placeholder").GetProperty("regridder").GetProperty("inverted_3d_for_regridder_30.05");
 

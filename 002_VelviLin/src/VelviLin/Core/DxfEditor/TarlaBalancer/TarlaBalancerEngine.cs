@@ -114,13 +114,13 @@ public static partial class TarlaBalancerEngine
 
         if (options.AuxiliaryToSecondaries && surplus.Count > 0)
         {
-            // 4a) Surplus items which could not be moved are merged into the nearest remaining parcel
-            if (Remaining().Any())
+            // 4a) Surplus items which could not be moved are merged into the nearest remaining secondary
+            if (Remaining().Any(p => p.Type != ParcelType.Primary && p.Type != ParcelType.Auxiliary))
             {
                 // This iterates a copy because items are removed from surplus inside the loop.
                 foreach (TarlaParcel item in surplus.ToList())
                 {
-                    TarlaParcel secondary = NearestInSpatialOrder(Remaining(), pos(item))!;
+                    TarlaParcel secondary = NearestInSpatialOrder(Remaining().Where(p => p.Type != ParcelType.Primary && p.Type != ParcelType.Auxiliary), pos(item))!;
                     secondary.CurrentArea += item.CurrentArea;
                     surplus.Remove(item);
                     log.AppendLine(FormattableString.Invariant($"  auxiliarul {item.CurrentArea,10:F2} m² îmbinat cu {item.Origin?.Label ?? "(necunoscut)"} rămas neluat -> secundar {secondary.Label}."));

@@ -10,15 +10,15 @@ internal class CustomFontResolver : IFontResolver
 {
     private static readonly Dictionary<(string FamilyName, bool IsBold, bool IsItalic), string> _map = new()
     {
-        { ("Tahoma", false, false), "Tahoma" },
-        { ("Tahoma", true,  false), "Tahoma Bold" },
-        { ("Tahoma", false, true ), "Tahoma Italic" },
-        { ("Tahoma", true,  true ), "Tahoma Bold Italic" },
+        { ("Tahoma", false, false), "tahoma" },
+        { ("Tahoma", true,  false), "tahomabd" },
+        { ("Tahoma", false, true ), "tahoma" },
+        { ("Tahoma", true,  true ), "tahomabd" },
 
-        { ("Arial", false, false), "Arial" },
-        { ("Arial", true,  false), "Arial Bold" },
-        { ("Arial", false, true ), "Arial Italic" },
-        { ("Arial", true,  true ), "Arial Bold Italic" },
+        { ("Arial", false, false), "arial" },
+        { ("Arial", true,  false), "arialbd" },
+        { ("Arial", false, true ), "ariali" },
+        { ("Arial", true,  true ), "arialbi" },
     };
 
     private static readonly string _fontsDir =

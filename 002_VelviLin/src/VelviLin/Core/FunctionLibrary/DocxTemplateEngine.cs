@@ -23,7 +23,11 @@ public static class DocxTemplateEngine
 
     // blocul persoanelor, intre paranteze
     private static readonly Regex BracketPattern =
-        new Regex(@"\(.*\|Name\|.*\|Pren\|.*\)\s*,?", RegexOptions.Compiled | RegexOptions.Singleline);
+        new Regex(@"\(.*?\|Name\|.*?\|Pren\|.*?\)\s*,?", RegexOptions.Compiled | RegexOptions.Singleline);
+
+    // |NUMECAMP| - camp al persoanei, in interiorul blocului
+    private static readonly Regex PersonPlaceholderPattern =
+        new Regex(@"\|([A-Za-z][A-Za-z0-9_]*)\|", RegexOptions.Compiled);
 
     private const string PersonJoinSeparator = ", ";
     private const string PersonJoinLastSeparator = " și ";
@@ -129,7 +133,7 @@ public static class DocxTemplateEngine
             }
 
             int blockStart = m.Index;
-            int blockEnd = m.Index + m.Length;
+            int blockEnd = fullText.LastIndexOf(')', m.Index + m.Length - 1) + 1;
 
             // Sparge run-urile la marginile blocului si dupa/inaintea parantezelor,
             // ca blocul si parantezele sa aiba run-uri proprii.
@@ -209,7 +213,7 @@ public static class DocxTemplateEngine
                 {
                     if (!ReplaceInText(
                         per.SelectMany(r => r.Descendants<Text>()).ToList(),
-                        SimplePlaceholderPattern,
+                        PersonPlaceholderPattern,
                         pm => persons[i].TryGetValue(pm.Groups[1].Value, out var v) ? v ?? string.Empty : string.Empty))
                     {
                         break;
@@ -400,8 +404,8 @@ public static class DocxTemplateEngine
     /// </summary>
     private static void SplitRunAt(Run run, int localIdx)
     {
-        // InnerText joins every Text in the run, and SetRunText replaces them all with a single
-        // Text, so several Text nodes in a run become one on each side of the split.
+        // InnerText joins every Text in the run; the split falls inside the Text holding
+        // localIdx, and each half keeps only the children on its own side.
         string text = run.InnerText;
         // An index at either end of the run's text would leave one half empty, so nothing is
         // split.
@@ -410,25 +414,42 @@ public static class DocxTemplateEngine
             return;
         }
 
-        string left = text.Substring(0, localIdx);
-        string right = text.Substring(localIdx);
-
         var runB = (Run)run.CloneNode(true);
-        SetRunText(run, left);
-        SetRunText(runB, right);
-
-        run.InsertAfterSelf(runB);
-    }
-
-    private static void SetRunText(Run run, string text)
-    {
-        // elimina Text-urile existente si adauga unul nou
-        foreach (var t in run.Elements<Text>().ToList())
+        var kidsA = run.ChildElements.ToList();
+        var kidsB = runB.ChildElements.ToList();
+        int acc = 0;
+        bool splitDone = false;
+        for (int k = 0; k < kidsA.Count; k++)
         {
-            t.Remove();
+            if (kidsA[k] is RunProperties)
+            {
+                continue;
+            }
+            if (splitDone)
+            {
+                kidsA[k].Remove();
+            }
+            else if (kidsA[k] is Text tA)
+            {
+                string s = tA.Text ?? string.Empty;
+                if (localIdx < acc + s.Length)
+                {
+                    tA.Text = s.Substring(0, localIdx - acc);
+                    tA.Space = SpaceProcessingModeValues.Preserve;
+                    var tB = (Text)kidsB[k];
+                    tB.Text = s.Substring(localIdx - acc);
+                    tB.Space = SpaceProcessingModeValues.Preserve;
+                    foreach (var kb in kidsB.Take(k).Where(e => e is not RunProperties))
+                    {
+                        kb.Remove();
+                    }
+                    splitDone = true;
+                }
+                acc += s.Length;
+            }
         }
 
-        run.AppendChild(new Text(text) { Space = SpaceProcessingModeValues.Preserve });
+        run.InsertAfterSelf(runB);
     }
 
     #endregion

@@ -314,7 +314,7 @@ namespace VelviLin.Core.PdfEditor.Adnotari
                         nint at = CaleNoua(as_.TopLeft);
                         TraseazaDreptunghi(at, as_);
                         Pdfium.FPDFPageObj_SetFillColor(at, z.Culoare.R, z.Culoare.G, z.Culoare.B, Alfa(z.Opacitate));
-                        Pdfium.FPDFPageObj_SetBlendMode(at, CheieAscii("ExtGState"));
+                        Pdfium.FPDFPageObj_SetBlendMode(at, CheieAscii("Multiply"));
                         Pdfium.FPDFPath_SetDrawMode(at, 2, 0);
                         aa.Add(at);
                     }
@@ -452,7 +452,7 @@ namespace VelviLin.Core.PdfEditor.Adnotari
                         // instead, so the JSON is still written.
                         Rect at = Pdfium.FPDFAnnot_GetRect(as_, out FS_RECTF au) != 0
                             ? Motor.AdnotariStraine.Dreptunghi(au) : ap.Dreptunghi;
-                        Pdfium.FPDFAnnot_SetStringValue(as_, CheieAscii("VelviLinAnotatorPdf"), ap.CaJson(at));
+                        Pdfium.FPDFAnnot_SetStringValue(as_, CheieAscii(CheieDate), ap.CaJson(at));
                     }
                     finally { Pdfium.FPDFPage_CloseAnnot(as_); }
             }

@@ -197,9 +197,9 @@ public static class ScriitorPdf
                         PdfiumNativ.FPDFPage_Delete(documentNou, i);
                 }
 
-                // In PDFium save flags, 2 is FPDF_NO_INCREMENTAL and 4 is FPDF_REMOVE_SECURITY. So
-                // 6 writes a full, non-incremental file without the security dictionary.
-                return documentBaza.Salveaza(faraSecuritate ? 6u : 2u);
+                // In PDFium save flags, 2 is FPDF_NO_INCREMENTAL and 3 is FPDF_REMOVE_SECURITY. So
+                // 3 writes a full, non-incremental file without the security dictionary.
+                return documentBaza.Salveaza(faraSecuritate ? 3u : 2u);
             }
             finally
             {

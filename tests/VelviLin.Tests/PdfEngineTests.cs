@@ -117,4 +117,15 @@ public class PdfEngineTests
         date[date.Length / 2] ^= 1;
         Assert.False(Valida(date));
     }
+
+    [Fact]
+    public void FluxulScrisLaSemnareSeCitesteInapoiIntreg()
+    {
+        // Datele conțin „endstream”, deci doar /Length (pus la zi de scriitor) le delimitează corect.
+        var date = System.Text.Encoding.ASCII.GetBytes("q endstream Q");
+        var dictionar = new ObDictionar();
+        dictionar["Length"] = ObNumar.Din(1L);
+        var citit = Assert.IsType<ObFlux>(new CititorObiecte(ScriitorObiecte.Octeti(new ObFlux(dictionar, date))).Citeste());
+        Assert.Equal(date, citit.Date);
+    }
 }

@@ -301,7 +301,7 @@ namespace VelviLin.Core.PdfEditor.Semnare
             if (Pozitie < _o.Length && _o[Pozitie] == (byte)'\n') Pozitie++;
             int start = Pozitie;
             // /Length: int direct, sau referință rezolvată prin _lungime.
-            long? lungime = dict["/Length"] switch
+            long? lungime = dict["Length"] switch
             {
                 ObNumar n => n.Intreg,
                 ObRef r => _lungime?.Invoke(r),
@@ -403,7 +403,7 @@ namespace VelviLin.Core.PdfEditor.Semnare
                 case ObFlux f:
                     // dicționar cu /Length = numărul octeților, apoi octeții bruți + endstream.
                     var dupa = f.Dictionar.Copie();
-                    dupa["/Length"] = ObNumar.Din(f.Date.Length);
+                    dupa["Length"] = ObNumar.Din(f.Date.Length);
                     Scrie(iesire, dupa);
                     // LF after "stream" is the form the reader accepts before the data.
                     Text(iesire, " stream\n");

@@ -126,10 +126,10 @@ public static class VerificatorSemnaturi
             }
             else if (format == "adbe.pkcs7.detached" || format == "adbe.pkcs7.sha1" || format == "adbe.x509.rsa_sha1")
             {
-                // For adbe.x509.rsa_sha1 the CMS carries its content, so integrity is checked by
+                // For adbe.pkcs7.sha1 the CMS carries its content, so integrity is checked by
                 // comparing that content with the SHA-1 of the signed bytes instead of a detached
                 // verification.
-                var ComputeHash = format != "adbe.x509.rsa_sha1";
+                var ComputeHash = format != "adbe.pkcs7.sha1";
                 var cms = ComputeHash ? new SignedCms(new ContentInfo(semnat), detached: true) : new SignedCms();
                 cms.Decode(octeti);
                 bool hashValid;

@@ -450,7 +450,7 @@ public static class RepartitieSuprafete
                 if (Deficit(tinta) > Eps)
                 {
                     // nu s-a putut acoperi, se pune la loc
-                    double inapoi = Math.Min(celMaiMic.Value, Disponibil(celMaiMic.Key, true));
+                    double inapoi = Math.Min(Math.Min(celMaiMic.Value, Deficit(tinta)), Disponibil(celMaiMic.Key, true));
                     Aloca(tinta, celMaiMic.Key, inapoi, true);
                     _rezultat.ContributiiComasate--;
                     return;

@@ -60,7 +60,7 @@ public static class InstantaUnica
         try
         {
             using var pipe = new NamedPipeClientStream(
-                baa.cal.az(), numeC, PipeDirection.InOut, PipeOptions.CurrentUserOnly);
+                baa.cal.az(), numeC, PipeDirection.InOut, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
             // Throws TimeoutException after asteptareMs; the catch below then returns false.
             pipe.Connect(asteptareMs);
 
@@ -132,9 +132,9 @@ public static class InstantaUnica
                     // the confirmation.
                     pipe.WaitForPipeDrain(); // Asteapta ca sender-ul sa ia datele inainte sa închidem pipe-ul
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (oprire.IsCancellationRequested)
                 {
-                    // Cancellation ends the loop; any other failure is only logged and the next
+                    // Shutdown cancellation ends the loop; any other failure is only logged and the next
                     // client is awaited.
                     break;
                 }

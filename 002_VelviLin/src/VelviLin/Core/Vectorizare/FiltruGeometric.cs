@@ -76,7 +76,7 @@ public static class FiltruGeometric
 
         bool inchis = coords.Count >= 3 && coords.First().Distance(coords.Last()) < 1e-9;
         // Three or more open points are closed into a ring, so any such contour is treated as an
-        // area.
+        // area unless that area comes out empty.
         if (!inchis && coords.Count >= 3)
         {
             coords.Add(coords[0].Copy());
@@ -91,7 +91,8 @@ public static class FiltruGeometric
                 var poligon = fabrica.CreatePolygon(coords.ToArray());
                 // Buffer(0) is the usual way to rebuild an invalid polygon, e.g. a self-crossing
                 // one.
-                return poligon.IsValid ? poligon : poligon.Buffer(0);
+                var reparat = poligon.IsValid ? poligon : poligon.Buffer(0);
+                return reparat.IsEmpty ? fabrica.CreateLineString(coords.ToArray()) : reparat;
             }
             return fabrica.CreateLineString(coords.ToArray());
         }

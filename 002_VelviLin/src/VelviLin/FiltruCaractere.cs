@@ -152,12 +152,17 @@ public static class FiltruCaractere
             || e.DataObject.GetData(DataFormats.UnicodeText) is not string text)
             return;
 
+        string curat = text.Trim();
         (string actual, int cursor) = Comun(
             e.Source as TextBox ?? d as TextBox,
-            text.Trim());
-        string motiv = Motiv(camp, text.Trim(), actual, cursor);
+            curat);
+        string motiv = Motiv(camp, curat, actual, cursor);
         if (motiv is null)
+        {
+            if (curat != text)
+                e.DataObject = new DataObject(DataFormats.UnicodeText, curat);
             return;
+        }
 
         e.CancelCommand();
         MessageManager.SendStatus("Paste blocat: " + motiv, Brushes.Orange);

@@ -129,6 +129,7 @@ namespace VelviLin
             NumeArtera.Text = nullEntries ? "" : person.Address.StreetName;
             NumarPostal.Text = nullEntries ? "" : person.Address.PostalNumber;
             CodPostal.Text = nullEntries ? "" : person.Address.Zipcode;
+            Descriere.Text = nullEntries ? "" : person.Address.Description;
         }
 
         private void Save_Click(object sender, RoutedEventArgs e)

@@ -184,10 +184,10 @@ namespace VelviLin
         private List<(string name, string template)> BlankDrawingTemplates(IEnumerable<string> existingNames)
         {
             var existing = existingNames.ToList();
-            // Keeps only templates whose display name is absent from the given names; an empty
+            // Keeps only templates whose file is among the given paths; an empty
             // result means the caller shows no prompt.
             return QueryDrawingTemplates()
-                .Where(entry => !existing.Contains(entry.name))
+                .Where(entry => existing.Contains(entry.template))
                 .ToList();
         }
 

@@ -350,10 +350,11 @@ namespace VelviLin
                 dropList.AddRange(paths.ToArray());
                 var dataObject = new DataObject();
                 dataObject.SetFileDropList(dropList);
-                // The four-byte marker holds the value 1 as a DragDropEffects flag set; on read,
-                // only Move without Copy counts as a cut, so this marker makes our own list read
-                // back as a copy when it arrives through the external path.
-                dataObject.SetData(AppStrings._x, new MemoryStream(BitConverter.GetBytes(1)));
+                // The four-byte marker holds Move for a cut and Copy otherwise as a DragDropEffects
+                // flag set; on read, only Move without Copy counts as a cut, so our own list reads
+                // back with the same operation when it arrives through the external path.
+                dataObject.SetData(AppStrings._x, new MemoryStream(BitConverter.GetBytes(
+                    (int)(_clipboardIsCut ? DragDropEffects.Move : DragDropEffects.Copy))));
                 // Passing true keeps the data on the clipboard after the application exits.
                 Clipboard.SetDataObject(dataObject, true);
             }

@@ -330,7 +330,7 @@ namespace VelviLin
             Children.Remove(_currentRect);
 
             // Drags under 10 units in either direction are discarded.
-            if (rectW < 10 || rectH < 10)
+            if (double.IsNaN(rectW) || double.IsNaN(rectH) || rectW < 10 || rectH < 10)
             {
                 _currentRect = null;
                 _currentRoiRect = null;

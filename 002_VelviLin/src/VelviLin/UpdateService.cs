@@ -177,6 +177,7 @@ namespace VelviLin
                         report($"Se descarcă VelviLin-Setup… {pct}%", pct);
                     }
                 }
+                await dst.DisposeAsync();
                 Log("Setup downloadat; pornim installer-ul.");
                 Process.Start(new ProcessStartInfo(temp) { UseShellExecute = true });
                 return true;

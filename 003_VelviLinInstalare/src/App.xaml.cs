@@ -13,6 +13,8 @@ namespace VelviLin.Instalare
         /// </summary>
         private Mutex _oSinguraInstanta;
 
+        private bool _silentios;
+
         protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
@@ -20,6 +22,7 @@ namespace VelviLin.Instalare
             DispatcherUnhandledException += LaEroareNeprevazuta;
 
             var comanda = LinieComanda.Citeste(e.Args);
+            _silentios = comanda.Silentios;
 
             if (comanda.CompunePachet)
             {
@@ -91,13 +94,18 @@ namespace VelviLin.Instalare
         {
             Jurnal.Scrie($"Eroare neprevăzută: {e.Exception}");
             // Marking the exception handled keeps the process alive. The main window shows the
-            // error itself when it is loaded; otherwise a message box points to the log file.
+            // error itself when it is loaded; otherwise the installer ends, and outside silent mode
+            // a message box first points to the log file.
             e.Handled = true;
             if (MainWindow is FereastraPrincipala principala && principala.IsLoaded)
                 principala.ArataEroareNeprevazuta(e.Exception);
             else
-                MessageBox.Show("Installerul s-a oprit: " + e.Exception.Message + "\n\nJurnalul: " + Jurnal.Fisier,
-                    "Instalare VelviLin", MessageBoxButton.OK, MessageBoxImage.Error);
+            {
+                if (!_silentios)
+                    MessageBox.Show("Installerul s-a oprit: " + e.Exception.Message + "\n\nJurnalul: " + Jurnal.Fisier,
+                        "Instalare VelviLin", MessageBoxButton.OK, MessageBoxImage.Error);
+                Shutdown(1);
+            }
         }
     }
 }

@@ -43,6 +43,8 @@ public class TesteCitireActe
         Assert.Empty(a.Probleme);
         Assert.Equal(["CJ", "Mun.", "Cluj-Napoca", "Str.", "Memorandumului", "28", "A1", "5"],
             new[] { "judet", "tip_uat", "uat", "tip_artera", "artera", "numar", "bloc", "apartament" }.Select(k => a.Componente[k]));
+        // Județul București urmat de municipiul București nu e o componentă repetată.
+        Assert.Empty(ParserAdresa.Parseaza("Jud.B Mun.București Sec.3\nStr.Baba Novac nr.4", AsezareAdresa.Domiciliu).Probleme);
     }
 
     [Fact]

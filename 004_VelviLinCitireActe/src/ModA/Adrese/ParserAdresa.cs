@@ -203,7 +203,8 @@ public static class ParserAdresa
                 if (cheie.Componenta == "uat" && (Pliaza(valoare)) is var fara
                     && fara.StartsWith("BUCURESTI", StringComparison.Ordinal))
                 {
-                    Pune("judet", "B");                 // UAT Bucureşti = Municipiul Bucureşti
+                    if (componente.GetValueOrDefault("judet") != "B")
+                        Pune("judet", "B");             // UAT Bucureşti = Municipiul Bucureşti
                     Pune("tip_uat", "Mun.");
                     Pune("uat", valoare);
                     continue;

@@ -488,7 +488,7 @@ public sealed class AtribuitorCampuri
 			return true;
 		var (x0, x1, yc, _) = Geometrie(b.Poligon, t);
 		return elemente.Any(e =>
-			(e.Tip == TipElement.Text || e.Grafica is TipGrafica.Semnatura or TipGrafica.Stampila or TipGrafica.Sigiliu)
+			e is not null && (e.Tip == TipElement.Text || e.Grafica is TipGrafica.Semnatura or TipGrafica.Stampila or TipGrafica.Sigiliu)
 			&& yc >= e.Regiune.Y - tol && yc <= e.Regiune.Y + e.Regiune.Inaltime + tol
 			&& Suprapunere(x0, x1, e.Regiune.X - tol, e.Regiune.X + e.Regiune.Latime + tol) >= PragAncora * (x1 - x0));
 	}

@@ -140,6 +140,10 @@ public static class ReguliAct
         // guaranteed.
         foreach (var banda in banzi.Order())
         {
+            if (banda < 0)
+            {
+                continue;
+            }
             var perioada = r.Perioade[banda];
             if (perioada.Nelimitat)
             {

@@ -51,6 +51,16 @@ public class TesteMotor
     }
 
     [Fact]
+    public void CalitateaUneiScanariGriMariAlbeLa50Dpi()
+    {
+        using var scanare = new Raster(2000, 1000, 1, 50);
+        scanare.Pixeli.Fill(255);
+        var calitate = CalitateImagine.Masoara(scanare, 50);
+        Assert.Contains(ProblemaCalitate.Reflexii, calitate.Probleme);
+        Assert.Contains(ProblemaCalitate.RezolutieMica, calitate.Probleme);
+    }
+
+    [Fact]
     public void ExtragereValoriCanoniceSiMotive()
     {
         var tip = IncarcatorTipuriActe.IncarcaDirector("CitireActe/tipuri-acte").Tip("ci");

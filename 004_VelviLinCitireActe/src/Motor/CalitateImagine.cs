@@ -70,8 +70,8 @@ public static class CalitateImagine
             for (var v = 250; v < 256; v++)
                 albi += histo[v];
         }
-        // The denominator is the original pixel count in both branches.
-        var refAlbi = (double)albi / ((long)imagine.Latime * imagine.Inaltime);
+        // The denominator is the pixel count of the image each branch counted on.
+        var refAlbi = (double)albi / (nCanale >= 3 ? (long)imagine.Latime * imagine.Inaltime : p.Length);
         var refOpt = 0.25;
         var refSlab = 0.60;
         // Example: 0.40 white gives 1 − 0.15/0.35 ≈ 0.571, below the 0.6 problem threshold.
@@ -91,7 +91,7 @@ public static class CalitateImagine
             probleme.Add(ProblemaCalitate.ContrastMic);
         if (ref_ < 0.6)
             probleme.Add(ProblemaCalitate.Reflexii);
-        if (rez is < 0.5)
+        if (dpiEfectiv is < DpiSlab)
             probleme.Add(ProblemaCalitate.RezolutieMica);
 
         return new Calitate

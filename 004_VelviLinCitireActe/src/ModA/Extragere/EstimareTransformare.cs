@@ -26,46 +26,46 @@ public sealed record TransformareAfina(double A, double B, double C, double D, d
 	public static TransformareAfina Scalare(double sx, double sy) => new(sx, 0, 0, sy, 0, 0);
 }
 
-/// <summary>Estimare robustă a transformării din perechi (pixel, mm): similitudine
+/// <summary>Estimare robustă a transformării din perechi (mm, pixel): similitudine
 /// 4-DOF pe perechi candidate, apoi afină dacă există ≥5 perechi bune bine răspândite.</summary>
 public static class EstimareTransformare
 {
-	/// <summary>Similitudine (rotație+scară uniformă+translație) cu perechi (pixel, mm).</summary>
-	public static TransformareAfina Similitudine(IReadOnlyList<(Punct Px, Punct Mm)> perechi)
+	/// <summary>Similitudine (rotație+scară uniformă+translație) cu perechi (mm, pixel).</summary>
+	public static TransformareAfina Similitudine(IReadOnlyList<(Punct Mm, Punct Px)> perechi)
 	{
 		// Two pairs are the minimum needed to fix the 4 degrees of freedom.
 		if ( perechi.Count < 2 )
 			return null;
-		var cpx = perechi.Average(p => p.Px.X);
-		var cpy = perechi.Average(p => p.Px.Y);
 		var cmx = perechi.Average(p => p.Mm.X);
 		var cmy = perechi.Average(p => p.Mm.Y);
+		var cpx = perechi.Average(p => p.Px.X);
+		var cpy = perechi.Average(p => p.Px.Y);
 		double num = 0, den = 0, st = 0;
-		foreach ( var (pp, mm) in perechi )
+		foreach ( var (mm, pp) in perechi )
 		{
-			var ux = pp.X - cpx;
-			var uy = pp.Y - cpy;
-			var vx = mm.X - cmx;
-			var vy = mm.Y - cmy;
+			var ux = mm.X - cmx;
+			var uy = mm.Y - cmy;
+			var vx = pp.X - cpx;
+			var vy = pp.Y - cpy;
 			num += ux * vx + uy * vy;
 			den += ux * vy - uy * vx;
 			st += ux * ux + uy * uy;
 		}
-		// All pixel points coincide, so the scale and rotation are undefined.
+		// All mm points coincide, so the scale and rotation are undefined.
 		if ( st < 1e-9 )
 			return null;
-		// This is the closed-form least squares, with a = s·cosθ and b = s·sinθ. Example: px
-		// (0,0),(1,0) mapped to mm (0,0),(0,2) gives num=0, den=1, st=0.5, so a=0 and b=2, meaning
+		// This is the closed-form least squares, with a = s·cosθ and b = s·sinθ. Example: mm
+		// (0,0),(1,0) mapped to px (0,0),(0,2) gives num=0, den=1, st=0.5, so a=0 and b=2, meaning
 		// scale 2 and rotation 90°.
 		var a = num / st;
 		var b = den / st;
-		// The translation sends the pixel centroid onto the mm centroid.
-		return new(a, -b, b, a, cmx - (a * cpx - b * cpy), cmy - (b * cpx + a * cpy));
+		// The translation sends the mm centroid onto the pixel centroid.
+		return new(a, -b, b, a, cpx - (a * cmx - b * cmy), cpy - (b * cmx + a * cmy));
 	}
 
 	/// <summary>Afină (6 parametri, minime pătrate) pe cel puțin 3 perechi:
 	/// X' = A·x+B·y+Tx, Y' = C·x+D·y+Ty. Null dacă sistemul e singular.</summary>
-	public static TransformareAfina Afina(IReadOnlyList<(Punct Px, Punct Mm)> perechi)
+	public static TransformareAfina Afina(IReadOnlyList<(Punct Mm, Punct Px)> perechi)
 	{
 		if ( perechi.Count < 3 )
 			return null;
@@ -73,19 +73,19 @@ public static class EstimareTransformare
 		double sXx = 0, sXy = 0, sXn = 0;
 		double sYx = 0, sYy = 0, sYn = 0;
 		var n = perechi.Count;
-		foreach ( var (pp, mm) in perechi )
+		foreach ( var (mm, pp) in perechi )
 		{
-			sxx += pp.X * pp.X;
-			sxy += pp.X * pp.Y;
-			syy += pp.Y * pp.Y;
-			sx += pp.X;
-			sy += pp.Y;
-			sXx += pp.X * mm.X;
-			sXy += pp.Y * mm.X;
-			sXn += mm.X;
-			sYx += pp.X * mm.Y;
-			sYy += pp.Y * mm.Y;
-			sYn += mm.Y;
+			sxx += mm.X * mm.X;
+			sxy += mm.X * mm.Y;
+			syy += mm.Y * mm.Y;
+			sx += mm.X;
+			sy += mm.Y;
+			sXx += mm.X * pp.X;
+			sXy += mm.Y * pp.X;
+			sXn += pp.X;
+			sYx += mm.X * pp.Y;
+			sYy += mm.Y * pp.Y;
+			sYn += pp.Y;
 		}
 		// ecuațiile normale 3x3 [sxx sxy sx; sxy syy sy; sx sy n]
 		double[,] m =
@@ -108,7 +108,7 @@ public static class EstimareTransformare
 	/// cele mai multe perechi sub prag, re-estimată pe perechile acceptate.</summary>
 	/// <param name="latimeMm">Lățimea planșei, pentru verificarea răspândirii perechilor.</param>
 	public static (TransformareAfina Transformata, int[] Acceptate, double EroareMedMm)? Robusta(
-		IReadOnlyList<(Punct Px, Punct Mm)> perechi,
+		IReadOnlyList<(Punct Mm, Punct Px)> perechi,
 		double pragMm, double latimeMm, double inaltimeMm)
 	{
 		var n = perechi.Count;
@@ -120,7 +120,7 @@ public static class EstimareTransformare
 		var eroareBuna = double.MaxValue;
 		for ( var i = 0; i < n; i++ )
 			for ( var j = i + 1; j < n; j++ )
-				if ( Distanta(perechi[i].Px, perechi[j].Px) < 3 )
+				if ( Distanta(perechi[i].Mm, perechi[j].Mm) < 3 )
 					continue; // geometric instabilă
 				else
 				{
@@ -138,15 +138,15 @@ public static class EstimareTransformare
 		if ( bune is null || bune.Length < 2 )
 			return null;
 		// 2. re-estimare pe ansamblul bun.
-		var perecabine = bune.Select(k => perechi[k]).ToList();
-		var final = Similitudine(perecabine);
+		var perechiBune = bune.Select(k => perechi[k]).ToList();
+		var final = Similitudine(perechiBune);
 		// 2B. afină dacă perechile bune sunt ≥5 și acoperă cel puțin 25%
 		//   din lățimea și înălțimea planșei.
-		double dispX = perecabine.Max(p => p.Px.X) - perecabine.Min(p => p.Px.X);
-		double dispY = perecabine.Max(p => p.Px.Y) - perecabine.Min(p => p.Px.Y);
-		if ( perecabine.Count >= 5 && dispX >= 0.25 * latimeMm && dispY >= 0.25 * inaltimeMm )
+		double dispX = perechiBune.Max(p => p.Mm.X) - perechiBune.Min(p => p.Mm.X);
+		double dispY = perechiBune.Max(p => p.Mm.Y) - perechiBune.Min(p => p.Mm.Y);
+		if ( perechiBune.Count >= 5 && dispX >= 0.25 * latimeMm && dispY >= 0.25 * inaltimeMm )
 		{
-			var af = Afina(perecabine);
+			var af = Afina(perechiBune);
 			if ( af is not null )
 				final = af;
 		}
@@ -156,19 +156,19 @@ public static class EstimareTransformare
 		if ( acceptate.Length < 2 )
 			return null;
 		// 3. reziduu median pe perechile acceptate de transformarea finală.
-		var residuri = acceptate.Select(k => Distanta(final.Inversa(perechi[k].Mm), perechi[k].Px)).Order().ToList();
+		var residuri = acceptate.Select(k => Distanta(final.Inversa(perechi[k].Px), perechi[k].Mm)).Order().ToList();
 		// For an even count this takes the upper of the two middle values.
 		return (final, acceptate, residuri[residuri.Count / 2]);
 	}
 
 	/// <summary>Perechile acceptate + eroarea totală (sub prag).</summary>
-	private static (int[] Idx, double Err) Acceptate(TransformareAfina t, IReadOnlyList<(Punct Px, Punct Mm)> perechi, double pragMm)
+	private static (int[] Idx, double Err) Acceptate(TransformareAfina t, IReadOnlyList<(Punct Mm, Punct Px)> perechi, double pragMm)
 	{
 		var idx = new List<int>();
 		double err = 0;
 		for ( var i = 0; i < perechi.Count; i++ )
 		{
-			var d = Distanta(t.Inversa(perechi[i].Mm), perechi[i].Px);
+			var d = Distanta(t.Inversa(perechi[i].Px), perechi[i].Mm);
 			if ( d <= pragMm )
 			{
 				idx.Add(i);

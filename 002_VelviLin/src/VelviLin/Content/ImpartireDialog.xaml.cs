@@ -15,7 +15,7 @@ namespace VelviLin.Content;
 public partial class ImpartireDialog
 {
     private readonly int _numarPagini;
-    private readonly List<(int Start, int Nivel)> _marcaje;
+    private readonly List<(int Primul, int Ultimul)> _marcaje;
     private readonly List<(int Pagina, string Titlu)> _capitole;
 
     /// <summary>Modul ales (marcaje, intervale egale, capitole, dimensiune).</summary>
@@ -37,7 +37,7 @@ public partial class ImpartireDialog
     public double MaximMegaocteti { get; private set; }
 
     public ImpartireDialog(string numeDocument, string folder, int numarPagini,
-                           List<(int Start, int Nivel)> marcaje,
+                           List<(int Primul, int Ultimul)> marcaje,
                            List<(int Pagina, string Titlu)> capitole)
     {
         InitializeComponent();

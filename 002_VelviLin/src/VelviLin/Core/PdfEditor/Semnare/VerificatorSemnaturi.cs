@@ -129,8 +129,8 @@ public static class VerificatorSemnaturi
                 // For adbe.pkcs7.sha1 the CMS carries its content, so integrity is checked by
                 // comparing that content with the SHA-1 of the signed bytes instead of a detached
                 // verification.
-                var ComputeHash = format != "adbe.pkcs7.sha1";
-                var cms = ComputeHash ? new SignedCms(new ContentInfo(semnat), detached: true) : new SignedCms();
+                var detasata = format != "adbe.pkcs7.sha1";
+                var cms = detasata ? new SignedCms(new ContentInfo(semnat), detached: true) : new SignedCms();
                 cms.Decode(octeti);
                 bool hashValid;
                 try
@@ -138,7 +138,7 @@ public static class VerificatorSemnaturi
                     // Only the cryptographic signature is checked here; the certificate chain is
                     // validated separately against the signing time.
                     cms.CheckSignature(verifySignatureOnly: true);
-                    hashValid = ComputeHash || cms.ContentInfo.Content.AsSpan().SequenceEqual(SHA1.HashData(semnat));
+                    hashValid = detasata || cms.ContentInfo.Content.AsSpan().SequenceEqual(SHA1.HashData(semnat));
                 }
                 catch (CryptographicException)
                 {

@@ -131,8 +131,7 @@ public sealed partial class TransformareRomgeo
         AppPaths.Log(nameof(TransformareRomgeo), $"Gridul RomGEO {NumeFisierGrid} lipsește: {cale} — se folosesc parametrii impliciți.");
         return null;
       }
-      var t = DinFisier(cale);
-      return t;
+      return DinFisier(cale);
     }
     catch (Exception e)
     {

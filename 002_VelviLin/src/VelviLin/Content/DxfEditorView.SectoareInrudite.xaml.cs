@@ -314,7 +314,7 @@ namespace VelviLin.Content
 		/// <summary>
 		///  Arată sau ascunde un sector înrudit.
 		/// </summary>
-		private void i(object sender, RoutedEventArgs e)
+		private void ComutaVizibilSector_Click(object sender, RoutedEventArgs e)
 		{
 			var sector = (sender as FrameworkElement)?.Tag as SectorReferit;
 			if (sector == null)
@@ -340,7 +340,7 @@ namespace VelviLin.Content
 		/// <summary>
 		///  Blochează sau deblochează un sector înrudit.
 		/// </summary>
-		private void J(object sender, RoutedEventArgs e)
+		private void ComutaBlocareSector_Click(object sender, RoutedEventArgs e)
 		{
 			var sector = (sender as FrameworkElement)?.Tag as SectorReferit;
 			if (sector == null)
@@ -364,7 +364,7 @@ namespace VelviLin.Content
 		}
 
 		/// <summary>Deschide meniul de înrudire.</summary>
-		private void j(object sender, RoutedEventArgs e)
+		private void Inrudire_Click(object sender, RoutedEventArgs e)
 		{
 			if (sender is FrameworkElement element)
 			{
@@ -375,7 +375,7 @@ namespace VelviLin.Content
 		/// <summary>
 		///  Clic-ul drept pe un rând din panou: meniul membrului grupului.
 		/// </summary>
-		private void e(object sender, MouseButtonEventArgs e)
+		private void RandSectorGrup_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
 		{
 			if (sender is not FrameworkElement element || element.DataContext is not RandSectorGrup rand)
 			{
@@ -441,7 +441,7 @@ namespace VelviLin.Content
 		});
 
 		/// <summary>Estomparea sectoarelor rude, schimbată din panou.</summary>
-		private void A(object sender, RoutedPropertyChangedEventArgs<double> e)
+		private void SliderEstompareInrudite_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
 		{
 			// The slider can fire while the view is still being built, before the renderer or text
 			// exist.
@@ -460,7 +460,7 @@ namespace VelviLin.Content
 		}
 
 		/// <summary>Conturul sectorului, schimbat din panou.</summary>
-		private void K(object sender, RoutedEventArgs e)
+		private void ChkConturSector_Changed(object sender, RoutedEventArgs e)
 		{
 			_renderer.ArataConturSector = chkConturSector.IsChecked == true;
 			DesenCVM();
@@ -520,7 +520,7 @@ namespace VelviLin.Content
 		}
 
 		/// <summary>Sectorul în care se desenează, ales din selector.</summary>
-		private void a(object sender, SelectionChangedEventArgs e)
+		private void CmbSectorDesen_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
 			if (_refacSelectorul || cmbSectorDesen.SelectedItem is not OptiuneSelector optiune)
 			{
@@ -574,17 +574,17 @@ namespace VelviLin.Content
 		/// <summary>
 		///  Panoul de layere.
 		/// </summary>
-		private void k(object sender, RoutedEventArgs e) => ArataPanoul(panelLayers);
+		private void BtnShowLayers_Click(object sender, RoutedEventArgs e) => ArataPanoul(panelLayers);
 
 		/// <summary>
 		///  Panoul de prop.
 		/// </summary>
-		private void L(object sender, RoutedEventArgs e) => ArataPanoul(panelProperties);
+		private void BtnShowProperties_Click(object sender, RoutedEventArgs e) => ArataPanoul(panelProperties);
 
 		/// <summary>
 		///  Panoul cu sectoare.
 		/// </summary>
-		private void l(object sender, RoutedEventArgs e) => ArataPanoul(panelSectoare);
+		private void BtnShowSectoare_Click(object sender, RoutedEventArgs e) => ArataPanoul(panelSectoare);
 
 		private void ArataPanoul(FrameworkElement panel)
 		{
@@ -599,22 +599,22 @@ namespace VelviLin.Content
 		/// <summary>
 		///  Alegerea uneltei.
 		/// </summary>
-		private void M(object sender, RoutedEventArgs e) => A(EditorToolType.Select);
-		private void m(object sender, RoutedEventArgs e) => A(EditorToolType.DrawPolyline);
-		private void N(object sender, RoutedEventArgs e) => A(EditorToolType.DrawLine);
-		private void n(object sender, RoutedEventArgs e) => A(EditorToolType.DrawText);
-		private void O(object sender, RoutedEventArgs e) => A(EditorToolType.Measure);
-		private void o(object sender, RoutedEventArgs e) => A(EditorToolType.TarlaBalancer);
+		private void BtnSelectare_Click(object sender, RoutedEventArgs e) => A(EditorToolType.Select);
+		private void BtnPolilinie_Click(object sender, RoutedEventArgs e) => A(EditorToolType.DrawPolyline);
+		private void BtnLinie_Click(object sender, RoutedEventArgs e) => A(EditorToolType.DrawLine);
+		private void BtnText_Click(object sender, RoutedEventArgs e) => A(EditorToolType.DrawText);
+		private void BtnMasurare_Click(object sender, RoutedEventArgs e) => A(EditorToolType.Measure);
+		private void BtnTarlaBalancer_Click(object sender, RoutedEventArgs e) => A(EditorToolType.TarlaBalancer);
 
 		/// <summary>
 		///  Deschide sau închide lista de unelte.
 		/// </summary>
-		private void P(object sender, RoutedEventArgs e) => popupUnelte.IsOpen = !popupUnelte.IsOpen;
+		private void BtnUnelte_Click(object sender, RoutedEventArgs e) => popupUnelte.IsOpen = !popupUnelte.IsOpen;
 
 		/// <summary>
 		///  Un clic în lista de unelte o închide, mai puțin pe casetele de bifare.
 		/// </summary>
-		private void p(object sender, RoutedEventArgs e)
+		private void ListaUnelte_Click(object sender, RoutedEventArgs e)
 		{
 			// Checkboxes in the tool list change options, so clicking one keeps the list open.
 			if (e.OriginalSource is not CheckBox)
@@ -626,12 +626,12 @@ namespace VelviLin.Content
 		/// <summary>
 		///  Event handler-ul pentru salvare.
 		/// </summary>
-		private void Q(object sender, RoutedEventArgs e) => Salveaza();
+		private void BtnSalveaza_Click(object sender, RoutedEventArgs e) => Salveaza();
 
 		/// <summary>
 		///  Event handler-ul pentru salvare ca.
 		/// </summary>
-		private void q(object sender, RoutedEventArgs e) => SalveazaDxfCa();
+		private void BtnSalveazaCa_Click(object sender, RoutedEventArgs e) => SalveazaDxfCa();
 
 		/// <summary>
 		///  Salvare.

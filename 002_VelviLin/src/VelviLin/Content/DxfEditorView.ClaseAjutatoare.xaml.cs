@@ -21,7 +21,7 @@ namespace VelviLin.Content
         // =============================================================
         // STERGERE RESTRICTIE
         // =============================================================
-        private sealed partial class bsf
+        private sealed partial class RestrictionRemoval
         {
             /// <summary>
             /// Refreshes only after the restriction is removed; on any failure the status line
@@ -34,12 +34,12 @@ namespace VelviLin.Content
                     // Pending case-file edits are saved before the removal, so values typed into
                     // the panel are not lost when it rebuilds.
                     dosarVm.SaveChanges();
-                    gkj.A(poly, dosarVm.NrDosar);
-                    gkj.DesenCVM();
+                    view.DesfaLegaturaParcelei(poly, dosarVm.NrDosar);
+                    view.DesenCVM();
                     // The drawing is flagged as modified by hand, because the removal does not go
                     // through the command manager here.
-                    gkj._vm.IsModified = true;
-                    gkj.G();
+                    view._vm.IsModified = true;
+                    view.ReconstruiestePanoulProprietati();
 
                     // The status message carries the case-file number so the user can see which
                     // file lost the restriction.
@@ -75,7 +75,7 @@ namespace VelviLin.Content
                 // The panel is rebuilt after the act is removed, so the list stops showing the
                 // deleted act.
                 scope.dosarVm.RemoveAct(capturedAct);
-                scope.view.G();
+                scope.view.ReconstruiestePanoulProprietati();
             }
         }
 
@@ -222,7 +222,7 @@ namespace VelviLin.Content
 
             internal void OnClick(object sender, RoutedEventArgs e)
             {
-                view.a(poly);
+                view.SelecteazaParcela(poly);
             }
         }
 
@@ -306,7 +306,7 @@ namespace VelviLin.Content
 
                 view._vm.CommandManager.Execute(cmd);
                 view.DesenCVM();
-                view.G();
+                view.ReconstruiestePanoulProprietati();
             }
 
             /// <summary>
@@ -348,7 +348,7 @@ namespace VelviLin.Content
                 var cmd = new ChangeMultipleEntitiesColorCommand(view._vm, entities, AciColor.ByLayer);
                 view._vm.CommandManager.Execute(cmd);
                 view.DesenCVM();
-                view.G();
+                view.ReconstruiestePanoulProprietati();
             }
 
             internal void OnPickColorClick(object s, RoutedEventArgs ev)
@@ -367,7 +367,7 @@ namespace VelviLin.Content
                     var cmd = new ChangeMultipleEntitiesColorCommand(view._vm, entities, newColor);
                     view._vm.CommandManager.Execute(cmd);
                     view.DesenCVM();
-                    view.G();
+                    view.ReconstruiestePanoulProprietati();
                 }
             }
         }

@@ -117,7 +117,7 @@ namespace VelviLin.Content
             _renderer = new DxfCanvasRenderer(_vm);
             canvasBorder.Child = _canvasHost;
             _vm.CommandManager.Changed += UpdateUndoRedo;
-            _vm.SelectionChanged += () => { G(); DesenCVM(); };
+            _vm.SelectionChanged += () => { ReconstruiestePanoulProprietati(); DesenCVM(); };
             _vm.EntitiesChanged += LeagaParcelele;
             AplicaAspectulInrudite();
         }
@@ -166,7 +166,7 @@ namespace VelviLin.Content
                 _vm.LoadDocument(doc, cale);
                 _vedereInitializata = false;
                 DupaIncarcareDocument();
-                A(mod);
+                AplicaModul(mod);
                 if (!standalone) LeagaDeSector(mod);
                 StareSchimbata?.Invoke();
                 return true;
@@ -206,7 +206,7 @@ namespace VelviLin.Content
         }
 
         /// <summary>Reîncarcă plansa de pe disc; cu <paramref name="intreaba"/>, doar după confirmare.</summary>
-        private void a(bool intreaba)
+        private void ReincarcaPlansa(bool intreaba)
         {
             if (intreaba) Reload_Click(null, null);
             else Reload();
@@ -218,7 +218,7 @@ namespace VelviLin.Content
             if (_vm.Mode != mod)
             {
                 _vm.Mode = mod;
-                A(mod);
+                AplicaModul(mod);
             }
             AbonareLaGrup();
             LaSchimbareaSectorului();
@@ -264,7 +264,7 @@ namespace VelviLin.Content
         }
 
         /// <summary>Folderul sectorului din care e plansa, dacă e un sector; altfel null.</summary>
-        private string? q()
+        private string? FolderulSectoruluiDocumentului()
         {
             var folder = Path.GetDirectoryName(CaleDocument ?? "");
             return !string.IsNullOrEmpty(folder) && InfoSector.EsteSector(folder) ? InfoSector.Normalizeaza(folder) : null;
@@ -280,7 +280,7 @@ namespace VelviLin.Content
         private void ActualizeazaCopieStandalone(EditorMode mod)
         {
             _standalone = true;
-            A(mod);
+            AplicaModul(mod);
         }
 
         private MessageBoxResult StwMessageBox(string mesaj, string titlu, MessageBoxButton butoane, MessageBoxImage imagine)
@@ -294,7 +294,7 @@ namespace VelviLin.Content
         // ==================== REFERINȚE ====================
 
         /// <summary>Aduce în plansă sectorul rudă din folderul dat; o eroare se reține pentru el.</summary>
-        private async Task c(string folder)
+        private async Task AduceSectorulInrudit(string folder)
         {
             var info = InfoSector.Citeste(folder);
             if (info == null || !File.Exists(info.CalePlansa))
@@ -325,7 +325,7 @@ namespace VelviLin.Content
         }
 
         /// <summary>După schimbarea referințelor: grupul, selectorul și panourile.</summary>
-        private void t()
+        private void DupaSchimbareaReferintelor()
         {
             TrimiteDeseneleGrupului();
             ActualizeazaSelectorulSector();
@@ -333,7 +333,7 @@ namespace VelviLin.Content
         }
 
         /// <summary>Golește tot ce e în curs pe canvas (lipiri, selecție, desenare).</summary>
-        private void e()
+        private void GolesteOperatiaCurenta()
         {
             AnuleazaOperatia();
             _vm.ClearSelection();
@@ -344,7 +344,7 @@ namespace VelviLin.Content
         private void V() => ActualizeazaPanouri();
 
         /// <summary>Selectorul de layer activ urmează layerul activ al modelului.</summary>
-        private void F()
+        private void ActualizeazaSelectorulLayerActiv()
         {
             cmbActiveLayer.ItemsSource = _vm.Layers;
             cmbActiveLayer.SelectedItem = _vm.ActiveLayer;
@@ -352,14 +352,14 @@ namespace VelviLin.Content
 
         private void z() => UpdateUndoRedo();
 
-        private RandSectorGrup A(MembruGrup membru) => new(membru, _vm.Referinta(membru.Folder));
+        private RandSectorGrup RandPentruMembru(MembruGrup membru) => new(membru, _vm.Referinta(membru.Folder));
 
         /// <summary>Opțiunea selectorului care corespunde sectorului layerului activ.</summary>
-        private bool A(OptiuneSelector optiune) => optiune.Sector == _vm.ActiveLayer?.Referinta;
+        private bool EsteSectorulLayeruluiActiv(OptiuneSelector optiune) => optiune.Sector == _vm.ActiveLayer?.Referinta;
 
         // ==================== PANOURI ====================
 
-        private void A(EditorMode mod)
+        private void AplicaModul(EditorMode mod)
         {
             if (mod == EditorMode.Viewer)
             {
@@ -370,7 +370,7 @@ namespace VelviLin.Content
             ActualizeazaHint();
         }
 
-        private void A(EditorToolType unealta)
+        private void AlegeUnealta(EditorToolType unealta)
         {
             if (_vm.Mode != EditorMode.Editor && unealta != EditorToolType.Select)
             {
@@ -388,10 +388,10 @@ namespace VelviLin.Content
         {
             lstLayere.ItemsSource = null;
             lstLayere.ItemsSource = _vm.Layers.Where(l => l.Referinta == null).ToList();
-            F();
+            ActualizeazaSelectorulLayerActiv();
             ActualizeazaLayereleRude();
             UpdateUndoRedo();
-            G();
+            ReconstruiestePanoulProprietati();
             ScheduleAreasList();
             ActualizeazaBaraStare();
         }
@@ -564,7 +564,7 @@ namespace VelviLin.Content
         // ==================== PANOUL DE PROPRIETĂȚI ====================
 
         /// <summary>Reface panoul de proprietăți după selecția curentă.</summary>
-        private void G()
+        private void ReconstruiestePanoulProprietati()
         {
             if (stackProprietati == null) return;
             stackProprietati.Children.Clear();
@@ -653,7 +653,7 @@ namespace VelviLin.Content
                 stackProprietati.Children.Add(rand);
             }
             var desface = new Button { Content = "Scoate legătura cu dosarul", Padding = new Thickness(6, 2, 6, 2), Margin = new Thickness(0, 4, 0, 0), IsEnabled = editabil };
-            desface.Click += new bsf { gkj = this, dosarVm = dosar, poly = poly }.OnRemoveRestrictionClick;
+            desface.Click += new RestrictionRemoval { view = this, dosarVm = dosar, poly = poly }.OnRemoveRestrictionClick;
             stackProprietati.Children.Add(desface);
         }
 
@@ -677,7 +677,7 @@ namespace VelviLin.Content
                 var eroare = setter(v);
                 if (eroare != null) MessageManager.SendStatus(eroare, Brushes.Orange);
                 DesenCVM();
-                G();
+                ReconstruiestePanoulProprietati();
             }, editabil && setter != null);
         }
 
@@ -1081,7 +1081,7 @@ namespace VelviLin.Content
         // ==================== PARCELE LEGATE ====================
 
         /// <summary>Selectează parcela și o aduce în vedere.</summary>
-        private void a(Polyline2D poly)
+        private void SelecteazaParcela(Polyline2D poly)
         {
             var entitate = _vm.Entities.FirstOrDefault(x => x.DxfEntity == poly);
             if (entitate == null) return;
@@ -1091,15 +1091,15 @@ namespace VelviLin.Content
         }
 
         /// <summary>Desface legătura parcelei cu dosarul dat.</summary>
-        private void A(Polyline2D poly, string nrDosar)
+        private void DesfaLegaturaParcelei(Polyline2D poly, string nrDosar)
         {
             if (_vm.ParcelDocLinks.TryGetValue(poly, out var doc) && doc.NrDosar == nrDosar)
                 _vm.ParcelDocLinks.Remove(poly);
         }
 
-        private sealed partial class bsf
+        private sealed partial class RestrictionRemoval
         {
-            public DxfEditorView gkj;
+            public DxfEditorView view;
             public DosarViewModel dosarVm;
             public Polyline2D poly;
         }

@@ -25,7 +25,7 @@ namespace VelviLin.Content
 			{
 				return;
 			}
-			_folderSector = q();
+			_folderSector = FolderulSectoruluiDocumentului();
 			if (_folderSector == null)
 			{
 				return;
@@ -286,7 +286,7 @@ namespace VelviLin.Content
 			if (_vm.Mode != EditorMode.Viewer)
 			{
 				_vm.Mode = EditorMode.Viewer;
-				A(EditorMode.Viewer);
+				AplicaModul(EditorMode.Viewer);
 			}
 			StareSchimbata?.Invoke();
 		}
@@ -306,7 +306,7 @@ namespace VelviLin.Content
 			if (_standalone && _vm.Mode == EditorMode.Viewer)
 			{
 				_vm.Mode = EditorMode.Editor;
-				A(EditorMode.Editor);
+				AplicaModul(EditorMode.Editor);
 			}
 			StareSchimbata?.Invoke();
 		}
@@ -405,7 +405,7 @@ namespace VelviLin.Content
 				return;
 			}
 			var grup = Sectoare.SectoareInrudite.Instance;
-			lstSectoare.ItemsSource = grup.Toate.Select<Sectoare.MembruGrup, RandSectorGrup>(A).ToList();
+			lstSectoare.ItemsSource = grup.Toate.Select<Sectoare.MembruGrup, RandSectorGrup>(RandPentruMembru).ToList();
 			txtSectoareGol.Visibility = grup.AreRude ? Visibility.Collapsed : Visibility.Visible;
 			randAspectInrudite.Visibility = grup.AreRude ? Visibility.Visible : Visibility.Collapsed;
 		}
@@ -515,7 +515,7 @@ namespace VelviLin.Content
 			_refacSelectorul = true;
 			cmbSectorDesen.ItemsSource = optiuni;
 			// Falls back to the open drawing when no option matches.
-			cmbSectorDesen.SelectedItem = optiuni.FirstOrDefault(A) ?? optiuni[0];
+			cmbSectorDesen.SelectedItem = optiuni.FirstOrDefault(EsteSectorulLayeruluiActiv) ?? optiuni[0];
 			_refacSelectorul = false;
 		}
 
@@ -547,7 +547,7 @@ namespace VelviLin.Content
 			// Keeps the same label when moving to another sector, or else takes the sector's first
 			// layer; with no layers the active layer becomes null.
 			_vm.ActiveLayer = ale.FirstOrDefault(x => x.Name == eticheta) ?? ale.FirstOrDefault();
-			F();
+			ActualizeazaSelectorulLayerActiv();
 			var sector = optiune.Sector;
 			if (sector != null && sector.Blocat)
 			{
@@ -599,12 +599,12 @@ namespace VelviLin.Content
 		/// <summary>
 		///  Alegerea uneltei.
 		/// </summary>
-		private void BtnSelectare_Click(object sender, RoutedEventArgs e) => A(EditorToolType.Select);
-		private void BtnPolilinie_Click(object sender, RoutedEventArgs e) => A(EditorToolType.DrawPolyline);
-		private void BtnLinie_Click(object sender, RoutedEventArgs e) => A(EditorToolType.DrawLine);
-		private void BtnText_Click(object sender, RoutedEventArgs e) => A(EditorToolType.DrawText);
-		private void BtnMasurare_Click(object sender, RoutedEventArgs e) => A(EditorToolType.Measure);
-		private void BtnTarlaBalancer_Click(object sender, RoutedEventArgs e) => A(EditorToolType.TarlaBalancer);
+		private void BtnSelectare_Click(object sender, RoutedEventArgs e) => AlegeUnealta(EditorToolType.Select);
+		private void BtnPolilinie_Click(object sender, RoutedEventArgs e) => AlegeUnealta(EditorToolType.DrawPolyline);
+		private void BtnLinie_Click(object sender, RoutedEventArgs e) => AlegeUnealta(EditorToolType.DrawLine);
+		private void BtnText_Click(object sender, RoutedEventArgs e) => AlegeUnealta(EditorToolType.DrawText);
+		private void BtnMasurare_Click(object sender, RoutedEventArgs e) => AlegeUnealta(EditorToolType.Measure);
+		private void BtnTarlaBalancer_Click(object sender, RoutedEventArgs e) => AlegeUnealta(EditorToolType.TarlaBalancer);
 
 		/// <summary>
 		///  Deschide sau închide lista de unelte.
@@ -663,7 +663,7 @@ namespace VelviLin.Content
 				switch (IntreabaPlansaDeDisc(NumeDocument))
 				{
 					case OptiuneConflict.Reincarca:
-						a(false);
+						ReincarcaPlansa(false);
 						return false;
 					case OptiuneConflict.Anuleaza:
 						return false;

@@ -93,7 +93,7 @@ namespace VelviLin.Content
             // do not apply to this drawing.
             if (!InfoSector.AcelasiFolder(serviciu.SectorCurent, _folderSector))
             {
-                t();
+                DupaSchimbareaReferintelor();
                 return;
             }
 
@@ -132,10 +132,10 @@ namespace VelviLin.Content
                     || _eroriInrudite.ContainsKey(item.Folder))
                     continue;
 
-                await c(item.Folder);
+                await AduceSectorulInrudit(item.Folder);
             }
 
-            t();
+            DupaSchimbareaReferintelor();
             DesenCVM();
         }
 
@@ -178,7 +178,7 @@ namespace VelviLin.Content
                 }
             }
 
-            e();
+            GolesteOperatiaCurenta();
             // The sector folder changes only after the new drawing has loaded, so a failed load
             // leaves the current sector untouched.
             _folderSector = InfoSector.Normalizeaza(folderNou);
@@ -188,7 +188,7 @@ namespace VelviLin.Content
             _vm.TreciPePlansa(sector, info);
             aN();
             V();
-            F();
+            ActualizeazaSelectorulLayerActiv();
             z();
             DesenCVM();
             StareSchimbata?.Invoke();

@@ -105,7 +105,7 @@ public sealed class GrupCgxmlVM : INotifyPropertyChanged
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
-    private void A([CallerMemberName] string? nume = null)
+    private void Notifica([CallerMemberName] string? nume = null)
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nume));
     }
@@ -115,9 +115,9 @@ public sealed class GrupCgxmlVM : INotifyPropertyChanged
         // Only these two properties feed the derived status, so other changes raise nothing.
         if (e.PropertyName is nameof(CgxmlVerificatVM.AreMentiune) or nameof(CgxmlVerificatVM.Vazut))
         {
-            A(nameof(AreMentiune));
-            A(nameof(StareText));
-            A(nameof(AreStare));
+            Notifica(nameof(AreMentiune));
+            Notifica(nameof(StareText));
+            Notifica(nameof(AreStare));
         }
     }
 }

@@ -216,7 +216,7 @@ public sealed class CitireActeAdaptor
                 Cheie = cheie, Valoare = c.Valoare, Stare = DinMotor(c.Stare), Sursa = SursaValoareOcr.Citire, Incredere = c.Incredere,
                 Motive = [.. c.Motive.Select(m => m.Mesaj)], Document = doc.Id, Regiuni = c.Regiuni.Count > 0 ? c.Regiuni : regiuniAdresa, Decupaj = c.Decupaj,
             };
-        var dzd = new Address { Sirsup = null, Siruta = null, Intravilan = false, Zipcode = null };
+        var adresa = new Address { Sirsup = null, Siruta = null, Intravilan = false, Zipcode = null };
         var siruta = lav.Siruta;
         // A UAT counts as printed only when it is resolved with exactly one catalog candidate.
         var comunaPrint = siruta is { UatRezolvat: true, Uat: [{ IdCatalog: { } idUat }] } ? _n.Comune.GetValueOrDefault(idUat) : null;
@@ -235,7 +235,7 @@ public sealed class CitireActeAdaptor
                 Candidati = candidatiUatLista,
             }
             : uatCitit with { Valoare = comunaPrint.Nume, ValoareCitita = uatCitit.Valoare };
-        if (comuna is not null) dzd.Sirsup = comuna.UAT;
+        if (comuna is not null) adresa.Sirsup = comuna.UAT;
 
         ConfigLoader.DataLoader.Localitate? localitatePrint = null;
         IReadOnlyList<CandidatNomenclator> candidatiLoc = Array.Empty<CandidatNomenclator>();
@@ -280,7 +280,7 @@ public sealed class CitireActeAdaptor
                     Motive = [.. derivat.Motive, candidatLoc is not null ? "localitatea este un candidat probabil" : "localitatea se derivă dintr-un UAT probabil"] }
                 : derivat;
         }
-        if (localitate is not null) { dzd.Siruta = localitate.Id; dzd.Intravilan = true; }
+        if (localitate is not null) { adresa.Siruta = localitate.Id; adresa.Intravilan = true; }
 
         var campJudet = UatCitit(Chei.Judet, comp.Judet);
         // The county is always derived from the chosen commune; the county read from the card is
@@ -304,7 +304,7 @@ public sealed class CitireActeAdaptor
             if (canonic is not null)
             {
                 campuri[Chei.TipArtera] = campTip with { Valoare = canonic, ValoareCitita = campTip.Valoare };
-                dzd.StreetType = canonic;
+                adresa.StreetType = canonic;
             }
             else
             {
@@ -312,10 +312,10 @@ public sealed class CitireActeAdaptor
             }
         }
 
-        var director = new (string Cheie, Camp? Camp, Action<string?> Punere)[] { (Chei.Artera, comp.Artera, s => dzd.StreetName = s),
-            (Chei.NumarPostal, comp.Numar, s => dzd.PostalNumber = s), (Chei.Bloc, comp.Bloc, s => dzd.Block = s),
-            (Chei.Scara, comp.Scara, s => dzd.Entry = s), (Chei.Etaj, comp.Etaj, s => dzd.Floor = s),
-            (Chei.Apartament, comp.Apartament, s => dzd.ApNo = s) };
+        var director = new (string Cheie, Camp? Camp, Action<string?> Punere)[] { (Chei.Artera, comp.Artera, s => adresa.StreetName = s),
+            (Chei.NumarPostal, comp.Numar, s => adresa.PostalNumber = s), (Chei.Bloc, comp.Bloc, s => adresa.Block = s),
+            (Chei.Scara, comp.Scara, s => adresa.Entry = s), (Chei.Etaj, comp.Etaj, s => adresa.Floor = s),
+            (Chei.Apartament, comp.Apartament, s => adresa.ApNo = s) };
         foreach (var (cheie, camp, punere) in director)
         {
             var c = UatCitit(cheie, camp);
@@ -326,9 +326,9 @@ public sealed class CitireActeAdaptor
         }
 
         // Must run after Siruta and Sirsup are set, since the postal code derives from them.
-        campuri[Chei.CodPostal] = CodPostal(dzd, campuri[Chei.Localitate].Stare);
-        dzd.Zipcode = campuri[Chei.CodPostal].Valoare;
-        return dzd;
+        campuri[Chei.CodPostal] = CodPostal(adresa, campuri[Chei.Localitate].Stare);
+        adresa.Zipcode = campuri[Chei.CodPostal].Valoare;
+        return adresa;
     }
 
     private static CandidatNomenclator? PreselectaCandidat(IReadOnlyList<CandidatNomenclator> lista)
@@ -343,11 +343,11 @@ public sealed class CitireActeAdaptor
     private static IReadOnlyList<CandidatNomenclator> Candidati(IReadOnlyList<VelviLin.CitireActe.Contracte.ModA.CandidatSiruta>? lista)
         => lista?.Where(c => c.IdCatalog is not null).Select(c => new CandidatNomenclator(c.IdCatalog!, c.Denumire, c.Scor)).ToList() ?? [];
 
-    private CampVerificare CodPostal(Address dzd, StareCamp stareUat)
+    private CampVerificare CodPostal(Address adresa, StareCamp stareUat)
     {
         // No locality means no code. When the locality id equals the UAT id the fixed same-code
         // value is used; otherwise the code is looked up by locality id.
-        var cp = dzd.Siruta is null ? null : dzd.Sirsup == dzd.Siruta ? CodPostalAcelasiCod : _n.CoduriPostale.GetValueOrDefault(dzd.Siruta);
+        var cp = adresa.Siruta is null ? null : adresa.Sirsup == adresa.Siruta ? CodPostalAcelasiCod : _n.CoduriPostale.GetValueOrDefault(adresa.Siruta);
         var rezultat = new CampVerificare { Cheie = Chei.CodPostal, Valoare = cp, Stare = cp is null ? StareCamp.Neconcordanta : stareUat, Sursa = SursaValoareOcr.Derivat };
         rezultat = rezultat with { Motive = cp is not null ? [] : ["codul poștal nu a fost găsit"] };
         return rezultat;
@@ -385,13 +385,13 @@ public sealed class CitireActeAdaptor
         // The parser names components without the "domiciliu." prefix that the Chei keys carry.
         var comp = pars.Componente.ToDictionary(p => "domiciliu." + p.Key, p => p.Value);
         var rez = pars.Siruta;
-        var dzd = new Address { Sirsup = null, Siruta = null, Intravilan = false, Zipcode = null };
+        var adresa = new Address { Sirsup = null, Siruta = null, Intravilan = false, Zipcode = null };
         // A resolved UAT wins; otherwise the best candidate is used if it passes preselection.
         var comuna = rez?.Uat is { } uat ? _n.Comune.GetValueOrDefault(uat.Id)
             : PreselectaCandidat(rez?.CandidatiUat) is { } c ? _n.Comune.GetValueOrDefault(c.Id) : null;
         if (comuna is not null)
         {
-            dzd.Sirsup = comuna.UAT;
+            adresa.Sirsup = comuna.UAT;
             var loc = rez?.Uat is not null && rez.Localitate is { } lc ? _n.Localitati.GetValueOrDefault(lc.Id) : null;
             if (loc is null)
             {
@@ -404,17 +404,17 @@ public sealed class CitireActeAdaptor
                 }
             }
             // A locality is recorded only if it lies in the chosen commune.
-            if (loc is not null && loc.UAT == comuna.UAT) { dzd.Siruta = loc.Id; dzd.Intravilan = true; }
+            if (loc is not null && loc.UAT == comuna.UAT) { adresa.Siruta = loc.Id; adresa.Intravilan = true; }
         }
-        dzd.StreetType = CanonicTipArtera(comp.GetValueOrDefault(Chei.TipArtera));
-        dzd.StreetName = comp.GetValueOrDefault(Chei.Artera);
-        dzd.PostalNumber = comp.GetValueOrDefault(Chei.NumarPostal);
-        dzd.Block = comp.GetValueOrDefault(Chei.Bloc);
-        dzd.Entry = comp.GetValueOrDefault(Chei.Scara);
-        dzd.Floor = comp.GetValueOrDefault(Chei.Etaj);
-        dzd.ApNo = comp.GetValueOrDefault(Chei.Apartament);
-        dzd.Zipcode = dzd.Siruta is null ? null : dzd.Sirsup == dzd.Siruta ? CodPostalAcelasiCod : _n.CoduriPostale.GetValueOrDefault(dzd.Siruta);
-        return dzd;
+        adresa.StreetType = CanonicTipArtera(comp.GetValueOrDefault(Chei.TipArtera));
+        adresa.StreetName = comp.GetValueOrDefault(Chei.Artera);
+        adresa.PostalNumber = comp.GetValueOrDefault(Chei.NumarPostal);
+        adresa.Block = comp.GetValueOrDefault(Chei.Bloc);
+        adresa.Entry = comp.GetValueOrDefault(Chei.Scara);
+        adresa.Floor = comp.GetValueOrDefault(Chei.Etaj);
+        adresa.ApNo = comp.GetValueOrDefault(Chei.Apartament);
+        adresa.Zipcode = adresa.Siruta is null ? null : adresa.Sirsup == adresa.Siruta ? CodPostalAcelasiCod : _n.CoduriPostale.GetValueOrDefault(adresa.Siruta);
+        return adresa;
     }
 
     /// <summary>Formele cunoscute ale tipurilor de arteră.</summary>
@@ -498,9 +498,9 @@ public sealed class CitireActeAdaptor
             {
                 // With equal folded values the list spelling is kept if it has more diacritic
                 // letters. Names mapped through a lookup keep their current value.
-                var pregant = denumire is null && PunctajeLexicale(dinLista) > PunctajeLexicale(curent);
-                if (pregant) pune(dinLista);
-                campuri[cheie] = c with { Valoare = pregant ? dinLista : c.Valoare, ValoareLista = val,
+                var preferaLista = denumire is null && PunctajeLexicale(dinLista) > PunctajeLexicale(curent);
+                if (preferaLista) pune(dinLista);
+                campuri[cheie] = c with { Valoare = preferaLista ? dinLista : c.Valoare, ValoareLista = val,
                     Stare = c.Stare == StareCamp.Neconcordanta ? StareCamp.Reconciliat : c.Stare,
                     Motive = c.Stare == StareCamp.Neconcordanta
                         ? [$"{Nomenclatoare.TextConcordantaFisa}{temei}{Nomenclatoare.TextArataLista}"] : c.Motive };

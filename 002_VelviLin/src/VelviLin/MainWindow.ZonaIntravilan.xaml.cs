@@ -194,14 +194,14 @@ public partial class MainWindow
 
         // Every change is either an assignment or a removal, so these two counts add up to
         // rez.Count; the denied count is independent of them.
-        int intraviland = rez.Count(x => x.Atribuire);
-        int extraviland = rez.Count(x => !x.Atribuire);
+        int intravilan = rez.Count(x => x.Atribuire);
+        int extravilan = rez.Count(x => !x.Atribuire);
         int denegata = rez.Count(x => x.Denegata);
 
         MessageManager.SendStatus(string.Concat(
                 cal.aZl(), cal.df(), rez.Count, cal.aZu(),
-                intraviland > 0 ? cal.aQ() + intraviland + cal.aZV() : cal.v(),
-                extraviland > 0 ? cal.aQ() + extraviland + cal.aZv() : cal.v(),
+                intravilan > 0 ? cal.aQ() + intravilan + cal.aZV() : cal.v(),
+                extravilan > 0 ? cal.aQ() + extravilan + cal.aZv() : cal.v(),
                 denegata > 0 ? cal.aQ() + denegata + cal.aZW() : cal.v(),
                 cal.aZw()),
             Brushes.Green);

@@ -110,8 +110,8 @@ namespace VelviLin.Content
         private void ActualizeazaTitlul()
         {
             // A marker is appended to the file name while there are unsaved changes.
-            string atentieRotast = _vm.IsModified ? AppConstant.cLRo.PdfAtentieEditareEp : AppConstant.Default;
-            txtFileName.Text = _vm.FileName + atentieRotast;
+            string marcajNesalvat = _vm.IsModified ? AppConstant.cLRo.PdfAtentieEditareEp : AppConstant.Default;
+            txtFileName.Text = _vm.FileName + marcajNesalvat;
             txtFileName.ToolTip = _vm.FilePath;
             StareSchimbata?.Invoke();
         }

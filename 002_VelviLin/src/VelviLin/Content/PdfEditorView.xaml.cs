@@ -301,8 +301,8 @@ namespace VelviLin.Content
                 swatch.MouseLeftButtonUp += (_, _) => { popup.IsOpen = false; aleasa(culoare); };
                 grila.Children.Add(swatch);
             }
-            StackPanel dosar = new();
-            dosar.Children.Add(grila);
+            StackPanel panou = new();
+            panou.Children.Add(grila);
             if (fara)
             {
                 Button btn = new()
@@ -311,7 +311,7 @@ namespace VelviLin.Content
                     Style = (Style)FindResource(PdfCore.GalenStereActiv)
                 };
                 btn.Click += (_, _) => { popup.IsOpen = false; aleasa(null); };
-                dosar.Children.Add(btn);
+                panou.Children.Add(btn);
             }
             Button btnInchide = new()
             {
@@ -319,11 +319,11 @@ namespace VelviLin.Content
                 Style = (Style)FindResource(PdfCore.GalenStereActiv)
             };
             btnInchide.Click += (_, _) => popup.IsOpen = false;
-            dosar.Children.Add(btnInchide);
+            panou.Children.Add(btnInchide);
             popup.Child = new Border
             {
                 Background = (Brush)FindResource(PdfCore.SUGM), BorderBrush = (Brush)FindResource(PdfCore.TCPU),
-                BorderThickness = new Thickness(1), Padding = new Thickness(4), Child = dosar
+                BorderThickness = new Thickness(1), Padding = new Thickness(4), Child = panou
             };
             popup.IsOpen = true;
         }
@@ -340,7 +340,7 @@ namespace VelviLin.Content
             };
             foreach ((string text, Color culoare) in StampilePredefinite)
             {
-                MenuItem nitel = new()
+                MenuItem element = new()
                 {
                     Header = new TextBlock
                     {
@@ -348,8 +348,8 @@ namespace VelviLin.Content
                         FontWeight = FontWeights.Bold
                     }
                 };
-                nitel.Click += (_, _) => PunePecetea_Msg(text, culoare);
-                menu.Items.Add(nitel);
+                element.Click += (_, _) => PunePecetea_Msg(text, culoare);
+                menu.Items.Add(element);
             }
             menu.Items.Add(new Separator());
             var cuData = new MenuItem
@@ -361,18 +361,18 @@ namespace VelviLin.Content
             // choice is kept for later stamps.
             cuData.Click += (_, _) => _stampilaCuData = cuData.IsChecked;
             menu.Items.Add(cuData);
-            MenuItem nitelAlt = new() { Header = PdfCore.SemuMAlt };
-            nitelAlt.Click += (_, _) => PunePecetea();
-            menu.Items.Add(nitelAlt);
-            MenuItem semnM = new() { Header = PdfCore.SemuMSur };
-            semnM.Click += (_, _) => AdaugaSemnatura();
-            menu.Items.Add(semnM);
+            MenuItem elementTextPropriu = new() { Header = PdfCore.SemuMAlt };
+            elementTextPropriu.Click += (_, _) => PunePecetea();
+            menu.Items.Add(elementTextPropriu);
+            MenuItem elementSemnatura = new() { Header = PdfCore.SemuMSur };
+            elementSemnatura.Click += (_, _) => AdaugaSemnatura();
+            menu.Items.Add(elementSemnatura);
             menu.IsOpen = true;
         }
 
         private void PunePecetea_Msg(string text, Color culoare)
         {
-            Adnotare gaz = new()
+            Adnotare stampila = new()
             {
                 Tip = TipAdnotare.Stampila,
                 Text = _stampilaCuData
@@ -382,9 +382,9 @@ namespace VelviLin.Content
             };
             // The rectangle is sized to the measured text at size 16 and placed at the origin;
             // PunePecetea receives it with that size.
-            var ms = AsezareText.MarimeStampila(gaz, 16);
-            gaz.Dreptunghi = new Rect(0, 0, ms.Width, ms.Height);
-            PunePecetea(gaz);
+            var marime = AsezareText.MarimeStampila(stampila, 16);
+            stampila.Dreptunghi = new Rect(0, 0, marime.Width, marime.Height);
+            PunePecetea(stampila);
         }
 
         private static string DosarSemnaturi => Path.Combine(AppPaths.UserDir, PdfCore.DosarSemnaturiNume);

@@ -567,7 +567,7 @@ namespace VelviLin.Content
         private void PunePecetea()
         {
             string text = CereText(PdfCore.SemuMAlt, "Textul ștampilei:", false);
-            if (!string.IsNullOrWhiteSpace(text)) PunePecetea_Msg(text, Color.FromRgb(192, 38, 45));
+            if (!string.IsNullOrWhiteSpace(text)) PuneStampilaCuText(text, Color.FromRgb(192, 38, 45));
         }
 
         /// <summary>Ștampila e pregătită pentru plasare: clicul pe pagină o așază.</summary>

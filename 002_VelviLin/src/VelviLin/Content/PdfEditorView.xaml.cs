@@ -348,7 +348,7 @@ namespace VelviLin.Content
                         FontWeight = FontWeights.Bold
                     }
                 };
-                element.Click += (_, _) => PunePecetea_Msg(text, culoare);
+                element.Click += (_, _) => PuneStampilaCuText(text, culoare);
                 menu.Items.Add(element);
             }
             menu.Items.Add(new Separator());
@@ -370,7 +370,7 @@ namespace VelviLin.Content
             menu.IsOpen = true;
         }
 
-        private void PunePecetea_Msg(string text, Color culoare)
+        private void PuneStampilaCuText(string text, Color culoare)
         {
             Adnotare stampila = new()
             {

@@ -344,7 +344,7 @@ namespace VelviLin.Content
                 {
                     Header = new TextBlock
                     {
-                        Text = text, Foreground = (Brush)new SolidColorBrush(culoare),
+                        Text = text, Foreground = new SolidColorBrush(culoare),
                         FontWeight = FontWeights.Bold
                     }
                 };

@@ -5,8 +5,8 @@ internal static class PdfCore
 {
     public const string ProprietatiHx = " — proprietăți";
     public const string ProprietatiInAnotariSelectionateRo = " adnotări selectate";
-    public const string EdicieFormaRo = "Trageți de mânere pentru a modifica forma.";
-    public const string DuCuToateEtichetele = "Modificările se aplică tuturor adnotărilor selectate.";
+    public const string TextEditareForma = "Trageți de mânere pentru a modifica forma.";
+    public const string TextSeAplicaTuturor = "Modificările se aplică tuturor adnotărilor selectate.";
     public const string NuSelectateRo = "Nicio adnotare selectată";
     public const string FontAnotarisRo = "Culoarea semnului";
     public const string TextAnotarisRo = "Culoarea textului";
@@ -14,11 +14,11 @@ internal static class PdfCore
     public const string FundalAnotarisRo = "Fundal";
     public const string UmpleteAnotarisRo = "Umplere";
     public const string FormatMarime = "0.#";
-    public const string AnularePrintareButon = "Fără culoare";
-    public const string PesteGalatiMida = "Închide";
-    public const string CuDataMAlt = "Adaugă data";
-    public const string SemuMAlt = "Ștampilă cu text propriu...";
-    public const string SemuMSur = "Semnătură digitală...";
+    public const string TextFaraCuloare = "Fără culoare";
+    public const string TextInchide = "Închide";
+    public const string TextAdaugaData = "Adaugă data";
+    public const string TextStampilaProprie = "Ștampilă cu text propriu...";
+    public const string TextSemnaturaDigitala = "Semnătură digitală...";
     public const string Arimo = "Arial";
     public const string DosarSemnaturiNume = "Semnaturi";
     public const string FiltruSemnaturi = "*.png";
@@ -27,9 +27,9 @@ internal static class PdfCore
     public const string ExtensieSemnatura = ".png";
 
     // chei de resurse (definite în PdfEditorView.xaml)
-    public const string GalenStereActiv = "PdfButonPaleta";
-    public const string SUGM = "PdfFundalPaleta";
-    public const string TCPU = "PdfChenarPaleta";
+    public const string CheieStilButonPaleta = "PdfButonPaleta";
+    public const string CheieFundalPaleta = "PdfFundalPaleta";
+    public const string CheieChenarPaleta = "PdfChenarPaleta";
 }
 
 /// <summary>Textele căutării în document.</summary>

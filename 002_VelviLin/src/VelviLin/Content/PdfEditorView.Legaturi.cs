@@ -566,7 +566,7 @@ namespace VelviLin.Content
         /// <summary>Ștampila cu text propriu.</summary>
         private void PunePecetea()
         {
-            string text = CereText(PdfCore.SemuMAlt, "Textul ștampilei:", false);
+            string text = CereText(PdfCore.TextStampilaProprie, "Textul ștampilei:", false);
             if (!string.IsNullOrWhiteSpace(text)) PuneStampilaCuText(text, Color.FromRgb(192, 38, 45));
         }
 

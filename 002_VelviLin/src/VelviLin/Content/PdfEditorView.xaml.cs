@@ -47,8 +47,8 @@ namespace VelviLin.Content
                 // The "is A or B" pattern binds tighter than &&, so this reads as count == 1 &&
                 // (type is Sageata or Figura).
                 txtSfatAdnotare.Text = selectie.Count == 1 && prima.Tip is TipAdnotare.Sageata or TipAdnotare.Figura
-                    ? PdfCore.EdicieFormaRo
-                    : PdfCore.DuCuToateEtichetele;
+                    ? PdfCore.TextEditareForma
+                    : PdfCore.TextSeAplicaTuturor;
             }
             else if (vizualizator.Unealta == UneltaAdnotare.Plasare)
             {
@@ -307,22 +307,22 @@ namespace VelviLin.Content
             {
                 Button btn = new()
                 {
-                    Content = PdfCore.AnularePrintareButon, Margin = new Thickness(2, 4, 2, 0),
-                    Style = (Style)FindResource(PdfCore.GalenStereActiv)
+                    Content = PdfCore.TextFaraCuloare, Margin = new Thickness(2, 4, 2, 0),
+                    Style = (Style)FindResource(PdfCore.CheieStilButonPaleta)
                 };
                 btn.Click += (_, _) => { popup.IsOpen = false; aleasa(null); };
                 panou.Children.Add(btn);
             }
             Button btnInchide = new()
             {
-                Content = PdfCore.PesteGalatiMida, Margin = new Thickness(2, 4, 2, 0),
-                Style = (Style)FindResource(PdfCore.GalenStereActiv)
+                Content = PdfCore.TextInchide, Margin = new Thickness(2, 4, 2, 0),
+                Style = (Style)FindResource(PdfCore.CheieStilButonPaleta)
             };
             btnInchide.Click += (_, _) => popup.IsOpen = false;
             panou.Children.Add(btnInchide);
             popup.Child = new Border
             {
-                Background = (Brush)FindResource(PdfCore.SUGM), BorderBrush = (Brush)FindResource(PdfCore.TCPU),
+                Background = (Brush)FindResource(PdfCore.CheieFundalPaleta), BorderBrush = (Brush)FindResource(PdfCore.CheieChenarPaleta),
                 BorderThickness = new Thickness(1), Padding = new Thickness(4), Child = panou
             };
             popup.IsOpen = true;
@@ -354,17 +354,17 @@ namespace VelviLin.Content
             menu.Items.Add(new Separator());
             var cuData = new MenuItem
             {
-                Header = PdfCore.CuDataMAlt, IsCheckable = true,
+                Header = PdfCore.TextAdaugaData, IsCheckable = true,
                 IsChecked = _stampilaCuData, StaysOpenOnClick = true
             };
             // StaysOpenOnClick lets the date option be toggled without closing the menu; the
             // choice is kept for later stamps.
             cuData.Click += (_, _) => _stampilaCuData = cuData.IsChecked;
             menu.Items.Add(cuData);
-            MenuItem elementTextPropriu = new() { Header = PdfCore.SemuMAlt };
+            MenuItem elementTextPropriu = new() { Header = PdfCore.TextStampilaProprie };
             elementTextPropriu.Click += (_, _) => PunePecetea();
             menu.Items.Add(elementTextPropriu);
-            MenuItem elementSemnatura = new() { Header = PdfCore.SemuMSur };
+            MenuItem elementSemnatura = new() { Header = PdfCore.TextSemnaturaDigitala };
             elementSemnatura.Click += (_, _) => AdaugaSemnatura();
             menu.Items.Add(elementSemnatura);
             menu.IsOpen = true;

@@ -203,8 +203,8 @@ public static class ScriitorPdf
             }
             finally
             {
-                foreach (var debanat in sursaExtra.Values)
-                    debanat.Dispose();
+                foreach (var docExt in sursaExtra.Values)
+                    docExt.Dispose();
                 bazaExtra?.Dispose();
             }
         }

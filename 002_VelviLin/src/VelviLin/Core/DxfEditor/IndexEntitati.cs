@@ -55,8 +55,8 @@ public sealed class IndexEntitati
         var yMin = double.MaxValue;
         var xMax = double.MinValue;
         var yMax = double.MinValue;
-        var sommecasele = 0.0;
-        var validos = 0;
+        var sumaMarimi = 0.0;
+        var valide = 0;
 
         foreach (EditorEntity e in entitati)
         {
@@ -71,21 +71,21 @@ public sealed class IndexEntitati
             xMax = Math.Max(xMax, b.Right);
             yMin = Math.Min(yMin, b.Top);
             yMax = Math.Max(yMax, b.Bottom);
-            sommecasele += (b.Width + b.Height) / 2.0;
-            validos++;
+            sumaMarimi += (b.Width + b.Height) / 2.0;
+            valide++;
         }
 
-        if (validos == 0)
+        if (valide == 0)
         {
             return;
         }
 
-        var mediaSole = sommecasele / validos;
-        var globalSole = Math.Max(xMax - xMin, yMax - yMin);
+        var marimeMedie = sumaMarimi / valide;
+        var marimeGlobala = Math.Max(xMax - xMin, yMax - yMin);
         // The side is the larger of the mean size and 1/512 of the extent. For a 10,000-unit
         // drawing with a mean size of 4, the side is 19.53, which caps the grid at about 512 cells
         // per axis.
-        _latura = Math.Max(mediaSole, globalSole / 512.0);
+        _latura = Math.Max(marimeMedie, marimeGlobala / 512.0);
 
         // If every valid entity has zero size, the side is 0, and 1 is used instead.
         if (_latura <= 0 || double.IsNaN(_latura) || double.IsInfinity(_latura))

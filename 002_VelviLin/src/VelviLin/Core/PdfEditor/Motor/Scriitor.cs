@@ -105,7 +105,7 @@ public static class ScriitorPdf
                 // o pagina originala ramane pe loc o singura data; fiecare
                 // reutilizare a ei se importa dintr-o a doua copie a originalului
                 var paginileDinSursa = new HashSet<int>();
-                var rastrizate = new HashSet<int>();
+                var reutilizate = new HashSet<int>();
 
                 // 1) paginile originale folosite prima data raman pe loc
                 for (var i = 0; i < pagini.Count; i++)
@@ -120,7 +120,7 @@ public static class ScriitorPdf
                     // instead of being left in place.
                     if (!paginileDinSursa.Add(pag.IndexSursa))
                     {
-                        rastrizate.Add(i); // pagina deja folosita -> se importa din a doua copie
+                        reutilizate.Add(i); // pagina deja folosita -> se importa din a doua copie
                         continue;
                     }
                     handleImportat[i] = pag.IndexSursa;
@@ -131,7 +131,7 @@ public static class ScriitorPdf
                 for (var i = 0; i < pagini.Count; i++)
                 {
                     var pag = pagini[i];
-                    if (pag.Sursa == SursaPagina.Baza && !rastrizate.Contains(i))
+                    if (pag.Sursa == SursaPagina.Baza && !reutilizate.Contains(i))
                         continue;
 
                     // The current page count is the next free index, so each imported, reused or

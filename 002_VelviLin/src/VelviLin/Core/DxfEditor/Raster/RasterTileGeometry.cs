@@ -39,14 +39,14 @@ public sealed class RasterTileGeometry
 
         if (Math.Abs(tile.Rotation) > 1e-9)
         {
-            var cinema = Centroid(nw, ne, se, sw);
+            var centru = Centroid(nw, ne, se, sw);
             double theta = -tile.Rotation * Math.PI / 180.0;
             double cos = Math.Cos(theta);
             double sin = Math.Sin(theta);
-            nw = Rotate(nw, cinema, cos, sin);
-            ne = Rotate(ne, cinema, cos, sin);
-            se = Rotate(se, cinema, cos, sin);
-            sw = Rotate(sw, cinema, cos, sin);
+            nw = Rotate(nw, centru, cos, sin);
+            ne = Rotate(ne, centru, cos, sin);
+            se = Rotate(se, centru, cos, sin);
+            sw = Rotate(sw, centru, cos, sin);
         }
 
         double minX = Math.Min(Math.Min(nw.X, ne.X), Math.Min(se.X, sw.X));

@@ -68,7 +68,7 @@ public static class RaportVerificareSector
 		XFont fontSectiune = new XFont(cal.MO(), 11, XFontStyleEx.Bold);
 		XFont fontCap = new XFont(cal.MO(), 10, XFontStyleEx.Bold);
 		XFont fontRand = new XFont(cal.MO(), 10, XFontStyleEx.Regular);
-		XPen peniel = new XPen(XColor.FromArgb(120, 120, 120), 0.8);
+		XPen creionLinie = new XPen(XColor.FromArgb(120, 120, 120), 0.8);
 		XBrush estompat = new XSolidBrush(XColor.FromArgb(110, 110, 110));
 
 		using PdfDocument pdf = new PdfDocument();
@@ -148,7 +148,7 @@ public static class RaportVerificareSector
 
 		gfx.DrawString(cal.aCt(), fontTitlu, XBrushes.Black, new XRect(0, y, latime, fontTitlu.GetHeight() + 4), XStringFormats.TopCenter);
 		y += fontTitlu.GetHeight() + 10;
-		gfx.DrawLine(peniel, 50, y, latime - 50, y);
+		gfx.DrawLine(creionLinie, 50, y, latime - 50, y);
 		y += 10;
 
 		// The three lists partition the results: those with a remark, then those without a remark

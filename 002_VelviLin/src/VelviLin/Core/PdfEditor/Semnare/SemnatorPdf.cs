@@ -52,9 +52,9 @@ public static class SemnatorPdf
         bool aratata = !dreptunghi.IsEmpty && dreptunghi.Width > 1 && dreptunghi.Height > 1;
         int rotatie = str.Rotatie(paginaDict);
 
-        ObRef? feriga = null;
+        ObRef? formaAspect = null;
         if (aratata && cerere.Aspect is not null)
-            feriga = AdaugaFeriga(ss, cerere.Aspect, dreptunghi, rotatie);
+            formaAspect = AdaugaFormaAspect(ss, cerere.Aspect, dreptunghi, rotatie);
 
         if (camp is null)
         {
@@ -71,9 +71,9 @@ public static class SemnatorPdf
                 [cal.pm()] = paginaRef,
                 [cal.aEV()] = new ObRef(xrefSectiune, 0),
             };
-            if (feriga is not null)
+            if (formaAspect is not null)
             {
-                campNou[cal.aEv()] = new ObDictionar { [cal.mD()] = feriga };
+                campNou[cal.aEv()] = new ObDictionar { [cal.mD()] = formaAspect };
                 if (rotatie != 0)
                     campNou[cal.aEW()] = new ObDictionar { [cal.aEF()] = ObNumar.Din(rotatie) };
             }
@@ -92,8 +92,8 @@ public static class SemnatorPdf
             // Otherwise it goes on the widget object, which is written separately.
             if (camp.ObiectWidget == camp.Obiect)
             {
-                if (feriga is not null)
-                    campDict[cal.aEv()] = new ObDictionar { [cal.mD()] = feriga };
+                if (formaAspect is not null)
+                    campDict[cal.aEv()] = new ObDictionar { [cal.mD()] = formaAspect };
                 ss.Adauga(campRef.Numar, campDict, campRef.Generatie);
             }
             else
@@ -103,8 +103,8 @@ public static class SemnatorPdf
                 // The widget is assumed to exist because it comes from the field list that was
                 // read. A null here would raise a NullReferenceException.
                 var widgetDict = str.Dictionar(widgetRef)!.Copie();
-                if (feriga is not null)
-                    widgetDict[cal.aEv()] = new ObDictionar { [cal.mD()] = feriga };
+                if (formaAspect is not null)
+                    widgetDict[cal.aEv()] = new ObDictionar { [cal.mD()] = formaAspect };
                 ss.Adauga(widgetRef.Numar, widgetDict, widgetRef.Generatie);
             }
             AdaugaLaFields(str, ss, null);
@@ -294,7 +294,7 @@ public static class SemnatorPdf
 
     /// <summary>XObject Form cu aspectul vizibil: conținutul primei pagini din PDF-ul produs de
     /// <paramref name="aspect"/>, cu resursele copiate; rotația paginii se compensează prin matrice.</summary>
-    private static ObRef AdaugaFeriga(Ansamblu ss, Func<Size, byte[]> aspect, Rect dreptunghi, int rotatie)
+    private static ObRef AdaugaFormaAspect(Ansamblu ss, Func<Size, byte[]> aspect, Rect dreptunghi, int rotatie)
     {
         // At 90 or 270 degrees the appearance is drawn in the rotated system, with width and
         // height swapped, and the matrix below rotates it back onto the page.
@@ -344,7 +344,7 @@ public static class SemnatorPdf
         }
 
         var resurse = csPagina.Mostenit(dictPagina, cal.aeg()) is ObDictionar r0 ? (ObDictionar)Copiaza(r0) : new ObDictionar();
-        var xojb = new ObDictionar
+        var xobj = new ObDictionar
         {
             [cal.aEr()] = new ObNume(cal.aeH()),
             [cal.aEs()] = new ObNume(cal.aeh()),
@@ -364,10 +364,10 @@ public static class SemnatorPdf
             _ => null,
         };
         if (matrice is not null)
-            xojb[cal.aej()] = new ObTablou(matrice.Select(x => (ObPdf)ObNumar.Din(x)));
-        var refXojb = new ObRef(ss.Rezerva(), 0);
-        ss.Adauga(refXojb.Numar, new ObFlux(xojb, Deflate(ms.ToArray())), 0);
-        return refXojb;
+            xobj[cal.aej()] = new ObTablou(matrice.Select(x => (ObPdf)ObNumar.Din(x)));
+        var refXobj = new ObRef(ss.Rezerva(), 0);
+        ss.Adauga(refXobj.Numar, new ObFlux(xobj, Deflate(ms.ToArray())), 0);
+        return refXobj;
     }
 
     private static byte[] Deflate(byte[] date)

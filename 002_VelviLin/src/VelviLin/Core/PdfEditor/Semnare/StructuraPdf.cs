@@ -211,9 +211,9 @@ namespace VelviLin.Core.PdfEditor.Semnare
                 try
                 {
                     CititorObiecte ct = new(_o, tr + 7);
-                    if (ct.Citeste() is ObDictionar tream)
+                    if (ct.Citeste() is ObDictionar trailer)
                     {
-                        Trailer = tream;
+                        Trailer = trailer;
                     }
                 }
                 catch (FormatException)

@@ -204,8 +204,8 @@ public static class RasterVectorizare
                 break;
             }
             // Fâșia curentă, convertită la tonuri de gri (Gray8).
-            var striepRegion = new CroppedBitmap(bgra, new Int32Rect(x0, srcY0, width, srcH));
-            var gray = new FormatConvertedBitmap(striepRegion, PixelFormats.Gray8, null, 0);
+            var stripRegion = new CroppedBitmap(bgra, new Int32Rect(x0, srcY0, width, srcH));
+            var gray = new FormatConvertedBitmap(stripRegion, PixelFormats.Gray8, null, 0);
             gray.CopyPixels(fasie, width, 0);
 
             for (int fvy = 0; fvy < vh0; fvy++)

@@ -230,10 +230,10 @@ namespace VelviLin.Core.PdfEditor
 
             // Calculeaza noul index tinta (in coord. dupa scoaterea tuturor celor mutate).
             // _la e index in collectia curenta (cu toate inca prezente).
-            var nrMutateInFataVection = _initial.Count(x => x.Index < _la);
+            var nrMutateInFata = _initial.Count(x => x.Index < _la);
             // Pages being moved that sit before the target leave a gap, so the target drops by
             // that many. Example: moving pages 1 and 2 to 5 gives a target of 3.
-            _destinatie = _la - nrMutateInFataVection;
+            _destinatie = _la - nrMutateInFata;
 
             // Scoate toate mutate (in ordinea pozitiilor initiale)
             foreach (var (_, item) in _initial)

@@ -145,7 +145,7 @@ public static class ValidatorCgxml
         {
             // Address changes are grouped by reference, not by value, so two equal-looking
             // addresses of different owners keep separate suggestions.
-            var grupsi = simul.Schimbari
+            var grupuri = simul.Schimbari
                 .Where(s => s.Obiect is Address)
                 .GroupBy(s => s.Obiect, ReferenceEqualityComparer.Instance)
                 .ToDictionary(g => g.Key, g => g.ToList(), ReferenceEqualityComparer.Instance!);
@@ -157,7 +157,7 @@ public static class ValidatorCgxml
                     // Only the first change of an address emits the suggestion; removing its group
                     // here makes the later changes of the same address skip, so each address
                     // yields exactly one Informare covering all its changes.
-                    if (!grupsi.Remove(adresa, out var grupul))
+                    if (!grupuri.Remove(adresa, out var grupul))
                         continue;
                     var evm = harta.TryGetValue(adresa, out var e) ? e as AdresaVM : null;
                     rezultat.Probleme.Add(new Problema(

@@ -215,8 +215,8 @@ internal static class AdnotariStraine
         PdfiumNative.FPDFPageObj_GetMatrix(imagine, out FPDF_MATRIX_ vechi);
         // A matrix with only A=w and D=h scales the unit image square to w×h, so a 300×200 image
         // renders at 300×200 pixels.
-        FPDF_MATRIX_ limpede = new FPDF_MATRIX_ { A = w, D = h };
-        PdfiumNative.FPDFPageObj_SetMatrix(imagine, ref limpede);
+        FPDF_MATRIX_ scalare = new FPDF_MATRIX_ { A = w, D = h };
+        PdfiumNative.FPDFPageObj_SetMatrix(imagine, ref scalare);
 
         nint cadru = PdfiumNative.FPDFImageObj_GetRenderedBitmap(document, pagina, imagine);
         // The old matrix is put back before the null check, so the document keeps its original

@@ -26,322 +26,322 @@ namespace VelviLin.Core.PdfEditor.Adnotari
         public const string CheieDate = "VelviLinAdnotare";
 
         /// <summary>Cheia ca octeți ASCII terminați cu zero, cum o așteaptă PDFium.</summary>
-        public static byte[] CheieAscii(string z) => System.Text.Encoding.ASCII.GetBytes(z + (char)0);
+        public static byte[] CheieAscii(string cheie) => System.Text.Encoding.ASCII.GetBytes(cheie + (char)0);
 
         /// <summary>Adnotările compozite, desenate cu PdfSharp pe o pagină proprie.</summary>
-        public static bool EsteCompusa(Adnotari.Adnotare z) =>
-            z.Tip is TipAdnotare.CasetaText or TipAdnotare.Stampila
+        public static bool EsteCompusa(Adnotari.Adnotare adnotare) =>
+            adnotare.Tip is TipAdnotare.CasetaText or TipAdnotare.Stampila
                 or TipAdnotare.Imagine or TipAdnotare.Semnatura;
 
         /// <summary>Un PDF cu câte o pagină, de mărimea cadrului, pentru fiecare
         /// adnotare compozită; indicele paginii ei intră în dicționar.</summary>
-        public static byte[] PaginiCompuse(IEnumerable<Adnotare> z, Dictionary<Adnotare, int> aa)
+        public static byte[] PaginiCompuse(IEnumerable<Adnotare> adnotari, Dictionary<Adnotare, int> indexAspect)
         {
             // Only composite annotations get a page. With none, the result is null and the
             // dictionary is left unchanged.
-            var ab = z.Where(EsteCompusa).ToList();
-            if (ab.Count == 0) return null;
+            var compuse = adnotari.Where(EsteCompusa).ToList();
+            if (compuse.Count == 0) return null;
 
             // This is set before any font is created on the pages below.
             GlobalFontSettings.UseWindowsFontsUnderWindows = true;
-            using (var ac = new PdfDocument())
+            using (var pdf = new PdfDocument())
             {
-                foreach (Adnotari.Adnotare af in ab)
+                foreach (Adnotari.Adnotare adnotare in compuse)
                 {
-                    Size ag = af.MarimeCadru;
-                    PdfPage al = ac.AddPage();
+                    Size marime = adnotare.MarimeCadru;
+                    PdfPage pagina = pdf.AddPage();
                     // Each side is at least 1 point, so an empty frame still gives a valid page.
-                    al.Width = XUnit.FromPoint(Math.Max(1, ag.Width));
-                    al.Height = XUnit.FromPoint(Math.Max(1, ag.Height));
-                    using (XGraphics ah = XGraphics.FromPdfPage(al))
-                        DeseneazaCompusa(ah, af, ag);
+                    pagina.Width = XUnit.FromPoint(Math.Max(1, marime.Width));
+                    pagina.Height = XUnit.FromPoint(Math.Max(1, marime.Height));
+                    using (XGraphics gfx = XGraphics.FromPdfPage(pagina))
+                        DeseneazaCompusa(gfx, adnotare, marime);
                     // The page index is recorded per annotation and later used to graft that page
                     // into the annotation's frame.
-                    aa[af] = ac.PageCount - 1;
+                    indexAspect[adnotare] = pdf.PageCount - 1;
                 }
 
-                using var ad = new MemoryStream();
-                ac.Save(ad, false);
-                return ad.ToArray();
+                using var flux = new MemoryStream();
+                pdf.Save(flux, false);
+                return flux.ToArray();
             }
         }
 
         /// <summary>Culoarea cu alfa înmulțit cu opacitatea.</summary>
-        private static XColor LaXColor(Color z, double aa = 1)
-            => XColor.FromArgb((int)Math.Round(z.A * aa), z.R, z.G, z.B);
+        private static XColor LaXColor(Color culoare, double opacitate = 1)
+            => XColor.FromArgb((int)Math.Round(culoare.A * opacitate), culoare.R, culoare.G, culoare.B);
 
         /// <summary>Fontul adnotării, cu aldine și cursive; la un font care nu se
         /// poate crea, fontul implicit.</summary>
-        private static XFont FontPentru(Adnotari.Adnotare z, double aa)
+        private static XFont FontPentru(Adnotari.Adnotare adnotare, double marime)
         {
-            XFontStyleEx ab = z.Aldin
-                ? (z.Cursiv ? XFontStyleEx.BoldItalic : XFontStyleEx.Bold)
-                : (z.Cursiv ? XFontStyleEx.Italic : XFontStyleEx.Regular);
+            XFontStyleEx stil = adnotare.Aldin
+                ? (adnotare.Cursiv ? XFontStyleEx.BoldItalic : XFontStyleEx.Bold)
+                : (adnotare.Cursiv ? XFontStyleEx.Italic : XFontStyleEx.Regular);
             // The size is at least 0.5. A font family that cannot be created falls back to the
             // configured PDF font with the same style.
-            try { return new XFont(z.Font, Math.Max(0.5, aa), ab); }
-            catch (Exception) { return new XFont(ConfigurariManager.FontPdf, Math.Max(0.5, aa), ab); }
+            try { return new XFont(adnotare.Font, Math.Max(0.5, marime), stil); }
+            catch (Exception) { return new XFont(ConfigurariManager.FontPdf, Math.Max(0.5, marime), stil); }
         }
 
         /// <summary>Conținutul adnotărilor compozite: cutia cu textul ei, stampila
         /// cu rândurile ei și imaginea, exact cum le arată ecranul.</summary>
-        private static void DeseneazaCompusa(XGraphics z, Adnotari.Adnotare aa, Size ab)
+        private static void DeseneazaCompusa(XGraphics gfx, Adnotari.Adnotare adnotare, Size marime)
         {
-            switch (aa.Tip)
+            switch (adnotare.Tip)
             {
                 case TipAdnotare.CasetaText:
                     {
-                        var ad = new XRect(0, 0, ab.Width, ab.Height);
-                        XPen ae = aa.CuloareChenar is Color af && aa.Grosime > 0
-                            ? new XPen(LaXColor(af), aa.Grosime) : null;
+                        var cutie = new XRect(0, 0, marime.Width, marime.Height);
+                        XPen creion = adnotare.CuloareChenar is Color culoareChenar && adnotare.Grosime > 0
+                            ? new XPen(LaXColor(culoareChenar), adnotare.Grosime) : null;
                         // With a border, the box moves in by half the border width so the stroke
                         // stays inside the frame.
-                        if (ae != null) ad.Inflate(-aa.Grosime / 2, -aa.Grosime / 2);
-                        if (aa.Umplere is Color ag && ae != null)
-                            z.DrawRectangle(ae, new XSolidBrush(LaXColor(ag)), ad);
-                        else if (aa.Umplere is Color ah)
-                            z.DrawRectangle(new XSolidBrush(LaXColor(ah)), ad);
-                        else if (ae != null) z.DrawRectangle(ae, ad);
-                        DeseneazaRanduri(z, aa, AsezareText.Caseta(aa, ab.Width), aa.MarimeFont);
+                        if (creion != null) cutie.Inflate(-adnotare.Grosime / 2, -adnotare.Grosime / 2);
+                        if (adnotare.Umplere is Color umplere && creion != null)
+                            gfx.DrawRectangle(creion, new XSolidBrush(LaXColor(umplere)), cutie);
+                        else if (adnotare.Umplere is Color doarUmplere)
+                            gfx.DrawRectangle(new XSolidBrush(LaXColor(doarUmplere)), cutie);
+                        else if (creion != null) gfx.DrawRectangle(creion, cutie);
+                        DeseneazaRanduri(gfx, adnotare, AsezareText.Caseta(adnotare, marime.Width), adnotare.MarimeFont);
                         break;
                     }
                 case TipAdnotare.Stampila:
-                    var (aj, ak, al, am) = DesenatorAdnotari.ChenarStampila(ab);
-                    z.DrawRoundedRectangle(
-                        new XPen(LaXColor(aa.Culoare, aa.Opacitate), al),
-                        new XRect(aj.X, aj.Y, aj.Width, aj.Height),
-                        new XSize(2 * am, 2 * am));
-                    z.DrawRoundedRectangle(
-                        new XPen(LaXColor(aa.Culoare, aa.Opacitate), al / 2),
-                        new XRect(ak.X, ak.Y, ak.Width, ak.Height),
-                        new XSize(1.4 * am, 1.4 * am));
-                    (List<RandText> an, double ao) = AsezareText.Stampila(aa, ab);
-                    DeseneazaRanduri(z, aa, an, ao);
+                    var (exterior, interior, grosime, raza) = DesenatorAdnotari.ChenarStampila(marime);
+                    gfx.DrawRoundedRectangle(
+                        new XPen(LaXColor(adnotare.Culoare, adnotare.Opacitate), grosime),
+                        new XRect(exterior.X, exterior.Y, exterior.Width, exterior.Height),
+                        new XSize(2 * raza, 2 * raza));
+                    gfx.DrawRoundedRectangle(
+                        new XPen(LaXColor(adnotare.Culoare, adnotare.Opacitate), grosime / 2),
+                        new XRect(interior.X, interior.Y, interior.Width, interior.Height),
+                        new XSize(1.4 * raza, 1.4 * raza));
+                    (List<RandText> randuri, double marimeFont) = AsezareText.Stampila(adnotare, marime);
+                    DeseneazaRanduri(gfx, adnotare, randuri, marimeFont);
                     break;
                 case TipAdnotare.Imagine:
                 case TipAdnotare.Semnatura:
-                    byte[] ap = aa.Imagine;
+                    byte[] imagine = adnotare.Imagine;
                     // A missing or empty image leaves the page blank.
-                    if (ap?.Length > 0)
+                    if (imagine?.Length > 0)
                     {
-                        using var aq = new MemoryStream(ap);
-                        using XImage ar = XImage.FromStream(aq);
-                        z.DrawImage(ar, 0, 0, ab.Width, ab.Height);
+                        using var flux = new MemoryStream(imagine);
+                        using XImage imagineDecodata = XImage.FromStream(flux);
+                        gfx.DrawImage(imagineDecodata, 0, 0, marime.Width, marime.Height);
                     }
                     break;
             }
         }
 
-        private static void DeseneazaRanduri(XGraphics z, Adnotari.Adnotare aa, List<RandText> ab, double ac)
+        private static void DeseneazaRanduri(XGraphics gfx, Adnotari.Adnotare adnotare, List<RandText> randuri, double marimeFont)
         {
-            XFont ad = FontPentru(aa, ac);
-            var ae = new XSolidBrush(LaXColor(
-                aa.Culoare,
-                aa.Tip == TipAdnotare.Stampila ? aa.Opacitate : 1));
-            foreach (RandText af in ab)
+            XFont font = FontPentru(adnotare, marimeFont);
+            var pensula = new XSolidBrush(LaXColor(
+                adnotare.Culoare,
+                adnotare.Tip == TipAdnotare.Stampila ? adnotare.Opacitate : 1));
+            foreach (RandText rand in randuri)
             {
                 // Empty lines are skipped, but they keep their place because each line carries its
                 // own baseline.
-                if (af.Text.Length == 0) continue;
-                z.DrawString(af.Text, ad, ae,
-                    new XPoint(af.X, af.Baza),
+                if (rand.Text.Length == 0) continue;
+                gfx.DrawString(rand.Text, font, pensula,
+                    new XPoint(rand.X, rand.Baza),
                     XStringFormats.BaseLineLeft);
             }
         }
 
-        private static FS_MATRIX MatriceCadru(Adnotari.Adnotare z)
+        private static FS_MATRIX MatriceCadru(Adnotari.Adnotare adnotare)
         {
-            Matrix aa = z.CadruLaPdf();
-            double ab = z.MarimeCadru.Height;
+            Matrix cadru = adnotare.CadruLaPdf();
+            double inaltime = adnotare.MarimeCadru.Height;
             // The frame uses y pointing down while the page uses y pointing up. The second column
             // is negated and the offset is moved by the frame height. For the identity matrix and
             // a height of 100, this gives A=1, D=-1, F=100, so frame y=0 lands at page y=100.
             return new FS_MATRIX
             {
-                A = (float)aa.M11, B = (float)aa.M12,
-                C = (float)-aa.M21, D = (float)-aa.M22,
-                E = (float)(aa.OffsetX + ab * aa.M21),
-                F = (float)(aa.OffsetY + ab * aa.M22)
+                A = (float)cadru.M11, B = (float)cadru.M12,
+                C = (float)-cadru.M21, D = (float)-cadru.M22,
+                E = (float)(cadru.OffsetX + inaltime * cadru.M21),
+                F = (float)(cadru.OffsetY + inaltime * cadru.M22)
             };
         }
 
         /// <summary>Pagina adnotării compozite din documentul de copii, adusă ca
         /// obiect Form XObject și așezată pe cadrul adnotării.</summary>
-        private static nint GrefeazaPagina(nint z, nint aa, int ab, Adnotari.Adnotare ac)
+        private static nint GrefeazaPagina(nint document, nint docAspecte, int indexPagina, Adnotari.Adnotare adnotare)
         {
-            nint ad = Pdfium.FPDF_NewXObjectFromPage(z, aa, ab);
-            if (ad == nint.Zero)
+            nint xobj = Pdfium.FPDF_NewXObjectFromPage(document, docAspecte, indexPagina);
+            if (xobj == nint.Zero)
                 throw new InvalidOperationException(
-                    "PDFium nu a desenat adnotarea " + Adnotari.Adnotare.Nume(ac.Tip) + ".");
-            nint ae;
-            try { ae = Pdfium.FPDF_NewFormObjectFromXObject(ad); }
-            finally { Pdfium.FPDF_CloseXObject(ad); }
-            if (ae == nint.Zero)
+                    "PDFium nu a desenat adnotarea " + Adnotari.Adnotare.Nume(adnotare.Tip) + ".");
+            nint forma;
+            try { forma = Pdfium.FPDF_NewFormObjectFromXObject(xobj); }
+            finally { Pdfium.FPDF_CloseXObject(xobj); }
+            if (forma == nint.Zero)
                 throw new InvalidOperationException(
-                    "PDFium nu a desenat adnotarea " + Adnotari.Adnotare.Nume(ac.Tip) + ".");
-            FS_MATRIX af = MatriceCadru(ac);
-            Pdfium.FPDFPageObj_SetMatrix(ae, ref af);
-            return ae;
+                    "PDFium nu a desenat adnotarea " + Adnotari.Adnotare.Nume(adnotare.Tip) + ".");
+            FS_MATRIX matrice = MatriceCadru(adnotare);
+            Pdfium.FPDFPageObj_SetMatrix(forma, ref matrice);
+            return forma;
         }
 
         /// <summary>Un nivel de alfa, cu plafonare silențioasă.</summary>
-        private static uint Alfa(double z) => (uint)Math.Clamp(Math.Round(255 * z), 0, 255);
+        private static uint Alfa(double opacitate) => (uint)Math.Clamp(Math.Round(255 * opacitate), 0, 255);
 
-        private static nint CaleNoua(Point z)
+        private static nint CaleNoua(Point punct)
         {
-            nint aa = Pdfium.FPDFPageObj_CreateNewPath((float)z.X, (float)z.Y);
-            if (aa == nint.Zero)
+            nint cale = Pdfium.FPDFPageObj_CreateNewPath((float)punct.X, (float)punct.Y);
+            if (cale == nint.Zero)
                 throw new InvalidOperationException("PDFium nu îți pune pe pagină desenul.");
-            return aa;
+            return cale;
         }
 
-        private static void SeteazaContur(nint z, Color aa, double ab, double ac, bool ad)
+        private static void SeteazaContur(nint cale, Color culoare, double opacitate, double grosime, bool rotunjit)
         {
-            Pdfium.FPDFPageObj_SetStrokeColor(z, aa.R, aa.G, aa.B, Alfa(ab));
+            Pdfium.FPDFPageObj_SetStrokeColor(cale, culoare.R, culoare.G, culoare.B, Alfa(opacitate));
             // The width is at least 0.1, so a zero or negative width still draws.
-            Pdfium.FPDFPageObj_SetStrokeWidth(z, (float)Math.Max(0.1, ac));
-            if (ad)
+            Pdfium.FPDFPageObj_SetStrokeWidth(cale, (float)Math.Max(0.1, grosime));
+            if (rotunjit)
             {
                 // A join and cap of 1 give round joins and ends, used only for freehand and line
                 // strokes.
-                Pdfium.FPDFPageObj_SetLineJoin(z, 1);
-                Pdfium.FPDFPageObj_SetLineCap(z, 1);
+                Pdfium.FPDFPageObj_SetLineJoin(cale, 1);
+                Pdfium.FPDFPageObj_SetLineCap(cale, 1);
             }
         }
 
-        private static void TraseazaElipsa(nint z, Rect aa)
+        private static void TraseazaElipsa(nint cale, Rect dreptunghi)
         {
-            double ab = aa.X + aa.Width / 2, ac = aa.Y + aa.Height / 2,
-                   ad = aa.Width / 2, ae = aa.Height / 2;
-            Pdfium.FPDFPath_MoveTo(z, (float)(ab + ad), (float)ac);
+            double cx = dreptunghi.X + dreptunghi.Width / 2, cy = dreptunghi.Y + dreptunghi.Height / 2,
+                   rx = dreptunghi.Width / 2, ry = dreptunghi.Height / 2;
+            Pdfium.FPDFPath_MoveTo(cale, (float)(cx + rx), (float)cy);
             // The four cubic curves use the standard 0.5522847498 factor to approximate each
             // quarter of the ellipse.
-            Pdfium.FPDFPath_BezierTo(z, (float)(ab + ad), (float)(ac + 0.5522847498 * ae), (float)(ab + 0.5522847498 * ad), (float)(ac + ae), (float)ab, (float)(ac + ae));
-            Pdfium.FPDFPath_BezierTo(z, (float)(ab - 0.5522847498 * ad), (float)(ac + ae), (float)(ab - ad), (float)(ac + 0.5522847498 * ae), (float)(ab - ad), (float)ac);
-            Pdfium.FPDFPath_BezierTo(z, (float)(ab - ad), (float)(ac - 0.5522847498 * ae), (float)(ab - 0.5522847498 * ad), (float)(ac - ae), (float)ab, (float)(ac - ae));
-            Pdfium.FPDFPath_BezierTo(z, (float)(ab + 0.5522847498 * ad), (float)(ac - ae), (float)(ab + ad), (float)(ac - 0.5522847498 * ae), (float)(ab + ad), (float)ac);
-            Pdfium.FPDFPath_Close(z);
+            Pdfium.FPDFPath_BezierTo(cale, (float)(cx + rx), (float)(cy + 0.5522847498 * ry), (float)(cx + 0.5522847498 * rx), (float)(cy + ry), (float)cx, (float)(cy + ry));
+            Pdfium.FPDFPath_BezierTo(cale, (float)(cx - 0.5522847498 * rx), (float)(cy + ry), (float)(cx - rx), (float)(cy + 0.5522847498 * ry), (float)(cx - rx), (float)cy);
+            Pdfium.FPDFPath_BezierTo(cale, (float)(cx - rx), (float)(cy - 0.5522847498 * ry), (float)(cx - 0.5522847498 * rx), (float)(cy - ry), (float)cx, (float)(cy - ry));
+            Pdfium.FPDFPath_BezierTo(cale, (float)(cx + 0.5522847498 * rx), (float)(cy - ry), (float)(cx + rx), (float)(cy - 0.5522847498 * ry), (float)(cx + rx), (float)cy);
+            Pdfium.FPDFPath_Close(cale);
         }
 
-        private static void TraseazaDreptunghi(nint z, Rect aa)
+        private static void TraseazaDreptunghi(nint cale, Rect dreptunghi)
         {
-            Pdfium.FPDFPath_MoveTo(z, (float)aa.X, (float)aa.Y);
-            Pdfium.FPDFPath_LineTo(z, (float)aa.Right, (float)aa.Y);
-            Pdfium.FPDFPath_LineTo(z, (float)aa.Right, (float)aa.Bottom);
-            Pdfium.FPDFPath_LineTo(z, (float)aa.X, (float)aa.Bottom);
-            Pdfium.FPDFPath_Close(z);
+            Pdfium.FPDFPath_MoveTo(cale, (float)dreptunghi.X, (float)dreptunghi.Y);
+            Pdfium.FPDFPath_LineTo(cale, (float)dreptunghi.Right, (float)dreptunghi.Y);
+            Pdfium.FPDFPath_LineTo(cale, (float)dreptunghi.Right, (float)dreptunghi.Bottom);
+            Pdfium.FPDFPath_LineTo(cale, (float)dreptunghi.X, (float)dreptunghi.Bottom);
+            Pdfium.FPDFPath_Close(cale);
         }
 
         /// <summary>Obiectele de desen PDFium ale adnotării, în coordonatele
         /// paginii. Pentru notiță și pentru adnotările compozite nu întoarce
         /// nimic.</summary>
-        public static List<nint> ObiecteDesen(Adnotari.Adnotare z)
+        public static List<nint> ObiecteDesen(Adnotari.Adnotare adnotare)
         {
-            var aa = new List<nint>();
-            switch (z.Tip)
+            var obiecte = new List<nint>();
+            switch (adnotare.Tip)
             {
                 case TipAdnotare.Cerneala:
                 case TipAdnotare.Linie:
                 case TipAdnotare.Sageata:
-                    List<Point[]> ac = z.Trasee.Where(ab => ab.Length > 0).ToList();
-                    if (ac.Count == 0) break;
+                    List<Point[]> trasee = adnotare.Trasee.Where(t => t.Length > 0).ToList();
+                    if (trasee.Count == 0) break;
                     // All strokes share one path, so the whole annotation gets one stroke colour
                     // and width.
-                    nint ad = CaleNoua(ac[0][0]);
-                    foreach (Point[] af in ac)
+                    nint cale = CaleNoua(trasee[0][0]);
+                    foreach (Point[] traseu in trasee)
                     {
-                        Point[] ag = af;
-                        if (z.Tip == TipAdnotare.Sageata && af.Length == 2)
+                        Point[] puncte = traseu;
+                        if (adnotare.Tip == TipAdnotare.Sageata && traseu.Length == 2)
                         {
-                            Vector ah = af[1] - af[0];
-                            if (ah.Length > 1e-6)
-                                ag = [af[0], af[1] - ah / ah.Length * Math.Min(ah.Length, z.LungimeVarf * 0.8)];
+                            Vector directie = traseu[1] - traseu[0];
+                            if (directie.Length > 1e-6)
+                                puncte = [traseu[0], traseu[1] - directie / directie.Length * Math.Min(directie.Length, adnotare.LungimeVarf * 0.8)];
                         }
-                        Pdfium.FPDFPath_MoveTo(ad, (float)ag[0].X, (float)ag[0].Y);
-                        if (ag.Length == 1)
-                            Pdfium.FPDFPath_LineTo(ad, (float)(ag[0].X + 0.01), (float)ag[0].Y);
-                        foreach (Point ai in ag.Skip(1))
-                            Pdfium.FPDFPath_LineTo(ad, (float)ai.X, (float)ai.Y);
+                        Pdfium.FPDFPath_MoveTo(cale, (float)puncte[0].X, (float)puncte[0].Y);
+                        if (puncte.Length == 1)
+                            Pdfium.FPDFPath_LineTo(cale, (float)(puncte[0].X + 0.01), (float)puncte[0].Y);
+                        foreach (Point punct in puncte.Skip(1))
+                            Pdfium.FPDFPath_LineTo(cale, (float)punct.X, (float)punct.Y);
                     }
-                    SeteazaContur(ad, z.Culoare, z.Opacitate, z.Grosime, true);
-                    Pdfium.FPDFPath_SetDrawMode(ad, 0, 1);
-                    aa.Add(ad);
+                    SeteazaContur(cale, adnotare.Culoare, adnotare.Opacitate, adnotare.Grosime, true);
+                    Pdfium.FPDFPath_SetDrawMode(cale, 0, 1);
+                    obiecte.Add(cale);
                     // Only the first stroke gets a head, and only when it has exactly two points.
-                    if (z.Tip == TipAdnotare.Sageata && z.Trasee.Count > 0 && z.Trasee[0].Length == 2)
+                    if (adnotare.Tip == TipAdnotare.Sageata && adnotare.Trasee.Count > 0 && adnotare.Trasee[0].Length == 2)
                     {
-                        Point[] aj = DesenatorAdnotari.PuncteVarf(z, z.Trasee[0][0], z.Trasee[0][1]);
-                        nint ak = CaleNoua(aj[0]);
-                        Pdfium.FPDFPath_LineTo(ak, (float)aj[1].X, (float)aj[1].Y);
-                        Pdfium.FPDFPath_LineTo(ak, (float)aj[2].X, (float)aj[2].Y);
-                        Pdfium.FPDFPath_Close(ak);
-                        Pdfium.FPDFPageObj_SetFillColor(ak, z.Culoare.R, z.Culoare.G, z.Culoare.B, Alfa(z.Opacitate));
-                        Pdfium.FPDFPath_SetDrawMode(ak, 2, 0);
-                        aa.Add(ak);
+                        Point[] varf = DesenatorAdnotari.PuncteVarf(adnotare, adnotare.Trasee[0][0], adnotare.Trasee[0][1]);
+                        nint caleVarf = CaleNoua(varf[0]);
+                        Pdfium.FPDFPath_LineTo(caleVarf, (float)varf[1].X, (float)varf[1].Y);
+                        Pdfium.FPDFPath_LineTo(caleVarf, (float)varf[2].X, (float)varf[2].Y);
+                        Pdfium.FPDFPath_Close(caleVarf);
+                        Pdfium.FPDFPageObj_SetFillColor(caleVarf, adnotare.Culoare.R, adnotare.Culoare.G, adnotare.Culoare.B, Alfa(adnotare.Opacitate));
+                        Pdfium.FPDFPath_SetDrawMode(caleVarf, 2, 0);
+                        obiecte.Add(caleVarf);
                     }
                     break;
                 case TipAdnotare.Dreptunghi:
                 case TipAdnotare.Elipsa:
                 case TipAdnotare.Acoperire:
-                    Rect al = z.Dreptunghi;
-                    double am = z.Tip == TipAdnotare.Acoperire ? 0 : z.Grosime;
+                    Rect cutie = adnotare.Dreptunghi;
+                    double grosime = adnotare.Tip == TipAdnotare.Acoperire ? 0 : adnotare.Grosime;
                     // Moving the edges in by half the width keeps the stroke inside the rectangle.
                     // A 10×10 box with a width of 4 draws a 6×6 path at offset 2. If the box
                     // collapses, the unshrunk rectangle is used.
-                    if (am > 0) al.Inflate(-am / 2, -am / 2);
-                    if (al.Width <= 0 || al.Height <= 0) al = z.Dreptunghi;
+                    if (grosime > 0) cutie.Inflate(-grosime / 2, -grosime / 2);
+                    if (cutie.Width <= 0 || cutie.Height <= 0) cutie = adnotare.Dreptunghi;
                     // The cover shape is always filled, white unless a fill is set, and has no
                     // border.
-                    Color? ap = z.Tip == TipAdnotare.Acoperire
-                        ? z.Umplere ?? Colors.White : z.Umplere;
-                    if (ap != null || am > 0)
+                    Color? umplere = adnotare.Tip == TipAdnotare.Acoperire
+                        ? adnotare.Umplere ?? Colors.White : adnotare.Umplere;
+                    if (umplere != null || grosime > 0)
                     {
-                        nint aq = CaleNoua(al.TopLeft);
-                        if (z.Tip == TipAdnotare.Elipsa) TraseazaElipsa(aq, al);
-                        else TraseazaDreptunghi(aq, al);
-                        if (ap is Color ar)
-                            Pdfium.FPDFPageObj_SetFillColor(aq, ar.R, ar.G, ar.B, Alfa(z.Opacitate));
-                        if (am > 0)
-                            SeteazaContur(aq, z.Culoare, z.Opacitate, am, false);
+                        nint caleForma = CaleNoua(cutie.TopLeft);
+                        if (adnotare.Tip == TipAdnotare.Elipsa) TraseazaElipsa(caleForma, cutie);
+                        else TraseazaDreptunghi(caleForma, cutie);
+                        if (umplere is Color culoareUmplere)
+                            Pdfium.FPDFPageObj_SetFillColor(caleForma, culoareUmplere.R, culoareUmplere.G, culoareUmplere.B, Alfa(adnotare.Opacitate));
+                        if (grosime > 0)
+                            SeteazaContur(caleForma, adnotare.Culoare, adnotare.Opacitate, grosime, false);
                         // Fill mode 2 fills only when there is a fill colour, and the stroke is
                         // drawn only when the width is positive.
-                        Pdfium.FPDFPath_SetDrawMode(aq, ap.HasValue ? 2 : 0, am > 0 ? 1 : 0);
-                        aa.Add(aq);
+                        Pdfium.FPDFPath_SetDrawMode(caleForma, umplere.HasValue ? 2 : 0, grosime > 0 ? 1 : 0);
+                        obiecte.Add(caleForma);
                     }
                     break;
                 case TipAdnotare.Evidentiere:
-                    foreach (Rect as_ in z.Zone)
+                    foreach (Rect zona in adnotare.Zone)
                     {
-                        nint at = CaleNoua(as_.TopLeft);
-                        TraseazaDreptunghi(at, as_);
-                        Pdfium.FPDFPageObj_SetFillColor(at, z.Culoare.R, z.Culoare.G, z.Culoare.B, Alfa(z.Opacitate));
-                        Pdfium.FPDFPageObj_SetBlendMode(at, CheieAscii("Multiply"));
-                        Pdfium.FPDFPath_SetDrawMode(at, 2, 0);
-                        aa.Add(at);
+                        nint caleZona = CaleNoua(zona.TopLeft);
+                        TraseazaDreptunghi(caleZona, zona);
+                        Pdfium.FPDFPageObj_SetFillColor(caleZona, adnotare.Culoare.R, adnotare.Culoare.G, adnotare.Culoare.B, Alfa(adnotare.Opacitate));
+                        Pdfium.FPDFPageObj_SetBlendMode(caleZona, CheieAscii("Multiply"));
+                        Pdfium.FPDFPath_SetDrawMode(caleZona, 2, 0);
+                        obiecte.Add(caleZona);
                     }
                     break;
                 case TipAdnotare.Subliniere:
                 case TipAdnotare.Taiere:
-                    foreach (Rect au in z.Zone)
+                    foreach (Rect zona in adnotare.Zone)
                     {
                         // The line thickness is one fourteenth of the line height, at least 0.5.
                         // For a height of 14 it is 1. The underline sits that far above the bottom
                         // edge, and the strike-through at 40% of the height.
-                        double av = Math.Max(0.5, au.Height / 14);
-                        double aw = z.Tip == TipAdnotare.Subliniere
-                                        ? au.Y + av : au.Y + au.Height * 0.4;
-                        nint ax = CaleNoua(new Point(au.X, aw));
-                        Pdfium.FPDFPath_LineTo(ax, (float)au.Right, (float)aw);
-                        SeteazaContur(ax, z.Culoare, z.Opacitate, av, false);
-                        Pdfium.FPDFPath_SetDrawMode(ax, 0, 1);
-                        aa.Add(ax);
+                        double grosimeLinie = Math.Max(0.5, zona.Height / 14);
+                        double y = adnotare.Tip == TipAdnotare.Subliniere
+                                        ? zona.Y + grosimeLinie : zona.Y + zona.Height * 0.4;
+                        nint caleLinie = CaleNoua(new Point(zona.X, y));
+                        Pdfium.FPDFPath_LineTo(caleLinie, (float)zona.Right, (float)y);
+                        SeteazaContur(caleLinie, adnotare.Culoare, adnotare.Opacitate, grosimeLinie, false);
+                        Pdfium.FPDFPath_SetDrawMode(caleLinie, 0, 1);
+                        obiecte.Add(caleLinie);
                     }
                     break;
             }
-            return aa;
+            return obiecte;
         }
 
         /// <summary>Subtipul PDF al marcajului.</summary>
-        private static int SubtipPdf(Adnotari.Adnotare z) => z.Tip switch
+        private static int SubtipPdf(Adnotari.Adnotare adnotare) => adnotare.Tip switch
         {
             TipAdnotare.Cerneala or TipAdnotare.Linie or TipAdnotare.Sageata => 15,
             TipAdnotare.Dreptunghi or TipAdnotare.Acoperire => 5,
@@ -353,199 +353,199 @@ namespace VelviLin.Core.PdfEditor.Adnotari
             _ => 13,
         };
 
-        public static string DataPdf(DateTime z)
+        public static string DataPdf(DateTime data)
         {
             // A UTC time is converted to local first, so the offset written matches the time
             // shown. An offset of −5 hours gives the suffix "-05'00'".
-            DateTime aa = z.Kind == DateTimeKind.Utc ? z.ToLocalTime() : z;
-            TimeSpan ab = TimeZoneInfo.Local.GetUtcOffset(aa);
-            string ac = ab < TimeSpan.Zero ? "-" : "+";
-            ab = ab.Duration();
-            return $"D:{aa.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture)}" +
-                   $"{ac}{ab.Hours:00}'{ab.Minutes:00}'";
+            DateTime locala = data.Kind == DateTimeKind.Utc ? data.ToLocalTime() : data;
+            TimeSpan decalaj = TimeZoneInfo.Local.GetUtcOffset(locala);
+            string semn = decalaj < TimeSpan.Zero ? "-" : "+";
+            decalaj = decalaj.Duration();
+            return $"D:{locala.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture)}" +
+                   $"{semn}{decalaj.Hours:00}'{decalaj.Minutes:00}'";
         }
 
-        private static void SeteazaText(nint z, string aa, string valoare)
+        private static void SeteazaText(nint marcaj, string cheie, string valoare)
         {
             // Null or empty values are not written, so the key is absent instead of empty.
-            if (!string.IsNullOrEmpty(valoare)) Pdfium.FPDFAnnot_SetStringValue(z, CheieAscii(aa), valoare);
+            if (!string.IsNullOrEmpty(valoare)) Pdfium.FPDFAnnot_SetStringValue(marcaj, CheieAscii(cheie), valoare);
         }
 
-        public static void StergeAdnotari(nint z, IEnumerable<int> aa)
+        public static void StergeAdnotari(nint pagina, IEnumerable<int> indici)
         {
             // Indices are removed from highest to lowest so each removal leaves the lower indices
             // still pointing at the same annotations. Duplicates are dropped first, and the count
             // is read again on each pass, so out-of-range indices are skipped instead of throwing.
-            foreach (int ac in aa.Distinct().OrderByDescending(ab => ab))
-                if (ac >= 0 && ac < Pdfium.FPDFPage_GetAnnotCount(z)) Pdfium.FPDFPage_RemoveAnnot(z, ac);
+            foreach (int index in indici.Distinct().OrderByDescending(i => i))
+                if (index >= 0 && index < Pdfium.FPDFPage_GetAnnotCount(pagina)) Pdfium.FPDFPage_RemoveAnnot(pagina, index);
         }
 
         /// <summary>Scrie adnotările pe pagină. Cu desenul direct pe pagină,
         /// fiecare adnotare în afară de notiță devine obiecte de desen; altfel
         /// fiecare primește un marcaj propriu, iar la final fiecărui marcaj i se
         /// scrie reprezentarea JSON, cu cutia pe care o dă PDFium.</summary>
-        public static void ScrieAdnotari(nint z, nint aa, IReadOnlyList<Adnotari.Adnotare> ab, nint ac,
-            IReadOnlyDictionary<Adnotari.Adnotare, int> ad, bool ae)
+        public static void ScrieAdnotari(nint document, nint pagina, IReadOnlyList<Adnotari.Adnotare> adnotari, nint docAspecte,
+            IReadOnlyDictionary<Adnotari.Adnotare, int> indexAspect, bool aplatizeaza)
         {
-            var af = new List<(Adnotari.Adnotare, int)>();
-            bool ag = false;
-            foreach (Adnotari.Adnotare aj in ab)
+            var marcaje = new List<(Adnotari.Adnotare, int)>();
+            bool desenat = false;
+            foreach (Adnotari.Adnotare adnotare in adnotari)
             {
                 // Notes always stay real annotations, even when drawing directly on the page.
-                if (ae && aj.Tip != TipAdnotare.Notita)
+                if (aplatizeaza && adnotare.Tip != TipAdnotare.Notita)
                 {
                     // Cutia de text și stampila vin din copia lor din documentul
                     // de pagini compozite.
-                    List<nint> ap;
-                    if (!EsteCompusa(aj)) ap = ObiecteDesen(aj);
-                    else if (!ad.TryGetValue(aj, out int ar)) ap = [];
-                    else ap = [GrefeazaPagina(z, ac, ar, aj)];
-                    foreach (nint al in ap)
+                    List<nint> obiecte;
+                    if (!EsteCompusa(adnotare)) obiecte = ObiecteDesen(adnotare);
+                    else if (!indexAspect.TryGetValue(adnotare, out int indexPagina)) obiecte = [];
+                    else obiecte = [GrefeazaPagina(document, docAspecte, indexPagina, adnotare)];
+                    foreach (nint obiect in obiecte)
                     {
                         // An object that fails to insert is still owned by the caller, so it is
                         // destroyed before throwing. Objects already inserted stay on the page.
-                        if (Pdfium.FPDFPage_InsertObject(aa, al) == 0)
+                        if (Pdfium.FPDFPage_InsertObject(pagina, obiect) == 0)
                         {
-                            Pdfium.FPDFPageObj_Destroy(al);
+                            Pdfium.FPDFPageObj_Destroy(obiect);
                             throw new InvalidOperationException(
                                 "PDFium nu a scris desenul adnotării.");
                         }
-                        ag = true;
+                        desenat = true;
                     }
                     continue;
                 }
 
-                nint am = Pdfium.FPDFPage_CreateAnnot(aa, SubtipPdf(aj));
-                if (am == nint.Zero)
+                nint marcaj = Pdfium.FPDFPage_CreateAnnot(pagina, SubtipPdf(adnotare));
+                if (marcaj == nint.Zero)
                     throw new InvalidOperationException(
-                        "PDFium nu a creat marcajul adnotării " + Adnotari.Adnotare.Nume(aj.Tip) + ".");
-                try { CompleteazaMarcaj(z, am, aj, ac, ad); }
-                finally { Pdfium.FPDFPage_CloseAnnot(am); }
+                        "PDFium nu a creat marcajul adnotării " + Adnotari.Adnotare.Nume(adnotare.Tip) + ".");
+                try { CompleteazaMarcaj(document, marcaj, adnotare, docAspecte, indexAspect); }
+                finally { Pdfium.FPDFPage_CloseAnnot(marcaj); }
                 // A new annotation is appended last, so its index is the count minus one. This
                 // index is read right after creating it, before another annotation can be added.
-                af.Add((aj, Pdfium.FPDFPage_GetAnnotCount(aa) - 1));
+                marcaje.Add((adnotare, Pdfium.FPDFPage_GetAnnotCount(pagina) - 1));
             }
             // Page content is regenerated only when at least one object was inserted. Without it,
             // inserted objects are not written into the page stream.
-            if (ag && Pdfium.FPDFPage_GenerateContent(aa) == 0)
+            if (desenat && Pdfium.FPDFPage_GenerateContent(pagina) == 0)
                 throw new InvalidOperationException(
                     "PDFium nu a reprezentat pagina-strat.");
-            if (af.Count == 0) return;
+            if (marcaje.Count == 0) return;
 
             // O redare cu adnotări pe un bitmap de 1×1, înainte de a citi
             // cutiile marcajelor.
-            nint ah = Pdfium.FPDFBitmap_Create(1, 1, 0);
-            if (ah != nint.Zero)
+            nint bitmap = Pdfium.FPDFBitmap_Create(1, 1, 0);
+            if (bitmap != nint.Zero)
             {
                 // The render uses the annotations flag. The boxes are read only after it, and each
                 // JSON copy is written with the box PDFium reports, not the one that was set.
-                Pdfium.FPDF_RenderPageBitmap(ah, aa, 0, 0, 1, 1, 0, 1);
-                Pdfium.FPDFBitmap_Destroy(ah);
+                Pdfium.FPDF_RenderPageBitmap(bitmap, pagina, 0, 0, 1, 1, 0, 1);
+                Pdfium.FPDFBitmap_Destroy(bitmap);
             }
-            foreach ((Adnotari.Adnotare ap, int aq) in af)
+            foreach ((Adnotari.Adnotare adnotare, int index) in marcaje)
             {
-                nint as_ = Pdfium.FPDFPage_GetAnnot(aa, aq);
-                if (as_ != nint.Zero)
+                nint marcaj = Pdfium.FPDFPage_GetAnnot(pagina, index);
+                if (marcaj != nint.Zero)
                     try
                     {
                         // If PDFium cannot report a box, the annotation's own rectangle is stored
                         // instead, so the JSON is still written.
-                        Rect at = Pdfium.FPDFAnnot_GetRect(as_, out FS_RECTF au) != 0
-                            ? Motor.AdnotariStraine.Dreptunghi(au) : ap.Dreptunghi;
-                        Pdfium.FPDFAnnot_SetStringValue(as_, CheieAscii(CheieDate), ap.CaJson(at));
+                        Rect cutie = Pdfium.FPDFAnnot_GetRect(marcaj, out FS_RECTF rect) != 0
+                            ? Motor.AdnotariStraine.Dreptunghi(rect) : adnotare.Dreptunghi;
+                        Pdfium.FPDFAnnot_SetStringValue(marcaj, CheieAscii(CheieDate), adnotare.CaJson(cutie));
                     }
-                    finally { Pdfium.FPDFPage_CloseAnnot(as_); }
+                    finally { Pdfium.FPDFPage_CloseAnnot(marcaj); }
             }
         }
 
         /// <summary>Marcajul: cutia față de pagina lui, datele, culoarea și
         /// desenul propriu-zis.</summary>
-        private static void CompleteazaMarcaj(nint z, nint aa, Adnotari.Adnotare ab, nint ac,
-            IReadOnlyDictionary<Adnotari.Adnotare, int> ad)
+        private static void CompleteazaMarcaj(nint document, nint marcaj, Adnotari.Adnotare adnotare, nint docAspecte,
+            IReadOnlyDictionary<Adnotari.Adnotare, int> indexAspect)
         {
             // Rect is in page units with y pointing up, so Rect.Bottom (Y + Height) is the upper
             // edge.
-            var ae = new FS_RECTF()
+            var rect = new FS_RECTF()
             {
-                Left = (float)ab.Dreptunghi.X,
-                Bottom = (float)ab.Dreptunghi.Y,
-                Right = (float)ab.Dreptunghi.Right,
-                Top = (float)ab.Dreptunghi.Bottom
+                Left = (float)adnotare.Dreptunghi.X,
+                Bottom = (float)adnotare.Dreptunghi.Y,
+                Right = (float)adnotare.Dreptunghi.Right,
+                Top = (float)adnotare.Dreptunghi.Bottom
             };
-            Pdfium.FPDFAnnot_SetRect(aa, ref ae);
-            SeteazaText(aa, "VelviLinAdnotareID", ab.Id);
-            SeteazaText(aa, "VelviLinAdnotareAutor", ab.Autor);
-            SeteazaText(aa, "VelviLinAdnotareTip", Adnotari.Adnotare.Nume(ab.Tip));
-            SeteazaText(aa, "Contents", ab.Text);
-            SeteazaText(aa, "VelviLinAdnotareModificata", DataPdf(ab.Modificata));
-            SeteazaText(aa, "VelviLinAdnotareCreata", DataPdf(ab.Creata));
+            Pdfium.FPDFAnnot_SetRect(marcaj, ref rect);
+            SeteazaText(marcaj, "VelviLinAdnotareID", adnotare.Id);
+            SeteazaText(marcaj, "VelviLinAdnotareAutor", adnotare.Autor);
+            SeteazaText(marcaj, "VelviLinAdnotareTip", Adnotari.Adnotare.Nume(adnotare.Tip));
+            SeteazaText(marcaj, "Contents", adnotare.Text);
+            SeteazaText(marcaj, "VelviLinAdnotareModificata", DataPdf(adnotare.Modificata));
+            SeteazaText(marcaj, "VelviLinAdnotareCreata", DataPdf(adnotare.Creata));
             // Flag 4 marks the annotation for printing. Notes get no flags.
-            Pdfium.FPDFAnnot_SetFlags(aa, ab.Tip == TipAdnotare.Notita ? 0 : 4);
-            Color af = ab.Culoare;
+            Pdfium.FPDFAnnot_SetFlags(marcaj, adnotare.Tip == TipAdnotare.Notita ? 0 : 4);
+            Color culoare = adnotare.Culoare;
 
-            switch (ab.Tip)
+            switch (adnotare.Tip)
             {
                 case TipAdnotare.Cerneala:
                 case TipAdnotare.Linie:
                 case TipAdnotare.Sageata:
-                    Pdfium.FPDFAnnot_SetColor(aa, 0, af.R, af.G, af.B, 255);
-                    Pdfium.FPDFAnnot_SetBorder(aa, 0, 0, (float)ab.Grosime);
-                    foreach (Point[] ai in ab.Trasee.Where(aj => aj.Length > 0))
+                    Pdfium.FPDFAnnot_SetColor(marcaj, 0, culoare.R, culoare.G, culoare.B, 255);
+                    Pdfium.FPDFAnnot_SetBorder(marcaj, 0, 0, (float)adnotare.Grosime);
+                    foreach (Point[] traseu in adnotare.Trasee.Where(t => t.Length > 0))
                     {
-                        FS_POINTF[] ak = ai.Select(ax => new FS_POINTF() { X = (float)ax.X, Y = (float)ax.Y }).ToArray();
-                        Pdfium.FPDFAnnot_AddInkStroke(aa, ak, (nuint)ak.Length);
+                        FS_POINTF[] puncte = traseu.Select(p => new FS_POINTF() { X = (float)p.X, Y = (float)p.Y }).ToArray();
+                        Pdfium.FPDFAnnot_AddInkStroke(marcaj, puncte, (nuint)puncte.Length);
                     }
                     // Besides the ink strokes, the same path objects are added as the annotation's
                     // own drawing. An object that fails to attach is destroyed before throwing.
-                    foreach (nint an in ObiecteDesen(ab))
-                        if (Pdfium.FPDFAnnot_AppendObject(aa, an) == 0)
+                    foreach (nint obiect in ObiecteDesen(adnotare))
+                        if (Pdfium.FPDFAnnot_AppendObject(marcaj, obiect) == 0)
                         {
-                            Pdfium.FPDFPageObj_Destroy(an);
+                            Pdfium.FPDFPageObj_Destroy(obiect);
                             throw new InvalidOperationException(
                                 "PDFium nu a desenat marcajul adnotării.");
                         }
                     break;
                 case TipAdnotare.Dreptunghi:
                 case TipAdnotare.Elipsa:
-                    Pdfium.FPDFAnnot_SetColor(aa, 0, af.R, af.G, af.B, Alfa(ab.Opacitate));
-                    if (ab.Umplere is Color ag) Pdfium.FPDFAnnot_SetColor(aa, 1, ag.R, ag.G, ag.B, Alfa(ab.Opacitate));
-                    Pdfium.FPDFAnnot_SetBorder(aa, 0, 0, (float)ab.Grosime);
+                    Pdfium.FPDFAnnot_SetColor(marcaj, 0, culoare.R, culoare.G, culoare.B, Alfa(adnotare.Opacitate));
+                    if (adnotare.Umplere is Color umplere) Pdfium.FPDFAnnot_SetColor(marcaj, 1, umplere.R, umplere.G, umplere.B, Alfa(adnotare.Opacitate));
+                    Pdfium.FPDFAnnot_SetBorder(marcaj, 0, 0, (float)adnotare.Grosime);
                     break;
                 case TipAdnotare.Acoperire:
-                    Color ah = ab.Umplere ?? Colors.White;
-                    Pdfium.FPDFAnnot_SetColor(aa, 0, ah.R, ah.G, ah.B, Alfa(ab.Opacitate));
+                    Color culoareAcoperire = adnotare.Umplere ?? Colors.White;
+                    Pdfium.FPDFAnnot_SetColor(marcaj, 0, culoareAcoperire.R, culoareAcoperire.G, culoareAcoperire.B, Alfa(adnotare.Opacitate));
                     // Both the stroke and fill colours get the cover colour, so the border and
                     // interior match.
-                    Pdfium.FPDFAnnot_SetColor(aa, 1, ah.R, ah.G, ah.B, Alfa(ab.Opacitate));
-                    Pdfium.FPDFAnnot_SetBorder(aa, 0, 0, 0);
+                    Pdfium.FPDFAnnot_SetColor(marcaj, 1, culoareAcoperire.R, culoareAcoperire.G, culoareAcoperire.B, Alfa(adnotare.Opacitate));
+                    Pdfium.FPDFAnnot_SetBorder(marcaj, 0, 0, 0);
                     break;
                 case TipAdnotare.Evidentiere:
                 case TipAdnotare.Subliniere:
                 case TipAdnotare.Taiere:
                     // Zonele de pe rânduri devin punctele de atașare ale marcajului.
-                    foreach (Rect aj in ab.Zone)
+                    foreach (Rect zona in adnotare.Zone)
                     {
                         // The points go top-left, top-right, bottom-left, bottom-right, with the
                         // upper edge at Rect.Bottom.
-                        var at = new FS_QUADPOINTSF() { X1 = (float)aj.X, Y1 = (float)aj.Bottom, X2 = (float)aj.Right, Y2 = (float)aj.Bottom, X3 = (float)aj.X, Y3 = (float)aj.Y, X4 = (float)aj.Right, Y4 = (float)aj.Y };
-                        Pdfium.FPDFAnnot_AppendAttachmentPoints(aa, ref at);
+                        var colturi = new FS_QUADPOINTSF() { X1 = (float)zona.X, Y1 = (float)zona.Bottom, X2 = (float)zona.Right, Y2 = (float)zona.Bottom, X3 = (float)zona.X, Y3 = (float)zona.Y, X4 = (float)zona.Right, Y4 = (float)zona.Y };
+                        Pdfium.FPDFAnnot_AppendAttachmentPoints(marcaj, ref colturi);
                     }
-                    Pdfium.FPDFAnnot_SetColor(aa, 0, af.R, af.G, af.B, Alfa(ab.Opacitate));
+                    Pdfium.FPDFAnnot_SetColor(marcaj, 0, culoare.R, culoare.G, culoare.B, Alfa(adnotare.Opacitate));
                     break;
                 case TipAdnotare.Notita:
-                    Pdfium.FPDFAnnot_SetColor(aa, 0, af.R, af.G, af.B, 255);
+                    Pdfium.FPDFAnnot_SetColor(marcaj, 0, culoare.R, culoare.G, culoare.B, 255);
                     break;
                 default:
                     // Adnotările compozite primesc pagina lor din documentul de
                     // copii, grefată în marcaj.
-                    if (ad.TryGetValue(ab, out int al))
+                    if (indexAspect.TryGetValue(adnotare, out int indexPagina))
                     {
-                        nint am = GrefeazaPagina(z, ac, al, ab);
-                        if (Pdfium.FPDFAnnot_AppendObject(aa, am) == 0)
+                        nint forma = GrefeazaPagina(document, docAspecte, indexPagina, adnotare);
+                        if (Pdfium.FPDFAnnot_AppendObject(marcaj, forma) == 0)
                         {
-                            Pdfium.FPDFPageObj_Destroy(am);
+                            Pdfium.FPDFPageObj_Destroy(forma);
                             throw new InvalidOperationException(
-                                "PDFium nu a desenat adnotarea " + Adnotari.Adnotare.Nume(ab.Tip) + ".");
+                                "PDFium nu a desenat adnotarea " + Adnotari.Adnotare.Nume(adnotare.Tip) + ".");
                         }
                     }
                     break;

@@ -289,7 +289,7 @@ public static class DesenatorAdnotari
 
    /// <summary>Geometria stampilei (coordonate cadru): exteriorul = cadrul micșorat cu grExt/2,
    /// interiorul retras cu 2,2×grExt; raza colțurilor = min(w,h)×.12.</summary>
-   public static (Rect Exterior, Rect Interior, double GrExt, double GrInt) ChenarStampila(Size s)
+   public static (Rect Exterior, Rect Interior, double GrExt, double Raza) ChenarStampila(Size s)
    {
       double smin = Math.Min(s.Width, s.Height);
       // The outer stroke is 4.5% of the shorter side, but at least 1. For example, a 100×40 stamp
@@ -306,10 +306,10 @@ public static class DesenatorAdnotari
    /// <summary>Chenarul dublu al stampilei, în culoarea adnotării: exterior gros, interior la jumătate de grosime.</summary>
    private static void DeseneazaChenarStampila(DrawingContext dc, Adnotare a, Size marime)
    {
-      var (rect, inner, grExt, grInt) = ChenarStampila(marime);
+      var (rect, inner, grExt, raza) = ChenarStampila(marime);
       var pen = new Pen(Pensula(a.Culoare), grExt);
-      dc.DrawRoundedRectangle(null, pen, rect, grInt, grInt);
-      dc.DrawRoundedRectangle(null, new Pen(Pensula(a.Culoare), grExt / 2), inner, grInt * .7, grInt * .7);
+      dc.DrawRoundedRectangle(null, pen, rect, raza, raza);
+      dc.DrawRoundedRectangle(null, new Pen(Pensula(a.Culoare), grExt / 2), inner, raza * .7, raza * .7);
    }
 
    private static void DeseneazaNotita(DrawingContext dc, Adnotare a, Size marime)

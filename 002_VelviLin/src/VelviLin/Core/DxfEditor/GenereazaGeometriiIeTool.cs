@@ -230,7 +230,7 @@ public static class GenereazaGeometriiIeTool
         // Only parcels with a valid polygon reach this point, so Teren is never null here.
         Geometry teren = p.Teren!;
         Coordinate pozitieTeren = PozitieText(teren, p.Cladiri);
-        var teren_eticheta = new TerenIe
+        var terenIe = new TerenIe
         {
             Eticheta = p.Id,
             Contur = p.ConturTeren,
@@ -243,7 +243,7 @@ public static class GenereazaGeometriiIeTool
             string eticheta = p.Id + " | " + bloc;
             if (geometrie != null)
             {
-                teren_eticheta.Cladiri.Add(new CladireIe { Eticheta = eticheta, Contur = contur, PozitieText = PunctInterior(geometrie) });
+                terenIe.Cladiri.Add(new CladireIe { Eticheta = eticheta, Contur = contur, PozitieText = PunctInterior(geometrie) });
                 rezultat.CladiriCuGeometrie++;
             }
             else
@@ -259,11 +259,11 @@ public static class GenereazaGeometriiIeTool
                 {
                     pozitie = pozitieTeren.Copy();
                 }
-                teren_eticheta.Cladiri.Add(new CladireIe { Eticheta = eticheta, PozitieText = pozitie });
+                terenIe.Cladiri.Add(new CladireIe { Eticheta = eticheta, PozitieText = pozitie });
                 rezultat.CladiriFaraGeometrie.Add(eticheta);
             }
         }
-        return teren_eticheta;
+        return terenIe;
     }
 
     /// <summary>
@@ -396,42 +396,42 @@ public static class GenereazaGeometriiIeTool
     /// </summary>
     public static EntitatiGeometriiIe PregatesteEntitati(DxfDocument document, RezultatGeometriiIe rezultat)
     {
-        var rezultat_straturi = new EntitatiGeometriiIe();
+        var entitati = new EntitatiGeometriiIe();
         var layereUnealta = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             LayerTexte, LayerTeren, LayerCladiri
         };
         // Every entity already on the tool's three layers is listed for replacement, not just the
         // ones created by this tool.
-        rezultat_straturi.Inlocuite.AddRange(document.Entities.Polylines2D.Where(p => p.Layer != null && layereUnealta.Contains(p.Layer.Name)));
-        rezultat_straturi.Inlocuite.AddRange(document.Entities.Texts.Where(e => e.Layer != null && layereUnealta.Contains(e.Layer.Name)));
-        rezultat_straturi.Inlocuite.AddRange(document.Entities.MTexts.Where(e => e.Layer != null && layereUnealta.Contains(e.Layer.Name)));
-        rezultat_straturi.Inlocuite.AddRange(document.Entities.Lines.Where(e => e.Layer != null && layereUnealta.Contains(e.Layer.Name)));
-        rezultat_straturi.Inlocuite.AddRange(document.Entities.Points.Where(e => e.Layer != null && layereUnealta.Contains(e.Layer.Name)));
-        rezultat_straturi.Inlocuite.AddRange(document.Entities.Inserts.Where(e => e.Layer != null && layereUnealta.Contains(e.Layer.Name)));
+        entitati.Inlocuite.AddRange(document.Entities.Polylines2D.Where(p => p.Layer != null && layereUnealta.Contains(p.Layer.Name)));
+        entitati.Inlocuite.AddRange(document.Entities.Texts.Where(e => e.Layer != null && layereUnealta.Contains(e.Layer.Name)));
+        entitati.Inlocuite.AddRange(document.Entities.MTexts.Where(e => e.Layer != null && layereUnealta.Contains(e.Layer.Name)));
+        entitati.Inlocuite.AddRange(document.Entities.Lines.Where(e => e.Layer != null && layereUnealta.Contains(e.Layer.Name)));
+        entitati.Inlocuite.AddRange(document.Entities.Points.Where(e => e.Layer != null && layereUnealta.Contains(e.Layer.Name)));
+        entitati.Inlocuite.AddRange(document.Entities.Inserts.Where(e => e.Layer != null && layereUnealta.Contains(e.Layer.Name)));
 
         // Existing layers are reused with their current colour; the colour given here applies only
         // to a new layer.
-        Layer stratTexte = StratulDesen(document, LayerTexte, AciColor.Cyan, rezultat_straturi);
-        Layer stratTeren = StratulDesen(document, LayerTeren, AciColor.Green, rezultat_straturi);
-        Layer stratCladiri = StratulDesen(document, LayerCladiri, AciColor.Yellow, rezultat_straturi);
+        Layer stratTexte = StratulDesen(document, LayerTexte, AciColor.Cyan, entitati);
+        Layer stratTeren = StratulDesen(document, LayerTeren, AciColor.Green, entitati);
+        Layer stratCladiri = StratulDesen(document, LayerCladiri, AciColor.Yellow, entitati);
 
         foreach (TerenIe t in rezultat.Terenuri)
         {
-            rezultat_straturi.Noi.Add(Poligon(t.Contur, stratTeren));
-            rezultat_straturi.Noi.Add(Text(t.Eticheta, t.PozitieText, stratTexte));
+            entitati.Noi.Add(Poligon(t.Contur, stratTeren));
+            entitati.Noi.Add(Text(t.Eticheta, t.PozitieText, stratTexte));
             foreach (CladireIe c in t.Cladiri)
             {
                 // Buildings without a contour get only a label, with no outline.
                 if (c.Contur != null)
                 {
-                    rezultat_straturi.Noi.Add(Poligon(c.Contur, stratCladiri));
+                    entitati.Noi.Add(Poligon(c.Contur, stratCladiri));
                 }
-                rezultat_straturi.Noi.Add(Text(c.Eticheta, c.PozitieText, stratTexte));
+                entitati.Noi.Add(Text(c.Eticheta, c.PozitieText, stratTexte));
             }
         }
 
-        return rezultat_straturi;
+        return entitati;
     }
 
     /// <summary>

@@ -344,20 +344,20 @@ public static class ValidatorCgxml
     {
         // Problems with a field go only to that field, problems with just an entity to that
         // entity, and those with neither to the document.
-        var pe_camp = probleme.Where(p => p.Camp != null)
+        var peCamp = probleme.Where(p => p.Camp != null)
             .GroupBy(p => p.Camp!)
             .ToDictionary(g => g.Key, g => (IReadOnlyList<Problema>)g.ToList());
-        var pe_entitate = probleme.Where(p => p.Camp == null && p.Entitate != null)
+        var peEntitate = probleme.Where(p => p.Camp == null && p.Entitate != null)
             .GroupBy(p => p.Entitate!)
             .ToDictionary(g => g.Key, g => (IReadOnlyList<Problema>)g.ToList());
-        var la_salvare = probleme.Where(p => p.Camp == null && p.Entitate == null).ToList();
+        var peDocument = probleme.Where(p => p.Camp == null && p.Entitate == null).ToList();
 
         foreach (var entitate in document.CuDescendentii())
         {
             foreach (var camp in entitate.Campuri)
-                camp.Actualizeaza(pe_camp.TryGetValue(camp, out var listaCamp) ? listaCamp : []);
-            entitate.SeteazaProblemeProprii(ReferenceEquals(entitate, document) ? la_salvare
-                : pe_entitate.TryGetValue(entitate, out var lista) ? lista : []);
+                camp.Actualizeaza(peCamp.TryGetValue(camp, out var listaCamp) ? listaCamp : []);
+            entitate.SeteazaProblemeProprii(ReferenceEquals(entitate, document) ? peDocument
+                : peEntitate.TryGetValue(entitate, out var lista) ? lista : []);
         }
         // Document-wide notification comes last, after every field and entity holds its new list.
         document.NotificaProbleme();

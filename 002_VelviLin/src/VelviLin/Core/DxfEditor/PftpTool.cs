@@ -270,7 +270,7 @@ namespace VelviLin.Core.DxfEditor
             if (coordonate.Count < 3) return null;
             // The ring is closed by copying the first vertex, so an open polyline of 3 distinct
             // vertices still becomes a triangle.
-            if (coordonate[0].Distance(coordonate[coordonate.Count - 1]) > 1e-9) coordonate.Add((Coordinate)coordonate[0].Copy());
+            if (coordonate[0].Distance(coordonate[coordonate.Count - 1]) > 1e-9) coordonate.Add(coordonate[0].Copy());
             // A ring needs at least 4 coordinates, first and last equal. Anything shorter cannot
             // form a polygon and is dropped.
             if (coordonate.Count < 4) return null;
@@ -286,7 +286,7 @@ namespace VelviLin.Core.DxfEditor
                 {
                     Polygon simplu => simplu,
                     MultiPolygon multi when multi.NumGeometries > 0 => Enumerable.Range(0, multi.NumGeometries).Select(n => (Polygon)multi.GetGeometryN(n)).OrderByDescending(parte => parte.Area).First(),
-                    _ => (Polygon?)null,
+                    _ => null,
                 };
             }
             catch { return null; }

@@ -87,7 +87,7 @@ public static class RasterVectorizare
         }
 
         progres?.Invoke($"{numeFisier}: citire pixeli...");
-        var sursaNativă = (BitmapSource?)source.DecodeazaNativ(out string? eroareDecodare);
+        var sursaNativă = source.DecodeazaNativ(out string? eroareDecodare);
         if (sursaNativă is null)
         {
             return new RezultatTile { NumeFisier = numeFisier, NumeLayer = numeLayer, Eroare = eroareDecodare };

@@ -282,7 +282,7 @@ public static class VerificatorSemnaturi
             while (sf < d.Length && (d[sf] == '\r' || d[sf] == '\n')) sf++;
             sfarsituri.Add(sf);
             // Searching resumes past the marker, so each %%EOF is counted once.
-            from = (int)sf;
+            from = sf;
         }
         return sfarsituri;
     }

@@ -378,13 +378,13 @@ public static partial class TarlaBalancerEngine
         return moved;
     }
 
-    private static void FixLeftovers(List<TarlaParcel> auxes, double deficit, TarlaBalancerResult result, StringBuilder log)
+    private static void FixLeftovers(List<TarlaParcel> flexible, double deficit, TarlaBalancerResult result, StringBuilder log)
     {
         var groups = new[]
         {
-            (label: "surplus", items: auxes.Where(p => p.Type == ParcelType.Auxiliary).ToList()),
-            (label: "auxiliar", items: auxes.Where(p => p.Type == ParcelType.Auxiliary).ToList()),
-            (label: "rest", items: auxes)
+            (label: "surplus", items: flexible.Where(p => p.Type == ParcelType.Auxiliary).ToList()),
+            (label: "auxiliar", items: flexible.Where(p => p.Type == ParcelType.Auxiliary).ToList()),
+            (label: "rest", items: flexible)
         };
         double remaining = deficit;
         foreach ((string label, List<TarlaParcel> items) in groups)

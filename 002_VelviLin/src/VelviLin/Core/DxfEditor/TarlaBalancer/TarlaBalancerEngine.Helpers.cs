@@ -49,8 +49,8 @@ public static partial class TarlaBalancerEngine
             // Outside [MinProj, MaxProj] the answer is known, so the polygon clip is skipped.
             if (position <= MinProj) return 0d;
             if (position >= MaxProj) return Area;
-            double area = GeometriePoligon.Arie(TarlaBalancerEngine.A(Shell, direction, position));
-            foreach (List<(double X, double Y)> hole in Holes) area -= GeometriePoligon.Arie(TarlaBalancerEngine.A(hole, direction, position));
+            double area = GeometriePoligon.Arie(TarlaBalancerEngine.ClipBefore(Shell, direction, position));
+            foreach (List<(double X, double Y)> hole in Holes) area -= GeometriePoligon.Arie(TarlaBalancerEngine.ClipBefore(hole, direction, position));
             return area;
         }
     }

@@ -331,7 +331,7 @@ public static partial class TarlaBalancerEngine
     /// The half of a ring lying before <paramref name="position"/> along <paramref name="direction"/>
     /// (clipping by a half-plane, which keeps the area of any simple ring).
     /// </summary>
-    internal static List<(double X, double Y)> A(List<(double X, double Y)> ring, Vector2 direction, double position)
+    internal static List<(double X, double Y)> ClipBefore(List<(double X, double Y)> ring, Vector2 direction, double position)
     {
         var result = new List<(double X, double Y)>();
         double Side((double X, double Y) p) => p.X * direction.X + p.Y * direction.Y - position;

@@ -30,7 +30,7 @@ public sealed class ActVM : EntitateVM
         new[] { TipAct.Ales?.Denumire, Numar.EsteGol ? null : Loc.Separatori.Get("NrSymbol") + Numar.Valoare, Data.Text }.Where(s => !string.IsNullOrEmpty(s)));
 
     /// <summary>Scrie în act doar câmpurile modificate.</summary>
-    internal void A(Deed act)
+    internal void ScrieIn(Deed act)
     {
         if (Numar.EsteModificat) act.DeedNumber = Numar.ValoareModel;
         if (Data.EsteModificat) act.DeedDate = Data.Iso;

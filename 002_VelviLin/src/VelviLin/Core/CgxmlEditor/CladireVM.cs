@@ -53,7 +53,7 @@ public sealed class CladireVM : EntitateVM
     }
 
     /// <summary>Scrie în clădire doar câmpurile modificate și conturul, dacă s-a mutat.</summary>
-    internal void A(Building cladire)
+    internal void ScrieIn(Building cladire)
     {
         if (Numar.EsteModificat && Numar.Intreg is { } nr) cladire.buildNo = nr;
         if (Destinatie.EsteModificat) cladire.buildingDestination = Destinatie.Cod;
@@ -67,5 +67,5 @@ public sealed class CladireVM : EntitateVM
         Contur.ScrieIn(cladire);
     }
 
-    internal void A(Nomenclatoare.InstantaneuNomenclatoare n) => Destinatie.Lista = n.Lista(Nomenclatoare.Liste.DestinatieConstructie);
+    internal void Reancuseaza(Nomenclatoare.InstantaneuNomenclatoare n) => Destinatie.Lista = n.Lista(Nomenclatoare.Liste.DestinatieConstructie);
 }

@@ -256,13 +256,13 @@ public sealed class DocumentCgxmlVM : EntitateVM
             .ToList();
 
         original.deed = new DxfClasses.Deed(sursa.Act.Original);
-        sursa.Act.A(original.deed);
+        sursa.Act.ScrieIn(original.deed);
 
         original.Persons = sursa.Persoane
             .Select(p =>
             {
                 var op = new DxfClasses.Person(p.Original);
-                p.A(op);
+                p.ScrieIn(op);
                 return op;
             })
             .ToList();
@@ -407,7 +407,7 @@ public sealed class DocumentCgxmlVM : EntitateVM
 
         foreach (CladireVM c in Cladiri.Elemente)
         {
-            c.A(c.Original);
+            c.ScrieIn(c.Original);
         }
 
         foreach (InscriereVM i in Inscrieri.Elemente)
@@ -416,10 +416,10 @@ public sealed class DocumentCgxmlVM : EntitateVM
             // The registration is pointed at the deed object held by its deed node before that
             // node writes into it.
             i.Original.deed = i.Act.Original;
-            i.Act.A(i.Original.deed);
+            i.Act.ScrieIn(i.Original.deed);
             foreach (PersoanaVM p in i.Persoane)
             {
-                p.A(p.Original);
+                p.ScrieIn(p.Original);
             }
 
             var persoane = i.Persoane.Select(p => p.Original).ToList();
@@ -480,7 +480,7 @@ public sealed class DocumentCgxmlVM : EntitateVM
         copie.buildings = Cladiri.Elemente.Select(e =>
         {
             var c = Clonare.Superficial(e.Original);
-            e.A(c);
+            e.ScrieIn(c);
             harta[c] = e;
             return c;
         }).ToList();
@@ -501,7 +501,7 @@ public sealed class DocumentCgxmlVM : EntitateVM
             }
 
             r.deed = Clonare.Superficial(e.Act.Original);
-            e.Act.A(r.deed);
+            e.Act.ScrieIn(r.deed);
             harta[r.deed] = e.Act;
 
             r.Persons = e.Persoane.Select(p =>
@@ -510,7 +510,7 @@ public sealed class DocumentCgxmlVM : EntitateVM
                 // Each person gets a cloned or new address, so the person's address values can be
                 // written without reaching the model.
                 op.Address = Clonare.Superficial(p.Original.Address ?? new DxfClasses.Address());
-                p.A(op);
+                p.ScrieIn(op);
                 harta[op] = p;
                 harta[op.Address] = p.Adresa;
                 return op;
@@ -544,7 +544,7 @@ public sealed class DocumentCgxmlVM : EntitateVM
 
         foreach (CladireVM c in Cladiri.Elemente)
         {
-            c.A(n);
+            c.Reancuseaza(n);
         }
 
         foreach (InscriereVM i in Inscrieri.Elemente)

@@ -44,7 +44,7 @@ public sealed class PersoanaVM : EntitateVM
         string.Equals(nume, Loc.Foldere.Get("Adresa"), StringComparison.OrdinalIgnoreCase) ? Adresa : null;
 
     /// <summary>Scrie în persoană doar câmpurile modificate; adresa i se dă doar dacă are ce primi.</summary>
-    internal void A(Person persoana)
+    internal void ScrieIn(Person persoana)
     {
         if (Nume.EsteModificat) persoana.LastName = Nume.ValoareModel;
         if (Prenume.EsteModificat) persoana.FirstName = Prenume.ValoareModel;

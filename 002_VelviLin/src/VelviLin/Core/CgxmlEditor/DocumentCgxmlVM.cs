@@ -164,7 +164,7 @@ public sealed class DocumentCgxmlVM : EntitateVM
         // This runs even during a history replay, so the entity, the plan and any listeners stay
         // in step with the outline.
         contur.Entitate.AnuntaModificareInSus();
-        Plan.C();
+        Plan.CereRedesenare();
         Schimba(contur.Entitate, null);
     }
 

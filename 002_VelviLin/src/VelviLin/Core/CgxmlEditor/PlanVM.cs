@@ -18,5 +18,5 @@ public sealed class PlanVM : EntitateVM
     public override string Titlu => Loc.Litere.Get("Plan");
     public override string Pictograma => Loc.Pictograme.Get("Plan");
 
-    internal void C() => Redeseneaza?.Invoke();
+    internal void CereRedesenare() => Redeseneaza?.Invoke();
 }

@@ -68,8 +68,8 @@ namespace VelviLin.Core.CgxmlEditor
         }
         internal override object CitesteStarea() => _cod;
         /// <summary>
-        /// Restores a snapshot taken by a(), so the value must be the string or null that a()
-        /// returned.
+        /// Restores a snapshot taken by CitesteStarea, so the value must be the string or null that
+        /// CitesteStarea returned.
         /// </summary>
         internal override void AplicaStarea(object stare)
         {

@@ -190,7 +190,7 @@ namespace DocumentManager
         {
             var grupImpartit = grup is { EsteImpartit: true };
             // The other parts are listed only for divided groups.
-            var celelaltelalteParti = grupImpartit ? grup!.CelelalteParti(doc) : [];
+            var celelalteParti = grupImpartit ? grup!.CelelalteParti(doc) : [];
             var ultimaParte = PartF(doc, partiAlteSectoare);
             // The area-difference wording is added only when the document has no effective IE.
             var adaugaNr = string.IsNullOrWhiteSpace(doc.IeEfectiv);
@@ -199,11 +199,11 @@ namespace DocumentManager
             var arieSursa = grupImpartit ? grup!.ArieMasurataTotala : doc.land.Area;
             var difSuprafata = (AriaCadastrala(doc) is decimal arieSector0 && arieSursa != arieSector0);
 
-            if (celelaltelalteParti.Count > 0)
+            if (celelalteParti.Count > 0)
             {
                 // Once other parts exist, a note is always returned. Only its ending depends on
                 // the area check.
-                var listaParti = string.Join(Constanta.Punut, celelaltelalteParti);
+                var listaParti = string.Join(Constanta.Punut, celelalteParti);
                 return !adaugaNr || !ultimaParte || !difSuprafata
                     ? $"Scris la notarul public si modificat Nr. hot. {listaParti}"
                     : $"Scris la notarul public si modificat Nr. hot. {listaParti} Diferenta de suprafata";

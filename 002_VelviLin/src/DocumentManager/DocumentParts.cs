@@ -169,7 +169,7 @@ public enum TipGrupParti { Dosar, Ie }
 
 /// <summary>Separatorul listelor de ID-uri din mesaje și note.</summary>
 public static class Constanta {
-    public const string Punut = ", ";
+    public const string SeparatorLista = ", ";
 }
 
 public sealed class OffsetIdException : Exception {

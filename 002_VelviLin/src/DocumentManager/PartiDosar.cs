@@ -203,7 +203,7 @@ namespace DocumentManager
             {
                 // Once other parts exist, a note is always returned. Only its ending depends on
                 // the area check.
-                var listaParti = string.Join(Constanta.Punut, celelalteParti);
+                var listaParti = string.Join(Constanta.SeparatorLista, celelalteParti);
                 return !adaugaNr || !ultimaParte || !difSuprafata
                     ? $"Scris la notarul public si modificat Nr. hot. {listaParti}"
                     : $"Scris la notarul public si modificat Nr. hot. {listaParti} Diferenta de suprafata";
@@ -318,8 +318,8 @@ namespace DocumentManager
 
                 var dosar = grup.Key;
                 var mesaj = cuNumarParte.Count > 0
-                    ? $"Dosarul {dosar} exista Doc. ID {string.Join(Constanta.Punut, faraNumarParte)} fara numar de parte si ID {string.Join(Constanta.Punut, cuNumarParte)} cu numar de parte (dosar {dosar})"
-                    : $"Dosarul {dosar} exista Doc. ID {string.Join(Constanta.Punut, faraNumarParte)} fara numar de parte (dosar {dosar}, baza {dosar})";
+                    ? $"Dosarul {dosar} exista Doc. ID {string.Join(Constanta.SeparatorLista, faraNumarParte)} fara numar de parte si ID {string.Join(Constanta.SeparatorLista, cuNumarParte)} cu numar de parte (dosar {dosar})"
+                    : $"Dosarul {dosar} exista Doc. ID {string.Join(Constanta.SeparatorLista, faraNumarParte)} fara numar de parte (dosar {dosar}, baza {dosar})";
                 rapoarte.Add(mesaj);
             }
 
@@ -356,7 +356,7 @@ namespace DocumentManager
                 if (doarParti.Count == 0 || cuAlteDocumente.Count == 0) continue;
 
                 var grup = grupuriIe.First();
-                rapoarte.Add($"{grup.Descriere}: ID {string.Join(Constanta.Punut, cuAlteDocumente.Select(m => m.ID))} si partile ID {string.Join(Constanta.Punut, doarParti.Select(m => m.ID))} au acelasi IE {grup.Cheie}.");
+                rapoarte.Add($"{grup.Descriere}: ID {string.Join(Constanta.SeparatorLista, cuAlteDocumente.Select(m => m.ID))} si partile ID {string.Join(Constanta.SeparatorLista, doarParti.Select(m => m.ID))} au acelasi IE {grup.Cheie}.");
             }
 
             return rapoarte;
@@ -390,7 +390,7 @@ namespace DocumentManager
                 if (partiGasite.Count == 0) continue;
 
                 rapoarte.Add($"Parte următoarea {identificatorParte.Baza}{identificatorParte.Parte} este (deja) livrată acum mult timp, parte gasita pentru " +
-                    $"{string.Join(Constanta.Punut, partiGasite.Select(m => m.ID))}");
+                    $"{string.Join(Constanta.SeparatorLista, partiGasite.Select(m => m.ID))}");
             }
 
             return rapoarte;
@@ -413,7 +413,7 @@ namespace DocumentManager
                 var prefix = $"Parte {parte.Baza}{parte.Parte} este gasita";
 
                 rapoarte.Add(docsSameParte.Count != 0
-                    ? $"{prefix}, dar dosarul {parte.Baza} are doar ID {string.Join(Constanta.Punut, docsSameParte.Select(m => m.ID))} fara numar de parte (baza {parte.Baza})."
+                    ? $"{prefix}, dar dosarul {parte.Baza} are doar ID {string.Join(Constanta.SeparatorLista, docsSameParte.Select(m => m.ID))} fara numar de parte (baza {parte.Baza})."
                     : $"{prefix}, dar dosarul {parte.Baza} nu este incarcat.");
             }
 
@@ -471,7 +471,7 @@ namespace DocumentManager
                 if (grupuriDosar.Select(g => (g.Tip, g.Cheie)).Distinct().Count() <= 1) continue;
 
                 var iduri = grupuriDosar.SelectMany(g => g.Parti).Select(m => m.ID).Distinct().OrderBy(id => id);
-                MessageManager.SendMessage($"Dosarul {dosar} apare in mai multe grupuri: ID {string.Join(Constanta.Punut, iduri)}.", Brushes.Yellow);
+                MessageManager.SendMessage($"Dosarul {dosar} apare in mai multe grupuri: ID {string.Join(Constanta.SeparatorLista, iduri)}.", Brushes.Yellow);
             }
         }
 
@@ -500,7 +500,7 @@ namespace DocumentManager
                     texte.Add("INITIAL" + string.Join("; ", tinta));
 
                 MessageManager.SendMessage(
-                    $"{grup.Descriere} ID {parte.ID} fata de ID {parteZero.ID}: {string.Join(Constanta.Punut, texte)} — {DescriereDoc(parteZero)} --> {DescriereDoc(parte)}",
+                    $"{grup.Descriere} ID {parte.ID} fata de ID {parteZero.ID}: {string.Join(Constanta.SeparatorLista, texte)} — {DescriereDoc(parteZero)} --> {DescriereDoc(parte)}",
                     Brushes.Red);
             }
         }
@@ -556,7 +556,7 @@ namespace DocumentManager
             var sursaIe = !string.IsNullOrWhiteSpace(doc.electronicID) ? "ElectronicID"
                 : !string.IsNullOrWhiteSpace(doc.ieDesen) ? "IeDesen" : "-";
             var stare = doc.ActiveIeID ? "IE activ" : "IE inactiv";
-            return $"(ID {doc.ID}, IE {ie} din {sursaIe}{Constanta.Punut}{stare}; dosar {doc.NrDosar ?? "-"}{Constanta.Punut}{doc.registrations?.Count ?? 0} inregistrari)";
+            return $"(ID {doc.ID}, IE {ie} din {sursaIe}{Constanta.SeparatorLista}{stare}; dosar {doc.NrDosar ?? "-"}{Constanta.SeparatorLista}{doc.registrations?.Count ?? 0} inregistrari)";
         }
 
         private static HashSet<string> FilesInGrup(CGXmlDoc doc)
@@ -587,11 +587,11 @@ namespace DocumentManager
             var primaParteExpected = grup.Parti.Where(grup.EstePrimaParte).Select(m => m.ID).ToList();
             string mesaj;
             if (primaParteExpected.Count <= 1)
-                mesaj = $"{grup.Descriere} pentru parti {string.Join(Constanta.Punut, perechileCurente)} " +
+                mesaj = $"{grup.Descriere} pentru parti {string.Join(Constanta.SeparatorLista, perechileCurente)} " +
                     $"exact o parte cu {grup.Cheie} " +
                     (grup.Tip == TipGrupParti.Dosar ? $"- baza {grup.Cheie} " : "éste concordantă");
             else
-                mesaj = $"{grup.Descriere} trebuie partea una gasita pentru {string.Join(Constanta.Punut, primaParteExpected)}";
+                mesaj = $"{grup.Descriere} trebuie partea una gasita pentru {string.Join(Constanta.SeparatorLista, primaParteExpected)}";
             MessageManager.SendMessage(mesaj, Brushes.Red);
             return false;
         }
@@ -615,14 +615,14 @@ namespace DocumentManager
                 .OrderBy(nr => nr, StringComparer.OrdinalIgnoreCase)
                 .ToList();
             if (nefolosite.Count > 0)
-                MessageManager.SendMessage("Dosare fara documente: " + string.Join(Constanta.Punut, nefolosite) + ".", Brushes.Orange);
+                MessageManager.SendMessage("Dosare fara documente: " + string.Join(Constanta.SeparatorLista, nefolosite) + ".", Brushes.Orange);
 
             var necunoscute = folosite
                 .Where(nr => !dosare.ContainsKey(nr))
                 .OrderBy(nr => nr, StringComparer.OrdinalIgnoreCase)
                 .ToList();
             if (necunoscute.Count > 0)
-                MessageManager.SendMessage("Dosare lipsa din lista de dosare: " + string.Join(Constanta.Punut, necunoscute) + ".", Brushes.Red);
+                MessageManager.SendMessage("Dosare lipsa din lista de dosare: " + string.Join(Constanta.SeparatorLista, necunoscute) + ".", Brushes.Red);
         }
     }
 }

@@ -191,27 +191,27 @@ namespace DocumentManager
             var grupImpartit = grup is { EsteImpartit: true };
             // The other parts are listed only for divided groups.
             var celelalteParti = grupImpartit ? grup!.CelelalteParti(doc) : [];
-            var ultimaParte = PartF(doc, partiAlteSectoare);
+            var parteInAltSector = PartF(doc, partiAlteSectoare);
             // The area-difference wording is added only when the document has no effective IE.
             var adaugaNr = string.IsNullOrWhiteSpace(doc.IeEfectiv);
             // A divided group is compared by its total measured area, not by this part's own area.
             // For example, parts of 300 and 700 against a legal area of 1000 give no difference.
             var arieSursa = grupImpartit ? grup!.ArieMasurataTotala : doc.land.Area;
-            var difSuprafata = (AriaCadastrala(doc) is decimal arieSector0 && arieSursa != arieSector0);
+            var difSuprafata = (AriaCadastrala(doc) is decimal arieCadastrala && arieSursa != arieCadastrala);
 
             if (celelalteParti.Count > 0)
             {
                 // Once other parts exist, a note is always returned. Only its ending depends on
                 // the area check.
                 var listaParti = string.Join(Constanta.SeparatorLista, celelalteParti);
-                return !adaugaNr || !ultimaParte || !difSuprafata
+                return !adaugaNr || !parteInAltSector || !difSuprafata
                     ? $"Scris la notarul public si modificat Nr. hot. {listaParti}"
                     : $"Scris la notarul public si modificat Nr. hot. {listaParti} Diferenta de suprafata";
             }
 
             // With no other parts, a note needs both an area difference and a missing IE.
             if (!difSuprafata || !adaugaNr) return null;
-            if (!ultimaParte)
+            if (!parteInAltSector)
                 return "Diferenta de suprafata";
             return "Scris la notarul public si Diferenta de suprafata";
         }
@@ -250,11 +250,11 @@ namespace DocumentManager
             return int.Parse(doc.dosarPieceNR);
         }
 
-        private static bool Same(string doiString, string doiString2)
+        private static bool Same(string primul, string alDoilea)
         {
             // Blank values never match, not even each other.
-            return (!string.IsNullOrWhiteSpace(doiString) && !string.IsNullOrWhiteSpace(doiString2)
-                && string.Equals(doiString.Trim(), doiString2.Trim(), StringComparison.OrdinalIgnoreCase));
+            return (!string.IsNullOrWhiteSpace(primul) && !string.IsNullOrWhiteSpace(alDoilea)
+                && string.Equals(primul.Trim(), alDoilea.Trim(), StringComparison.OrdinalIgnoreCase));
         }
 
         internal static void ImparteArieaSubgrup(GrupParti grup, PresetReader presetReader)
@@ -280,12 +280,12 @@ namespace DocumentManager
 
         private static List<Parcel> GetParceleContinut(GrupParti grup, PresetReader presetReader)
         {
-            var dosar = grup.Tip == TipGrupParti.Ie && grup.Parti.Any(m => m.ActiveIeID)
+            var parceleIe = grup.Tip == TipGrupParti.Ie && grup.Parti.Any(m => m.ActiveIeID)
                 ? presetReader.ParceleDinIE(grup.Cheie) : null;
-            if (dosar != null && dosar.Count > 0) return dosar;
+            if (parceleIe != null && parceleIe.Count > 0) return parceleIe;
 
-            var dosar1 = grup.Parti.Select(m => m.dosar).FirstOrDefault(m => !string.IsNullOrWhiteSpace(m?.Parcele));
-            if (dosar1 != null) return PresetReader.ParseazaParceleDosar(dosar1.Parcele);
+            var dosar = grup.Parti.Select(m => m.dosar).FirstOrDefault(m => !string.IsNullOrWhiteSpace(m?.Parcele));
+            if (dosar != null) return PresetReader.ParseazaParceleDosar(dosar.Parcele);
 
             return null;
         }
@@ -398,7 +398,7 @@ namespace DocumentManager
 
         internal static List<string> ParteFinalaDeAltaZonaFaraSigilii(List<GrupParti> grupuri, IReadOnlyCollection<IdentificatorParte> partiAlteSectoare)
         {
-            var docs = grupuri.SelectMany(grupImpartit => grupImpartit.Parti).ToList();
+            var docs = grupuri.SelectMany(grup => grup.Parti).ToList();
             var rapoarte = new List<string>();
 
             foreach (var parte in partiAlteSectoare)

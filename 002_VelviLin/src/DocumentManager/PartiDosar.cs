@@ -125,10 +125,10 @@ namespace DocumentManager
                 {
                     // An incomplete divided group is skipped entirely. Its notes, parcels and IE
                     // values stay as they were loaded.
-                    if (!GrupImparteltePerechiComplete(grup, partiAlteSectoare)) continue;
+                    if (!GrupImpartitComplet(grup, partiAlteSectoare)) continue;
                     // Parcels are split before the notes are computed, so each part's notes see
                     // its split parcels.
-                    ImparteArieaSubgrup(grup, presetReader);
+                    ImparteAriaSubgrup(grup, presetReader);
                 }
 
                 // Se adauga "Diferenta de suprafata" unde aria masurata nu corespunde cu aria suprafetei cadastrale
@@ -165,7 +165,7 @@ namespace DocumentManager
             var textOriginal = doc.land.notes;
             // A divided group that is not yet partitioned keeps its notes unchanged, including any
             // older area-difference sentence.
-            if (grup is { EsteImpartit: true } && !Partished(grup, partiAlteSectoare))
+            if (grup is { EsteImpartit: true } && !ArePrimaParte(grup, partiAlteSectoare))
                 return textOriginal;
 
             // Notele adaugate la o rulare anterioara (cu sfarsit de propozitie) se inlocuiesc la fiecare rulare;
@@ -257,7 +257,7 @@ namespace DocumentManager
                 && string.Equals(primul.Trim(), alDoilea.Trim(), StringComparison.OrdinalIgnoreCase));
         }
 
-        internal static void ImparteArieaSubgrup(GrupParti grup, PresetReader presetReader)
+        internal static void ImparteAriaSubgrup(GrupParti grup, PresetReader presetReader)
         {
             var parcele = GetParceleContinut(grup, presetReader);
             // With no parcel source, the group's parcels are left unchanged.
@@ -290,7 +290,7 @@ namespace DocumentManager
             return null;
         }
 
-        internal static bool Partished(GrupParti grup, IReadOnlyCollection<IdentificatorParte> partiAlteSectoare)
+        internal static bool ArePrimaParte(GrupParti grup, IReadOnlyCollection<IdentificatorParte> partiAlteSectoare)
         {
             // A group that contains its first part counts as partitioned.
             if (grup.PrimaParte != null)
@@ -479,13 +479,13 @@ namespace DocumentManager
         {
             // Without a first part, the lowest-ID part is the reference.
             var parteZero = grup.PrimaParte ?? grup.Parti[0];
-            var filesInGrup = FilesInGrup(parteZero);
+            var cheiParteZero = CheiRegistrari(parteZero);
 
             foreach (var parte in grup.Parti)
             {
                 if (parte.ID == parteZero.ID) continue;
                 // Identical registration key sets need no detailed comparison.
-                if (FilesInGrup(parte).SetEquals(filesInGrup)) continue;
+                if (CheiRegistrari(parte).SetEquals(cheiParteZero)) continue;
 
                 var sursa = RegistrariLipsa(parteZero, parte);
                 var tinta = RegistrariLipsa(parte, parteZero);
@@ -507,7 +507,7 @@ namespace DocumentManager
 
         private static List<string> RegistrariLipsa(CGXmlDoc sursa, CGXmlDoc tinta)
         {
-            var cheiTinta = FilesInGrup(tinta);
+            var cheiTinta = CheiRegistrari(tinta);
             return (sursa.registrations ?? [])
                 .Where(registration => !cheiTinta.Contains(PresetReader.RegistrationKey(registration)))
                 .Where(registration => !EsteMutataInCladiri(registration, sursa, tinta))
@@ -559,7 +559,7 @@ namespace DocumentManager
             return $"(ID {doc.ID}, IE {ie} din {sursaIe}{Constanta.SeparatorLista}{stare}; dosar {doc.NrDosar ?? "-"}{Constanta.SeparatorLista}{doc.registrations?.Count ?? 0} inregistrari)";
         }
 
-        private static HashSet<string> FilesInGrup(CGXmlDoc doc)
+        private static HashSet<string> CheiRegistrari(CGXmlDoc doc)
         {
             return [.. (doc.registrations ?? []).Select(PresetReader.RegistrationKey)];
         }
@@ -578,10 +578,10 @@ namespace DocumentManager
             MessageManager.SendMessage($"IE {grup.Cheie} ramane doar pe prima parte.", Brushes.Orange);
         }
 
-        private static bool GrupImparteltePerechiComplete(GrupParti grup, IReadOnlyCollection<IdentificatorParte> partiAlteSectoare)
+        private static bool GrupImpartitComplet(GrupParti grup, IReadOnlyCollection<IdentificatorParte> partiAlteSectoare)
         {
             // A partitioned group passes silently. Every other group is reported and skipped.
-            if (Partished(grup, partiAlteSectoare)) return true;
+            if (ArePrimaParte(grup, partiAlteSectoare)) return true;
 
             var perechileCurente = grup.Parti.Select(m => m.ID).OrderBy(id => id).ToList();
             var primaParteExpected = grup.Parti.Where(grup.EstePrimaParte).Select(m => m.ID).ToList();

@@ -33,8 +33,7 @@ namespace PlansaGeometry
          /// rows gives 8.
          /// </summary>
          public int ClampToOwnerBorders(int requestedRows) {
-            int clampedRows = Math.Min(requestedRows, RanduriProprietari);
-            return clampedRows;
+            return Math.Min(requestedRows, RanduriProprietari);
         }
     }
 

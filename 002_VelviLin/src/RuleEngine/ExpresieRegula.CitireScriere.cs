@@ -91,7 +91,7 @@ public static class ExpresieRegula
 			string expr = potrivireCalc.Groups["a"].Success ? potrivireCalc.Groups["a"].Value : "";
 			// The calc pattern defines no group F, so the function name read here comes out empty;
 			// the call is marked with the flag set to true and keeps its source text.
-			return new ExpresieApel(potrivireCalc.Groups["F"].Value, (IReadOnlyList<Expresie>)ExpresieRegula.CitesteArgumentele(expr), true, text);
+			return new ExpresieApel(potrivireCalc.Groups["F"].Value, ExpresieRegula.CitesteArgumentele(expr), true, text);
 		}
 		if (string.Equals(text, "null", StringComparison.OrdinalIgnoreCase)) return new ExpresieLiteral(null, text);
 		if (string.Equals(text, "da", StringComparison.OrdinalIgnoreCase)) return new ExpresieLiteral(true, text);
@@ -107,7 +107,7 @@ public static class ExpresieRegula
 		// text may not contain brackets, so nested calls fall through to the number checks and end
 		// up as a field.
 		Match potrivire = Regex.Match(text, @"^(?:(?<A>integer|float|date|numeric|string|boolean|null)\:)?(?<F>[A-Za-z_]\w*)\s*\((?<a>[^()]*)\)$", RegexOptions.Singleline);
-		if (potrivire.Success) return new ExpresieApel(potrivire.Groups["F"].Value, (IReadOnlyList<Expresie>)ExpresieRegula.CitesteArgumentele(potrivire.Groups["a"].Value), false, text);
+		if (potrivire.Success) return new ExpresieApel(potrivire.Groups["F"].Value, ExpresieRegula.CitesteArgumentele(potrivire.Groups["a"].Value), false, text);
 		// Integer parsing comes before double parsing, so "3" stays an int and "3.5" becomes a
 		// double; both use invariant culture, so the decimal separator is always '.'.
 		if (int.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out int intreg)) return new ExpresieLiteral(intreg, text);

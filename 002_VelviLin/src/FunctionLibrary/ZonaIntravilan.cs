@@ -108,10 +108,10 @@ public sealed class ZonaIntravilan
         bool Pe(EntityObject d) => d.Layer.Name == layer;
         // Repair only runs when the layer has open 2D polylines with at least two vertices, open
         // 3D polylines, or lines. A layer holding only closed polylines returns false here.
-        var or2 = desen.Entities.Polylines2D.Any(d => Pe(d) && !d.IsClosed && d.Vertexes.Count >= 2) ||
+        var areLiniiDeschise = desen.Entities.Polylines2D.Any(d => Pe(d) && !d.IsClosed && d.Vertexes.Count >= 2) ||
             desen.Entities.Polylines3D.Any(d => Pe(d) && !d.IsClosed) ||
             desen.Entities.Lines.Any(Pe);
-        if (!or2) return false;
+        if (!areLiniiDeschise) return false;
         var zona = DinLinii(LiniiDinDesen(desen, layer));
         if (zona.Zona.IsEmpty)
         {
@@ -245,18 +245,18 @@ public sealed class ZonaIntravilan
             // A chain of three or more points whose ends lie within ToleranteCapete counts as
             // closed even when the entity is not flagged closed. Two-point chains never count as
             // closed this way.
-            var inchisaBogata = lant.Count > 2 && lant[0].Distance(lant[^1]) <= ToleranteCapete;
+            var inchisaLaCapete = lant.Count > 2 && lant[0].Distance(lant[^1]) <= ToleranteCapete;
             // A chain flagged closed whose ends are still apart gets its first point repeated, so
             // the ring is closed explicitly. Two-point chains are left open.
-            if (inchisa && !inchisaBogata && lant.Count > 2) lant.Add(lant[0].Copy()); // închide ring-ul
-            if (inchisa || inchisaBogata) lInch++; else lDesch++;
+            if (inchisa && !inchisaLaCapete && lant.Count > 2) lant.Add(lant[0].Copy()); // închide ring-ul
+            if (inchisa || inchisaLaCapete) lInch++; else lDesch++;
             lanturi.Add(lant);
         }
         // 2) capetele apropiate se sudează în același nod
-        NetuieShowroon(lanturi);
+        SudeazaCapetele(lanturi);
 
         // 3) poligonize — un singur desen bun → exact perimetrul
-        var segmente = lanturi.Select(d => d.Select(Rotund).ToList()).Select(Aleaneaza)
+        var segmente = lanturi.Select(d => d.Select(Rotund).ToList()).Select(EliminaRepetate)
             .Where(d => d.Count >= 2).Select(d => FabricaLucru.CreateLineString(d.ToArray())).ToArray();
         var fete = new List<Polygon>();
         IReadOnlyList<Coordinate> capete = [];
@@ -277,12 +277,12 @@ public sealed class ZonaIntravilan
                 .Where(d => d.Length > ToleranteCapete).ToList();
         }
 
-        var (fatete, goluri) = ApartinPartea2(fete);
-        Geometry zonaInt = fatete.Count == 0 ? Fabrica.CreateMultiPolygon()
-            : Fabrica.CreateGeometry(CascadedPolygonUnion.Union(fatete.Cast<Geometry>().ToList()));
+        var (fetePline, goluri) = ImparteFeteSiGoluri(fete);
+        Geometry zonaInt = fetePline.Count == 0 ? Fabrica.CreateMultiPolygon()
+            : Fabrica.CreateGeometry(CascadedPolygonUnion.Union(fetePline.Cast<Geometry>().ToList()));
 
         var pregatita = PreparedGeometryFactory.Prepare(zonaInt);
-        var alete = 0;
+        var texteInZona = 0;
         var texteAfara = new List<(string Con, Coordinate Punct)>();
         // Blank texts are counted neither inside nor outside.
         foreach (var (con, x, y) in texte ?? [])
@@ -290,7 +290,7 @@ public sealed class ZonaIntravilan
             if (string.IsNullOrWhiteSpace(con)) continue;
             var c = new Coordinate(x, y);
             // Covers counts a text lying on the zone boundary as inside.
-            if (pregatita.Covers(Fabrica.CreatePoint(c))) alete++; else texteAfara.Add((con.Trim(), c));
+            if (pregatita.Covers(Fabrica.CreatePoint(c))) texteInZona++; else texteAfara.Add((con.Trim(), c));
         }
 
         return new ZonaIntravilan(zonaInt, pregatita)
@@ -303,7 +303,7 @@ public sealed class ZonaIntravilan
             CapeteLibere = capete,
             BucatiNeinchise = neinchise,
             EntitatiIgnorate = entitatiIgnorate ?? new Dictionary<string, int>(),
-            TexteInZona = alete,
+            TexteInZona = texteInZona,
             TexteInAfara = texteAfara,
         };
     }
@@ -331,15 +331,15 @@ public sealed class ZonaIntravilan
     // ==================================================================== detalii interne
 
 
-    private static void NetuieShowroon(List<List<Coordinate>> lanturi)
+    private static void SudeazaCapetele(List<List<Coordinate>> lanturi)
     {
         var grila = new Dictionary<(long, long), List<Coordinate>>();
         foreach (var lant in lanturi)
         {
             // Only the first and last point of each chain are welded; inner vertices keep their
             // own coordinates. The copy keeps chains from sharing one Coordinate instance.
-            lant[0] = Netuie(lant[0], grila).Copy();
-            lant[^1] = Netuie(lant[^1], grila).Copy();
+            lant[0] = NodApropiat(lant[0], grila).Copy();
+            lant[^1] = NodApropiat(lant[^1], grila).Copy();
         }
     }
 
@@ -363,18 +363,18 @@ public sealed class ZonaIntravilan
     /// Ochiurile poligonizării împărțite în fețe și goluri: un ochi e gol dacă punctul lui
     /// interior cade în interiorul unui număr impar de alte ochiuri.
     /// </summary>
-    private static (List<Polygon> Fate, int Numar) ApartinPartea2(List<Polygon> fete)
+    private static (List<Polygon> Fete, int Goluri) ImparteFeteSiGoluri(List<Polygon> fete)
     {
         // Only the shells are kept here, without holes, so "inside another face" is judged by its
         // outer boundary alone.
-        var fatete = fete.Select(d => (Polygon)Fabrica.CreatePolygon(
+        var contururi = fete.Select(d => (Polygon)Fabrica.CreatePolygon(
             (LinearRing)Fabrica.CreateGeometry(d.Shell))).ToList();
-        var pregatite = fatete.Select(PreparedGeometryFactory.Prepare).ToList();
+        var pregatite = contururi.Select(PreparedGeometryFactory.Prepare).ToList();
 
         var arbore = new NetTopologySuite.Index.Strtree.STRtree<int>();
-        for (var i = 0; i < fatete.Count; i++) arbore.Insert(fatete[i].EnvelopeInternal, i);
+        for (var i = 0; i < contururi.Count; i++) arbore.Insert(contururi[i].EnvelopeInternal, i);
         // The tree is built only when it has entries.
-        if (fatete.Count > 0) arbore.Build();
+        if (contururi.Count > 0) arbore.Build();
 
         var rezultat = new List<Polygon>();
         var goluri = 0;
@@ -405,7 +405,7 @@ public sealed class ZonaIntravilan
     /// Întoarce nodul deja înregistrat aflat la cel mult <see cref="ToleranteCapete"/> de punct,
     /// altfel înregistrează o copie a punctului.
     /// </summary>
-    private static Coordinate Netuie(Coordinate punct, Dictionary<(long, long), List<Coordinate>> grila)
+    private static Coordinate NodApropiat(Coordinate punct, Dictionary<(long, long), List<Coordinate>> grila)
     {
         // The grid cell is as wide as the tolerance, so any registered node within ToleranteCapete
         // lies in the 3×3 block of cells around the point. For example, X = 10.03 / 0.05 = 200.6
@@ -432,7 +432,7 @@ public sealed class ZonaIntravilan
             Math.Round(c.Y * ScaraPrecizie) / ScaraPrecizie);
 
     /// <summary>Elimină coordonatele consecutive identice.</summary>
-    private static List<Coordinate> Aleaneaza(List<Coordinate> coordonate)
+    private static List<Coordinate> EliminaRepetate(List<Coordinate> coordonate)
     {
         var r = new List<Coordinate>(coordonate.Count);
         foreach (var c in coordonate)
@@ -451,7 +451,7 @@ public sealed class ZonaIntravilan
     /// </summary>
     private static Geometry? PoligonDin(IReadOnlyList<(double X, double Y)> contur)
     {
-        var c = Aleaneaza(contur.Select(d => new Coordinate(d.X, d.Y)).ToList());
+        var c = EliminaRepetate(contur.Select(d => new Coordinate(d.X, d.Y)).ToList());
         // Three distinct points are needed; after closing the ring, four coordinates are required.
         if (c.Count < 3) return null;
         if (!c[0].Equals2D(c[^1])) c.Add(c[0].Copy());

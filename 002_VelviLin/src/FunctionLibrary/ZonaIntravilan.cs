@@ -367,7 +367,7 @@ public sealed class ZonaIntravilan
     {
         // Only the shells are kept here, without holes, so "inside another face" is judged by its
         // outer boundary alone.
-        var contururi = fete.Select(d => (Polygon)Fabrica.CreatePolygon(
+        var contururi = fete.Select(d => Fabrica.CreatePolygon(
             (LinearRing)Fabrica.CreateGeometry(d.Shell))).ToList();
         var pregatite = contururi.Select(PreparedGeometryFactory.Prepare).ToList();
 

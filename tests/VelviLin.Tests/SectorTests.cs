@@ -149,14 +149,14 @@ public class SectorTests
               <mesaj text="Categorie gresita" severitate="eroare" guid="useCat" />
             </daca></pentruFiecare></reguli>
             """);
-        // Ca GreseliReguli.A(doc, seturi, ...), fara SimulareReguli (care numeste tipuri WPF): regulile pe o copie, mesajele duse pe original.
+        // Ca GreseliReguli.DinReguli(doc, seturi, ...), fara SimulareReguli (care numeste tipuri WPF): regulile pe o copie, mesajele duse pe original.
         GreseliReguli Greseli(CGXmlDoc doc)
         {
             var copie = PresetReader.CloneazaDocument(doc);
             var motor = new RuleEngine.RuleEngineCompiled(copie) { TrimiteInBaraDeMesaje = false };
             motor.ExecuteRulesFromXDocument(reguli);
             var g = new GreseliReguli();
-            g.A(motor.Rezultate.Select(m => new RuleEngine.MesajSimulare(m.Text, m.Severitate, "set", null!, null!, m.Sursa, m.Context)), GreseliReguli.A(copie, doc));
+            g.AdaugaMesaje(motor.Rezultate.Select(m => new RuleEngine.MesajSimulare(m.Text, m.Severitate, "set", null!, null!, m.Sursa, m.Context)), GreseliReguli.HartaCopieOriginal(copie, doc));
             return g;
         }
         var acum = new CGXmlDoc(1) { parcels = [new DxfClasses.Parcel { useCat = "A" }] };

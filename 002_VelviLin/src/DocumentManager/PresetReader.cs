@@ -185,7 +185,7 @@ namespace DocumentManager
                 {
                     var dupa = CloneazaDocument(doc);
                     LoadFromIE(dupa, false);
-                    var greseli = new GreseliComparatie(GreseliReguli.A(dupa, reguli, avertismente), GreseliReguli.A(doc, reguli, avertismente));
+                    var greseli = new GreseliComparatie(GreseliReguli.DinReguli(dupa, reguli, avertismente), GreseliReguli.DinReguli(doc, reguli, avertismente));
                     ComparaImobilIE.Compara(doc, dupa, rezultat, null, greseli);
                     rezultat.StabilesteStare();
                 }

@@ -22,7 +22,7 @@ public sealed class GreseliReguli
     /// <summary>Nu exista nimic pe niciun obiect.</summary>
     public bool EsteGol => _peObiect.Count == 0;
 
-    internal void A(object obiect, string camp, string mesaj)
+    internal void Adauga(object obiect, string camp, string mesaj)
     {
         // Field names compare case-insensitively, so "Area" and "area" share one slot.
         if (!_peObiect.TryGetValue(obiect, out var oMsj)) _peObiect[obiect] = oMsj = new(StringComparer.OrdinalIgnoreCase);
@@ -32,11 +32,11 @@ public sealed class GreseliReguli
     }
 
     /// <summary>Fuzionare - pastreaza primul mesaj pe fiecare camp.</summary>
-    internal void A(GreseliReguli alta)
+    internal void Fuzioneaza(GreseliReguli alta)
     {
         foreach (var (obiect, peCamp) in alta._peObiect)
         foreach (var (camp, mesaj) in peCamp)
-        this.A(obiect, camp, mesaj);
+        this.Adauga(obiect, camp, mesaj);
     }
 
     public static GreseliReguli Niciuna { get; } = new();
@@ -64,7 +64,7 @@ public sealed class GreseliReguli
     /// </summary>
     /// <param name="harta">Optional: copie -> original, pentru a asocia mesajele obiectelor originale. Mesajele
     /// pentru obiecte fara corespondent in harta se ignora.</param>
-    internal void A(IEnumerable<RuleEngine.MesajSimulare> mesaje, IReadOnlyDictionary<object, object>? harta = null)
+    internal void AdaugaMesaje(IEnumerable<RuleEngine.MesajSimulare> mesaje, IReadOnlyDictionary<object, object>? harta = null)
     {
         // doar erorile intra in harta
         foreach (var mesaj in mesaje)
@@ -78,7 +78,7 @@ public sealed class GreseliReguli
                 // With a map, a context that has no original counterpart maps to null and its
                 // message is dropped.
                 var obiect = harta is null ? mesaj.Context : harta.GetValueOrDefault(mesaj.Context);
-                if (obiect is not null) this.A(obiect, camp, mesaj.Text);
+                if (obiect is not null) this.Adauga(obiect, camp, mesaj.Text);
             }
         }
     }
@@ -87,7 +87,7 @@ public sealed class GreseliReguli
     /// Ruleaza seturile de reguli date pe o copie a documentului <paramref name="doc"/> si asociaza erorile
     /// obiectelor din documentul original.
     /// </summary>
-    internal static GreseliReguli A(CGXmlDoc doc, IEnumerable<(string TextSursa, XDocument Doc)> seturi, bool optiune)
+    internal static GreseliReguli DinReguli(CGXmlDoc doc, IEnumerable<(string TextSursa, XDocument Doc)> seturi, bool optiune)
     {
         var rezultat = new GreseliReguli();
         // Sets with a null document or root are skipped.
@@ -97,19 +97,19 @@ public sealed class GreseliReguli
         var oDoc = PresetReader.CloneazaDocument(doc);
         // The map must be built from this exact copy, since the rules report contexts as instances
         // of oDoc.
-        var oHarta = GreseliReguli.A(oDoc, doc);
+        var oHarta = GreseliReguli.HartaCopieOriginal(oDoc, doc);
         RuleEngine.RezultatSimulare oRez;
         // The scope stays open only while the rules run on the copy.
         using (RuleEngine.RuleHelpers.A(optiune))
         oRez = RuleEngine.SimulareReguli.Ruleaza(oDoc, valide, false);
-        rezultat.A(oRez.Mesaje, oHarta);
+        rezultat.AdaugaMesaje(oRez.Mesaje, oHarta);
         return rezultat;
     }
 
     /// <summary>
     /// Copia -> original pe obiectele celor doua documente, element cu element, pe pozitie.
     /// </summary>
-    internal static Dictionary<object, object> A(CGXmlDoc copie, CGXmlDoc original)
+    internal static Dictionary<object, object> HartaCopieOriginal(CGXmlDoc copie, CGXmlDoc original)
     {
         var colector = new Colector { harta = new Dictionary<object, object>(ReferenceEqualityComparer.Instance) };
         GreseliReguli.Leaga(copie, original, ref colector);

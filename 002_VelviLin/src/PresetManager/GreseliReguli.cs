@@ -25,10 +25,10 @@ public sealed class GreseliReguli
     internal void Adauga(object obiect, string camp, string mesaj)
     {
         // Field names compare case-insensitively, so "Area" and "area" share one slot.
-        if (!_peObiect.TryGetValue(obiect, out var oMsj)) _peObiect[obiect] = oMsj = new(StringComparer.OrdinalIgnoreCase);
+        if (!_peObiect.TryGetValue(obiect, out var peCamp)) _peObiect[obiect] = peCamp = new(StringComparer.OrdinalIgnoreCase);
         // Both field and text are trimmed. A later message on the same field is dropped, which
         // also governs merge order.
-        oMsj.TryAdd(camp.Trim(), mesaj.Trim());  // primul mesaj pe un camp ramane
+        peCamp.TryAdd(camp.Trim(), mesaj.Trim());  // primul mesaj pe un camp ramane
     }
 
     /// <summary>Fuzionare - pastreaza primul mesaj pe fiecare camp.</summary>
@@ -94,15 +94,15 @@ public sealed class GreseliReguli
         var valide = seturi.Where(static s => s.Doc?.Root is not null).ToList();
         // With no usable set, no copy is made and the result stays empty.
         if (valide.Count is 0) return rezultat;
-        var oDoc = PresetReader.CloneazaDocument(doc);
+        var copie = PresetReader.CloneazaDocument(doc);
         // The map must be built from this exact copy, since the rules report contexts as instances
-        // of oDoc.
-        var oHarta = GreseliReguli.HartaCopieOriginal(oDoc, doc);
-        RuleEngine.RezultatSimulare oRez;
+        // of copie.
+        var harta = GreseliReguli.HartaCopieOriginal(copie, doc);
+        RuleEngine.RezultatSimulare simulare;
         // The scope stays open only while the rules run on the copy.
         using (RuleEngine.RuleHelpers.A(optiune))
-        oRez = RuleEngine.SimulareReguli.Ruleaza(oDoc, valide, false);
-        rezultat.AdaugaMesaje(oRez.Mesaje, oHarta);
+        simulare = RuleEngine.SimulareReguli.Ruleaza(copie, valide, false);
+        rezultat.AdaugaMesaje(simulare.Mesaje, harta);
         return rezultat;
     }
 

@@ -442,8 +442,8 @@ public static class CatalogReguli {
 
         // Either element prefix resolves against the current type and keeps the for-each flag. The
         // prefixed forms are tried before the plain document path.
-        if (TaiPrefix(cale, ConstanteCatalog.PrefixElementAlt, out var folosForestelui) || TaiPrefix(cale, ConstanteCatalog.PrefixElement, out folosForestelui)) {
-            return RezolvaDincolo(context.TipCurent, folosForestelui, context.InPentruFiecare, pentruScriere);
+        if (TaiPrefix(cale, ConstanteCatalog.PrefixElementAlt, out var caleElement) || TaiPrefix(cale, ConstanteCatalog.PrefixElement, out caleElement)) {
+            return RezolvaDincolo(context.TipCurent, caleElement, context.InPentruFiecare, pentruScriere);
         }
         
         if (TaiPrefix(cale, ConstanteCatalog.PrefixDocument, out var referitor)) {
@@ -452,17 +452,17 @@ public static class CatalogReguli {
         
         // A path without a prefix is tried on the document first. Only reads inside a for-each
         // fall back to the element, so a write never lands on the element implicitly.
-        var pasControlat = RezolvaDincolo(TipDocument, cale, false, pentruScriere);
+        var rezolvareDocument = RezolvaDincolo(TipDocument, cale, false, pentruScriere);
         
-        if (pasControlat.Gasita || pentruScriere || !context.InPentruFiecare) {
-            return pasControlat;
+        if (rezolvareDocument.Gasita || pentruScriere || !context.InPentruFiecare) {
+            return rezolvareDocument;
         }
 
-        var pas2Controlat = RezolvaDincolo(context.TipElement, cale, true, pentruScriere);
+        var rezolvareElement = RezolvaDincolo(context.TipElement, cale, true, pentruScriere);
         
         // When both attempts fail, the document failure is returned, so the message names the
         // document.
-        return pas2Controlat.Gasita ? pas2Controlat : pasControlat;
+        return rezolvareElement.Gasita ? rezolvareElement : rezolvareDocument;
     }
 
     private static bool TaiPrefix(string cale, string prefix, out string ramasa) {

@@ -51,14 +51,14 @@ public static class ComparatieReguli
                                 ContextRegula context,
                                 List<DiferentaReguli> rezultat)
     {
-        var emparechiat = AlinierePesteSecventa(copii, originale);
+        var perechi = AlinierePesteSecventa(copii, originale);
         var locatie = locatieParinte;
         NodRegula? dupaNodCopie = null;
         var curentCopii = 0;
         var curentOriginale = 0;
         // The trailing (Count, Count) pair acts as an end marker. It makes the two loops below
         // report the unmatched nodes left after the last real match.
-        foreach (var potrivire in emparechiat.Append((Copii: copii.Count, Originale: originale.Count)))
+        foreach (var potrivire in perechi.Append((Copii: copii.Count, Originale: originale.Count)))
         {
             // Elemente doar in varianta actuala - inainte de aceasta potrivire:
             while (curentCopii < potrivire.Copii)

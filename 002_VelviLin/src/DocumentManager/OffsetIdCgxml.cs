@@ -144,8 +144,8 @@ public static class OffsetIdCgxml
         {
             return baa.cal.Jr() + layerNrDosar + baa.cal.JS();
         }
-        int nrNrDosar = FunctionLibrary.DxfLib.TextFromDxf(layerNrDosar, plansa).Count;
-        return nrNrDosar > 0 ? baa.cal.Js() + nrNrDosar + baa.cal.JT() + layerNrDosar + baa.cal.Jt() : null;
+        int nrTexte = FunctionLibrary.DxfLib.TextFromDxf(layerNrDosar, plansa).Count;
+        return nrTexte > 0 ? baa.cal.Js() + nrTexte + baa.cal.JT() + layerNrDosar + baa.cal.Jt() : null;
     }
 
     private static List<int> IdNumerice(DxfDocument dxf, string layerId)

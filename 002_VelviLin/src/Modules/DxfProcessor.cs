@@ -98,32 +98,32 @@ namespace Modules
                         // When outlines overlap, only the first enclosing polyline is used.
                         Polyline2D main = mainPolys.First();
                         cnt++;
-                        var apcopy = new DxfDocument();
-                        apcopy.Entities.Add((Polyline2D)main.Clone());
-                        apcopy.Entities.Add((Text)ap.Clone());
+                        var parcelDrawing = new DxfDocument();
+                        parcelDrawing.Entities.Add((Polyline2D)main.Clone());
+                        parcelDrawing.Entities.Add((Text)ap.Clone());
                         // Zone and group geometry is copied whole into every parcel file rather
                         // than filtered by containment.
-                        foreach (var pl in teritoryClassPolylines) apcopy.Entities.Add((Polyline2D)pl.Clone());
-                        foreach (var pl in parcelGroupPolylines) apcopy.Entities.Add((Polyline2D)pl.Clone());
-                        foreach (var t in parcelGroupTexts) apcopy.Entities.Add((Text)t.Clone());
-                        DxfLib.SaveChildren(teritoryTexts, main, apcopy);
-                        DxfLib.SaveChildren(teritoryNos, main, apcopy);
-                        DxfLib.SaveChildren(teritoryStreets, main, apcopy);
-                        DxfLib.SaveChildren(intravilanNos, main, apcopy);
-                        DxfLib.SaveChildren(streetTexts, main, apcopy);
-                        DxfLib.SaveChildren(streetNos, main, apcopy);
-                        DxfLib.SaveChildren(ownershipTexts, main, apcopy);
-                        DxfLib.SaveChildren(ownershipNos, main, apcopy);
-                        DxfLib.SaveChildren(teritoryClassNos, main, apcopy);
-                        DxfLib.SaveChildren(landPlotNos, main, apcopy);
-                        DxfLib.SaveChildren(streetClassNos, main, apcopy);
-                        DxfLib.SaveChildren(streetClassTexts, main, apcopy);
-                        DxfLib.SaveChildren(intravilanPolylines, main, apcopy);
-                        DxfLib.SaveChildren(landPlotPolylines, main, apcopy);
+                        foreach (var pl in teritoryClassPolylines) parcelDrawing.Entities.Add((Polyline2D)pl.Clone());
+                        foreach (var pl in parcelGroupPolylines) parcelDrawing.Entities.Add((Polyline2D)pl.Clone());
+                        foreach (var t in parcelGroupTexts) parcelDrawing.Entities.Add((Text)t.Clone());
+                        DxfLib.SaveChildren(teritoryTexts, main, parcelDrawing);
+                        DxfLib.SaveChildren(teritoryNos, main, parcelDrawing);
+                        DxfLib.SaveChildren(teritoryStreets, main, parcelDrawing);
+                        DxfLib.SaveChildren(intravilanNos, main, parcelDrawing);
+                        DxfLib.SaveChildren(streetTexts, main, parcelDrawing);
+                        DxfLib.SaveChildren(streetNos, main, parcelDrawing);
+                        DxfLib.SaveChildren(ownershipTexts, main, parcelDrawing);
+                        DxfLib.SaveChildren(ownershipNos, main, parcelDrawing);
+                        DxfLib.SaveChildren(teritoryClassNos, main, parcelDrawing);
+                        DxfLib.SaveChildren(landPlotNos, main, parcelDrawing);
+                        DxfLib.SaveChildren(streetClassNos, main, parcelDrawing);
+                        DxfLib.SaveChildren(streetClassTexts, main, parcelDrawing);
+                        DxfLib.SaveChildren(intravilanPolylines, main, parcelDrawing);
+                        DxfLib.SaveChildren(landPlotPolylines, main, parcelDrawing);
                         // The file is named after the label value, so two labels with the same
                         // number overwrite one file while cnt still counts both.
                         string writePath = Path.Combine(ConfigLoader.Config.districtPath, folderName, ap.Value + cal.io());
-                        apcopy.Save(writePath);
+                        parcelDrawing.Save(writePath);
                         // Runs after Save because it works on the written file path, not on the
                         // in-memory document.
                         DxfLib.SetViewportCenter(writePath, main);

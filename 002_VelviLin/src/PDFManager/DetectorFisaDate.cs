@@ -215,10 +215,10 @@ public static class DetectorFisaDate
 
     private static double Scor(string linie, string tinta, string inceput)
     {
-        var maj = DistantaSuprafetei(linie, tinta);
+        var scorTinta = DistantaSuprafetei(linie, tinta);
         var scorInceput = DistantaSuprafetei(linie, inceput);
         // dacă nici prima jumătate a titlului nu se potrivește, scorul e plafonat de ea
-        return scorInceput >= PragInceput ? maj : Math.Min(maj, scorInceput);
+        return scorInceput >= PragInceput ? scorTinta : Math.Min(scorTinta, scorInceput);
     }
 
     /// <summary>

@@ -115,19 +115,17 @@ public static class SimulareReguli
 		// is one-based.
 		for (int i = 0; i < (doc.parcels?.Count ?? 0); i++)
 		{
-			StareDocument stareDocument2 = stareDocument;
 			string entitate = $"Parcel#{i}";
 			string grup = $"Parcel#{i + 1}";
-			AdaugaCampuri(stareDocument2, entitate, grup, string.Empty, doc.parcels[i], typeof(Parcel));
+			AdaugaCampuri(stareDocument, entitate, grup, string.Empty, doc.parcels[i], typeof(Parcel));
 		}
 		for (int j = 0; j < (doc.buildings?.Count ?? 0); j++)
 		{
 			Building building = doc.buildings[j];
-			StareDocument stareDocument3 = stareDocument;
 			string entitate2 = $"Building#{j}";
 			// The group uses buildNo, but the key stays the list index.
 			string grup2 = $"Building#{building.buildNo}";
-			AdaugaCampuri(stareDocument3, entitate2, grup2, string.Empty, building, typeof(Building));
+			AdaugaCampuri(stareDocument, entitate2, grup2, string.Empty, building, typeof(Building));
 		}
 		for (int k = 0; k < (doc.registrations?.Count ?? 0); k++)
 		{
@@ -162,14 +160,9 @@ public static class SimulareReguli
 				// A person's key is the registration key followed by the index. Reordering persons
 				// therefore reads as field changes, not as adds and removes.
 				stareDocument.Entitati.Add(new SimulareEntitate($"{value}#{l}", text2, $"{person.LastName} {person.FirstName}, {person.IdCode}".Trim(' ', ',')));
-				StareDocument obj = stareDocument;
 				string entitate3 = value + $"#{l}";
-				string grup4 = text2;
-				AdaugaCampuri(obj, entitate3, grup4, string.Empty, person, typeof(Person));
-				StareDocument obj2 = stareDocument;
-				entitate3 = value + $"#{l}";
-				grup4 = text2;
-				AdaugaCampuri(obj2, entitate3, grup4, "Adresă / ", person.Address, typeof(Address));
+				AdaugaCampuri(stareDocument, entitate3, text2, string.Empty, person, typeof(Person));
+				AdaugaCampuri(stareDocument, entitate3, text2, "Adresă / ", person.Address, typeof(Address));
 			}
 		}
 		return stareDocument;
@@ -190,17 +183,15 @@ public static class SimulareReguli
 				{
 					MemberInfo? memberInfo = (MemberInfo?)tip.GetProperty(item.Nume) ?? tip.GetField(item.Nume);
 					PropertyInfo? propertyInfo = memberInfo as PropertyInfo;
-					object? obj2;
 					if (propertyInfo != null)
 					{
-						obj2 = propertyInfo.GetValue(obiect);
+						obj = propertyInfo.GetValue(obiect);
 					}
 					else
 					{
 						FieldInfo? fieldInfo = memberInfo as FieldInfo;
-						obj2 = ((fieldInfo == null) ? null : fieldInfo.GetValue(obiect));
+						obj = ((fieldInfo == null) ? null : fieldInfo.GetValue(obiect));
 					}
-					obj = obj2;
 				}
 				catch (Exception)
 				{

@@ -43,20 +43,20 @@ public static class SimulareReguli
 						TrimiteInBaraDeMesaje = false
 					};
 					ruleEngineCompiled.ExecuteRulesFromXDocument(document);
-					foreach (MesajRegula rezultat2 in ruleEngineCompiled.Rezultate)
+					foreach (MesajRegula mesaj in ruleEngineCompiled.Rezultate)
 					{
-						rezultat.Mesaje.Add(new MesajSimulare(rezultat2.Text, rezultat2.Severitate, text, NodulProprietar(rezultat2.Sursa), NodulCuDescriere(rezultat2.Sursa), rezultat2.Sursa, rezultat2.Context));
+						rezultat.Mesaje.Add(new MesajSimulare(mesaj.Text, mesaj.Severitate, text, NodulProprietar(mesaj.Sursa), NodulCuDescriere(mesaj.Sursa), mesaj.Sursa, mesaj.Context));
 					}
 				}
 			}
 		}
 		// Only message text is kept. Colours are dropped, and text that is blank or already
 		// present in Note is skipped.
-		foreach (var (text2, _) in list)
+		foreach (var (mesaj, _) in list)
 		{
-			if (!string.IsNullOrWhiteSpace(text2) && !rezultat.Note.Contains(text2))
+			if (!string.IsNullOrWhiteSpace(mesaj) && !rezultat.Note.Contains(mesaj))
 			{
-				rezultat.Note.Add(text2);
+				rezultat.Note.Add(mesaj);
 			}
 		}
 		// The second snapshot uses the same prefix map, so a registration that was already present
@@ -122,10 +122,10 @@ public static class SimulareReguli
 		for (int j = 0; j < (doc.buildings?.Count ?? 0); j++)
 		{
 			Building building = doc.buildings[j];
-			string entitate2 = $"Building#{j}";
+			string entitate = $"Building#{j}";
 			// The group uses buildNo, but the key stays the list index.
-			string grup2 = $"Building#{building.buildNo}";
-			AdaugaCampuri(stareDocument, entitate2, grup2, string.Empty, building, typeof(Building));
+			string grup = $"Building#{building.buildNo}";
+			AdaugaCampuri(stareDocument, entitate, grup, string.Empty, building, typeof(Building));
 		}
 		for (int k = 0; k < (doc.registrations?.Count ?? 0); k++)
 		{
@@ -134,19 +134,19 @@ public static class SimulareReguli
 			{
 				continue;
 			}
-			if (!registrationPrefixes.TryGetValue(registration, out var value))
+			if (!registrationPrefixes.TryGetValue(registration, out var cheie))
 			{
-				value = (registrationPrefixes[registration] = $"Registration#{registrationPrefixes.Count}");
+				cheie = (registrationPrefixes[registration] = $"Registration#{registrationPrefixes.Count}");
 			}
-			string text = $"Cartea {k + 1}";
+			string grupCarte = $"Cartea {k + 1}";
 			// Trim removes the separators left behind when some of these values are empty.
-			string grup3 = $"{registration.RegistrationType}, {registration.RightType} Nr. Carte {registration.deed?.DeedNumber}".Trim(' ', ',');
-			stareDocument.Entitati.Add(new SimulareEntitate(value, text, grup3));
-			AdaugaCampuri(stareDocument, value, text, string.Empty, registration, typeof(Registration));
-			AdaugaCampuri(stareDocument, value, text, "Act / ", registration.deed, typeof(Deed));
+			string rezumat = $"{registration.RegistrationType}, {registration.RightType} Nr. Carte {registration.deed?.DeedNumber}".Trim(' ', ',');
+			stareDocument.Entitati.Add(new SimulareEntitate(cheie, grupCarte, rezumat));
+			AdaugaCampuri(stareDocument, cheie, grupCarte, string.Empty, registration, typeof(Registration));
+			AdaugaCampuri(stareDocument, cheie, grupCarte, "Act / ", registration.deed, typeof(Deed));
 			// The linked elements are flattened into one string, so any change to them shows as a
 			// single modified field.
-			stareDocument.Campuri.Add(new SimulareCamp(value, text, "Elementele cărții funciare", string.Join(", ", from r in registration.registrationXEntities ?? new List<RegistrationXEntity>()
+			stareDocument.Campuri.Add(new SimulareCamp(cheie, grupCarte, "Elementele cărții funciare", string.Join(", ", from r in registration.registrationXEntities ?? new List<RegistrationXEntity>()
 				where r != null
 				select $"{r.type}#{r.reffrId}"), nameof(Registration.registrationXEntities), registration));
 			for (int l = 0; l < (registration.Persons?.Count ?? 0); l++)
@@ -156,13 +156,13 @@ public static class SimulareReguli
 				{
 					continue;
 				}
-				string text2 = $"{text} / Persoana {l + 1}";
+				string grupPersoana = $"{grupCarte} / Persoana {l + 1}";
 				// A person's key is the registration key followed by the index. Reordering persons
 				// therefore reads as field changes, not as adds and removes.
-				stareDocument.Entitati.Add(new SimulareEntitate($"{value}#{l}", text2, $"{person.LastName} {person.FirstName}, {person.IdCode}".Trim(' ', ',')));
-				string entitate3 = value + $"#{l}";
-				AdaugaCampuri(stareDocument, entitate3, text2, string.Empty, person, typeof(Person));
-				AdaugaCampuri(stareDocument, entitate3, text2, "Adresă / ", person.Address, typeof(Address));
+				stareDocument.Entitati.Add(new SimulareEntitate($"{cheie}#{l}", grupPersoana, $"{person.LastName} {person.FirstName}, {person.IdCode}".Trim(' ', ',')));
+				string cheiePersoana = cheie + $"#{l}";
+				AdaugaCampuri(stareDocument, cheiePersoana, grupPersoana, string.Empty, person, typeof(Person));
+				AdaugaCampuri(stareDocument, cheiePersoana, grupPersoana, "Adresă / ", person.Address, typeof(Address));
 			}
 		}
 		return stareDocument;
@@ -226,11 +226,11 @@ public static class SimulareReguli
 		{
 			// Only fields present in both snapshots are compared. A field whose entity was added
 			// or removed is covered by the entity change above.
-			if (campuriInainte.TryGetValue((campDupa.Entitate, campDupa.Camp), out var inainte2) && !string.Equals(inainte2.Valoare, campDupa.Valoare, StringComparison.Ordinal))
+			if (campuriInainte.TryGetValue((campDupa.Entitate, campDupa.Camp), out var campInainte) && !string.Equals(campInainte.Valoare, campDupa.Valoare, StringComparison.Ordinal))
 			{
 				// An empty old value is reported as added and an empty new value as removed. For
 				// example, "" to "12" counts as added.
-				yield return new SchimbareSimulare(inainte2.Grup, campDupa.Camp, inainte2.Valoare, campDupa.Valoare, (inainte2.Valoare.Length == 0) ? TipSchimbare.Adaugat : ((campDupa.Valoare.Length == 0) ? TipSchimbare.Eliminat : TipSchimbare.Modificat), campDupa.Membru, campDupa.Obiect);
+				yield return new SchimbareSimulare(campInainte.Grup, campDupa.Camp, campInainte.Valoare, campDupa.Valoare, (campInainte.Valoare.Length == 0) ? TipSchimbare.Adaugat : ((campDupa.Valoare.Length == 0) ? TipSchimbare.Eliminat : TipSchimbare.Modificat), campDupa.Membru, campDupa.Obiect);
 			}
 		}
 	}

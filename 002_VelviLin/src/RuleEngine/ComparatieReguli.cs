@@ -108,7 +108,7 @@ public static class ComparatieReguli
                 // The comparison descends only when the two blocks match with their children
                 // ignored and at least one side has nested structure. Otherwise the whole node is
                 // reported as changed.
-                if (nodCopie.EsteBloc && PotCoborain(nodCopie, nodOrig) &&
+                if (nodCopie.EsteBloc && PermitCoborarea(nodCopie, nodOrig) &&
                     (Clasificat(nodCopie) || Clasificat(nodOrig)))
                 {
                         // Only a for-each block changes the context for its children. Other blocks
@@ -157,8 +157,8 @@ public static class ComparatieReguli
     /// </summary>
     private static List<(int Copii, int Originale)> AlinierePesteSecventa(List<NodRegula> copii, List<NodRegula> originale)
     {
-        string[] cheiCopii = copii.Select(Sigura).ToArray();
-        string[] cheiOriginale = originale.Select(Sigura).ToArray();
+        string[] cheiCopii = copii.Select(CheieAliniere).ToArray();
+        string[] cheiOriginale = originale.Select(CheieAliniere).ToArray();
 
         var lcs = new int[cheiCopii.Length + 1, cheiOriginale.Length + 1];
         // The table is filled from the end. lcs[i, j] is the length of the longest common
@@ -189,7 +189,7 @@ public static class ComparatieReguli
     /// body changed still pairs up and is reported as changed, not as one removal plus one
     /// insertion.
     /// </summary>
-    private static string Sigura(NodRegula nod)
+    private static string CheieAliniere(NodRegula nod)
     {
         if (nod.EsteElement && !string.IsNullOrWhiteSpace(nod.Descriere))
             return $"{nod.Tip}{papr.acz()}{Norm(nod.Descriere)}";
@@ -220,14 +220,14 @@ public static class ComparatieReguli
     /// Doua blocuri permit coborarea in interior daca sunt echivalente atunci cand
     /// se ignora copiii lor.
     /// </summary>
-    private static bool PotCoborain(NodRegula copie, NodRegula original)
+    private static bool PermitCoborarea(NodRegula copie, NodRegula original)
     {
         // The nodes are cloned, so clearing their children leaves the compared trees intact.
-        NodRegula fara1 = copie.Cloneaza();
-        NodRegula fara2 = original.Cloneaza();
-        fara1.Copii.Clear();
-        fara2.Copii.Clear();
-        return ArataEchivalent(fara1, fara2);
+        NodRegula copieFaraCopii = copie.Cloneaza();
+        NodRegula originalFaraCopii = original.Cloneaza();
+        copieFaraCopii.Copii.Clear();
+        originalFaraCopii.Copii.Clear();
+        return ArataEchivalent(copieFaraCopii, originalFaraCopii);
     }
 
     #region Aplicare

@@ -49,7 +49,7 @@ public static class VerificatorReguli
         switch (nod.Tip)
         {
             case TipNodRegula.Daca:
-                VerificaCondition(nod, context, sus);
+                VerificaConditia(nod, context, sus);
                 break;
             case TipNodRegula.PentruFiecare:
                 if (string.IsNullOrWhiteSpace(nod.Colectie))
@@ -64,7 +64,7 @@ public static class VerificatorReguli
                         sus(GravitateProblema.Eroare, $"\"{CatalogReguli.EtichetaCale(nod.Colectie, context)}\" nu este o listă — nu se poate parcurge element cu element.");
                     // This runs even when the collection failed to resolve, so a '$' path outside
                     // a loop gets both the error and the notice.
-                    VerificaRaportareamesaj(nod.Colectie, context, sus);
+                    VerificaElementCurentInAfara(nod.Colectie, context, sus);
                     // Only element children count; text or comments alone leave the loop empty.
                     if (nod.Copii.Count(n => n.EsteElement) == 0)
                         sus(GravitateProblema.Informatie, "Elementul pentruFiecare nu conține nimic — nu produce nimic.");
@@ -131,7 +131,7 @@ public static class VerificatorReguli
         return probleme.DistinctBy(p => (p.Gravitate, p.Mesaj)).ToList();
     }
 
-    private static void VerificaCondition(NodRegula nod, ContextRegula context,
+    private static void VerificaConditia(NodRegula nod, ContextRegula context,
         Action<GravitateProblema, string> sus)
     {
         // This is reported even when a condition is present; the two informational checks are
@@ -216,7 +216,7 @@ public static class VerificatorReguli
         }
         else if (rezolvareTinta.Problema is { } problemaAtribuire)
             sus(GravitateProblema.Eroare, problemaAtribuire);
-        VerificaRaportareamesaj(nod.Tinta, context, sus);
+        VerificaElementCurentInAfara(nod.Tinta, context, sus);
         // The value's syntax error ends the method after the target checks. Call and type checks
         // then do not run.
         string? problemaValoare = ExpresieRegula.ProblemaSintaxa(nod.Valoare);
@@ -286,7 +286,7 @@ public static class VerificatorReguli
             sus(GravitateProblema.Informatie, "Elementul curent al unui pentruFiecare e folosit în afara lui — la rulare nu are valoare.");
     }
 
-    private static void VerificaRaportareamesaj(string? cale, ContextRegula context,
+    private static void VerificaElementCurentInAfara(string? cale, ContextRegula context,
         Action<GravitateProblema, string> sus)
     {
         // Leading whitespace is ignored, and a null path counts as empty, so it never triggers the
@@ -330,7 +330,7 @@ public static class VerificatorReguli
                             $"\"{camp.Cale}\" — {rezolvareCamp.Problema}{(esteSugestie && !camp.Cale.Contains('.') ? $" (în scenariu, sugestia se scrie cu punct între cheie și cale, nu \"{camp.Cale}\")" : "")}");
                     }
                     // This runs for every field, whether resolved or not.
-                    VerificaRaportareamesaj(camp.Cale, context, sus);
+                    VerificaElementCurentInAfara(camp.Cale, context, sus);
                     break;
                 case ExpresieInvalida invalida:
                     sus(GravitateProblema.Eroare, invalida.Motiv);

@@ -43,9 +43,9 @@ public static class ComparaImobilIE
         // so every later step can use them without a null check.
         salvare ??= new EfecteSalvare();
         greseli ??= GreseliComparatie.Niciuna;
-        rezultat.Teren = CompaEntitate(acum, dupa, greseli);
+        rezultat.Teren = ComparaTeren(acum, dupa, greseli);
         rezultat.Cladiri.AddRange(ComparaCladiri(acum, dupa, greseli));
-        rezultat.Parcele = CompaListe(acum.parcels ?? [], dupa.parcels ?? [], greseli);
+        rezultat.Parcele = ComparaParcele(acum.parcels ?? [], dupa.parcels ?? [], greseli);
         rezultat.Inscrieri.AddRange(ComparaInscrieri(acum, dupa, salvare, greseli));
     }
 
@@ -62,7 +62,7 @@ public static class ComparaImobilIE
         }
     }
 
-    private static SectiuneComparata CompaEntitate(CGXmlDoc acum, CGXmlDoc dupa, GreseliComparatie greseli)
+    private static SectiuneComparata ComparaTeren(CGXmlDoc acum, CGXmlDoc dupa, GreseliComparatie greseli)
     {
         SectiuneComparata rezultat = new(baa.cal.bl());
         rezultat.Campuri.AddRange(
@@ -142,7 +142,7 @@ public static class ComparaImobilIE
         }
     }
 
-    private static SectiuneComparata CompaListe(List<Parcel> acum, List<Parcel> dupa, GreseliComparatie greseli)
+    private static SectiuneComparata ComparaParcele(List<Parcel> acum, List<Parcel> dupa, GreseliComparatie greseli)
     {
         SectiuneComparata rezultat = new(baa.cal.k())
         {
@@ -315,14 +315,14 @@ public static class ComparaImobilIE
         // Whatever is still unpaired after the three passes counts as added on the extract side
         // and as removed on the file side.
         rezultat.AddRange(ramaseDupa.Select(r =>
-            CompaInscriere(r, dupa, TipSchimbare.Adaugat, salvare, greseli)));
+            ComparaInscriereNeperecheata(r, dupa, TipSchimbare.Adaugat, salvare, greseli)));
         rezultat.AddRange(perechi.Select(p => ComparaPereche(p.Acum, acum, p.Dupa, dupa, salvare, greseli)));
         rezultat.AddRange(ramaseAcum.Select(r =>
-            CompaInscriere(r, acum, TipSchimbare.Eliminat, salvare, greseli)));
+            ComparaInscriereNeperecheata(r, acum, TipSchimbare.Eliminat, salvare, greseli)));
         // Entries deleted at save time are reported as ignored, with the extract's notes preferred
         // over the file's.
         rezultat.AddRange(salvare.Sterse.Where(r => r != null)
-            .Select(r => CompaInscriereRamasaNeperecheata(r, dupa, greseli)));
+            .Select(r => ComparaInscriereStearsa(r, dupa, greseli)));
         // Ordinea de afisare: adaugate, modificate, eliminate, ignorate, apoi restul.
         return rezultat.OrderBy(i => i.Tip switch
         {
@@ -334,7 +334,7 @@ public static class ComparaImobilIE
         }).ToList();
     }
 
-    private static InscriereComparata CompaInscriere(Registration r, CGXmlDoc doc,
+    private static InscriereComparata ComparaInscriereNeperecheata(Registration r, CGXmlDoc doc,
         TipSchimbare tip, EfecteSalvare salvare, GreseliComparatie greseli)
     {
         // "Added on save" applies only to added entries that the save step itself put in.
@@ -368,7 +368,7 @@ public static class ComparaImobilIE
             rezultat.Note.Add(baa.cal.gM() + string.Join(baa.cal.V(), mesaje.Select(m => baa.cal.au() + m + baa.cal.aV())));
     }
 
-    private static InscriereComparata CompaInscriereRamasaNeperecheata(Registration r, CGXmlDoc doc,
+    private static InscriereComparata ComparaInscriereStearsa(Registration r, CGXmlDoc doc,
         GreseliComparatie greseli)
     {
         InscriereComparata rezultat = new(TipSchimbare.Ignorat, TipInscriere(r), DescriereAct(r))

@@ -50,8 +50,7 @@ namespace EasyOcr_IDReader
 
             // gray and rotated are separate Mats from here on, because RotateIfPortrait always
             // returns a new Mat (a rotation or a clone) and never gray itself.
-            Mat rotated = gray;
-            rotated = RotateIfPortrait(rotated);
+            Mat rotated = RotateIfPortrait(gray);
 
             // Strength 45 is far above the Denoise default of 10, with a smaller search window of
             // 11 instead of 21. Each step returns a new Mat, and the previous one is disposed

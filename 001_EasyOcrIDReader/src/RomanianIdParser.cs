@@ -72,8 +72,8 @@ namespace EasyOcr_IDReader
         /// </summary>
         public IdFieldResult Parse(List<OcrEntry> ocr)
         {
-            var result = new RomanianCarteDeIdentitateData();
-            var result1 = new IdFieldResult();
+            var addressData = new RomanianCarteDeIdentitateData();
+            var fields = new IdFieldResult();
 
             // Entries are ordered by the Y of their first box corner so the joined text follows
             // the card from top to bottom. Entries on the same row keep no guaranteed
@@ -88,14 +88,14 @@ namespace EasyOcr_IDReader
             var mSeria = Regex.Match(upperText, @"\b([A-Z]{2})(\d{6})\b");
             if (mSeria.Success)
             {
-                result1.SERIA = mSeria.Groups[1].Value;
-                result1.NUMAR = mSeria.Groups[2].Value;
+                fields.SERIA = mSeria.Groups[1].Value;
+                fields.NUMAR = mSeria.Groups[2].Value;
             }
             else
             {
                 var mSeriaLabel = Regex.Match(upperText, @"SERI[AE]\s+([A-Z]{2})");
                 if (mSeriaLabel.Success)
-                    result1.SERIA = mSeriaLabel.Groups[1].Value;
+                    fields.SERIA = mSeriaLabel.Groups[1].Value;
 
                 // The lookarounds already reject a run with a digit on either side, so the first
                 // standalone six-digit run is taken as the number. The 13-digit CNP can never
@@ -108,23 +108,23 @@ namespace EasyOcr_IDReader
 
                     if (!digitBefore && !digitAfter)
                     {
-                        result1.NUMAR = m.Value;
+                        fields.NUMAR = m.Value;
                         break;
                     }
                 }
 
-                if (string.IsNullOrEmpty(result1.SERIA))
+                if (string.IsNullOrEmpty(fields.SERIA))
                 {
                     // These two-letter tokens are labels and address abbreviations printed on the
                     // card. Without this set, one of them would be taken as the series.
                     var skipWords = new HashSet<string> { "DE", "RO", "ID", "ROU", "CNP", "NOM", "SEX", "OU", "ET", "AP", "BL", "SC", "NR", "NA" };
                     
-                    if (!string.IsNullOrEmpty(result1.NUMAR))
+                    if (!string.IsNullOrEmpty(fields.NUMAR))
                     {
                         for (int i = 0; i < sortedOcr.Count; i++)
                         {
                             string curr = sortedOcr[i].Text.Trim().ToUpper();
-                            if (curr == result1.NUMAR || curr.Contains(result1.NUMAR))
+                            if (curr == fields.NUMAR || curr.Contains(fields.NUMAR))
                             {
                                 // The window covers three entries on each side of the number's
                                 // entry, clamped to the list bounds. The first acceptable token
@@ -135,16 +135,16 @@ namespace EasyOcr_IDReader
                                     string cand = sortedOcr[j].Text.Trim().ToUpper();
                                     if (Regex.IsMatch(cand, @"^[A-Z]{2}$") && !skipWords.Contains(cand))
                                     {
-                                        result1.SERIA = cand;
+                                        fields.SERIA = cand;
                                         break;
                                     }
                                 }
-                                if (!string.IsNullOrEmpty(result1.SERIA)) break;
+                                if (!string.IsNullOrEmpty(fields.SERIA)) break;
                             }
                         }
                     }
 
-                    if (string.IsNullOrEmpty(result1.SERIA))
+                    if (string.IsNullOrEmpty(fields.SERIA))
                     {
                         for (int i = 0; i < sortedOcr.Count; i++)
                         {
@@ -158,25 +158,25 @@ namespace EasyOcr_IDReader
                                     string cand = sortedOcr[j].Text.Trim().ToUpper();
                                     if (Regex.IsMatch(cand, @"^[A-Z]{2}$") && !skipWords.Contains(cand))
                                     {
-                                        result1.SERIA = cand;
+                                        fields.SERIA = cand;
                                         break;
                                     }
                                 }
-                                if (!string.IsNullOrEmpty(result1.SERIA)) break;
+                                if (!string.IsNullOrEmpty(fields.SERIA)) break;
                             }
                         }
                     }
 
-                    if (string.IsNullOrEmpty(result1.SERIA))
+                    if (string.IsNullOrEmpty(fields.SERIA))
                     {
                         foreach (var ocrEntry in sortedOcr)
                         {
-                            string entryFt = ocrEntry.Text.Trim().ToUpper();
+                            string entryText = ocrEntry.Text.Trim().ToUpper();
                             // As a last resort, any standalone two-letter entry that is also a
                             // county code is taken as the series.
-                            if (Regex.IsMatch(entryFt, @"^[A-Z]{2}$") && !skipWords.Contains(entryFt) && CountyCodes.ContainsKey(entryFt))
+                            if (Regex.IsMatch(entryText, @"^[A-Z]{2}$") && !skipWords.Contains(entryText) && CountyCodes.ContainsKey(entryText))
                             {
-                                result1.SERIA = entryFt;
+                                fields.SERIA = entryText;
                                 break;
                             }
                         }
@@ -187,14 +187,14 @@ namespace EasyOcr_IDReader
             // 2. CNP si Sex
             var mCnp = Regex.Match(upperText, @"\b(\d{13})\b");
             // The first standalone run of exactly 13 digits counts as the CNP.
-            result1.CNP = mCnp.Success ? mCnp.Groups[1].Value : null;
+            fields.CNP = mCnp.Success ? mCnp.Groups[1].Value : null;
 
-            if (!string.IsNullOrEmpty(result1.CNP) && result1.CNP.Length == 13)
+            if (!string.IsNullOrEmpty(fields.CNP) && fields.CNP.Length == 13)
             {
-                char s = result1.CNP[0];
+                char s = fields.CNP[0];
                 // Only 1, 3, 5 and 7 as the first CNP digit give "M". Every other leading digit
                 // gives "F".
-                result1.SEX = (s == '1' || s == '3' || s == '5' || s == '7') ? "M" : "F";
+                fields.SEX = (s == '1' || s == '3' || s == '5' || s == '7') ? "M" : "F";
             }
 
             // These are label words OCR may return where the value should be. A candidate equal to
@@ -222,11 +222,11 @@ namespace EasyOcr_IDReader
                     var val = m.Groups[1].Value.Trim().ToUpper();
                     if (!wrongLabels.Contains(val) && Regex.IsMatch(val, @"^[A-ZĂÂÎȘȚ\-]+$"))
                     {
-                        result1.NUME = val;
+                        fields.NUME = val;
                     }
                 }
 
-                if (string.IsNullOrEmpty(result1.NUME))
+                if (string.IsNullOrEmpty(fields.NUME))
                 {
                     // Otherwise the first word of the next one to three entries is tried. The
                     // first word that passes the letters-only test wins.
@@ -239,21 +239,21 @@ namespace EasyOcr_IDReader
                         var candFirstWord = cand.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[0];
                         if (!wrongLabels.Contains(candFirstWord) && Regex.IsMatch(candFirstWord, @"^[A-ZĂÂÎȘȚ\-]+$"))
                         {
-                            result1.NUME = candFirstWord;
+                            fields.NUME = candFirstWord;
                             break;
                         }
                     }
                 }
             }
 
-            if (string.IsNullOrEmpty(result1.NUME))
+            if (string.IsNullOrEmpty(fields.NUME))
             {
                 // This falls back to the machine-readable zone, taking the letters between "IDROU"
                 // and the first "<<" as the surname.
                 var mMrz = Regex.Match(upperText, @"IDROU([A-Z]+)<<");
                 if (mMrz.Success)
                 {
-                    result1.NUME = mMrz.Groups[1].Value;
+                    fields.NUME = mMrz.Groups[1].Value;
                 }
             }
 
@@ -281,11 +281,11 @@ namespace EasyOcr_IDReader
                     // still be letters, hyphens and spaces.
                     if (!wrongLabels.Contains(valFirst) && Regex.IsMatch(val, @"^[A-ZĂÂÎșțĂÂÎȘȚ\-\s]+$"))
                     {
-                        result1.PRENUME = val;
+                        fields.PRENUME = val;
                     }
                 }
 
-                if (string.IsNullOrEmpty(result1.PRENUME))
+                if (string.IsNullOrEmpty(fields.PRENUME))
                 {
                     for (int j = prenumeAnchorIdx + 1; j <= Math.Min(sortedOcr.Count - 1, prenumeAnchorIdx + 3); j++)
                     {
@@ -296,7 +296,7 @@ namespace EasyOcr_IDReader
                         // names may span several words.
                         if (!wrongLabels.Contains(candFirstWord) && Regex.IsMatch(cand, @"^[A-ZĂÂÎȘȚ\-\s]+$"))
                         {
-                            result1.PRENUME = cand;
+                            fields.PRENUME = cand;
                             break;
                         }
                     }
@@ -304,29 +304,29 @@ namespace EasyOcr_IDReader
             }
 
             // 5. Tip Document
-            if (Regex.IsMatch(upperText, @"CARTE\s*(DE\s*)?IDENTITAT")) result1.TipDocument = "CARTE DE IDENTITATE";
-            else if (Regex.IsMatch(upperText, @"BULETIN\s*(DE\s*)?IDENTITATE")) result1.TipDocument = "BULETIN DE IDENTITATE";
-            else result1.TipDocument = "N/A";
+            if (Regex.IsMatch(upperText, @"CARTE\s*(DE\s*)?IDENTITAT")) fields.TipDocument = "CARTE DE IDENTITATE";
+            else if (Regex.IsMatch(upperText, @"BULETIN\s*(DE\s*)?IDENTITATE")) fields.TipDocument = "BULETIN DE IDENTITATE";
+            else fields.TipDocument = "N/A";
 
             // 6. Domiciliu (Address)
-            ParseAddress(fullText, result);
+            ParseAddress(fullText, addressData);
             
             // Populate address fields from the RomanianCarteDeIdentitateData
-            result1.Judet = result.County;
+            fields.Judet = addressData.County;
             // UAT receives the municipality, commune or sector name. Localitate may hold that same
             // name when no locality prefix was found.
-            result1.UAT = result.ComunaName;
-            result1.Localitate = result.City;
-            result1.StreetType = result.StreetTypeAbbr;
-            result1.StreetName = result.StreetName;
-            result1.Number = result.Number;
-            result1.Bloc = result.Bloc;
-            result1.Scara = result.Scara;
-            result1.Etaj = result.Etaj;
-            result1.Apartment = result.Apartment;
-            result1.Raw = result.rawAddress;
+            fields.UAT = addressData.ComunaName;
+            fields.Localitate = addressData.City;
+            fields.StreetType = addressData.StreetTypeAbbr;
+            fields.StreetName = addressData.StreetName;
+            fields.Number = addressData.Number;
+            fields.Bloc = addressData.Bloc;
+            fields.Scara = addressData.Scara;
+            fields.Etaj = addressData.Etaj;
+            fields.Apartment = addressData.Apartment;
+            fields.Raw = addressData.rawAddress;
 
-            return result1;
+            return fields;
         }
 
         public IdFieldResult ParseAddressString(string addressText)

@@ -451,14 +451,14 @@ namespace EasyOcr_IDReader
             var matchExplicit = Regex.Match(address, explicitPattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             if (matchExplicit.Success)
             {
-                string? foundIsland = null;
+                string? foundCounty = null;
 
                 if (matchExplicit.Groups["code"].Success)
                 {
                     string code = matchExplicit.Groups["code"].Value.ToUpper();
                     if (CountyCodes.TryGetValue(code, out var name))
                     {
-                        foundIsland = name;
+                        foundCounty = name;
                     }
                 }
                 else if (matchExplicit.Groups["name"].Success)
@@ -467,12 +467,12 @@ namespace EasyOcr_IDReader
                     var kvp = CountyCodes.FirstOrDefault(k => string.Equals(k.Value, matchedName, StringComparison.OrdinalIgnoreCase));
                     // A matched name is mapped back to its spelling in the table. If no table
                     // entry compares equal, the name is kept as written.
-                    foundIsland = kvp.Equals(default(KeyValuePair<string, string>)) ? matchedName : kvp.Value;
+                    foundCounty = kvp.Equals(default(KeyValuePair<string, string>)) ? matchedName : kvp.Value;
                 }
 
-                if (!string.IsNullOrEmpty(foundIsland))
+                if (!string.IsNullOrEmpty(foundCounty))
                 {
-                    result.County = foundIsland;
+                    result.County = foundCounty;
                     // Every occurrence of the labelled county is removed, not just the first.
                     remaining = Regex.Replace(address, explicitPattern, " ", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
                     remaining = Regex.Replace(remaining, @"\s+", " ").Trim();

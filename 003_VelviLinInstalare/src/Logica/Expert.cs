@@ -138,10 +138,10 @@ internal sealed class Expert
         if (Demo) return o;   // instalarea de test n-are scurtături ori asocieri de citit
 
         // Starea găsită se păstrează: reinstalarea nu le ridică, nici nu cere unde le-ai pus.
-        o.ScurtaturaDesktop   = Scurtaturi.Exista(Scurtaturi.FolderDesktop,   unDirector: false, radacina: Existenta.Radacina);
+        o.ScurtaturaDesktop   = Scurtaturi.Exista(Scurtaturi.FolderDesktop,   subfoldere: false, radacina: Existenta.Radacina);
         // Start menu shortcuts are looked for inside a directory and desktop ones directly in the
         // folder.
-        o.ScurtaturaMeniuStart = Scurtaturi.Exista(Scurtaturi.FolderMeniuStart, unDirector: true,  radacina: Existenta.Radacina);
+        o.ScurtaturaMeniuStart = Scurtaturi.Exista(Scurtaturi.FolderMeniuStart, subfoldere: true,  radacina: Existenta.Radacina);
 
         // Clearing drops the preselected "cgxml", so only extensions that already open with
         // VelviLin stay selected.

@@ -56,27 +56,27 @@ namespace VelviLin.Instalare
                 return;
             }
 
-            var aExpertul = Expert.Pregateste(comanda);
+            var expert = Expert.Pregateste(comanda);
 
             if (comanda.Silentios)
             {
-                int execat;
+                int codIesire;
                 try
                 {
-                    execat = await ModSilentios.RuleazaAsync(aExpertul, comanda);
+                    codIesire = await ModSilentios.RuleazaAsync(expert, comanda);
                 }
                 catch (Exception ex)
                 {
                     Jurnal.Scrie($"Instalarea fără ferestre a eșuat: {ex}");
                     // In silent mode, any exception becomes exit code 1 instead of reaching the
                     // dispatcher handler.
-                    execat = 1;
+                    codIesire = 1;
                 }
-                Shutdown(execat);
+                Shutdown(codIesire);
                 return;
             }
 
-            var principala = new FereastraPrincipala(aExpertul, comanda.Captura);
+            var principala = new FereastraPrincipala(expert, comanda.Captura);
             MainWindow = principala;
             // The application ends when the main window closes, not when its last window closes.
             ShutdownMode = ShutdownMode.OnMainWindowClose;

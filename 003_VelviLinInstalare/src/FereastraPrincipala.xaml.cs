@@ -290,8 +290,8 @@ namespace VelviLin.Instalare
                 var urmeaza = _flux[_index + 1];
                 // The running application is closed only before the progress page, for an existing
                 // installation outside demo mode, and not for Modificare.
-                var inchideL = urmeaza == "progres" && !_expert.Demo && _expert.Existenta != null && _expert.Operatie != Operatie.Modificare;
-                if (inchideL && !await AsiguraVelviLinInchisAsync(_expert.Existenta.Radacina))
+                var inchideVelviLin = urmeaza == "progres" && !_expert.Demo && _expert.Existenta != null && _expert.Operatie != Operatie.Modificare;
+                if (inchideVelviLin && !await AsiguraVelviLinInchisAsync(_expert.Existenta.Radacina))
                     return;
                 Navigheaza(_index + 1, false, true);
             }

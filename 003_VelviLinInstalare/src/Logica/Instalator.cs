@@ -342,11 +342,11 @@ namespace VelviLin.Instalare.Logica
                 // offered is ignored.
                 var alese = TipuriOferite.Where(optiuni.Implicite.Contains).ToList();
                 FileAssociationService.Register(exe, TipuriOferite, alese);
-                foreach (var cunoscute in TipuriOferite.Except(alese))
+                foreach (var neales in TipuriOferite.Except(alese))
                 {
                     // Extensions that were offered but not chosen are explicitly unset as the
                     // default, so unticking an option in Modify takes effect.
-                    FileAssociationService.SetDefault(cunoscute, false);
+                    FileAssociationService.SetDefault(neales, false);
                 }
 
                 // Windows may keep a user's own choice for a type; those types are reported back

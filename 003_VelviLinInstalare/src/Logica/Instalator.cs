@@ -397,7 +397,7 @@ namespace VelviLin.Instalare.Logica
             try
             {
                 using var cheie = Registry.CurrentUser.OpenSubKey(
-                    $@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{_manifest.PachetId}", writable: true);
+                    InstalareExistenta.CheieDezinstalare + _manifest.PachetId, writable: true);
                 // If Velopack created no uninstall key, there is nothing to complete, and no key
                 // is created here.
                 if (cheie == null)
@@ -461,7 +461,7 @@ namespace VelviLin.Instalare.Logica
             FileAssociationService.Unregister();
             bool mai_exista;
             using (var cheie = Registry.CurrentUser.OpenSubKey(
-                $@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{_manifest.PachetId}"))
+                InstalareExistenta.CheieDezinstalare + _manifest.PachetId))
             {
                 // The key counts as still present only if it points to this same root. The
                 // trailing backslash is trimmed and case is ignored, so a newer install elsewhere

@@ -73,7 +73,7 @@ namespace VelviLin.Core.Services
             // defaults are resolved the same way, which means a type listed only in defaults and
             // not in extensions is never made default.
             var selectie = Resolve(extensions);
-            var votate = new HashSet<string>(Resolve(defaults).Select(t => t.Extension), StringComparer.OrdinalIgnoreCase);
+            var implicite = new HashSet<string>(Resolve(defaults).Select(t => t.Extension), StringComparer.OrdinalIgnoreCase);
 
             // This produces a command such as "C:\P\VelviLin.exe" "%1". The quotes keep paths that
             // contain spaces as one argument, and ExeFromCommand depends on this quoted form.
@@ -133,7 +133,7 @@ namespace VelviLin.Core.Services
                     list?.DeleteSubKeyTree(AppKeyName, throwOnMissingSubKey: false);
 
                 // Devine implicit doar pentru tipurile cerute.
-                if (votate.Contains(type.Extension))
+                if (implicite.Contains(type.Extension))
                     SetDefaultCore(type, makeDefault: true);
             }
 
@@ -191,10 +191,10 @@ namespace VelviLin.Core.Services
 
             // The memory entry is removed before the extension key is checked, so a stale entry
             // never survives. It is dropped even when the restore below is skipped.
-            string housekeeping;
+            string remembered;
             using (var memory = Registry.CurrentUser.OpenSubKey(PreviousDefaultsPath, writable: true))
             {
-                housekeeping = memory?.GetValue(key) as string;
+                remembered = memory?.GetValue(key) as string;
                 memory?.DeleteValue(key, throwOnMissingValue: false);
             }
             using (var ext = Registry.CurrentUser.OpenSubKey(Classes + key, writable: true))
@@ -205,8 +205,8 @@ namespace VelviLin.Core.Services
                     return; // altcineva a schimbat alegerea între timp
                 // An empty or missing memory means there was no earlier owner, so the default
                 // value is deleted rather than set to an empty string.
-                if (!string.IsNullOrEmpty(housekeeping))
-                    ext.SetValue("", housekeeping);
+                if (!string.IsNullOrEmpty(remembered))
+                    ext.SetValue("", remembered);
                 else
                     ext.DeleteValue("", throwOnMissingValue: false);
             }
@@ -323,10 +323,10 @@ namespace VelviLin.Core.Services
                 {
                     using (var command = Registry.CurrentUser.OpenSubKey(key))
                     {
-                        var goal = command?.GetValue("") as string;
-                        if (goal == null)
+                        var commandLine = command?.GetValue("") as string;
+                        if (commandLine == null)
                             continue;
-                        var exe = ExeFromCommand(goal);
+                        var exe = ExeFromCommand(commandLine);
                         // Duplicates are skipped case-insensitively, because several command keys
                         // usually point to the same executable.
                         if (exe != null && !exes.Contains(exe, StringComparer.OrdinalIgnoreCase))
@@ -352,10 +352,10 @@ namespace VelviLin.Core.Services
             {
                 using (var command = Registry.CurrentUser.OpenSubKey(key, writable: true))
                 {
-                    var goal = command?.GetValue("") as string;
-                    if (goal == null)
+                    var commandLine = command?.GetValue("") as string;
+                    if (commandLine == null)
                         continue;
-                    var exe = ExeFromCommand(goal);
+                    var exe = ExeFromCommand(commandLine);
                     if (exe == null || string.Equals(exe, exePath, StringComparison.OrdinalIgnoreCase))
                         continue;
                     command.SetValue("", comanda);

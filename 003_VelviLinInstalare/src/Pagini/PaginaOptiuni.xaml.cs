@@ -180,9 +180,9 @@ namespace VelviLin.Instalare.Pagini
             var runtime = RuntimeDotNet.DinCerinta(manifest.Runtime);
             // The runtime row appears only when the program itself is installed, not in demo mode,
             // and only when a required runtime is known and missing.
-            bool va = Expert.Operatie != Operatie.Modificare && runtime != null && !Expert.Demo && !runtime.EsteInstalat();
-            RandRuntime.Visibility = va ? Visibility.Visible : Visibility.Collapsed;
-            if (va)
+            bool instaleazaRuntime = Expert.Operatie != Operatie.Modificare && runtime != null && !Expert.Demo && !runtime.EsteInstalat();
+            RandRuntime.Visibility = instaleazaRuntime ? Visibility.Visible : Visibility.Collapsed;
+            if (instaleazaRuntime)
                 TextRuntime.Text = $"Se instalează și {runtime.Nume}, de la Microsoft (aproximativ 60 MB de descărcat). " +
                                    "Windows va cere confirmarea administratorului pentru el.";
         }

@@ -123,7 +123,7 @@ public static class IncarcatorConfigurare
         };
     }
 
-    /// <summary>Suprapunere deep-merge, determinist (document 15 §3.1, risk 29069b).</summary>
+    /// <summary>Suprapunere deep-merge, determinist.</summary>
     public static void Uneste(JsonObject tinta, JsonObject sus)
     {
         // ToList takes a snapshot of the entries. DeepClone is needed because a JsonNode can have

@@ -7,13 +7,13 @@ using VelviLin.CitireActe.ModA.Validare;
 namespace VelviLin.CitireActe.Motor;
 
 /// <summary>
-/// Gruparea multi-fetă (§3.3 fk-i18). Lipeşte faţa unui document de cel mai apropiat
+/// Gruparea multi-fetă. Lipeşte faţa unui document de cel mai apropiat
 /// spate de acelaşi tip. Dacă spatele poartă MRZ-ul, acesta e comparat cu câmpurile
 /// feţei. Fragmentele care poartă acelaşi CNP valid sunt grupate împreună.
 /// </summary>
 public static class GrupareFete
 {
-    /// <summary>Regula de cross-check al dublurilor fată–verso (§6.3 fk-i18).</summary>
+    /// <summary>Regula de cross-check al dublurilor fată–verso.</summary>
     public const string RegulaFataVerso = "fata~verso";
 
     /// <summary>

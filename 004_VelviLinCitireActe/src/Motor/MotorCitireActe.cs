@@ -176,7 +176,7 @@ public sealed class MotorCitireActe : IAsyncDisposable
     }
 
     /// <summary>Ca <see cref="ProceseazaPaginaAsync"/>, dar întoarce și citirile brute
-    /// per id act (MODA-05 «detalii»).</summary>
+    /// per id act («detalii»).</summary>
     internal async Task<(RezultatModA Rezultat, IReadOnlyDictionary<string, ActCitit> Citiri)>
         ProceseazaCuDetaliiAsync(Raster pagina, IReadOnlyList<IReadOnlyList<Punct>> acte,
             OptiuniProcesare? optiuni = null, CancellationToken ct = default, bool esteDecupaj = false)
@@ -216,7 +216,7 @@ public sealed class MotorCitireActe : IAsyncDisposable
             esteDecupaj: false, optiuni ?? new OptiuniProcesare(), null, ct);
     }
 
-    /// <summary>Procesează o imagine ca pagină unică (MODA-06-REF): actele se
+    /// <summary>Procesează o imagine ca pagină unică: actele se
     /// localizează pe imagine, iar pentru un decupaj actul e toată imaginea;
     /// apoi același pipeline ca pentru PDF.</summary>
     public Task<RezultatModA> ProceseazaImagineAsync(Raster imagine, bool esteDecupaj,
@@ -294,7 +294,7 @@ public sealed class MotorCitireActe : IAsyncDisposable
 
     /// <summary>Pipeline-ul comun PDF/imagine: localizare acte → rectificare →
     /// citire → grupare fețe → documente.</summary>
-    /// <param name="detalii">MODA-05: păstrează citirile brute ale rândurilor pe act.</param>
+    /// <param name="detalii">Păstrează citirile brute ale rândurilor pe act.</param>
     /// <param name="colector">acumulează citirile brute per id act (antrenare/diagnoză).</param>
     private async Task<RezultatModA> ProceseazaPaginiAsync(
         SursaDocument sursa, int numarPagini,

@@ -5,10 +5,10 @@ namespace VelviLin.CitireActe.ModA.Extragere;
 /// <summary>
 /// Rezultatul complet al citirii unui act de identitate (paritate cu `ActCitit`
 /// din Python).
-/// `Atribuire` (pasul 8, bind-back + drawer): traseul de atribuire per candidat
+/// `Atribuire` (bind-back + drawer): traseul de atribuire per candidat
 /// (acceptat/respins + motive) plus regiunile non-MRZ nereclamate — informatie,
 /// NU drept de vot; nu schimba comportamentul tintelor instalate.
-/// `Detalii` (pasul 9): exteriorizare super-OCR — voting-baza per motor
+/// `Detalii`: exteriorizare super-OCR — voting-baza per motor
 /// + traseul per camp — informatie, NU drept de vot.
 /// </summary>
 public sealed record ActCitit(

@@ -10,7 +10,7 @@ namespace VelviLin.CitireActe.ModA.Extragere;
 /// Paritate cu `CampCitit` din Python (`extragere/campuri.py`). `Validari` poarta
 /// validarile de domeniu (NATO/IMO pentru MRZ); gol daca n-au fost aplicate.
 /// `Adresa` poarta campurile structurate ale region I/II (numar — numar_str — oras
-/// — judet/tara — checksum), avizul pasului 6; null daca nu se aplica.
+/// — judet/tara — checksum); null daca nu se aplica.
 /// </summary>
 public sealed record CampCitit(
     string Camp,
@@ -20,15 +20,15 @@ public sealed record CampCitit(
     IReadOnlyList<string> Motive,
     IReadOnlyList<Contracte.ModA.Validare>? Validari = null,
     AdresaCitita? Adresa = null,
-    // SUPER-OCR (pasul 9): read-time — voturile PeMax/Mean a toate pasele de citire,
+    // SUPER-OCR: read-time — voturile PeMax/Mean a toate pasele de citire,
     // variabilele de proveniența preluate din votul câștigător
     // și acordul bool al celor 2 motoare
     // — null pentru declaratii/mrz/qr/placeholder și macheta-martor.
     IReadOnlyList<(string Valoare, string Sursa, double Incredere)>? Recitiri = null,
     bool? AcordMotoare = null,
-    // SUPER-OCR (pasul 10): id-ul motorului care derivă ACEST câmp (macheta-martor
+    // SUPER-OCR: id-ul motorului care derivă ACEST câmp (macheta-martor
     // PATRAT_ROI_* → "patrat_roi") — null pentru câmpurile extrase
-    // dintr-o zonă directă (ex. MRZ). Alimentează pseudo-observația pasului 10.
+    // dintr-o zonă directă (ex. MRZ).
     string? Derivat = null);
 
 /// <summary>

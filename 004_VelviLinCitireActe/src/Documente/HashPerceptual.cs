@@ -39,8 +39,7 @@ public static class HashPerceptual
             }
         }
         ulong hash = 0;
-        int bit;
-        bit = 0;
+        var bit = 0;
         for (var linie = 0; linie < 8; linie++)
         for (var coloana = 0; coloana < 8; coloana++)
         {

@@ -326,7 +326,7 @@ public sealed class ConstructorDocument
             };
         }
 
-        var adresa = new Contracte.ModA.Adresa
+        return new Contracte.ModA.Adresa
         {
             Stare = camp.Stare,
             Motive = camp.Motive.Count > 0 ? camp.Motive : null,
@@ -359,7 +359,6 @@ public sealed class ConstructorDocument
                 LocalitateRezolvata = siruta.Localitate != null,
             },
         };
-        return adresa;
     }
 
     /// <summary>Masa campurilor documentului: campurile simple din `c`,

@@ -127,9 +127,8 @@ public sealed class MotorCitireActe : IAsyncDisposable
             ModPrecizieMaxima = configurare.Config.Politici.ModPrecizieMaxima,
         };
 
-        var nomenclatorEf = nomenclator;
         var cititor = new CititorAct(clasificator, detector, recunoastere,
-            IncarcatorTipuriActe.IncarcaDirector(configurare.Config.TipuriActe.Director), nomenclatorEf);
+            IncarcatorTipuriActe.IncarcaDirector(configurare.Config.TipuriActe.Director), nomenclator);
         var catalog = IncarcatorTipuriActe.IncarcaDirector(configurare.Config.TipuriActe.Director);
 
         return new MotorCitireActe(cititor, catalog, localizator, calibrator,

@@ -576,13 +576,12 @@ public sealed class AtribuitorCampuri
 			primul = stanga;
 			ultimul = dreapta;
 		}
-		Punct x = aliniere switch
+		return aliniere switch
 		{
 			Aliniere.Centru => new((primul.X + ultimul.X) / 2.0, (primul.Y + ultimul.Y) / 2.0),
 			Aliniere.Dreapta => ultimul,
 			_ => primul,
 		};
-		return x;
 	}
 
 	/// <summary>Transformarea e plauzibilă dacă scara, rotația și deplasarea centrului rămân aproape de cele ale decupajului.</summary>

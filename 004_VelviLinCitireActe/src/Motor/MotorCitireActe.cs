@@ -113,7 +113,7 @@ public sealed class MotorCitireActe : IAsyncDisposable
         var info = new InfoMotor
         {
             VersiuneModul = InformatiiModul.Versiune,
-            Build = "User",
+            Build = InformatiiModul.Build,
             ConfigSha256 = configurare.Sha256,
             ProfilHardware = alegere.Nume,
             Provider = sDetectie.Provider switch

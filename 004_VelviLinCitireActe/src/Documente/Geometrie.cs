@@ -128,14 +128,14 @@ public static class Geometrie
             {
                 var sxd = xd + 0.5;
                 var wg = g * sxd + i * syd + k;
-                // syS and saS are the source x and y respectively.
-                var syS = (a * sxd + b * syd + c) / wg - 0.5;
-                var saS = (dd * sxd + e * syd + f) / wg - 0.5;
+                // xSursa and ySursa are the source x and y of the destination pixel centre.
+                var xSursa = (a * sxd + b * syd + c) / wg - 0.5;
+                var ySursa = (dd * sxd + e * syd + f) / wg - 0.5;
 
-                var x0 = (int)Math.Floor(syS);
-                var y0 = (int)Math.Floor(saS);
-                var fx = syS - x0;             // Ponderi ale celor patru vecini
-                var fy = saS - y0;
+                var x0 = (int)Math.Floor(xSursa);
+                var y0 = (int)Math.Floor(ySursa);
+                var fx = xSursa - x0;             // Ponderi ale celor patru vecini
+                var fy = ySursa - y0;
 
                 var iDest = yd * pasD + xd * canale;
                 // The fast path requires all four neighbours to be inside; anything touching the
@@ -192,10 +192,10 @@ public static class Geometrie
         if (g % 90 != 0) throw new ArgumentException("Doar multipli de 90 de grade.", nameof(grade));
         // A rotation of 0 still returns a new copy, so the caller always owns the result.
         if (g == 0) return s.Cloneaza();
-        var laRotatieA = g is 90 or 270;
+        var laturiInversate = g is 90 or 270;
         // For 90 and 270 the width and height are swapped.
-        var l = laRotatieA ? s.Inaltime : s.Latime;
-        var i = laRotatieA ? s.Latime : s.Inaltime;
+        var l = laturiInversate ? s.Inaltime : s.Latime;
+        var i = laturiInversate ? s.Latime : s.Inaltime;
         var canale = s.Canale;
         var dest = new Raster(l, i, canale, s.Dpi);
         var ss = s.Pixeli;

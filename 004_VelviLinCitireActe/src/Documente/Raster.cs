@@ -24,16 +24,16 @@ public sealed class Raster : IDisposable
 
         // The size is computed in long so that large dimensions cannot overflow int before the
         // check.
-        var requiredLenght = (long)latime * inaltime * canale;
-        if (requiredLenght > Array.MaxLength) throw new ArgumentOutOfRangeException(nameof(latime), "Imagine prea mare.");
-        if (pixeli is not null && pixeli.Length != requiredLenght) throw new ArgumentException($"Bufferul are {pixeli.Length} octeți; sunt necesari {requiredLenght}.", nameof(pixeli));
+        var lungimeNecesara = (long)latime * inaltime * canale;
+        if (lungimeNecesara > Array.MaxLength) throw new ArgumentOutOfRangeException(nameof(latime), "Imagine prea mare.");
+        if (pixeli is not null && pixeli.Length != lungimeNecesara) throw new ArgumentException($"Bufferul are {pixeli.Length} octeți; sunt necesari {lungimeNecesara}.", nameof(pixeli));
 
         Latime = latime;
         Inaltime = inaltime;
         Canale = canale;
         Dpi = dpi;
         // A supplied buffer is used as-is, without a copy, so the raster and the caller share it.
-        _pixeli = pixeli ?? new byte[requiredLenght];
+        _pixeli = pixeli ?? new byte[lungimeNecesara];
     }
 
     public bool EsteEliberat => _pixeli is null;

@@ -28,21 +28,21 @@ public static class Redimensionare
 
         // DPI scales with the width ratio only; non-uniform scaling leaves the vertical DPI off.
         var rezultat = new Raster(latime, inaltime, canale, sursa.Dpi * latime / latimeSursa);
-        var latimeGri = latime * canale;
+        var latimeRand = latime * canale;
         // The intermediate buffer is source height × destination row, so memory follows the source
         // height.
-        var orizontal = new float[inaltimeSursa * latimeGri];
-        var linie    = new float[latimeGri];
+        var orizontal = new float[inaltimeSursa * latimeRand];
+        var linie    = new float[latimeRand];
         try
         {
             var sursaPixeli   = sursa.Pixeli;
-            var parcurgere = sursa.Pas;
+            var pasSursa = sursa.Pas;
 
             // Trecere 1 — orizontal: fiecare linie a sursei → rând scalat pe orizontală
             for (var linieSursa = 0; linieSursa < inaltimeSursa; linieSursa++)
             {
-                var rand  = sursaPixeli.Slice(linieSursa * parcurgere, parcurgere);
-                var parcurgereDest = orizontal.AsSpan(linieSursa * latimeGri, latimeGri);
+                var rand  = sursaPixeli.Slice(linieSursa * pasSursa, pasSursa);
+                var randScalat = orizontal.AsSpan(linieSursa * latimeRand, latimeRand);
                 for (var xd = 0; xd < latime; xd++)
                 {
                     for (var c = 0; c < canale; c++)
@@ -50,7 +50,7 @@ public static class Redimensionare
                         float sum = 0;
                         for (int s = ponderiLatimea.Inceput[xd]; s < ponderiLatimea.Inceput[xd + 1]; s++)
                             sum += rand[ponderiLatimea.Index[s] * canale + c] * ponderiLatimea.Pondere[s];
-                        parcurgereDest[xd * canale + c] = sum;
+                        randScalat[xd * canale + c] = sum;
                     }
                 }
             }
@@ -62,13 +62,13 @@ public static class Redimensionare
                 Array.Clear(linie);
                 for (int s = ponderiInaltime.Inceput[yd]; s < ponderiInaltime.Inceput[yd + 1]; s++)
                 {
-                    var randOrizontal = orizontal.AsSpan(ponderiInaltime.Index[s] * latimeGri, latimeGri);
+                    var randOrizontal = orizontal.AsSpan(ponderiInaltime.Index[s] * latimeRand, latimeRand);
                     var pondere = ponderiInaltime.Pondere[s];
-                    for (var x = 0; x < latimeGri; x++) linie[x] += randOrizontal[x] * pondere;
+                    for (var x = 0; x < latimeRand; x++) linie[x] += randOrizontal[x] * pondere;
                 }
-                var parcurgere2 = destinatie.Slice(yd * latimeGri, latimeGri);
-                for (var x = 0; x < latimeGri; x++)
-                    parcurgere2[x] = (byte)Math.Clamp((int)MathF.Round(linie[x]), 0, 255);
+                var randDestinatie = destinatie.Slice(yd * latimeRand, latimeRand);
+                for (var x = 0; x < latimeRand; x++)
+                    randDestinatie[x] = (byte)Math.Clamp((int)MathF.Round(linie[x]), 0, 255);
             }
         }
         finally
@@ -93,7 +93,7 @@ public static class Redimensionare
         var inceput  = new int[dest + 1];
         var index   = new List<int>(dest * 2);
         var ponderi = new List<float>(dest * 2);
-        var aria2 = new List<double>(); // reutilizat
+        var acoperiri = new List<double>(); // reutilizat
 
         for (var i = 0; i < dest; i++)
         {
@@ -104,19 +104,19 @@ public static class Redimensionare
                 // i.e. half of pixel 2 plus pixels 3 and 4, with weights 0.2, 0.4, 0.4.
                 double inceputArie = i * scara;
                 double sfirsitArie = inceputArie + scara;
-                double areaTotala = 0;
-                aria2.Clear();
+                double acoperireTotala = 0;
+                acoperiri.Clear();
                 for (var j = (int)inceputArie; j < Math.Min(sursa, (int)Math.Ceiling(sfirsitArie)); j++)
                 {
                     var acoperire = Math.Min(sfirsitArie, j + 1) - Math.Max(inceputArie, j);
                     if (acoperire <= 0) continue;
                     index.Add(j);
-                    aria2.Add(acoperire);
-                    areaTotala += acoperire;
+                    acoperiri.Add(acoperire);
+                    acoperireTotala += acoperire;
                 }
                 // Weights are normalised to sum to 1; the 1e-9 floor avoids dividing by zero when
                 // nothing is covered.
-                foreach (var w in aria2) ponderi.Add((float)(w / Math.Max(areaTotala, 1e-9)));
+                foreach (var w in acoperiri) ponderi.Add((float)(w / Math.Max(acoperireTotala, 1e-9)));
             }
             else
             {

@@ -119,7 +119,7 @@ public sealed class DocumentPdf : IDisposable
                 var imagini = Imagini(pagina, g);
                 // The character count is taken before the decision and reported with either
                 // source, so native text never changes which path is used.
-                var chr = NumaraCaractere(pagina);
+                var caractere = NumaraCaractere(pagina);
                 // O imagine care acoperă aproape toată pagina ține decizia —
                 // chiar dacă textul nativ e prezent.
                 var principala = imagini.OrderByDescending(i => i.Info.Acoperire).FirstOrDefault();
@@ -130,10 +130,10 @@ public sealed class DocumentPdf : IDisposable
                 if (principala is not null && principala.Info.AliniataLaAxe
                     && principala.Info.Acoperire >= AcoperireScanare
                     && imagini.Where(i => !ReferenceEquals(i, principala)).All(i => i.Info.Acoperire < AcoperireNeglijabila)
-                    && ExtrageNativ(principala) is { } depusa)
+                    && ExtrageNativ(principala) is { } extrasa)
                 {
-                    return new PaginaSursa(index, depusa,
-                        SursaRaster.ImagineIncorporata, g.LatimeAfisata, g.InaltimeAfisata, chr);
+                    return new PaginaSursa(index, extrasa,
+                        SursaRaster.ImagineIncorporata, g.LatimeAfisata, g.InaltimeAfisata, caractere);
                 }
                 // Altfel pagina se randează întreagă, la rezoluția scanărilor
                 // incorporate dominante.
@@ -149,7 +149,7 @@ public sealed class DocumentPdf : IDisposable
                 // dpi image is capped at 600.
                 redare = Math.Clamp(redare, 150, 600);
                 return new PaginaSursa(index, Randeaza(pagina, g, redare), SursaRaster.Randare,
-                    g.LatimeAfisata, g.InaltimeAfisata, chr);
+                    g.LatimeAfisata, g.InaltimeAfisata, caractere);
             }
             finally
             {
@@ -273,14 +273,14 @@ public sealed class DocumentPdf : IDisposable
             var latimeExtras = (int)(transpusa ? inaltimePx : latimePx);
             var inaltimeExtras = (int)(transpusa ? latimePx : inaltimePx);
             // dpi pe fiecare axă, din întinderea afișată a imaginii
-            var decopertatX = Math.Max(
+            var intindereX = Math.Max(
                 Math.Max(x0, x1), Math.Max(x2, x3)) - Math.Min(Math.Min(x0, x1), Math.Min(x2, x3));
-            var decopertatY = Math.Max(
+            var intindereY = Math.Max(
                 Math.Max(y0, y1), Math.Max(y2, y3)) - Math.Min(Math.Min(y0, y1), Math.Min(y2, y3));
             // Example: 2550 px spread over 612 pt (8.5 in) gives 300 dpi. The 72 converts points
             // to inches.
-            var dpiX = decopertatX > 0 ? latimeExtras / (decopertatX / 72.0) : 0;
-            var dpiY = decopertatY > 0 ? inaltimeExtras / (decopertatY / 72.0) : 0;
+            var dpiX = intindereX > 0 ? latimeExtras / (intindereX / 72.0) : 0;
+            var dpiY = intindereY > 0 ? inaltimeExtras / (intindereY / 72.0) : 0;
             // oglindirile urmează semnele laturilor transformate
             var oglindaX = transpusa ? bx < 0 : ax < 0;
             var oglindaY = transpusa ? ay < 0 : by < 0;
@@ -352,14 +352,14 @@ public sealed class DocumentPdf : IDisposable
         }
         try
         {
-            using var axe = DinBitmap(bitmap, img.Info.DpiEfectiv);
+            using var bruta = DinBitmap(bitmap, img.Info.DpiEfectiv);
             // A bitmap whose size differs from the image's pixel size is rejected, and the caller
             // then falls back to rendering.
-            if (axe is null || axe.Latime != img.Info.LatimePx || axe.Inaltime != img.Info.InaltimePx)
+            if (bruta is null || bruta.Latime != img.Info.LatimePx || bruta.Inaltime != img.Info.InaltimePx)
             {
                 return null;
             }
-            return Orienteaza(axe, img.Transpusa, img.OglindaX, img.OglindaY,
+            return Orienteaza(bruta, img.Transpusa, img.OglindaX, img.OglindaY,
                 img.Info.DpiEfectiv);
         }
         finally

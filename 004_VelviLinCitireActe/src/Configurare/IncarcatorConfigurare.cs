@@ -64,17 +64,17 @@ public static class IncarcatorConfigurare
     {
         // The error source names every layer, e.g. "citire-acte.yaml + local.yaml".
         var numele = string.Join(" + ", straturi);
-        var cereri = JsonSerializer.SerializeToElement(json);
+        var element = JsonSerializer.SerializeToElement(json);
 
         // Legea config-ului (schema comună).
-        var problemeSchema = ValidatorSchema.Implicit.Valideaza(SchemaConfig, cereri);
+        var problemeSchema = ValidatorSchema.Implicit.Valideaza(SchemaConfig, element);
         // The schema runs before deserialization, so the typed model only sees input that already
         // has a valid shape.
         if (problemeSchema.Count > 0)
             throw new ConfigurareInvalidaException(numele,
                 problemeSchema.Select(e => e.ToString()).ToList());
 
-        var tipata = JsonSerializer.Deserialize<ConfigurareCitireActe>(cereri, Optiuni)
+        var tipata = JsonSerializer.Deserialize<ConfigurareCitireActe>(element, Optiuni)
             ?? throw new ConfigurareInvalidaException(numele, ["configurarea este goală"]);
 
         var problemeSemantice = VerificariSemantice(tipata);

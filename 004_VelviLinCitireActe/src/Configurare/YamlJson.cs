@@ -51,17 +51,17 @@ public static partial class YamlJson
     private static JsonObject Obiect(YamlMappingNode m, string sursa)
     {
         var obiect = new JsonObject();
-        foreach (var (chei, valoare) in m.Children)
+        foreach (var (cheie, valoare) in m.Children)
         {
             // Keys must be scalars with a value. Mapping, sequence or valueless keys throw.
-            if (chei is not YamlScalarNode { Value: { } nume })
+            if (cheie is not YamlScalarNode { Value: { } nume })
                 throw new ConfigurareInvalidaException(
-                    sursa, [$"cheie care nu e text la linia {chei.Start.Line}"]);
+                    sursa, [$"cheie care nu e text la linia {cheie.Start.Line}"]);
             // Duplicates are also checked here, so the error points at the line of the second
             // occurrence.
             if (obiect.ContainsKey(nume))
                 throw new ConfigurareInvalidaException(
-                    sursa, [$"cheia „{nume}” apare de două ori (linia {chei.Start.Line})"]);
+                    sursa, [$"cheia „{nume}” apare de două ori (linia {cheie.Start.Line})"]);
             // A key can map to null, for example "key:" with nothing after it.
             obiect[nume] = Nod(valoare, sursa);
         }
@@ -73,12 +73,12 @@ public static partial class YamlJson
         var text = sc.Value ?? "";
 
         // Text cotat sau bloc literal/folded → mereu text.
-        var formand = sc.Style is ScalarStyle.SingleQuoted or ScalarStyle.DoubleQuoted
+        var cotatSauBloc = sc.Style is ScalarStyle.SingleQuoted or ScalarStyle.DoubleQuoted
             or ScalarStyle.Literal or ScalarStyle.Folded;
         // Only the explicit str tag forces text. Any other explicit tag is ignored, and the plain
         // rules below apply.
         var taguit = !sc.Tag.IsEmpty && !sc.Tag.IsNonSpecific;
-        if (formand || (taguit && sc.Tag.Value == "tag:yaml.org,2002:str"))
+        if (cotatSauBloc || (taguit && sc.Tag.Value == "tag:yaml.org,2002:str"))
             return JsonValue.Create(text);
 
         return text switch

@@ -28,14 +28,14 @@ public static class FabricaSesiuni
             _ = _directMlPreincarcat.Value;
             try
             {
-                using SessionOptions a = new()
+                using SessionOptions optiuni = new()
                 {
                     EnableMemoryPattern = false,
                     ExecutionMode = ExecutionMode.ORT_SEQUENTIAL,
                     GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL,
                 };
-                a.AppendExecutionProvider_DML(dispozitivDirectMl);
-                return new SesiuneModel(new InferenceSession(pachet.CaleModel, a), Provider.DirectMl, MotivRevenire: null);
+                optiuni.AppendExecutionProvider_DML(dispozitivDirectMl);
+                return new SesiuneModel(new InferenceSession(pachet.CaleModel, optiuni), Provider.DirectMl, MotivRevenire: null);
             }
             catch (Exception e) when (e is OnnxRuntimeException or DllNotFoundException or EntryPointNotFoundException)
             {
@@ -55,12 +55,12 @@ public static class FabricaSesiuni
 
     private static InferenceSession CreeazaCpu(PachetModel pachet, int? fire)
     {
-        using SessionOptions a = new();
-        a.GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL;
+        using SessionOptions optiuni = new();
+        optiuni.GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL;
         // When no thread count is given, the option is left untouched and ONNX Runtime keeps its
         // own default.
         if (fire is { } f)
-            a.IntraOpNumThreads = f;
-        return new InferenceSession(pachet.CaleModel, a);
+            optiuni.IntraOpNumThreads = f;
+        return new InferenceSession(pachet.CaleModel, optiuni);
     }
 }

@@ -69,11 +69,11 @@ public sealed class PachetModel
         {
             // YAML-ul e convertit pe structură la intrare (YamlJson), nu prin serializer YAML.
             var yaml = File.ReadAllText(cale, System.Text.Encoding.UTF8);
-            var node = YamlJson.Converteste(yaml, "manifest.yaml") as JsonObject
+            var nod = YamlJson.Converteste(yaml, "manifest.yaml") as JsonObject
                 ?? throw new PachetModelInvalidException(pachet, "manifestul e gol");
             // A PachetModelInvalidException thrown inside this try passes through unchanged,
             // because the catch filter only takes JSON and configuration errors.
-            manifest = JsonSerializer.Deserialize<ManifestModel>(node, ContracteJson.Optiuni)
+            manifest = JsonSerializer.Deserialize<ManifestModel>(nod, ContracteJson.Optiuni)
                 ?? throw new PachetModelInvalidException(pachet, "manifestul e gol");
         }
         catch (Exception e) when (e is JsonException or ConfigurareInvalidaException)
@@ -105,10 +105,10 @@ public sealed class PachetModel
 
         foreach (var (fisier, info) in manifest.Fisiere)
         {
-            var cale2 = Path.Combine(director, fisier);
-            if (!File.Exists(cale2))
+            var caleFisier = Path.Combine(director, fisier);
+            if (!File.Exists(caleFisier))
                 throw new PachetModelInvalidException(id, $"lipsește fișierul {fisier}");
-            using var fs = File.OpenRead(cale2);
+            using var fs = File.OpenRead(caleFisier);
             // Because of the short-circuit, a size mismatch refuses the file without hashing it.
             // The hash is lowercase hex compared with exact string equality, so the manifest must
             // store it in lowercase.

@@ -161,24 +161,24 @@ public sealed class CalibratorIzoton : ICalibratorIncredere
     /// </summary>
     public static double? PragPeRisc(IReadOnlyList<(double Incredere, bool Corect)> obs, double risc)
     {
-        var filtrate = obs.OrderByDescending(o => o.Incredere).ToList();
-        double? cel = null;
+        var ordonate = obs.OrderByDescending(o => o.Incredere).ToList();
+        double? prag = null;
         var erori = 0;
-        for (var i = 0; i < filtrate.Count; i++)
+        for (var i = 0; i < ordonate.Count; i++)
         {
-            if (!filtrate[i].Corect)
+            if (!ordonate[i].Corect)
                 erori++;
             // Equal confidences are evaluated together, so the threshold never separates tied
             // observations.
-            if (i + 1 < filtrate.Count && filtrate[i + 1].Incredere == filtrate[i].Incredere)
+            if (i + 1 < ordonate.Count && ordonate[i + 1].Incredere == ordonate[i].Incredere)
                 continue; // încrederile egale se evaluează împreună
             // The count is errors, so this bounds the error rate. Scanning from high to low, the
             // last passing prefix gives the lowest threshold; a later prefix may pass even if an
             // earlier one failed.
             if (LimitaWilson(erori, i + 1) <= risc)
-                cel = filtrate[i].Incredere;
+                prag = ordonate[i].Incredere;
         }
-        return cel;
+        return prag;
     }
 
     /// <summary>Limita superioară Wilson (z=1.96) pentru proporția de succese.</summary>

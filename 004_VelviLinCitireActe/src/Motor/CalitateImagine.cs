@@ -60,9 +60,9 @@ public static class CalitateImagine
         // three channels to be ≥250. Otherwise it uses the resized gray histogram.
         if (nCanale >= 3)
         {
-            var ptr = imagine.Pixeli;
-            for (var i = 0; i < ptr.Length; i += nCanale)
-                if (ptr[i] >= 250 && ptr[i + 1] >= 250 && ptr[i + 2] >= 250)
+            var pixeliOriginal = imagine.Pixeli;
+            for (var i = 0; i < pixeliOriginal.Length; i += nCanale)
+                if (pixeliOriginal[i] >= 250 && pixeliOriginal[i + 1] >= 250 && pixeliOriginal[i + 2] >= 250)
                     albi++;
         }
         else
@@ -109,11 +109,11 @@ public static class CalitateImagine
     {
         // Returns the first gray value whose cumulative count exceeds q·total.
         var tinta = (long)(q * total);
-        long cuDoi = 0;
+        long cumulat = 0;
         for (var v = 0; v < 256; v++)
         {
-            cuDoi += hist[v];
-            if (cuDoi > tinta)
+            cumulat += hist[v];
+            if (cumulat > tinta)
                 return v;
         }
         return 255;

@@ -33,9 +33,9 @@ public sealed class CititorTextPagina : IDisposable
     {
         configurare ??= IncarcatorConfigurare.Incarca();
         var hw = DetectorHardware.Detecteaza();
-        var profMeta = SelectorProfil.Alege(configurare.Config, hw);
+        var profilAles = SelectorProfil.Alege(configurare.Config, hw);
         // Only the profile's first provider is used; no fallback is tried here.
-        var provider = profMeta.Profil.Provideri[0];
+        var provider = profilAles.Profil.Provideri[0];
         // With no main GPU, device index 0 is passed.
         var gpu = hw.GpuPrincipal?.Index ?? 0;
         var pachDet = MotorCitireActe.UltimulPachet(director, "det-randuri")
@@ -43,13 +43,13 @@ public sealed class CititorTextPagina : IDisposable
         var pachRec = MotorCitireActe.UltimulPachet(director, "rec-randuri")
                       ?? throw new PachetModelInvalidException("rec-randuri", $"nu există în {director}");
         var det = new DetectorRanduriOnnx(pachDet,
-            FabricaSesiuni.Creeaza(pachDet, provider, gpu, profMeta.Profil.Fire));
+            FabricaSesiuni.Creeaza(pachDet, provider, gpu, profilAles.Profil.Fire));
         // If building the recognizer fails, the detector already created is released before the
         // exception propagates.
         try
         {
             var rec = new RecunoastereCtc(pachRec,
-                FabricaSesiuni.Creeaza(pachRec, provider, gpu, profMeta.Profil.Fire));
+                FabricaSesiuni.Creeaza(pachRec, provider, gpu, profilAles.Profil.Fire));
             return new CititorTextPagina(det, rec);
         }
         catch

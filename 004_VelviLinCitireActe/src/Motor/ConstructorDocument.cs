@@ -72,7 +72,7 @@ public sealed class ConstructorDocument
 
         // Campurile tiparite ca valori proprii ale fetei apar si cand n-au
         // fost citite (ca lipsa).
-        var sediment = tip.Variante[act.Varianta].Fete[act.Fata].Elemente
+        var campuriTiparite = tip.Variante[act.Varianta].Fete[act.Fata].Elemente
             .Where(e => e is { Tip: TipElement.Valoare, Grup: null })
             .SelectMany(e => e!.Campuri).ToHashSet();
 
@@ -92,7 +92,7 @@ public sealed class ConstructorDocument
             var c = act.Campuri.GetValueOrDefault(nume);
             // Fields printed as standalone values on this face are emitted as Lipsa even when
             // unread; others that were not read are left out entirely.
-            if (c == null && !sediment.Contains(nume))
+            if (c == null && !campuriTiparite.Contains(nume))
                 continue;
             bool dovedit = dovedite.Contains(nume);
             var camp = Camp(nume, c, calitateSlaba,
@@ -310,14 +310,14 @@ public sealed class ConstructorDocument
         {
             var v = componente.GetValueOrDefault(nume);
             if (v == null) return null;
-            var vid = camp with { Valoare = v, ValoareBruta = null,
+            var copie = camp with { Valoare = v, ValoareBruta = null,
                 Validari = [], Regiuni = [] };
             // A component resolved in SIRUTA drops its uncertainty only when every reason of the
             // address is AdresaIncompleta. An address with no reasons also qualifies, leaving its
             // state unchanged.
             bool doarIncompleta = rezolvat &&
                 camp.Motive.All(m => m.Cod == CodMotiv.AdresaIncompleta);
-            return vid with
+            return copie with
             {
                 Stare = doarIncompleta && camp.Stare == StareCamp.DeVerificat
                     ? StareCamp.Acceptat
@@ -367,30 +367,30 @@ public sealed class ConstructorDocument
         Dictionary<string, Contracte.ModA.Camp> c,
         Dictionary<string, Contracte.ModA.Adresa> a)
     {
-        Contracte.ModA.Camp? Eticheteaza(string nume) => c.GetValueOrDefault(nume);
+        Contracte.ModA.Camp? CampSimplu(string nume) => c.GetValueOrDefault(nume);
 
         return new Contracte.ModA.CampuriDocument
         {
-            Nume = Eticheteaza("nume"),
-            Prenume = Eticheteaza("prenume"),
-            NumeAnterior = Eticheteaza("nume_anterior"),
-            Cnp = Eticheteaza("cnp"),
-            Sex = Eticheteaza("sex"),
-            DataNasterii = Eticheteaza("data_nasterii"),
-            LocNastere = Eticheteaza("loc_nastere"),
-            Cetatenie = Eticheteaza("cetatenie"),
-            Serie = Eticheteaza("serie"),
-            Numar = Eticheteaza("numar"),
-            NumarDocument = Eticheteaza("numar_document"),
-            TaraEmitenta = Eticheteaza("tara_emitenta"),
-            EmisDe = Eticheteaza("emis_de"),
-            DataEmiterii = Eticheteaza("data_emiterii"),
-            DataExpirarii = Eticheteaza("data_expirarii"),
-            PrenumeTata = Eticheteaza("prenume_tata"),
-            PrenumeMama = Eticheteaza("prenume_mama"),
+            Nume = CampSimplu("nume"),
+            Prenume = CampSimplu("prenume"),
+            NumeAnterior = CampSimplu("nume_anterior"),
+            Cnp = CampSimplu("cnp"),
+            Sex = CampSimplu("sex"),
+            DataNasterii = CampSimplu("data_nasterii"),
+            LocNastere = CampSimplu("loc_nastere"),
+            Cetatenie = CampSimplu("cetatenie"),
+            Serie = CampSimplu("serie"),
+            Numar = CampSimplu("numar"),
+            NumarDocument = CampSimplu("numar_document"),
+            TaraEmitenta = CampSimplu("tara_emitenta"),
+            EmisDe = CampSimplu("emis_de"),
+            DataEmiterii = CampSimplu("data_emiterii"),
+            DataExpirarii = CampSimplu("data_expirarii"),
+            PrenumeTata = CampSimplu("prenume_tata"),
+            PrenumeMama = CampSimplu("prenume_mama"),
             Domiciliu = a.GetValueOrDefault("domiciliu"),
             Resedinta = a.GetValueOrDefault("resedinta"),
-            ValabilitateResedinta = Eticheteaza("valabilitate_resedinta"),
+            ValabilitateResedinta = CampSimplu("valabilitate_resedinta"),
         };
     }
 
@@ -406,12 +406,12 @@ public sealed class ConstructorDocument
         var cifre = new Dictionary<string, bool>();
         // Check digits the parser could not determine (null) are left out of the dictionary
         // instead of being reported as false.
-        void A(string nume, bool? corecta) { if (corecta.HasValue) cifre[nume] = corecta.Value; }
-        A("numar_document",  m.NumarDocument.CifraCorecta);
-        A("data_nasterii",   m.DataNasterii.CifraCorecta);
-        A("data_expirarii",  m.DataExpirarii.CifraCorecta);
-        A("date_optionale",  m.DateOptionale1.CifraCorecta);
-        A("compusa",         m.ControlCompus);
+        void Adauga(string nume, bool? corecta) { if (corecta.HasValue) cifre[nume] = corecta.Value; }
+        Adauga("numar_document",  m.NumarDocument.CifraCorecta);
+        Adauga("data_nasterii",   m.DataNasterii.CifraCorecta);
+        Adauga("data_expirarii",  m.DataExpirarii.CifraCorecta);
+        Adauga("date_optionale",  m.DateOptionale1.CifraCorecta);
+        Adauga("compusa",         m.ControlCompus);
 
         var stare  = m.EsteValid ? StareCamp.Acceptat : StareCamp.Nerezolvat;
         Contracte.ModA.Motiv[] motive = m.EsteValid

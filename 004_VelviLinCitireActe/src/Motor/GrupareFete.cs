@@ -24,7 +24,7 @@ public static class GrupareFete
         Grupeaza(IReadOnlyList<ActPePagina> acte, CatalogTipuriActe catalog, DateOnly? azi)
     {
         // Works on a copy so that replacing checked fronts leaves the caller's list untouched.
-        var locuite = acte.ToList();
+        var acteFinale = acte.ToList();
         var grupuri = new List<GrupDocumente>();
         var folosite = new HashSet<string>();
 
@@ -54,17 +54,17 @@ public static class GrupareFete
             {
                 // The MRZ comparison writes into this copy of the fields, never into the front's
                 // own fields.
-                var dublu = fata.Act.Campuri.ToDictionary(kv => kv.Key, kv => kv.Value);
-                ExtragereValori.ComparaMrz(dublu, mrzVerso, def, azi,
+                var campuri = fata.Act.Campuri.ToDictionary(kv => kv.Key, kv => kv.Value);
+                ExtragereValori.ComparaMrz(campuri, mrzVerso, def, azi,
                     RegulaFataVerso, "FATA_VERSO_DISCORDANT");
-                var idx = locuite.FindIndex(a => a.Id == fata.Id);
-                locuite[idx] = fata with { Act = fata.Act with { Campuri = dublu } };
+                var idx = acteFinale.FindIndex(a => a.Id == fata.Id);
+                acteFinale[idx] = fata with { Act = fata.Act with { Campuri = campuri } };
             }
         }
 
         // Fragmentele care poartă acelaşi CNP şi nu sunt deja toate într-un grup
         // faţă–verso se grupează prin CNP.
-        var dupaCnp = locuite.Select(a => (a.Id, Cnp: a.Act.Campuri.GetValueOrDefault("cnp")?.Valoare))
+        var dupaCnp = acteFinale.Select(a => (a.Id, Cnp: a.Act.Campuri.GetValueOrDefault("cnp")?.Valoare))
             .Where(x => x.Cnp is { } c && Cnp.EsteValid(c))
             .GroupBy(x => x.Cnp!);
         // A CNP group is dropped only when all its members already lie in one front–back group.
@@ -72,6 +72,6 @@ public static class GrupareFete
                      gr.Motiv == MotivGrup.FataVerso && g.All(x => gr.Documente.Contains(x.Id)))))
             grupuri.Add(new GrupDocumente(g.Select(x => x.Id).ToList(), MotivGrup.CnpIdentic));
 
-        return (locuite, grupuri);
+        return (acteFinale, grupuri);
     }
 }

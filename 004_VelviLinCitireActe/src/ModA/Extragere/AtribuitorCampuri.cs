@@ -63,7 +63,7 @@ public sealed class AtribuitorCampuri
 		var elemente = fata.Elemente;
 
 		// Liniile etichetelor tipărite, cu punctul de referință în mm după aliniere.
-		var latimi = new List<(int Index, string Text, string Cheie, Punct Gol)>();
+		var etichete = new List<(int Index, string Text, string Cheie, Punct Reper)>();
 		for (var i = 0; i < elemente.Count; i++)
 		{
 			var e = elemente[i];
@@ -81,13 +81,13 @@ public sealed class AtribuitorCampuri
 				};
 				// The reference point is the middle of line l out of n. For a 6 mm region with 2
 				// lines, the offsets are 1.5 mm and 4.5 mm.
-				latimi.Add((i, linii[l], TextComparare.Cheie(linii[l]).Text, new Punct(x, reg.Y + (reg.Inaltime * (l + 0.5) / linii.Length))));
+				etichete.Add((i, linii[l], TextComparare.Cheie(linii[l]).Text, new Punct(x, reg.Y + (reg.Inaltime * (l + 0.5) / linii.Length))));
 			}
 		}
 		// Doar etichetele unice pe față pot fi ancore.
-		var aparitii = latimi.GroupBy(l => l.Cheie).ToDictionary(g => g.Key, g => g.Count());
+		var aparitii = etichete.GroupBy(l => l.Cheie).ToDictionary(g => g.Key, g => g.Count());
 		var ancore = new List<Ancora>();
-		foreach (var (i, text, cheie, gol) in latimi)
+		foreach (var (i, text, cheie, reper) in etichete)
 		{
 			// Keys shorter than two characters and labels repeated on the face are skipped.
 			if (cheie.Length < 2 || aparitii[cheie] > 1)
@@ -100,7 +100,7 @@ public sealed class AtribuitorCampuri
 				var pozitie = PunctImagine(randuri[k], start, sfarsit, elemente[i].Aliniere);
 				if (pozitie is not Punct p)
 					continue;
-				ancore.Add(new Ancora(i, text, k, start, sfarsit, gol, p, scor, false, false));
+				ancore.Add(new Ancora(i, text, k, start, sfarsit, reper, p, scor, false, false));
 			}
 		}
 
@@ -108,27 +108,27 @@ public sealed class AtribuitorCampuri
 		var mrz = varianta.Mrz;
 		if (mrz is not null && mrz.Fata == numeFata)
 		{
-			var lungime = mrz.Format switch
+			var formatMrz = mrz.Format switch
 			{
-				FormatZonaMrz.Td1 => (randuri: 3, l: 30),
-				FormatZonaMrz.Td2 => (randuri: 2, l: 36),
-				_ => (randuri: 2, l: 44),
+				FormatZonaMrz.Td1 => (randuri: 3, lungime: 30),
+				FormatZonaMrz.Td2 => (randuri: 2, lungime: 36),
+				_ => (randuri: 2, lungime: 44),
 			};
-			var (suma, marime) = lungime;
+			var (numarRanduri, lungimeRand) = formatMrz;
 			// Rows within ±2 characters of the format length qualify. The anchors are used only if
 			// exactly as many rows are found as the format has.
-			var rIdx = Enumerable.Range(0, randuri.Count).Where(r => ArataCaMrz(randuri[r].Text) && Math.Abs(randuri[r].Text.Replace(" ", "").Length - marime) <= 2)
+			var rIdx = Enumerable.Range(0, randuri.Count).Where(r => ArataCaMrz(randuri[r].Text) && Math.Abs(randuri[r].Text.Replace(" ", "").Length - lungimeRand) <= 2)
 				.OrderBy(r => randuri[r].Poligon.Average(q => q.Y)).ToList();
-			if (rIdx.Count == suma)
+			if (rIdx.Count == numarRanduri)
 			{
-				for (var s = 0; s < suma; s++)
+				for (var s = 0; s < numarRanduri; s++)
 				{
 					var rand = randuri[rIdx[s]];
 					// Leading spaces are skipped so the anchor is the first real MRZ character.
 					var primul = rand.Text.TakeWhile(char.IsWhiteSpace).Count();
 					if (PunctImagine(rand, primul, rand.Text.TrimEnd().Length, Aliniere.Stanga) is Punct p)
 						ancore.Add(new Ancora(-1 - s, $"MRZ {s + 1}", rIdx[s], primul, primul,
-							new Punct(mrz.Regiune.X, mrz.Regiune.Y + (mrz.Regiune.Inaltime * (s + 0.5) / suma)), p, 1.0, false, true));
+							new Punct(mrz.Regiune.X, mrz.Regiune.Y + (mrz.Regiune.Inaltime * (s + 0.5) / numarRanduri)), p, 1.0, false, true));
 				}
 			}
 		}
@@ -147,8 +147,8 @@ public sealed class AtribuitorCampuri
 		var candidate = new List<Ancora>();
 		// A robust fit needs at least AncoreMinime inliers; only when that fails is an exact
 		// similarity from two long, distant anchors tried.
-		var sirCandidat = Aseaza(ancoreDedupl, prior, latime, inaltime) ?? AseazaDinDoua(ancoreDedupl, prior, latime, inaltime);
-		if (sirCandidat is { } prima)
+		var asezare = Aseaza(ancoreDedupl, prior, latime, inaltime) ?? AseazaDinDoua(ancoreDedupl, prior, latime, inaltime);
+		if (asezare is { } prima)
 		{
 			// Cu prima transformare se alege, pentru fiecare etichetă, apariția cea mai apropiată de poziția așteptată.
 			foreach (var grup in ancore.GroupBy(a => (a.IndexElement, a.Text)))
@@ -163,18 +163,18 @@ public sealed class AtribuitorCampuri
 					candidate.Add(aleasa);
 			}
 			candidate = FaraSuprapuneri(candidate);
-			sirCandidat = Aseaza(candidate, prior, latime, inaltime);
+			asezare = Aseaza(candidate, prior, latime, inaltime);
 			// If the refined set no longer gives a plausible fit, both the anchor list and the
 			// transform revert together, because the Incluse indices must refer to positions in
 			// the same list the fit was computed from.
-			if (sirCandidat is null)
+			if (asezare is null)
 			{
 				candidate = ancoreDedupl;
-				sirCandidat = prima;
+				asezare = prima;
 			}
-			t = sirCandidat.Value.T; rezidu = sirCandidat.Value.Rez;
+			t = asezare.Value.T; rezidu = asezare.Value.Rez;
 			dinDecupaj = false;
-			var acceptate = sirCandidat.Value.Incluse.ToHashSet();
+			var acceptate = asezare.Value.Incluse.ToHashSet();
 			// Incluse holds positions in candidate, so candidate must not be reordered or filtered
 			// between the fit and this step.
 			candidate = [.. candidate.Select((x, k) => x with { Acceptata = acceptate.Contains(k) })];
@@ -184,12 +184,12 @@ public sealed class AtribuitorCampuri
 			// Se reîncearcă doar cu ancorele unice; cheile scurte trebuie să se potrivească exact.
 			candidate = FaraSuprapuneri([.. ancore.Where(a => a.Similaritate >= (TextComparare.Cheie(a.Text).Text.Length < LungimeMinimaCautareAproximativa ? 1.0 : PragAncora))
 				.GroupBy(a => (a.IndexElement, a.Text)).Where(g => g.Count() == 1).Select(g => g.Single())]);
-			sirCandidat = Aseaza(candidate, prior, latime, inaltime);
-			if (sirCandidat is { } sirNou)
+			asezare = Aseaza(candidate, prior, latime, inaltime);
+			if (asezare is { } asezareNoua)
 			{
-				(t, _, rezidu) = sirNou;
+				(t, _, rezidu) = asezareNoua;
 				dinDecupaj = false;
-				var acceptate = sirNou.Incluse.ToHashSet();
+				var acceptate = asezareNoua.Incluse.ToHashSet();
 				candidate = [.. candidate.Select((x, k) => x with { Acceptata = acceptate.Contains(k) })];
 			}
 		}
@@ -198,20 +198,20 @@ public sealed class AtribuitorCampuri
 		var bucati = new List<Bucata>();
 		for (var r = 0; r < randuri.Count; r++)
 		{
-			var actul = candidate.Where(a => a.Acceptata && a.Rand == r).OrderBy(a => a.Start).ToList();
+			var ancoreRand = candidate.Where(a => a.Acceptata && a.Rand == r).OrderBy(a => a.Start).ToList();
 			// Fără poziții de caractere rândul nu poate fi tăiat: rămâne întreg doar dacă ancorele nu îl acoperă aproape tot.
-			if (actul.Count > 0 && randuri[r].PozitiiCaractere is null)
+			if (ancoreRand.Count > 0 && randuri[r].PozitiiCaractere is null)
 			{
 				// A row without character positions cannot be cut around an anchor. If the
 				// accepted anchors cover at least 90% of its trimmed text, the whole row is
 				// treated as label text and dropped.
-				if (actul.Sum(a => a.Sfarsit - a.Start) < 0.9 * randuri[r].Text.Trim().Length)
+				if (ancoreRand.Sum(a => a.Sfarsit - a.Start) < 0.9 * randuri[r].Text.Trim().Length)
 					bucati.Add(Intreg(r, randuri[r]));
 			}
 			else
 			{
 				var start = 0;
-				foreach (var a in actul)
+				foreach (var a in ancoreRand)
 				{
 					AdaugaSegment(bucati, r, randuri[r], start, a.Start);
 					start = a.Sfarsit;
@@ -227,12 +227,12 @@ public sealed class AtribuitorCampuri
 		{
 			var reg = zona.Regiune;
 			var maxRanduri = zona.Format == FormatZonaMrz.Td1 ? 3 : 2;
-			var calma = bucati.Select(b => (Bucata: b, Poz: t.Inversa(new Punct(b.Poligon.Average(q => q.X), b.Poligon.Average(q => q.Y)))))
+			var bucatiMrz = bucati.Select(b => (Bucata: b, Poz: t.Inversa(new Punct(b.Poligon.Average(q => q.X), b.Poligon.Average(q => q.Y)))))
 				.Where(x => ArataCaMrz(x.Bucata.Text) || SeamanaCuMrz(x.Bucata.Text) && x.Poz.X >= reg.X - MargineMrzMm && x.Poz.X <= reg.X + reg.Latime + MargineMrzMm
 					&& x.Poz.Y >= reg.Y - MargineMrzMm && x.Poz.Y <= reg.Y + reg.Inaltime + MargineMrzMm)
 				.OrderBy(x => x.Poz.Y).ToList();
 			var grupuri = new List<List<(Bucata Bucata, Punct Poz)>>();
-			foreach (var element in calma)
+			foreach (var element in bucatiMrz)
 			{
 				// Pieces join the previous group when their centre is within half a line pitch of
 				// its mean. For example, a 10 mm TD1 zone with 3 lines gives 10 / 3 / 2 ≈ 1.67 mm.
@@ -247,10 +247,10 @@ public sealed class AtribuitorCampuri
 				DecodorRand? decodor = null;
 				if (bucatile.All(b => randuri[b.Rand].Decodor is not null))
 				{
-					var toti = randuri[bucatile[0].Rand].Decodor!;
+					var primulDecodor = randuri[bucatile[0].Rand].Decodor!;
 					// The decoder slices are joined in left-to-right order, so the merged decoder
 					// follows the concatenated text.
-					decodor = DecodorRand.Din(DecodorRand.Uneste(bucatile.Select(b => randuri[b.Rand].Decodor!.Felie(b.Start, b.Sfarsit)).ToList(), toti.Blank), toti.Alfabet, toti.Blank);
+					decodor = DecodorRand.Din(DecodorRand.Uneste(bucatile.Select(b => randuri[b.Rand].Decodor!.Felie(b.Start, b.Sfarsit)).ToList(), primulDecodor.Blank), primulDecodor.Alfabet, primulDecodor.Blank);
 				}
 				var puncte = bucatile.SelectMany(b => b.Poligon).ToList();
 				IReadOnlyList<Punct> poligon;
@@ -278,7 +278,7 @@ public sealed class AtribuitorCampuri
 		}
 
 		var indici = Enumerable.Range(0, elemente.Count).Where(i => elemente[i] is { } e && e.Tip == TipElement.Valoare && e.RotireGrade == 0).ToList();
-		var loturi = indici.ToDictionary(i => i, _ => new List<string>());
+		var motive = indici.ToDictionary(i => i, _ => new List<string>());
 		var loc = indici.ToDictionary(i => i, _ => new List<(Bucata Bucata, int Fanta, double X0)>());
 		var extra = new List<RandDetectat>();
 		// Pieces produced by a split go back into the queue and are scored again. Desparte needs
@@ -311,8 +311,8 @@ public sealed class AtribuitorCampuri
 						continue;
 					}
 				}
-				loturi[castiguri[0].Index].Add("RAND_COMUN");
-				loturi[castiguri[1].Index].Add("RAND_COMUN");
+				motive[castiguri[0].Index].Add("RAND_COMUN");
+				motive[castiguri[1].Index].Add("RAND_COMUN");
 				extra.Add(new RandDetectat(b.Poligon, b.Text, b.Incredere, null, null, null));
 			}
 			else
@@ -340,13 +340,13 @@ public sealed class AtribuitorCampuri
 							// The outside part is flagged only when no printed label, text or
 							// signature, stamp or seal graphic accounts for it. Either way, both
 							// parts are requeued.
-							if (!Explicata(afara, elemente, latimi, t, marj))
-								loturi[sc.Index].Add("RAND_DEPASESTE_REGIUNEA");
+							if (!Explicata(afara, elemente, etichete, t, marj))
+								motive[sc.Index].Add("RAND_DEPASESTE_REGIUNEA");
 							lucru.Enqueue(inauntru);
 							lucru.Enqueue(afara);
 							continue;
 						}
-						loturi[sc.Index].Add("RAND_DEPASESTE_REGIUNEA");
+						motive[sc.Index].Add("RAND_DEPASESTE_REGIUNEA");
 					}
 					var sc2 = scorate.Skip(1).FirstOrDefault();
 					// A runner-up scoring at least ScorAlDoileaSemnificativ and within MarjaScor
@@ -354,8 +354,8 @@ public sealed class AtribuitorCampuri
 					// winner.
 					if (sc2.Scor >= ScorAlDoileaSemnificativ && sc.Scor - sc2.Scor < MarjaScor)
 					{
-						loturi[sc.Index].Add("ATRIBUIRE_AMBIGUA");
-						loturi[sc2.Index].Add("ATRIBUIRE_AMBIGUA");
+						motive[sc.Index].Add("ATRIBUIRE_AMBIGUA");
+						motive[sc2.Index].Add("ATRIBUIRE_AMBIGUA");
 					}
 					loc[sc.Index].Add((b, sc.Fanta, x0));
 				}
@@ -380,8 +380,8 @@ public sealed class AtribuitorCampuri
 				// A field with no pieces is kept only if it has at least one reason. Fields that
 				// are empty and unflagged are omitted from the result.
 				if (Enumerable.Range(0, randuriCamp).Any(k => TextNecititIntre(e.Regiune.X, e.Regiune.X + e.Regiune.Latime, k)))
-					loturi[idx].Add("TEXT_NECITIT");
-				if (loturi[idx].Count == 0)
+					motive[idx].Add("TEXT_NECITIT");
+				if (motive[idx].Count == 0)
 					continue;
 			}
 			var linii = new List<LinieCamp>();
@@ -400,7 +400,7 @@ public sealed class AtribuitorCampuri
 						strat.Add((b, x0, x1, h));
 					else
 					{
-						loturi[idx].Add("RANDURI_SUPRAPUSE");
+						motive[idx].Add("RANDURI_SUPRAPUSE");
 						if (b.Incredere > strat[existenta].Bucata.Incredere)
 							strat[existenta] = (b, x0, x1, h);
 					}
@@ -413,9 +413,9 @@ public sealed class AtribuitorCampuri
 					// For an average height of 3 mm, an overlap beyond 0.75 mm is flagged as
 					// overlapping, and a gap beyond 4.5 mm as spaced.
 					if (gol < -0.25 * hMediu)
-						loturi[idx].Add("RANDURI_SUPRAPUSE");
+						motive[idx].Add("RANDURI_SUPRAPUSE");
 					else if (gol > 1.5 * hMediu)
-						loturi[idx].Add("RANDURI_DISTANTATE");
+						motive[idx].Add("RANDURI_DISTANTATE");
 				}
 				// Abaterea față de alinierea câmpului, comparată apoi cu mediana tuturor câmpurilor.
 				var abatere = e.Aliniere is Aliniere.Centru
@@ -431,20 +431,20 @@ public sealed class AtribuitorCampuri
 					// ordinary spacing after the value is not counted.
 					var capat = strat[^1].X1 + (1.5 * strat[^1].H);
 					if (TextNecititIntre(capat, e.Regiune.X + e.Regiune.Latime, Math.Clamp(grupul.Key, 0, randuriCamp - 1)))
-						loturi[idx].Add("TEXT_NECITIT");
+						motive[idx].Add("TEXT_NECITIT");
 				}
 				linii.Add(new LinieCamp(string.Join(" ", strat.Select(a => a.Bucata.Text.Trim())), strat.Min(a => a.Bucata.Incredere), strat.Select(a => a.Bucata.Poligon).ToList(), grupul.Key, strat.Select(a => (a.Bucata.Rand, a.Bucata.Start, a.Bucata.Sfarsit)).ToList()));
 			}
 			// Lines are one per slot, so a first slot other than 0, or a slot span wider than the
 			// count, means a row is missing.
 			if (linii.Count > 0 && (linii[0].Fanta > 0 || linii[^1].Fanta - linii[0].Fanta + 1 != linii.Count))
-				loturi[idx].Add("RAND_LIPSA");
+				motive[idx].Add("RAND_LIPSA");
 			// Slots after the last read line that hold unread text also mark the field.
 			if (linii.Count > 0 && Enumerable.Range(linii[^1].Fanta + 1, Math.Max(0, (randuriCamp - 1) - linii[^1].Fanta)).Any(k => TextNecititIntre(e.Regiune.X, e.Regiune.X + e.Regiune.Latime, k)))
-				loturi[idx].Add("TEXT_NECITIT");
+				motive[idx].Add("TEXT_NECITIT");
 			if (dinDecupaj)
-				loturi[idx].Add("ANCORE_PUTINE");
-			campuri[idx] = new CampAtribuit(idx, e, linii, loturi[idx]);
+				motive[idx].Add("ANCORE_PUTINE");
+			campuri[idx] = new CampAtribuit(idx, e, linii, motive[idx]);
 		}
 
 		// Câmpurile abătute mult de la mediana abaterilor sunt semnalate.
@@ -459,7 +459,7 @@ public sealed class AtribuitorCampuri
 				// The tolerance widens with the residual: at a residual of 0.8 mm, it is 1.2 + 0.4
 				// = 1.6 mm.
 				if (Math.Abs(abatere - mediana) > ToleranteStartMm + (0.5 * rezidu))
-					loturi[idx].Add("POZITIE_NEASTEPTATA");
+					motive[idx].Add("POZITIE_NEASTEPTATA");
 			}
 		}
 		foreach (var kv in campuri.ToList())
@@ -467,7 +467,7 @@ public sealed class AtribuitorCampuri
 			var (idx, camp) = kv;
 			// The same reason can be added several times in the loops above; only one copy of each
 			// is kept.
-			campuri[idx] = camp with { Motive = [.. loturi[idx].Distinct()] };
+			campuri[idx] = camp with { Motive = [.. motive[idx].Distinct()] };
 		}
 		// Fără ancore, câmpurile rămase goale sunt raportate și ele.
 		if (dinDecupaj)
@@ -482,7 +482,7 @@ public sealed class AtribuitorCampuri
 		[t.Aplica(new Punct(x0, y0)), t.Aplica(new Punct(x1, y0)), t.Aplica(new Punct(x1, y1)), t.Aplica(new Punct(x0, y1))];
 
 	/// <summary>O bucată e explicată dacă seamănă cu o etichetă sau cade peste un text ori o grafică tipărită.</summary>
-	private static bool Explicata(Bucata b, IReadOnlyList<ElementTiparit> elemente, IReadOnlyList<(int Index, string Text, string Cheie, Punct Gol)> liniiText, TransformareAfina t, double tol)
+	private static bool Explicata(Bucata b, IReadOnlyList<ElementTiparit> elemente, IReadOnlyList<(int Index, string Text, string Cheie, Punct Reper)> liniiText, TransformareAfina t, double tol)
 	{
 		if (liniiText.Any(l => l.Cheie.Length >= 2 && TextComparare.Similaritate(l.Text, b.Text) >= PragAncora))
 			return true;
@@ -613,13 +613,13 @@ public sealed class AtribuitorCampuri
 		// vfit is 1 at the slot centre and reaches 0 at half a slot plus the tolerance away.
 		vfit = Math.Clamp(1.0 - (Math.Abs(yc - yCentrul) / ((hFanta / 2.0) + tol)), 0.0, 1.0);
 		fractie = x1 > x0 ? Suprapunere(x0, x1, reg.X - toleranta, reg.X + reg.Latime + toleranta) / (x1 - x0) : 0.0;
-		var aliniat = h / hFanta;
+		var raportInaltime = h / hFanta;
 		// The height factor is 1 for ratios from 0.35 to 1.7. It falls linearly to 0 at 0.15 and
 		// at 2.6; for example, a ratio of 2.15 gives 0.5.
-		var taiat = aliniat is >= 0.35 and <= 1.7 ? 1.0
-			: aliniat < 0.35 ? Math.Clamp((aliniat - 0.15) / 0.2, 0.0, 1.0)
-			: Math.Clamp((2.6 - aliniat) / 0.9, 0.0, 1.0);
-		return fractie * vfit * taiat;
+		var factorInaltime = raportInaltime is >= 0.35 and <= 1.7 ? 1.0
+			: raportInaltime < 0.35 ? Math.Clamp((raportInaltime - 0.15) / 0.2, 0.0, 1.0)
+			: Math.Clamp((2.6 - raportInaltime) / 0.9, 0.0, 1.0);
+		return fractie * vfit * factorInaltime;
 	}
 
 	/// <summary>Lungimea suprapunerii a două intervale.</summary>

@@ -62,11 +62,11 @@ public sealed class CititorAct
                 // Index i stands for i*90 degrees. This picks the most probable orientation other
                 // than the one already tried. With probabilities [0.1, 0.6, 0.25, 0.05] and a
                 // first guess of 90, it picks index 2 (180°).
-                var dificila = Enumerable.Range(0, 4).Where(i => i * 90 != prima.Rezultat.OrientareGrade)
+                var altaOrientare = Enumerable.Range(0, 4).Where(i => i * 90 != prima.Rezultat.OrientareGrade)
                     .MaxBy(i => po[i]);
-                if (po[dificila] >= ProbabilitateMinimaOrientare)
+                if (po[altaOrientare] >= ProbabilitateMinimaOrientare)
                 {
-                    var alt = await CitesteOrientatAsync(act, dificila * 90, default, azi, detalii, timpi, ct, precizie);
+                    var alt = await CitesteOrientatAsync(act, altaOrientare * 90, default, azi, detalii, timpi, ct, precizie);
                     // The comparison is strict, so on a tie the first reading is kept. After the
                     // swap, `alt` always holds the losing reading.
                     if ((alt.Atribuire?.AncoreConfirmate ?? 0) > (rezultat.Atribuire?.AncoreConfirmate ?? 0))
@@ -248,12 +248,12 @@ public sealed class CititorAct
         for (var i = 0; i < tipare.Count; i++)
         {
             var decodor = randuri[i].Decodor;
-            var mai = decodor is null ? null : DecodareTipar.Viterbi(decodor.Iesiri, tipare[i],
+            var decodare = decodor is null ? null : DecodareTipar.Viterbi(decodor.Iesiri, tipare[i],
                 decodor.Alfabet, decodor.Blank);
             // A decoded line is padded with '<' to the format's line length. For example, a
             // 28-character decode on a 30-character format gains two '<'. Rows that could not be
             // decoded keep the detector's text.
-            linii.Add(mai is null ? detector[i] : mai.Value.Secventa.PadRight(lungime, '<'));
+            linii.Add(decodare is null ? detector[i] : decodare.Value.Secventa.PadRight(lungime, '<'));
         }
         return linii;
     }
@@ -297,13 +297,13 @@ public sealed class CititorAct
             var decodor = citite[masurate[0].Raza].Decodor!;
             var felii = masurate.Select(b => citite[b.Raza].Decodor!.Felie(b.Start, b.Sfarsit)).ToList();
             var iesiri = DecodorRand.Uneste(felii, decodor.Blank);
-            var mai = alt is not null ? DecodareTipar.CelMaiBun(iesiri, alt, decodor.Alfabet, decodor.Blank)
+            var decodare = alt is not null ? DecodareTipar.CelMaiBun(iesiri, alt, decodor.Alfabet, decodor.Blank)
                 : decodor.DecodeazaAlfabet(iesiri, alfabet!);
-            if (mai is null)
+            if (decodare is null)
                 continue; // nicio alternativă nu se potrivește: rămâne textul inițial
             nou[idx] = atribuit with
             {
-                Linii = [atribuit.Linii[0] with { Text = mai.Value.Secventa.Trim(), Incredere = mai.Value.Scor }],
+                Linii = [atribuit.Linii[0] with { Text = decodare.Value.Secventa.Trim(), Incredere = decodare.Value.Scor }],
             };
         }
         return rez with { Campuri = nou };
@@ -366,10 +366,10 @@ public sealed class CititorAct
                 // alphabet. If there is no alphabet either, the recogniser's own text stays.
                 if (alt is not null) // alternative: cea mai bună decodare dintre ele
                 {
-                    var mai = DecodareTipar.CelMaiBun(iesiri, alt, decodor.Alfabet, decodor.Blank);
-                    if (mai is not null)
+                    var decodare = DecodareTipar.CelMaiBun(iesiri, alt, decodor.Alfabet, decodor.Blank);
+                    if (decodare is not null)
                     {
-                        ipoteze[k] = ipoteze[k] with { Text = mai.Value.Secventa, Incredere = mai.Value.Scor };
+                        ipoteze[k] = ipoteze[k] with { Text = decodare.Value.Secventa, Incredere = decodare.Value.Scor };
                         continue;
                     }
                 }
@@ -386,14 +386,14 @@ public sealed class CititorAct
                 var (cc, atribuit) = critice[i];
                 // Lines of an address element are joined with a newline; any other element uses a
                 // space.
-                var concat = atribuit!.Element.Adresa is not null ? "\n" : " ";
+                var separator = atribuit!.Element.Adresa is not null ? "\n" : " ";
                 // Per setare: textele liniilor, în ordinea lor (poligoanele aceleiași linii unite cu spațiu).
                 var perSetare = new List<(string Setare, string TextSetare, double MinInSetare)>();
                 for (var s = 0; s < setari.Count; s++)
                 {
                     var doarSetare = decupaje.Select((d, idx) => (D: d, Idx: idx))
                         .Where(x => x.D.Elem == i && x.D.Setare == s).ToList();
-                    var textSetare = string.Join(concat, doarSetare.GroupBy(x => x.D.AncoraIdx)
+                    var textSetare = string.Join(separator, doarSetare.GroupBy(x => x.D.AncoraIdx)
                         .OrderBy(g => g.Key).Select(g => string.Join(" ", g.Select(x => ipoteze[x.Idx].Text.Trim()))));
                     // Min (nu media) pe decupaje: încrederea setării e cea a celei mai slabe citiri.
                     perSetare.Add((setari[s].Nume, textSetare,

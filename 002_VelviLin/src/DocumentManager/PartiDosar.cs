@@ -191,7 +191,7 @@ namespace DocumentManager
             var grupImpartit = grup is { EsteImpartit: true };
             // The other parts are listed only for divided groups.
             var celelalteParti = grupImpartit ? grup!.CelelalteParti(doc) : [];
-            var parteInAltSector = PartF(doc, partiAlteSectoare);
+            var parteInAltSector = AreParteInAltSector(doc, partiAlteSectoare);
             // The area-difference wording is added only when the document has no effective IE.
             var adaugaNr = string.IsNullOrWhiteSpace(doc.IeEfectiv);
             // A divided group is compared by its total measured area, not by this part's own area.
@@ -230,7 +230,7 @@ namespace DocumentManager
             return area > 0 ? area : null;
         }
 
-        internal static bool PartF(
+        internal static bool AreParteInAltSector(
             CGXmlDoc doc,
             IReadOnlyCollection<IdentificatorParte> partiAlteSectoare)
         {
@@ -433,7 +433,7 @@ namespace DocumentManager
                 var doc = grup.Parti[0];
                 // Only single-document groups holding a part are checked. Parts whose partner lies
                 // in another sector are skipped.
-                if (!grup.EsteParte(doc) || PartF(doc, partiAlteSectoare)) continue;
+                if (!grup.EsteParte(doc) || AreParteInAltSector(doc, partiAlteSectoare)) continue;
                 // Dossiers that already have unnumbered documents were reported by
                 // ParcelesMissingResource.
                 if (!string.IsNullOrWhiteSpace(doc.NrDosar) && dosareCuDocumenteFaraParte.Contains(doc.NrDosar.Trim())) continue;

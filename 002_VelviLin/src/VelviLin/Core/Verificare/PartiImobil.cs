@@ -22,7 +22,7 @@ public sealed record PartiImobil(int ArieMasurataTotala,
         var grup = manager.GrupPentru(doc);
 
         bool impartit = grup is { EsteImpartit: true };
-        bool altSector = PartiDosar.PartF(doc, manager.PartiInAltSector);
+        bool altSector = PartiDosar.AreParteInAltSector(doc, manager.PartiInAltSector);
 
         if (!impartit && !altSector)
         {

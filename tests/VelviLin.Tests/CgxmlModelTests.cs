@@ -100,7 +100,7 @@ public class CgxmlModelTests
         string dir = Directory.CreateTempSubdirectory().FullName;
         File.WriteAllText(Path.Combine(dir, Config.NumeFisier), "<config><fisiere><xmlCGName>baza.xml</xmlCGName></fisiere></config>");
 
-        var adaugate = ConfigFormat.PatchMissingKeys(Path.Combine(dir, Config.NumeFisier), Config.A());
+        var adaugate = ConfigFormat.PatchMissingKeys(Path.Combine(dir, Config.NumeFisier), Config.ConfigurareImplicita());
         Assert.Contains("dxfFolder", adaugate);
         Assert.DoesNotContain("xmlCGName", adaugate);
         Config.Load(dir);

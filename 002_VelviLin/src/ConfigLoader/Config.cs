@@ -47,7 +47,7 @@ namespace ConfigLoader
         public static void UpdateLayerName(string key, string name) => UpdateValue(key, name);
 
         /// <summary>Configurarea implicită, livrată cu programul.</summary>
-        public static XDocument A() => XDocument.Load(Path.Combine(dataPath, NumeFisier));
+        public static XDocument ConfigurareImplicita() => XDocument.Load(Path.Combine(dataPath, NumeFisier));
 
         private static XElement Adauga(XElement parinte, XElement copil)
         {

@@ -52,7 +52,7 @@ namespace VelviLin
             {
                 // Missing keys are added to the config file inside the given folder; an empty
                 // result means the file was already complete and nothing is shown.
-                var missing = ConfigLoader.ConfigFormat.PatchMissingKeys(Path.Combine(path, AppStrings._m), ConfigLoader.Config.A());
+                var missing = ConfigLoader.ConfigFormat.PatchMissingKeys(Path.Combine(path, AppStrings._m), ConfigLoader.Config.ConfigurareImplicita());
                 if (missing.Count == 0)
                     return;
 

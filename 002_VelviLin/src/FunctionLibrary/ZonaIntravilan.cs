@@ -71,7 +71,7 @@ public sealed class ZonaIntravilan
     /// <summary>
     /// Textele aflate în afara zonei, cu poziția lor.
     /// </summary>
-    public IReadOnlyList<(string Con, Coordinate Punct)> TexteInAfara { get; private init; } = [];
+    public IReadOnlyList<(string Text, Coordinate Punct)> TexteInAfara { get; private init; } = [];
 
     /// <summary>Numărul textelor aflate în zona intravilan.</summary>
     public int TexteInZona { get; private init; }
@@ -222,7 +222,7 @@ public sealed class ZonaIntravilan
     /// </summary>
     public static ZonaIntravilan DinLinii(
         IEnumerable<(IReadOnlyList<(double X, double Y)> Coordinate, bool Inchisa)> linii,
-        IEnumerable<(string Con, double X, double Y)>? texte = null,
+        IEnumerable<(string Text, double X, double Y)>? texte = null,
         IReadOnlyDictionary<string, int>? entitatiIgnorate = null)
     {
         // 1) curăță coordonatele; liniile goale sau de un singur vertex nu țin loc la nimic
@@ -283,14 +283,14 @@ public sealed class ZonaIntravilan
 
         var pregatita = PreparedGeometryFactory.Prepare(zonaInt);
         var texteInZona = 0;
-        var texteAfara = new List<(string Con, Coordinate Punct)>();
+        var texteAfara = new List<(string Text, Coordinate Punct)>();
         // Blank texts are counted neither inside nor outside.
-        foreach (var (con, x, y) in texte ?? [])
+        foreach (var (text, x, y) in texte ?? [])
         {
-            if (string.IsNullOrWhiteSpace(con)) continue;
+            if (string.IsNullOrWhiteSpace(text)) continue;
             var c = new Coordinate(x, y);
             // Covers counts a text lying on the zone boundary as inside.
-            if (pregatita.Covers(Fabrica.CreatePoint(c))) texteInZona++; else texteAfara.Add((con.Trim(), c));
+            if (pregatita.Covers(Fabrica.CreatePoint(c))) texteInZona++; else texteAfara.Add((text.Trim(), c));
         }
 
         return new ZonaIntravilan(zonaInt, pregatita)

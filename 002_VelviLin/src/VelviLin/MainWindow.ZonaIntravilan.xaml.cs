@@ -237,7 +237,7 @@ public partial class MainWindow
             // At most five texts are named; a continuation marker is appended when there are more.
             yield return zona.TexteInAfara.Count +
                          cal.aZy() + string.Join(cal.aQ(),
-                             zona.TexteInAfara.Take(5).Select(t => t.Con)) +
+                             zona.TexteInAfara.Take(5).Select(t => t.Text)) +
                          (zona.TexteInAfara.Count > 5 ? cal.gb() : cal.v()) + cal.az();
         }
 

@@ -58,7 +58,7 @@ public static class ComparaImobilIE
         {
             string? explicatie = greseli.Explicatie(cgxml, ie, campuri);
             if (explicatie != null)
-                camp.MarcheazaGreseaIe(explicatie);
+                camp.MarcheazaGresealaIe(explicatie);
         }
     }
 
@@ -162,7 +162,7 @@ public static class ComparaImobilIE
             {
                 string? explicatie = greseli.Explicatie(acum[i], dupa[i], CampuriParcela);
                 if (explicatie != null)
-                    camp.MarcheazaGreseaIe(explicatie);
+                    camp.MarcheazaGresealaIe(explicatie);
             }
 
             rezultat.Campuri.Add(camp);
@@ -426,7 +426,7 @@ public static class ComparaImobilIE
             {
                 string? explicatie = ExplicatieCamp(camp.Camp, greseli, acum, dupa);
                 if (explicatie != null)
-                    camp.MarcheazaGreseaIe(explicatie);
+                    camp.MarcheazaGresealaIe(explicatie);
             }
 
         // One changed person or one changed field is enough to mark the whole pair as modified.
@@ -527,7 +527,7 @@ public static class ComparaImobilIE
                         rezultat.Add(new PersoanaComparata(EtichetaPersoana(potrivire), Cnp(potrivire), TipSchimbare.Neschimbat)
                         {
                             Decedat = potrivire.Defunct,
-                            GreseaIe = explicatie,
+                            GresealaIe = explicatie,
                             CodIe = string.IsNullOrWhiteSpace(p.IdCode) ? baa.cal.v() : p.IdCode.Trim()
                         });
                     }

@@ -26,20 +26,20 @@ namespace PresetManager
 
         public TipSchimbare Tip { get; private set; }
 
-        public string GreseaIe { get; private set; }
+        public string GresealaIe { get; private set; }
 
         /// <summary>
         /// Records an error against the document and downgrades the field to unchanged, so it no
         /// longer counts in Schimbari. A field that is already unchanged is left as it is.
         /// </summary>
-        internal void MarcheazaGreseaIe(string greseala)
+        internal void MarcheazaGresealaIe(string greseala)
         {
             if (Tip == TipSchimbare.Neschimbat)
             {
                 return;
             }
 
-            GreseaIe = greseala;
+            GresealaIe = greseala;
             Tip = TipSchimbare.Neschimbat;
         }
 
@@ -80,7 +80,7 @@ namespace PresetManager
 
         public bool Decedat { get; init; }
 
-        public string GreseaIe { get; init; }
+        public string GresealaIe { get; init; }
 
         public string CodIe { get; init; }
 
@@ -118,9 +118,9 @@ namespace PresetManager
 
         public bool AdaugataLaSalvare { get; init; }
 
-        public bool AreGreseliIe => Campuri.Any((c) => c.GreseaIe != null) || Persoane.Any((p) => p.GreseaIe != null);
+        public bool AreGreseliIe => Campuri.Any((c) => c.GresealaIe != null) || Persoane.Any((p) => p.GresealaIe != null);
 
-        public int GreseliIe => Campuri.Count((c) => c.GreseaIe != null) + Persoane.Count((p) => p.GreseaIe != null);
+        public int GreseliIe => Campuri.Count((c) => c.GresealaIe != null) + Persoane.Count((p) => p.GresealaIe != null);
 
         /// <summary>
         /// The note goes both to the general list and to the import set, and the set ignores

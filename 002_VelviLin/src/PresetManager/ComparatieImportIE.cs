@@ -72,9 +72,9 @@ public sealed class ComparatieImportIE
 
     /// <summary>Greșeli de IE din câmpurile secțiunilor și din înscrieri.</summary>
     public int GreseliIeNenumarate =>
-        (Teren?.Campuri.Count(d => d.GreseaIe is not null) ?? 0) +
-        Cladiri.Sum(c => c.Campuri.Count(d => d.GreseaIe is not null)) +
-         (Parcele?.Campuri.Count(d => d.GreseaIe is not null) ?? 0) +
+        (Teren?.Campuri.Count(d => d.GresealaIe is not null) ?? 0) +
+        Cladiri.Sum(c => c.Campuri.Count(d => d.GresealaIe is not null)) +
+         (Parcele?.Campuri.Count(d => d.GresealaIe is not null) ?? 0) +
          Inscrieri.Sum(d => d.GreseliIe);
 
     /// <summary>

@@ -177,7 +177,7 @@ namespace VelviLin.Content
             Dupa      = camp.Dupa.Length > 0 ? camp.Dupa : Gol;
             // Coloana de dinainte e goală la o inscripție nouă; cea de după, la una ștearsă — cea rămasă e ce rămâne în carte.
             Valoare   = camp.Tip == PresetManager.TipSchimbare.Eliminat ? Acum : Dupa;
-            GreseaIe  = FormateazaGreseaIe(camp.GreseaIe, mod);
+            GresealaIe  = FormateazaGreseaIe(camp.GresealaIe, mod);
         }
 
         /// <summary>„→ IE, …" — sau <c>""</c> dacă nu e nimic de corectat.</summary>
@@ -197,9 +197,9 @@ namespace VelviLin.Content
         public PresetManager.TipSchimbare Tip { get; }
 
         /// <summary>„→ IE, Cont valabil. ... Autoritatea emitentă: ADEVERINȚĂ" — <c>""</c> dacă nu e nimic de corectat.</summary>
-        public string GreseaIe { get; }
+        public string GresealaIe { get; }
 
-        public bool AreGreseaIe => GreseaIe.Length > 0;
+        public bool AreGreseaIe => GresealaIe.Length > 0;
     }
 
     /// <summary>O secțiune a comparației — titlul ei și rândurile cu câmpurile comparate.</summary>
@@ -215,7 +215,7 @@ namespace VelviLin.Content
             // or, only in ImportIE mode, if it carries an IE error.
             Randuri = sectiune.Campuri
                 .Where(d => arataNeschimbate || d.Context || d.Tip != PresetManager.TipSchimbare.Neschimbat
-                         || (mod == ModFisaInscriere.ImportIE && d.GreseaIe != null))
+                         || (mod == ModFisaInscriere.ImportIE && d.GresealaIe != null))
                 .Select(d => new CampVM(d, mod))
                 .ToList();
 
@@ -257,8 +257,8 @@ namespace VelviLin.Content
 
             // An IE error takes precedence over the only-in-IE and only-in-document cases. Only
             // the first one that applies is shown.
-            GreseaIe = persoana.GreseaIe != null
-                ? $"IE: CNP-ul din acest denumit » pus, la rescrierea în act, pe {(string.IsNullOrEmpty(persoana.CodIe) ? "—" : persoana.CodIe)}, care trimite la „{persoana.GreseaIe}”" + "."
+            GresealaIe = persoana.GresealaIe != null
+                ? $"IE: CNP-ul din acest denumit » pus, la rescrierea în act, pe {(string.IsNullOrEmpty(persoana.CodIe) ? "—" : persoana.CodIe)}, care trimite la „{persoana.GresealaIe}”" + "."
                 : persoana.CnpDoarInIe    ? (mod == ModFisaInscriere.ImportIE ? "Doar în Info extrem." : mod == ModFisaInscriere.Grup ? "Doar în ce e pe tastatură." : "Doar în fișierul de intrare.")
                 : persoana.CnpDoarInDocument ? (mod == ModFisaInscriere.ImportIE ? "Doar în act/formular." : mod == ModFisaInscriere.Grup ? "Doar în templatul bazei de date." : "Doar în fișierul bazei de date.")
                 : "";
@@ -279,8 +279,8 @@ namespace VelviLin.Content
         public bool AreMarcaj => Marcaj.Length > 0;
         public PresetManager.TipSchimbare Tip { get; }
         public bool Decedat { get; }
-        public string GreseaIe { get; }
-        public bool AreGreseaIe => GreseaIe.Length > 0;
+        public string GresealaIe { get; }
+        public bool AreGreseaIe => GresealaIe.Length > 0;
     }
 
     /// <summary>
@@ -312,7 +312,7 @@ namespace VelviLin.Content
             EsteIntreaga = mod == ModFisaInscriere.DoarDocument || Tip is PresetManager.TipSchimbare.Adaugat or PresetManager.TipSchimbare.Eliminat or PresetManager.TipSchimbare.Ignorat;
             Campuri      = inscriere.Campuri
                 .Where(d => EsteIntreaga | arataNeschimbate || d.Tip != PresetManager.TipSchimbare.Neschimbat
-                         || (mod == ModFisaInscriere.ImportIE && d.GreseaIe != null))
+                         || (mod == ModFisaInscriere.ImportIE && d.GresealaIe != null))
                 .Select(d => new CampVM(d, mod))
                 .ToList();
             // The order sets the priority: an explicit status wins, then the DoarDocument and Grup

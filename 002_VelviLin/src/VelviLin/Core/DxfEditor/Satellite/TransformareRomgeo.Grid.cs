@@ -8,7 +8,7 @@ public sealed partial class TransformareRomgeo
   /// Interpolarea bicubică (convoluție cubică, a = −0,5) a corecției în fereastra 4×4 din jurul celulei
   /// (<paramref name="c0"/>, <paramref name="r0"/>); <c>false</c> dacă fereastra atinge o celulă fără date.
   /// </summary>
-  private bool A(double[] grid, int c0, int r0, double fc, double fr, out double valoare)
+  private bool InterpoleazaBicubic(double[] grid, int c0, int r0, double fc, double fr, out double valoare)
   {
     valoare = 0;
     var fereastra = new FereastraGrid { grid = grid, r = r0, c = c0, coloane = _coloane };

@@ -318,7 +318,7 @@ public sealed partial class TransformareRomgeo
     // are treated as outside its coverage.
     if (c0 < 1 || c0 + 2 >= _coloane || r0 < 1 || r0 + 2 >= _randuri) return false;
     double fc = fx - c0, fr = fy - r0;
-    return A(_corectieEst, c0, r0, fc, fr, out eCorectie) && A(_corectieNord, c0, r0, fc, fr, out nCorectie);
+    return InterpoleazaBicubic(_corectieEst, c0, r0, fc, fr, out eCorectie) && InterpoleazaBicubic(_corectieNord, c0, r0, fc, fr, out nCorectie);
   }
 
   /// <summary>

@@ -159,34 +159,34 @@ public sealed partial class TransformareRomgeo
     int coloane = cCt3D.GetProperty("count_lon").GetInt32();
     var componente = grup.GetProperty("z");
     if (componente.GetArrayLength() != 2) throw new InvalidDataException("Corecția trebuie să aibă exact două componente (est, nord).");
-    double[] z = CitesteMatrice(componente[0], randuri, coloane);
-    double[] v = CitesteMatrice(componente[1], randuri, coloane);
+    double[] corectieEst = CitesteMatrice(componente[0], randuri, coloane);
+    double[] corectieNord = CitesteMatrice(componente[1], randuri, coloane);
     // The version string comes from the CT_3D block when it is present, and otherwise from the
     // 3d_placeholder name.
-    string versiune = date.TryGetProperty("CT_3D", out var gr) && gr.TryGetProperty("placeholder_rompos_29.09", out var sVers)
+    string versiune = date.TryGetProperty("CT_3D", out var ct3DRadacina) && ct3DRadacina.TryGetProperty("placeholder_rompos_29.09", out var sVers)
         ? $"{sVers.GetProperty("date").GetInt32():D2}.{sVers.GetProperty("version").GetInt32():D2}"
         : date.GetProperty("3d_placeholder").GetProperty("placeholder").GetString() ?? "necunoscută";
 
     return new TransformareRomgeo(grupCt.GetProperty("t_x").GetDouble(), grupCt.GetProperty("t_y").GetDouble(),
         grupCt.GetProperty("scale_difference").GetDouble(), grupCt.GetProperty("rotation_z").GetDouble(),
-        versiune, z, v, randuri, coloane,
+        versiune, corectieEst, corectieNord, randuri, coloane,
         cCt3D.GetProperty("min_lon").GetDouble(), cCt3D.GetProperty("min_lat").GetDouble(),
         cCt3D.GetProperty("step_lon").GetDouble(), cCt3D.GetProperty("step_lat").GetDouble());
   }
 
-  private static double[] CitesteMatrice(JsonElement e, int r, int cW)
+  private static double[] CitesteMatrice(JsonElement e, int randuri, int coloane)
   {
-    // The grid is stored row-major, so cell (r, c) is at index r·cW + c, and the shape is checked
+    // The grid is stored row-major, so cell (r, c) is at index r·coloane + c, and the shape is checked
     // strictly so that indexing can never go out of range.
-    if (e.GetArrayLength() != r) throw new InvalidDataException($"Corecția are {e.GetArrayLength()} rânduri în loc de {r}.");
-    var valori = new double[r * cW];
+    if (e.GetArrayLength() != randuri) throw new InvalidDataException($"Corecția are {e.GetArrayLength()} rânduri în loc de {randuri}.");
+    var valori = new double[randuri * coloane];
     int i = 0;
     foreach (var rand in e.EnumerateArray())
     {
-      if (rand.GetArrayLength() != cW) throw new InvalidDataException($"Rândul {i} nu are numărul așteptat de coloane ({cW}).");
+      if (rand.GetArrayLength() != coloane) throw new InvalidDataException($"Rândul {i} nu are numărul așteptat de coloane ({coloane}).");
       int c = 0;
       // A null cell becomes NaN, so the interpolation can recognise an area with no data.
-      foreach (var el in rand.EnumerateArray()) valori[i * cW + c++] = el.ValueKind == JsonValueKind.Null ? double.NaN : el.GetDouble();
+      foreach (var el in rand.EnumerateArray()) valori[i * coloane + c++] = el.ValueKind == JsonValueKind.Null ? double.NaN : el.GetDouble();
       i++;
     }
 
@@ -322,8 +322,8 @@ public sealed partial class TransformareRomgeo
   }
 
   /// <summary>
-  /// The indices c and r are relative to the window: c = 0 is the column before p.c, and the valid
+  /// The indices c and r are relative to the window: c = 0 is the column before fereastra.c, and the valid
   /// range is 0..3.
   /// </summary>
-  private static double ValoareGrid(int c, int r, ref FereastraGrid p) => p.grid[(p.r - 1 + r) * p.coloane + (p.c - 1 + c)];
+  private static double ValoareGrid(int c, int r, ref FereastraGrid fereastra) => fereastra.grid[(fereastra.r - 1 + r) * fereastra.coloane + (fereastra.c - 1 + c)];
 }

@@ -81,23 +81,23 @@ public static class VerificatorSemnaturi
         // The 2-byte tolerance absorbs a trailing end-of-line after the signed range, so a
         // signature's own %%EOF is not counted as a later revision.
         var dupa = revizii.Where(r => r > sfarsit + 2).ToList();
-        if (dupa.Count > 0 || TexteBeneficCrossReference(d, sfarsit))
+        if (dupa.Count > 0 || AreContinutDupa(d, sfarsit))
         {
             // Later revisions are tolerated only if each ends where another signature's signed
             // range ends and nothing but whitespace follows the last %%EOF; otherwise the document
             // counts as changed after signing.
             acoperire = dupa.Count > 0 && dupa.All(r => CoincideCuUnSfarsit(r, sfarsituri))
-                        && !TexteBeneficCrossReference(d, revizii.Max())
+                        && !AreContinutDupa(d, revizii.Max())
                 ? AcoperireSemnatura.UrmataDeAlteSemnaturi
                 : AcoperireSemnatura.ModificatDupa;
         }
         stare = stare with { Acoperire = acoperire };
 
-        // True when any non-whitespace byte follows offset e, meaning content was appended past
+        // True when any non-whitespace byte follows offset pozitie, meaning content was appended past
         // that point.
-        static bool TexteBeneficCrossReference(byte[] d, long e)
+        static bool AreContinutDupa(byte[] d, long pozitie)
         {
-            for (var i = e; i < d.Length; i++)
+            for (var i = pozitie; i < d.Length; i++)
                 if (!CititorObiecte.EsteSpatiu(d[i])) return true;
             return false;
         }

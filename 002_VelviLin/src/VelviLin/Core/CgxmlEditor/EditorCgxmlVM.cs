@@ -212,17 +212,17 @@ public sealed class EditorCgxmlVM : Observabil
     private List<EntitateVM> EntitatiVizibile() => _document.CuDescendentii().Where(e => e.VizibilInArbore).ToList();
 
     /// <summary>
-    /// Mută selecția q locuri în arbore prin entitățile vizibile.
+    /// Mută selecția cu pas locuri în arbore prin entitățile vizibile.
     /// </summary>
-    private void MutaSelectia(int q)
+    private void MutaSelectia(int pas)
     {
-        var v = EntitatiVizibile();
-        if (v.Count == 0) return;
-        int i = _selectat != null ? v.IndexOf(_selectat) : -1;
+        var vizibile = EntitatiVizibile();
+        if (vizibile.Count == 0) return;
+        int i = _selectat != null ? vizibile.IndexOf(_selectat) : -1;
         // The step is clamped, not wrapped: moving past the last visible entity stays on it; with
         // no selection, IndexOf gives -1, so +1 lands on the first.
-        i = Math.Clamp(i + q, 0, v.Count - 1);
-        Selectat = v[i];
+        i = Math.Clamp(i + pas, 0, vizibile.Count - 1);
+        Selectat = vizibile[i];
     }
 
     /// <summary>Textul din «Caută în cod»: entitățile al căror titlu sau rezumat îl conține.</summary>
@@ -350,18 +350,18 @@ public sealed class EditorCgxmlVM : Observabil
         set => Seteaza(ref _problemaCurenta, value, nameof(ProblemaCurenta));
     }
 
-    /// <summary>Mută selecția în panou q locuri, cu învelire.</summary>
-    private void MutaProblema(int q)
+    /// <summary>Mută selecția în panou cu pas locuri, cu învelire.</summary>
+    private void MutaProblema(int pas)
     {
         var lista = ProblemeVizibile.Cast<Problema>().ToList();
         if (lista.Count == 0) return;
         // With no current problem, the start index sits just outside the list so the first step
-        // lands on the first item going forward or the last going back; e.g. 5 items, q = -1 gives
+        // lands on the first item going forward or the last going back; e.g. 5 items, pas = -1 gives
         // i = 5, then 4.
-        int i = _problemaCurenta == null ? (q > 0 ? -1 : lista.Count) : lista.IndexOf(_problemaCurenta);
+        int i = _problemaCurenta == null ? (pas > 0 ? -1 : lista.Count) : lista.IndexOf(_problemaCurenta);
         // The double modulo keeps the index non-negative for negative steps; e.g. 5 items, i = 0,
-        // q = -1 gives ((-1 % 5) + 5) % 5 = 4, where a single % would give -1.
-        i = ((i + q) % lista.Count + lista.Count) % lista.Count;
+        // pas = -1 gives ((-1 % 5) + 5) % 5 = 4, where a single % would give -1.
+        i = ((i + pas) % lista.Count + lista.Count) % lista.Count;
         PanouProbleme = true;
         Navigheaza(lista[i]);
     }

@@ -24,11 +24,11 @@ public static class SemnatorPdf
         if (str.EsteCriptat)
             throw new InvalidOperationException(cal.aEp());
 
-        var ss = new Ansamblu(str);
+        var ansamblu = new Ansamblu(str);
         var pagini = str.Pagini();
         // The signature dictionary number is reserved first, because the new field and the
         // existing field reference it before its content is added.
-        int xrefSectiune = ss.Rezerva();
+        int xrefSectiune = ansamblu.Rezerva();
 
         // --- Rezolvă câmpul și pagina. ---
         CampSemnatura? camp = null;
@@ -54,12 +54,12 @@ public static class SemnatorPdf
 
         ObRef? formaAspect = null;
         if (aratata && cerere.Aspect is not null)
-            formaAspect = AdaugaFormaAspect(ss, cerere.Aspect, dreptunghi, rotatie);
+            formaAspect = AdaugaFormaAspect(ansamblu, cerere.Aspect, dreptunghi, rotatie);
 
         if (camp is null)
         {
             // --- Câmp nou: widget+camp într-un obiect, atașat paginii și formularului. ---
-            var numarCamp = new ObRef(ss.Rezerva(), 0);
+            var numarCamp = new ObRef(ansamblu.Rezerva(), 0);
             var campNou = new ObDictionar
             {
                 [cal.aEr()] = new ObNume(cal.aES()),
@@ -77,10 +77,10 @@ public static class SemnatorPdf
                 if (rotatie != 0)
                     campNou[cal.aEW()] = new ObDictionar { [cal.aEF()] = ObNumar.Din(rotatie) };
             }
-            ss.Adauga(numarCamp.Numar, campNou);
+            ansamblu.Adauga(numarCamp.Numar, campNou);
 
-            AdaugaAtasPagina(str, ss, paginaRef, paginaDict, numarCamp);
-            AdaugaLaFields(str, ss, numarCamp);
+            AdaugaAtasPagina(str, ansamblu, paginaRef, paginaDict, numarCamp);
+            AdaugaLaFields(str, ansamblu, numarCamp);
         }
         else
         {
@@ -94,28 +94,28 @@ public static class SemnatorPdf
             {
                 if (formaAspect is not null)
                     campDict[cal.aEv()] = new ObDictionar { [cal.mD()] = formaAspect };
-                ss.Adauga(campRef.Numar, campDict, campRef.Generatie);
+                ansamblu.Adauga(campRef.Numar, campDict, campRef.Generatie);
             }
             else
             {
-                ss.Adauga(campRef.Numar, campDict, campRef.Generatie);
+                ansamblu.Adauga(campRef.Numar, campDict, campRef.Generatie);
                 var widgetRef = new ObRef(camp.ObiectWidget, str.Generatie(camp.ObiectWidget));
                 // The widget is assumed to exist because it comes from the field list that was
                 // read. A null here would raise a NullReferenceException.
                 var widgetDict = str.Dictionar(widgetRef)!.Copie();
                 if (formaAspect is not null)
                     widgetDict[cal.aEv()] = new ObDictionar { [cal.mD()] = formaAspect };
-                ss.Adauga(widgetRef.Numar, widgetDict, widgetRef.Generatie);
+                ansamblu.Adauga(widgetRef.Numar, widgetDict, widgetRef.Generatie);
             }
-            AdaugaLaFields(str, ss, null);
+            AdaugaLaFields(str, ansamblu, null);
         }
 
         // --- Dicționarul de semnătură, cu spațiu gol pentru /Contents. ---
-        ss.Adauga(xrefSectiune, CorpDictSemnatura(cerere));
-        var octeti = ss.Construieste();
+        ansamblu.Adauga(xrefSectiune, CorpDictSemnatura(cerere));
+        var octeti = ansamblu.Construieste();
 
         // --- Localizează spațiul rezervat și scrie /ByteRange. ---
-        int pozitieHW = ss.Pozitie(xrefSectiune);
+        int pozitieHW = ansamblu.Pozitie(xrefSectiune);
         // The search starts at the offset of the signature dictionary, so an identical text in the
         // original bytes or in earlier objects is not found by mistake.
         int hCheie = CititorObiecte.Cauta(octeti, cal.aEX(), pozitieHW, -1);
@@ -210,7 +210,7 @@ public static class SemnatorPdf
         ObNumar.Din(r.Bottom),
     ]);
 
-    private static void AdaugaAtasPagina(StructuraPdf str, Ansamblu ss, ObRef paginaRef, ObDictionar paginaDict, ObRef campNou)
+    private static void AdaugaAtasPagina(StructuraPdf str, Ansamblu ansamblu, ObRef paginaRef, ObDictionar paginaDict, ObRef campNou)
     {
         var atas = paginaDict[cal.aee()];
         if (atas is ObRef ra)
@@ -220,7 +220,7 @@ public static class SemnatorPdf
             if (str.Rezolva(ra) is ObTablou ta)
             {
                 // Tablou indirect: se rescrie doar tabloul, nu și pagina.
-                ss.Adauga(ra.Numar, new ObTablou(ta.Elemente.Append(campNou)), str.Generatie(ra.Numar));
+                ansamblu.Adauga(ra.Numar, new ObTablou(ta.Elemente.Append(campNou)), str.Generatie(ra.Numar));
                 return;
             }
         }
@@ -228,15 +228,15 @@ public static class SemnatorPdf
         {
             var copie = paginaDict.Copie();
             copie[cal.aee()] = new ObTablou(tablou.Elemente.Append(campNou));
-            ss.Adauga(paginaRef.Numar, copie, paginaRef.Generatie);
+            ansamblu.Adauga(paginaRef.Numar, copie, paginaRef.Generatie);
             return;
         }
         var copie2 = paginaDict.Copie();
         copie2[cal.aee()] = new ObTablou([campNou]);
-        ss.Adauga(paginaRef.Numar, copie2, paginaRef.Generatie);
+        ansamblu.Adauga(paginaRef.Numar, copie2, paginaRef.Generatie);
     }
 
-    private static void AdaugaLaFields(StructuraPdf str, Ansamblu ss, ObRef? campNou)
+    private static void AdaugaLaFields(StructuraPdf str, Ansamblu ansamblu, ObRef? campNou)
     {
         var catalog = str.Catalog;
         ObRef rad = str.RadacinaRef;
@@ -248,7 +248,7 @@ public static class SemnatorPdf
                 // the form is not rewritten.
                 if (campNou is null && da[cal.aef()] is ObNumar sfv && sfv.Intreg == 3)
                     return;
-                ss.Adauga(ra.Numar, FormularUpdatat(da, str, ss, campNou), str.Generatie(ra.Numar));
+                ansamblu.Adauga(ra.Numar, FormularUpdatat(da, str, ansamblu, campNou), str.Generatie(ra.Numar));
                 return;
             }
         }
@@ -257,19 +257,19 @@ public static class SemnatorPdf
             if (campNou is null && dh[cal.aef()] is ObNumar sfv && sfv.Intreg == 3)
                 return;
             var copie = catalog.Copie();
-            copie[cal.aeF()] = FormularUpdatat(dh, str, ss, campNou);
-            ss.Adauga(rad.Numar, copie, rad.Generatie);
+            copie[cal.aeF()] = FormularUpdatat(dh, str, ansamblu, campNou);
+            ansamblu.Adauga(rad.Numar, copie, rad.Generatie);
             return;
         }
-        var refAcroForm = new ObRef(ss.Rezerva(), 0);
-        ss.Adauga(refAcroForm.Numar, FormularUpdatat(new ObDictionar(), str, ss, campNou));
+        var refAcroForm = new ObRef(ansamblu.Rezerva(), 0);
+        ansamblu.Adauga(refAcroForm.Numar, FormularUpdatat(new ObDictionar(), str, ansamblu, campNou));
         var copie2 = catalog.Copie();
         copie2[cal.aeF()] = refAcroForm;
-        ss.Adauga(rad.Numar, copie2, rad.Generatie);
+        ansamblu.Adauga(rad.Numar, copie2, rad.Generatie);
     }
 
     /// <summary>/AcroForm cu flag-urile de semnătură și, pentru un câmp nou, lista de câmpuri actualizată.</summary>
-    private static ObDictionar FormularUpdatat(ObDictionar da, StructuraPdf str, Ansamblu ss, ObRef? campNou)
+    private static ObDictionar FormularUpdatat(ObDictionar da, StructuraPdf str, Ansamblu ansamblu, ObRef? campNou)
     {
         var acro = da.Copie();
         acro[cal.aef()] = ObNumar.Din(3);
@@ -280,7 +280,7 @@ public static class SemnatorPdf
             // An indirect array of fields is rewritten as a separate object, and the form keeps
             // the same reference.
             case ObRef ra when str.Rezolva(ra) is ObTablou ta:
-                ss.Adauga(ra.Numar, new ObTablou(ta.Elemente.Append(campNou)), str.Generatie(ra.Numar));
+                ansamblu.Adauga(ra.Numar, new ObTablou(ta.Elemente.Append(campNou)), str.Generatie(ra.Numar));
                 break;
             case ObTablou tb:
                 acro[cal.aeK()] = new ObTablou(tb.Elemente.Append(campNou));
@@ -294,7 +294,7 @@ public static class SemnatorPdf
 
     /// <summary>XObject Form cu aspectul vizibil: conținutul primei pagini din PDF-ul produs de
     /// <paramref name="aspect"/>, cu resursele copiate; rotația paginii se compensează prin matrice.</summary>
-    private static ObRef AdaugaFormaAspect(Ansamblu ss, Func<Size, byte[]> aspect, Rect dreptunghi, int rotatie)
+    private static ObRef AdaugaFormaAspect(Ansamblu ansamblu, Func<Size, byte[]> aspect, Rect dreptunghi, int rotatie)
     {
         // At 90 or 270 degrees the appearance is drawn in the rotated system, with width and
         // height swapped, and the matrix below rotates it back onto the page.
@@ -334,12 +334,12 @@ public static class SemnatorPdf
         }
         ObRef Duce(ObRef rf)
         {
-            var nou = new ObRef(ss.Rezerva(), 0);
+            var nou = new ObRef(ansamblu.Rezerva(), 0);
             // The mapping is recorded before the recursive copy, so a reference that points back
             // to an object already being copied reuses the new number instead of recursing without
             // end.
             copiate[rf.Numar] = nou;                                 // înainte de Copiaza: ciclurile se opresc
-            ss.Adauga(nou.Numar, Copiaza(csPagina.Obiect(rf.Numar) ?? ObNul.Instanta));
+            ansamblu.Adauga(nou.Numar, Copiaza(csPagina.Obiect(rf.Numar) ?? ObNul.Instanta));
             return nou;
         }
 
@@ -365,8 +365,8 @@ public static class SemnatorPdf
         };
         if (matrice is not null)
             xobj[cal.aej()] = new ObTablou(matrice.Select(x => (ObPdf)ObNumar.Din(x)));
-        var refXobj = new ObRef(ss.Rezerva(), 0);
-        ss.Adauga(refXobj.Numar, new ObFlux(xobj, Deflate(ms.ToArray())), 0);
+        var refXobj = new ObRef(ansamblu.Rezerva(), 0);
+        ansamblu.Adauga(refXobj.Numar, new ObFlux(xobj, Deflate(ms.ToArray())), 0);
         return refXobj;
     }
 

@@ -153,7 +153,7 @@ public static class InstantaUnica
     private static async Task<string?> CitesteLinieAsync(Stream flux, CancellationToken oprire)
     {
         using var octeti = new MemoryStream();
-        var un = new byte[1];
+        var unOctet = new byte[1];
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(oprire);
         cts.CancelAfter(5000);
 
@@ -162,8 +162,8 @@ public static class InstantaUnica
         while (octeti.Length < 32_768)
         {
             // Reads one byte at a time so nothing past the newline is taken from the stream.
-            if (await flux.ReadAsync(un, cts.Token).ConfigureAwait(false) == 0 || un[0] == '\n') break;
-            octeti.WriteByte(un[0]);
+            if (await flux.ReadAsync(unOctet, cts.Token).ConfigureAwait(false) == 0 || unOctet[0] == '\n') break;
+            octeti.WriteByte(unOctet[0]);
         }
 
         var cale = Encoding.UTF8.GetString(octeti.ToArray()).Trim();

@@ -554,9 +554,9 @@ namespace VelviLin.Core.PdfEditor.Motor
 			{
 				return baa.cal.v();
 			}
-			var tp = new byte[(int)len];
-			FPDFBookmark_GetTitle(semn, tp, len);
-			return Encoding.Unicode.GetString(tp, 0, (int)len - 2);
+			var octeti = new byte[(int)len];
+			FPDFBookmark_GetTitle(semn, octeti, len);
+			return Encoding.Unicode.GetString(octeti, 0, (int)len - 2);
 		}
 
 		/// Aplatizează câmpurile şi adnotările în conţinutul paginilor, pentru tipărire (FLAT_PRINT).

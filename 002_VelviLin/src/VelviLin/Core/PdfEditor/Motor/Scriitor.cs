@@ -167,9 +167,9 @@ public static class ScriitorPdf
                     }
                     else // Alba
                     {
-                        var pp = PdfiumNativ.FPDFPage_New(documentNou, pozitie, pag.MarimeAlba.Width, pag.MarimeAlba.Height);
-                        if (pp == IntPtr.Zero) throw new InvalidOperationException("Nu s-a putut crea pagina alba.");
-                        PdfiumNativ.FPDF_ClosePage(pp);
+                        var paginaAlba = PdfiumNativ.FPDFPage_New(documentNou, pozitie, pag.MarimeAlba.Width, pag.MarimeAlba.Height);
+                        if (paginaAlba == IntPtr.Zero) throw new InvalidOperationException("Nu s-a putut crea pagina alba.");
+                        PdfiumNativ.FPDF_ClosePage(paginaAlba);
                     }
 
                     handleImportat[i] = pozitie;

@@ -155,8 +155,7 @@ namespace VelviLin.Core.PdfEditor.Semnare
                 || !int.TryParse(Cuvant(), NumberStyles.None, CultureInfo.InvariantCulture, out int gen)
                 || Cuvant() != "obj")
                 throw new FormatException("Antet de obiect invalid");
-            var ob = Citeste();
-            return (numar, gen, ob);
+            return (numar, gen, Citeste());
         }
 
         /// <summary>Citește un obiect cu sărire de spații / comentarii.</summary>

@@ -582,8 +582,8 @@ namespace VelviLin.Core.DxfEditor
 
 		private static (double x, double y) Centroid(Polyline2D poly)
 		{
-			double x = poly.Vertexes.Average(v => (double)v.Position.X);
-			double y = poly.Vertexes.Average(v => (double)v.Position.Y);
+			double x = poly.Vertexes.Average(v => v.Position.X);
+			double y = poly.Vertexes.Average(v => v.Position.Y);
 			return (x, y);
 		}
 

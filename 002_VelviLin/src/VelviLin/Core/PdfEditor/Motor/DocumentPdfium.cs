@@ -527,11 +527,11 @@ namespace VelviLin.Core.PdfEditor.Motor
 			{
 				return null; // doar terminatorul
 			}
-			var tpn = new byte[(int)len];
-			FPDFAction_GetURIPath(document, actiune, tpn, len);
+			var octeti = new byte[(int)len];
+			FPDFAction_GetURIPath(document, actiune, octeti, len);
 			// Latin-1 maps each byte to exactly one char, so the raw URI bytes are kept one to
 			// one.
-			return Encoding.Latin1.GetString(tpn, 0, (int)len - 1); // terminatorul final exclus — latin-1: octeţii bruţi
+			return Encoding.Latin1.GetString(octeti, 0, (int)len - 1); // terminatorul final exclus — latin-1: octeţii bruţi
 		}
 
 		/// Semnele de carte ale documentului, ca arbore: titlu, pagina destinaţie (dacă există) şi copiii.

@@ -393,7 +393,7 @@ public sealed class EditorCgxmlVM : Observabil
     {
         // Only the edited field's problems are updated right away; the full list waits for the
         // delayed revalidation.
-        if (camp != null) PunePenePotrivireleTextului(camp);
+        if (camp != null) ActualizeazaProblemeleCampului(camp);
         // Stop then Start restarts the 250 ms interval, so revalidation runs only once typing
         // pauses for that long.
         _temporizatorValidare.Stop();
@@ -451,7 +451,7 @@ public sealed class EditorCgxmlVM : Observabil
         // editor was released while the run was in the background.
         if (versiune != _versiuneValidare || document != _document || _inchis) return;
         UltimaDurataValidare = p.Durata;
-        // The rules are kept separately so PunePenePotrivireleTextului can rebuild one field's
+        // The rules are kept separately so ActualizeazaProblemeleCampului can rebuild one field's
         // problems on edit without waiting for a new run.
         _ultimeleReguli = p.Probleme;
         AplicaProblemele(_ultimeleReguli);
@@ -463,7 +463,7 @@ public sealed class EditorCgxmlVM : Observabil
     /// Problemele unui câmp: eroarea de format a valorii din el (dacă există) și regulile
     /// validatorului din ultima rulare legate de el.
     /// </summary>
-    private void PunePenePotrivireleTextului(Camp camp)
+    private void ActualizeazaProblemeleCampului(Camp camp)
     {
         // Only CampText and CampData carry a format error; other field kinds get just the
         // validator rules.

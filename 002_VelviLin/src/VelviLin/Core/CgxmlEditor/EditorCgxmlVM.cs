@@ -56,7 +56,7 @@ public sealed class EditorCgxmlVM : Observabil
         _destinatie = destinatie;
         _dialoguri = dialoguri;
         _operatii = operatii;
-        _problemeVizibile = CreeazaValizare(_probleme);
+        _problemeVizibile = CreeazaVizualizare(_probleme);
 
         // Validarea rulează în fundal, pe o copie a modelului; temporizatorul amână
         // revalidarea cât timp utilizatorul tastează.
@@ -264,7 +264,7 @@ public sealed class EditorCgxmlVM : Observabil
     /// <summary>Lista de probleme, filtrabilă și ordonabilă; panoul o leagă direct de ea.</summary>
     public ListCollectionView ProblemeVizibile => _problemeVizibile;
 
-    private ListCollectionView CreeazaValizare(List<Problema> probleme)
+    private ListCollectionView CreeazaVizualizare(List<Problema> probleme)
     {
         var imagine = new ListCollectionView(probleme);
         imagine.Filter = VizibilaInFiltru;
@@ -493,7 +493,7 @@ public sealed class EditorCgxmlVM : Observabil
         ValidatorCgxml.Distribuie(_document, probleme);
         _probleme = probleme;
         // Lista de probleme și colecția filtrată cu care e legată grila panoului de probleme.
-        _problemeVizibile = CreeazaValizare(_probleme);
+        _problemeVizibile = CreeazaVizualizare(_probleme);
         Anunta(nameof(ProblemeVizibile));
         // The highlighted problem is cleared when it is not in the new list, so navigation
         // restarts from an end instead of IndexOf returning -1.

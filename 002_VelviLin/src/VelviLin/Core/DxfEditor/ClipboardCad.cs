@@ -146,7 +146,7 @@ namespace VelviLin.Core.DxfEditor
 
             if (formate.Contains(DataFormats.FileDrop))
             {
-                if (CiteozaData(date, DataFormats.FileDrop) is string[] cai)
+                if (CitesteDate(date, DataFormats.FileDrop) is string[] cai)
                 {
                     foreach (string cale in cai.Where(EsteCaleCad))
                     {
@@ -164,7 +164,7 @@ namespace VelviLin.Core.DxfEditor
 
             foreach (string format in preferate)
             {
-                object? brut = CiteozaData(date, format);
+                object? brut = CitesteDate(date, format);
                 switch (brut)
                 {
                     case MemoryStream ms:
@@ -193,7 +193,7 @@ namespace VelviLin.Core.DxfEditor
             foreach (string format in new[] { DataFormats.UnicodeText, DataFormats.Text })
             {
                 if (!formate.Contains(format)) continue;
-                if (CiteozaData(date, format) is string text && text.Length > 0)
+                if (CitesteDate(date, format) is string text && text.Length > 0)
                 {
                     // The text candidate is added last, so file paths and application CAD formats
                     // are always tried before it.
@@ -205,7 +205,7 @@ namespace VelviLin.Core.DxfEditor
             return candidates;
         }
 
-        private static object? CiteozaData(IDataObject date, string format)
+        private static object? CitesteDate(IDataObject date, string format)
         {
             // A format that throws on read becomes null, and the switch in the caller then skips
             // it.

@@ -94,7 +94,7 @@ namespace VelviLin.Core.DxfEditor
                     detaliiEsec =
                         versiuneDxf == DxfVersion.Unknown
                             ? baa.cal.aId()
-                            : baa.cal.aIc() + VerstatuluiAfisat(versiuneDxf) + baa.cal.aID();
+                            : baa.cal.aIc() + VersiuneAfisata(versiuneDxf) + baa.cal.aID();
                 }
             }
 
@@ -155,7 +155,7 @@ namespace VelviLin.Core.DxfEditor
                 ?? throw new InvalidDataException(baa.cal.aIf());
         }
 
-        private static string VerstatuluiAfisat(DxfVersion v) => v switch
+        private static string VersiuneAfisata(DxfVersion v) => v switch
         {
             DxfVersion.AutoCad10 => baa.cal.aIG(),
             DxfVersion.AutoCad11 => baa.cal.aIg(),

@@ -122,7 +122,7 @@ namespace VelviLin.Core.CgxmlEditor
             : base(cheie, eticheta)
         {
             _iso = _initialIso = string.IsNullOrWhiteSpace(iso) ? null : iso;
-            _text = AEcran(_iso);
+            _text = TextEcran(_iso);
         }
 
         public string Text
@@ -142,7 +142,7 @@ namespace VelviLin.Core.CgxmlEditor
                 {
                     // The old ISO value is passed on so that its exact original form survives when
                     // the user types the same day again.
-                    _iso = AIso(dupa, _iso ?? _initialIso);
+                    _iso = CaIso(dupa, _iso ?? _initialIso);
                 }
 
                 Anunta(baa.cal.afA());
@@ -194,7 +194,7 @@ namespace VelviLin.Core.CgxmlEditor
         /// A stored value that cannot be parsed is shown exactly as it is, so no data is lost when
         /// it is displayed.
         /// </summary>
-        static string AEcran(string iso)
+        static string TextEcran(string iso)
         {
             if (string.IsNullOrWhiteSpace(iso)) return null;
             return DateTime.TryParse(iso, CultureInfo.InvariantCulture,
@@ -203,7 +203,7 @@ namespace VelviLin.Core.CgxmlEditor
                 : iso;
         }
 
-        static string AIso(DateTime d, string vechi)
+        static string CaIso(DateTime d, string vechi)
         {
             // If the date part is the same as the old value, the old string is returned, keeping
             // its time and zone. For example, "2024-03-05T10:00:00" stays as it is when

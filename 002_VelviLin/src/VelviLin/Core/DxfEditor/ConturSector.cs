@@ -43,7 +43,7 @@ public static class ConturSector
         var geometrii = new List<Geometry>(imobile.Count);
         foreach (var n in imobile)
         {
-            var p = AInchis(n);
+            var p = PoligonInchis(n);
             if (p is null)
                 continue;
             // Swelling each outline by 0.05 before the union makes neighbours that lie up to 0.1
@@ -68,15 +68,15 @@ public static class ConturSector
             // The union may be a single Polygon or a MultiPolygon, and GetGeometryN covers both.
             if (uniune.GetGeometryN(i) is not Polygon p)
                 continue; // nu poate ieși din uniunea poligoanelor, dar NTS e tipat
-            rezultat.Add(AInel(p.ExteriorRing));
+            rezultat.Add(PuncteInel(p.ExteriorRing));
             foreach (LineString gol in p.InteriorRings)
-                rezultat.Add(AInel(gol));
+                rezultat.Add(PuncteInel(gol));
         }
 
         return rezultat;
     }
 
-    private static Geometry? AInchis(Point[] n)
+    private static Geometry? PoligonInchis(Point[] n)
     {
         if (n.Length < 3)
             return null;
@@ -100,6 +100,6 @@ public static class ConturSector
         }
     }
 
-    private static Point[] AInel(LineString ls)
+    private static Point[] PuncteInel(LineString ls)
         => ls.Coordinates.Select(c => new Point(c.X, c.Y)).ToArray();
 }

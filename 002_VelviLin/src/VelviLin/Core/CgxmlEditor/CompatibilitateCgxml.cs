@@ -70,7 +70,7 @@ namespace VelviLin.Core.CgxmlEditor
                     // inside, so empty placeholders are not flagged.
                     if (grup.Any(HasContent))
                     {
-                        probleme.Add($"{ASimbol(grup.Count())}{baa.cal.aLM()}{grup.Key}{baa.cal.dd()}{ANume(grup.Key)}{baa.cal.aLm()}");
+                        probleme.Add($"{NumarInvariant(grup.Count())}{baa.cal.aLM()}{grup.Key}{baa.cal.dd()}{EtichetaElement(grup.Key)}{baa.cal.aLm()}");
                     }
                     continue;
                 }
@@ -89,8 +89,8 @@ namespace VelviLin.Core.CgxmlEditor
                     // Children the editor reads but does not write get a different message from
                     // children it does not know at all.
                     probleme.Add(CititeNescrise.TryGetValue((grup.Key, nume.ToUpperInvariant()), out var camp)
-                        ? $"{ASimbol(camp)}{baa.cal.dS()}{grup.Key}{baa.cal.GV()}{nume}{baa.cal.aQ()}{ASimbol(numar)}{baa.cal.aLn()}"
-                        : $"{grup.Key}{baa.cal.GV()}{nume}{baa.cal.df()}{ASimbol(numar)}{baa.cal.aLN()}");
+                        ? $"{CuMajuscula(camp)}{baa.cal.dS()}{grup.Key}{baa.cal.GV()}{nume}{baa.cal.aQ()}{NumarInvariant(numar)}{baa.cal.aLn()}"
+                        : $"{grup.Key}{baa.cal.GV()}{nume}{baa.cal.df()}{NumarInvariant(numar)}{baa.cal.aLN()}");
                 }
             }
             // Only exact-case matches are counted here, unlike the grouping above, which ignores
@@ -103,7 +103,7 @@ namespace VelviLin.Core.CgxmlEditor
             // Blank values are skipped, so an empty element adds nothing.
             int judeteAlte = root.Elements(baa.cal.aLp()).Select(a => (string)a.Element(baa.cal.hz())).Where(j => !string.IsNullOrWhiteSpace(j) && j != adresaTeren).Distinct().Count();
             if (judeteAlte > 0)
-                probleme.Add(ASimbol(judeteAlte) + baa.cal.aLQ());
+                probleme.Add(NumarInvariant(judeteAlte) + baa.cal.aLQ());
             return probleme;
         }
 
@@ -116,19 +116,19 @@ namespace VelviLin.Core.CgxmlEditor
         /// <summary>
         /// Numele cunoscute ale elementelor sunt redate aici; celelalte primesc textul implicit.
         /// </summary>
-        static string ANume(string nume) =>
+        static string EtichetaElement(string nume) =>
             NumeElemente.TryGetValue(nume, out var eticheta)
                 ? (baa.cal.dS() + eticheta + baa.cal.aq())
                 : baa.cal.v();
 
         /// <summary>Număr în formă invariantă.</summary>
-        static string ASimbol(int numar) =>
+        static string NumarInvariant(int numar) =>
             numar.ToString(CultureInfo.InvariantCulture);
 
         /// <summary>
         /// Textul cu prima literă majusculă.
         /// </summary>
-        static string ASimbol(string nume) =>
+        static string CuMajuscula(string nume) =>
             nume.Length == 0
                 ? nume
                 : char.ToUpperInvariant(nume[0]) + nume[1..];

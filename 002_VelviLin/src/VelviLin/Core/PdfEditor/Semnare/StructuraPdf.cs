@@ -39,7 +39,7 @@ namespace VelviLin.Core.PdfEditor.Semnare
 
         /// <summary>
         /// Citește structura unui document: mai întâi pe calea cu xref, iar dacă eșuează sau trailer-ul
-        /// nu are descriptor de bază, composeste tabela prin scanarea întregului document.
+        /// nu are descriptor de bază, reconstruiește tabela prin scanarea întregului document.
         /// </summary>
         public static StructuraPdf Citeste(byte[] octeti)
         {
@@ -47,11 +47,11 @@ namespace VelviLin.Core.PdfEditor.Semnare
             try { s.Citeste(); }
             catch (Exception e) when (e is FormatException or InvalidDataException or IndexOutOfRangeException or ArgumentException)
             {
-                s.Composeste();
+                s.ReconstruiesteXref();
             }
             if (s.Trailer[baa.cal.hy()] is not ObRef || s.Obiect(((ObRef)s.Trailer[baa.cal.hy()]).Numar) is not ObDictionar)
             {
-                s.Composeste();
+                s.ReconstruiesteXref();
             }
             if (s.Trailer[baa.cal.hy()] is not ObRef)
             {
@@ -195,7 +195,7 @@ namespace VelviLin.Core.PdfEditor.Semnare
         }
 
         /// <summary>Reconstruire completă din toate antetele obiectelor; ultima apariție a fiecărui obiect câștigă.</summary>
-        private void Composeste()
+        private void ReconstruiesteXref()
         {
             _xref.Clear();
             _cache.Clear();

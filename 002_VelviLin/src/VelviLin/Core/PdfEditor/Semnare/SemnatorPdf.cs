@@ -452,8 +452,8 @@ public static class SemnatorPdf
                 {
                     int generatie = _obiecte.TryGetValue(ordonate[i].Key, out var o) ? o.Generatie : 0;
                     date[i * 7] = 1;
-                    Insereaza0(ordonate[i].Value, date, i * 7 + 1, 4);
-                    Insereaza0(generatie, date, i * 7 + 5, 2);
+                    ScrieBigEndian(ordonate[i].Value, date, i * 7 + 1, 4);
+                    ScrieBigEndian(generatie, date, i * 7 + 5, 2);
                 }
                 Text($"{xref}{cal.BAH()}", f);
                 ScriitorObiecte.Scrie(f, new ObFlux(trailer, date));
@@ -497,7 +497,7 @@ public static class SemnatorPdf
                 yield return (inceput, lung);
         }
 
-        private static void Insereaza0(long valoare, byte[] date, int offset, int lung)
+        private static void ScrieBigEndian(long valoare, byte[] date, int offset, int lung)
         {
             for (int i = lung - 1; i >= 0; i--)
             {

@@ -133,10 +133,10 @@ namespace VelviLin.Core.DxfEditor
                 doc = rd.Read();
             }
 
-            return ConvertaCad(doc);
+            return ConvertesteCad(doc);
         }
 
-        private static DxfDocument ConvertaCad(CadDocument doc)
+        private static DxfDocument ConvertesteCad(CadDocument doc)
         {
             // Forces the written DXF to a version netDxf can load, since netDxf is only used
             // directly for R13 and later. Without it, an R12 source would be rewritten as R12.

@@ -39,5 +39,5 @@ public sealed class ActVM : EntitateVM
         if (Observatii.EsteModificat) act.Notes = Observatii.ValoareModel;
     }
 
-    internal void Reancuseaza(Nomenclatoare.InstantaneuNomenclatoare n) => TipAct.Lista = n.Lista(Nomenclatoare.Liste.TipAct);
+    internal void ActualizeazaInstantaneuNomenclatoare(Nomenclatoare.InstantaneuNomenclatoare n) => TipAct.Lista = n.Lista(Nomenclatoare.Liste.TipAct);
 }

@@ -67,5 +67,5 @@ public sealed class CladireVM : EntitateVM
         Contur.ScrieIn(cladire);
     }
 
-    internal void Reancuseaza(Nomenclatoare.InstantaneuNomenclatoare n) => Destinatie.Lista = n.Lista(Nomenclatoare.Liste.DestinatieConstructie);
+    internal void ActualizeazaInstantaneuNomenclatoare(Nomenclatoare.InstantaneuNomenclatoare n) => Destinatie.Lista = n.Lista(Nomenclatoare.Liste.DestinatieConstructie);
 }

@@ -544,12 +544,12 @@ public sealed class DocumentCgxmlVM : EntitateVM
 
         foreach (CladireVM c in Cladiri.Elemente)
         {
-            c.Reancuseaza(n);
+            c.ActualizeazaInstantaneuNomenclatoare(n);
         }
 
         foreach (InscriereVM i in Inscrieri.Elemente)
         {
-            i.Reancuseaza(n);
+            i.ActualizeazaInstantaneuNomenclatoare(n);
         }
 
         // The refresh runs over every node only after all nodes have the new nomenclatures.

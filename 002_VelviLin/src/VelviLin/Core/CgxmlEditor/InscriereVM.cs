@@ -254,7 +254,7 @@ public sealed class InscriereVM : EntitateVM
     /// Swaps in a new nomenclature snapshot for this entry, its deed and its persons, then
     /// reevaluates against the new lists.
     /// </summary>
-    internal void Reancuseaza(Nomenclatoare.InstantaneuNomenclatoare n)
+    internal void ActualizeazaInstantaneuNomenclatoare(Nomenclatoare.InstantaneuNomenclatoare n)
     {
         _n = n;
         TipInscriere.Lista = n.Lista(Liste.TipInscriere);
@@ -262,8 +262,8 @@ public sealed class InscriereVM : EntitateVM
         ModDobandire.Lista = n.Lista(Liste.ModDobandire);
         TipCota.Lista = n.Lista(Liste.TipCota);
         Moneda.Lista = n.Lista(Liste.Moneda);
-        Act.Reancuseaza(n);
-        foreach (PersoanaVM persoana in Persoane) persoana.Reancuseaza(n);
+        Act.ActualizeazaInstantaneuNomenclatoare(n);
+        foreach (PersoanaVM persoana in Persoane) persoana.ActualizeazaInstantaneuNomenclatoare(n);
         ActualizeazaVizibilitatea(null);
         Anunta(BbM);
     }

@@ -59,7 +59,7 @@ public sealed class PersoanaVM : EntitateVM
         if (persoana.Address != null || Adresa.EsteModificat) Adresa.Asociaza(persoana.Address ??= new Address());
     }
 
-    internal void Reancuseaza(Nomenclatoare.InstantaneuNomenclatoare n)
+    internal void ActualizeazaInstantaneuNomenclatoare(Nomenclatoare.InstantaneuNomenclatoare n)
     {
         TipAct.Lista = n.Lista(Nomenclatoare.Liste.TipActIdentitate);
         Cetatenie.Lista = n.Lista(Nomenclatoare.Liste.Tara);

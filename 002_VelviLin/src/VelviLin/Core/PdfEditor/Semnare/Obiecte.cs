@@ -81,18 +81,18 @@ namespace VelviLin.Core.PdfEditor.Semnare
     /// recunoscute strict. Citire defensivă: <see cref="FormatException"/> la PDF malformat.</summary>
     public sealed class CititorObiecte
     {
-        private readonly byte[] _o;
+        private readonly byte[] _octeti;
 
         /// <summary>Rezolvă lungimea unui flux atunci când <c>/Length</c> e o referință — callerul
         /// poate rezolva prin xref; <c>null</c> = necunoscut.</summary>
         private readonly Func<ObRef, long?>? _lungime;
 
-        /// <summary>Poziția curentă (index în <see cref="_o"/>).</summary>
+        /// <summary>Poziția curentă (index în <see cref="_octeti"/>).</summary>
         public int Pozitie { get; set; }
 
         public CititorObiecte(byte[] octeti, int pozitie = 0, Func<ObRef, long?>? lungime = null)
         {
-            _o = octeti;
+            _octeti = octeti;
             Pozitie = pozitie;
             _lungime = lungime;
         }
@@ -105,20 +105,20 @@ namespace VelviLin.Core.PdfEditor.Semnare
             or (byte)'[' or (byte)']' or (byte)'{' or (byte)'}' or (byte)'/' or (byte)'%';
 
         /// <summary>Sfârșitul datelor.</summary>
-        public bool LaSfarsit => Pozitie >= _o.Length;
+        public bool LaSfarsit => Pozitie >= _octeti.Length;
 
         /// <summary>Sare peste spații și comentarii (% … final de rând).</summary>
         public void SaltaSpatii()
         {
             // A comment runs to CR or LF but the line ending itself is left for the next pass,
             // where it is skipped as whitespace.
-            while (Pozitie < _o.Length)
+            while (Pozitie < _octeti.Length)
             {
-                byte b = _o[Pozitie];
+                byte b = _octeti[Pozitie];
                 if (EsteSpatiu(b)) Pozitie++;
                 else if (b == (byte)'%')
                 {
-                    while (Pozitie < _o.Length && _o[Pozitie] != (byte)'\n' && _o[Pozitie] != (byte)'\r') Pozitie++;
+                    while (Pozitie < _octeti.Length && _octeti[Pozitie] != (byte)'\n' && _octeti[Pozitie] != (byte)'\r') Pozitie++;
                 }
                 else return;
             }
@@ -131,18 +131,18 @@ namespace VelviLin.Core.PdfEditor.Semnare
             SaltaSpatii();
             int start = Pozitie;
             int p = Pozitie;
-            while (p < _o.Length && !EsteSpatiu(_o[p]) && !EsteDelimitator(_o[p])) p++;
+            while (p < _octeti.Length && !EsteSpatiu(_octeti[p]) && !EsteDelimitator(_octeti[p])) p++;
             if (consuma) Pozitie = p;
-            return Encoding.Latin1.GetString(_o, start, p - start);
+            return Encoding.Latin1.GetString(_octeti, start, p - start);
         }
 
         /// <summary>Dacă textul indicat urmează (după spații) — fără consumare.</summary>
         public bool Urmeaza(string text)
         {
             SaltaSpatii();
-            if (Pozitie + text.Length > _o.Length) return false;
+            if (Pozitie + text.Length > _octeti.Length) return false;
             // Compares bytes against UTF-16 chars directly, so the text is expected to be ASCII.
-            for (int i = 0; i < text.Length; i++) if (_o[Pozitie + i] != text[i]) return false;
+            for (int i = 0; i < text.Length; i++) if (_octeti[Pozitie + i] != text[i]) return false;
             return true;
         }
 
@@ -163,7 +163,7 @@ namespace VelviLin.Core.PdfEditor.Semnare
         {
             SaltaSpatii();
             if (LaSfarsit) throw new FormatException("Sfârșit neașteptat al datelor");
-            byte b = _o[Pozitie];
+            byte b = _octeti[Pozitie];
 
             switch ((char)b)
             {
@@ -173,17 +173,17 @@ namespace VelviLin.Core.PdfEditor.Semnare
                     // as #xx are kept as written.
                     ++Pozitie;
                     int inceput = Pozitie;
-                    while (Pozitie < _o.Length && !EsteSpatiu(_o[Pozitie]) && !EsteDelimitator(_o[Pozitie])) ++Pozitie;
-                    return new ObNume(Encoding.Latin1.GetString(_o, inceput, Pozitie - inceput));
+                    while (Pozitie < _octeti.Length && !EsteSpatiu(_octeti[Pozitie]) && !EsteDelimitator(_octeti[Pozitie])) ++Pozitie;
+                    return new ObNume(Encoding.Latin1.GetString(_octeti, inceput, Pozitie - inceput));
                 }
                 case '(':
                 {
                     ++Pozitie;
                     int inceput = Pozitie;
                     int adanc = 1;
-                    while (Pozitie < _o.Length)
+                    while (Pozitie < _octeti.Length)
                     {
-                        byte c = _o[Pozitie];
+                        byte c = _octeti[Pozitie];
                         if (c == '\\')
                         {
                             // Skipping two bytes keeps an escaped parenthesis out of the depth
@@ -198,20 +198,20 @@ namespace VelviLin.Core.PdfEditor.Semnare
                     }
                     // The bytes between the outer parentheses are kept raw, escapes included, so
                     // writing them back reproduces the source exactly.
-                    byte[] val = _o[inceput..Math.Min(Pozitie, _o.Length)];
+                    byte[] val = _octeti[inceput..Math.Min(Pozitie, _octeti.Length)];
                     ++Pozitie; // ')'
                     return new ObSir(val, false);
                 }
                 // Checked before the plain '<' case so that "<<" opens a dictionary rather than a
                 // hex string.
-                case '<' when Pozitie + 1 < _o.Length && _o[Pozitie + 1] == '<':
+                case '<' when Pozitie + 1 < _octeti.Length && _octeti[Pozitie + 1] == '<':
                     return CitesteDictOrStream();
                 case '<':
                 {
                     ++Pozitie;
                     int inceput = Pozitie;
-                    while (Pozitie < _o.Length && _o[Pozitie] != '>') ++Pozitie;
-                    byte[] val = _o[inceput..Pozitie];
+                    while (Pozitie < _octeti.Length && _octeti[Pozitie] != '>') ++Pozitie;
+                    byte[] val = _octeti[inceput..Pozitie];
                     ++Pozitie; // '>'
                     return new ObSir(val, true);
                 }
@@ -223,7 +223,7 @@ namespace VelviLin.Core.PdfEditor.Semnare
                     {
                         SaltaSpatii();
                         if (LaSfarsit) throw new FormatException("Tablou neterminat");
-                        if (_o[Pozitie] == ']') { ++Pozitie; return tablou; }
+                        if (_octeti[Pozitie] == ']') { ++Pozitie; return tablou; }
                         tablou.Elemente.Add(Citeste());
                         // SaltaSpatii() mai sus gestionează spațiile dintre elemente.
                     }
@@ -277,7 +277,7 @@ namespace VelviLin.Core.PdfEditor.Semnare
             {
                 SaltaSpatii();
                 if (LaSfarsit) throw new FormatException("Dicționar neterminat");
-                if (_o[Pozitie] == '>' && Pozitie + 1 < _o.Length && _o[Pozitie + 1] == '>') { Pozitie += 2; break; }
+                if (_octeti[Pozitie] == '>' && Pozitie + 1 < _octeti.Length && _octeti[Pozitie + 1] == '>') { Pozitie += 2; break; }
                 var cheie = Citeste() as ObNume ?? throw new FormatException("Dicționar: cheie invalidă");
                 var valoare = Citeste();
                 // Keys are stored with their leading slash stripped, and a repeated key overwrites
@@ -295,9 +295,9 @@ namespace VelviLin.Core.PdfEditor.Semnare
             }
             Cuvant(); // consumă "stream"
             // CRLF sau LF obligatoriu după 'stream' (PDF §7.3.8.1)
-            if (Pozitie < _o.Length && _o[Pozitie] == (byte)'\r') Pozitie++;
+            if (Pozitie < _octeti.Length && _octeti[Pozitie] == (byte)'\r') Pozitie++;
             // Takes CRLF, LF or a lone CR; any other byte is counted as stream data.
-            if (Pozitie < _o.Length && _o[Pozitie] == (byte)'\n') Pozitie++;
+            if (Pozitie < _octeti.Length && _octeti[Pozitie] == (byte)'\n') Pozitie++;
             int start = Pozitie;
             // /Length: int direct, sau referință rezolvată prin _lungime.
             long? lungime = dict["Length"] switch
@@ -309,22 +309,22 @@ namespace VelviLin.Core.PdfEditor.Semnare
             int finSfarsit;
             // /Length is trusted only if it stays in bounds and "endstream" really follows;
             // otherwise a wrong length would cut the data in the wrong place.
-            if (lungime is { } lg && lg >= 0 && start + lg <= _o.Length && EsteLocEndstream(start + (int)lg))
+            if (lungime is { } lg && lg >= 0 && start + lg <= _octeti.Length && EsteLocEndstream(start + (int)lg))
             {
                 finSfarsit = start + (int)lg;
             }
             else
             {
                 // Fallback: caută "endstream".
-                int gasit = Cauta(_o, "endstream", start);
+                int gasit = Cauta(_octeti, "endstream", start);
                 if (gasit < 0) throw new FormatException("Flux neterminat");
                 finSfarsit = gasit;
                 // Tolerează EOL înainte de endstream (PDF §7.3.8.1: CR/LF înainte).
-                while (finSfarsit > start && (_o[finSfarsit - 1] == '\n' || _o[finSfarsit - 1] == '\r')) finSfarsit--;
+                while (finSfarsit > start && (_octeti[finSfarsit - 1] == '\n' || _octeti[finSfarsit - 1] == '\r')) finSfarsit--;
             }
             Pozitie = finSfarsit;
             Cuvant(); // 'endstream'
-            return new ObFlux(dict, _o[start..finSfarsit]);
+            return new ObFlux(dict, _octeti[start..finSfarsit]);
         }
 
         // Verifică dacă lângă poziția d (presupusă sfârșit stream) vine "endstream" — tolerând
@@ -332,9 +332,9 @@ namespace VelviLin.Core.PdfEditor.Semnare
         private bool EsteLocEndstream(int d)
         {
             int n = d;
-            while (n < _o.Length && EsteSpatiu(_o[n])) n++;
+            while (n < _octeti.Length && EsteSpatiu(_octeti[n])) n++;
             // 9 is the length of "endstream".
-            return n + 9 <= _o.Length && Encoding.Latin1.GetString(_o, n, 9) == "endstream";
+            return n + 9 <= _octeti.Length && Encoding.Latin1.GetString(_octeti, n, 9) == "endstream";
         }
 
         /// <summary>Primul indice unde apare textul ASCII <paramref name="text"/> (codat Latin-1) în secvența

@@ -21,12 +21,12 @@ namespace VelviLin.Core.PdfEditor.Semnare
     {
         private static readonly Regex AntetObiect = new(baa.cal.aFd(), RegexOptions.Compiled);
 
-        private readonly byte[] _o;
+        private readonly byte[] _octeti;
         private readonly Dictionary<int, IntrareXref> _xref = [];
         private readonly Dictionary<int, ObPdf> _cache = [];
         private readonly Dictionary<int, (byte[] Date, int[] Coloane, int[] Decalaje, int Primul)> _fluxuri = [];
 
-        public byte[] Octeti { get { return _o; } }
+        public byte[] Octeti { get { return _octeti; } }
         public ObDictionar Trailer { get; private set; } = new();
         public long UltimulXref { get; private set; }
         public bool XrefFlux { get; private set; }
@@ -35,7 +35,7 @@ namespace VelviLin.Core.PdfEditor.Semnare
         /// <summary>True dacă documentul are dicționarul /Encrypt în trailer.</summary>
         public bool EsteCriptat { get { return Trailer[baa.cal.aeo()] != null; } }
 
-        private StructuraPdf(byte[] d) { _o = d; }
+        private StructuraPdf(byte[] d) { _octeti = d; }
 
         /// <summary>
         /// Citește structura unui document: mai întâi pe calea cu xref, iar dacă eșuează sau trailer-ul
@@ -74,9 +74,9 @@ namespace VelviLin.Core.PdfEditor.Semnare
         /// <summary>Calea normală: xref clasic sau flux xref, urmând /XRefStm și ramura /Prev.</summary>
         private void Citeste()
         {
-            int poz = CititorObiecte.Cauta(_o, baa.cal.aep(), Math.Max(0, _o.Length - 2048));
+            int poz = CititorObiecte.Cauta(_octeti, baa.cal.aep(), Math.Max(0, _octeti.Length - 2048));
             int ultim = poz;
-            while ((poz = CititorObiecte.Cauta(_o, baa.cal.aep(), ultim + 9)) >= 0)
+            while ((poz = CititorObiecte.Cauta(_octeti, baa.cal.aep(), ultim + 9)) >= 0)
             {
                 ultim = poz;
             }
@@ -84,7 +84,7 @@ namespace VelviLin.Core.PdfEditor.Semnare
             {
                 throw new FormatException(baa.cal.aeQ());
             }
-            CititorObiecte ct = new(_o, ultim + 9);
+            CititorObiecte ct = new(_octeti, ultim + 9);
             UltimulXref = long.Parse(ct.Cuvant(), CultureInfo.InvariantCulture);
             HashSet<long> vazute = [];
             long? poz3 = UltimulXref;
@@ -92,7 +92,7 @@ namespace VelviLin.Core.PdfEditor.Semnare
             while (poz3.HasValue)
             {
                 long sectiune = poz3.Value;
-                if (sectiune < 0 || sectiune >= _o.Length || !vazute.Add(sectiune))
+                if (sectiune < 0 || sectiune >= _octeti.Length || !vazute.Add(sectiune))
                 {
                     break;
                 }
@@ -118,7 +118,7 @@ namespace VelviLin.Core.PdfEditor.Semnare
         /// <summary>Citește o secțiune xref: clasică (tabel + trailer) sau flux. Întoarce trailerul și tipul.</summary>
         private (ObDictionar Trailer, bool Flux) Sectiune(int poz)
         {
-            CititorObiecte ct = new(_o, poz);
+            CititorObiecte ct = new(_octeti, poz);
             if (ct.Urmeaza(baa.cal.aeS()))
             {
                 ct.Cuvant();
@@ -199,7 +199,7 @@ namespace VelviLin.Core.PdfEditor.Semnare
         {
             _xref.Clear();
             _cache.Clear();
-            string linii = Encoding.Latin1.GetString(_o);
+            string linii = Encoding.Latin1.GetString(_octeti);
             foreach (Match m in AntetObiect.Matches(linii))
             {
                 _xref[int.Parse(m.Groups[1].Value)] = new IntrareXref(1, m.Index, int.Parse(m.Groups[2].Value));
@@ -210,7 +210,7 @@ namespace VelviLin.Core.PdfEditor.Semnare
             {
                 try
                 {
-                    CititorObiecte ct = new(_o, tr + 7);
+                    CititorObiecte ct = new(_octeti, tr + 7);
                     if (ct.Citeste() is ObDictionar trailer)
                     {
                         Trailer = trailer;
@@ -234,7 +234,7 @@ namespace VelviLin.Core.PdfEditor.Semnare
             }
             Marime = _xref.Count == 0 ? 0 : _xref.Keys.Max() + 1;
             int x = linii.LastIndexOf(baa.cal.aep(), StringComparison.Ordinal);
-            if (x >= 0 && long.TryParse(new CititorObiecte(_o, x + 9).Cuvant(), out long p))
+            if (x >= 0 && long.TryParse(new CititorObiecte(_octeti, x + 9).Cuvant(), out long p))
             {
                 UltimulXref = p;
             }
@@ -292,11 +292,11 @@ namespace VelviLin.Core.PdfEditor.Semnare
 
         private ObPdf Fisier(int poz, int numar)
         {
-            if (poz < 0 || poz >= _o.Length)
+            if (poz < 0 || poz >= _octeti.Length)
             {
                 return null;
             }
-            CititorObiecte ct = new(_o, poz, this.Lungime);
+            CititorObiecte ct = new(_octeti, poz, this.Lungime);
             (int nr, _, ObPdf ob) = ct.CitesteObiectIndirect();
             return nr == numar ? ob : null;
         }
@@ -305,7 +305,7 @@ namespace VelviLin.Core.PdfEditor.Semnare
         private ObPdf Scanat(int numar)
         {
             string model = baa.cal.aew() + numar + baa.cal.aeX();
-            MatchCollection ocurente = new Regex(model).Matches(Encoding.Latin1.GetString(_o));
+            MatchCollection ocurente = new Regex(model).Matches(Encoding.Latin1.GetString(_octeti));
             for (int i = ocurente.Count - 1; i >= 0; i--)
             {
                 try

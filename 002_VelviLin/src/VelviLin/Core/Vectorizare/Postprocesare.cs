@@ -283,8 +283,8 @@ public static class Postprocesare
             catch { rezultat.GoluriLasate++; continue; }
             // Cautare indexata: absorbantul este vecinul cu cel mai lung
             // hotar comun cu golul.
-            int celMaim = -1;
-            double aMax = 0;
+            int absorbant = -1;
+            double hotarMaxim = 0;
             var cautare = gol.EnvelopeInternal.Copy();
             // Expanding by the full gap width lets polygons that only touch the gap edge fall
             // inside the search box.
@@ -296,19 +296,19 @@ public static class Postprocesare
                     // Shared boundary length is the tie-breaker; neighbours touching only at a
                     // point give zero and are never chosen.
                     double l = poligoane[indice].Boundary.Intersection(gol.Boundary).Length;
-                    if (l > aMax) { aMax = l; celMaim = indice; }
+                    if (l > hotarMaxim) { hotarMaxim = l; absorbant = indice; }
                 }
                 catch { }
             }
-            if (celMaim < 0 || aMax <= 0) { rezultat.GoluriLasate++; continue; }
+            if (absorbant < 0 || hotarMaxim <= 0) { rezultat.GoluriLasate++; continue; }
             // Golul se reuneste cu absorbantul; se pastreaza piesa cea mai mare.
             try
             {
                 // Only the largest piece of the union is kept; an absorber changed by an earlier
                 // gap is used for later ones.
-                var alipit = Descompune(poligoane[celMaim].Union(gol)).OrderByDescending(p => p.Area).FirstOrDefault();
+                var alipit = Descompune(poligoane[absorbant].Union(gol)).OrderByDescending(p => p.Area).FirstOrDefault();
                 if (alipit is null || !alipit.IsValid) { rezultat.GoluriLasate++; continue; }
-                poligoane[celMaim] = alipit;
+                poligoane[absorbant] = alipit;
                 rezultat.GoluriInchise++;
                 rezultat.AriaGolurilor += gol.Area;
             }

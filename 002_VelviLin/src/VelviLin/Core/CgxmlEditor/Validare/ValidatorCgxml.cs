@@ -159,13 +159,13 @@ public static class ValidatorCgxml
                     // yields exactly one Informare covering all its changes.
                     if (!grupuri.Remove(adresa, out var grupul))
                         continue;
-                    var evm = harta.TryGetValue(adresa, out var e) ? e as AdresaVM : null;
+                    var adresaVm = harta.TryGetValue(adresa, out var e) ? e as AdresaVM : null;
                     rezultat.Probleme.Add(new Problema(
                         NivelProblema.Informare,
                         SugestieFixAdresa(grupul, adresa, document.Nomenclatoare),
                         "Auto-corectare",
-                        evm,
-                        GasesteCampEditabilConsacrat(evm, grupul)));
+                        adresaVm,
+                        GasesteCampEditabilConsacrat(adresaVm, grupul)));
                     continue;
                 }
                 var text = schimbare.Tip switch

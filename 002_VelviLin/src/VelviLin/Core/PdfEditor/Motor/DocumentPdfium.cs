@@ -476,19 +476,19 @@ namespace VelviLin.Core.PdfEditor.Motor
 						{
 							try
 							{
-								int tn = FPDFLink_CountWebLinks(web);
-								for (int i = 0; i < tn; i++)
+								int numarLinkuri = FPDFLink_CountWebLinks(web);
+								for (int i = 0; i < numarLinkuri; i++)
 								{
-									// ul counts UTF-16 units including the terminator, so 1 or
+									// lungimeUrl counts UTF-16 units including the terminator, so 1 or
 									// less means an empty URL.
-									int ul = FPDFLink_GetURL(web, i, null, 0);
-									if (ul <= 1)
+									int lungimeUrl = FPDFLink_GetURL(web, i, null, 0);
+									if (lungimeUrl <= 1)
 									{
 										continue;
 									}
-									var tampon = new ushort[ul];
-									FPDFLink_GetURL(web, i, tampon, ul);
-									var s = new string(tampon.Take(ul - 1).Select(c => (char)c).ToArray()); // ul include terminatorul final
+									var tampon = new ushort[lungimeUrl];
+									FPDFLink_GetURL(web, i, tampon, lungimeUrl);
+									var s = new string(tampon.Take(lungimeUrl - 1).Select(c => (char)c).ToArray()); // lungimeUrl include terminatorul final
 									int nr = FPDFLink_CountRects(web, i);
 									for (int j = 0; j < nr; j++)
 									{

@@ -113,9 +113,9 @@ public static class TransformariPagini
                     // Rotation is in quarter turns, so odd values swap width and height when
                     // judging how the page looks on screen.
                     int rotirePdf = NativPdfium.FPDFPage_GetRotation(pagina) % 4;
-                    bool peoriz = rotirePdf % 2 == 0 ? latime > inaltime : inaltime > latime;
+                    bool esteOrizontala = rotirePdf % 2 == 0 ? latime > inaltime : inaltime > latime;
                     System.Windows.Size tinta = format;
-                    if (dupaOrientare && peoriz != tinta.Width > tinta.Height)
+                    if (dupaOrientare && esteOrizontala != tinta.Width > tinta.Height)
                     {
                         tinta = new System.Windows.Size(tinta.Height, tinta.Width);
                     }

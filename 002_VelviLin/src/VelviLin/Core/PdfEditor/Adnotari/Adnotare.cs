@@ -137,8 +137,8 @@ public sealed class Adnotare
     {
         // At 90° or 270° the frame's width and height swap on screen, so a 100x40 frame centred at
         // (200, 200) gives the box (180, 150, 40, 100).
-        var ne_rotit = rotatie % 180 == 0 ? cadru : new Size(cadru.Height, cadru.Width);
-        return new Rect(centru.X - ne_rotit.Width / 2, centru.Y - ne_rotit.Height / 2, ne_rotit.Width, ne_rotit.Height);
+        var marimePeEcran = rotatie % 180 == 0 ? cadru : new Size(cadru.Height, cadru.Width);
+        return new Rect(centru.X - marimePeEcran.Width / 2, centru.Y - marimePeEcran.Height / 2, marimePeEcran.Width, marimePeEcran.Height);
     }
 
     /// <summary>Lungimea vârfului săgeții.</summary>

@@ -316,17 +316,17 @@ public static class DesenatorAdnotari
    {
       // The note body covers the top 74% of the frame with an 8% margin. The tail runs from 35% to
       // 55% of the width, down to 95% of the height.
-      var cop = new Rect(marime.Width * .08, marime.Height * .08, marime.Width * .84, marime.Height * .66);
+      var corp = new Rect(marime.Width * .08, marime.Height * .08, marime.Width * .84, marime.Height * .66);
       var geo = new StreamGeometry();
       using (var ctx = geo.Open())
       {
-         ctx.BeginFigure(cop.TopLeft, true, true);
-         ctx.LineTo(cop.TopRight, true, true);
-         ctx.LineTo(cop.BottomRight, true, true);
-         ctx.LineTo(new Point(cop.X + cop.Width * .55, cop.Bottom), true, true);
-         ctx.LineTo(new Point(cop.X + cop.Width * .35, marime.Height * .95), true, true);
-         ctx.LineTo(new Point(cop.X + cop.Width * .35, cop.Bottom), true, true);
-         ctx.LineTo(cop.BottomLeft, true, true);
+         ctx.BeginFigure(corp.TopLeft, true, true);
+         ctx.LineTo(corp.TopRight, true, true);
+         ctx.LineTo(corp.BottomRight, true, true);
+         ctx.LineTo(new Point(corp.X + corp.Width * .55, corp.Bottom), true, true);
+         ctx.LineTo(new Point(corp.X + corp.Width * .35, marime.Height * .95), true, true);
+         ctx.LineTo(new Point(corp.X + corp.Width * .35, corp.Bottom), true, true);
+         ctx.LineTo(corp.BottomLeft, true, true);
       }
       geo.Freeze();
       var pen = new Pen(Pensula(Color.FromRgb(64, 64, 64)), Math.Max(.6, marime.Width * .04));
@@ -334,8 +334,8 @@ public static class DesenatorAdnotari
       var rigle = new Pen(Pensula(Color.FromRgb(64, 64, 64)), Math.Max(.5, marime.Width * .035));
       for (int i = 1; i <= 3; i++)
       {
-         double y = cop.Y + cop.Height * i / 4;
-         dc.DrawLine(rigle, new Point(cop.X + cop.Width * .18, y), new Point(cop.Right - cop.Width * .18, y));
+         double y = corp.Y + corp.Height * i / 4;
+         dc.DrawLine(rigle, new Point(corp.X + corp.Width * .18, y), new Point(corp.Right - corp.Width * .18, y));
       }
    }
 

@@ -62,7 +62,7 @@ internal static class AdnotariStraine
         Math.Abs(r.Right - r.Left),
         Math.Abs(r.Top - r.Bottom));
 
-    private static string ValoareDevreme(nint adnotare, string cheie)
+    private static string ValoareSir(nint adnotare, string cheie)
     {
         byte[] latin = AnotatorPdf.CheieAscii(cheie);
         // Două apeluri: dimensiunea cuprinde terminatorul pe doi octeţi.
@@ -142,20 +142,20 @@ internal static class AdnotariStraine
 
     private static Adnotare? CitesteAdnotare(nint document, nint pagina, nint adnotare)
     {
-        string json = ValoareDevreme(adnotare, baa.cal.aFY());
+        string json = ValoareSir(adnotare, baa.cal.aFY());
 
-        Adnotare? citita = VelviLin.Core.PdfEditor.Adnotari.Adnotare.DinJson(json, ValoareDevreme(adnotare, baa.cal.aFy()),
+        Adnotare? citita = VelviLin.Core.PdfEditor.Adnotari.Adnotare.DinJson(json, ValoareSir(adnotare, baa.cal.aFy()),
                                       PdfiumNative.FPDFAnnot_GetRect(adnotare, out FS_RECTF_ r) != 0 ? Dreptunghi(r) : Rect.Empty);
         if (citita is null)
             return null;
 
-        citita.Autor = ValoareDevreme(adnotare, baa.cal.lJ());
+        citita.Autor = ValoareSir(adnotare, baa.cal.lJ());
 
-        if (ProprietatiPdf.DataPdf(ValoareDevreme(adnotare, baa.cal.aFn())) is { } data)
+        if (ProprietatiPdf.DataPdf(ValoareSir(adnotare, baa.cal.aFn())) is { } data)
             citita.Modificata = data.LocalDateTime;
 
         if (citita.Tip is TipAdnotare.Notita)
-            citita.Text = ValoareDevreme(adnotare, baa.cal.aeG());
+            citita.Text = ValoareSir(adnotare, baa.cal.aeG());
 
         if (citita.Tip is TipAdnotare.ANAF_Proces or TipAdnotare.ANAF_Antet)
         {
@@ -363,13 +363,13 @@ internal static class AdnotariStraine
                             continue;
 
                         Rect dreptunghi = PdfiumNative.FPDFAnnot_GetRect(adnotare, out FS_RECTF_ r) != 0 ? Dreptunghi(r) : Rect.Empty;
-                        string data = ValoareDevreme(adnotare, baa.cal.aFn());
+                        string data = ValoareSir(adnotare, baa.cal.aFn());
 
                         rezultat.Add(new AdnotareStraina(
                             i,
                             EtichetaSubiect(subtip),
-                            ValoareDevreme(adnotare, baa.cal.lJ()),
-                            ValoareDevreme(adnotare, baa.cal.aeG()),
+                            ValoareSir(adnotare, baa.cal.lJ()),
+                            ValoareSir(adnotare, baa.cal.aeG()),
                             dreptunghi,
                             data.Length > 0 ? ProprietatiPdf.DataLizibila(data) : baa.cal.v()));
                     }

@@ -44,7 +44,7 @@ public static partial class TarlaBalancerEngine
         }
 
         // 1) Every primary still below its target takes from the spatially nearest surplus items first
-        foreach (TarlaParcel primary in spatialOrder.Where(Hungry))
+        foreach (TarlaParcel primary in spatialOrder.Where(IsHungryPrimary))
         {
             // Primaries are filled in spatial order, so earlier primaries get first pick of the
             // nearest surplus.
@@ -52,7 +52,7 @@ public static partial class TarlaBalancerEngine
         }
 
         // 2) Whatever is still missing is taken proportionally from the remaining parcels
-        List<TarlaParcel> hungryAfterSurplus = spatialOrder.Where(Hungry).ToList();
+        List<TarlaParcel> hungryAfterSurplus = spatialOrder.Where(IsHungryPrimary).ToList();
         if (hungryAfterSurplus.Count > 0)
         {
             double needed = hungryAfterSurplus.Sum(p => p.TargetArea - p.CurrentArea);
@@ -88,13 +88,13 @@ public static partial class TarlaBalancerEngine
 
         // 3) Remaining parcels still below their target take from the surplus items again,
         //    then proportionally from the other parcels
-        List<TarlaParcel> hungryAfterPool = Remaining().Where(Hunger).ToList();
+        List<TarlaParcel> hungryAfterPool = Remaining().Where(IsHungry).ToList();
         foreach (TarlaParcel parcel in hungryAfterPool)
         {
             FillFromSurplus(parcel, surplus, pos, log);
         }
 
-        hungryAfterPool = hungryAfterPool.Where(Hunger).ToList();
+        hungryAfterPool = hungryAfterPool.Where(IsHungry).ToList();
         if (hungryAfterPool.Count > 0)
         {
             double missing = hungryAfterPool.Sum(p => p.TargetArea - p.CurrentArea);
@@ -317,8 +317,8 @@ public static partial class TarlaBalancerEngine
         return angle;
     }
 
-    private static bool Hungry(TarlaParcel p) => p.Type == ParcelType.Primary && Hunger(p);
-    private static bool Hunger(TarlaParcel p)
+    private static bool IsHungryPrimary(TarlaParcel p) => p.Type == ParcelType.Primary && IsHungry(p);
+    private static bool IsHungry(TarlaParcel p)
     {
         // A parcel without a positive target is never hungry, whatever its area.
         return p.TargetArea > 0 && p.TargetArea - p.CurrentArea > AreaEpsilon;

@@ -9,7 +9,7 @@ using Point = System.Windows.Point;
 namespace VelviLin.Core.Vectorizare;
 
 /// <summary>
-/// Postprocesarea poligoanelor vectorizate (faza 10, ADR-027.7). Valideaza
+/// Postprocesarea poligoanelor vectorizate. Valideaza
 /// geometria, reconstituie pastrand vecinatatile si netezeste conservator.
 /// </summary>
 public static class Postprocesare

@@ -91,7 +91,7 @@ public static class RaportVerificareSector
 			}
 		}
 
-		void Scrie2(string text, XFont f, XBrush culoare, double indentare = 0)
+		void ScrieParagraf(string text, XFont f, XBrush culoare, double indentare = 0)
 		{
 			// Line breaks are normalised first so each paragraph wraps on its own.
 			foreach (string linie in (text ?? cal.v()).Replace(cal.Es(), cal.je()).Split('\n'))
@@ -115,7 +115,7 @@ public static class RaportVerificareSector
 		{
 			if (lista.Count == 0)
 			{
-				Scrie2(cal.so(), fontRand, estompat);
+				ScrieParagraf(cal.so(), fontRand, estompat);
 				return;
 			}
 			List<string> carti = lista.Select(r => r.Motiv.HasFlag(MotivVerificare.ParteaIII)
@@ -142,7 +142,7 @@ public static class RaportVerificareSector
 			// Reserves 45 points so a section title is not stranded at the bottom without its
 			// first rows.
 			Pagina(45);
-			Scrie2(titlu, fontSectiune, XBrushes.Black);
+			ScrieParagraf(titlu, fontSectiune, XBrushes.Black);
 			y += 2;
 		}
 
@@ -158,25 +158,25 @@ public static class RaportVerificareSector
 		List<RezultatVerificare> nevazute = rezultate.Where(r => !r.AreMentiune && !r.Vazut).OrderBy(r => r.Id).ToList();
 		int cuParteaIII = rezultate.Count(r => r.Motiv.HasFlag(MotivVerificare.ParteaIII));
 
-		Scrie2(cal.MP() + antet.Uat + cal.Mp() + antet.Sector, fontRand, XBrushes.Black);
-		Scrie2(cal.aCU() + DescriereEsantion(antet), fontRand, XBrushes.Black);
+		ScrieParagraf(cal.MP() + antet.Uat + cal.Mp() + antet.Sector, fontRand, XBrushes.Black);
+		ScrieParagraf(cal.aCU() + DescriereEsantion(antet), fontRand, XBrushes.Black);
 		int fantoma = rezultate.Count(r => r.Motiv.HasFlag(MotivVerificare.FaraDosarIe));
-		Scrie2($"{cal.aCu()}{cuParteaIII}", fontRand, XBrushes.Black);
+		ScrieParagraf($"{cal.aCu()}{cuParteaIII}", fontRand, XBrushes.Black);
 		if (fantoma > 0)
-			Scrie2($"{cal.aCV()}{fantoma}", fontRand, XBrushes.Black);
-		Scrie2($"{cal.aCv()}{rezultate.Count}{cal.aCW()}{cu.Count}{cal.aCw()}{dejaVazute.Count}{(nevazute.Count > 0 ? $"{cal.aCX()}{nevazute.Count}" : cal.v())}", fontRand, XBrushes.Black);
-		Scrie2(cal.Mq() + antet.Data.ToString(cal.MR()), fontRand, estompat);
+			ScrieParagraf($"{cal.aCV()}{fantoma}", fontRand, XBrushes.Black);
+		ScrieParagraf($"{cal.aCv()}{rezultate.Count}{cal.aCW()}{cu.Count}{cal.aCw()}{dejaVazute.Count}{(nevazute.Count > 0 ? $"{cal.aCX()}{nevazute.Count}" : cal.v())}", fontRand, XBrushes.Black);
+		ScrieParagraf(cal.Mq() + antet.Data.ToString(cal.MR()), fontRand, estompat);
 
 		Sectiune($"{cal.aCx()}{cu.Count}{cal.aq()}");
 		if (cu.Count == 0)
-			Scrie2(cal.aCY(), fontRand, estompat);
+			ScrieParagraf(cal.aCY(), fontRand, estompat);
 		foreach (RezultatVerificare r in cu)
 		{
 			y += 4;
 			// Keeps a label together with at least the first line of its remark.
 			Pagina(30);
-			Scrie2(Eticheta(r), fontCap, XBrushes.Black);
-			Scrie2(r.Mentiune.Trim(), fontRand, XBrushes.Black, indentare: 14);
+			ScrieParagraf(Eticheta(r), fontCap, XBrushes.Black);
+			ScrieParagraf(r.Mentiune.Trim(), fontRand, XBrushes.Black, indentare: 14);
 		}
 
 		Sectiune($"{cal.aCy()}{dejaVazute.Count}{cal.aq()}");

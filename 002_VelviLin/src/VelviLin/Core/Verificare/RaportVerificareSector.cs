@@ -160,10 +160,10 @@ public static class RaportVerificareSector
 
 		ScrieParagraf(cal.MP() + antet.Uat + cal.Mp() + antet.Sector, fontRand, XBrushes.Black);
 		ScrieParagraf(cal.aCU() + DescriereEsantion(antet), fontRand, XBrushes.Black);
-		int fantoma = rezultate.Count(r => r.Motiv.HasFlag(MotivVerificare.FaraDosarIe));
+		int faraDosarIe = rezultate.Count(r => r.Motiv.HasFlag(MotivVerificare.FaraDosarIe));
 		ScrieParagraf($"{cal.aCu()}{cuParteaIII}", fontRand, XBrushes.Black);
-		if (fantoma > 0)
-			ScrieParagraf($"{cal.aCV()}{fantoma}", fontRand, XBrushes.Black);
+		if (faraDosarIe > 0)
+			ScrieParagraf($"{cal.aCV()}{faraDosarIe}", fontRand, XBrushes.Black);
 		ScrieParagraf($"{cal.aCv()}{rezultate.Count}{cal.aCW()}{cu.Count}{cal.aCw()}{dejaVazute.Count}{(nevazute.Count > 0 ? $"{cal.aCX()}{nevazute.Count}" : cal.v())}", fontRand, XBrushes.Black);
 		ScrieParagraf(cal.Mq() + antet.Data.ToString(cal.MR()), fontRand, estompat);
 

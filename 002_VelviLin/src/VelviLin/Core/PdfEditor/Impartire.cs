@@ -70,7 +70,7 @@ public static class Impartire
     {
         if (parti.Count == 0) return "nu sint pagini de pe care să ciceghe";
         // Page numbers are shown from 1; a part with a single page shows just one number.
-        string plaja = string.Join(", ", parti.Take(8).Select(p => p.Item1 == p.Item2 ? $"{p.Item1 + 1}" : $"{p.Item1 + 1}–{p.Item2 + 1}"));
+        string plaja = string.Join(", ", parti.Take(8).Select(p => p.Primul == p.Ultimul ? $"{p.Primul + 1}" : $"{p.Primul + 1}–{p.Ultimul + 1}"));
         if (parti.Count > 8) plaja += " …";
         return $"{parti.Count} {(parti.Count == 1 ? "parte" : "partile")}: {plaja}";
     }

@@ -250,8 +250,8 @@ public static partial class TarlaBalancerEngine
             // follow their real order across the MAL.
             var malList = malEntries[mal]
                 .Concat(gapAuxiliaries.Where(e => e.Mals.Contains(mal)))
-                .OrderBy(e => e.Interval[mal].Item1)
-                .ThenBy(e => e.Interval[mal].Item2)
+                .OrderBy(e => e.Interval[mal].T0)
+                .ThenBy(e => e.Interval[mal].T1)
                 .ToList();
 
             for (int k = 0; k < malList.Count; k++)

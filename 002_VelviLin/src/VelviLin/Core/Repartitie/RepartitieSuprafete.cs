@@ -479,10 +479,10 @@ public static class RepartitieSuprafete
             return _rezultat;
         }
 
-        private double DeficitPentruOrdine(int t) => Deficit(t);
+        private double DeficitPentruOrdine(int tinta) => Deficit(tinta);
 
-        private bool EsteOrfana(int s) => _serveste[s].Count == 0 && TrebuiePastrata(s);
+        private bool EsteOrfana(int sursa) => _serveste[sursa].Count == 0 && TrebuiePastrata(sursa);
 
-        private double Dovada(int s) => _ceaMaiBunaDovada[s];
+        private double Dovada(int sursa) => _ceaMaiBunaDovada[sursa];
     }
 }

@@ -351,9 +351,9 @@ public static class RepartitieSuprafete
                 if (!_largita[tinta]) { _largita[tinta] = true; _rezultat.TinteLargite++; }
                 else if (!CedeazaUna(tinta)) return false;
             }
-            double joaca = Math.Min(suprafata, Math.Min(Disponibil(sursa, true), Deficit(tinta)));
-            if (joaca <= Eps) return false;
-            Aloca(tinta, sursa, joaca, true);
+            double deAlocat = Math.Min(suprafata, Math.Min(Disponibil(sursa, true), Deficit(tinta)));
+            if (deAlocat <= Eps) return false;
+            Aloca(tinta, sursa, deAlocat, true);
             return true;
         }
 

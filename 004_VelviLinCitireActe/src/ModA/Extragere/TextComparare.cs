@@ -68,7 +68,7 @@ public static class TextComparare
 	/// începe oriunde), rezultat = costul minim pe ultimul rând, cu
 	/// începutul propagat prin matrice. Returnează (1-cost/lungime,
 	/// startIndex, sfârșit exclusiv) în textul original.</summary>
-	public static (double Similaritate, int Start, int Endinc) CautaInText(string model, string text)
+	public static (double Similaritate, int Start, int Sfarsit) CautaInText(string model, string text)
 	{
 		var m = Cheie(model).Text;
 		var t = Cheie(text);

@@ -51,10 +51,10 @@ public static class ParserAdresa
         if (candidati.Count == 0)
             return null;
         var minim = candidati.Min(x => x.dist);
-        var cu = candidati.Where(x => x.dist == minim).ToList();
+        var celeMaiApropiate = candidati.Where(x => x.dist == minim).ToList();
         // If the closest forms belong to different components, the word is ambiguous and is not
         // treated as a label.
-        return cu.Select(x => x.Cheie).Distinct().Count() == 1 ? (cu[0].Cheie, cu[0].forma) : null;
+        return celeMaiApropiate.Select(x => x.Cheie).Distinct().Count() == 1 ? (celeMaiApropiate[0].Cheie, celeMaiApropiate[0].forma) : null;
     }
 
     private static (string? Cod, string Restul) Judetul(string valoare)
@@ -426,10 +426,10 @@ public static class ParserAdresa
         return cheie;
     }
 
-    private static RezolvareSiruta Rezolva(Dictionary<string, string> c, ICatalogUat catalog,
+    private static RezolvareSiruta Rezolva(Dictionary<string, string> componente, ICatalogUat catalog,
         bool satPeAct)
     {
-        var judet = c.GetValueOrDefault("judet");
+        var judet = componente.GetValueOrDefault("judet");
         var j = judet is null ? null : catalog.Judete.FirstOrDefault(
             x => string.Equals(x.Cod, judet, StringComparison.OrdinalIgnoreCase));
         if (j is null)
@@ -441,15 +441,15 @@ public static class ParserAdresa
         string? problemaUat;
         // In Bucharest the UAT is the sector. A catalogue name matches if it is "SECTORUL n" or
         // ends with " SECTORUL n".
-        if (j.Cod == "B" && c.GetValueOrDefault("sector") is { } sector)
+        if (j.Cod == "B" && componente.GetValueOrDefault("sector") is { } sector)
         {
-            var pe = uaturi.Where(x => { var n = NumeComparabil(x.Nume);
+            var dinSector = uaturi.Where(x => { var n = NumeComparabil(x.Nume);
                 return n == "SECTORUL " + sector || n.EndsWith(" SECTORUL " + sector, StringComparison.Ordinal); }).ToList();
-            u = pe.Count == 1 ? pe[0] : null;   // în București UAT-ul e sectorul
-            candUat = [.. pe.Select(x => new CandidatSiruta(x.Id, x.Nume, x.Siruta, 1.0))];
-            problemaUat = pe.Count == 1 ? null : pe.Count > 1 ? "UAT_AMBIGUU" : "UAT_NEREZOLVAT";
+            u = dinSector.Count == 1 ? dinSector[0] : null;   // în București UAT-ul e sectorul
+            candUat = [.. dinSector.Select(x => new CandidatSiruta(x.Id, x.Nume, x.Siruta, 1.0))];
+            problemaUat = dinSector.Count == 1 ? null : dinSector.Count > 1 ? "UAT_AMBIGUU" : "UAT_NEREZOLVAT";
         }
-        else if (c.GetValueOrDefault("uat") is { } uatNume)
+        else if (componente.GetValueOrDefault("uat") is { } uatNume)
             (u, candUat, problemaUat) = Alege(uaturi, x => x.Nume, x => (x.Id, x.Siruta), uatNume);
         else
             return new RezolvareSiruta(j, null, null, [], [], "UAT_NEREZOLVAT");
@@ -461,17 +461,17 @@ public static class ParserAdresa
         // Without an explicit locality, the UAT's name is used as the locality. This is only done
         // when the document does not show a village; if it does, a missing locality is left
         // unresolved.
-        var numeLoc = c.GetValueOrDefault("localitate")
+        var numeLoc = componente.GetValueOrDefault("localitate")
                       ?? (satPeAct ? null : u.Nume);   // fără localitate explicită, localitatea poartă numele UAT-ului, dacă actul nu arată satul
         if (numeLoc is null)
             return new RezolvareSiruta(j, u, null, candUat, [], "UAT_NEREZOLVAT");
         var (loc, candLoc, problemaLoc) = Alege(localitati, x => x.Nume, x => (x.Id, x.Siruta), numeLoc);
         // In Bucharest with no locality given, a failed lookup by sector name is retried with the
         // locality "BUCURESTI".
-        if (loc is null && j.Cod == "B" && !c.ContainsKey("localitate"))
+        if (loc is null && j.Cod == "B" && !componente.ContainsKey("localitate"))
             (loc, candLoc, problemaLoc) = Alege(localitati, x => x.Nume, x => (x.Id, x.Siruta), "BUCURESTI");
         return new RezolvareSiruta(j, u, loc, candUat, candLoc,
-            loc is null && (c.ContainsKey("localitate") || satPeAct) ? problemaLoc : null);
+            loc is null && (componente.ContainsKey("localitate") || satPeAct) ? problemaLoc : null);
     }
 
     public static (LocalitateCatalog? Localitate, IReadOnlyList<CandidatSiruta> Candidati)

@@ -188,11 +188,10 @@ public static class ParserAdresa
                     Pune("uat", rest);   // ce urmează după județ e UAT-ul
                 else if (cod is null)
                 {
-                    var kv = valoare.Split(' ', 2);
-                    if (kv is not null && kv.Length == 2)
+                    var parti = valoare.Split(' ', 2);
+                    if (parti is not null && parti.Length == 2)
                     {
-                        var uat = kv[1];
-                        Pune("uat", uat);                         // primul cuvânt e județul, restul UAT-ul
+                        Pune("uat", parti[1]);                    // primul cuvânt e județul, restul UAT-ul
                     }
                 }
             }

@@ -49,7 +49,7 @@ public static partial class DecodareTipar
 
         int blankAnt(int i) => S + 1 + i;
 
-        IEnumerable<int> FolositeP(int i)
+        IEnumerable<int> PozitiiAccesibile(int i)
         {
             for (var j = i; j < N; j++)
             {
@@ -63,7 +63,7 @@ public static partial class DecodareTipar
         // start la bucata 0: inceput sau o stare de pozitia 0 (ori dupa pozitii optionale sarite)
         scor[F] = logp[0, blank];
         inapoi[0, F] = -1;
-        foreach (var i in FolositeP(0))
+        foreach (var i in PozitiiAccesibile(0))
             for (var c = 0; c < idx[i].Length; c++)
             {
                 scor[baze[i] + c] = logp[0, idx[i][c]];
@@ -127,10 +127,10 @@ public static partial class DecodareTipar
             (scor, nou) = (nou, scor);
         }
 
-        var iesire = Enumerable.Range(0, N)
+        var ultimaObligatorie = Enumerable.Range(0, N)
             .LastOrDefault(i => !tipar.Pozitii[i].Optionala, -1);
         var (stareFinala, scorFinal) = (-1, float.NegativeInfinity);
-        for (var i = Math.Max(0, iesire); i < N; i++)
+        for (var i = Math.Max(0, ultimaObligatorie); i < N; i++)
             foreach (var s in Enumerable.Range(baze[i], idx[i].Length).Append(blankAnt(i)))
                 if (scor[s] > scorFinal)
                     (stareFinala, scorFinal) = (s, scor[s]);
@@ -165,12 +165,12 @@ public static partial class DecodareTipar
     public static (string Secventa, double Scor)? CelMaiBun(
         float[,] logp, IReadOnlyList<TiparText> alternative, string alfabet, int blank)
     {
-        (string Secventa, double Scor)? meo = null;
+        (string Secventa, double Scor)? maiBun = null;
         foreach (var p in alternative)
             if (Viterbi(logp, p, alfabet, blank) is { } r
-                && (meo is null || r.Scor > meo.Value.Scor))
-                meo = r;
-        return meo;
+                && (maiBun is null || r.Scor > maiBun.Value.Scor))
+                maiBun = r;
+        return maiBun;
     }
 
     /// <summary>
@@ -368,36 +368,36 @@ public static partial class DecodareTipar
     {
         if (e.SablonDescompus is not { } sablon)
             return null;
-        var sb = new HashSet<char> { ' ' };
+        var caractere = new HashSet<char> { ' ' };
         foreach (var parte in sablon.Parti)
             switch (parte)
             {
                 case ParteLiterala l:
-                    sb.UnionWith(l.Text);
+                    caractere.UnionWith(l.Text);
                     break;
                 case ParteCamp { Format: { } fmt }:
-                    sb.UnionWith(Cifre);
+                    caractere.UnionWith(Cifre);
                     if (fmt.Contains("LUN") || fmt.Contains("MON"))
-                        sb.UnionWith(Litere);
-                    sb.UnionWith(fmt.Where(ch => ch is ' ' or '-' or '.' or '/'));
+                        caractere.UnionWith(Litere);
+                    caractere.UnionWith(fmt.Where(ch => ch is ' ' or '-' or '.' or '/'));
                     break;
                 case ParteCamp { Camp: "cnp" or "numar" }:
-                    sb.UnionWith(Cifre);
+                    caractere.UnionWith(Cifre);
                     break;
                 case ParteCamp { Camp: "serie" }:
-                    sb.UnionWith(Litere);
+                    caractere.UnionWith(Litere);
                     break;
                 case ParteCamp { Camp: "sex" }:
-                    sb.UnionWith("MF");
+                    caractere.UnionWith("MF");
                     break;
                 case ParteCamp { Camp: "numar_document" }:
-                    sb.UnionWith(Cifre);
-                    sb.UnionWith(Litere);
+                    caractere.UnionWith(Cifre);
+                    caractere.UnionWith(Litere);
                     break;
                 default:
                     return null;
             }
-        return new string([.. sb.Order()]);
+        return new string([.. caractere.Order()]);
     }
 
     private static List<PozitieTipar>? Data(string format)

@@ -72,13 +72,13 @@ public sealed class DetectorRanduriOnnx : IDetectorRegiuni
     public IReadOnlyList<RegiuneDetectata> Detecteaza(Raster imagine, out HartaText harta, int? latimePanza = null,
         int? inaltimePanza = null, bool unghiLiber = false)
     {
-        var harta2 = Harta(imagine, out var asezare, latimePanza, inaltimePanza);
-        int h = harta2.GetLength(0), w = harta2.GetLength(1);
+        var logits = Harta(imagine, out var asezare, latimePanza, inaltimePanza);
+        int h = logits.GetLength(0), w = logits.GetLength(1);
         int pas = _pachet.Manifest.Iesire.PasOrizontal;
 
         var prob = new float[h, w];
         for (int y = 0; y < h; y++)
-            for (int x = 0; x < w; x++) prob[y, x] = 1f / (1f + MathF.Exp(-harta2[y, x]));
+            for (int x = 0; x < w; x++) prob[y, x] = 1f / (1f + MathF.Exp(-logits[y, x]));
 
         double micsorare = _pachet.Manifest.Iesire.Micsorare ?? 0.5;
         var regiuni = new List<RegiuneDetectata>();
@@ -92,7 +92,7 @@ public sealed class DetectorRanduriOnnx : IDetectorRegiuni
         // orientation, because aliniati is false.
         double unghi = unghiLiber ? double.NaN : UnghiComun(unitati.Select(k => k.puncte));
         bool aliniati = !double.IsNaN(unghi);
-        foreach (var (puncte, sigmoid) in unitati)
+        foreach (var (puncte, medie) in unitati)
         {
             // Fewer than 3 cells give no usable orientation or extent, so such components are
             // skipped.
@@ -101,11 +101,11 @@ public sealed class DetectorRanduriOnnx : IDetectorRegiuni
             // dreptunghiul se mărește după factorul de micșorare: lățimea se împarte la el,
             // lungimea crește cu partea rămasă din lățimea mărită
             double r = lat / micsorare, s = lung + (1 - micsorare) * r;
-            var colt = new[] { (-s / 2, -r / 2), (s / 2, -r / 2), (s / 2, r / 2), (-s / 2, r / 2) };
-            var patrulater = colt.Select(p => new Punct(
+            var colturi = new[] { (-s / 2, -r / 2), (s / 2, -r / 2), (s / 2, r / 2), (-s / 2, r / 2) };
+            var patrulater = colturi.Select(p => new Punct(
                 ((c.X + ux.X * p.Item1 + uy.X * p.Item2) * pas - asezare.DeplasareX) / asezare.Scala,
                 ((c.Y + ux.Y * p.Item1 + uy.Y * p.Item2) * pas - asezare.DeplasareY) / asezare.Scala)).ToList();
-            regiuni.Add(new RegiuneDetectata("rand", patrulater, sigmoid));
+            regiuni.Add(new RegiuneDetectata("rand", patrulater, medie));
         }
         harta = new HartaText(prob, asezare, pas);
         return regiuni;

@@ -33,22 +33,22 @@ public sealed class HartaText
         // Map each vertex from document space to grid cells: scale, add the letterbox offset, then
         // divide by the step. With Scala 0.5, offset 16 and step 4, x = 100 becomes (50 + 16) / 4
         // = 16.5.
-        var pe = poligon.Select(p => new Punct(
+        var peGrila = poligon.Select(p => new Punct(
             (p.X * _asezare.Scala + _asezare.DeplasareX) / _pas,
             (p.Y * _asezare.Scala + _asezare.DeplasareY) / _pas)).ToList();
         // Clamp the bounding box to the grid so a polygon that runs past the page reads no cell
         // out of range.
-        int x0 = Math.Max(0, (int)Math.Floor(pe.Min(p => p.X)));
-        int x1 = Math.Min(larg - 1, (int)Math.Ceiling(pe.Max(p => p.X)));
-        int y0 = Math.Max(0, (int)Math.Floor(pe.Min(p => p.Y)));
-        int y1 = Math.Min(inalt - 1, (int)Math.Ceiling(pe.Max(p => p.Y)));
+        int x0 = Math.Max(0, (int)Math.Floor(peGrila.Min(p => p.X)));
+        int x1 = Math.Min(larg - 1, (int)Math.Ceiling(peGrila.Max(p => p.X)));
+        int y0 = Math.Max(0, (int)Math.Floor(peGrila.Min(p => p.Y)));
+        int y1 = Math.Min(inalt - 1, (int)Math.Ceiling(peGrila.Max(p => p.Y)));
         int total = 0, pozitive = 0;
         for (int r = y0; r <= y1; r++)
             for (int c = x0; c <= x1; c++)
             {
                 // A cell counts only if its centre lies inside the polygon, so cells the edge
                 // barely touches are left out.
-                if (!InPoligon(pe, c + 0.5, r + 0.5)) continue;
+                if (!InPoligon(peGrila, c + 0.5, r + 0.5)) continue;
                 total++;
                 if (_prob[r, c] >= prag) pozitive++;
             }

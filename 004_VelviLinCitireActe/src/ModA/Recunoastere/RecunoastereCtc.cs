@@ -111,8 +111,7 @@ public sealed class RecunoastereCtc : IRecunoastereText
         latimeUtila = redimensionat.Latime;
         int latime = RotunjesteLatimea(latimeUtila, 1);
         Raster pregatit = new(latime, _inaltime, 1);
-        var pixeli = pregatit.Pixeli;
-        pixeli.Fill((byte)_pachet.Manifest.Intrare.Completare);
+        pregatit.Pixeli.Fill((byte)_pachet.Manifest.Intrare.Completare);
         for (int y = 0; y < _inaltime; y++)
             redimensionat.Rand(y).CopyTo(pregatit.Pixeli.Slice(y * latime, latimeUtila));
         return pregatit;
@@ -149,8 +148,7 @@ public sealed class RecunoastereCtc : IRecunoastereText
         var t = iesiri.First(o => o.Name == manifest.Iesire.Nume).AsTensor<float>();
         int pasi = t.Dimensions[1];
         int clase = t.Dimensions[2];
-        var tn = t as DenseTensor<float> ?? t.ToDenseTensor();
-        var tamponIesire = tn.Buffer.Span;
+        var tamponIesire = (t as DenseTensor<float> ?? t.ToDenseTensor()).Buffer.Span;
         float[][,] matrici = new float[randuri.Count][,];
         for (int b = 0; b < randuri.Count; b++)
         {

@@ -38,16 +38,16 @@ public sealed class ClasificatorOnnx : IClasificatorDocument
         var m = _pachet.Manifest;
         // Forma[2] serves as the side of the square canvas, so the model input is taken to be
         // square.
-        using var ptr = Letterbox.Patrat(document, m.Intrare.Forma[2], (byte)m.Intrare.Completare);
-        var tensor = Letterbox.CaTensor(ptr, m.Intrare.Normalizare);
-        using var rez = _sesiune.Sesiune.Run(new[]
+        using var panza = Letterbox.Patrat(document, m.Intrare.Forma[2], (byte)m.Intrare.Completare);
+        var tensor = Letterbox.CaTensor(panza, m.Intrare.Normalizare);
+        using var iesiri = _sesiune.Sesiune.Run(new[]
         {
             NamedOnnxValue.CreateFromTensor(m.Intrare.Nume, tensor),
         });
-        float[] tipLog = rez.First(o => o.Name == m.Iesire.Nume).AsEnumerable<float>().ToArray();
+        float[] tipLog = iesiri.First(o => o.Name == m.Iesire.Nume).AsEnumerable<float>().ToArray();
         // Without a name in the manifest, the orientation output is looked up as "orientare". An
         // output with that name must exist, or First throws.
-        float[] orLog = rez.First(o => o.Name == (m.Iesire.Orientare ?? "orientare"))
+        float[] orLog = iesiri.First(o => o.Name == (m.Iesire.Orientare ?? "orientare"))
             .AsEnumerable<float>().ToArray();
         return (tipLog, orLog);
     }

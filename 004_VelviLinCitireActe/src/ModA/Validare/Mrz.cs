@@ -144,12 +144,12 @@ public static class Mrz
             compozita = l2[..10] + l2.Substring(13, 7) + l2.Substring(21, 22);
         }
         // Index of the last character of line 2: 36 or 44 characters long.
-        int pozCheie = format == FormatMrz.TD2 ? 35 : 43;
+        int pozCifraCompozita = format == FormatMrz.TD2 ? 35 : 43;
         return new RezultatMrz(format, l1[..2].TrimEnd('<'), l1.Substring(2, 3).TrimEnd('<'), nume, prenume,
             new CampMrz(camp.TrimEnd('<'), VerificaCifra(camp, l2[9])), l2.Substring(10, 3).TrimEnd('<'),
             new CampMrz(l2.Substring(13, 6), VerificaCifra(l2.AsSpan(13, 6), l2[19])), Sex(l2[20]),
             new CampMrz(l2.Substring(21, 6), VerificaCifra(l2.AsSpan(21, 6), l2[27])), optional, "",
-            VerificaCifra(compozita, l2[pozCheie]));
+            VerificaCifra(compozita, l2[pozCifraCompozita]));
     }
 
     /// <summary>Zona nume|prenume: separatorul <c>&lt;&lt;</c>, restul <c>&lt;</c> → spații (prenumele compus „ANN&lt;MARIE" → „ANN MARIE").</summary>
@@ -202,7 +202,7 @@ public sealed record CnpDinMrz(string? Complet, char? PrimaCifra, string? Ultime
         if (Complet is not null) return Complet == cnp;
         // The short form requires a full 13-character CNP, then compares the first digit and
         // positions 8–13.
-        if (PrimaCifra is { } ss && Ultimele6 is { } ll) return cnp.Length == 13 && cnp[0] == ss && cnp[7..] == ll;
+        if (PrimaCifra is { } prima && Ultimele6 is { } ultimele) return cnp.Length == 13 && cnp[0] == prima && cnp[7..] == ultimele;
         return null;
     }
 }

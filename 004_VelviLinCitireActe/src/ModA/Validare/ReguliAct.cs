@@ -60,10 +60,10 @@ public static class ReguliAct
         {
             var mesaje = new List<string>();
             var implicate = new HashSet<string>();
-            void Problema(string mesaj, params string[] cx)
+            void Problema(string mesaj, params string[] campuri)
             {
                 mesaje.Add(mesaj);
-                implicate.UnionWith(cx);
+                implicate.UnionWith(campuri);
             }
 
             if (nastere is { } n && n > azi)
@@ -176,7 +176,7 @@ public static class ReguliAct
         {
             // The first period whose age limit exceeds the age wins; a period with no limit
             // catches every age, so periods must be ordered by increasing limit.
-            if (r.Perioade[i].PanaLaVarsta is not { } pan || varsta < pan)
+            if (r.Perioade[i].PanaLaVarsta is not { } limita || varsta < limita)
             {
                 return i;
             }

@@ -120,19 +120,19 @@ public static class FormatData
     /// <summary>Split pe jetoanele formatului (AAAA ZZ LL LUN MON AA + separatori); null la format invalid.</summary>
     private static List<string>? Descompune(string format)
     {
-        var out_ = new List<string>();
+        var jetoane = new List<string>();
         var i = 0;
         while (i < format.Length)
         {
-            if (EsteSeparator(format[i])) { out_.Add(format[i].ToString()); i++; continue; }
+            if (EsteSeparator(format[i])) { jetoane.Add(format[i].ToString()); i++; continue; }
             // Compares the token against the format starting at i without taking a substring.
             var j = Jetoane.FirstOrDefault(x => string.CompareOrdinal(format, i, x, 0, x.Length) == 0);
             if (j is null) return null;
-            out_.Add(j);
+            jetoane.Add(j);
             i += j.Length;
         }
         // An empty format yields null, so Formateaza and TiparCu throw on it.
-        return out_.Count == 0 ? null : out_;
+        return jetoane.Count == 0 ? null : jetoane;
     }
 
     private static bool EsteSeparator(char c) => c is ' ' or '.' or '/' or '-';

@@ -127,10 +127,10 @@ public sealed class CititorAct
             // absent from the catalog are skipped.
             var parti = c.Eticheta.Split('/');
             if (!_catalog.Tipuri.TryGetValue(parti[0], out var tipCandidat)
-                || !tipCandidat.Variante.TryGetValue(parti[1], out var varianta2)
-                || !varianta2.Fete.ContainsKey(parti[2]))
+                || !tipCandidat.Variante.TryGetValue(parti[1], out var variantaCandidat)
+                || !variantaCandidat.Fete.ContainsKey(parti[2]))
                 continue;
-            incercari.Add((c, tipCandidat, varianta2, _atribuitor.Atribuie(tipCandidat, varianta2, parti[2],
+            incercari.Add((c, tipCandidat, variantaCandidat, _atribuitor.Atribuie(tipCandidat, variantaCandidat, parti[2],
                 drept.Latime, drept.Inaltime, citite, p => harta.Fractie(p, 0.3f))));
         }
         // If no candidate maps to the catalog, the result is the same as an unrecognised document.
@@ -196,11 +196,11 @@ public sealed class CititorAct
     internal static double? ScorVizual(RezultatAtribuire rez, IReadOnlyList<RandDetectat> citite,
         string camp, string text)
     {
-        var ancora = rez.Campuri.Values.FirstOrDefault(a => a.Element.Campuri.Count == 1
+        var atribuit = rez.Campuri.Values.FirstOrDefault(a => a.Element.Campuri.Count == 1
             && a.Element.Campuri[0] == camp);
         // Scoring works only for a field that sits alone on a single line with measured pieces and
         // a decoder for every piece. Any other case yields null.
-        if (ancora is not { Linii.Count: 1 } linie || linie.Linii[0]?.Bucati is not { Count: > 0 } bucati
+        if (atribuit is not { Linii.Count: 1 } peOLinie || peOLinie.Linii[0]?.Bucati is not { Count: > 0 } bucati
             || bucati.Any(b => citite[b.Raza].Decodor is null))
             return null;
         var decodor = citite[bucati[0].Raza].Decodor!;
@@ -235,14 +235,14 @@ public sealed class CititorAct
     {
         if (randuri.Count == 0)
             return null;
-        var detector = randuri.Select(r => r.Text).ToList();
+        var texteDetector = randuri.Select(r => r.Text).ToList();
         var mrz = varianta.Mrz;
         if (mrz is null || mrz.Fata != fata)
-            return detector;
+            return texteDetector;
         var tipare = DecodareTipar.TipareMrz(mrz);
         // Pattern decoding is used only when there is exactly one detected row per pattern row.
         if (randuri.Count != tipare.Count)
-            return detector; // segmentare atipică → textul detectorului
+            return texteDetector; // segmentare atipică → textul detectorului
         var lungime = DecodareTipar.LungimeRandMrz(mrz.Format);
         var linii = new List<string>();
         for (var i = 0; i < tipare.Count; i++)
@@ -253,7 +253,7 @@ public sealed class CititorAct
             // A decoded line is padded with '<' to the format's line length. For example, a
             // 28-character decode on a 30-character format gains two '<'. Rows that could not be
             // decoded keep the detector's text.
-            linii.Add(decodare is null ? detector[i] : decodare.Value.Secventa.PadRight(lungime, '<'));
+            linii.Add(decodare is null ? texteDetector[i] : decodare.Value.Secventa.PadRight(lungime, '<'));
         }
         return linii;
     }
@@ -286,9 +286,9 @@ public sealed class CititorAct
         {
             if (atribuit.Linii.Count != 1 || atribuit.Linii[0].Bucati is not { Count: > 0 } masurate)
                 continue;
-            var alt = DecodareTipar.AlternativePentruElement(atribuit.Element, tip);
-            var alfabet = alt is null ? DecodareTipar.AlfabetElement(atribuit.Element) : null;
-            if (alt is null && alfabet is null)
+            var alternative = DecodareTipar.AlternativePentruElement(atribuit.Element, tip);
+            var alfabet = alternative is null ? DecodareTipar.AlfabetElement(atribuit.Element) : null;
+            if (alternative is null && alfabet is null)
                 continue;
             // If any piece lacks a decoder, the joined outputs would be incomplete, so the field
             // is left as is.
@@ -297,7 +297,7 @@ public sealed class CititorAct
             var decodor = citite[masurate[0].Raza].Decodor!;
             var felii = masurate.Select(b => citite[b.Raza].Decodor!.Felie(b.Start, b.Sfarsit)).ToList();
             var iesiri = DecodorRand.Uneste(felii, decodor.Blank);
-            var decodare = alt is not null ? DecodareTipar.CelMaiBun(iesiri, alt, decodor.Alfabet, decodor.Blank)
+            var decodare = alternative is not null ? DecodareTipar.CelMaiBun(iesiri, alternative, decodor.Alfabet, decodor.Blank)
                 : decodor.DecodeazaAlfabet(iesiri, alfabet!);
             if (decodare is null)
                 continue; // nicio alternativă nu se potrivește: rămâne textul inițial
@@ -331,7 +331,7 @@ public sealed class CititorAct
         var critice = campuri.Values
             .Where(c => o.Critice.Contains(c.Camp) && c.Valoare is not null && c.Motive.Count == 0
                         && c.TextBrut is not null && c.Incredere < o.PragRecitire)
-            .Select(c => (CampCamp: c, Atribuit: rez.Campuri.Values.FirstOrDefault(a => a.Element.Campuri
+            .Select(c => (Camp: c, Atribuit: rez.Campuri.Values.FirstOrDefault(a => a.Element.Campuri
                 .Contains(c.Camp))))
             .Where(x => x.Atribuit is { Linii.Count: > 0 }).ToList();
         if (critice.Count == 0)
@@ -361,12 +361,12 @@ public sealed class CititorAct
                 if (decodor is null)
                     continue;
                 var iesiri = decodor.Felie(0, ipoteze[k].Text.Length); // un decupaj e o linie întreagă
-                var alt = DecodareTipar.AlternativePentruElement(element, tip);
+                var alternative = DecodareTipar.AlternativePentruElement(element, tip);
                 // If no alternative fits, the code falls through to decoding on the element's
                 // alphabet. If there is no alphabet either, the recogniser's own text stays.
-                if (alt is not null) // alternative: cea mai bună decodare dintre ele
+                if (alternative is not null) // alternative: cea mai bună decodare dintre ele
                 {
-                    var decodare = DecodareTipar.CelMaiBun(iesiri, alt, decodor.Alfabet, decodor.Blank);
+                    var decodare = DecodareTipar.CelMaiBun(iesiri, alternative, decodor.Alfabet, decodor.Blank);
                     if (decodare is not null)
                     {
                         ipoteze[k] = ipoteze[k] with { Text = decodare.Value.Secventa, Incredere = decodare.Value.Scor };

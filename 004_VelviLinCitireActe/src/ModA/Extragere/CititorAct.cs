@@ -324,7 +324,7 @@ public sealed class CititorAct
         // The name carries the signed angle with at most one decimal: 2.5 gives "rotire:+2.5" and
         // -1 gives "rotire:-1". A 0 is dropped because the first two settings already cover no
         // rotation.
-        setari.AddRange(o.Rotiri.Where(r => r != 0).Select(r => ((string Nume, double MargiIn, double MargiAfara, double Rotire))
+        setari.AddRange(o.Rotiri.Where(r => r != 0).Select(r =>
             ($"rotire:{r:+0.#;-0.#}", 0.25, 0.40, r)));
 
         // Critice: cu valoare și fără motive, dar sub pragul de recitire; doar cele cu linii atribuite.

@@ -603,9 +603,8 @@ public sealed class CititorAct
             patrat = patrat.Select(p => new Punct(cx + (p.X - cx) * Math.Cos(a) - (p.Y - cy) * Math.Sin(a),
                 cy + (p.X - cx) * Math.Sin(a) + (p.Y - cy) * Math.Cos(a))).ToArray();
         }
-        var rand = GD.Rectifica(act, patrat,
-            Math.Max(4, (int)Math.Round(lat + 2 * h)), Math.Max(4, (int)Math.Round(inalt + 2 * v)));
-        return (rand.Item1, patrat);
+        return (GD.Rectifica(act, patrat,
+            Math.Max(4, (int)Math.Round(lat + 2 * h)), Math.Max(4, (int)Math.Round(inalt + 2 * v))).Item1, patrat);
     }
 
     private static double Dist(Punct a, Punct b) => Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));

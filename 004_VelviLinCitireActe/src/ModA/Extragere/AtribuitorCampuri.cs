@@ -363,7 +363,7 @@ public sealed class AtribuitorCampuri
 		}
 
 		var campuri = new Dictionary<int, CampAtribuit>();
-		var dif = new List<(int, double)>();
+		var abateri = new List<(int, double)>();
 		foreach (var idx in indici)
 		{
 			var e = elemente[idx];
@@ -423,7 +423,7 @@ public sealed class AtribuitorCampuri
 					: e.Aliniere is Aliniere.Dreapta
 						? strat[^1].X1 - (e.Regiune.X + e.Regiune.Latime)
 						: strat[0].X0 - e.Regiune.X;
-				dif.Add((idx, abatere));
+				abateri.Add((idx, abatere));
 				// La câmpurile aliniate la stânga, textul necitit de după ultimul rând înseamnă o valoare trunchiată.
 				if (e.Aliniere is Aliniere.Stanga)
 				{
@@ -448,13 +448,13 @@ public sealed class AtribuitorCampuri
 		}
 
 		// Câmpurile abătute mult de la mediana abaterilor sunt semnalate.
-		if (!dinDecupaj && dif.Count > 0)
+		if (!dinDecupaj && abateri.Count > 0)
 		{
-			var sortate = dif.Select(d => d.Item2).Order().ToList();
+			var sortate = abateri.Select(d => d.Item2).Order().ToList();
 			// The median needs at least three offsets; with fewer, offsets are compared to 0. For
 			// example, [-0.4, 0.2, 0.9] gives a median of 0.2.
 			var mediana = sortate.Count >= 3 ? sortate[sortate.Count / 2] : 0;
-			foreach (var (idx, abatere) in dif)
+			foreach (var (idx, abatere) in abateri)
 			{
 				// The tolerance widens with the residual: at a residual of 0.8 mm, it is 1.2 + 0.4
 				// = 1.6 mm.

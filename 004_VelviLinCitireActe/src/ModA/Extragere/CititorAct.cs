@@ -201,10 +201,10 @@ public sealed class CititorAct
         // Scoring works only for a field that sits alone on a single line with measured pieces and
         // a decoder for every piece. Any other case yields null.
         if (atribuit is not { Linii.Count: 1 } peOLinie || peOLinie.Linii[0]?.Bucati is not { Count: > 0 } bucati
-            || bucati.Any(b => citite[b.Raza].Decodor is null))
+            || bucati.Any(b => citite[b.Rand].Decodor is null))
             return null;
-        var decodor = citite[bucati[0].Raza].Decodor!;
-        var felii = bucati.Select(b => citite[b.Raza].Decodor!.Felie(b.Start, b.Sfarsit)).ToList();
+        var decodor = citite[bucati[0].Rand].Decodor!;
+        var felii = bucati.Select(b => citite[b.Rand].Decodor!.Felie(b.Start, b.Sfarsit)).ToList();
         var iesiri = DecodorRand.Uneste(felii, decodor.Blank);
         // A space or a hyphen becomes one position that accepts either character. Each letter
         // accepts its diacritic forms, both the cedilla and the comma variants, so "Ș" and "Ş"
@@ -292,10 +292,10 @@ public sealed class CititorAct
                 continue;
             // If any piece lacks a decoder, the joined outputs would be incomplete, so the field
             // is left as is.
-            if (masurate.Any(b => citite[b.Raza].Decodor is null))
+            if (masurate.Any(b => citite[b.Rand].Decodor is null))
                 continue;
-            var decodor = citite[masurate[0].Raza].Decodor!;
-            var felii = masurate.Select(b => citite[b.Raza].Decodor!.Felie(b.Start, b.Sfarsit)).ToList();
+            var decodor = citite[masurate[0].Rand].Decodor!;
+            var felii = masurate.Select(b => citite[b.Rand].Decodor!.Felie(b.Start, b.Sfarsit)).ToList();
             var iesiri = DecodorRand.Uneste(felii, decodor.Blank);
             var decodare = alternative is not null ? DecodareTipar.CelMaiBun(iesiri, alternative, decodor.Alfabet, decodor.Blank)
                 : decodor.DecodeazaAlfabet(iesiri, alfabet!);

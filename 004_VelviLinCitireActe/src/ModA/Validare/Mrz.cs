@@ -83,34 +83,34 @@ public static class Mrz
     {
         // Număr de document mai lung de 9 caractere: poziția 15 e '<', iar numărul continuă în câmpul
         // opțional, urmat de propria cifră de control.
-        var camp1Body = l1.Substring(5, 9); // doc number, 9 chars
+        var numarDocument = l1.Substring(5, 9); // doc number, 9 chars
         // Set in both branches below: the 9-character number with the digit at l1[14], or the
         // extended number checked against the last non-'<' character of optional field 1.
-        bool? camp1Check;
-        var camp2Body = l1.Substring(15, 15); // optional data 1, 15 chars
+        bool? cifraNumar;
+        var optionale1 = l1.Substring(15, 15); // optional data 1, 15 chars
         // Needs more than one character after trimming, because the last one is the check digit;
         // with a single character the number would get no extension.
-        if (l1[14] == '<' && camp2Body.TrimEnd('<').Length > 1)
+        if (l1[14] == '<' && optionale1.TrimEnd('<').Length > 1)
         {
-            var camp2Clean = camp2Body.TrimEnd('<');
-            camp1Body = camp1Body + camp2Clean[..^1];
-            camp1Check = VerificaCifra(camp1Body, camp2Clean[^1]);
+            var optionale1Taiat = optionale1.TrimEnd('<');
+            numarDocument = numarDocument + optionale1Taiat[..^1];
+            cifraNumar = VerificaCifra(numarDocument, optionale1Taiat[^1]);
             // The optional field was used up by the long document number, so no optional data 1 is
             // reported.
-            camp2Body = "";
+            optionale1 = "";
         }
         else
         {
-            camp1Check = VerificaCifra(camp1Body, l1[14]);
+            cifraNumar = VerificaCifra(numarDocument, l1[14]);
         }
         var (nume, prenume) = Nume(l3);
         // The composite covers l1 positions 6–30, birth date + digit, expiry + digit and optional
         // data 2. It skips the sex and nationality, 25+7+7+11 = 50 characters.
         var compozita = l1.Substring(5, 25) + l2.Substring(0, 7) + l2.Substring(8, 7) + l2.Substring(18, 11);
         return new RezultatMrz(FormatMrz.TD1, l1[..2].TrimEnd('<'), l1.Substring(2, 3).TrimEnd('<'), nume, prenume,
-            new CampMrz(camp1Body.TrimEnd('<'), camp1Check), l2.Substring(15, 3).TrimEnd('<'),
+            new CampMrz(numarDocument.TrimEnd('<'), cifraNumar), l2.Substring(15, 3).TrimEnd('<'),
             new CampMrz(l2[..6], VerificaCifra(l2.AsSpan(0, 6), l2[6])), Sex(l2[7]),
-            new CampMrz(l2.Substring(8, 6), VerificaCifra(l2.AsSpan(8, 6), l2[14])), new CampMrz(camp2Body.TrimEnd('<')),
+            new CampMrz(l2.Substring(8, 6), VerificaCifra(l2.AsSpan(8, 6), l2[14])), new CampMrz(optionale1.TrimEnd('<')),
             l2.Substring(18, 11).TrimEnd('<'), VerificaCifra(compozita, l2[29]));
     }
 

@@ -49,17 +49,17 @@ public static class ExtragereValori
             foreach (var camp in e.Campuri)
             {
                 if (campuri.TryGetValue(camp, out var existent) && existent.Valoare is not null) continue;
-                var m = new List<string>(motive);
+                var motiveCamp = new List<string>(motive);
                 string? valoare = valori?.GetValueOrDefault(camp);
                 // Textul nu se desparte după șablon (sau data nu e o dată): valoarea rămâne necitită.
-                if (valori is null || esuate.Contains(camp)) m.Add("FORMAT_INVALID");
+                if (valori is null || esuate.Contains(camp)) motiveCamp.Add("FORMAT_INVALID");
                 AdresaCitita? adresa = null;
                 if (e.Adresa is { } asezare && valoare is not null)
                 {
                     adresa = ParserAdresa.Parseaza(valoare, asezare, nomenclator);
-                    m.AddRange(adresa.Motive);
+                    motiveCamp.AddRange(adresa.Motive);
                 }
-                campuri[camp] = new CampCitit(camp, valoare!, incredere, text, m.Distinct().ToList(), [], adresa);
+                campuri[camp] = new CampCitit(camp, valoare!, incredere, text, motiveCamp.Distinct().ToList(), [], adresa);
             }
         }
 

@@ -131,7 +131,7 @@ public sealed class CititorAct
                 || !variantaCandidat.Fete.ContainsKey(parti[2]))
                 continue;
             incercari.Add((c, tipCandidat, variantaCandidat, _atribuitor.Atribuie(tipCandidat, variantaCandidat, parti[2],
-                drept.Latime, drept.Inaltime, citite, p => harta.Fractie(p, 0.3f))));
+                drept.Latime, drept.Inaltime, citite, p => harta.Fractie(p, HartaText.PragSlab))));
         }
         // If no candidate maps to the catalog, the result is the same as an unrecognised document.
         if (incercari.Count == 0)

@@ -85,7 +85,7 @@ public sealed class RecunoastereCtc : IRecunoastereText
         return Task.FromResult<IReadOnlyList<IpotezaText>>(rezultate);
     }
 
-    /// <summary>Rândul la înălțimea de intrare, latime proporțională, min 4 px (F-A1-4).</summary>
+    /// <summary>Rândul la înălțimea de intrare, latime proporțională, min 4 px.</summary>
     private Raster Redimensioneaza(Raster linie)
     {
         // The width keeps the aspect ratio at the model height and never drops below 4 px, so a

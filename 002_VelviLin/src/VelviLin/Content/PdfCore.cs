@@ -3,16 +3,16 @@ namespace VelviLin.Content;
 /// <summary>Textele și cheile de resurse ale editorului PDF (panoul de proprietăți, ștampile, semnături).</summary>
 internal static class PdfCore
 {
-    public const string ProprietatiHx = " — proprietăți";
-    public const string ProprietatiInAnotariSelectionateRo = " adnotări selectate";
+    public const string SufixProprietati = " — proprietăți";
+    public const string SufixAdnotariSelectate = " adnotări selectate";
     public const string TextEditareForma = "Trageți de mânere pentru a modifica forma.";
     public const string TextSeAplicaTuturor = "Modificările se aplică tuturor adnotărilor selectate.";
-    public const string NuSelectateRo = "Nicio adnotare selectată";
-    public const string FontAnotarisRo = "Culoarea semnului";
-    public const string TextAnotarisRo = "Culoarea textului";
-    public const string CuloareAnotarisRo = "Culoare";
-    public const string FundalAnotarisRo = "Fundal";
-    public const string UmpleteAnotarisRo = "Umplere";
+    public const string TextNicioSelectie = "Nicio adnotare selectată";
+    public const string TextCuloareSemn = "Culoarea semnului";
+    public const string TextCuloareText = "Culoarea textului";
+    public const string TextCuloare = "Culoare";
+    public const string TextFundal = "Fundal";
+    public const string TextUmplere = "Umplere";
     public const string FormatMarime = "0.#";
     public const string TextFaraCuloare = "Fără culoare";
     public const string TextInchide = "Închide";

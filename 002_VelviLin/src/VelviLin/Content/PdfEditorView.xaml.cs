@@ -42,8 +42,8 @@ namespace VelviLin.Content
                     Aliniere = prima.Aliniere
                 };
                 antet = selectie.Count == 1
-                    ? Adnotare.Nume(prima.Tip) + PdfCore.ProprietatiHx
-                    : $"{selectie.Count}" + PdfCore.ProprietatiInAnotariSelectionateRo;
+                    ? Adnotare.Nume(prima.Tip) + PdfCore.SufixProprietati
+                    : $"{selectie.Count}" + PdfCore.SufixAdnotariSelectate;
                 // The "is A or B" pattern binds tighter than &&, so this reads as count == 1 &&
                 // (type is Sageata or Figura).
                 txtSfatAdnotare.Text = selectie.Count == 1 && prima.Tip is TipAdnotare.Sageata or TipAdnotare.Figura
@@ -53,7 +53,7 @@ namespace VelviLin.Content
             else if (vizualizator.Unealta == UneltaAdnotare.Plasare)
             {
                 tip = null;
-                antet = PdfCore.NuSelectateRo;
+                antet = PdfCore.TextNicioSelectie;
                 txtSfatAdnotare.Text = TextSfatUnealta(UneltaAdnotare.Plasare);
             }
             else
@@ -62,7 +62,7 @@ namespace VelviLin.Content
                 valori = StilCurent(_unealta);
                 // A tool with no annotation type gets the same "nothing selected" header as the
                 // placement tool.
-                antet = tip.HasValue ? $"{NumeUnealta(_unealta)}{PdfCore.ProprietatiHx}" : PdfCore.NuSelectateRo;
+                antet = tip.HasValue ? $"{NumeUnealta(_unealta)}{PdfCore.SufixProprietati}" : PdfCore.TextNicioSelectie;
                 txtSfatAdnotare.Text = TextSfatUnealta(_unealta);
             }
 
@@ -86,15 +86,15 @@ namespace VelviLin.Content
 
             txtEtichetaCuloare.Text = tip switch
             {
-                TipAdnotare.Marcaj or TipAdnotare.Semn => PdfCore.FontAnotarisRo,
-                TipAdnotare.CasetaText => PdfCore.TextAnotarisRo,
-                _ => PdfCore.CuloareAnotarisRo
+                TipAdnotare.Marcaj or TipAdnotare.Semn => PdfCore.TextCuloareSemn,
+                TipAdnotare.CasetaText => PdfCore.TextCuloareText,
+                _ => PdfCore.TextCuloare
             };
             txtEtichetaUmplere.Text = tip switch
             {
-                TipAdnotare.Acoperire => PdfCore.CuloareAnotarisRo,
-                TipAdnotare.CasetaText => PdfCore.FundalAnotarisRo,
-                _ => PdfCore.UmpleteAnotarisRo
+                TipAdnotare.Acoperire => PdfCore.TextCuloare,
+                TipAdnotare.CasetaText => PdfCore.TextFundal,
+                _ => PdfCore.TextUmplere
             };
 
             // With no selection and the placement tool, there is no style to show, so the controls

@@ -539,11 +539,11 @@ namespace VelviLin.Content
             _ => "Trageți pe pagină pentru a desena.",
         };
 
-        private static bool ManioaseazaCuloare(TipAdnotare tip) => tip is not (TipAdnotare.Imagine or TipAdnotare.Semnatura);
-        private static bool TareDeUmplere(TipAdnotare tip) => tip is TipAdnotare.Dreptunghi or TipAdnotare.Elipsa or TipAdnotare.Acoperire or TipAdnotare.CasetaText;
-        private static bool ContinePozaGrosime(TipAdnotare tip) => tip is TipAdnotare.Cerneala or TipAdnotare.Linie or TipAdnotare.Sageata or TipAdnotare.Dreptunghi or TipAdnotare.Elipsa or TipAdnotare.CasetaText;
-        private static bool PurtaOpacitate(TipAdnotare tip) => tip is not (TipAdnotare.Acoperire);
-        private static bool SuntTextDeBaza(TipAdnotare tip) => tip is TipAdnotare.CasetaText or TipAdnotare.Stampila;
+        private static bool AreCuloare(TipAdnotare tip) => tip is not (TipAdnotare.Imagine or TipAdnotare.Semnatura);
+        private static bool AreUmplere(TipAdnotare tip) => tip is TipAdnotare.Dreptunghi or TipAdnotare.Elipsa or TipAdnotare.Acoperire or TipAdnotare.CasetaText;
+        private static bool AreGrosime(TipAdnotare tip) => tip is TipAdnotare.Cerneala or TipAdnotare.Linie or TipAdnotare.Sageata or TipAdnotare.Dreptunghi or TipAdnotare.Elipsa or TipAdnotare.CasetaText;
+        private static bool AreOpacitate(TipAdnotare tip) => tip is not (TipAdnotare.Acoperire);
+        private static bool AreFont(TipAdnotare tip) => tip is TipAdnotare.CasetaText or TipAdnotare.Stampila;
 
         /// <summary>Taste ale modului Adnotare: Delete șterge selecția, săgețile o mută, Ctrl+V lipește o imagine.</summary>
         private bool ActiuneDinAdnotare(Key tasta, ModifierKeys taste)

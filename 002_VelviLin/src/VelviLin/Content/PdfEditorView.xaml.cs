@@ -69,17 +69,17 @@ namespace VelviLin.Content
             txtProprietatiPentru.Text = antet;
             // True only for a selection that mixes several annotation types; colour and opacity
             // then stay visible while the type-specific groups are hidden.
-            bool unaSelectata = selectie.Count > 0 && !tip.HasValue;
-            grupCuloare.Visibility = unaSelectata || (tip.HasValue && ManioaseazaCuloare(tip.Value))
+            bool tipuriAmestecate = selectie.Count > 0 && !tip.HasValue;
+            grupCuloare.Visibility = tipuriAmestecate || (tip.HasValue && AreCuloare(tip.Value))
                 ? Visibility.Visible : Visibility.Collapsed;
-            grupUmplere.Visibility = tip.HasValue && TareDeUmplere(tip.Value)
+            grupUmplere.Visibility = tip.HasValue && AreUmplere(tip.Value)
                 ? Visibility.Visible : Visibility.Collapsed;
             grupChenar.Visibility = tip == TipAdnotare.CasetaText ? Visibility.Visible : Visibility.Collapsed;
-            grupGrosime.Visibility = tip.HasValue && ContinePozaGrosime(tip.Value)
+            grupGrosime.Visibility = tip.HasValue && AreGrosime(tip.Value)
                 ? Visibility.Visible : Visibility.Collapsed;
-            grupOpacitate.Visibility = unaSelectata || (tip.HasValue && PurtaOpacitate(tip.Value))
+            grupOpacitate.Visibility = tipuriAmestecate || (tip.HasValue && AreOpacitate(tip.Value))
                 ? Visibility.Visible : Visibility.Collapsed;
-            grupFont.Visibility = tip.HasValue && SuntTextDeBaza(tip.Value)
+            grupFont.Visibility = tip.HasValue && AreFont(tip.Value)
                 ? Visibility.Visible : Visibility.Collapsed;
             cmbMarimeFont.Visibility = tip == TipAdnotare.CasetaText ? Visibility.Visible : Visibility.Collapsed;
             grupAliniere.Visibility = tip == TipAdnotare.CasetaText ? Visibility.Visible : Visibility.Collapsed;
@@ -146,11 +146,11 @@ namespace VelviLin.Content
             {
                 Stretch = Stretch.Fill
             };
-            DrawingGroup dosar = new();
-            dosar.Children.Add(new GeometryDrawing(Brushes.White, null,
+            DrawingGroup grup = new();
+            grup.Children.Add(new GeometryDrawing(Brushes.White, null,
                 new RectangleGeometry(new Rect(0, 0, 34, 18))));
-            dosar.Children.Add(semn.Drawing);
-            return new DrawingBrush(dosar) { Stretch = Stretch.Fill };
+            grup.Children.Add(semn.Drawing);
+            return new DrawingBrush(grup) { Stretch = Stretch.Fill };
         }
 
         /// <summary>Aplică o modificare de stil fie pe adnotația/le selectată(e),

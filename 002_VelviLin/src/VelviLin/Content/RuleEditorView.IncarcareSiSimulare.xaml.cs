@@ -80,7 +80,7 @@ namespace VelviLin.Content
                 _fara = true;
                 this.listaFisiere.SelectedItem = initial;
                 _fara = false;
-                OdleagaFisierActualDeVM(initial);
+                DeschideDocument(initial);
                 return;
             }
             PierdeFisierul();

@@ -111,7 +111,7 @@ namespace VelviLin.Content
                 return;
             }
 
-            OdleagaFisierActualDeVM(fv);
+            DeschideDocument(fv);
         }
 
         /// <summary>
@@ -138,7 +138,7 @@ namespace VelviLin.Content
         }
 
         /// <summary>Deschide fișierul de reguli al elementului ales.</summary>
-        private void OdleagaFisierActualDeVM(FisierReguliVM fv)
+        private void DeschideDocument(FisierReguliVM fv)
         {
             _fisierVM = fv;
             _eroareFisier = null;
@@ -461,7 +461,7 @@ namespace VelviLin.Content
                 return;
 
             SeteazaModificat(false);
-            OdleagaFisierActualDeVM(fv);
+            DeschideDocument(fv);
         }
 
         #endregion

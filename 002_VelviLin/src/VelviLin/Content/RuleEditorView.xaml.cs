@@ -243,7 +243,7 @@ namespace VelviLin.Content
             _fara = true;
             listaFisiere.SelectedItem = vm;
             _fara = false;
-            OdleagaFisierActualDeVM(vm);
+            DeschideDocument(vm);
         }
 
         private void Redenumeste(FisierReguliVM vm)
@@ -336,7 +336,7 @@ namespace VelviLin.Content
                     _fara = true;
                     listaFisiere.SelectedItem = urmator;
                     _fara = false;
-                    OdleagaFisierActualDeVM(urmator);
+                    DeschideDocument(urmator);
                     return;
                 }
                 PierdeFisierul();
@@ -468,7 +468,7 @@ namespace VelviLin.Content
                     _fara = true;
                     listaFisiere.SelectedItem = primul;
                     _fara = false;
-                    OdleagaFisierActualDeVM(primul);
+                    DeschideDocument(primul);
                     return;
                 }
                 PierdeFisierul();

@@ -575,7 +575,7 @@ namespace VelviLin.Content
             }
             this._fisier = rezultat;
             this._xmlEditat = false;
-            this.ConstruiesteArbore(false, MementoArborelui(this._selectat));
+            this.ConstruiesteArbore(false, TraseulNodului(this._selectat));
             this.TrateazaModificareaSursei();
             // The XML tab is re-rendered from the new tree so the text shows its normalized form
             // and the edited flag is reset.

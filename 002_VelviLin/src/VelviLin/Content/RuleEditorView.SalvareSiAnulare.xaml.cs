@@ -257,7 +257,7 @@ namespace VelviLin.Content
             if (fv.Loc == LocFisierReguli.Server)
             {
                 AdaugaBanda(Strings.EF(), Strings.asS(),
-                    (Strings.ass(), () => SeteazaActivInDenumiri(setCurent, true)));
+                    (Strings.ass(), () => SeteazaActivSet(setCurent, true)));
             }
             else if (fv.Loc == LocFisierReguli.Extern)
             {
@@ -270,7 +270,7 @@ namespace VelviLin.Content
             if (!setCurent.Activ)
             {
                 AdaugaBanda(Strings.EF(), Strings.ast(),
-                    (Strings.asU(), () => SeteazaActivInDenumiri(setCurent, true)));
+                    (Strings.asU(), () => SeteazaActivSet(setCurent, true)));
             }
 
             var copie = _fisier?.CopieDupa;
@@ -308,14 +308,14 @@ namespace VelviLin.Content
             // original.
             if (setCurent.Activ && original.Activ)
                 AdaugaBanda(Strings.DY(), Strings.asy() + copie + Strings.asZ(),
-                    (Strings.asz(), () => SeteazaActivInDenumiri(original, false)));
+                    (Strings.asz(), () => SeteazaActivSet(original, false)));
         }
 
         private RuleEngine.SetReguli? Original(string nume) =>
             _fisiere.Select(f => f.Set).FirstOrDefault(s => s is {Sursa: SursaSetReguli.Server} &&
                                                       string.Equals(s.Nume, nume, StringComparison.OrdinalIgnoreCase));
 
-        private void SeteazaActivInDenumiri(RuleEngine.SetReguli set, bool activ)
+        private void SeteazaActivSet(RuleEngine.SetReguli set, bool activ)
         {
             if (_folderSector is null)
                 return;
@@ -417,10 +417,10 @@ namespace VelviLin.Content
             // edits and not the last timer tick. Saving with errors still goes ahead if the user
             // says Yes.
             VerificaSiEvidentiaza();
-            var insemnari = _probleme.Count(p => p.Gravitate == GravitateProblema.Eroare);
-            if (insemnari > 0 &&
+            var erori = _probleme.Count(p => p.Gravitate == GravitateProblema.Eroare);
+            if (erori > 0 &&
                 MessageBox.Show(fereastra,
-                    Strings.aTE() + insemnari + Strings.V() + (insemnari == 1 ? Strings.aLI() : Strings.aSS()) + Strings.aTe(),
+                    Strings.aTE() + erori + Strings.V() + (erori == 1 ? Strings.aLI() : Strings.aSS()) + Strings.aTe(),
                     Strings.aRQ(), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 return false;
 
@@ -483,7 +483,7 @@ namespace VelviLin.Content
                 return;
 
             _cheieEditare = cheie;
-            _anulare.Add(new MementoRegula(_fisier.CatreText(), MementoArborelui(_selectat)));
+            _anulare.Add(new MementoRegula(_fisier.CatreText(), TraseulNodului(_selectat)));
             // The undo history is limited to PasiAnulare steps; the oldest is dropped first.
             if (_anulare.Count > PasiAnulare)
                 _anulare.RemoveAt(0);
@@ -503,14 +503,14 @@ namespace VelviLin.Content
 
         private void InterschimbaMementouri(
             List<MementoRegula> din,
-            List<MementoRegula> in_dreptul)
+            List<MementoRegula> catre)
         {
             if (din.Count == 0 || _fisier == null || !_modificabil)
                 return;
 
             // The current state is pushed onto the opposite stack before the popped one is
             // applied, so undo and redo can be repeated back and forth without losing a state.
-            in_dreptul.Add(new MementoRegula(_fisier.CatreText(), MementoArborelui(_selectat)));
+            catre.Add(new MementoRegula(_fisier.CatreText(), TraseulNodului(_selectat)));
             var memento = din[^1];
             din.RemoveAt(din.Count - 1);
 

@@ -129,7 +129,7 @@ namespace VelviLin.Content
         }
 
         /// <summary>Pozițiile nodului, de la rădăcină în jos, ca să poată fi regăsit într-un fișier refăcut.</summary>
-        private IReadOnlyList<int>? MementoArborelui(NodRegulaVM? vm)
+        private IReadOnlyList<int>? TraseulNodului(NodRegulaVM? vm)
         {
             if (vm == null) return null;
             var traseu = new List<int>();
@@ -256,14 +256,14 @@ namespace VelviLin.Content
         }
 
         /// <summary>Nodul trece în clipboard și iese din fișier, ca să fie lipit în altă parte.</summary>
-        private void FaCopiaNod()
+        private void Decupeaza()
         {
             Copiaza();
             Elimina();
         }
 
         /// <summary>Regulile din clipboard (XML) se inserează după nodul selectat.</summary>
-        private void Import()
+        private void Lipeste()
         {
             try
             {

@@ -56,9 +56,9 @@ namespace VelviLin.Content
                 if (_modificabil)
                 {
                     menu.Items.Add(Elem(rm.p.Traducere("rule_editor_context_menu_Fa_o_copia_nod", rm.p.EnglishProposal("Fă o copie a nodului...")), "Luați regula de aici și inserați-o necunosctă",
-                        FaCopiaNod));
+                        Decupeaza));
                     menu.Items.Add(Elem(rm.p.Traducere("rule_editor_context_menu_Importa_din_drag_drop", rm.p.EnglishProposal("Importă din drag-and-drop")), "rule_editor_context_menu_Importa_din_drag_drop_sunt_xml",
-                        Import));
+                        Lipeste));
                     menu.Items.Add(new Separator());
 
                     menu.Items.Add(Elem(rm.p.Traducere("rule_editor_context_menu_Urca", rm.p.EnglishProposal("Urcă")), rm.p.Traducere("rule_editor_context_menu_Urca_cu_1", rm.p.EnglishProposal("Ridica cu 1")), MutaSus));

@@ -34,7 +34,7 @@ public partial class RuleEditorView
         yield return meniuSabloane;
 
         yield return new Separator();
-        yield return Elem(baa.cal.Bha(), baa.cal.aRx(), new Action(Lipeste));
+        yield return Elem(baa.cal.Bha(), baa.cal.aRx(), Lipeste);
     }
 
     #endregion

@@ -355,12 +355,12 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         }
         cmbColectie.ItemsSource = optiuni;
         cmbColectie.SelectedItem = curenta;
-        ContextRegula eu = vm.ContextInterior;
+        ContextRegula interior = vm.ContextInterior;
         // When the collection's element type cannot be resolved, the element type is null or
         // object, and inner rules cannot be described.
-        txtColectie.Text = eu.TipElement == null || eu.TipElement == typeof(object)
+        txtColectie.Text = interior.TipElement == null || interior.TipElement == typeof(object)
             ? "Colecția nu a fost recunoscută — regulile ei interioare nu pot fi afișate în detaliu."
-            : $"{CatalogReguli.DescriereColectie(vm.Nod.Colectie, vm.Context)} — pentru fiecare {CatalogReguli.Articulat(eu.TipElement)}.";
+            : $"{CatalogReguli.DescriereColectie(vm.Nod.Colectie, vm.Context)} — pentru fiecare {CatalogReguli.Articulat(interior.TipElement)}.";
     }
 
     private void OnColectieChanged(object sender, SelectionChangedEventArgs e)
@@ -540,9 +540,9 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
             ? "— mesajul este gol, nu va apărea nimic —"
             : DescriereRegula.Mesaj(_selectat.Nod.Text, _selectat.Context);
         txtPrevizualizareMesaj.Text = "În rezultat, regula va scrie: " + mesajul;
-        string culoare = DescriereRegula.Gravitate(_selectat.Nod.Severitate);
+        string gravitate = DescriereRegula.Gravitate(_selectat.Nod.Severitate);
         txtPrevizualizareMesaj.SetResourceReference(TextBlock.ForegroundProperty,
-            culoare == "eroare" ? "MaterieTopograficaBrush" : culoare == "avertisment" ? "RuleTestGold50Brush" : "TextColorBrush");
+            gravitate == "eroare" ? "MaterieTopograficaBrush" : gravitate == "avertisment" ? "RuleTestGold50Brush" : "TextColorBrush");
     }
 
     private void OnMesajChanged(object sender, TextChangedEventArgs e)
@@ -697,10 +697,10 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         MementoPentruSchimbarea(null);
         // The selected node is replaced in its parent list by every parsed node, in the same
         // position, so one fragment can expand into several sibling rules.
-        List<NodRegula> osii = GasesteSeturiFrate(_selectat);
-        int index = osii.IndexOf(_selectat.Nod);
-        osii.RemoveAt(index);
-        osii.InsertRange(index, noduri);
+        List<NodRegula> frati = GasesteSeturiFrate(_selectat);
+        int index = frati.IndexOf(_selectat.Nod);
+        frati.RemoveAt(index);
+        frati.InsertRange(index, noduri);
         _xmlRegulaEditat = false;
         // The list is rebuilt and the first inserted node is selected.
         ConstruiesteArbore(false, null, noduri[0]);

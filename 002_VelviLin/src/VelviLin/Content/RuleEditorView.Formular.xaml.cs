@@ -565,13 +565,12 @@ Fișierul nu poate fi salvat — citește-l separat de export (XML) sau de Setă
         }
         // Locația selectată e o cale seacă ({Inaltime}); în mesaj ea e ${Inaltime}.
         string aleasa = selInsereazaCamp.CaleUltimaAlegere.Trim();
-        string intermediar = aleasa.StartsWith("$", StringComparison.OrdinalIgnoreCase)
-                             || aleasa.StartsWith("#", StringComparison.OrdinalIgnoreCase)
+        string camp = aleasa.StartsWith("$", StringComparison.OrdinalIgnoreCase)
+                      || aleasa.StartsWith("#", StringComparison.OrdinalIgnoreCase)
             ? aleasa
             : aleasa.StartsWith("_ctx.", StringComparison.OrdinalIgnoreCase)
                 ? "$" + aleasa[5..]
                 : "$" + aleasa;
-        string camp = intermediar;
         int index = txtMesaj.CaretIndex;
         string text = txtMesaj.Text ?? string.Empty;
         // A space is added only where the field would otherwise touch text, so inserting at the

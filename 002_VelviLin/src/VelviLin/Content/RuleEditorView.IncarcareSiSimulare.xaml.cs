@@ -151,17 +151,17 @@ namespace VelviLin.Content
             {
                 return;
             }
-            MessageBoxResult msrt = System.Windows.MessageBox.Show(owner: this._fereastra, messageBoxText: "Modificările din „"+this._fisierVM?.Nume+"” nu au fost salvate și se vor pierde.\n\nSalvezi acum?", caption: baa.cal.aRQ(), button: MessageBoxButton.YesNoCancel, icon: MessageBoxImage.Question);
+            MessageBoxResult raspuns = System.Windows.MessageBox.Show(owner: this._fereastra, messageBoxText: "Modificările din „"+this._fisierVM?.Nume+"” nu au fost salvate și se vor pierde.\n\nSalvezi acum?", caption: baa.cal.aRQ(), button: MessageBoxButton.YesNoCancel, icon: MessageBoxImage.Question);
             // Closing is cancelled both on Cancel and when the user chose Yes but the save failed,
             // so a failed save never loses the edits.
-            if (msrt==MessageBoxResult.Cancel||(msrt==MessageBoxResult.Yes && SalveazaFisierul() == false))
+            if (raspuns==MessageBoxResult.Cancel||(raspuns==MessageBoxResult.Yes && SalveazaFisierul() == false))
             {
                 e.Cancel = true;
                 return;
             }
             // Choosing No clears the changed state so the unload handler does not ask a second
             // time.
-            if (msrt == MessageBoxResult.No)
+            if (raspuns == MessageBoxResult.No)
             {
                 this.SeteazaModificat(false);
             }
@@ -186,8 +186,8 @@ namespace VelviLin.Content
             // same file is found again after the list is rebuilt even though every view model is
             // new.
             string cheie = cheieAleasa ?? CheieFisier(this._fisierVM);
-            System.Collections.Generic.List<RuleEngine.SetReguli> materCu = RuleEngine.SeturiReguli.Listeaza(_folderSector, RuleEngine.RuleDocsStore.Instance.ruleDocs, true);
-            System.Collections.Generic.List<RuleEngine.SetReguli> plan = RuleEngine.SeturiReguli.Plan(materCu);
+            System.Collections.Generic.List<RuleEngine.SetReguli> toate = RuleEngine.SeturiReguli.Listeaza(_folderSector, RuleEngine.RuleDocsStore.Instance.ruleDocs, true);
+            System.Collections.Generic.List<RuleEngine.SetReguli> plan = RuleEngine.SeturiReguli.Plan(toate);
             // While _fara is true, selection and text change handlers skip their work, so clearing
             // and refilling the list does not count as the user picking a file or editing it.
             this._fara = true;
@@ -195,9 +195,9 @@ namespace VelviLin.Content
             {
                 this._fisiere.Clear();
                 FisierReguliVM vm;
-                foreach (RuleEngine.SetReguli seto in materCu)
+                foreach (RuleEngine.SetReguli set in toate)
                 {
-                    vm = this.CreeazaFisierVM(seto, materCu, plan);
+                    vm = this.CreeazaFisierVM(set, toate, plan);
                     this._fisiere.Add(item: vm);
                 }
 
@@ -223,16 +223,16 @@ namespace VelviLin.Content
 
                 // The run order is shown 1-based: the first set in the plan appears as "1.", the
                 // third as "3.".
-                this.lstOrdine.ItemsSource = ((plan.Count != 0) ? plan.Select((seto, i) => "  " + (i + 1) + ". " + seto.Nume).ToList() : new List<string> { baa.cal.asa() });
-                FisierReguliVM fisierReguliVM1 = this._fisiere.FirstOrDefault(fisier => CheieFisier(fisier) == cheie);
+                this.lstOrdine.ItemsSource = ((plan.Count != 0) ? plan.Select((set, i) => "  " + (i + 1) + ". " + set.Nume).ToList() : new List<string> { baa.cal.asa() });
+                FisierReguliVM gasit = this._fisiere.FirstOrDefault(fisier => CheieFisier(fisier) == cheie);
 
-                this.listaFisiere.SelectedItem = fisierReguliVM1;
+                this.listaFisiere.SelectedItem = gasit;
                 // Only when the reloaded entry is the file already open does the view model get
                 // replaced; the new instance inherits the unsaved flag so the list still marks it
                 // as changed.
-                if (fisierReguliVM1 != null && this._fisierVM != null && CheieFisier(this._fisierVM) == cheie)
+                if (gasit != null && this._fisierVM != null && CheieFisier(this._fisierVM) == cheie)
                 {
-                    FisierReguliVM _nou=fisierReguliVM1;
+                    FisierReguliVM _nou=gasit;
                     this._fisierVM = _nou;
                     _nou.Modificat = this._modificat;
                 }
@@ -358,8 +358,8 @@ namespace VelviLin.Content
                 bool inclus = false;
                 // In whole-plan mode every set runs in plan order, and the set open in the editor
                 // is replaced by its current in-memory content so unsaved edits are tested.
-                System.Collections.Generic.List<SetReguli> forReguli = RuleEngine.SeturiReguli.Plan(RuleEngine.SeturiReguli.Listeaza(this._folderSector, RuleEngine.RuleDocsStore.Instance.ruleDocs, false));
-                foreach (SetReguli current in forReguli)
+                System.Collections.Generic.List<SetReguli> plan = RuleEngine.SeturiReguli.Plan(RuleEngine.SeturiReguli.Listeaza(this._folderSector, RuleEngine.RuleDocsStore.Instance.ruleDocs, false));
+                foreach (SetReguli current in plan)
                 {
                     if (this.EsteDocument(current))
                     {

@@ -132,9 +132,7 @@ namespace VelviLin.Content
             // are never prompted for.
             if (this._modificat&&this._modificabil)
             {
-                Window cur;
-                cur=System.Windows.Application.Current.MainWindow;
-                if (System.Windows.MessageBox.Show(owner: cur, messageBoxText: "Modificările din „"+this._fisierVM?.Nume+"” nu au fost salvate și se vor pierde.\n\nSalvezi acum?", caption: baa.cal.aRQ(), button: MessageBoxButton.YesNo, icon: MessageBoxImage.Question)==MessageBoxResult.Yes)
+                if (System.Windows.MessageBox.Show(owner: System.Windows.Application.Current.MainWindow, messageBoxText: "Modificările din „"+this._fisierVM?.Nume+"” nu au fost salvate și se vor pierde.\n\nSalvezi acum?", caption: baa.cal.aRQ(), button: MessageBoxButton.YesNo, icon: MessageBoxImage.Question)==MessageBoxResult.Yes)
                 {
                     this.SalveazaFisierul();
                 }
@@ -217,8 +215,7 @@ namespace VelviLin.Content
                                 baa.cal.asA())
                         }
                     };
-                    FisierReguliVM item = fisierReguliVM;
-                    this._fisiere.Add(item: item);
+                    this._fisiere.Add(item: fisierReguliVM);
                 }
 
                 // The run order is shown 1-based: the first set in the plan appears as "1.", the
@@ -232,9 +229,8 @@ namespace VelviLin.Content
                 // as changed.
                 if (gasit != null && this._fisierVM != null && CheieFisier(this._fisierVM) == cheie)
                 {
-                    FisierReguliVM _nou=gasit;
-                    this._fisierVM = _nou;
-                    _nou.Modificat = this._modificat;
+                    this._fisierVM = gasit;
+                    gasit.Modificat = this._modificat;
                 }
             }
             finally
@@ -471,18 +467,16 @@ namespace VelviLin.Content
             }
             else
             {
-                string continut;
                 // With no parsed file, the raw disk text is shown only when the file can be
                 // repaired from XML, so the user can edit broken content.
                 if (this.PoateReparaXml && System.IO.File.Exists(this._fisierVM.Cale))
                 {
-                    continut = RuleEditorView.CitesteTextBrut(this._fisierVM.Cale);
+                    text = RuleEditorView.CitesteTextBrut(this._fisierVM.Cale);
                 }
                 else
                 {
-                    continut = "";
+                    text = "";
                 }
-                text = continut;
             }
             this._fara = true;
             this.txtXml.Text = text;
@@ -561,16 +555,14 @@ namespace VelviLin.Content
             {
                 this._eroareFisier = null;
                 this._modificabil = true;
-                DateTime? nullable;
                 if (!System.IO.File.Exists(this._fisierVM.Cale))
                 {
-                    nullable = null;
+                    this._dataPeDisc = null;
                 }
                 else
                 {
-                    nullable = new DateTime?(System.IO.File.GetLastWriteTimeUtc(this._fisierVM.Cale));
+                    this._dataPeDisc = System.IO.File.GetLastWriteTimeUtc(this._fisierVM.Cale);
                 }
-                this._dataPeDisc = nullable;
                 this.ConstruiesteBenzi();
             }
             this._fisier = rezultat;

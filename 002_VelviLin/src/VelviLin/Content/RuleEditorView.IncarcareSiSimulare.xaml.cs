@@ -115,7 +115,7 @@ namespace VelviLin.Content
         private void RuleEditorView_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
             this._fereastra = System.Windows.Window.GetWindow(this);
-            if ((object)this._fereastra != null)
+            if (this._fereastra != null)
             {
                 this._fereastra.Closing+=Fereastra_Closing;
             }
@@ -123,7 +123,7 @@ namespace VelviLin.Content
 
         private void RuleEditorView_Unloaded(object sender, System.Windows.RoutedEventArgs e)
         {
-            if ((object)this._fereastra!=null)
+            if (this._fereastra!=null)
             {
                 this._fereastra.Closing-=Fereastra_Closing;
             }

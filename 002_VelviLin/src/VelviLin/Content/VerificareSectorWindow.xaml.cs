@@ -251,8 +251,8 @@ public partial class VerificareSectorWindow : MetroWindow
             + (faraIe > 0 ? $"  {faraIe} identificatori în grupul-pereche." : "");
 
         int verificate = _cgxml.Count(c => c.Vazut);
-        int cumMentiune = _cgxml.Count(c => c.AreMentiune);
-        txtProgres.Text = $"{verificate} / {_cgxml.Count} CF-uri parcurse · {cumMentiune} cu mențiuni salvate.";
+        int cuMentiune = _cgxml.Count(c => c.AreMentiune);
+        txtProgres.Text = $"{verificate} / {_cgxml.Count} CF-uri parcurse · {cuMentiune} cu mențiuni salvate.";
         if (_pdf.Necorelate.Count > 0)
             txtProgres.Text += $" · {_pdf.Necorelate.Count} identificator(i) PDF fără CF-ul corespunzător.";
     }
@@ -312,16 +312,16 @@ public partial class VerificareSectorWindow : MetroWindow
         }
 
         if (selectatInLista is GrupCgxmlVM grupAles) AlegeGrup(grupAles);
-        else AlegeSectorVM(selectatInLista as CgxmlVerificatVM);
+        else AlegeCgxml(selectatInLista as CgxmlVerificatVM);
     }
 
-    private void AlegeSectorVM(CgxmlVerificatVM? cgxml)
+    private void AlegeCgxml(CgxmlVerificatVM? cgxml)
     {
         // For a single CF, the list item and the CF on screen are the same object.
         _alesLista = cgxml;
         _ales = cgxml;
         ActualizeazaPanouri();
-        DeseazaEditorii(cgxml);
+        AfiseazaEditorii(cgxml);
     }
 
     /// <summary>
@@ -345,7 +345,7 @@ public partial class VerificareSectorWindow : MetroWindow
         // template.
         foreach (var m in _grup.Membri) m.Ales = ReferenceEquals(m, membru);
         _ales = membru.Cgxml;
-        DeseazaEditorii(membru.Cgxml);
+        AfiseazaEditorii(membru.Cgxml);
     }
 
     private void MembruClic(object sender, MouseButtonEventArgs e)
@@ -357,7 +357,7 @@ public partial class VerificareSectorWindow : MetroWindow
         AlegeMembru(m);
     }
 
-    private void DeseazaEditorii(CgxmlVerificatVM? cgxml)
+    private void AfiseazaEditorii(CgxmlVerificatVM? cgxml)
     {
         AfiseazaPdf(cgxml);
         // Clearing _dxfPentru here makes the DXF load again for the new CF the next time the DXF
@@ -494,12 +494,12 @@ public partial class VerificareSectorWindow : MetroWindow
         // and a stale result is filtered out by the load itself.
         if (dxf && _ales is not null && !ReferenceEquals(_dxfPentru, _ales)) _ = AfiseazaDxfAsync(_ales);
 
-        var cale = _ales is null ? null : dxf ? CaleDxfFereastra(_ales) : _ales.CalePdf;
+        var cale = _ales is null ? null : dxf ? CaleDxf(_ales) : _ales.CalePdf;
         txtFisierDreapta.Text = cale is null ? "" : Path.GetFileName(cale);
         txtFisierDreapta.ToolTip = cale;
     }
 
-    private static string? CaleDxfFereastra(CgxmlVerificatVM cgxml)
+    private static string? CaleDxf(CgxmlVerificatVM cgxml)
     {
         if (!string.IsNullOrWhiteSpace(cgxml.Doc.CGDxfPath)) return cgxml.Doc.CGDxfPath;
         return null;
@@ -510,7 +510,7 @@ public partial class VerificareSectorWindow : MetroWindow
         // This is set before the await, so switching the radio buttons again during the load does
         // not start a second load of the same CF.
         _dxfPentru = cgxml;
-        string? cale = CaleDxfFereastra(cgxml);
+        string? cale = CaleDxf(cgxml);
         if (cale is null || !File.Exists(cale))
         {
             txtFaraDxf.Text = cale is null

@@ -360,8 +360,7 @@ public sealed class CitireActeAdaptor
         // match at any stage gives null.
         var dupaCod = _n.TipuriAct.Keys.Where(k => Normalizare(k) == Normalizare(forma)).ToList() is [var c] ? c : null;
         if (dupaCod is not null) return dupaCod;
-        var dupaText = _n.TipuriAct.Where(p => Normalizare(p.Value) == Normalizare(forma)).Select(p => p.Key).ToList() is [var t] ? t : null;
-        return dupaText;
+        return _n.TipuriAct.Where(p => Normalizare(p.Value) == Normalizare(forma)).Select(p => p.Key).ToList() is [var t] ? t : null;
     }
 
     /// <summary>Mapează forma citită a tipului de arteră la cheia nomenclatorului. Forma necunoscută → null.</summary>

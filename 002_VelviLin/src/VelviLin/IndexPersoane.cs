@@ -36,10 +36,9 @@ namespace VelviLin
             if (persoane == null)
                 return;
 
-            foreach (var (cheia, p) in persoane)
+            foreach (var (cnp, p) in persoane)
             {
-                string cnp = cheia;
-                string nume = NumeComplet(p, cheia);
+                string nume = NumeComplet(p, cnp);
 
                 // If a key appears twice, the dictionary keeps the last name while the list keeps
                 // every entry.

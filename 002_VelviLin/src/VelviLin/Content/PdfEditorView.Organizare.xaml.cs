@@ -379,9 +379,8 @@ namespace VelviLin.Content
             menuItem.Header = text;
             menuItem.IsEnabled = activ;
             menuItem.InputGestureText = tasta ?? Texte.TastaImplicita();
-            MenuItem menuItem2 = menuItem;
-            menuItem2.Click += (s, e) => actiune();
-            return menuItem2;
+            menuItem.Click += (s, e) => actiune();
+            return menuItem;
         }
         private ContextMenu CreeazaMeniuContextPagina(PdfPageItem pagina)
         {
@@ -407,15 +406,14 @@ namespace VelviLin.Content
             contextMenu.Items.Add(new Separator());
             MenuItem menuItem = new MenuItem();
             menuItem.Header = Texte.EtichetaInserare();
-            MenuItem menuItem2 = menuItem;
             // Captured once when the menu is built, so the insert position is one past the clicked
             // page as it stood then.
             int index = _vm.Pages.IndexOf(pagina) + 1;
             foreach (MenuItem item in ElementeMeniuInserare(() => index))
             {
-                menuItem2.Items.Add(item);
+                menuItem.Items.Add(item);
             }
-            contextMenu.Items.Add(menuItem2);
+            contextMenu.Items.Add(menuItem);
             // Split after page is offered for every page except the last.
             contextMenu.Items.Add(CreeazaElementMeniu(pagina.SplitDupa ? Texte.EtichetaEliminaSplit() : Texte.EtichetaAdaugaSplit(), () => ComutaSplitDupa(pagina), _vm.Pages.IndexOf(pagina) < _vm.Pages.Count - 1));
             return contextMenu;

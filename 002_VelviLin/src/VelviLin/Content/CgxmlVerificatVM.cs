@@ -76,10 +76,10 @@ namespace VelviLin.Content
                 if (_mentiune == nou) return;
                 // AreMentiune is read before the field changes, so the dependent properties are
                 // notified only when the state changes between empty and non-empty.
-                var arePrena = AreMentiune;
+                var aveaMentiune = AreMentiune;
                 _mentiune = nou;
                 Notifica(nameof(Mentiune));
-                if (arePrena != AreMentiune)
+                if (aveaMentiune != AreMentiune)
                 { Notifica(nameof(AreMentiune)); Notifica(nameof(StareText)); Notifica(nameof(AreStare)); }
                 // Schimbat is raised after the property notifications, once on every real change.
                 Schimbat?.Invoke();

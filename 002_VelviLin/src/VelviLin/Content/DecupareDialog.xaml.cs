@@ -36,13 +36,13 @@ public partial class DecupareDialog : MetroWindow
         _marimePuncte = marimePuncte;
 
         // previzualizarea se dimensionează pe raportul real al paginii
-        double poza = marimePuncte.Width > 0 ? marimePuncte.Height / marimePuncte.Width : 1.414;
+        double raport = marimePuncte.Width > 0 ? marimePuncte.Height / marimePuncte.Width : 1.414;
         double h = InaltimeMaxima;
-        double w = h / poza;
+        double w = h / raport;
         // The preview is at most 460 high and 340 wide, and keeps the page's proportions. An A4
         // portrait page (ratio 1.414) gives 325 × 460. A landscape page (ratio 0.707) would be 650
         // wide, so it is capped at 340 × 240.
-        if (w > 340) { w = 340; h = w * poza; }
+        if (w > 340) { w = 340; h = w * raport; }
         previzualizare.Width = w;
         previzualizare.Height = h;
 
@@ -70,7 +70,7 @@ public partial class DecupareDialog : MetroWindow
         DeseneazaZona();
         if (!scrieCifrele) return;
 
-        // Setting the four boxes fires Alt_Modificata for each one. The flag stops those events
+        // Setting the four boxes fires Margine_Modificata for each one. The flag stops those events
         // from re-parsing half-updated values back into the zone.
         _scriuCifrele = true;
         txtSus.Text = Mm(d.Top * _marimePuncte.Height);
@@ -102,7 +102,7 @@ public partial class DecupareDialog : MetroWindow
     }
 
     // ajustare precisă: modifici o valoare, se mută marginea corespunzătoare
-    private void Alt_Modificata(object sender, System.Windows.Controls.TextChangedEventArgs e)
+    private void Margine_Modificata(object sender, System.Windows.Controls.TextChangedEventArgs e)
     {
         // TextChanged can fire while InitializeComponent is still running, before txtDreapta (the
         // last box) is assigned. A zero page width would also divide by zero below.

@@ -386,7 +386,7 @@ public partial class VectorizareRasterDialog : Window
         return sb.ToString();
     }
 
-    private void Adaugă(object sender, RoutedEventArgs e)
+    private void Adauga(object sender, RoutedEventArgs e)
     {
         // The owner reads DeAdaugat and Rezultat after the dialog closes. Setting DialogResult
         // already closes a modal dialog.

@@ -211,7 +211,7 @@ namespace VelviLin.Content
             }
 
             MessageManager.SendStatus(rm.p.Traducere("rule_editor_status_creat", rm.p.EnglishProposal("Fișier de reguli creat: ")) + Path.GetFileName(cale), Brushes.LimeGreen);
-            ReîncarcaSiSelecteazaReguli(LocFisierReguli.Sector, cale);
+            ReincarcaSiSelecteazaReguli(LocFisierReguli.Sector, cale);
         }
 
         private bool EsteDocument(RuleEngine.SetReguli set)
@@ -223,7 +223,7 @@ namespace VelviLin.Content
                    string.Equals(doc.Cale ?? doc.Nume, set.Cale ?? set.Nume, StringComparison.OrdinalIgnoreCase);
         }
 
-        private void ReîncarcaSiSelecteazaReguli(LocFisierReguli loc, string cale)
+        private void ReincarcaSiSelecteazaReguli(LocFisierReguli loc, string cale)
         {
             // List entries are matched on "Loc#path" upper-cased, so a path that differs only in
             // letter case still finds its entry. Sector#C:\r\a.xml and SECTOR#C:\R\A.XML give the
@@ -392,7 +392,7 @@ namespace VelviLin.Content
             }
 
             MessageManager.SendStatus(rm.p.Traducere("rule_editor_status_importat", rm.p.EnglishProposal("Fișier importat: ")) + Path.GetFileName(cale), Brushes.LimeGreen);
-            ReîncarcaSiSelecteazaReguli(LocFisierReguli.Sector, cale);
+            ReincarcaSiSelecteazaReguli(LocFisierReguli.Sector, cale);
         }
 
         private void ExportaFisier(FisierReguliVM vm)
@@ -435,14 +435,14 @@ namespace VelviLin.Content
                 string.Equals(Path.GetDirectoryName(cale), Path.GetFullPath(_folderSector), StringComparison.OrdinalIgnoreCase) &&
                 cale.EndsWith(SeturiReguli.Extensie, StringComparison.OrdinalIgnoreCase))
             {
-                ReîncarcaSiSelecteazaReguli(LocFisierReguli.Sector, cale);
+                ReincarcaSiSelecteazaReguli(LocFisierReguli.Sector, cale);
                 return;
             }
 
             // External paths are kept once each, ignoring case.
             if (!_externe.Contains(cale, StringComparer.OrdinalIgnoreCase))
                 _externe.Add(cale);
-            ReîncarcaSiSelecteazaReguli(LocFisierReguli.Extern, cale);
+            ReincarcaSiSelecteazaReguli(LocFisierReguli.Extern, cale);
         }
 
         private void ScoateDinLista(FisierReguliVM vm)

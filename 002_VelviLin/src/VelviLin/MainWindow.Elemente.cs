@@ -126,7 +126,7 @@ namespace VelviLin
             else if (tabDxf.IsChecked == true) mainContent.Content = GazdaDxf;
             else if (tabPdf.IsChecked == true) mainContent.Content = GazdaPdf;
             else if (tabSetEvidenta.IsChecked == true) OpenOcrProcessor(tabSetEvidenta, new RoutedEventArgs());
-            else if (tabVerificarea.IsChecked == true) btn_ruleEditor(tabVerificarea, new RoutedEventArgs());
+            else if (tabVerificarea.IsChecked == true) OpenRuleEditor(tabVerificarea, new RoutedEventArgs());
         }
 
         /// <summary>Paginile stau ascunse în fereastră până la prima afișare; apoi trec în conținutul principal.</summary>

@@ -26,12 +26,12 @@ namespace VelviLin
         [DllImport("user32.dll")]
         private static extern uint GetClipboardSequenceNumber();
 
-        private void SettingsButton_Click(object sender, RoutedEventArgs e)
+        private void OpenPdfEditor(object sender, RoutedEventArgs e)
         {
             mainContent.Content = new PdfEditorView();
         }
 
-        private void btn_ruleEditor(object sender, RoutedEventArgs e)
+        private void OpenRuleEditor(object sender, RoutedEventArgs e)
         {
             mainContent.Content = new RuleEditorView();
         }

@@ -169,7 +169,7 @@ namespace VelviLin
         private FileTreeItem GetContextMenuTargetFolder() => GetCommonFolder(GetSelectedOrCurrent());
 
         /// <summary>Editoarele deschise pe căile mutate trec pe căile noi.</summary>
-        private void NotifyDonationPathsMoved(IEnumerable<(string Old, string New)> mutate)
+        private void NotifyEditorPathsMoved(IEnumerable<(string Old, string New)> mutate)
         {
             foreach (var (vechi, nou) in mutate)
             {
@@ -180,7 +180,7 @@ namespace VelviLin
         }
 
         /// <summary>Editoarele rămase pe fișiere care nu mai există sub <paramref name="cale"/> se închid.</summary>
-        private void RedirectGhostsUnder(string cale)
+        private void CloseEditorsUnder(string cale)
         {
             _gazdaPdf?.FisiereSterse([cale]);
             _gazdaDxf?.FisiereSterse([cale]);

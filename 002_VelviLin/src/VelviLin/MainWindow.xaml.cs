@@ -221,12 +221,12 @@ namespace VelviLin
                 }
             }
             if (moved.Count > 0)
-                NotifyDonationPathsMoved(moved);
+                NotifyEditorPathsMoved(moved);
             // Ghost redirection runs for every accepted source, including failed ones, after the
             // tree has already been updated.
             if (isMove)
                 foreach (string from in acceptedPaths)
-                    RedirectGhostsUnder(from);
+                    CloseEditorsUnder(from);
 
             FixupTreeStructure(downloadItem);
 
@@ -320,7 +320,7 @@ namespace VelviLin
                     foreach (string path in removed)
                         RefreshParentFolder(path);
                 foreach (string path in paths)
-                    RedirectGhostsUnder(path);
+                    CloseEditorsUnder(path);
 
                 // The chosen node is used only if something was really removed and it survived the
                 // deletion.
@@ -539,7 +539,7 @@ namespace VelviLin
             {
                 item.SchimbaCalea(newPath);
                 FixupTreeStructure(item.Parent ?? _treeRoot);
-                NotifyDonationPathsMoved([(sourcePath, newPath)]);
+                NotifyEditorPathsMoved([(sourcePath, newPath)]);
             }
 
             // CancelRename also runs on success, to restore the display text from the now-updated
@@ -674,7 +674,7 @@ namespace VelviLin
 
                     var firstParent = GetCommonFolder(items);
                     FixupTreeStructure(firstParent ?? _treeRoot);
-                    NotifyDonationPathsMoved(results);
+                    NotifyEditorPathsMoved(results);
                     ReplaceSelection(renamedItems.Select(r => r.Item).OfType<FileTreeItem>().Where(IsItemInsideRoot).ToList());
                 }
             }

@@ -115,7 +115,7 @@ public partial class MainWindow
         // Geometry warnings are both logged as separate messages and placed at the top of every
         // dialog shown afterwards.
         string mesajZona = AvertizariGeometrii(procesare.Zona, nume);
-        foreach (string aviz in Advertizari(procesare.Zona))
+        foreach (string aviz in Avertizari(procesare.Zona))
             MessageManager.SendMessage(cal.aZL() + aviz, Brushes.Orange);
 
         if (rezultate.Count == 0)
@@ -168,7 +168,7 @@ public partial class MainWindow
         // The icon becomes a warning whenever geometry warnings exist, so the user sees them
         // before agreeing; anything but Yes leaves all parcels unchanged.
         if (MessageBox.Show(this, text.ToString(), cal.aZl(), MessageBoxButton.YesNo,
-                Advertizari(procesare.Zona).Any() ? MessageBoxImage.Warning : MessageBoxImage.Question) != MessageBoxResult.Yes)
+                Avertizari(procesare.Zona).Any() ? MessageBoxImage.Warning : MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
 
         List<CGXmlDoc.SchimbareIntravilan> rez;
@@ -219,7 +219,7 @@ public partial class MainWindow
     /// <summary>
     /// Mesaje suplimentare pentru potentiale probleme in geometria create de zona intravilan generata automat.
     /// </summary>
-    private static IEnumerable<string> Advertizari(ZonaIntravilan zona)
+    private static IEnumerable<string> Avertizari(ZonaIntravilan zona)
     {
         if (zona.CapeteLibere.Count > 0)
         {
@@ -311,7 +311,7 @@ public partial class MainWindow
     /// <summary>Avertismentele de geometrie ale zonei, sub numele fișierului; gol dacă nu sunt.</summary>
     private static string AvertizariGeometrii(ZonaIntravilan zona, string nume)
     {
-        var avertizari = Advertizari(zona).ToList();
+        var avertizari = Avertizari(zona).ToList();
         return avertizari.Count == 0 ? cal.v() : nume + ":" + Environment.NewLine + string.Join(Environment.NewLine, avertizari);
     }
 

@@ -152,7 +152,7 @@ public partial class DecupareDialog : MetroWindow
         strat.Children.Add(cadru);
     }
 
-    private Point FractiePCte(MouseEventArgs e)
+    private Point PunctFractie(MouseEventArgs e)
     {
         Point p = e.GetPosition(previzualizare);
         // Clamping matters because mouse capture keeps reporting positions outside the preview
@@ -164,7 +164,7 @@ public partial class DecupareDialog : MetroWindow
 
     private void Previzualizare_MouseDown(object sender, MouseButtonEventArgs e)
     {
-        _start = FractiePCte(e);
+        _start = PunctFractie(e);
         // Capture makes MouseUp arrive even when the button is released outside the preview.
         previzualizare.CaptureMouse();
     }
@@ -172,7 +172,7 @@ public partial class DecupareDialog : MetroWindow
     private void Previzualizare_MouseMove(object sender, MouseEventArgs e)
     {
         if (_start is not { } s || e.LeftButton != MouseButtonState.Pressed) return;
-        var r = new Rect(s, FractiePCte(e));
+        var r = new Rect(s, PunctFractie(e));
         // A plain click, or a drag under 1% of the page on either axis, leaves the zone unchanged.
         if (r.Width > 0.01 && r.Height > 0.01) ArataZona(r);
     }

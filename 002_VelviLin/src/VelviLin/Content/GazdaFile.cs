@@ -70,7 +70,7 @@ namespace VelviLin.Content
             Cadru.Bara.InchidereCeruta += InchideLaInchiderea;
 
             Loaded += LaInclusPagina;
-            Unloaded += LaExcluPagina;
+            Unloaded += LaExclusPagina;
 
             ActualizeazaVederea();
         }
@@ -477,7 +477,7 @@ namespace VelviLin.Content
             _fereastra.PreviewKeyUp += LaTastaEliberata;
             _fereastra.Deactivated += LaDezactivare;
         }
-        private void LaExcluPagina(object sender, RoutedEventArgs e)
+        private void LaExclusPagina(object sender, RoutedEventArgs e)
         {
             IncheieComutarea();
             DezleagaFereastra();

@@ -20,14 +20,14 @@ public partial class SemnaturaOlografaDialog : MetroWindow
         panza.DefaultDrawingAttributes.FitToCurve = true;
         // Pen pressure changes stroke width, which keeps the look of a handwritten signature.
         panza.DefaultDrawingAttributes.IgnorePressure = false;
-        AplicaulCuloarea();
+        AplicaCuloarea();
     }
 
     private Color Culoare => rbNegru.IsChecked == true
         ? Colors.Black
         : Color.FromRgb(16, 42, 140);
 
-    private void AplicaulCuloarea()
+    private void AplicaCuloarea()
     {
         // Checked and ValueChanged fire while InitializeComponent is still parsing the XAML,
         // before panza is assigned.
@@ -46,8 +46,8 @@ public partial class SemnaturaOlografaDialog : MetroWindow
         }
     }
 
-    private void OnCuloareSchimbata(object sender, RoutedEventArgs e) => AplicaulCuloarea();
-    private void OnGrosimeSchimbata(object sender, RoutedPropertyChangedEventArgs<double> e) => AplicaulCuloarea();
+    private void OnCuloareSchimbata(object sender, RoutedEventArgs e) => AplicaCuloarea();
+    private void OnGrosimeSchimbata(object sender, RoutedPropertyChangedEventArgs<double> e) => AplicaCuloarea();
 
     private void OnSterge(object sender, RoutedEventArgs e)
     {

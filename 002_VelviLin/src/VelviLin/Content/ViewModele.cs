@@ -177,11 +177,11 @@ namespace VelviLin.Content
             Dupa      = camp.Dupa.Length > 0 ? camp.Dupa : Gol;
             // Coloana de dinainte e goală la o inscripție nouă; cea de după, la una ștearsă — cea rămasă e ce rămâne în carte.
             Valoare   = camp.Tip == PresetManager.TipSchimbare.Eliminat ? Acum : Dupa;
-            GresealaIe  = FormateazaGreseaIe(camp.GresealaIe, mod);
+            GresealaIe  = FormateazaGresealaIe(camp.GresealaIe, mod);
         }
 
         /// <summary>„→ IE, …" — sau <c>""</c> dacă nu e nimic de corectat.</summary>
-        internal static string FormateazaGreseaIe(string mesaj, ModFisaInscriere mod)
+        internal static string FormateazaGresealaIe(string mesaj, ModFisaInscriere mod)
         {
             // Null, empty and whitespace messages all give "", which is what AreGreseaIe tests.
             if (string.IsNullOrWhiteSpace(mesaj)) return "";

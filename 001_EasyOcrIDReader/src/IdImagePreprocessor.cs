@@ -55,20 +55,12 @@ namespace EasyOcr_IDReader
             // Strength 45 is far above the Denoise default of 10, with a smaller search window of
             // 11 instead of 21. Each step returns a new Mat, and the previous one is disposed
             // here.
-            Mat previous = rotated;
-            rotated = Denoise(previous, 45f, 7, 11);
-            previous.Dispose();
+            rotated = Replace(rotated, Denoise(rotated, 45f, 7, 11));
             // Sharpening runs twice, so the kernel's centre weight of 3 compounds, giving a
             // combined gain of about 9 on edges.
-            previous = rotated;
-            rotated = Sharpen(previous);
-            previous.Dispose();
-            previous = rotated;
-            rotated = Sharpen(previous);
-            previous.Dispose();
-            previous = rotated;
-            rotated = CropToContent(previous);
-            previous.Dispose();
+            rotated = Replace(rotated, Sharpen(rotated));
+            rotated = Replace(rotated, Sharpen(rotated));
+            rotated = Replace(rotated, CropToContent(rotated));
 
             string name = Path.GetFileNameWithoutExtension(imagePath);
             // Images that share a file name but sit in different folders write to the same output
@@ -81,6 +73,13 @@ namespace EasyOcr_IDReader
             rotated.Dispose();
 
             return savedPath;
+        }
+
+        /// <summary>Disposes the Mat a step was computed from and returns the step's new Mat.</summary>
+        private static Mat Replace(Mat previous, Mat next)
+        {
+            previous.Dispose();
+            return next;
         }
 
         /// <summary>

@@ -115,12 +115,14 @@ public static partial class TarlaBalancerEngine
         if (options.AuxiliaryToSecondaries && surplus.Count > 0)
         {
             // 4a) Surplus items which could not be moved are merged into the nearest remaining secondary
-            if (Remaining().Any(p => p.Type != ParcelType.Primary && p.Type != ParcelType.Auxiliary))
+            // Merging only adds area, so the set of remaining secondaries does not change in the loop.
+            List<TarlaParcel> secondaries = Remaining().Where(p => p.Type != ParcelType.Primary && p.Type != ParcelType.Auxiliary).ToList();
+            if (secondaries.Count > 0)
             {
                 // This iterates a copy because items are removed from surplus inside the loop.
                 foreach (TarlaParcel item in surplus.ToList())
                 {
-                    TarlaParcel secondary = NearestInSpatialOrder(Remaining().Where(p => p.Type != ParcelType.Primary && p.Type != ParcelType.Auxiliary), pos(item))!;
+                    TarlaParcel secondary = NearestInSpatialOrder(secondaries, pos(item))!;
                     secondary.CurrentArea += item.CurrentArea;
                     surplus.Remove(item);
                     log.AppendLine(FormattableString.Invariant($"  auxiliarul {item.CurrentArea,10:F2} m² îmbinat cu {item.Origin?.Label ?? "(necunoscut)"} rămas neluat -> secundar {secondary.Label}."));

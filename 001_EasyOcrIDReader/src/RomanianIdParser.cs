@@ -446,7 +446,7 @@ namespace EasyOcr_IDReader
 
             // This accepts a code or a full name after a county label. For example, "Jud CJ"
             // resolves through the code to "Cluj", and "Judet Arges" resolves through the name.
-            string explicitPattern = $@"\b(?:Jud\.?|Județul|Judet|Județ)\s*(?:(?<code>[A-Z]{{1,2}})|(?<name>{namesPattern}))\b";
+            string explicitPattern = $@"\b(?:Județul|Judet|Județ|Jud\.?)\s*(?:(?<code>[A-Z]{{1,2}})|(?<name>{namesPattern}))\b";
 
             var matchExplicit = Regex.Match(address, explicitPattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             if (matchExplicit.Success)
@@ -576,7 +576,7 @@ namespace EasyOcr_IDReader
                     // The street name extends lazily until a number, block, staircase or apartment
                     // keyword, a digit, or the end. For example, "Str Mihai Viteazu nr 12" gives
                     // type "Str" and name "Mihai Viteazu".
-                    string streetPattern = $@"(?:^|\s)({Regex.Escape(abbreviation)})\s+([A-Za-zăâîșțĂÂÎȘȚ0-9\s]+?)(?=\s+(?:nr|hr|numar|numarul|N|bl|bloc|sc|scara|ap|apart|apartament|\d)|$)";
+                    string streetPattern = $@"(?:^|\s)({Regex.Escape(abbreviation)})\s+([A-Za-zăâîșțĂÂÎȘȚ0-9\s]+?)(?=\s+(?:(?:nr|hr|numar|numarul|N|bl|bloc|sc|scara|ap|apart|apartament)\b|\d)|$)";
                     var match = Regex.Match(address, streetPattern, RegexOptions.IgnoreCase);
 
                     if (match.Success)
@@ -599,7 +599,7 @@ namespace EasyOcr_IDReader
         private static void ExtractAddressComponents(string address, RomanianCarteDeIdentitateData result)
         {
             // The value after the first number label is taken. For example, "nr 12A" gives "12A".
-            string numberPattern = @"(?:nr|Nr|hr|numar|numarul)\s*([A-Za-z0-9]+)";
+            string numberPattern = @"(?:nr|Nr|hr|numarul|numar)\s*([A-Za-z0-9]+)";
             var numberMatch = Regex.Match(address, numberPattern, RegexOptions.IgnoreCase);
             if (numberMatch.Success)
             {
@@ -618,14 +618,14 @@ namespace EasyOcr_IDReader
                 }
             }
 
-            string blocPattern = @"(?:bl|bloc)\s*([A-Za-z0-9]+)";
+            string blocPattern = @"(?:bloc|bl)\s*([A-Za-z0-9]+)";
             var blocMatch = Regex.Match(address, blocPattern, RegexOptions.IgnoreCase);
             if (blocMatch.Success)
             {
                 result.Bloc = blocMatch.Groups[1].Value;
             }
 
-            string scaraPattern = @"(?:sc|scara)\s*([A-Za-z0-9]+)";
+            string scaraPattern = @"(?:scara|sc)\s*([A-Za-z0-9]+)";
             var scaraMatch = Regex.Match(address, scaraPattern, RegexOptions.IgnoreCase);
             if (scaraMatch.Success)
             {

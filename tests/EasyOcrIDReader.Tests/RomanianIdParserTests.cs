@@ -49,4 +49,13 @@ public class RomanianIdParserTests
         Assert.Equal(("STR", "Horea", "12A"), (r.StreetType, r.StreetName, r.Number));
         Assert.Equal(("C4", "B", "3", "14"), (r.Bloc, r.Scara, r.Etaj, r.Apartment));
     }
+
+    [Fact]
+    public void Parse_AddressWithFullLabels()
+    {
+        var r = Parse("Domiciliu", "Judet Arges Com Floresti", "Str Aprodu Nicolae numarul 5 bloc A2 scara C ap 3");
+
+        Assert.Equal(("Arges", "Aprodu Nicolae", "5"), (r.Judet, r.StreetName, r.Number));
+        Assert.Equal(("A2", "C"), (r.Bloc, r.Scara));
+    }
 }

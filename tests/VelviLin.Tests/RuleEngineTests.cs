@@ -56,6 +56,14 @@ public class RuleEngineTests
     }
 
     [Fact]
+    public void ValorileCareIncepCuNulSeCitescDupaCuvant()
+    {
+        Assert.Equal(new ExpresieCamp("nul"), ExpresieRegula.CitesteValoarea("nul"));
+        Assert.Equal(new ExpresieCamp("Nulitate"), ExpresieRegula.CitesteValoarea("Nulitate"));
+        Assert.Equal(new ExpresieLiteral(null, "null"), ExpresieRegula.CitesteValoarea("null"));
+    }
+
+    [Fact]
     public void VerificatorulGasesteCampulSiFunctiaNecunoscute()
     {
         var fisier = FisierReguli.DinText("""

@@ -79,10 +79,9 @@ public static class ExpresieRegula
 		if (string.IsNullOrEmpty(text)) return new ExpresieLiteral(null, text ?? "");
 		text = text.Trim();
 		if (text.Length == 0) return new ExpresieLiteral(null, "");
-		// Anything starting with "NUL" counts, so "NULL" and "nul" also take this branch; the
-		// value is typed from the fifth character onward while the whole text is kept as its
-		// source.
-		if (text.StartsWith("NUL", StringComparison.OrdinalIgnoreCase))
+		// A "NUL:" prefix counts; the value is typed from the fifth character onward while the
+		// whole text is kept as its source.
+		if (text.StartsWith("NUL:", StringComparison.OrdinalIgnoreCase))
 			return new ExpresieLiteral(RuleEngineCompiled.Tipizeaza(text[4..]), text);
 		if (text.StartsWith("CALC", StringComparison.OrdinalIgnoreCase))
 		{

@@ -17,6 +17,14 @@ namespace VelviLin.Tests;
 public class SectorTests
 {
     [Fact]
+    public void AriaLuataDinPrimaParcelaTreceLaUrmatoareaCandNuAjunge()
+    {
+        var parcele = new List<DxfClasses.Parcel> { new(10, "A", false, "1"), new(100, "A", false, "2") };
+        AriiParcele.AjusteazaLaTotal(parcele, 50);
+        Assert.Equal(("2", 50), (Assert.Single(parcele).number, parcele[0].Area));
+    }
+
+    [Fact]
     public void ListaDeDosareSeCitesteSiUnDosarSeRedenumeste()
     {
         string cale = Path.Combine(Directory.CreateTempSubdirectory().FullName, Dosar.FisierLista);

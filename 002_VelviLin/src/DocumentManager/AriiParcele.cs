@@ -15,7 +15,7 @@ namespace DocumentManager
 
         /// <summary>
         /// Aduce suma ariilor la tinta: ajusteaza intai prima parcela din alta categorie,
-        /// apoi prima parcela. Parcelele ramase cu arie <= 0 sunt sterse.
+        /// apoi parcelele in ordine. Parcelele ramase cu arie <= 0 sunt sterse.
         /// </summary>
         public static void AjusteazaLaTotal(List<Parcel> parcele, int tinta)
         {
@@ -36,11 +36,12 @@ namespace DocumentManager
             }
 
             // Used only when no parcel outside the category exists or that change was not enough;
-            // a parcel pushed to zero or below is then removed.
-            var first = parcele.FirstOrDefault();
-            if (first != null)
+            // a cut larger than a parcel empties it and goes on to the next, and emptied parcels
+            // are then removed.
+            foreach (var parcela in parcele)
             {
-                first.Area += tinta - parcele.Sum(g => g.Area);
+                parcela.Area = Math.Max(0, parcela.Area + tinta - parcele.Sum(g => g.Area));
+                if (parcele.Sum(g => g.Area) == tinta) break;
             }
             parcele.RemoveAll(g => g.Area <= 0);
         }

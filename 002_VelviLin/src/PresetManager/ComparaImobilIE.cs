@@ -796,13 +796,13 @@ public static class ComparaImobilIE
         if (string.IsNullOrWhiteSpace(brut)) return null;
         string text = brut.Trim();
 
-        // General parsing is tried first, then the fixed display format. Only the date part is
-        // kept, so the time and the offset are dropped.
-        if (DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTimeOffset oferta))
-            return oferta.Date;
-
+        // The fixed display format is tried first, so a day-first date is not read month-first,
+        // then general parsing. Only the date part is kept, so the time and the offset are dropped.
         if (DateTime.TryParseExact(text, baa.cal.FQ(), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime local))
             return local.Date;
+
+        if (DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTimeOffset oferta))
+            return oferta.Date;
         return null;
     }
 

@@ -198,17 +198,24 @@ internal class Program
             Console.WriteLine("► Verificare procese active...");
             Console.ResetColor();
             
+            bool inchise = true;
             foreach (var proc in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(mainAppPath)))
             {
                 try
                 {
                     Log($"  Astept inchiderea procesului {proc.ProcessName}...");
-                    proc.WaitForExit(5000);
+                    inchise &= proc.WaitForExit(5000);
                 }
                 catch (Exception ex)
                 {
                     Log($"  Eroare la asteptarea procesului: {ex.Message}");
                 }
+            }
+            if (!inchise)
+            {
+                Log("Aplicatia VelviLin ruleaza inca; actualizarea nu poate continua.");
+                Console.ReadKey();
+                return 1;
             }
 
             // Download

@@ -44,7 +44,7 @@ public class UpdaterTests
         using var proc = Process.Start(psi)!;
         string iesire = await proc.StandardOutput.ReadToEndAsync();
         await proc.WaitForExitAsync();
-        await servire;
+        if (proc.ExitCode == 0) await servire;
         return (proc.ExitCode, iesire);
     }
 
@@ -72,5 +72,25 @@ public class UpdaterTests
         Assert.True(cod == 0, iesire);
         Assert.Equal("nou", File.ReadAllText(Path.Combine(dir, "app", "citeste.txt")));
         Assert.False(Directory.Exists(Path.Combine(dir, "app-evil")));
+    }
+
+    [Fact]
+    public async Task AplicatiaDeschisaOpresteActualizarea()
+    {
+        string dir = Directory.CreateTempSubdirectory("updater").FullName;
+        string aplicatie = Path.Combine(dir, "VelviLin");
+        File.Copy("/bin/sleep", aplicatie);
+        using var deschisa = Process.Start(aplicatie, "60");
+        try
+        {
+            var (cod, iesire) = await Actualizeaza(dir, ("citeste.txt", "nou"));
+            Assert.True(cod != 0, iesire);
+            Assert.False(File.Exists(Path.Combine(dir, "app", "citeste.txt")));
+        }
+        finally
+        {
+            deschisa.Kill();
+            deschisa.WaitForExit();
+        }
     }
 }
